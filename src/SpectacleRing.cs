@@ -1,0 +1,148 @@
+using UnityEngine;
+
+namespace MidgardPlus.Lodge;
+
+/// <summary>
+/// Expanding ring drawn as a closed 48-segment line that bends to follow the ground it crosses. It
+/// destroys itself when its time is up.
+/// </summary>
+internal sealed class SpectacleRing : MonoBehaviour
+{
+    private const int Steps = 48;
+
+    private const float Lift = 0.22f;
+
+    private const float OnGround = 0.25f;
+
+    internal LineRenderer Line;
+
+    internal LineRenderer Core;
+
+    internal float From = 0.3f;
+
+    internal float To = 3f;
+
+    internal Vector3 Centre;
+
+    internal float Life = 0.6f;
+
+    internal float Hold;
+
+    internal float Rise;
+
+    internal Color Tone = Color.white;
+
+    internal Color CoreTone = Color.white;
+
+    private float _born;
+
+    private float[] _rim;
+
+    private float _floor;
+
+    private void Start()
+    {
+        _born = Time.time;
+        Feel();
+        // Lays out the points at the start radius before any Update runs.
+        Draw(From, Tone.a, 1f);
+    }
+
+    private void Feel()
+    {
+        _rim = new float[49];
+        float num = ((ZoneSystem.instance != null) ? ZoneSystem.instance.GetGroundHeight(Centre) : Centre.y);
+        // Centres more than 0.25 above the ground, or worlds without a zone system, get a flat
+        // ring.
+        if (ZoneSystem.instance == null || Centre.y - num > 0.25f)
+        {
+            // Lift is added back in Draw, so a flat ring ends up 0.15 above the centre.
+            _floor = Centre.y + 0.15f - 0.22f;
+            for (int i = 0; i <= 48; i++)
+            {
+                _rim[i] = _floor;
+            }
+            return;
+        }
+        _floor = Layers.Ground(Centre, 3f);
+        float a = Mathf.Max(From, To);
+        for (int j = 0; j <= 48; j++)
+        {
+            float num2 = (float)j * 3.1415927f * 2f / 48f;
+            Vector3 at = Centre + new Vector3(Mathf.Cos(num2) * a, 0f, Mathf.Sin(num2) * a);
+            // Ground is sampled only at even points and at 48, the closing point, which halves the
+            // height queries. Odd points are averaged from their neighbours below.
+            _rim[j] = ((j % 2 != 0 && j != 48) ? float.NaN : Layers.Ground(at, 3f));
+        }
+        for (int k = 1; k < 48; k += 2)
+        {
+            float a2 = _rim[k - 1];
+            float b = _rim[k + 1];
+            _rim[k] = (float.IsNaN(a2) || float.IsNaN(b)) ? Centre.y : ((a2 + b) * 0.5f);
+        }
+        for (int l = 0; l <= 48; l++)
+        {
+            if (float.IsNaN(_rim[l]))
+            {
+                _rim[l] = Centre.y;
+            }
+        }
+    }
+
+    private void Update()
+    {
+        float num = Time.time - _born;
+        float num2 = Mathf.Clamp01(num / Mathf.Max(0.05f, Life));
+        // With Hold, alpha stays full for Hold seconds and then fades over Life. Without it, alpha
+        // fades across Life.
+        float num3 = ((!(Hold > 0f)) ? (1f - num2) : Mathf.Clamp01(1f - (num - Hold) / Mathf.Max(0.05f, Life)));
+        if (Hold > 0f && num > Hold + Life || Hold <= 0f && num >= Life)
+        {
+            Object.Destroy(base.gameObject);
+            return;
+        }
+        // Ease-out: the radius grows fast at first, e.g. 50% of the time gives 75% of the way.
+        float t = 1f - (1f - num2) * (1f - num2);
+        // Only rings that really expand, by more than 0.3, thin from 1.3x to 0.75x.
+        float thick = ((To > From + 0.3f) ? Mathf.Lerp(1.3f, 0.75f, t) : 1f);
+        Draw(Mathf.Lerp(From, To, t), Tone.a * Mathf.Clamp01(num3), thick);
+    }
+
+    private void Draw(float radius, float alpha, float thick)
+    {
+        if (!(Line == null))
+        {
+            float num = Mathf.Max(0.01f, Mathf.Max(From, To));
+            float num2 = Mathf.Clamp01(radius / num);
+            Line.positionCount = 49;
+            if (Core != null)
+            {
+                Core.positionCount = 49;
+            }
+            for (int i = 0; i <= 48; i++)
+            {
+                float num3 = (float)i * 3.1415927f * 2f / 48f;
+                // Height blends from the ground under the centre to the rim samples as the radius
+                // nears its largest value.
+                float num4 = Mathf.Lerp(_floor, (_rim != null) ? _rim[i] : Centre.y, num2);
+                Vector3 vector = new Vector3(Centre.x + Mathf.Cos(num3) * radius, num4 + 0.22f + Rise, Centre.z + Mathf.Sin(num3) * radius);
+                Line.SetPosition(i, vector);
+                if (Core != null)
+                {
+                    Core.SetPosition(i, vector + Vector3.up * 0.02f);
+                }
+            }
+            Color color = new Color(Tone.r, Tone.g, Tone.b, alpha);
+            Line.startColor = color;
+            Line.endColor = color;
+            Line.widthMultiplier = thick;
+            if (Core != null)
+            {
+                Color color2 = new Color(CoreTone.r, CoreTone.g, CoreTone.b, Mathf.Clamp01(alpha * 1.2f));
+                Core.startColor = color2;
+                Core.endColor = color2;
+                Core.widthMultiplier = thick;
+            }
+        }
+    }
+}
