@@ -246,7 +246,7 @@ namespace MidgardPlus.Lodge
             // A known affinity is kept. Otherwise the omen is used if it is known, else Megin.
             if (!Validation.Known(state.aff))
             {
-                state.aff = (int)(Validation.Known((int)omen) ? omen : Affinity.Megin);
+                state.aff = (int)(Validation.Known((int)omen) ? omen : Affinity.Styrkr);
             }
             if (state.swornAt <= 0L)
             {

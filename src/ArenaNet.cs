@@ -976,7 +976,7 @@ namespace MidgardPlus.Lodge
 
                     QuestNet.GiveCoins(player, prize.coins);
                     QuestNet.GiveItem(player, prize.item, prize.count);
-                    if (prize.megin > 0f && Lodge.RankOf(player) >= LodgeRank.Named)
+                    if (prize.megin > 0f && Lodge.RankOf(player) >= Rank.Veidimadr)
                     {
                         // Megin is a fraction of the current level's need, and only hunters ranked
                         // Named or higher get it. For example, 0.25 at a level needing 400 raises

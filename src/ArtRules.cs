@@ -31,7 +31,7 @@ namespace MidgardPlus.Lodge
         /// Numbers count only when stored as double. An int or float value here falls to the
         /// fallback, as does a list.
         /// </summary>
-        public float F(string key, float fallback)
+        public float F(string key, float fallback = 0f)
         {
             object v; if (key == null || !parameters.TryGetValue(key, out v)) return fallback;
             if (v is double) return (float)(double)v;
@@ -58,7 +58,7 @@ namespace MidgardPlus.Lodge
             return v is double ? ((double)v).ToString(CultureInfo.InvariantCulture)
                 : v is bool ? ((bool)v ? "true" : "false") : fallback;
         }
-        public bool B(string key, bool fallback)
+        public bool B(string key, bool fallback = false)
         {
             object v; if (key == null || !parameters.TryGetValue(key, out v)) return fallback;
             if (v is bool) return (bool)v;

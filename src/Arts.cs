@@ -10,7 +10,7 @@ namespace MidgardPlus.Lodge
     //
     // Each kind is one small class. A kind's job is to say when it is ready and
     // what running means; the checks and the cost around it are the same for all.
-    public interface IArtKind
+    internal interface IArtKind
     {
         /// <summary>
         /// Must be a name ArtKinds knows, or Register refuses the kind.

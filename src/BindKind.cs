@@ -132,8 +132,8 @@ namespace MidgardPlus.Lodge
                     Off.Say(player, "lodge_arts_b_sworn_kind", foe.GetHoverName());
                 }
                 // This hold lasts the built time, not the art's root value.
-                Statuses.Hold(other, Statuses.Root, 1f, seconds);
-                if (art.B("sealPowers")) SigStatus.Hold(other, SigStatus.Mute, seconds);
+                Statuses.Hold(other, Statuses.Fettered, 1f, seconds);
+                if (art.B("sealPowers")) SigStatus.Hold(other, SigStatus.Sealed, seconds);
                 Off.Play(player, art, StepHeld, other.GetCenterPoint(), SignatureFx.HandOf(player) - other.GetCenterPoint(), seconds, true);
                 return true;
             }
@@ -160,7 +160,7 @@ namespace MidgardPlus.Lodge
             }
 
             var root = art.F("root", 3f);
-            Statuses.Hold(other, Statuses.Root, 1f, root);
+            Statuses.Hold(other, Statuses.Fettered, 1f, root);
             Off.Play(player, art, StepHeld, other.GetCenterPoint(), SignatureFx.HandOf(player) - other.GetCenterPoint(), root, true);
             // Any track entry turns tracking on. Its length defaults to 600 and is clamped to
             // 10..1200, so an entry of zero still tracks for 10 seconds.
@@ -203,7 +203,7 @@ namespace MidgardPlus.Lodge
             var caught = new List<Character>(Near);
             Near.Clear();
             // Bosses are caught in the net but never rooted.
-            foreach (var other in caught) if (!other.IsBoss()) Statuses.Hold(other, Statuses.Root, 1f, root);
+            foreach (var other in caught) if (!other.IsBoss()) Statuses.Hold(other, Statuses.Fettered, 1f, root);
             // The effect reads the hold time from this direction's length and the net radius from
             // the last value.
             Off.Play(player, art, StepNet, around, Vector3.up * root, live.Built.Radius > 0f ? live.Built.Radius : 4f, true);
@@ -230,10 +230,10 @@ namespace MidgardPlus.Lodge
             var silence = Mathf.Clamp(art.F("silence", 4f), 0.5f, 10f);
             // The floor keeps the loop from spinning on a zero or tiny tick.
             var tick = Mathf.Max(0.25f, art.F("tick", 0.5f));
-            Statuses.Hold(foe, Statuses.Root, 1f, silence);
+            Statuses.Hold(foe, Statuses.Fettered, 1f, silence);
             // Stamina is withheld for half a second only, not for the whole silence.
-            Statuses.Hold(foe, Statuses.NoStamina, 1f, 0.5f);
-            SigStatus.Hold(foe, SigStatus.Mute, silence);
+            Statuses.Hold(foe, Statuses.Hushed, 1f, 0.5f);
+            SigStatus.Hold(foe, SigStatus.Sealed, silence);
             Off.Play(player, art, StepHeld, foe.GetCenterPoint() + Vector3.up * foe.GetHeight() * 0.3f,
                 SignatureFx.HandOf(player) - foe.GetCenterPoint(), silence, true);
             var damage = live.Built.Damage > 0f ? live.Built.Damage : Off.Hit(live, art, 0.1f);
@@ -259,7 +259,7 @@ namespace MidgardPlus.Lodge
             var damage = live.Built.Damage > 0f ? live.Built.Damage : Off.Hit(live, art, 0.9f);
             Off.Strike(player, live, foe, damage, 0f, foe.transform.position - player.transform.position);
             // What did not kill him stops where it is.
-            Statuses.Hold(foe, Statuses.Root, 1f, hold);
+            Statuses.Hold(foe, Statuses.Fettered, 1f, hold);
         }
 
         /// A map pin that follows the foe for a while, removed when he dies or the time runs out.

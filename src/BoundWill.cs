@@ -113,8 +113,8 @@ internal static class BoundWill
         FormsBNet.Send(FormsBNet.ServerId(), "MPL_FB_BindAsk", package);
         live.Struck++;
         Vector3 way = target.transform.position - player.transform.position;
-        Looks.Play(live.Shape.id, live.Def.element, target.GetCenterPoint(), way, fore: true,
-            size: live.Size, holdSeconds: bind);
+        Looks.Play(live.Shape.id, live.Def.element, target.GetCenterPoint(), way, true,
+            live.Size, bind);
         FormsB.Say(player, "lodge_formb_bound", target.GetHoverName(), Mathf.RoundToInt(bind));
         return true;
     }
@@ -294,7 +294,7 @@ internal static class BoundWill
                 body.linearVelocity = (aim.sqrMagnitude > 0.001f ? aim.normalized : along) * speed + Vector3.up * 1.5f;
                 body.angularVelocity = Vector3.Cross(Vector3.up, along) * (speed / 0.6f);
                 Looks.Play(live.Shape.id, live.Def.element, log.transform.position, along * 0.5f,
-                    fore: true, size: live.Size);
+                    true, live.Size);
                 // The roll lasts range / speed seconds: 20 m at 8 m/s gives 2.5 s. Rolling clamps
                 // this to 0.3 to 4 s.
                 MidgardApi.Run(Rolling(player, live, log.transform, log.transform.position, along, limit / speed));
@@ -304,7 +304,7 @@ internal static class BoundWill
         // No log in reach: the roll runs along the ground where the caster is looking.
         Vector3 start = Blows.Floor(player.transform.position + way * 1.5f);
         Vector3 end = Blows.Floor(start + way * limit);
-        Looks.Play(live.Shape.id, live.Def.element, start, end - start, fore: true, size: live.Size);
+        Looks.Play(live.Shape.id, live.Def.element, start, end - start, true, live.Size);
         MidgardApi.Run(Rolling(player, live, null, start, end - start, limit / speed));
         return true;
     }

@@ -104,7 +104,7 @@ namespace MidgardPlus.Lodge
                 return;
             // Below Smith rank, without an affinity, or below Megin level 1, the smith is told why
             // and the panel stays shut.
-            if (Lodge.RankOf(player) < Rank.Smith || Lodge.AffinityOf(player) == Affinity.None ||
+            if (Lodge.RankOf(player) < Rank.Veidimadr || Lodge.AffinityOf(player) == Affinity.None ||
                 Lodge.MeginLevel(player) < 1)
             {
                 player.Message(MessageHud.MessageType.Center, TextApi.T("lodge_build_need_megin"));

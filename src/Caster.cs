@@ -106,7 +106,7 @@ namespace MidgardPlus.Lodge
                 return false;
             if (!CastModule.Watching)
                 return Refuse(player, loud, TextApi.T("lodge_cast_off"), true);
-            if (Lodge.RankOf(player) < Rank.Initiate)
+            if (Lodge.RankOf(player) < Rank.Veidimadr)
                 return Refuse(player, loud, TextApi.T("lodge_cast_asleep"), true);
             if (slot < 0 || slot >= Slots || slot >= Lodge.SlotsOpen(player))
                 return Refuse(player, loud, TextApi.T("lodge_cast_closed"), true);

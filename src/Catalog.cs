@@ -158,6 +158,13 @@ namespace MidgardPlus.Lodge
 
         public const string Plain = "megin";
 
+        /// <summary>Shape ids as the catalogue writes them, for the looks that switch on them.</summary>
+        public const string Orb = "orb", Ironhide = "ironhide", Mend = "mend", Skin = "skin", Bulwark = "bulwark",
+            Foresight = "foresight", Coat = "coat", Strike = "strike", Brand = "brand", Mist = "mist", Snare = "snare",
+            Stake = "stake", Rush = "rush", Slip = "slip", Quake = "quake", Hush = "hush", Pull = "pull",
+            Thread = "thread", Nova = "nova", Pillar = "pillar", Aurora = "aurora", Spear = "spear", Comet = "comet",
+            Mark = "mark", Fetter = "fetter";
+
         /// <summary>
         /// Guards every list and map below. Monitor locks are re-entrant, so Merge may hold the
         /// lock while Extend takes it again, and Ensure may hold it across Load and MergeExtras.

@@ -23,7 +23,7 @@ namespace MidgardPlus.Lodge
             // Measured in game time, so the two seconds end against Time.time in Tick.
             _until = Time.time + 2f;
             Caster.Say(player, TextApi.T("lodge_cast_chant", Caster.NameOf(live.Def)));
-            Looks.Play(CastSettings.ChantSound != null && CastSettings.ChantSound.Value ? "chant_loud" : "chant", live.Def.element, player.transform.position, player.transform.forward);
+            Looks.Play(CastSettings.ChantSound != null && CastSettings.ChantSound.Value ? "chant_loud" : "chant", live.Def.element, player.transform.position, player.transform.forward, false);
             // while the chant holds the caster gathers inward; everyone sees it rising into the strike itself
             PowerFx.Gather(player, MeginFx.Tone(live.Own), 2f);
             // Mathf.Max(1.05f, 2f) is always 2, so this sends forward scaled by 2.

@@ -67,7 +67,7 @@ internal static class CleansingFire
             Foes.Clear();
         }
         finally { HitWatch.Leave(credit); }
-        Looks.Play(id, live.Def.element, at, player.transform.forward, fore: true, size: live.Size);
+        Looks.Play(id, live.Def.element, at, player.transform.forward, true, live.Size);
         FormsB.Say(player, kin > 0 ? "lodge_formb_cleansed_many" : "lodge_formb_cleansed", strip, kin);
         return true;
     }

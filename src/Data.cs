@@ -100,7 +100,7 @@ namespace MidgardPlus.Lodge
         /// <summary>
         /// Combos deal megin unless element is set. With a blank a or b a combo can never match.
         /// </summary>
-        public string id = "", by = "", a = "", b = "", effect = "", element = "megin";
+        public string id = "", by = "", a = "", b = "", effect = "", element = "megin", pack = "";
         public float coef, radius, share;
     }
 }

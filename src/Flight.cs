@@ -183,7 +183,7 @@ namespace MidgardPlus.Lodge
                 if (f.Back && Time.time - started > f.MaxTime + 4f) done = true;
             }
             // End runs on every way out of the loop, including the owner dying.
-            if (ball != null) Object.Destroy(ball);
+            if (ball != null) UnityEngine.Object.Destroy(ball);
             End(f);
         }
 

@@ -314,6 +314,7 @@ namespace MidgardPlus.Lodge
                         coef = MiniJson.Number(row, "coef", 0f),
                         radius = MiniJson.Number(row, "radius", 0f),
                         element = MiniJson.Text(row, "element", "megin"),
+                        pack = MiniJson.Text(row, "pack", ""),
                         share = MiniJson.Number(row, "share", 0f)
                     };
                     if (combo2.id.Length != 0) ComboList.Add(combo2);

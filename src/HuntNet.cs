@@ -950,7 +950,7 @@ namespace MidgardPlus.Lodge
             // "lodgeh_" keys, such as stage names, are translated too.
             return p.Length == 0 || !p[0].StartsWith("lodge", StringComparison.Ordinal)
                 ? (packed ?? "")
-                : TextApi.T(p[0], Array.ConvertAll(p.Length > 1 ? Array.CopyOfRange(p, 1, p.Length - 1)
+                : TextApi.T(p[0], Array.ConvertAll(p.Length > 1 ? p[1..]
                     : Array.Empty<string>(), a => a.StartsWith("lodgeh_", StringComparison.Ordinal)
                         ? TextApi.T(a) : (object)a));
         }

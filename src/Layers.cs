@@ -416,7 +416,7 @@ namespace MidgardPlus.Lodge
         /// continuously and go with <paramref name="follow"/>, capped by emission rate
         /// instead of a burst count. Without it they are a fire-and-forget burst.</summary>
         internal static ParticleSystem Motes(Vector3 at, Color tone, float radius, int count, float rise,
-            float seconds, Transform follow = null)
+            float seconds = 0f, Transform follow = null)
         {
             if (!Room(1) || count <= 0) return null;
             // Burst mode uses life only as the emission window. The particles themselves live 0.8

@@ -276,8 +276,8 @@ namespace MidgardPlus.Lodge
         }
 
         // The display names of paths, perks and stats from their ids.
-        public static string PathName(string id) { return TextApi.T("lodge_path_" + id + "_name"); }
-        public static string PerkName(string id) { return TextApi.T("lodge_perk_" + id + "_name"); }
+        public static string PathName(string id) { return Glossary.Path(id); }
+        public static string PerkName(string id) { return Glossary.Named("lodge_perk_" + id + "_name"); }
         public static string StatName(string kind) { return TextApi.T("lodge_pstat_" + kind); }
 
         // One stat line in plain words for the entry screen.

@@ -276,7 +276,7 @@ namespace MidgardPlus.Lodge
                 : Mathf.Clamp(rec.rank, 0, 4));
             Affinity aff = (Affinity)(mine
                 ? (int)Lodge.AffinityOf(me)
-                : (rec.aff >= (int)Affinity.Magic && rec.aff <= (int)Affinity.Mystic ? rec.aff
+                : (rec.aff >= (int)Affinity.Styrkr && rec.aff <= (int)Affinity.Odr ? rec.aff
                     : (int)Affinity.None));
             // A null path counts as empty and shows as "none".
             string path = mine ? (Lodge.State(me).path ?? "") : (rec.path ?? "");

@@ -29,7 +29,7 @@ namespace MidgardPlus.Lodge
             }
             string line;
             // Below Open rank the well only offers a look.
-            if (Lodge.RankOf(player) < Rank.Open)
+            if (Lodge.RankOf(player) < Rank.Veidimadr)
             {
                 line = "lodgew_well_look";
             }
@@ -64,7 +64,7 @@ namespace MidgardPlus.Lodge
             {
                 return false;
             }
-            if (Lodge.RankOf(player) < Rank.Open)
+            if (Lodge.RankOf(player) < Rank.Veidimadr)
             {
                 player.Message(MessageHud.MessageType.Center, TextApi.T("lodgew_well_still"));
                 return true;

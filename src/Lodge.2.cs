@@ -157,7 +157,7 @@ namespace MidgardPlus.Lodge
             // Zero means no Megin here: not the local player, no skill registered, or a rank below
             // Skilled.
             if (player == null || player != Player.m_localPlayer || Skill == Skills.SkillType.None
-                || RankOf(player) < Rank.Skilled) return 0;
+                || RankOf(player) < Rank.Veidimadr) return 0;
             // Floored and clamped to 1..100, so a skill at 0 still reads level 1, and 37.9 reads
             // 37.
             return Mathf.Clamp(Mathf.FloorToInt(player.GetSkills().GetSkillLevel(Skill)), MinLevel, MaxLevel);
@@ -175,7 +175,7 @@ namespace MidgardPlus.Lodge
         {
             var player = Player.m_localPlayer;
             // A negative cost is refused. A cost of zero passes and still pauses regeneration.
-            if (!On || player == null || amount < 0f || RankOf(player) < Rank.Skilled) return false;
+            if (!On || player == null || amount < 0f || RankOf(player) < Rank.Veidimadr) return false;
             var state = State(player);
             // The 0.001 slack lets a pool that covers the cost but for float rounding pass; the
             // Max below keeps it from going negative.
@@ -192,7 +192,7 @@ namespace MidgardPlus.Lodge
         {
             var player = Player.m_localPlayer;
             if (!On || player == null || xp <= 0f || Skill == Skills.SkillType.None
-                || RankOf(player) < Rank.Skilled) return;
+                || RankOf(player) < Rank.Veidimadr) return;
             float growth = LodgeSettings.MeginGrowth != null ? LodgeSettings.MeginGrowth.Value : 1f;
             float share = SourceShare(reward);
             if (share <= 0f) return;
@@ -221,7 +221,7 @@ namespace MidgardPlus.Lodge
         public static int SlotsOpen(Player player)
         {
             // There are no slots below Skilled or without an affinity.
-            if (RankOf(player) < Rank.Skilled || AffinityOf(player) == Affinity.None) return 0;
+            if (RankOf(player) < Rank.Veidimadr || AffinityOf(player) == Affinity.None) return 0;
             // An unbound setting allows all four; a bound one is held to 1..4.
             int config = LodgeSettings.PowerSlots != null
                 ? Mathf.Clamp(LodgeSettings.PowerSlots.Value, 1, MaxSlots) : MaxSlots;
@@ -316,7 +316,7 @@ namespace MidgardPlus.Lodge
         public static int LoseMeginLevels(int levels)
         {
             var player = Player.m_localPlayer;
-            if (player == null || levels <= 0 || RankOf(player) < Rank.Skilled) return 0;
+            if (player == null || levels <= 0 || RankOf(player) < Rank.Veidimadr) return 0;
             int before = MeginLevel(player);
             // SetMeginLevel holds the floor at 1, so dropping 5 from level 3 lands on 1 and
             // reports 2 lost.

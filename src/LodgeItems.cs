@@ -287,7 +287,7 @@ namespace MidgardPlus.Lodge
                     // their character has been sent.
                     Rank rank = __instance == Player.m_localPlayer ? Lodge.RankOf(__instance) : Lodge.RankSeen(___m_nview);
                     // The lowest rank gets no tag.
-                    if (rank > Rank.First) __result = NameTags.Join(__result, Tag(rank));
+                    if (rank > Rank.Gestr) __result = NameTags.Join(__result, Tag(rank));
                 }
                 catch (Exception) { }
             }

@@ -31,4 +31,12 @@ public sealed class LodgeState
     public int pathChanges;
     public long pathAt;
     public int burned;
+    // The Mimir's-wheel reading between two affinities, 0 while there is none.
+    public int between;
+    public List<string> arts = new List<string>();
+    public List<string> artTrials = new List<string>();
+    public List<string> artBurned = new List<string>();
+    public List<string> artSpent = new List<string>();
+    public List<string> eaten = new List<string>();
+    public List<string> techMastery = new List<string>();
 }

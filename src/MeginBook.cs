@@ -487,7 +487,7 @@ namespace MidgardPlus.Lodge
             if (QuestSettings.On && QuestNet.Ready)
             {
                 // The exam counts as passed by exam state 2 or by rank Initiate or above.
-                if (view.examState == 2 || Lodge.RankOf(player) >= Lodge.Rank.Initiate)
+                if (view.examState == 2 || Lodge.RankOf(player) >= Rank.Sveinn)
                     In(done2, "[x] " + TextApi.T("lodgeq_exam_title"), 17, PanelKit.TextColor);
                 if (QuestBook.Story.Count > 0 && view.story > 0)
                     In(done2, "[x] " + TextApi.T("lodgew_book_saga", Mathf.Min(view.story, QuestBook.Story.Count), QuestBook.Story.Count), 17, PanelKit.TextColor);
@@ -498,7 +498,7 @@ namespace MidgardPlus.Lodge
                         In(done2, "[x] " + QuestText.Chain(chain.id) + "  " + QuestText.Elder(chain.elder), 17, PanelKit.TextColor);
                 }
             }
-            else if (Lodge.RankOf(player) >= Lodge.Rank.Initiate)
+            else if (Lodge.RankOf(player) >= Rank.Sveinn)
             {
                 // No quest answer yet: the rank alone shows the trials are passed.
                 In(done2, "[x] " + TextApi.T("lodgew_onboard_trials"), 17, PanelKit.TextColor);
@@ -789,7 +789,7 @@ namespace MidgardPlus.Lodge
         {
             // The first failing check gives the reason, in the order rank, affinity, family share,
             // mastery, points. Reordering changes which reason a player reads.
-            if (Lodge.RankOf(player) < Lodge.Rank.Woken) return TextApi.T("lodgew_card_lock_wake");
+            if (Lodge.RankOf(player) < Rank.Veidimadr) return TextApi.T("lodgew_card_lock_wake");
             if (own == Affinity.None) return TextApi.T("lodgew_card_lock_well");
             if (Budget.FamilyPercent(own, shape.family) <= 0) return TextApi.T("lodgew_card_lock_odr");
             LodgeState state = Lodge.State(player);

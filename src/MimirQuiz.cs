@@ -114,7 +114,7 @@ public static class MimirQuiz
     public static bool OfferAtWell(Player player)
     {
         if (!On || player == null || Offered(player)) return false;
-        if (Lodge.RankOf(player) < Lodge.Hunter) return false;
+        if (Lodge.RankOf(player) < Rank.Veidimadr) return false;
         if (Lodge.AffinityOf(player) != Affinity.None) return false;
 
         // The mark is written before opening, so it stays set whether or not Open succeeds.
@@ -127,7 +127,7 @@ public static class MimirQuiz
     {
         // Unlike the offer, this ignores whether the quiz was offered or an affinity chosen, so
         // any hunter or higher sees it.
-        if (!On || player == null || Lodge.RankOf(player) < Lodge.Hunter) return "";
+        if (!On || player == null || Lodge.RankOf(player) < Rank.Veidimadr) return "";
         return "\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] " + Title();
     }
 
@@ -236,7 +236,7 @@ public static class MimirQuiz
         {
             // A hunter with no affinity who has changed before (changes not 0) is sent to the lot,
             // as is any hunter below Hunter rank.
-            if (!FirstPickOn || Lodge.RankOf(player) < Lodge.Hunter || Lodge.State(player).changes != 0)
+            if (!FirstPickOn || Lodge.RankOf(player) < Rank.Veidimadr || Lodge.State(player).changes != 0)
                 return ModeLot;
             return ModeFirst;
         }
@@ -645,19 +645,6 @@ public static class MimirQuiz
             }
         }
     }
-}
-
-internal sealed class StepView
-{
-    internal bool HasWhere;
-    internal Vector3 Where;
-    internal bool Warm;
-    internal int Have;
-    internal int Need;
-    internal bool Quest;
-    internal string Title = "";
-    internal string Line = "";
-    internal string Extra = "";
 }
 
 // The module the loader hooks: registers the reply handler and drops the screen between worlds.

@@ -142,7 +142,7 @@ namespace MidgardPlus.Lodge
         {
             Rank rank = Lodge.RankOf(player);
 
-            if (rank == Rank.None)
+            if (rank == Rank.Gestr)
             {
                 return Guest(player);
             }
@@ -289,9 +289,9 @@ namespace MidgardPlus.Lodge
             bool bound = HasPower(player) && Keyless(player) < 0;
 
             steps.Add(new KeyValuePair<string, bool>(TextApi.T("lodgew_onboard_hall"),
-                rank != Rank.None || (QuestSettings.On && QuestNet.Ready && QuestNet.View.examState > 0)));
-            steps.Add(new KeyValuePair<string, bool>(TextApi.T("lodgew_onboard_trials"), rank != Rank.None));
-            steps.Add(new KeyValuePair<string, bool>(TextApi.T("lodgew_onboard_wake"), rank >= Rank.Ulfhednir));
+                rank != Rank.Gestr || (QuestSettings.On && QuestNet.Ready && QuestNet.View.examState > 0)));
+            steps.Add(new KeyValuePair<string, bool>(TextApi.T("lodgew_onboard_trials"), rank != Rank.Gestr));
+            steps.Add(new KeyValuePair<string, bool>(TextApi.T("lodgew_onboard_wake"), rank >= Rank.Veidimadr));
             steps.Add(new KeyValuePair<string, bool>(TextApi.T("lodgew_onboard_well"), Lodge.AffinityOf(player) != Affinity.None));
             steps.Add(new KeyValuePair<string, bool>(TextApi.T("lodgew_onboard_power"), HasPower(player)));
             steps.Add(new KeyValuePair<string, bool>(TextApi.T("lodgew_onboard_key"), bound));

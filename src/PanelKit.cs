@@ -155,7 +155,7 @@ internal static partial class PanelKit
         return image;
     }
 
-    internal static Text Label(Transform parent, string text, int size, Color color, TextAnchor align, bool heading)
+    internal static Text Label(Transform parent, string text, int size, Color color, TextAnchor align = TextAnchor.UpperLeft, bool heading = false)
     {
         var text2 = NewRect("Text", parent).gameObject.AddComponent<Text>();
         text2.font = heading ? HeadFont : BodyFont;
@@ -170,7 +170,7 @@ internal static partial class PanelKit
         return text2;
     }
 
-    internal static T Sized<T>(T component, float width, float height, float flexible) where T : Component
+    internal static T Sized<T>(T component, float width = -1f, float height = -1f, float flexible = 0f) where T : Component
     {
         var layout = component.GetComponent<LayoutElement>();
         if (layout == null)

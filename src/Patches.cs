@@ -80,6 +80,18 @@ namespace MidgardPlus.Lodge
         }
     }
 
+    /// <summary>One signature power as the registry knows it: its id, its check, its cast and its look.</summary>
+    internal interface ISignature
+    {
+        string Id { get; }
+
+        string Ready(Player player, Live live);
+
+        bool Run(Player player, Live live);
+
+        void Show(Character who, string element, Vector3 at, Vector3 dir, Color tone, float size);
+    }
+
     /// <summary>
     /// The common ground of every signature power.
     /// </summary>

@@ -611,13 +611,13 @@ internal static class PowerFx
     {
         switch (shape)
         {
-            case Catalog.Ironhide: return (int)Body.Status.Guard;
-            case Catalog.Mend: return (int)Body.Status.Mend;
-            case Catalog.Coat: return (int)Body.Status.Coated;
-            case Catalog.Skin: return (int)Body.Status.Adapt;
-            case Catalog.Bulwark: return (int)Body.Status.Bulwark;
-            case Catalog.Foresight: return (int)Body.Status.Foresight;
-            case Catalog.Strike: case Catalog.Brand: return (int)Body.Status.Echo;
+            case Catalog.Ironhide: return Statuses.Ironhide;
+            case Catalog.Mend: return Statuses.Mend;
+            case Catalog.Coat: return Statuses.Coat;
+            case Catalog.Skin: return Statuses.Skin;
+            case Catalog.Bulwark: return Statuses.Bulwark;
+            case Catalog.Foresight: return Statuses.Foresight;
+            case Catalog.Strike: case Catalog.Brand: return Statuses.Armed;
             // Shapes with no status bit give -1.
             default: return -1;
         }

@@ -133,7 +133,7 @@ namespace MidgardPlus.Lodge
         /// <summary>
         /// The core, then the place on the path.
         /// </summary>
-        public static Built Resolve(PowerDef def, Affinity own, int meginLevel, int mastery, LodgeState path, int moment)
+        public static Built Resolve(PowerDef def, Affinity own, int meginLevel, int mastery, LodgeState path, int moment = 0)
         {
             Built b = Resolve(def, own, meginLevel, mastery);
             if (path != null && def != null)

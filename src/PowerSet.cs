@@ -25,6 +25,8 @@ public sealed class PowerDef
     public string arg = "";
     public List<PartRank> mods = new List<PartRank>();
     public List<string> oaths = new List<string>();
+    // "" for a plain power, or the oath tier an art is sworn under, such as "daudaeidr".
+    public string tier = "";
 }
 
 [Serializable]

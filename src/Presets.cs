@@ -18,7 +18,7 @@ namespace MidgardPlus.Lodge
         }
 
         // readies the inner shape, aiming at a fresh target when needed
-        internal static string Ready(Player player, Live live, ArtInfo art, float coef)
+        internal static string Ready(Player player, Live live, ArtInfo art, float coef = 0f)
         {
             var patched = Off.Patch(live, art, ShapeOf(art), coef);
             if (patched == null) return "lodge_cast_art_missing";
@@ -34,7 +34,7 @@ namespace MidgardPlus.Lodge
         }
 
         // prime the inner shape, run it, and fold its landed count back
-        internal static bool Run(Player player, Live live, ArtInfo art, float coef)
+        internal static bool Run(Player player, Live live, ArtInfo art, float coef = 0f)
         {
             var patched = Off.Patch(live, art, ShapeOf(art), coef);
             if (patched == null) return false;

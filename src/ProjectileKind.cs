@@ -33,7 +33,7 @@ namespace MidgardPlus.Lodge
             // a fractional coin cost rounds up, so 1.2 needs 2 coins.
             if (art.F("coinCost", 0f) > 0f
                 && player.GetInventory().CountItems("$item_coins") < Mathf.CeilToInt(art.F("coinCost", 1f))) return "lodge_arts_b_no_coin";
-            if (art.I("needsNotes", 0) > 0 && !SigStatus.Has(player, Signatures.Notes)) return "lodge_arts_b_needs_dance";
+            if (art.I("needsNotes", 0) > 0 && !SigStatus.Has(player, SigStatus.Dance)) return "lodge_arts_b_needs_dance";
             if (art.I("stored", 0) > 0 && Left(art) <= 0) return "lodge_arts_b_no_memories";
             return "";
         }
@@ -238,7 +238,7 @@ namespace MidgardPlus.Lodge
         {
             // the timer and the status share the same 1 to 20 s bound.
             float until = Time.time + Mathf.Clamp(seconds, 1f, 20f);
-            Statuses.Hold(who, Statuses.Forgetting, 1f, Mathf.Clamp(seconds, 1f, 20f));
+            Statuses.Hold(who, Statuses.Hushed, 1f, Mathf.Clamp(seconds, 1f, 20f));
             while (Time.time < until && who != null && !who.IsDead())
             {
                 Off.Forgets(who);

@@ -48,7 +48,7 @@ namespace MidgardPlus.Lodge
             if (player == null || !Lodge.On || !QuestSettings.On) { return; }
             if (GUIManager.CustomGUIFront == null || GUIManager.IsHeadless()) { return; }
             // Ranks below Karl get a message and no board.
-            if ((int)Lodge.RankOf(player) < (int)Rank.Karl)
+            if ((int)Lodge.RankOf(player) < (int)Rank.Sveinn)
             {
                 player.Message(MessageHud.MessageType.Center, TextApi.T("lodgeq_board_guest"), 0, null);
                 return;

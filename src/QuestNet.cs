@@ -191,6 +191,24 @@ namespace MidgardPlus.Lodge
             return record.standing - before;
         }
 
+        /// <summary>The standing a player holds, or -1 while quests are off and it is not counted.</summary>
+        public static int Standing(long player)
+        {
+            if (!QuestSettings.On) return -1;
+            QuestRecord record = Load(player);
+            return record != null ? record.standing : 0;
+        }
+
+        /// <summary>Takes standing a lesson costs; false when the player does not hold that much.</summary>
+        public static bool SpendStanding(long player, int amount)
+        {
+            QuestRecord record = Load(player);
+            if (record == null || record.standing < amount) return false;
+            record.standing -= amount;
+            Save(record);
+            return true;
+        }
+
         public static void GiveItem(Player player, string prefabName, int amount)
         {
             if (player == null || amount <= 0 || string.IsNullOrEmpty(prefabName)) return;
@@ -748,7 +766,7 @@ namespace MidgardPlus.Lodge
                     MidgardPlus.Api.PlayerDataApi.Set(player, ClaimKey, Wire.ToJson(claim));
                     GiveCoins(player, payout.coins);
                     GiveItem(player, payout.item, payout.count);
-                    if (payout.megin > 0f && Lodge.RankOf(player) >= MeginLevel.RankPaying)
+                    if (payout.megin > 0f && Lodge.RankOf(player) >= Rank.Veidimadr)
                         Lodge.RaiseMegin(payout.megin * Validation.LevelNeed(
                             Lodge.MeginLevel(player)), true);
                     Payout paid = payout;

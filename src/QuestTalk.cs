@@ -86,7 +86,7 @@ namespace MidgardPlus.Lodge
             {
                 word = TextApi.T("lodgew_greet_" + ((int)rank).ToString());
             }
-            if (rank >= Rank.Einherji)
+            if (rank >= Rank.Sveinn)
             {
                 string title = QuestText.Title(view.calling, view.stars);
                 word = word + "\n\n" + TextApi.T("lodgeq_greet_standing", view.standing,
@@ -241,7 +241,7 @@ namespace MidgardPlus.Lodge
             // Only an Utlagi whose current stage belongs to this elder goes straight to the stage;
             // everyone else gets the hall with its chains.
             if (Current(out kind, out stage) && ElderOf(kind) == elderId
-                && Lodge.RankOf(player) == Rank.Utlagi)
+                && Lodge.RankOf(player) == Rank.Gestr)
             {
                 StageView(speaker, false);
                 return;
@@ -250,12 +250,12 @@ namespace MidgardPlus.Lodge
             string body = TextApi.T("lodgeq_elder_" + elderId + "_about");
             // An Utlagi who has come to the wrong elder is told which elder holds the current
             // stage.
-            if (Lodge.RankOf(player) == Rank.Utlagi && Current(out kind, out stage))
+            if (Lodge.RankOf(player) == Rank.Gestr && Current(out kind, out stage))
             {
                 body = body + "\n\n" + TextApi.T("lodgeq_elder_elsewhere", ElderName(kind));
             }
             var buttons = new List<KeyValuePair<string, Action>>();
-            if (Lodge.RankOf(player) >= Rank.Einherji && QuestSettings.On)
+            if (Lodge.RankOf(player) >= Rank.Sveinn && QuestSettings.On)
             {
                 foreach (ChainInfo chain in QuestBook.Chains)
                 {

@@ -491,26 +491,26 @@ namespace MidgardPlus.Lodge
             switch (live.Shape.id)
             {
                 case "ironhide":
-                    Statuses.Grant(player, Statuses.DefSkin, built.Amount, built.Time);
+                    Statuses.Grant(player, Statuses.Ironhide, built.Amount, built.Time);
                     break;
                 case "mend":
-                    Statuses.Grant(player, Statuses.DefHeal, built.Amount, built.Time);
+                    Statuses.Grant(player, Statuses.Mend, built.Amount, built.Time);
                     break;
                 case "coat":
                     // The coat rides the next blows as well as showing as a status for the same
                     // time.
-                    Riders.Add(live, built.Time, false, false, Statuses.DefCoat);
-                    Statuses.Grant(player, Statuses.DefCoat, 0f, built.Time);
+                    Riders.Add(live, built.Time, false, false, Statuses.Coat);
+                    Statuses.Grant(player, Statuses.Coat, 0f, built.Time);
                     break;
                 case "skin":
-                    Statuses.Grant(player, Statuses.DefMadeSkin, built.Amount, built.Time, 0f, live.Element);
+                    Statuses.Grant(player, Statuses.Skin, built.Amount, built.Time, 0f, live.Element);
                     break;
                 case "bulwark":
                     // The bulwark's strength comes from the power's damage, floored at one.
-                    Statuses.Grant(player, Statuses.DefBulwark, 1f, built.Time, Mathf.Max(1f, built.Damage), live.Element);
+                    Statuses.Grant(player, Statuses.Bulwark, 1f, built.Time, Mathf.Max(1f, built.Damage), live.Element);
                     break;
                 case "foresight":
-                    Statuses.Grant(player, Statuses.DefInkling, 1f, built.Time);
+                    Statuses.Grant(player, Statuses.Foresight, 1f, built.Time);
                     break;
                 case "echo":
                     return Echo.Run(player, live);
@@ -531,15 +531,15 @@ namespace MidgardPlus.Lodge
                 case "strike":
                     // Both ride the next blow; the third flag is the only difference between a
                     // strike and a brand.
-                    Riders.Add(live, built.Time, true, true, Statuses.DefNext);
+                    Riders.Add(live, built.Time, true, true, Statuses.Armed);
                     break;
                 case "brand":
-                    Riders.Add(live, built.Time, true, false, Statuses.DefNext);
+                    Riders.Add(live, built.Time, true, false, Statuses.Armed);
                     break;
                 default:
                     return false;
             }
-            Statuses.Grant(player, Statuses.DefNext, 0f, built.Time);
+            Statuses.Grant(player, Statuses.Armed, 0f, built.Time);
             Looks.Play(live.Shape.id, live.Def.element, player.GetCenterPoint(), player.transform.forward, true, live.Size, built.Time);
             return true;
         }
@@ -606,13 +606,13 @@ namespace MidgardPlus.Lodge
                     return Blows.Strike(player, target, 0f, HitData.DamageType.Damage, force, 0f, side, live.HitPlayers);
                 }
                 case "fetter":
-                    Statuses.Hold(target, Statuses.DefFetter, 1f, built.Time);
+                    Statuses.Hold(target, Statuses.Fettered, 1f, built.Time);
                     break;
                 case "mark":
-                    Statuses.Hold(target, Statuses.DefMark, built.Amount, built.Time);
+                    Statuses.Hold(target, Statuses.Marked, built.Amount, built.Time);
                     break;
                 case "hush":
-                    Statuses.Hold(target, Statuses.DefHush, 1f, HushSeconds);
+                    Statuses.Hold(target, Statuses.Hushed, 1f, HushSeconds);
                     break;
                 case "thread":
                     // Players are never swapped; only creatures are.

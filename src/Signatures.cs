@@ -250,4 +250,15 @@ namespace MidgardPlus.Lodge
         /// </summary>
         internal const float FallenReach = 25f;
     }
+
+    /// <summary>A foe that died nearby: its kind and level, where and when, who struck last, and whether it is still the local player's own kill to use.</summary>
+    internal sealed class Fallen
+    {
+        internal string Prefab = "";
+        internal int Level;
+        internal Vector3 At;
+        internal string Killer = "";
+        internal float When;
+        internal bool Mine;
+    }
 }

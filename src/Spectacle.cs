@@ -23,6 +23,9 @@ namespace MidgardPlus.Lodge
         /// <summary>Look id prefix for combo reads sent to the crowd.</summary>
         internal const string ComboLook = "cb.";
 
+        /// <summary>Element ids as the catalogue writes them.</summary>
+        internal const string FIRE = "fire", FROST = "frost", LIGHTNING = "lightning", POISON = "poison", SPIRIT = "spirit", MEGIN = "megin";
+
         private const float ShaftHeight = 22f;
         private const float GrassRise = 0.3f;
 
@@ -108,7 +111,7 @@ namespace MidgardPlus.Lodge
             Color tone, float size)
         {
             if (who == null) return;
-            var hand = PowerFx.Hand(who);
+            var hand = PowerFx.Hand(who, false);
             var from = hand != null ? hand.position : who.GetCenterPoint();
             Play(shape, element, from, who.transform.position, at, dir, tone, size);
         }
@@ -160,7 +163,7 @@ namespace MidgardPlus.Lodge
             ComboSeen(player, combo.id, player.transform.position, tone);
             // The crowd sees it too, as a look under the combo prefix.
             LodgeNet.SendLook("fx." + ComboLook + combo.id, "megin", player.transform.position,
-                player.transform.forward, CastFx.Marks(Tiers.Of(LodgeNet.Level(player))));
+                player.transform.forward, CastFx.Marks(Tiers.Of(LodgeNet.Level(player)), 0, false, 0));
         }
 
         /// <summary>A region combo striking where the master stands — id picks the read, falling back

@@ -102,7 +102,7 @@ namespace MidgardPlus.Lodge
     /// <summary>Whether a character of this skill holds the perk.</summary>
     public static bool Has(string school, string kind, int skill, int rank = 0)
     {
-      for (int i = 0; i < SpellBook.Perks.Length; i++)
+      for (int i = 0; i < SpellBook.Perks.Count; i++)
       {
         SpellPerk perk = SpellBook.Perks[i];
         if (perk.school != school || perk.kind != kind || skill < perk.level) continue;

@@ -115,7 +115,7 @@ namespace MidgardPlus.Lodge
             Schools["eyding"] = Eyding; Schools["graedsla"] = Graedsla; Schools["umskipti"] = Umskipti;
             Schools["saering"] = Saering; Schools["sjonhverfing"] = Sjonhverfing;
             // Handed over only after the map is filled, so the rule sees all five schools.
-            Lodge.SpellRules.SchoolOn = SchoolOn;
+            SpellRules.SchoolOn = SchoolOn;
 
             // The Adds above always fill the list; the guard keeps an empty group from being made.
             if (PanelKeys.Count > 0)

@@ -83,13 +83,13 @@ namespace MidgardPlus.Lodge
             // One dictionary reused, cleared for each language so only the category entry is
             // added.
             var translations = new Dictionary<string, string>();
-            foreach (var language in Lodge.Words.Languages)
+            foreach (var language in MidgardPlus.Lodge.Words.Languages)
             {
                 // Copied because it is passed by ref.
                 var lang = language;
-                if (!Lodge.Words.Has(lang, "lodge_spell_panel_group")) continue;
+                if (!MidgardPlus.Lodge.Words.Has(lang, "lodge_spell_panel_group")) continue;
                 translations.Clear();
-                translations["jotunn_cat_spellcraft"] = Lodge.Words.In(lang, "lodge_spell_panel_group");
+                translations["jotunn_cat_spellcraft"] = MidgardPlus.Lodge.Words.In(lang, "lodge_spell_panel_group");
                 Jotunn.Managers.LocalizationManager.Instance.GetLocalization().AddTranslation(ref lang, translations);
             }
         }

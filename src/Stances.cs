@@ -126,7 +126,7 @@ namespace MidgardPlus.Lodge
 
             // The stance is tuned on every toggle, so its figures are read afresh each time.
             StanceInfo stance = Leidir.Tune(Growth.Stance(id));
-            if (stance == null || Lodge.RankOf(player) < Rank.Attuned) return false;
+            if (stance == null || Lodge.RankOf(player) < Rank.Veidimadr) return false;
 
             if (!LodgeNet.Ready)
             {

@@ -444,7 +444,7 @@ namespace MidgardPlus.Lodge
                 sb.Append(known ? "[x] " : "[  ] ")
                   .Append(TextApi.T("lodge_menu_stance_line",
                       name, TextApi.T("lodge_stance_" + f.id + "_short"),
-                      f.megin, Progression.RankName(Mathf.Clamp(f.rank, 0, 4)))).Append('\n');
+                      f.megin, Progression.RankName((Rank)Mathf.Clamp(f.rank, 0, 4)))).Append('\n');
                 // The first stance in list order that is unknown and has no problem (an empty
                 // string) becomes the one on offer.
                 if (!known && nextStance.Length == 0 && StanceRules.Problem(s, level, f.id).Length == 0)
@@ -468,7 +468,7 @@ namespace MidgardPlus.Lodge
                 }
             }
             // Mastery needs both the rank and a level of at least 100.
-            if (Lodge.RankOf(player) >= Rank.Fostri && level >= 100)
+            if (Lodge.RankOf(player) >= Rank.Meistari && level >= 100)
                 opt.Add(Choice("lodge_menu_master", MasterView));
             if (Leidir.On)
                 opt.Add(Choice("lodge_menu_paths", PathsView));
@@ -566,7 +566,7 @@ namespace MidgardPlus.Lodge
             LodgeState s = Lodge.State(player);
             StringBuilder sb = new StringBuilder();
             sb.Append(s.rank < Growth.PathRank
-                ? TextApi.T("lodge_path_intro_locked", Progression.RankName(Mathf.Clamp(Growth.PathRank, 0, 4)))
+                ? TextApi.T("lodge_path_intro_locked", Progression.RankName((Rank)Mathf.Clamp(Growth.PathRank, 0, 4)))
                 : TextApi.T("lodge_path_intro")).Append('\n');
             sb.Append(PointsLine(player, s)).Append("\n\n");
             List<KeyValuePair<string, Action>> c = new List<KeyValuePair<string, Action>>();
@@ -702,7 +702,7 @@ namespace MidgardPlus.Lodge
             string text = TextApi.T("lodgew_ham_intro",
                 Hamskipti.Fee(s.changes), level, Hamskipti.LevelAfter(level), Hamskipti.WaitText(Hamskipti.WaitSeconds()));
             List<KeyValuePair<string, Action>> c = new List<KeyValuePair<string, Action>>();
-            for (Affinity a = Affinity.Styrkr; a <= Affinity.Ordug; a++)
+            for (Affinity a = Affinity.Styrkr; a <= Affinity.Stjorn; a++)
                 if ((int)a != s.aff)
                 {
                     Affinity wanted = a;

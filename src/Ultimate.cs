@@ -224,7 +224,7 @@ namespace MidgardPlus.Lodge
                 stagger = 1f;
             }
 
-            HitWatch hit = HitWatch.Enter(live);
+            Live hit = HitWatch.Enter(live);
             try
             {
                 Blows.Strike(player, target, damage, live.Element, push, stagger, pushDir, live.HitPlayers);

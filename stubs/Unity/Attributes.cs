@@ -1,0 +1,35 @@
+// Stand-in for UnityEngine's SerializeField and RequireComponent attributes (Unity engine, not available here),
+// written for this project: SerializeField marks fields Instantiate copies; RequireComponent is honoured by AddComponent.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    /// <summary>Marks a private field as part of the object's saved state.</summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeField : Attribute
+    {
+    }
+
+    /// <summary>Components that AddComponent adds first when this one is added.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        private readonly Type[] types;
+
+        public RequireComponent(Type requiredComponent) => types = new[] { requiredComponent };
+
+        public RequireComponent(Type requiredComponent, Type requiredComponent2) => types = new[] { requiredComponent, requiredComponent2 };
+
+        internal static IEnumerable<Type> Of(Type componentType)
+        {
+            foreach (RequireComponent attribute in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+            {
+                foreach (Type t in attribute.types)
+                {
+                    yield return t;
+                }
+            }
+        }
+    }
+}

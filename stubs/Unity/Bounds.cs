@@ -1,0 +1,62 @@
+// Stand-in for UnityEngine's Bounds (Unity engine, not available here), written for this project:
+// an axis-aligned box given by its centre and size.
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>An axis-aligned box.</summary>
+    [Serializable]
+    public struct Bounds
+    {
+        public Bounds(Vector3 center, Vector3 size)
+        {
+            this.center = center;
+            extents = size * 0.5f;
+        }
+
+        public Vector3 center { get; set; }
+
+        public Vector3 extents { get; set; }
+
+        public Vector3 size
+        {
+            get => extents * 2f;
+            set => extents = value * 0.5f;
+        }
+
+        public Vector3 min => center - extents;
+
+        public Vector3 max => center + extents;
+
+        public bool Contains(Vector3 point)
+        {
+            Vector3 lo = min, hi = max;
+            return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
+        }
+
+        public Vector3 ClosestPoint(Vector3 point) => Vector3.Max(min, Vector3.Min(max, point));
+
+        public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
+
+        public void Encapsulate(Vector3 point)
+        {
+            Vector3 lo = Vector3.Min(min, point), hi = Vector3.Max(max, point);
+            center = (lo + hi) * 0.5f;
+            extents = (hi - lo) * 0.5f;
+        }
+
+        public void Encapsulate(Bounds other)
+        {
+            Encapsulate(other.min);
+            Encapsulate(other.max);
+        }
+
+        public bool Intersects(Bounds other)
+        {
+            Vector3 a0 = min, a1 = max, b0 = other.min, b1 = other.max;
+            return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
+        }
+
+        public override string ToString() => "Center: " + center + ", Extents: " + extents;
+    }
+}

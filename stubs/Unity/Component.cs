@@ -1,0 +1,205 @@
+// Stand-in for UnityEngine's Component, Behaviour and MonoBehaviour (Unity engine, not available here),
+// written for this project: a part of a GameObject; MonoBehaviours get their messages from Engine's frame loop.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    /// <summary>A part attached to a GameObject.</summary>
+    public class Component : Object
+    {
+        private GameObject owner;
+
+        internal void Attach(GameObject go) => owner = go;
+
+        public GameObject gameObject => owner;
+
+        public Transform transform => owner?.transform;
+
+        public override string name
+        {
+            get => owner != null ? owner.name : base.name;
+            set
+            {
+                if (owner != null)
+                {
+                    owner.name = value;
+                }
+                else
+                {
+                    base.name = value;
+                }
+            }
+        }
+
+        public string tag
+        {
+            get => owner.tag;
+            set => owner.tag = value;
+        }
+
+        public bool CompareTag(string tag) => owner.CompareTag(tag);
+
+        public T GetComponent<T>() => owner.GetComponent<T>();
+
+        public Component GetComponent(Type type) => owner.GetComponent(type);
+
+        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
+
+        public T[] GetComponents<T>() => owner.GetComponents<T>();
+
+        public void GetComponents<T>(List<T> results) => owner.GetComponents(results);
+
+        public Component[] GetComponents(Type type) => owner.GetComponents(type);
+
+        public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
+
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => owner.GetComponentInChildren(type, includeInactive);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
+
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => owner.GetComponentsInChildren(includeInactive, results);
+
+        public void GetComponentsInChildren<T>(List<T> results) => owner.GetComponentsInChildren(results);
+
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => owner.GetComponentsInChildren(type, includeInactive);
+
+        public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
+
+        public Component GetComponentInParent(Type type, bool includeInactive = false) => owner.GetComponentInParent(type, includeInactive);
+
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => owner.GetComponentsInParent<T>(includeInactive);
+
+        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
+            => owner.SendMessage(methodName, value, options);
+    }
+
+    /// <summary>A component that can be switched on and off.</summary>
+    public class Behaviour : Component
+    {
+        private bool isEnabled = true;
+
+        public bool enabled
+        {
+            get => isEnabled;
+            set
+            {
+                if (isEnabled == value)
+                {
+                    return;
+                }
+                isEnabled = value;
+                if (this is MonoBehaviour mb && gameObject != null && gameObject.activeInHierarchy)
+                {
+                    Engine.EnabledChanged(mb, value);
+                }
+            }
+        }
+
+        public bool isActiveAndEnabled => isEnabled && gameObject != null && gameObject.activeInHierarchy && !isDestroyed;
+    }
+
+    /// <summary>A scripted behaviour: Awake, OnEnable, Start, Update, LateUpdate, OnDisable and OnDestroy are found
+    /// by name and called by Engine; coroutines run once per frame after Update.</summary>
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool awoken;
+        internal bool started;
+        internal readonly List<Coroutine> coroutines = new List<Coroutine>();
+
+        public bool useGUILayout { get; set; } = true;
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null)
+            {
+                throw new ArgumentNullException(nameof(routine));
+            }
+            if (!isActiveAndEnabled && gameObject != null)
+            {
+                Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
+                return null;
+            }
+            var c = new Coroutine(this, routine);
+            coroutines.Add(c);
+            c.Step();
+            return c;
+        }
+
+        public Coroutine StartCoroutine(string methodName)
+        {
+            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            return StartCoroutine((IEnumerator)m.Invoke(this, null));
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null)
+            {
+                routine.Stop();
+                coroutines.Remove(routine);
+            }
+        }
+
+        public void StopCoroutine(IEnumerator routine)
+        {
+            foreach (Coroutine c in coroutines.ToArray())
+            {
+                if (c.Root == routine)
+                {
+                    StopCoroutine(c);
+                }
+            }
+        }
+
+        public void StopAllCoroutines()
+        {
+            foreach (Coroutine c in coroutines.ToArray())
+            {
+                c.Stop();
+            }
+            coroutines.Clear();
+        }
+
+        /// <summary>Calls the named method after time seconds (then every repeatRate seconds when repeating).</summary>
+        public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, -1f);
+
+        public void InvokeRepeating(string methodName, float time, float repeatRate)
+        {
+            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            StartCoroutine(Invoker(m, time, repeatRate)).InvokeName = methodName;
+        }
+
+        public void CancelInvoke() => CancelInvoke(null);
+
+        public void CancelInvoke(string methodName)
+        {
+            foreach (Coroutine c in coroutines.ToArray())
+            {
+                if (c.InvokeName != null && (methodName == null || c.InvokeName == methodName))
+                {
+                    StopCoroutine(c);
+                }
+            }
+        }
+
+        public bool IsInvoking(string methodName) => coroutines.Exists(c => c.InvokeName == methodName && !c.IsDone);
+
+        private IEnumerator Invoker(System.Reflection.MethodInfo m, float time, float repeatRate)
+        {
+            yield return new WaitForSeconds(time);
+            do
+            {
+                m.Invoke(this, null);
+                if (repeatRate >= 0f)
+                {
+                    yield return new WaitForSeconds(repeatRate);
+                }
+            }
+            while (repeatRate >= 0f);
+        }
+
+        public static void print(object message) => Debug.Log(message);
+    }
+}

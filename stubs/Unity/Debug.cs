@@ -1,0 +1,26 @@
+// Stand-in for UnityEngine's Debug (Unity engine, not available here), written for this project:
+// log lines go to standard output, as the player's log would show them.
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>Writes log lines to standard output.</summary>
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+
+        public static void Log(object message, Object context) => Log(message);
+
+        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+
+        public static void LogWarning(object message, Object context) => LogWarning(message);
+
+        public static void LogError(object message) => Console.WriteLine("Error: " + message);
+
+        public static void LogError(object message, Object context) => LogError(message);
+
+        public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
+
+        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
+    }
+}

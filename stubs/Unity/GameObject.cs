@@ -1,0 +1,244 @@
+// Stand-in for UnityEngine's GameObject (Unity engine, not available here), written for this project:
+// holds its components (the Transform first), its active state, layer and tag.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    /// <summary>An object in the scene: a Transform plus the components added to it.</summary>
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> components = new List<Component>();
+        private bool active = true;
+
+        public GameObject() : this("New Game Object")
+        {
+        }
+
+        public GameObject(string name) : this(name, Type.EmptyTypes)
+        {
+        }
+
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            Type transformType = components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform);
+            var t = (Transform)Activator.CreateInstance(transformType, true);
+            t.Attach(this);
+            this.components.Add(t);
+            foreach (Type type in components)
+            {
+                if (type != typeof(Transform) && type != typeof(RectTransform))
+                {
+                    AddComponent(type);
+                }
+            }
+        }
+
+        public Transform transform => (Transform)components[0];
+
+        public GameObject gameObject => this;
+
+        public int layer { get; set; }
+
+        public string tag { get; set; } = "Untagged";
+
+        public bool isStatic { get; set; }
+
+        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
+
+        public bool activeSelf => active;
+
+        public bool activeInHierarchy => active && !isDestroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+        public bool CompareTag(string tag) => this.tag == tag;
+
+        /// <summary>Turns the object on or off; behaviours below it get their Awake, OnEnable or OnDisable.</summary>
+        public void SetActive(bool value)
+        {
+            if (active == value)
+            {
+                return;
+            }
+            bool wasActive = activeInHierarchy;
+            active = value;
+            if (wasActive != activeInHierarchy)
+            {
+                Engine.HierarchyActivated(this, !wasActive);
+            }
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
+        {
+            if (componentType == typeof(RectTransform) || componentType == typeof(Transform))
+            {
+                return componentType == typeof(RectTransform) ? transform.ToRect() : transform;
+            }
+            foreach (Type required in RequireComponent.Of(componentType))
+            {
+                if (GetComponent(required) == null)
+                {
+                    AddComponent(required);
+                }
+            }
+            var c = (Component)Activator.CreateInstance(componentType, true);
+            c.Attach(this);
+            components.Add(c);
+            Engine.ComponentAdded(c);
+            return c;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in components)
+            {
+                if (!c.isDestroyed && type.IsInstanceOfType(c))
+                {
+                    return c;
+                }
+            }
+            return null;
+        }
+
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null;
+        }
+
+        public T[] GetComponents<T>() => Own(typeof(T)).Cast<T>().ToArray();
+
+        public void GetComponents<T>(List<T> results)
+        {
+            results.Clear();
+            results.AddRange(Own(typeof(T)).Cast<T>());
+        }
+
+        public Component[] GetComponents(Type type) => Own(type).ToArray();
+
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+
+        public Component GetComponentInChildren(Type type, bool includeInactive = false)
+            => Below(type, includeInactive).FirstOrDefault();
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Below(typeof(T), includeInactive).Cast<T>().ToArray();
+
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
+        {
+            results.Clear();
+            results.AddRange(Below(typeof(T), includeInactive).Cast<T>());
+        }
+
+        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
+
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Below(type, includeInactive).ToArray();
+
+        public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
+
+        public Component GetComponentInParent(Type type, bool includeInactive = false) => Above(type, includeInactive).FirstOrDefault();
+
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Above(typeof(T), includeInactive).Cast<T>().ToArray();
+
+        public static GameObject Find(string name)
+        {
+            return Engine.Live<GameObject>(false).FirstOrDefault(g => g.name == name && g.transform.parent == null)
+                ?? Engine.Live<GameObject>(false).FirstOrDefault(g => g.name == name);
+        }
+
+        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.Live<GameObject>(false).Where(g => g.tag == tag).ToArray();
+
+        /// <summary>Makes an object with a mesh, a renderer and a collider of the primitive's kind.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Sphere:
+                    go.AddComponent<SphereCollider>();
+                    break;
+                case PrimitiveType.Capsule:
+                    go.AddComponent<CapsuleCollider>();
+                    break;
+                default:
+                    go.AddComponent<BoxCollider>();
+                    break;
+            }
+            return go;
+        }
+
+        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
+        {
+            foreach (Component c in components.ToArray())
+            {
+                var m = c.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                if (m != null && !c.isDestroyed)
+                {
+                    m.Invoke(c, m.GetParameters().Length == 0 ? null : new[] { value });
+                }
+            }
+        }
+
+        private IEnumerable<Component> Own(Type type) => components.Where(c => !c.isDestroyed && type.IsInstanceOfType(c));
+
+        private IEnumerable<Component> Below(Type type, bool includeInactive)
+        {
+            if (!includeInactive && !activeInHierarchy)
+            {
+                yield break;
+            }
+            foreach (Component c in Own(type))
+            {
+                yield return c;
+            }
+            foreach (Transform child in transform.children.ToArray())
+            {
+                if (includeInactive || child.gameObject.activeSelf)
+                {
+                    foreach (Component c in child.gameObject.Below(type, includeInactive))
+                    {
+                        yield return c;
+                    }
+                }
+            }
+        }
+
+        private IEnumerable<Component> Above(Type type, bool includeInactive)
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                {
+                    foreach (Component c in t.gameObject.Own(type))
+                    {
+                        yield return c;
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>Kinds of primitive made by GameObject.CreatePrimitive.</summary>
+    public enum PrimitiveType
+    {
+        Sphere,
+        Capsule,
+        Cylinder,
+        Cube,
+        Plane,
+        Quad
+    }
+
+    /// <summary>Whether SendMessage requires a receiver.</summary>
+    public enum SendMessageOptions
+    {
+        RequireReceiver,
+        DontRequireReceiver
+    }
+}

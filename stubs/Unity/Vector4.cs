@@ -1,0 +1,35 @@
+// Stand-in for UnityEngine's Vector4 (Unity engine, not available here), written for this project.
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>A four-component vector (shader values, margins).</summary>
+    [Serializable]
+    public struct Vector4
+    {
+        public float x;
+        public float y;
+        public float z;
+        public float w;
+
+        public Vector4(float x, float y, float z, float w)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+            this.w = w;
+        }
+
+        public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
+
+        public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
+
+        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
+
+        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
+
+        public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
+
+        public override string ToString() => "(" + x + ", " + y + ", " + z + ", " + w + ")";
+    }
+}

@@ -1,0 +1,116 @@
+// Stand-in for Valheim's Game, PlayerProfile and PlayerStatType (the game's assembly, not available
+// here), written for this project: the running game with the local player's profile, which it saves
+// every twenty minutes and at logout (where the logout point is kept).
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+/// <summary>What the game counts for a player over its life.</summary>
+public enum PlayerStatType
+{
+    Deaths,
+    EnemyKills,
+    PlayerKills,
+    Builds,
+    Crafts,
+    Jumps
+}
+
+/// <summary>A player's character file: id, name, counted stats and where the player logged out.</summary>
+public class PlayerProfile
+{
+    /// <summary>One set of counted stats.</summary>
+    public class PlayerStats
+    {
+        public Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
+    }
+
+    public List<PlayerStats> m_playerStats = new List<PlayerStats> { new PlayerStats() };
+
+    private readonly long m_playerID;
+    private readonly string m_playerName;
+    private Vector3? m_logoutPoint;
+
+    public PlayerProfile(string name)
+    {
+        m_playerName = name;
+        // The same character name is the same profile on every run, as its saved file would be.
+        m_playerID = Math.Abs((long)("profile:" + name).GetStableHashCode()) + 1L;
+    }
+
+    public long GetPlayerID() => m_playerID;
+
+    public string GetName() => m_playerName;
+
+    public void IncrementStat(PlayerStatType stat, float amount = 1f)
+    {
+        Dictionary<PlayerStatType, float> stats = m_playerStats[0].m_stats;
+        stats.TryGetValue(stat, out float now);
+        stats[stat] = now + amount;
+    }
+
+    public void SetLogoutPoint(Vector3 point) => m_logoutPoint = point;
+
+    public bool HaveLogoutPoint() => m_logoutPoint.HasValue;
+
+    public Vector3 GetLogoutPoint() => m_logoutPoint ?? Vector3.zero;
+}
+
+/// <summary>The running game of the local player.</summary>
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+
+    // The character the host logs in with.
+    internal static string s_playerName = "Ask";
+
+    public float m_saveInterval = 1200f;
+
+    private PlayerProfile m_playerProfile;
+    private float m_saveTimer;
+
+    private void Awake()
+    {
+        instance = this;
+        m_playerProfile = new PlayerProfile(s_playerName);
+    }
+
+    private void Update()
+    {
+        m_saveTimer += Time.deltaTime;
+        if (m_saveTimer > m_saveInterval)
+        {
+            m_saveTimer = 0f;
+            SavePlayerProfile(false);
+        }
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    public PlayerProfile GetPlayerProfile() => m_playerProfile;
+
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) => m_playerProfile.IncrementStat(stat, amount);
+
+    /// <summary>Saves the profile; at logout it also keeps where the player stands.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SavePlayerProfile(bool setLogoutPoint)
+    {
+        if (setLogoutPoint && Player.m_localPlayer != null)
+        {
+            m_playerProfile.SetLogoutPoint(Player.m_localPlayer.transform.position);
+        }
+    }
+
+    /// <summary>Leaves the world: the profile is saved with the logout point.</summary>
+    public void Logout()
+    {
+        SavePlayerProfile(true);
+    }
+}

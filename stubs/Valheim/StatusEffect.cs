@@ -1,0 +1,110 @@
+// Stand-in for Valheim's StatusEffect (the game's assembly, not available here), written for this project:
+// a timed effect on a character. Each character's SEMan runs a copy of it: Setup, SetLevel, a tick per
+// frame that counts its time against m_ttl, the hooks that let it change damage, speed and the rest, and Stop.
+using UnityEngine;
+
+/// <summary>An effect on a character that lasts m_ttl seconds (or for good when m_ttl is zero).</summary>
+public class StatusEffect : ScriptableObject
+{
+    public string m_name = "";
+    public string m_category = "";
+    public Sprite m_icon;
+    public string m_tooltip = "";
+    public string m_startMessage = "";
+    public string m_stopMessage = "";
+    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
+    public float m_ttl;
+    public EffectList m_startEffects = new EffectList();
+
+    public float m_time;
+    public Character m_character;
+
+    public int NameHash() => name.GetStableHashCode();
+
+    public StatusEffect Clone() => Instantiate(this);
+
+    public virtual bool CanAdd(Character character) => true;
+
+    public virtual void Setup(Character character)
+    {
+        m_character = character;
+        if (!string.IsNullOrEmpty(m_startMessage))
+        {
+            character.Message(m_startMessageType, m_startMessage);
+        }
+    }
+
+    public virtual void SetLevel(int itemLevel, float skillLevel)
+    {
+    }
+
+    public virtual void UpdateStatusEffect(float dt)
+    {
+        m_time += dt;
+    }
+
+    public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
+
+    public virtual void ResetTime()
+    {
+        m_time = 0f;
+    }
+
+    public float GetRemaningTime() => m_ttl - m_time;
+
+    public float GetDuration() => m_time;
+
+    public virtual void Stop()
+    {
+        if (!string.IsNullOrEmpty(m_stopMessage) && m_character != null)
+        {
+            m_character.Message(MessageHud.MessageType.TopLeft, m_stopMessage);
+        }
+    }
+
+    public virtual void OnDestroy()
+    {
+    }
+
+    public virtual string GetTooltipString() => m_tooltip;
+
+    public virtual string GetIconText() => m_ttl > 0f ? Mathf.CeilToInt(GetRemaningTime()).ToString() : "";
+
+    // ---- what an effect may change; each does nothing unless overridden ----
+
+    public virtual void OnDamaged(HitData hit, Character attacker)
+    {
+    }
+
+    public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers)
+    {
+    }
+
+    public virtual void ModifyArmorMods(ref float armor)
+    {
+    }
+
+    public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir)
+    {
+    }
+
+    public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump)
+    {
+    }
+
+    public virtual void ModifyNoise(float baseNoise, ref float noise)
+    {
+    }
+
+    public virtual void ModifyStealth(float baseStealth, ref float stealth)
+    {
+    }
+
+    public virtual void ModifyStaminaRegen(ref float staminaRegen)
+    {
+    }
+
+    public virtual void ModifyMaxCarryWeight(float baseLimit, ref float limit)
+    {
+    }
+}

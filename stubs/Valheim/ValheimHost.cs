@@ -1,0 +1,178 @@
+// Stand-in only (no counterpart in Valheim), written for this project: what the game does when a hosted
+// game starts and ends, for the example and the tests. It opens a world (network as server, scene, zones,
+// weather, the game's managers and HUD), raises Jotunn's vanilla events, lists the custom locations and
+// spawns the local player; other players join beside the local one as peers of this process.
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>Opens and closes a hosted world, lets players join and creatures appear.</summary>
+public static class ValheimHost
+{
+    // The game's own creatures: prefab name, shown name, health, faction, boss.
+    private static readonly (string name, string shown, float health, Character.Faction faction, bool boss)[] Creatures =
+    {
+        ("Boar", "$enemy_boar", 10f, Character.Faction.AnimalsVeg, false),
+        ("Deer", "$enemy_deer", 10f, Character.Faction.AnimalsVeg, false),
+        ("Neck", "$enemy_neck", 5f, Character.Faction.AnimalsVeg, false),
+        ("Crow", "$animal_crow", 1f, Character.Faction.AnimalsVeg, false),
+        ("Greyling", "$enemy_greyling", 20f, Character.Faction.ForestMonsters, false),
+        ("Greydwarf", "$enemy_greydwarf", 40f, Character.Faction.ForestMonsters, false),
+        ("Troll", "$enemy_troll", 600f, Character.Faction.ForestMonsters, false),
+        ("Skeleton", "$enemy_skeleton", 40f, Character.Faction.Undead, false),
+        ("Skeleton_Friendly", "$enemy_skeleton", 40f, Character.Faction.PlayerSpawned, false),
+        ("Draugr", "$enemy_draugr", 100f, Character.Faction.Undead, false),
+        ("Wraith", "$enemy_wraith", 100f, Character.Faction.Undead, false),
+        ("Surtling", "$enemy_surtling", 20f, Character.Faction.Demon, false),
+        ("Wolf", "$enemy_wolf", 80f, Character.Faction.MountainMonsters, false),
+        ("Hatchling", "$enemy_thehive", 100f, Character.Faction.MountainMonsters, false),
+        ("StoneGolem", "$enemy_stonegolem", 1000f, Character.Faction.MountainMonsters, false),
+        ("Bjorn", "$enemy_bjorn", 300f, Character.Faction.ForestMonsters, false),
+        ("Eikthyr", "$enemy_eikthyr", 500f, Character.Faction.Boss, true),
+        ("gd_king", "$enemy_gdking", 2500f, Character.Faction.Boss, true),
+        ("Bonemass", "$enemy_bonemass", 5000f, Character.Faction.Boss, true),
+        ("Dragon", "$enemy_dragon", 7500f, Character.Faction.Boss, true)
+    };
+
+    private static GameObject s_vanilla;
+    private static GameObject s_root;
+
+    /// <summary>The object that holds the world's managers while a world is open.</summary>
+    public static GameObject Root => s_root;
+
+    /// <summary>
+    /// Starts a hosted game: the network as server with its ZDOs and routed calls, the scene, the
+    /// game's databases, zones, weather, map, messages, chat, console and HUD; raises Jotunn's vanilla
+    /// prefab and location events, lists the registered locations and spawns the local player. One
+    /// frame is run so that the world has started when this returns.
+    /// </summary>
+    public static Player OpenWorld(string world = "Midgard", string playerName = "Ask")
+    {
+        if (s_root != null)
+        {
+            CloseWorld();
+        }
+        ZNet.s_worldName = world;
+        Game.s_playerName = playerName;
+        MakeVanillaPrefabs();
+        new WorldGenerator(world.GetStableHashCode());
+
+        s_root = new GameObject("_GameMain");
+        s_root.AddComponent<ZNet>();
+        s_root.AddComponent<ZNetScene>();
+        s_root.AddComponent<ObjectDB>();
+        ZoneSystem zones = s_root.AddComponent<ZoneSystem>();
+        s_root.AddComponent<EnvMan>();
+        Game game = s_root.AddComponent<Game>();
+        s_root.AddComponent<Minimap>();
+        s_root.AddComponent<MessageHud>();
+        s_root.AddComponent<Chat>();
+        s_root.AddComponent<Console>();
+        s_root.AddComponent<Hud>();
+
+        Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
+        Jotunn.Managers.ZoneManager.RaiseVanillaLocationsAvailable();
+        zones.GenerateLocations(world.GetStableHashCode());
+
+        Vector3 spawn = new Vector3(0f, zones.GetGroundHeight(Vector3.zero), 0f);
+        Player player = MakePlayer(playerName, game.GetPlayerProfile().GetPlayerID(), spawn);
+        Player.m_localPlayer = player;
+        Engine.Frame();
+        return player;
+    }
+
+    /// <summary>Another player joins the world beside the local one, as a peer with its own id and body.</summary>
+    public static Player Join(string name)
+    {
+        var peer = new ZNetPeer { m_uid = ZNet.NewUID(), m_playerName = name };
+        int others = ZNet.instance.GetPeers().Count + 1;
+        Vector3 at = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
+        at += new Vector3(2f * others, 0f, 0f);
+        // The peer's body is its own: made while the peer's session acts, so the peer owns its ZDO.
+        long saved = ZDOMan.s_acting;
+        ZDOMan.s_acting = peer.m_uid;
+        Player player;
+        try
+        {
+            player = MakePlayer(name, new PlayerProfile(name).GetPlayerID(), at);
+        }
+        finally
+        {
+            ZDOMan.s_acting = saved;
+        }
+        peer.m_characterID = player.GetZDOID();
+        peer.m_refPos = at;
+        ZNet.instance.AddPeer(peer);
+        return player;
+    }
+
+    /// <summary>A copy of the networked prefab appears at the spot; null if the scene has no such prefab.</summary>
+    public static GameObject Spawn(string prefab, Vector3 at)
+    {
+        GameObject original = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
+        return original != null ? Object.Instantiate(original, at, Quaternion.identity) : null;
+    }
+
+    /// <summary>Logs out (the profile is saved), destroys the world and runs a frame so the plug-in hears WorldEnd.</summary>
+    public static void CloseWorld()
+    {
+        if (s_root == null)
+        {
+            return;
+        }
+        if (Game.instance != null)
+        {
+            Game.instance.Logout();
+        }
+        foreach (Player player in new List<Player>(Player.GetAllPlayers()))
+        {
+            Object.DestroyImmediate(player.gameObject);
+        }
+        Object.DestroyImmediate(s_root);
+        s_root = null;
+        WorldGenerator.instance = null;
+        Engine.Frame();
+    }
+
+    private static Player MakePlayer(string name, long playerID, Vector3 at)
+    {
+        GameObject made = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity);
+        Player player = made.GetComponent<Player>();
+        player.SetPlayerID(playerID, name);
+        return player;
+    }
+
+    // The game's own networked prefabs, made once and kept under an inactive holder as assets are.
+    private static void MakeVanillaPrefabs()
+    {
+        if (s_vanilla != null)
+        {
+            return;
+        }
+        s_vanilla = new GameObject("_VanillaPrefabs");
+        s_vanilla.SetActive(false);
+        ZNetScene.s_vanillaPrefabs.Clear();
+
+        GameObject player = Prefab("Player");
+        player.AddComponent<Player>().m_name = "Player";
+
+        foreach (var c in Creatures)
+        {
+            GameObject go = Prefab(c.name);
+            Humanoid body = go.AddComponent<Humanoid>();
+            body.m_name = c.shown;
+            body.m_health = c.health;
+            body.m_faction = c.faction;
+            body.m_boss = c.boss;
+            go.AddComponent<MonsterAI>();
+        }
+    }
+
+    private static GameObject Prefab(string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(s_vanilla.transform, false);
+        go.AddComponent<ZNetView>().m_persistent = true;
+        ZNetScene.s_vanillaPrefabs.Add(go);
+        return go;
+    }
+}

@@ -1,0 +1,108 @@
+// Stand-in for Valheim's ZNet and ZNetPeer (the game's assembly, not available here), written for this
+// project: the network of a hosted game in one process. The local session is the server; players who
+// join are peers of the same process, and what is sent to them is kept in their inbox.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>Another player's connection, as the server sees it.</summary>
+public class ZNetPeer
+{
+    public long m_uid;
+    public string m_playerName = "";
+    public Vector3 m_refPos;
+    public ZDOID m_characterID = ZDOID.None;
+
+    /// <summary>The routed calls sent to this peer, in order (its own game is not run here).</summary>
+    public readonly List<(string method, object[] args)> m_received = new List<(string method, object[] args)>();
+
+    public bool IsReady() => true;
+}
+
+/// <summary>The session's network: who is the server, the peers, the world's name and clock.</summary>
+public class ZNet : MonoBehaviour
+{
+    public static ZNet instance;
+
+    // The world and session set by the host before the component is added.
+    internal static string s_worldName = "Midgard";
+    private static long s_uid;
+
+    // A new world's clock starts on the first morning.
+    private const double StartTime = 2340.0;
+
+    private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    private double m_netTime;
+    private long m_worldUID;
+    private string m_worldName;
+
+    private void Awake()
+    {
+        instance = this;
+        m_worldName = s_worldName;
+        // The world's id stays the same for the same name, so per-world files are found again.
+        m_worldUID = Math.Abs((long)m_worldName.GetStableHashCode()) + 1L;
+        s_uid = NewUID();
+        m_netTime = StartTime;
+        new ZDOMan(s_uid);
+        new ZRoutedRpc(true);
+    }
+
+    private void Update()
+    {
+        m_netTime += Time.deltaTime;
+        foreach (ZNetPeer peer in m_peers)
+        {
+            ZDO body = ZDOMan.instance.GetZDO(peer.m_characterID);
+            if (body != null)
+            {
+                peer.m_refPos = body.GetPosition();
+            }
+        }
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+            ZRoutedRpc.instance = null;
+            ZDOMan.instance = null;
+        }
+    }
+
+    /// <summary>This session's id.</summary>
+    public static long GetUID() => s_uid;
+
+    internal static long NewUID() => (long)(UnityEngine.Random.value * int.MaxValue) * 7919L + Environment.TickCount % 7919 + 1L;
+
+    public bool IsServer() => true;
+
+    public bool IsDedicated() => false;
+
+    public string GetWorldName() => m_worldName;
+
+    public long GetWorldUID() => m_worldUID;
+
+    public double GetTimeSeconds() => m_netTime;
+
+    public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
+
+    /// <summary>Moves the world's clock, as the game does when players sleep.</summary>
+    public void SetNetTime(double time) => m_netTime = time;
+
+    public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
+
+    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
+
+    public ZNetPeer GetPeerByPlayerName(string name) => m_peers.Find(p => p.m_playerName == name);
+
+    /// <summary>The server's peer; none here, as this session is the server.</summary>
+    public ZNetPeer GetServerPeer() => null;
+
+    public int GetNrOfPlayers() => m_peers.Count + 1;
+
+    internal void AddPeer(ZNetPeer peer) => m_peers.Add(peer);
+
+    internal void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
+}

@@ -1,0 +1,140 @@
+// Stand-in for Valheim's ZPackage (the game's assembly, not available here), written for this project:
+// a byte buffer that values are written to and read back from in the same order, as the game's network
+// messages and saves use it.
+using System;
+using System.IO;
+using System.Text;
+using UnityEngine;
+
+/// <summary>A buffer of written values, read back in the order they were written.</summary>
+public class ZPackage
+{
+    private MemoryStream m_stream = new MemoryStream();
+    private BinaryWriter m_writer;
+    private BinaryReader m_reader;
+
+    public ZPackage()
+    {
+        m_writer = new BinaryWriter(m_stream, Encoding.UTF8);
+        m_reader = new BinaryReader(m_stream, Encoding.UTF8);
+    }
+
+    public ZPackage(byte[] data) : this()
+    {
+        Load(data);
+    }
+
+    public ZPackage(string base64) : this()
+    {
+        if (!string.IsNullOrEmpty(base64))
+        {
+            Load(Convert.FromBase64String(base64));
+        }
+    }
+
+    /// <summary>Replaces the content with the given bytes and moves the read position to the start.</summary>
+    public void Load(byte[] data)
+    {
+        Clear();
+        m_stream.Write(data, 0, data.Length);
+        m_stream.Position = 0;
+    }
+
+    public void Clear()
+    {
+        m_stream.SetLength(0);
+        m_stream.Position = 0;
+    }
+
+    public void Write(int data) => m_writer.Write(data);
+    public void Write(uint data) => m_writer.Write(data);
+    public void Write(long data) => m_writer.Write(data);
+    public void Write(ulong data) => m_writer.Write(data);
+    public void Write(short data) => m_writer.Write(data);
+    public void Write(float data) => m_writer.Write(data);
+    public void Write(double data) => m_writer.Write(data);
+    public void Write(bool data) => m_writer.Write(data);
+    public void Write(byte data) => m_writer.Write(data);
+    public void Write(char data) => m_writer.Write(data);
+    public void Write(string data) => m_writer.Write(data ?? "");
+
+    public void Write(byte[] array)
+    {
+        array = array ?? new byte[0];
+        m_writer.Write(array.Length);
+        m_writer.Write(array);
+    }
+
+    /// <summary>Writes another package as a length and its bytes.</summary>
+    public void Write(ZPackage pkg) => Write(pkg != null ? pkg.GetArray() : new byte[0]);
+
+    public void Write(Vector3 v)
+    {
+        m_writer.Write(v.x);
+        m_writer.Write(v.y);
+        m_writer.Write(v.z);
+    }
+
+    public void Write(Vector2i v)
+    {
+        m_writer.Write(v.x);
+        m_writer.Write(v.y);
+    }
+
+    public void Write(Vector2s v)
+    {
+        m_writer.Write(v.x);
+        m_writer.Write(v.y);
+    }
+
+    public void Write(Quaternion q)
+    {
+        m_writer.Write(q.x);
+        m_writer.Write(q.y);
+        m_writer.Write(q.z);
+        m_writer.Write(q.w);
+    }
+
+    public void Write(ZDOID id)
+    {
+        m_writer.Write(id.UserID);
+        m_writer.Write(id.ID);
+    }
+
+    public int ReadInt() => m_reader.ReadInt32();
+    public uint ReadUInt() => m_reader.ReadUInt32();
+    public long ReadLong() => m_reader.ReadInt64();
+    public ulong ReadULong() => m_reader.ReadUInt64();
+    public short ReadShort() => m_reader.ReadInt16();
+    public float ReadSingle() => m_reader.ReadSingle();
+    public double ReadDouble() => m_reader.ReadDouble();
+    public bool ReadBool() => m_reader.ReadBoolean();
+    public byte ReadByte() => m_reader.ReadByte();
+    public char ReadChar() => m_reader.ReadChar();
+    public string ReadString() => m_reader.ReadString();
+
+    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
+
+    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
+
+    public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
+
+    public Vector2i ReadVector2i() => new Vector2i(ReadInt(), ReadInt());
+
+    public Vector2s ReadVector2s() => new Vector2s(ReadShort(), ReadShort());
+
+    public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
+
+    public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
+
+    /// <summary>Every written byte, whatever the read position.</summary>
+    public byte[] GetArray() => m_stream.ToArray();
+
+    public string GetBase64() => Convert.ToBase64String(GetArray());
+
+    public int Size() => (int)m_stream.Length;
+
+    public int GetPos() => (int)m_stream.Position;
+
+    public void SetPos(int pos) => m_stream.Position = pos;
+}
