@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using HarmonyLib;
+using MidgardPlus.Api;
 using UnityEngine;
 
 namespace MidgardPlus.Lodge

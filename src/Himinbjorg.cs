@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
+using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using MidgardPlus.Api;
@@ -74,6 +75,73 @@ namespace MidgardPlus.Lodge
         /// <summary>Whether a spot is within 'range' of Himinbjörg.</summary>
         public static bool Near(Vector3 at, float range) =>
             Known && global::Utils.DistanceXZ(at, _where) <= range;
+
+        /// <summary>Builds the location from vanilla pieces and offers it to the game, once per session.</summary>
+        internal static void Register()
+        {
+            // The flag is set before the work, so a failure is not retried in the same session.
+            if (_registered)
+            {
+                return;
+            }
+
+            _registered = true;
+            try
+            {
+                GameObject container = ZoneManager.Instance.CreateLocationContainer(LocationPrefab);
+                if (container == null)
+                {
+                    Plugin.Log.LogWarning("Could not make a location container for Himinbjörg.");
+                    return;
+                }
+
+                int built = Build(container);
+                // Settled before the container is handed over, so the copies the game spawns keep
+                // the wear settings.
+                Settle(container);
+
+                // Quantity 0: the game does not scatter it; EnsureSite places it once in a world.
+                LocationConfig config = new LocationConfig
+                {
+                    Biome = ZoneManager.AnyBiomeOf(Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Plains),
+                    Quantity = 0,
+                    Unique = true,
+                    MinDistance = MinDistance,
+                    MaxDistance = MaxDistance,
+                    MinDistanceFromSimilar = 0f,
+                    ExteriorRadius = SiteRadius,
+                    ClearArea = true,
+                    RandomRotation = false,
+                    SlopeRotation = false,
+                    MinTerrainDelta = 0f,
+                    MaxTerrainDelta = MaxDelta,
+                    MinAltitude = MinRise,
+                    InForest = false,
+                    Group = LocationPrefab,
+                    IconAlways = true,
+                    IconPlaced = true
+                };
+
+                CustomLocation location = new CustomLocation(container, fixReference: false, locationConfig: config);
+                if (location.Location != null)
+                {
+                    location.Location.m_applyRandomDamage = false;
+                    location.Location.m_noBuild = true;
+                    location.Location.m_clearArea = true;
+                }
+
+                // Registered stays false when the location is refused, and every other path checks it.
+                Registered = ZoneManager.Instance.AddCustomLocation(location);
+                if (Registered)
+                {
+                    Plugin.Log.LogInfo("Built Himinbjörg from " + built + " pieces. It is placed once in a world when the arena is on.");
+                }
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning("Could not register Himinbjörg: " + e);
+            }
+        }
 
         // ---- per-world life ---------------------------------------------------------------
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using HitData = global::HitData;
-using StringExtensionMethods = global::StringExtensionMethods;
 
 namespace MidgardPlus.Lodge
 {

@@ -118,7 +118,7 @@ internal static partial class PanelKit
         return (RectTransform)go.transform;
     }
 
-    internal static void Stretch(RectTransform rect, float left, float top, float right, float bottom)
+    internal static void Stretch(RectTransform rect, float left = 0f, float top = 0f, float right = 0f, float bottom = 0f)
     {
         rect.anchorMin = Vector2.zero;
         rect.anchorMax = Vector2.one;

@@ -30,7 +30,7 @@ namespace BepInEx.Logging
 
         public void Log(LogLevel level, object data)
         {
-            Console.Out.WriteLine("[" + level + ": " + SourceName + "] " + data);
+            System.Console.Out.WriteLine("[" + level + ": " + SourceName + "] " + data);
         }
 
         public void LogFatal(object data) { Log(LogLevel.Fatal, data); }

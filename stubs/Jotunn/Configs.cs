@@ -57,7 +57,7 @@ namespace Jotunn.Configs
     public class CreatureConfig
     {
         public string Name { get; set; }
-        public Character.Faction Faction { get; set; }
+        public Character.Faction? Faction { get; set; }
     }
 
     /// <summary>The names of the game's build menus.</summary>

@@ -56,7 +56,7 @@ namespace MidgardPlus.Api
                 return false;
             }
             AddOns[guid] = title;
-            PowerApi.Hook();
+            MidgardHooks.Apply();
             EnsureRunner();
             Log.LogInfo("Add-on " + title + " (" + guid + ") registered on API " + major + "." + version + ".");
             return true;
@@ -116,22 +116,18 @@ namespace MidgardPlus.Api
             return _runner;
         }
 
-        /// <summary>The main mod's object: runs routines and watches for the local player.</summary>
+        /// <summary>The main mod's object: runs routines, holds the HUD bars and watches for the local player.</summary>
         private sealed class Runner : MonoBehaviour
         {
             private Player _seen;
 
             private void Update()
             {
+                BarApi.Draw(transform);
                 Player now = Player.m_localPlayer;
                 if (ReferenceEquals(now, _seen))
                 {
                     return;
-                }
-                // The game saves a character's data when it leaves the world.
-                if (!ReferenceEquals(_seen, null))
-                {
-                    PlayerDataApi.Save(_seen);
                 }
                 _seen = now;
                 if (now == null || LocalPlayerReady == null)

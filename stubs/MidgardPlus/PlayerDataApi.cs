@@ -33,7 +33,7 @@ namespace MidgardPlus.Api
             }
         }
 
-        /// <summary>The character is being saved (also when it has just left the world): every add-on writes its data now.</summary>
+        /// <summary>The character is being saved (the game's profile save calls this): every add-on writes its data now.</summary>
         public static void Save(Player player)
         {
             if (ReferenceEquals(player, null) || Saving == null)

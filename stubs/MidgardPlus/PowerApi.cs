@@ -1,11 +1,9 @@
 // Stand-in for the MidgardPlus main mod's PowerApi (the main mod is not available here): casts
 // powers (the blow lands through Character.Damage, the effect shows through FxApi), says who a
-// power may hit, and raises the combat words (swing, hit, kill) it hears from the game's damage
-// and attack code, which it patches with Harmony as the main mod does.
+// power may hit, and raises the combat words that MidgardHooks hears in the game.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
 
 namespace MidgardPlus.Api
@@ -84,8 +82,8 @@ namespace MidgardPlus.Api
         private static readonly Dictionary<string, Func<Player, ItemDrop.ItemData, string, float>> PartScales =
             new Dictionary<string, Func<Player, ItemDrop.ItemData, string, float>>();
 
-        private static bool _hooked;
-        private static int _casting;
+        /// <summary>Above zero while a power's blows land, so they are not heard as the player's own.</summary>
+        internal static int Casting;
 
         /// <summary>Whether a power of attacker may hit target; players only when hitPlayers and both fight in PvP.</summary>
         public static bool CanHit(Character attacker, Character target, bool hitPlayers)
@@ -182,7 +180,7 @@ namespace MidgardPlus.Api
                 Character.GetCharactersInRange(at, Mathf.Max(1f, spec.Radius), struck);
                 struck.RemoveAll(c => !CanHit(caster, c, spec.HitPlayers));
             }
-            _casting++;
+            Casting++;
             try
             {
                 for (int n = 0; n < Mathf.Max(1, spec.Count); n++)
@@ -198,7 +196,7 @@ namespace MidgardPlus.Api
             }
             finally
             {
-                _casting--;
+                Casting--;
             }
             if (!string.IsNullOrEmpty(spec.Prefab))
             {
@@ -281,56 +279,6 @@ namespace MidgardPlus.Api
         public static void LooseFinisher(string legend, bool done)
         {
             FinisherLoosed?.Invoke(legend, done);
-        }
-
-        /// <summary>Patches the game's damage and attack code once, to hear the combat words.</summary>
-        internal static void Hook()
-        {
-            if (_hooked)
-            {
-                return;
-            }
-            _hooked = true;
-            Harmony harmony = new Harmony("midgardplus.api");
-            harmony.Patch(AccessTools.Method(typeof(Character), nameof(Character.RPC_Damage)),
-                prefix: new HarmonyMethod(typeof(PowerApi), nameof(BeforeHit)),
-                postfix: new HarmonyMethod(typeof(PowerApi), nameof(AfterHit)));
-            harmony.Patch(AccessTools.Method(typeof(Humanoid), nameof(Humanoid.StartAttack)),
-                postfix: new HarmonyMethod(typeof(PowerApi), nameof(AfterSwing)));
-        }
-
-        private static void BeforeHit(Character __instance, out float __state)
-        {
-            __state = __instance.IsDead() ? -1f : __instance.GetHealth();
-        }
-
-        // A player's own blow that hurt is a hit, and one that felled is a kill too; a power's blows are not.
-        private static void AfterHit(Character __instance, HitData hit, float __state)
-        {
-            Player player = hit != null ? hit.GetAttacker() as Player : null;
-            if (_casting > 0 || player == null || __state < 0f)
-            {
-                return;
-            }
-            bool dead = __instance.IsDead();
-            if (!dead && __instance.GetHealth() >= __state)
-            {
-                return;
-            }
-            ItemDrop.ItemData item = player.GetCurrentWeapon();
-            Trigger(player, item, "hit", __instance, hit.m_point);
-            if (dead)
-            {
-                Trigger(player, item, "kill", __instance, hit.m_point);
-            }
-        }
-
-        private static void AfterSwing(Humanoid __instance, Character target, bool __result)
-        {
-            if (__result && __instance is Player player)
-            {
-                Trigger(player, player.GetCurrentWeapon(), "swing", target, player.transform.position);
-            }
         }
 
         // The first foe the power may hit whose body lies within reach of the line of aim.

@@ -124,38 +124,4 @@ namespace MidgardPlus.Api
             return entry;
         }
     }
-
-    /// <summary>A setting the server decides: Value reads its entry in the config file.</summary>
-    public sealed class Synced<T>
-    {
-        public ConfigEntry<T> Entry { get; }
-
-        public Synced(ConfigEntry<T> entry)
-        {
-            Entry = entry;
-        }
-
-        public T Value
-        {
-            get { return Entry.Value; }
-            set { Entry.Value = value; }
-        }
-    }
-
-    /// <summary>A setting each player keeps for themself: Value reads its entry in the config file.</summary>
-    public sealed class PlayerOption<T>
-    {
-        public ConfigEntry<T> Entry { get; }
-
-        public PlayerOption(ConfigEntry<T> entry)
-        {
-            Entry = entry;
-        }
-
-        public T Value
-        {
-            get { return Entry.Value; }
-            set { Entry.Value = value; }
-        }
-    }
 }

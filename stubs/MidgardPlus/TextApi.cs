@@ -58,14 +58,14 @@ namespace MidgardPlus.Api
                             }
                         }
                     }
+                    // The game's own localisation learns them too, so "$key" tokens show the words.
+                    string tongue = language;
+                    Jotunn.Managers.LocalizationManager.Instance.GetLocalization().AddTranslation(ref tongue, new Dictionary<string, string>(table));
                 }
                 catch (Exception ex)
                 {
                     MidgardApi.Log.LogWarning("Could not read the words in " + name + ": " + ex.Message);
                 }
-                // The game's own localisation learns them too, so "$key" tokens show the words.
-                string tongue = language;
-                Jotunn.Managers.LocalizationManager.Instance.GetLocalization().AddTranslation(ref tongue, new Dictionary<string, string>(table));
             }
         }
 

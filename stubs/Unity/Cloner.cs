@@ -135,7 +135,15 @@ namespace UnityEngine
                     }
                     return copy;
                 case System.Collections.IList _ when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>):
-                    return Activator.CreateInstance(value.GetType(), value);
+                    var list = (System.Collections.IList)Activator.CreateInstance(value.GetType(), value);
+                    for (int i = 0; i < list.Count; i++)
+                    {
+                        if (list[i] is Object element && map.TryGetValue(element, out Object mappedElement))
+                        {
+                            list[i] = mappedElement;
+                        }
+                    }
+                    return list;
                 default:
                     return value;
             }

@@ -19,6 +19,10 @@ namespace UnityEngine
         /// <summary>The point of the shape nearest to position (position itself when inside).</summary>
         public abstract Vector3 ClosestPoint(Vector3 position);
 
+        /// <summary>Casts the ray against this collider only.</summary>
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+            => Physics.Cast(this, ray.origin, 0f, ray.direction, maxDistance, out hitInfo);
+
         internal float DistanceTo(Vector3 p) => (ClosestPoint(p) - p).magnitude;
 
         internal float MaxScale

@@ -103,18 +103,16 @@ namespace UnityEngine
 
         internal static IEnumerable<Object> Live(Type type, bool includeInactive)
         {
-            foreach (Object o in all.ToArray())
+            // Indexed, so objects made while a caller walks the result are seen and nothing is copied.
+            for (int i = 0; i < all.Count; i++)
             {
+                Object o = all[i];
                 if (o.isDestroyed || !type.IsInstanceOfType(o))
                 {
                     continue;
                 }
                 GameObject go = o as GameObject ?? (o as Component)?.gameObject;
                 if (!includeInactive && go != null && !go.activeInHierarchy)
-                {
-                    continue;
-                }
-                if (!includeInactive && o is Behaviour b && !b.enabled)
                 {
                     continue;
                 }

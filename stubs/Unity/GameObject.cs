@@ -12,6 +12,10 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
 
+        /// <summary>Set on objects loaded from an asset bundle: they are templates outside the scene, so they take
+        /// no part in the frame loop and finds; their copies do.</summary>
+        internal bool isAsset;
+
         public GameObject() : this("New Game Object")
         {
         }
@@ -50,7 +54,7 @@ namespace UnityEngine
 
         public bool activeSelf => active;
 
-        public bool activeInHierarchy => active && !isDestroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => active && !isDestroyed && !isAsset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public bool CompareTag(string tag) => this.tag == tag;
 

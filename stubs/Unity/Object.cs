@@ -51,7 +51,7 @@ namespace UnityEngine
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.isDestroyed;
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null);
+        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, true, null);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
@@ -64,7 +64,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)Cloner.Clone(original, parent, false, (position, rotation));
 
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null);
+        public static Object Instantiate(Object original) => Cloner.Clone(original, null, true, null);
 
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
             => Cloner.Clone(original, null, false, (position, rotation));

@@ -74,32 +74,40 @@ namespace UnityEngine
 
         private static IEnumerable<RaycastHit> Casts(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
-            Vector3 dir = direction.normalized;
-            if (dir == Vector3.zero)
-            {
-                yield break;
-            }
             foreach (Collider c in Candidates(layerMask, q))
             {
-                if (c.DistanceTo(origin) <= 1e-4f)
+                if (Cast(c, origin, radius, direction, maxDistance, out RaycastHit hit))
                 {
-                    continue;
-                }
-                float t = 0f;
-                for (int step = 0; step < 128 && t <= maxDistance; step++)
-                {
-                    Vector3 p = origin + dir * t;
-                    float d = c.DistanceTo(p) - radius;
-                    if (d <= 1e-3f)
-                    {
-                        Vector3 surface = c.ClosestPoint(p);
-                        Vector3 normal = (p - dir * 0.01f - surface).normalized;
-                        yield return new RaycastHit(surface, normal == Vector3.zero ? -dir : normal, t, c);
-                        break;
-                    }
-                    t += d;
+                    yield return hit;
                 }
             }
+        }
+
+        /// <summary>Marches a sphere of the radius from origin along direction by the distance left to the collider;
+        /// a collider that already holds the origin is not met, as in Unity.</summary>
+        internal static bool Cast(Collider c, Vector3 origin, float radius, Vector3 direction, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            Vector3 dir = direction.normalized;
+            if (dir == Vector3.zero || c.DistanceTo(origin) <= 1e-4f)
+            {
+                return false;
+            }
+            float t = 0f;
+            for (int step = 0; step < 128 && t <= maxDistance; step++)
+            {
+                Vector3 p = origin + dir * t;
+                float d = c.DistanceTo(p) - radius;
+                if (d <= 1e-3f)
+                {
+                    Vector3 surface = c.ClosestPoint(p);
+                    Vector3 normal = (p - dir * 0.01f - surface).normalized;
+                    hit = new RaycastHit(surface, normal == Vector3.zero ? -dir : normal, t, c);
+                    return true;
+                }
+                t += d;
+            }
+            return false;
         }
 
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)

@@ -203,7 +203,7 @@ namespace UnityEngine
         public override string ToString()
             => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 
-        private static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
+        internal static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
         {
             // Columns r, u, f of a rotation matrix.
             float m00 = r.x, m01 = u.x, m02 = f.x;

@@ -60,6 +60,17 @@ namespace UnityEngine
 
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
 
+        /// <summary>The colour at normalised (u, v), blended from the four nearest pixels (clamped at the edges).</summary>
+        public Color GetPixelBilinear(float u, float v)
+        {
+            float x = u * width - 0.5f, y = v * height - 0.5f;
+            int x0 = Mathf.FloorToInt(x), y0 = Mathf.FloorToInt(y);
+            float fx = x - x0, fy = y - y0;
+            Color bottom = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx);
+            Color top = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx);
+            return Color.Lerp(bottom, top, fy);
+        }
+
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
 
         public void SetPixels32(Color32[] colors) => SetPixels(Array.ConvertAll(colors, c => (Color)c));
@@ -67,6 +78,23 @@ namespace UnityEngine
         public Color[] GetPixels() => (Color[])pixels.Clone();
 
         public Color32[] GetPixels32() => Array.ConvertAll(pixels, c => (Color32)c);
+
+        /// <summary>Copies a rect of the active render texture's pixels into this texture at (destX, destY).</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            RenderTexture from = RenderTexture.active;
+            for (int y = 0; y < (int)source.height; y++)
+            {
+                for (int x = 0; x < (int)source.width; x++)
+                {
+                    int sx = (int)source.x + x, sy = (int)source.y + y;
+                    if (from != null && sx < from.width && sy < from.height)
+                    {
+                        SetPixel(destX + x, destY + y, from.pixels[sy * from.width + sx]);
+                    }
+                }
+            }
+        }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {

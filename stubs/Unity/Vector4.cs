@@ -20,6 +20,8 @@ namespace UnityEngine
             this.w = w;
         }
 
+        public float sqrMagnitude => x * x + y * y + z * z + w * w;
+
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
 
         public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);

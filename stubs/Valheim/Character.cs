@@ -314,7 +314,9 @@ public class Character : MonoBehaviour, Hoverable
     public bool InInterior() => InInterior(transform);
 
     /// <summary>Dungeon interiors lie high above the world.</summary>
-    public static bool InInterior(Transform t) => t != null && t.position.y > 3000f;
+    public static bool InInterior(Transform t) => t != null && InInterior(t.position);
+
+    public static bool InInterior(Vector3 at) => at.y > 3000f;
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {

@@ -1,5 +1,5 @@
 // Stand-in for Valheim's creature parts (the game's assembly, not available here), written for this
-// project: CharacterDrop (the loot a death drops), Tameable, Procreation and Growup (kept as settings).
+// project: CharacterDrop (the loot a death drops), Tameable, Procreation, Growup and NpcTalk (kept as settings).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -83,4 +83,11 @@ public class Growup : MonoBehaviour
 {
     public float m_growTime = 60f;
     public GameObject m_grownPrefab;
+}
+
+/// <summary>The lines a creature or villager says when a player comes near.</summary>
+public class NpcTalk : MonoBehaviour
+{
+    public string m_name = "";
+    public List<string> m_randomTalk = new List<string>();
 }

@@ -1,16 +1,21 @@
 // Stand-in for Valheim's panels (the game's assembly, not available here), written for this project:
 // InventoryGui (with the container open in it), Hud (its root objects), EnemyHud (which asks ShowHud
 // for each creature near the player), SkillsDialog (a row per skill with its tooltip), TextInput
-// (a text asked of the player; the host answers it with Submit), Menu, StoreGui and UITooltip.
+// (a text asked of the player; the host answers it with Submit), Menu, StoreGui, InventoryGrid and UITooltip.
 // They keep their state; nothing is drawn.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.UI;
 
 /// <summary>The inventory and container panel.</summary>
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
+
+    public Button m_craftButton;
+    public Button m_tabCraft;
+    public InventoryGrid m_playerGrid;
 
     private static bool s_visible;
     private Container m_currentContainer;
@@ -45,6 +50,12 @@ public class InventoryGui : MonoBehaviour
     public bool IsContainerOpen() => m_currentContainer != null;
 
     public Container GetOpenContainer() => m_currentContainer;
+}
+
+/// <summary>A grid of inventory slots, made from its element prefab.</summary>
+public class InventoryGrid : MonoBehaviour
+{
+    public GameObject m_elementPrefab;
 }
 
 /// <summary>The heads-up display.</summary>

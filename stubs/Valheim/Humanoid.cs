@@ -94,8 +94,23 @@ public class Humanoid : Character
         {
             return m_leftItem;
         }
-        return m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null;
+        return m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : BareHands;
     }
+
+    /// <summary>The fists of a body that has no unarmed weapon prefab.</summary>
+    private static ItemDrop.ItemData BareHands => s_bareHands ?? (s_bareHands = new ItemDrop.ItemData
+    {
+        m_shared = new ItemDrop.ItemData.SharedData
+        {
+            m_name = "$item_unarmed",
+            m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon,
+            m_skillType = Skills.SkillType.Unarmed,
+            m_damages = new HitData.DamageTypes { m_blunt = 6f },
+            m_attack = new Attack { m_attackStamina = 4f, m_attackRange = 1.5f }
+        }
+    });
+
+    private static ItemDrop.ItemData s_bareHands;
 
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
 

@@ -122,7 +122,7 @@ public class Inventory
     }
 
     /// <summary>Adds a new stack of the named prefab from the ObjectDB; null when unknown or full.</summary>
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false, int worldLevel = 0)
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false, bool worldLevelBased = false)
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
@@ -138,7 +138,6 @@ public class Inventory
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
         item.m_pickedUp = pickedUp;
-        item.m_worldLevel = worldLevel;
         if (!HaveEmptySlot())
         {
             return null;

@@ -42,6 +42,7 @@ public class Minimap : MonoBehaviour
         public bool m_checked;
         public bool m_doubleSize;
         public bool m_animate;
+        public float m_worldSize;
     }
 
     public static Minimap instance;

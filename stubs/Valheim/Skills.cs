@@ -97,9 +97,16 @@ public class Skills : MonoBehaviour
         m_player = GetComponent<Player>();
     }
 
+    /// <summary>The skill's definition: the player's own, a mod's, or a plain one for the game's skills.</summary>
     public SkillDef GetSkillDef(SkillType type)
     {
-        return m_skills.Find(d => d.m_skill == type) ?? s_registeredDefs.Find(d => d.m_skill == type);
+        SkillDef def = m_skills.Find(d => d.m_skill == type) ?? s_registeredDefs.Find(d => d.m_skill == type);
+        if (def == null && type != SkillType.None && type != SkillType.All && System.Enum.IsDefined(typeof(SkillType), type))
+        {
+            def = new SkillDef { m_skill = type, m_description = "$skill_" + type.ToString().ToLowerInvariant() };
+            m_skills.Add(def);
+        }
+        return def;
     }
 
     /// <summary>The player's progress in the skill, made when first asked for; null for an unknown skill.</summary>
@@ -149,7 +156,7 @@ public class Skills : MonoBehaviour
         if (skill != null && skill.Raise(factor) && m_player != null)
         {
             m_player.OnSkillLevelup(type, skill.m_level);
-            m_player.Message(MessageHud.MessageType.TopLeft, "$msg_skillup " + skill.m_info.m_description + ": " + (int)skill.m_level);
+            m_player.Message(MessageHud.MessageType.TopLeft, "Skill improved " + skill.m_info.m_description + " (" + (int)skill.m_level + ")");
         }
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's StatusEffect (the game's assembly, not available here), written for this project:
 // a timed effect on a character. Each character's SEMan runs a copy of it: Setup, SetLevel, a tick per
-// frame that counts its time against m_ttl, the hooks that let it change damage, speed and the rest, and Stop.
+// frame that counts its time against m_ttl, the hooks that let it change damage, speed and the rest, and Stop;
+// and SE_Stats, an effect that changes stats (carry weight, speed, stamina regeneration).
 using UnityEngine;
 
 /// <summary>An effect on a character that lasts m_ttl seconds (or for good when m_ttl is zero).</summary>
@@ -106,5 +107,29 @@ public class StatusEffect : ScriptableObject
 
     public virtual void ModifyMaxCarryWeight(float baseLimit, ref float limit)
     {
+    }
+}
+
+/// <summary>A status effect that changes the holder's stats while it lasts.</summary>
+public class SE_Stats : StatusEffect
+{
+    public float m_addMaxCarryWeight;
+    public float m_speedModifier;
+    public float m_staminaRegenMultiplier = 1f;
+    public HitData.DamageModifiers m_mods;
+
+    public override void ModifyMaxCarryWeight(float baseLimit, ref float limit)
+    {
+        limit += m_addMaxCarryWeight;
+    }
+
+    public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir)
+    {
+        speed += baseSpeed * m_speedModifier;
+    }
+
+    public override void ModifyStaminaRegen(ref float staminaRegen)
+    {
+        staminaRegen *= m_staminaRegenMultiplier;
     }
 }

@@ -118,6 +118,16 @@ public class Terminal : MonoBehaviour
             Console.instance.m_cheat = !Console.instance.m_cheat;
             args.Context.AddString("Dev commands: " + Console.instance.m_cheat);
         });
+        new ConsoleCommand("goto", "[x,z] Teleport", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null || !args.TryParameterFloat(1, out float x) || !args.TryParameterFloat(2, out float z))
+            {
+                return;
+            }
+            Vector3 at = new Vector3(x, ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)) : 0f, z);
+            player.TeleportTo(at, player.transform.rotation, true);
+        }, isCheat: true);
     }
 
     /// <summary>Shows a line in the window.</summary>

@@ -152,12 +152,12 @@ public static class ValheimHost
         s_vanilla.SetActive(false);
         ZNetScene.s_vanillaPrefabs.Clear();
 
-        GameObject player = Prefab("Player");
+        GameObject player = Body("Player");
         player.AddComponent<Player>().m_name = "Player";
 
         foreach (var c in Creatures)
         {
-            GameObject go = Prefab(c.name);
+            GameObject go = Body(c.name);
             Humanoid body = go.AddComponent<Humanoid>();
             body.m_name = c.shown;
             body.m_health = c.health;
@@ -165,6 +165,16 @@ public static class ValheimHost
             body.m_boss = c.boss;
             go.AddComponent<MonsterAI>();
         }
+    }
+
+    // A body stands on the character layer with a capsule that physics queries find.
+    private static GameObject Body(string name)
+    {
+        GameObject go = Prefab(name);
+        go.layer = LayerMask.NameToLayer("character");
+        CapsuleCollider capsule = go.AddComponent<CapsuleCollider>();
+        capsule.center = new Vector3(0f, 1f, 0f);
+        return go;
     }
 
     private static GameObject Prefab(string name)

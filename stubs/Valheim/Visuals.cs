@@ -1,7 +1,7 @@
 // Stand-in for Valheim's body visuals (the game's assembly, not available here), written for this
 // project: VisEquipment (the model, colours and worn items shown on a body, kept as values and written
 // to the ZDO), Ragdoll (the body a death leaves), ZSyncAnimation (animator values kept by name) and
-// CharacterAnimEvent (where the head looks). Nothing is drawn.
+// CharacterAnimEvent (where the head looks), ZSFX (a sound) and CamShaker. Nothing is drawn or heard.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -143,4 +143,17 @@ public class CharacterAnimEvent : MonoBehaviour
 {
     public Transform m_lookAt;
     public bool m_headRotation = true;
+}
+
+/// <summary>A sound an effect plays; nothing is heard.</summary>
+public class ZSFX : MonoBehaviour
+{
+    public bool m_playOnAwake = true;
+}
+
+/// <summary>Shakes the camera near an effect; nothing moves.</summary>
+public class CamShaker : MonoBehaviour
+{
+    public float m_strength = 1f;
+    public float m_range = 50f;
 }

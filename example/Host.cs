@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using BepInEx;
+using MidgardPlus.Lodge;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace MidgardPlus.Lodge.Example
+{
+    /// <summary>
+    /// The game's and the loader's part: loads the plug-in as BepInEx does, opens a hosted world, runs
+    /// frames and reads typed lines. A plain line goes to the game's console; a line that starts with
+    /// '!' is a host word standing for what the players and the world do.
+    /// </summary>
+    public static class Host
+    {
+        public static Plugin Plugin { get; private set; }
+
+        /// <summary>Loads the plug-in with its config folder and opens a world with the local player.</summary>
+        public static void Start(string configFolder, string world = "Midgard", string player = "Ask")
+        {
+            Paths.ConfigPath = configFolder;
+            System.IO.Directory.CreateDirectory(configFolder);
+            // The loader puts each plug-in on a GameObject of its own, so Awake runs at once.
+            GameObject loader = new GameObject("BepInEx_Manager");
+            Plugin = loader.AddComponent<Plugin>();
+            ValheimHost.OpenWorld(world, player);
+            Engine.Run(0.5f);
+        }
+
+        /// <summary>Runs one typed line; false when the line asks to quit.</summary>
+        public static bool Line(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0) return true;
+            if (!line.StartsWith("!"))
+            {
+                Console.WriteLine("> " + line);
+                global::Console.instance.TryRunCommand(line);
+                Engine.Run(0.2f);
+                return true;
+            }
+            string[] words = line.Substring(1).Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+            string rest = words.Length > 1 ? words[1].Trim() : "";
+            switch (words[0].ToLowerInvariant())
+            {
+                case "key": Key(rest); break;
+                case "click": Click(rest); break;
+                case "use": Use(rest); break;
+                case "spawn": Spawn(rest); break;
+                case "join": ValheimHost.Join(rest); Engine.Run(0.2f); break;
+                case "hit": Hit(rest); break;
+                case "wait": Engine.Run(float.Parse(rest, CultureInfo.InvariantCulture)); break;
+                case "screen": Screen(); break;
+                case "quit": return false;
+                default: Console.WriteLine("[host] unknown word: " + words[0]); break;
+            }
+            return true;
+        }
+
+        // "LeftAlt+J": the keys are held for one frame together.
+        private static void Key(string keys)
+        {
+            KeyCode[] codes = keys.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true)).ToArray();
+            UnityEngine.Input.Tap(codes);
+            Engine.Frame();
+            Engine.Run(0.1f);
+        }
+
+        // Clicks the shown button whose text is the label.
+        private static void Click(string label)
+        {
+            Button button = Shown<Button>().FirstOrDefault(b => Texts(b.gameObject).Any(t => string.Equals(t.Trim(), label, StringComparison.OrdinalIgnoreCase)))
+                ?? Shown<Button>().FirstOrDefault(b => Texts(b.gameObject).Any(t => t.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0));
+            if (button == null) { Console.WriteLine("[host] no shown button: " + label); return; }
+            button.onClick.Invoke();
+            Engine.Run(0.1f);
+        }
+
+        // Interacts with the nearest object of that name, as the player's use key does.
+        private static void Use(string name)
+        {
+            Player me = Player.m_localPlayer;
+            GameObject found = Nearest(name, me.transform.position, go => go.GetComponentInParent<Interactable>() != null);
+            if (found == null) { Console.WriteLine("[host] nothing to use: " + name); return; }
+            me.transform.position = found.transform.position + Vector3.back;
+            found.GetComponentInParent<Interactable>().Interact(me, false, false);
+            Engine.Run(0.2f);
+        }
+
+        private static void Spawn(string prefab)
+        {
+            Transform me = Player.m_localPlayer.transform;
+            if (ValheimHost.Spawn(prefab, me.position + me.forward * 3f) == null) Console.WriteLine("[host] no prefab: " + prefab);
+            Engine.Run(0.1f);
+        }
+
+        // "who whom": who strikes whom with its weapon, as the game's attack does.
+        private static void Hit(string rest)
+        {
+            string[] names = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            Character who = Who(names[0]);
+            Character whom = names.Length > 1 ? Who(names[1]) : null;
+            if (who == null || whom == null) { Console.WriteLine("[host] no one to hit: " + rest); return; }
+            who.transform.position = whom.transform.position - whom.transform.forward;
+            who.transform.rotation = Quaternion.LookRotation(whom.transform.position - who.transform.position);
+            who.StartAttack(whom, false);
+            Engine.Run(0.3f);
+        }
+
+        private static Character Who(string name)
+        {
+            if (name == "me") return Player.m_localPlayer;
+            Player player = Player.GetAllPlayers().FirstOrDefault(p => string.Equals(p.GetPlayerName(), name, StringComparison.OrdinalIgnoreCase));
+            if (player != null) return player;
+            GameObject go = Nearest(name, Player.m_localPlayer.transform.position, g => g.GetComponent<Character>() != null);
+            return go != null ? go.GetComponent<Character>() : null;
+        }
+
+        // Prints the texts of every shown panel.
+        private static void Screen()
+        {
+            foreach (string text in Shown<Text>().Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)))
+                Console.WriteLine("[screen] " + text.Replace("\n", " | "));
+        }
+
+        private static IEnumerable<T> Shown<T>() where T : Component
+        {
+            return UnityEngine.Object.FindObjectsOfType<T>().Where(c => c.gameObject.activeInHierarchy);
+        }
+
+        private static IEnumerable<string> Texts(GameObject go)
+        {
+            return go.GetComponentsInChildren<Text>().Select(t => t.text ?? "");
+        }
+
+        private static GameObject Nearest(string name, Vector3 from, Func<GameObject, bool> fits)
+        {
+            return UnityEngine.Object.FindObjectsOfType<Transform>()
+                .Select(t => t.gameObject)
+                .Where(go => go.activeInHierarchy && string.Equals(go.name.Replace("(Clone)", "").Trim(), name, StringComparison.OrdinalIgnoreCase) && fits(go))
+                .OrderBy(go => Vector3.Distance(go.transform.position, from))
+                .FirstOrDefault();
+        }
+    }
+}

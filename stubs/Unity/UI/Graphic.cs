@@ -1,0 +1,120 @@
+// Stand-in for UnityEngine.UI's Graphic, MaskableGraphic, Image, RawImage and Text (Unity engine, not available here),
+// written for this project: UI elements that hold what they would show; nothing is drawn.
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    /// <summary>A visible UI element: a colour and a RectTransform.</summary>
+    [RequireComponent(typeof(RectTransform))]
+    public abstract class Graphic : UIBehaviour
+    {
+        public Color color { get; set; } = Color.white;
+
+        public bool raycastTarget { get; set; } = true;
+
+        public virtual Material material { get; set; }
+
+        public RectTransform rectTransform => transform as RectTransform;
+
+        public Canvas canvas => GetComponentInParent<Canvas>();
+    }
+
+    /// <summary>A graphic that a Mask can clip.</summary>
+    public abstract class MaskableGraphic : Graphic
+    {
+        public bool maskable { get; set; } = true;
+    }
+
+    /// <summary>Shows a sprite.</summary>
+    public class Image : MaskableGraphic
+    {
+        public Sprite sprite { get; set; }
+
+        public Type type { get; set; }
+
+        public bool preserveAspect { get; set; }
+
+        public float fillAmount { get; set; } = 1f;
+
+        /// <summary>How the sprite fills the rect.</summary>
+        public enum Type
+        {
+            Simple,
+            Sliced,
+            Tiled,
+            Filled
+        }
+    }
+
+    /// <summary>Shows a texture.</summary>
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+
+        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+    }
+
+    /// <summary>Shows a string.</summary>
+    public class Text : MaskableGraphic
+    {
+        private string value = "";
+
+        public virtual string text
+        {
+            get => value;
+            set => this.value = value ?? "";
+        }
+
+        public Font font { get; set; }
+
+        public int fontSize { get; set; } = 14;
+
+        public FontStyle fontStyle { get; set; }
+
+        public TextAnchor alignment { get; set; }
+
+        public bool supportRichText { get; set; } = true;
+
+        public HorizontalWrapMode horizontalOverflow { get; set; }
+
+        public VerticalWrapMode verticalOverflow { get; set; }
+
+        public bool resizeTextForBestFit { get; set; }
+
+        public int resizeTextMinSize { get; set; } = 10;
+
+        public int resizeTextMaxSize { get; set; } = 40;
+
+        public float lineSpacing { get; set; } = 1f;
+
+        /// <summary>An estimate of the width the text needs: half the font size per character of its longest line.</summary>
+        public float preferredWidth
+        {
+            get
+            {
+                int longest = 0;
+                foreach (string line in value.Split('\n'))
+                {
+                    longest = Mathf.Max(longest, line.Length);
+                }
+                return longest * fontSize * 0.5f;
+            }
+        }
+
+        /// <summary>An estimate of the height the text needs: its lines (wrapped to the rect's width when it wraps).</summary>
+        public float preferredHeight
+        {
+            get
+            {
+                float width = rectTransform != null ? rectTransform.rect.width : 0f;
+                int lines = 0;
+                foreach (string line in value.Split('\n'))
+                {
+                    float w = line.Length * fontSize * 0.5f;
+                    lines += horizontalOverflow == HorizontalWrapMode.Wrap && width > 0f ? Mathf.Max(1, Mathf.CeilToInt(w / width)) : 1;
+                }
+                return lines * fontSize * lineSpacing * 1.15f;
+            }
+        }
+    }
+}

@@ -1,0 +1,160 @@
+// Stand-in for UnityEngine.UI's Selectable, ColorBlock, Button and Toggle (Unity engine, not available here), written
+// for this project: a click (OnPointerClick, as the host's click sends) runs the control's events.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    /// <summary>The tints of a control in its states.</summary>
+    [Serializable]
+    public struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+
+        public Color highlightedColor { get; set; }
+
+        public Color pressedColor { get; set; }
+
+        public Color selectedColor { get; set; }
+
+        public Color disabledColor { get; set; }
+
+        public float colorMultiplier { get; set; }
+
+        public float fadeDuration { get; set; }
+
+        public static ColorBlock defaultColorBlock => new ColorBlock
+        {
+            normalColor = Color.white,
+            highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
+            pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f),
+            selectedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
+            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
+            colorMultiplier = 1f,
+            fadeDuration = 0.1f
+        };
+    }
+
+    /// <summary>A control that can be used and selected.</summary>
+    public class Selectable : UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+
+        public Graphic targetGraphic { get; set; }
+
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+
+        /// <summary>Whether a click reaches the control: it is shown, on and interactable.</summary>
+        public bool IsInteractable() => interactable && isActiveAndEnabled;
+
+        public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
+    }
+
+    /// <summary>A push button.</summary>
+    public class Button : Selectable, IPointerClickHandler
+    {
+        /// <summary>The event run by a click.</summary>
+        public class ButtonClickedEvent : UnityEvent
+        {
+        }
+
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (IsInteractable())
+            {
+                onClick.Invoke();
+            }
+        }
+    }
+
+    /// <summary>An on/off switch, optionally one of a group.</summary>
+    public class Toggle : Selectable, IPointerClickHandler
+    {
+        private bool on = true;
+        private ToggleGroup toggleGroup;
+
+        /// <summary>The event run when the value changes.</summary>
+        public class ToggleEvent : UnityEvent<bool>
+        {
+        }
+
+        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+
+        public Graphic graphic { get; set; }
+
+        public ToggleGroup group
+        {
+            get => toggleGroup;
+            set
+            {
+                toggleGroup?.toggles.Remove(this);
+                toggleGroup = value;
+                value?.toggles.Add(this);
+                if (value != null && on)
+                {
+                    value.TurnedOn(this);
+                }
+            }
+        }
+
+        public bool isOn
+        {
+            get => on;
+            set => Set(value, true);
+        }
+
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (IsInteractable() && !(on && toggleGroup != null && !toggleGroup.allowSwitchOff))
+            {
+                isOn = !on;
+            }
+        }
+
+        private void Set(bool value, bool notify)
+        {
+            if (on == value)
+            {
+                return;
+            }
+            on = value;
+            if (graphic != null)
+            {
+                graphic.enabled = value;
+            }
+            if (value)
+            {
+                toggleGroup?.TurnedOn(this);
+            }
+            if (notify)
+            {
+                onValueChanged.Invoke(value);
+            }
+        }
+    }
+
+    /// <summary>Keeps at most one of its toggles on.</summary>
+    public class ToggleGroup : UIBehaviour
+    {
+        internal readonly List<Toggle> toggles = new List<Toggle>();
+
+        public bool allowSwitchOff { get; set; }
+
+        internal void TurnedOn(Toggle toggle)
+        {
+            foreach (Toggle other in toggles.ToArray())
+            {
+                if (other != toggle)
+                {
+                    other.isOn = false;
+                }
+            }
+        }
+    }
+}
