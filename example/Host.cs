@@ -37,7 +37,7 @@ namespace MidgardPlus.Lodge.Example
             if (line.Length == 0) return true;
             if (!line.StartsWith("!"))
             {
-                Console.WriteLine("> " + line);
+                System.Console.WriteLine("> " + line);
                 global::Console.instance.TryRunCommand(line);
                 Engine.Run(0.2f);
                 return true;
@@ -55,7 +55,7 @@ namespace MidgardPlus.Lodge.Example
                 case "wait": Engine.Run(float.Parse(rest, CultureInfo.InvariantCulture)); break;
                 case "screen": Screen(); break;
                 case "quit": return false;
-                default: Console.WriteLine("[host] unknown word: " + words[0]); break;
+                default: System.Console.WriteLine("[host] unknown word: " + words[0]); break;
             }
             return true;
         }
@@ -74,7 +74,7 @@ namespace MidgardPlus.Lodge.Example
         {
             Button button = Shown<Button>().FirstOrDefault(b => Texts(b.gameObject).Any(t => string.Equals(t.Trim(), label, StringComparison.OrdinalIgnoreCase)))
                 ?? Shown<Button>().FirstOrDefault(b => Texts(b.gameObject).Any(t => t.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0));
-            if (button == null) { Console.WriteLine("[host] no shown button: " + label); return; }
+            if (button == null) { System.Console.WriteLine("[host] no shown button: " + label); return; }
             button.onClick.Invoke();
             Engine.Run(0.1f);
         }
@@ -84,7 +84,7 @@ namespace MidgardPlus.Lodge.Example
         {
             Player me = Player.m_localPlayer;
             GameObject found = Nearest(name, me.transform.position, go => go.GetComponentInParent<Interactable>() != null);
-            if (found == null) { Console.WriteLine("[host] nothing to use: " + name); return; }
+            if (found == null) { System.Console.WriteLine("[host] nothing to use: " + name); return; }
             me.transform.position = found.transform.position + Vector3.back;
             found.GetComponentInParent<Interactable>().Interact(me, false, false);
             Engine.Run(0.2f);
@@ -93,7 +93,7 @@ namespace MidgardPlus.Lodge.Example
         private static void Spawn(string prefab)
         {
             Transform me = Player.m_localPlayer.transform;
-            if (ValheimHost.Spawn(prefab, me.position + me.forward * 3f) == null) Console.WriteLine("[host] no prefab: " + prefab);
+            if (ValheimHost.Spawn(prefab, me.position + me.forward * 3f) == null) System.Console.WriteLine("[host] no prefab: " + prefab);
             Engine.Run(0.1f);
         }
 
@@ -103,7 +103,7 @@ namespace MidgardPlus.Lodge.Example
             string[] names = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             Character who = Who(names[0]);
             Character whom = names.Length > 1 ? Who(names[1]) : null;
-            if (who == null || whom == null) { Console.WriteLine("[host] no one to hit: " + rest); return; }
+            if (who == null || whom == null) { System.Console.WriteLine("[host] no one to hit: " + rest); return; }
             who.transform.position = whom.transform.position - whom.transform.forward;
             who.transform.rotation = Quaternion.LookRotation(whom.transform.position - who.transform.position);
             who.StartAttack(whom, false);
@@ -123,7 +123,7 @@ namespace MidgardPlus.Lodge.Example
         private static void Screen()
         {
             foreach (string text in Shown<Text>().Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)))
-                Console.WriteLine("[screen] " + text.Replace("\n", " | "));
+                System.Console.WriteLine("[screen] " + text.Replace("\n", " | "));
         }
 
         private static IEnumerable<T> Shown<T>() where T : Component

@@ -13,7 +13,7 @@ namespace MidgardPlus.Lodge.Example
             string config = args.Length > 0 ? args[0] : System.IO.Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
             Host.Start(config);
             string line;
-            while ((line = Console.ReadLine()) != null)
+            while ((line = System.Console.ReadLine()) != null)
             {
                 try
                 {
@@ -21,7 +21,7 @@ namespace MidgardPlus.Lodge.Example
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("[host] " + ex.Message);
+                    System.Console.WriteLine("[host] " + ex.Message);
                 }
             }
             ValheimHost.CloseWorld();

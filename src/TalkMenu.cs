@@ -272,17 +272,17 @@ namespace MidgardPlus.Lodge
             // warden introduces the test
             c.Add(Choice(
                 "lodgew_menu_trials",
-                quests && rank == Rank.Veidimadr ? (Action)QuestTalk.Exam : TrialsView));
-            // Rank comparisons follow the enum order, so >= Drengr also admits every higher rank.
-            if (quests && rank >= Rank.Drengr)
+                quests && rank == Rank.Gestr ? (Action)QuestTalk.Exam : TrialsView));
+            // Rank comparisons follow the enum order, so >= Sveinn also admits every higher rank.
+            if (quests && rank >= Rank.Sveinn)
             {
                 c.Add(Choice("lodgeq_menu_work", QuestTalk.Work));
                 c.Add(Choice("lodgeq_menu_rumours", QuestTalk.Rumours));
                 c.Add(Choice("lodgeq_tab_chain", QuestTalk.Tales));
             }
-            if (quests && rank >= Rank.Meistari)
+            if (quests && rank >= Rank.Veidimadr)
                 c.Add(Choice("lodgeq_menu_calling", QuestTalk.Callings));
-            if (rank >= Rank.Meistari)
+            if (rank >= Rank.Veidimadr)
             {
                 c.Add(Choice("lodgew_menu_power", Power));
                 c.Add(Choice("lodgew_menu_twig", Twig));
@@ -294,8 +294,8 @@ namespace MidgardPlus.Lodge
             // Only these two ranks get the rank view, which reads the rank after the current one.
             if (rank == Rank.Veidimadr || rank == Rank.Drengr)
                 c.Add(Choice("lodgew_menu_rank", quests ? QuestTalk.RankView : (Action)RankView));
-            if (rank >= Rank.Meistari && aff != Affinity.None) c.Add(Choice("lodgew_menu_ham", HamView));
-            if (rank >= Rank.Drengr && !LodgeItems.HasRing(player)) c.Add(Choice("lodgew_menu_ring", Ring, 50));
+            if (rank >= Rank.Veidimadr && aff != Affinity.None) c.Add(Choice("lodgew_menu_ham", HamView));
+            if (rank >= Rank.Sveinn && !LodgeItems.HasRing(player)) c.Add(Choice("lodgew_menu_ring", Ring, 50));
             if (HuntTalk.Offered) c.Add(Choice("lodgeh_menu_thing", HuntTalk.View));
             // Close first so the input block is released before the book takes over.
             c.Add(Choice("lodgew_menu_book", () => { Close(); MeginBook.Open("next"); }));
@@ -353,7 +353,7 @@ namespace MidgardPlus.Lodge
             if (player == null) return;
             Rank rank = Lodge.RankOf(player);
             string text;
-            if (rank == Rank.Veidimadr)
+            if (rank == Rank.Gestr)
             {
                 text = TextApi.T("lodgew_trials_intro")
                     + "\n\n" + Lines(player, "ring")

@@ -79,11 +79,11 @@ namespace MidgardPlus.Lodge.Tests
 
         internal static string Capture(Action act)
         {
-            TextWriter was = Console.Out;
+            TextWriter was = System.Console.Out;
             StringWriter into = new StringWriter();
-            Console.SetOut(into);
+            System.Console.SetOut(into);
             try { act(); }
-            finally { Console.SetOut(was); }
+            finally { System.Console.SetOut(was); }
             return into.ToString();
         }
     }

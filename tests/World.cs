@@ -33,7 +33,7 @@ namespace MidgardPlus.Lodge.Tests
                 "[Spellcraft]", "Spellcraft = true", ""));
             File.WriteAllText(Path.Combine(Config, "midgardplus.cfg"),
                 "[Admins]\nAdmin ids = " + new PlayerProfile("Ask").GetPlayerID() + "\n");
-            Console.SetOut(new Tee(Console.Out));
+            System.Console.SetOut(new Tee(System.Console.Out));
             Host.Start(Config);
         }
 

@@ -26,7 +26,7 @@ namespace BepInEx
             {
                 throw new InvalidOperationException(GetType().Name + " has no BepInPlugin attribute.");
             }
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Metadata = meta, Instance = this };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
             Chainloader.PluginInfos[meta.GUID] = Info;
@@ -38,7 +38,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
 
         public override string ToString()
         {

@@ -87,13 +87,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntryBase this[ConfigDefinition key] { get { return _entries[key]; } }
 
-        public ConfigEntryBase this[string section, string key] { get { return _entries[new ConfigDefinition(section, key)]; } }
-
         public bool ContainsKey(ConfigDefinition key) { return _entries.ContainsKey(key); }
-
-        public ICollection<ConfigDefinition> Keys { get { return _entries.Keys; } }
-
-        public int Count { get { return _entries.Count; } }
 
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() { return _entries.GetEnumerator(); }
 

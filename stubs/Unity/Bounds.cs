@@ -36,8 +36,6 @@ namespace UnityEngine
 
         public Vector3 ClosestPoint(Vector3 point) => Vector3.Max(min, Vector3.Min(max, point));
 
-        public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
-
         public void Encapsulate(Vector3 point)
         {
             Vector3 lo = Vector3.Min(min, point), hi = Vector3.Max(max, point);
@@ -49,12 +47,6 @@ namespace UnityEngine
         {
             Encapsulate(other.min);
             Encapsulate(other.max);
-        }
-
-        public bool Intersects(Bounds other)
-        {
-            Vector3 a0 = min, a1 = max, b0 = other.min, b1 = other.max;
-            return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
         }
 
         public override string ToString() => "Center: " + center + ", Extents: " + extents;

@@ -45,8 +45,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => owner.GetComponent(type);
 
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
-
         public T[] GetComponents<T>() => owner.GetComponents<T>();
 
         public void GetComponents<T>(List<T> results) => owner.GetComponents(results);
@@ -71,8 +69,6 @@ namespace UnityEngine
 
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => owner.GetComponentsInParent<T>(includeInactive);
 
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-            => owner.SendMessage(methodName, value, options);
     }
 
     /// <summary>A component that can be switched on and off.</summary>
@@ -108,8 +104,6 @@ namespace UnityEngine
         internal bool started;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null)
@@ -125,12 +119,6 @@ namespace UnityEngine
             coroutines.Add(c);
             c.Step();
             return c;
-        }
-
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
         }
 
         public void StopCoroutine(Coroutine routine)
@@ -161,45 +149,5 @@ namespace UnityEngine
             }
             coroutines.Clear();
         }
-
-        /// <summary>Calls the named method after time seconds (then every repeatRate seconds when repeating).</summary>
-        public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, -1f);
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            StartCoroutine(Invoker(m, time, repeatRate)).InvokeName = methodName;
-        }
-
-        public void CancelInvoke() => CancelInvoke(null);
-
-        public void CancelInvoke(string methodName)
-        {
-            foreach (Coroutine c in coroutines.ToArray())
-            {
-                if (c.InvokeName != null && (methodName == null || c.InvokeName == methodName))
-                {
-                    StopCoroutine(c);
-                }
-            }
-        }
-
-        public bool IsInvoking(string methodName) => coroutines.Exists(c => c.InvokeName == methodName && !c.IsDone);
-
-        private IEnumerator Invoker(System.Reflection.MethodInfo m, float time, float repeatRate)
-        {
-            yield return new WaitForSeconds(time);
-            do
-            {
-                m.Invoke(this, null);
-                if (repeatRate >= 0f)
-                {
-                    yield return new WaitForSeconds(repeatRate);
-                }
-            }
-            while (repeatRate >= 0f);
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -28,8 +28,6 @@ namespace UnityEngine
 
         internal IEnumerator Root { get; }
 
-        internal string InvokeName { get; set; }
-
         internal bool IsDone { get; private set; }
 
         internal int LastFrame { get; private set; } = -1;
@@ -111,11 +109,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
-    /// <summary>Waits until the end of the frame (the stand-in resumes in the next step).</summary>
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
     /// <summary>A wait that lasts while keepWaiting is true.</summary>
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -150,13 +143,4 @@ namespace UnityEngine
         public override bool keepWaiting => !predicate();
     }
 
-    /// <summary>Waits while the predicate is true.</summary>
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitWhile(Func<bool> predicate) => this.predicate = predicate;
-
-        public override bool keepWaiting => predicate();
-    }
 }

@@ -20,7 +20,5 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => LogError(message);
 
         public static void LogException(Exception exception) => System.Console.WriteLine("Exception: " + exception);
-
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
     }
 }

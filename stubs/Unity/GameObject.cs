@@ -48,8 +48,6 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
 
-        public bool isStatic { get; set; }
-
         public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
         public bool activeSelf => active;
@@ -109,12 +107,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => Own(typeof(T)).Cast<T>().ToArray();
 
         public void GetComponents<T>(List<T> results)
@@ -154,8 +146,6 @@ namespace UnityEngine
                 ?? Engine.Live<GameObject>(false).FirstOrDefault(g => g.name == name);
         }
 
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.Live<GameObject>(false).Where(g => g.tag == tag).ToArray();
-
         /// <summary>Makes an object with a mesh, a renderer and a collider of the primitive's kind.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -175,18 +165,6 @@ namespace UnityEngine
                     break;
             }
             return go;
-        }
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (Component c in components.ToArray())
-            {
-                var m = c.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                if (m != null && !c.isDestroyed)
-                {
-                    m.Invoke(c, m.GetParameters().Length == 0 ? null : new[] { value });
-                }
-            }
         }
 
         private IEnumerable<Component> Own(Type type) => components.Where(c => !c.isDestroyed && type.IsInstanceOfType(c));
@@ -237,12 +215,5 @@ namespace UnityEngine
         Cube,
         Plane,
         Quad
-    }
-
-    /// <summary>Whether SendMessage requires a receiver.</summary>
-    public enum SendMessageOptions
-    {
-        RequireReceiver,
-        DontRequireReceiver
     }
 }

@@ -15,10 +15,6 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; set; }
 
-        public static bool anyKey => held.Count > 0;
-
-        public static bool anyKeyDown => down.Count > 0;
-
         public static bool GetKey(KeyCode key) => held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
@@ -32,8 +28,6 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
-
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
 
         /// <summary>Host: holds a key down; GetKeyDown answers true during the next frame only.</summary>
         public static void Press(KeyCode key)

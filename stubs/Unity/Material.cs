@@ -86,16 +86,6 @@ namespace UnityEngine
             set => SetTexture("_MainTex", value);
         }
 
-        public string[] shaderKeywords
-        {
-            get => new List<string>(keywords).ToArray();
-            set
-            {
-                keywords.Clear();
-                keywords.UnionWith(value);
-            }
-        }
-
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public bool HasProperty(int nameID) => values.ContainsKey(nameID) || (shader && shader.properties.Contains(nameID));
@@ -131,9 +121,5 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out object v) ? v as Texture : null;
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 }

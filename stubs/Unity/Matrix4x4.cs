@@ -49,11 +49,6 @@ namespace UnityEngine
 
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
 
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
-            m00 * p.x + m01 * p.y + m02 * p.z + m03,
-            m10 * p.x + m11 * p.y + m12 * p.z + m13,
-            m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
         /// <summary>Translation, then rotation, then scale as one matrix (scale applied first to a point).</summary>
         public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
         {

@@ -65,8 +65,6 @@ namespace UnityEngine
 
         public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
 
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-
         private static uint Next()
         {
             uint t = current.s3;

@@ -46,8 +46,6 @@ namespace UnityEngine
 
         public float yMax => y + height;
 
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
 
         public bool Contains(Vector3 point) => Contains((Vector2)point);

@@ -6,8 +6,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name => "main";
-
-        public bool isLoaded => true;
     }
 
     /// <summary>Answers which scene is active.</summary>

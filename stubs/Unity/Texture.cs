@@ -75,8 +75,6 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] colors) => SetPixels(Array.ConvertAll(colors, c => (Color)c));
 
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-
         public Color32[] GetPixels32() => Array.ConvertAll(pixels, c => (Color32)c);
 
         /// <summary>Copies a rect of the active render texture's pixels into this texture at (destX, destY).</summary>

@@ -7,8 +7,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
 
-        public static double timeAsDouble => time;
-
         public static float deltaTime { get; internal set; } = 1f / 60f;
 
         public static float unscaledTime { get; internal set; }
@@ -22,9 +20,5 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
 
         public static float timeScale { get; set; } = 1f;
-
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-
-        public static float fixedTime => time;
     }
 }

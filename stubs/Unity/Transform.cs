@@ -139,8 +139,6 @@ namespace UnityEngine
             return false;
         }
 
-        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
-
         public void SetSiblingIndex(int index)
         {
             if (parentTransform != null)
@@ -151,8 +149,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -187,10 +183,6 @@ namespace UnityEngine
                 return parentTransform == null ? inverse : inverse * parentTransform.worldToLocalMatrix;
             }
         }
-
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void LookAt(Vector3 worldPosition)
         {
@@ -229,9 +221,6 @@ namespace UnityEngine
                 rotation = Quaternion.AngleAxis(angle, axis) * rotation;
             }
         }
-
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self)
-            => position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 

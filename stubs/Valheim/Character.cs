@@ -62,6 +62,7 @@ public class Character : MonoBehaviour, Hoverable
     protected bool m_dead;
     protected float m_staggerDamage;
     protected float m_standUntil;
+    protected float m_maxAirAltitude = -10000f;
     private float healthHere = -1f;
     private float maxHealthHere = -1f;
     private int levelHere = 1;

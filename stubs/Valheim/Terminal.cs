@@ -75,7 +75,7 @@ public class Terminal : MonoBehaviour
         /// <summary>Runs the command; a cheat needs cheats on.</summary>
         public void RunAction(ConsoleEventArgs args)
         {
-            if (IsCheat && !Console.instance.IsCheatsEnabled())
+            if (IsCheat && (Console.instance == null || !Console.instance.IsCheatsEnabled()))
             {
                 args.Context.AddString("Cheats are not enabled");
                 return;
