@@ -86,7 +86,7 @@ namespace MidgardPlus.Lodge.Example
             GameObject found = Nearest(name, me.transform.position, go => go.GetComponentInParent<Interactable>() != null);
             if (found == null) { System.Console.WriteLine("[host] nothing to use: " + name); return; }
             me.transform.position = found.transform.position + Vector3.back;
-            found.GetComponentInParent<Interactable>().Interact(me, false, false);
+            me.Interact(found, false, false);
             Engine.Run(0.2f);
         }
 

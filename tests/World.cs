@@ -25,16 +25,28 @@ namespace MidgardPlus.Lodge.Tests
         {
             Directory.CreateDirectory(Config);
             File.WriteAllText(Path.Combine(Config, "midgardplus.lodge.cfg"), string.Join("\n",
-                "[Lodge]", "The Lodge = true", "Oath runes = true",
+                "[Lodge]", "The Lodge = true", "Oath runes = true", "Lodge tales = true",
+                "New Megin shapes = true", "New Megin oaths = true", "New Megin combos = true", "Mimirs wheel = true",
+                "Bound will forms = true", "Galdr song forms = true", "Draugr oath forms = true",
+                "Vengeance store forms = true", "Cleansing fire forms = true",
                 "[Lodge - Hamskipti]", "Hamskipti = true", "Hamskipti wait days = 7",
                 "[Lodge - Paths]", "Megin paths = true", "Path change wait days = 5",
-                "[Lodge - Quests]", "Lodge quests = true",
+                "[Lodge - Quests]", "Lodge quests = true", "New hunter contracts = true", "Bounty chains = true",
                 "[Lodge - Himinbjorg]", "Himinbjorg = true",
+                "[Lodge - Signatures]", "Signature powers = true", "Utility powers = true",
+                "[Lodge - Forms]", "Fylgja = true", "Hollow hall = true", "Bifrost gate = true", "Fetch = true", "Nid curse = true",
+                "[Lodge - Veidithing]", "Veidithing = true", "Ullr tablet = true", "Ullr contracts = true",
                 "[Spellcraft]", "Spellcraft = true", ""));
             File.WriteAllText(Path.Combine(Config, "midgardplus.cfg"),
                 "[Admins]\nAdmin ids = " + new PlayerProfile("Ask").GetPlayerID() + "\n");
             System.Console.SetOut(new Tee(System.Console.Out));
             Host.Start(Config);
+        }
+
+        /// <summary>Sets a setting of the plug-in's config as a player or admin changes it while the world runs.</summary>
+        public static void Set(string section, string key, object value)
+        {
+            Host.Plugin.Config[new BepInEx.Configuration.ConfigDefinition(section, key)].BoxedValue = value;
         }
 
         /// <summary>Runs typed lines and hands back what they printed.</summary>

@@ -6,10 +6,6 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
-
-        public int sortingOrder { get; set; }
-
-        public bool overrideSorting { get; set; }
     }
 
     /// <summary>Where a canvas is drawn.</summary>

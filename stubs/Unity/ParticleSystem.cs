@@ -287,12 +287,10 @@ namespace UnityEngine
             {
                 this.time = time;
                 this.count = count;
-                cycleCount = 1;
             }
 
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
-            public int cycleCount { get; set; }
         }
     }
 

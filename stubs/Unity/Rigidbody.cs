@@ -19,20 +19,12 @@ namespace UnityEngine
 
         public bool isKinematic { get; set; }
 
-        public bool useGravity { get; set; } = true;
-
         public bool detectCollisions { get; set; } = true;
 
         public Vector3 position
         {
             get => transform.position;
             set => transform.position = value;
-        }
-
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
         }
     }
 }

@@ -30,11 +30,8 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             pixels = new Color[Math.Max(0, width * height)];
         }
-
-        public TextureFormat format { get; }
 
         /// <summary>A shared 4x4 white texture.</summary>
         public static Texture2D whiteTexture

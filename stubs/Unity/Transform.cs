@@ -17,8 +17,6 @@ namespace UnityEngine
 
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public bool hasChanged { get; set; }
-
         public Transform parent
         {
             get => parentTransform;

@@ -97,8 +97,6 @@ namespace UnityEngine
             return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
         }
 
-        public static Vector3 Reflect(Vector3 direction, Vector3 normal) => direction - 2f * Dot(direction, normal) * normal;
-
         /// <summary>The unsigned angle in degrees between two directions.</summary>
         public static float Angle(Vector3 from, Vector3 to)
         {

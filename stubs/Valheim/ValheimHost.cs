@@ -17,10 +17,15 @@ public static class ValheimHost
         ("Crow", "$animal_crow", 1f, Character.Faction.AnimalsVeg, false),
         ("Greyling", "$enemy_greyling", 20f, Character.Faction.ForestMonsters, false),
         ("Greydwarf", "$enemy_greydwarf", 40f, Character.Faction.ForestMonsters, false),
+        ("Greydwarf_Elite", "$enemy_greydwarfbrute", 150f, Character.Faction.ForestMonsters, false),
+        ("Greydwarf_Shaman", "$enemy_greydwarfshaman", 60f, Character.Faction.ForestMonsters, false),
         ("Troll", "$enemy_troll", 600f, Character.Faction.ForestMonsters, false),
         ("Skeleton", "$enemy_skeleton", 40f, Character.Faction.Undead, false),
         ("Skeleton_Friendly", "$enemy_skeleton", 40f, Character.Faction.PlayerSpawned, false),
         ("Draugr", "$enemy_draugr", 100f, Character.Faction.Undead, false),
+        ("Draugr_Elite", "$enemy_draugrelite", 210f, Character.Faction.Undead, false),
+        ("Blob", "$enemy_blob", 50f, Character.Faction.Undead, false),
+        ("Leech", "$enemy_leech", 60f, Character.Faction.Undead, false),
         ("Wraith", "$enemy_wraith", 100f, Character.Faction.Undead, false),
         ("Surtling", "$enemy_surtling", 20f, Character.Faction.Demon, false),
         ("Wolf", "$enemy_wolf", 80f, Character.Faction.MountainMonsters, false),
@@ -31,6 +36,36 @@ public static class ValheimHost
         ("gd_king", "$enemy_gdking", 2500f, Character.Faction.Boss, true),
         ("Bonemass", "$enemy_bonemass", 5000f, Character.Faction.Boss, true),
         ("Dragon", "$enemy_dragon", 7500f, Character.Faction.Boss, true)
+    };
+
+    // The game's own building pieces and world objects: prefab name, shown name, kind.
+    private static readonly (string name, string shown, string kind)[] Things =
+    {
+        ("wood_floor", "$piece_woodfloor", "piece"),
+        ("wood_wall_half", "$piece_woodwallhalf", "piece"),
+        ("wood_wall_roof_45", "$piece_woodwallroof45", "piece"),
+        ("wood_roof_45", "$piece_woodroof45", "piece"),
+        ("wood_pole2", "$piece_woodpole2", "piece"),
+        ("wood_door", "$piece_wooddoor", "piece"),
+        ("stone_wall_1x1", "$piece_stonewall1x1", "piece"),
+        ("stone_wall_2x1", "$piece_stonewall2x1", "piece"),
+        ("stone_wall_4x2", "$piece_stonewall4x2", "piece"),
+        ("stone_floor_2x2", "$piece_stonefloor2x2", "piece"),
+        ("stone_pillar", "$piece_stonepillar", "piece"),
+        ("piece_bench01", "$piece_bench", "piece"),
+        ("piece_banner01", "$piece_banner01", "piece"),
+        ("sign", "$piece_sign", "piece"),
+        ("piece_groundtorch_wood", "$piece_groundtorchwood", "fire"),
+        ("piece_brazierfloor01", "$piece_brazierfloor01", "fire"),
+        ("fire_pit", "$piece_firepit", "fire"),
+        ("piece_chest_wood", "$piece_chestwood", "chest"),
+        ("portal_wood", "$piece_portal", "portal"),
+        ("piece_table", "$piece_workbench", "station"),
+        ("FirTree", "$prop_fir", "tree"),
+        ("Pinetree_01", "$prop_pine", "tree"),
+        ("Rock_3", "$prop_rock", "rock"),
+        ("Rock_4", "$prop_rock", "rock"),
+        ("Rock_7", "$prop_rock", "rock")
     };
 
     private static GameObject s_vanilla;
@@ -58,8 +93,17 @@ public static class ValheimHost
 
         s_root = new GameObject("_GameMain");
         s_root.AddComponent<ZNet>();
-        s_root.AddComponent<ZNetScene>();
-        s_root.AddComponent<ObjectDB>();
+        ZNetScene scene = s_root.AddComponent<ZNetScene>();
+        ObjectDB db = s_root.AddComponent<ObjectDB>();
+        // Item drops are networked too, so the scene holds the item prefabs as well.
+        foreach (GameObject item in db.m_items)
+        {
+            if (item != null && !scene.HasPrefab(item.name.GetStableHashCode()))
+            {
+                scene.m_prefabs.Add(item);
+                scene.m_namedPrefabs[item.name.GetStableHashCode()] = item;
+            }
+        }
         ZoneSystem zones = s_root.AddComponent<ZoneSystem>();
         s_root.AddComponent<EnvMan>();
         Game game = s_root.AddComponent<Game>();
@@ -164,6 +208,40 @@ public static class ValheimHost
             body.m_faction = c.faction;
             body.m_boss = c.boss;
             go.AddComponent<MonsterAI>();
+        }
+
+        foreach (var t in Things)
+        {
+            GameObject go = Prefab(t.name);
+            go.AddComponent<BoxCollider>();
+            go.layer = LayerMask.NameToLayer(t.kind == "tree" || t.kind == "rock" ? "static_solid" : "piece");
+            if (t.kind == "tree")
+            {
+                go.AddComponent<TreeBase>();
+                continue;
+            }
+            if (t.kind == "rock")
+            {
+                go.AddComponent<Destructible>();
+                continue;
+            }
+            go.AddComponent<Piece>().m_name = t.shown;
+            go.AddComponent<WearNTear>();
+            switch (t.kind)
+            {
+                case "fire":
+                    go.AddComponent<Fireplace>().m_name = t.shown;
+                    break;
+                case "chest":
+                    go.AddComponent<Container>().m_name = t.shown;
+                    break;
+                case "portal":
+                    go.AddComponent<TeleportWorld>();
+                    break;
+                case "station":
+                    go.AddComponent<CraftingStation>().m_name = t.shown;
+                    break;
+            }
         }
     }
 

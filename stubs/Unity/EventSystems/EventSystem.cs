@@ -39,8 +39,6 @@ namespace UnityEngine.EventSystems
         }
 
         private EventSystem currentInputModule { get; }
-
-        public GameObject selectedObject { get; set; }
     }
 
     /// <summary>Data of a pointer event.</summary>
@@ -48,18 +46,6 @@ namespace UnityEngine.EventSystems
     {
         public PointerEventData(EventSystem eventSystem) : base(eventSystem)
         {
-        }
-
-        public Vector2 position { get; set; }
-
-        public InputButton button { get; set; }
-
-        /// <summary>The mouse buttons.</summary>
-        public enum InputButton
-        {
-            Left,
-            Right,
-            Middle
         }
     }
 

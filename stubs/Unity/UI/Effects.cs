@@ -24,7 +24,5 @@ namespace UnityEngine.UI
 
     /// <summary>Clips children to the graphic's shape.</summary>
     public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-    }
+    {    }
 }

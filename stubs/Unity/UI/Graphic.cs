@@ -15,14 +15,11 @@ namespace UnityEngine.UI
         public virtual Material material { get; set; }
 
         public RectTransform rectTransform => transform as RectTransform;
-
-        public Canvas canvas => GetComponentInParent<Canvas>();
     }
 
     /// <summary>A graphic that a Mask can clip.</summary>
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     /// <summary>Shows a sprite.</summary>
@@ -50,8 +47,6 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     /// <summary>Shows a string.</summary>

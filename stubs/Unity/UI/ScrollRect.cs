@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.UI's ScrollRect and Scrollbar (Unity engine, not available here), written for this
-// project: they hold their parts and positions; a scrollbar's value runs its event.
-using UnityEngine.Events;
+// project: they hold their parts and positions.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -61,17 +60,10 @@ namespace UnityEngine.UI
         }
     }
 
-    /// <summary>A bar with a handle; its value runs onValueChanged.</summary>
+    /// <summary>A bar with a handle and a value from 0 to 1.</summary>
     public class Scrollbar : Selectable
     {
         private float position;
-
-        /// <summary>The event run when the value changes.</summary>
-        public class ScrollEvent : UnityEvent<float>
-        {
-        }
-
-        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
 
         public Direction direction { get; set; }
 
@@ -82,15 +74,7 @@ namespace UnityEngine.UI
         public float value
         {
             get => position;
-            set
-            {
-                float v = Mathf.Clamp01(value);
-                if (v != position)
-                {
-                    position = v;
-                    onValueChanged.Invoke(v);
-                }
-            }
+            set => position = Mathf.Clamp01(value);
         }
 
         /// <summary>Which way the bar fills.</summary>

@@ -84,8 +84,6 @@ namespace UnityEngine.UI
 
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
 
-        public Graphic graphic { get; set; }
-
         public ToggleGroup group
         {
             get => toggleGroup;
@@ -124,10 +122,6 @@ namespace UnityEngine.UI
                 return;
             }
             on = value;
-            if (graphic != null)
-            {
-                graphic.enabled = value;
-            }
             if (value)
             {
                 toggleGroup?.TurnedOn(this);
