@@ -17,6 +17,8 @@ namespace MidgardPlus.Lodge
             }
 
             BuilderPanel.Listen();
+            // The look is the player's own choice, read each time the builder is built.
+            BuilderLook.Bind(plugin.Config);
         }
 
         public void WorldStart()

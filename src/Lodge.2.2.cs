@@ -42,7 +42,7 @@ namespace MidgardPlus.Lodge
                 line = "lodgew_well_look";
             }
             return Localization.instance.Localize(
-                GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] " + TextApi.T(line));
+                GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] " + TextApi.T(line) + MimirQuiz.HoverLine(player));
         }
 
         public string GetHoverName()
@@ -69,6 +69,8 @@ namespace MidgardPlus.Lodge
                 player.Message(MessageHud.MessageType.Center, TextApi.T("lodgew_well_still"));
                 return true;
             }
+            // The alternate use opens Mímir's questions; a newcomer is offered them on the first use.
+            if ((alt && MimirQuiz.Open()) || MimirQuiz.OfferAtWell(player)) return true;
             Affinity affinity = Lodge.AffinityOf(player);
             // Without an affinity, an omen is asked for, which needs a twig first.
             if (affinity == Affinity.None)

@@ -449,6 +449,9 @@ namespace MidgardPlus.Lodge
 
             // The stage and the mark, the way the caster knows them.
             Staged(() => CastFx.Staged((int)_affinity, _shape.family, feet, way, Marks(0)));
+            // The shape's own look, drawn once a cast as the live cast shows it beside the
+            // stage's pieces; a shape on the sign stage shows nothing else.
+            Staged(() => PreviewLooks.Play(_shape, _def.element, feet, heart, FoeFeet, FoeHeart, way, _tone, _pane.Size));
 
             var element = Blows.ElementOf(_def.element);
 

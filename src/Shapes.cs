@@ -57,7 +57,9 @@ namespace MidgardPlus.Lodge
                 case "ultimate":
                     return shape.id == "hendr";
                 default:
-                    return false;
+                    // Every other kind is handed on to its own family: signature powers, Megin
+                    // arts, forms and Forms-1b.
+                    return Signatures.Knows(shape) || Arts.Knows(shape) || Forms.Knows(shape) || FormsB.Knows(shape);
             }
         }
 
@@ -132,6 +134,10 @@ namespace MidgardPlus.Lodge
                     break;
                 case "ultimate":
                     return Ultimate.Ready(player, live);
+                case Signatures.Kind: return Signatures.Ready(player, live);
+                case Arts.Kind: return Arts.Ready(player, live);
+                case FormRules.Kind: return Forms.Ready(player, live);
+                default: return FormsB.Ready(player, live) ?? "";
             }
             return "";
         }
@@ -155,7 +161,10 @@ namespace MidgardPlus.Lodge
                 case "hold": return Hold(player, live);
                 case "made": return Made(player, live);
                 case "ultimate": return Ultimate.Begin(player, live);
-                default: return false;
+                case Signatures.Kind: return Signatures.Run(player, live);
+                case Arts.Kind: return Arts.Run(player, live);
+                case FormRules.Kind: return Forms.Run(player, live);
+                default: return FormsB.Run(player, live);
             }
         }
 

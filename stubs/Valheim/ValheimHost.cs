@@ -149,6 +149,26 @@ public static class ValheimHost
         return player;
     }
 
+    /// <summary>Runs the action as the joined player's session, so the calls it routes carry that peer's id as sender.</summary>
+    public static void As(string name, System.Action action)
+    {
+        ZNetPeer peer = ZNet.instance.GetPeers().Find(p => p.m_playerName == name);
+        if (peer == null)
+        {
+            throw new System.ArgumentException("No player named " + name + " has joined.");
+        }
+        long saved = ZDOMan.s_acting;
+        ZDOMan.s_acting = peer.m_uid;
+        try
+        {
+            action();
+        }
+        finally
+        {
+            ZDOMan.s_acting = saved;
+        }
+    }
+
     /// <summary>A copy of the networked prefab appears at the spot; null if the scene has no such prefab.</summary>
     public static GameObject Spawn(string prefab, Vector3 at)
     {

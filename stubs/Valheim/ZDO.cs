@@ -63,8 +63,6 @@ public class ZDO
 
     public void SetOwner(long uid) => m_owner = uid;
 
-    public bool HasOwner() => m_owner != 0L;
-
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
     public void Set(string name, int value, bool okForNotOwner = false) => Set(name.GetStableHashCode(), value, okForNotOwner);
@@ -73,9 +71,6 @@ public class ZDO
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
 
     public void Set(int hash, int value, bool okForNotOwner = false) => m_values[hash] = value;
     public void Set(int hash, long value) => m_values[hash] = value;
@@ -83,9 +78,6 @@ public class ZDO
     public void Set(int hash, bool value) => m_values[hash] = value ? 1 : 0;
     public void Set(int hash, string value) => m_values[hash] = value ?? "";
     public void Set(int hash, Vector3 value) => m_values[hash] = value;
-    public void Set(int hash, Quaternion value) => m_values[hash] = value;
-    public void Set(int hash, ZDOID value) => m_values[hash] = value;
-    public void Set(int hash, byte[] value) => m_values[hash] = value;
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
@@ -93,9 +85,6 @@ public class ZDO
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 
     public int GetInt(int hash, int defaultValue = 0) => m_values.TryGetValue(hash, out object v) && v is int i ? i : defaultValue;
 
@@ -123,16 +112,6 @@ public class ZDO
     public string GetString(int hash, string defaultValue = "") => m_values.TryGetValue(hash, out object v) && v is string s ? s : defaultValue;
 
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_values.TryGetValue(hash, out object v) && v is Vector3 p ? p : defaultValue;
-
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_values.TryGetValue(hash, out object v) && v is Quaternion q ? q : defaultValue;
-
-    public ZDOID GetZDOID(int hash) => m_values.TryGetValue(hash, out object v) && v is ZDOID id ? id : ZDOID.None;
-
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_values.TryGetValue(hash, out object v) && v is byte[] b ? b : defaultValue;
-
-    public bool RemoveInt(int hash) => m_values.Remove(hash);
-
-    public bool RemoveLong(int hash) => m_values.Remove(hash);
 
     public override string ToString() => "ZDO " + m_uid;
 }

@@ -20,8 +20,4 @@ public class ZInput
     public static bool IsGamepadActive() => false;
 
     public static bool GetButtonDown(string name) => Buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
-
-    public static bool GetButton(string name) => Buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key);
-
-    public static bool GetButtonUp(string name) => Buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyUp(key);
 }

@@ -88,21 +88,12 @@ public class ZNet : MonoBehaviour
 
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
 
-    /// <summary>Moves the world's clock, as the game does when players sleep.</summary>
-    public void SetNetTime(double time) => m_netTime = time;
-
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
 
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
 
-    public ZNetPeer GetPeerByPlayerName(string name) => m_peers.Find(p => p.m_playerName == name);
-
     /// <summary>The server's peer; none here, as this session is the server.</summary>
     public ZNetPeer GetServerPeer() => null;
 
-    public int GetNrOfPlayers() => m_peers.Count + 1;
-
     internal void AddPeer(ZNetPeer peer) => m_peers.Add(peer);
-
-    internal void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
 }

@@ -52,10 +52,10 @@ public class ZNetScene : MonoBehaviour
         {
             return;
         }
-        // The owner's object tells where the object is now.
+        // Every object is simulated here for its owner, so each tells its ZDO where it is now.
         foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances)
         {
-            if (pair.Value != null && pair.Key.IsOwner())
+            if (pair.Value != null)
             {
                 pair.Key.SetPosition(pair.Value.transform.position);
                 pair.Key.SetRotation(pair.Value.transform.rotation);
@@ -97,8 +97,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab != null ? prefab : null;
 
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-
     public bool HasPrefab(int hash) => m_namedPrefabs.ContainsKey(hash);
 
     public GameObject FindInstance(ZDOID id)
@@ -109,8 +107,6 @@ public class ZNetScene : MonoBehaviour
     }
 
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view : null;
-
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
 
     /// <summary>Destroys a networked object together with its ZDO; any other object is just destroyed.</summary>
     public void Destroy(GameObject go)

@@ -69,8 +69,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
 
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-
     public void ClaimOwnership()
     {
         if (IsValid() && !IsOwner())
@@ -101,8 +99,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
 
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
     /// <summary>A call to the object's owner.</summary>
     public void InvokeRPC(string method, params object[] parameters)
     {
@@ -128,7 +124,7 @@ public class ZNetView : MonoBehaviour
         ZNetPeer peer = ZNet.instance != null && targetID != Everybody ? ZNet.instance.GetPeer(targetID) : null;
         if (peer != null && m_zdo.GetOwner() != targetID)
         {
-            peer.m_received.Add((method, parameters));
+            peer.m_received.Add((method, ZRoutedRpc.Copy(parameters)));
             return;
         }
         long saved = ZDOMan.s_acting;
@@ -147,8 +143,4 @@ public class ZNetView : MonoBehaviour
 /// <summary>Keeps an object's place and turn in its ZDO (ZNetScene copies them for every object).</summary>
 public class ZSyncTransform : MonoBehaviour
 {
-    public bool m_syncPosition = true;
-    public bool m_syncRotation = true;
-    public bool m_syncScale;
-    public bool m_characterParentSync;
 }

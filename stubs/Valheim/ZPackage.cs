@@ -1,7 +1,6 @@
 // Stand-in for Valheim's ZPackage (the game's assembly, not available here), written for this project:
 // a byte buffer that values are written to and read back from in the same order, as the game's network
 // messages and saves use it.
-using System;
 using System.IO;
 using System.Text;
 using UnityEngine;
@@ -24,14 +23,6 @@ public class ZPackage
         Load(data);
     }
 
-    public ZPackage(string base64) : this()
-    {
-        if (!string.IsNullOrEmpty(base64))
-        {
-            Load(Convert.FromBase64String(base64));
-        }
-    }
-
     /// <summary>Replaces the content with the given bytes and moves the read position to the start.</summary>
     public void Load(byte[] data)
     {
@@ -49,13 +40,10 @@ public class ZPackage
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(ulong data) => m_writer.Write(data);
-    public void Write(short data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(double data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(byte data) => m_writer.Write(data);
-    public void Write(char data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
 
     public void Write(byte[] array)
@@ -75,18 +63,6 @@ public class ZPackage
         m_writer.Write(v.z);
     }
 
-    public void Write(Vector2i v)
-    {
-        m_writer.Write(v.x);
-        m_writer.Write(v.y);
-    }
-
-    public void Write(Vector2s v)
-    {
-        m_writer.Write(v.x);
-        m_writer.Write(v.y);
-    }
-
     public void Write(Quaternion q)
     {
         m_writer.Write(q.x);
@@ -104,13 +80,10 @@ public class ZPackage
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
-    public short ReadShort() => m_reader.ReadInt16();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public byte ReadByte() => m_reader.ReadByte();
-    public char ReadChar() => m_reader.ReadChar();
     public string ReadString() => m_reader.ReadString();
 
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
@@ -119,18 +92,12 @@ public class ZPackage
 
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
 
-    public Vector2i ReadVector2i() => new Vector2i(ReadInt(), ReadInt());
-
-    public Vector2s ReadVector2s() => new Vector2s(ReadShort(), ReadShort());
-
     public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
 
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
 
     /// <summary>Every written byte, whatever the read position.</summary>
     public byte[] GetArray() => m_stream.ToArray();
-
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     public int Size() => (int)m_stream.Length;
 

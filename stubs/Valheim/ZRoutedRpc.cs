@@ -28,8 +28,6 @@ public class ZRoutedRpc
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
 
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
     /// <summary>A call to the server, which is this session.</summary>
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(ZNet.GetUID(), methodName, parameters);
 
@@ -83,7 +81,7 @@ public class ZRoutedRpc
     }
 
     // Packages are sent as their bytes, so every receiver reads its own copy from the start.
-    private static object[] Copy(object[] parameters)
+    internal static object[] Copy(object[] parameters)
     {
         var copy = new object[parameters.Length];
         for (int i = 0; i < parameters.Length; i++)

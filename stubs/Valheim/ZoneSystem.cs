@@ -196,8 +196,6 @@ public class ZoneSystem : MonoBehaviour
 
     public ZoneLocation GetLocation(string name) => m_locations.Find(l => l.m_prefabName == name);
 
-    public ZoneLocation GetLocation(int hash) => m_locations.Find(l => l.m_prefabName.GetStableHashCode() == hash);
-
     public bool ZoneHasLocation(Vector2s zone) => m_locationInstances.ContainsKey(zone);
 
     public bool ZoneHasLocation(Vector3 point) => ZoneHasLocation(GetZone(point));
@@ -384,12 +382,4 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
 
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
-
-    public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
-
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
-
-    public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
-
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 }
