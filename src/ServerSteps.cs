@@ -8,13 +8,15 @@ namespace MidgardPlus.Lodge
     internal static class ServerSteps
     {
         /// <summary>
-        /// The claim stands when it matches the plain draw, or claims Odr and the draw at 25 also
+        /// The claim stands when it matches the plain draw or Mímir's pick, or claims Odr and the draw at 25 also
         /// gives Odr; otherwise the server's draw at the set rare chance, or 5, replaces it.
         /// </summary>
         internal static Affinity Omen(long player, string salt, int claimed)
         {
             salt = salt ?? "";
             if (claimed == (int)MidgardPlus.Lodge.Omen.Draw(player, salt, 0)) return (Affinity)claimed;
+            // An affinity that Mímir's questions named for this player in this world stands as well.
+            if (claimed != 0 && claimed == (int)LodgeNet.QuizPicked(player, salt)) return (Affinity)claimed;
             if (claimed == (int)Affinity.Odr && MidgardPlus.Lodge.Omen.Draw(player, salt, 25) == Affinity.Odr) return Affinity.Odr;
             int chance = LodgeSettings.RareChance != null ? LodgeSettings.RareChance.Value : 5;
             return MidgardPlus.Lodge.Omen.Draw(player, salt, chance);

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's Game, PlayerProfile and PlayerStatType (the game's assembly, not available
 // here), written for this project: the running game with the local player's profile, which it saves
-// every twenty minutes and at logout (where the logout point is kept).
+// every twenty minutes and at logout (where the logout point is kept), and the respawn after a death:
+// the fallen body's data goes into the profile and a new body takes it up at the world's spawn.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -31,6 +32,7 @@ public class PlayerProfile
     private readonly long m_playerID;
     private readonly string m_playerName;
     private Vector3? m_logoutPoint;
+    private byte[] m_playerData;
 
     public PlayerProfile(string name)
     {
@@ -55,6 +57,23 @@ public class PlayerProfile
     public bool HaveLogoutPoint() => m_logoutPoint.HasValue;
 
     public Vector3 GetLogoutPoint() => m_logoutPoint ?? Vector3.zero;
+
+    /// <summary>Keeps what the character carries in itself: its skills and custom data.</summary>
+    public void SavePlayerData(Player player)
+    {
+        var pkg = new ZPackage();
+        player.Save(pkg);
+        m_playerData = pkg.GetArray();
+    }
+
+    /// <summary>Gives a new body what was last saved of the character.</summary>
+    public void LoadPlayerData(Player player)
+    {
+        if (m_playerData != null)
+        {
+            player.Load(new ZPackage(m_playerData));
+        }
+    }
 }
 
 /// <summary>The running game of the local player.</summary>
@@ -69,6 +88,7 @@ public class Game : MonoBehaviour
 
     private PlayerProfile m_playerProfile;
     private float m_saveTimer;
+    private float m_respawnWait = -1f;
 
     private void Awake()
     {
@@ -83,6 +103,14 @@ public class Game : MonoBehaviour
         {
             m_saveTimer = 0f;
             SavePlayerProfile(false);
+        }
+        if (m_respawnWait >= 0f)
+        {
+            m_respawnWait -= Time.deltaTime;
+            if (m_respawnWait < 0f)
+            {
+                SpawnPlayer();
+            }
         }
     }
 
@@ -102,10 +130,36 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SavePlayerProfile(bool setLogoutPoint)
     {
+        if (Player.m_localPlayer != null)
+        {
+            m_playerProfile.SavePlayerData(Player.m_localPlayer);
+        }
         if (setLogoutPoint && Player.m_localPlayer != null)
         {
             m_playerProfile.SetLogoutPoint(Player.m_localPlayer.transform.position);
         }
+    }
+
+    /// <summary>Brings the local player back after the delay, as after a death.</summary>
+    public void RequestRespawn(float delay, bool afterDeath = false)
+    {
+        m_respawnWait = Mathf.Max(0f, delay);
+    }
+
+    // The fallen body is saved and taken away; a new one rises at the world's spawn with the saved data.
+    private void SpawnPlayer()
+    {
+        Player fallen = Player.m_localPlayer;
+        if (fallen != null)
+        {
+            SavePlayerProfile(false);
+            ZNetScene.instance.Destroy(fallen.gameObject);
+        }
+        Vector3 spawn = new Vector3(0f, ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(Vector3.zero) : 0f, 0f);
+        Player player = Instantiate(ZNetScene.instance.GetPrefab("Player"), spawn, Quaternion.identity).GetComponent<Player>();
+        player.SetPlayerID(m_playerProfile.GetPlayerID(), m_playerProfile.GetName());
+        m_playerProfile.LoadPlayerData(player);
+        Player.m_localPlayer = player;
     }
 
     /// <summary>Leaves the world: the profile is saved with the logout point.</summary>

@@ -15,6 +15,14 @@ public class ObjectDB : MonoBehaviour
     protected virtual void Awake()
     {
         instance = this;
+        // The game's own item prefabs are in the database from the start.
+        foreach (GameObject prefab in ZNetScene.s_vanillaPrefabs)
+        {
+            if (prefab.GetComponent<ItemDrop>() != null && !m_items.Contains(prefab))
+            {
+                m_items.Add(prefab);
+            }
+        }
     }
 
     protected virtual void OnDestroy()

@@ -1,8 +1,8 @@
 // Stand-in for Valheim's Player (the game's assembly, not available here), written for this project:
 // the player's body: id and name, foods that set the health cap through GetTotalFoodValue, skills,
 // carry weight, stealth, PvP, known texts and trophies, custom data, controls read from the keys each
-// frame (SetControls starts attacks), interaction, and a death that leaves a tombstone with the
-// inventory. Messages go through MessageHud. There is no respawn.
+// frame (SetControls starts attacks) and the sit key, interaction, and a death that leaves a tombstone
+// with the inventory and asks the game for a respawn. Messages go through MessageHud.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -84,6 +84,18 @@ public class Player : Humanoid
             // The keys the host presses stand for the player's hands, as the game's controller reads them.
             SetControls(Vector3.zero, Input.GetMouseButtonDown(0), Input.GetMouseButton(0), Input.GetMouseButtonDown(2),
                 Input.GetMouseButton(2), Input.GetMouseButtonDown(1), Input.GetMouseButton(1), false, false, false, false, false);
+            // The sit key sits down, and stands up again when already sitting.
+            if (ZInput.GetButtonDown("Sit"))
+            {
+                if (IsSitting())
+                {
+                    StopEmote();
+                }
+                else
+                {
+                    StartEmote("sit", false);
+                }
+            }
         }
     }
 
@@ -359,6 +371,31 @@ public class Player : Humanoid
         m_emote = "";
     }
 
+    public override bool IsSitting() => m_emote == "sit";
+
+    /// <summary>Writes what the character file keeps of the body: custom data and skills.</summary>
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_customData.Count);
+        foreach (KeyValuePair<string, string> pair in m_customData)
+        {
+            pkg.Write(pair.Key);
+            pkg.Write(pair.Value);
+        }
+        m_skills.Save(pkg);
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        m_customData.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            m_customData[pkg.ReadString()] = pkg.ReadString();
+        }
+        m_skills.Load(pkg);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AlwaysRotateCamera() => InAttack();
 
@@ -496,6 +533,10 @@ public class Player : Humanoid
         CreateTombStone();
         System.Console.WriteLine("[world] " + m_playerName + " died");
         Message(MessageHud.MessageType.Center, "$msg_youdied");
+        if (this == m_localPlayer && Game.instance != null)
+        {
+            Game.instance.RequestRespawn(10f, true);
+        }
     }
 
     /// <summary>Leaves a tombstone holding everything the player carried.</summary>

@@ -176,6 +176,33 @@ public class Skills : MonoBehaviour
         }
     }
 
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_skillData.Count);
+        foreach (Skill skill in m_skillData.Values)
+        {
+            pkg.Write((int)skill.m_info.m_skill);
+            pkg.Write(skill.m_level);
+            pkg.Write(skill.m_accumulator);
+        }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        m_skillData.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            Skill skill = GetSkill((SkillType)pkg.ReadInt());
+            float level = pkg.ReadSingle(), accumulator = pkg.ReadSingle();
+            if (skill != null)
+            {
+                skill.m_level = level;
+                skill.m_accumulator = accumulator;
+            }
+        }
+    }
+
     /// <summary>Loses a share of every skill on death.</summary>
     public void OnDeath()
     {

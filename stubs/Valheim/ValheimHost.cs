@@ -68,6 +68,16 @@ public static class ValheimHost
         ("Rock_7", "$prop_rock", "rock")
     };
 
+    // The game's own items: prefab name, shown name, kind, stack size, weight.
+    private static readonly (string name, string shown, ItemDrop.ItemData.ItemType type, int stack, float weight)[] Items =
+    {
+        ("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0.01f),
+        ("SilverNecklace", "$item_silvernecklace", ItemDrop.ItemData.ItemType.Misc, 50, 0.05f),
+        ("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Material, 50, 0.3f),
+        ("FineWood", "$item_finewood", ItemDrop.ItemData.ItemType.Material, 50, 1f),
+        ("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 1.5f)
+    };
+
     private static GameObject s_vanilla;
     private static GameObject s_root;
 
@@ -228,6 +238,14 @@ public static class ValheimHost
             body.m_faction = c.faction;
             body.m_boss = c.boss;
             go.AddComponent<MonsterAI>();
+        }
+
+        foreach (var i in Items)
+        {
+            GameObject go = Prefab(i.name);
+            ItemDrop drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = i.shown, m_itemType = i.type, m_maxStackSize = i.stack, m_weight = i.weight };
+            drop.m_itemData.m_dropPrefab = go;
         }
 
         foreach (var t in Things)

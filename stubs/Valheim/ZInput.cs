@@ -14,7 +14,8 @@ public class ZInput
         { "Inventory", KeyCode.Tab },
         { "Map", KeyCode.M },
         { "Crouch", KeyCode.LeftControl },
-        { "Run", KeyCode.LeftShift }
+        { "Run", KeyCode.LeftShift },
+        { "Sit", KeyCode.X }
     };
 
     public static bool IsGamepadActive() => false;
