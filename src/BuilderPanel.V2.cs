@@ -209,6 +209,8 @@ namespace MidgardPlus.Lodge
             PanelKit.Sized(HallKit.Text(stack, TextApi.T("lodge_b2_find"), 19,
                 HallKit.Orange, TextAnchor.LowerLeft, true), -1f, 24f, 1f);
             _vSearch = HallKit.Field(stack, TextApi.T("lodge_b2_search_hint"), 32);
+            // The filter outlives the page, so a new field shows the text it still searches by.
+            _vSearch.SetTextWithoutNotify(Filter.text);
             PanelKit.Sized(_vSearch, -1f, 32f, 1f);
             _vSearch.onValueChanged.AddListener(value =>
             {

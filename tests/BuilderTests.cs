@@ -45,20 +45,123 @@ namespace MidgardPlus.Lodge.Tests
         }
 
         [Fact]
-        public void Scratch()
+        public void Changing_a_paid_slot_costs_a_hundred_coins_a_point_taken_on_the_verdict()
+        {
+            Fresh();
+            Open("!click Strike", "!click Swear", "!wait 0.3");
+            Assert.Equal("strike", LodgeNet.Find(Lodge.Powers(Player.m_localPlayer), 0).shape);
+            // Quake costs 3 points at x0.75, rounded up to 3: changing the sworn slot asks 300 coins.
+            string shown = _world.Run("!click Quake", "!screen");
+            Assert.Contains("Swear for 300 coins", shown);
+            Assert.Equal("not enough coins", Status());
+            Assert.False(SwearButton().interactable);
+
+            Give(450);
+            shown = _world.Run("!click Quake", "!click Swear for 300", "!wait 0.3", "!screen");
+            Assert.Contains("Sworn: the power is yours.", shown);
+            Assert.Equal("quake", LodgeNet.Find(Lodge.Powers(Player.m_localPlayer), 0).shape);
+            Assert.Equal(150, LodgeNet.Coins(Player.m_localPlayer));
+        }
+
+        [Fact]
+        public void Coins_spent_before_the_verdict_make_the_server_refuse_and_the_slot_keeps_its_power()
+        {
+            Fresh();
+            Open("!click Strike", "!click Swear", "!wait 0.3");
+            Give(300);
+            _world.Run("!click Quake");
+            Assert.True(SwearButton().interactable);
+            Player.m_localPlayer.GetInventory().RemoveItem("$item_coins", 300);
+            string shown = _world.Run("!click Swear for 300", "!wait 0.3", "!screen");
+            Assert.Contains("Refused: not enough coins", shown);
+            Assert.Equal("strike", LodgeNet.Find(Lodge.Powers(Player.m_localPlayer), 0).shape);
+        }
+
+        [Fact]
+        public void Builder_refusals_name_their_reason()
+        {
+            // Without an affinity the warden sends the hunter to the well first, and the builder stays shut.
+            BuilderPanel.Close();
+            World.Set(BuilderLook.Section, BuilderLook.Key, BuilderLook.Classic);
+            string shown = _world.Run("mpl_lodge reset confirm", "mpl_lodge rank 2", "mpl_lodge megin 10",
+                "!spawn MPL_Hringvordr", "!use MPL_Hringvordr", "!click Forge a power", "!screen");
+            Assert.Contains("You have no affinity yet.", shown);
+            Assert.False(BuilderPanel.IsOpen);
+
+            Fresh();
+            // A slot above the Megin level is named with the level that opens it.
+            shown = Open("!click Slot 2");
+            Assert.Equal("Slot 2 opens at Megin 20.", Status());
+            // Over the budget: Mist 3, Low 2, Spirit 2 and Mighty three times 2 = 13, at x1.25 for Stjorn = 17 of 12.
+            _world.Run("!click Mist", "!click Low", "!click Spirit");
+            ClickBeside("Mighty", "+");
+            ClickBeside("Mighty", "+");
+            ClickBeside("Mighty", "+");
+            shown = _world.Run("!screen");
+            Assert.Contains("17 / 12", shown);
+            Assert.Equal("it costs more points than you have", Status());
+            Assert.False(SwearButton().interactable);
+        }
+
+        [Fact]
+        public void Hall_builder_shows_the_wheel_filters_the_cards_and_swears_the_chosen_card()
         {
             Fresh();
             World.Set(BuilderLook.Section, BuilderLook.Key, BuilderLook.Hall);
-            string shown = Open();
-            shown += "\n-----\n" + _world.Run("!click Odr", "!screen");
-            BuilderPanel.Close();
-            World.Set(BuilderLook.Section, BuilderLook.Key, BuilderLook.Classic);
-            Open("!click Quake", "!wait 1");
-            foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.position.y < -3000f && t.parent == null))
-                shown += "\nROOT " + t.name + " kids " + t.childCount + " at " + t.position;
-            foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent != null && t.parent.name == "MPL_PreviewStage"))
-                shown += "\nKID " + t.name + " " + t.gameObject.activeSelf;
-            System.IO.File.WriteAllText("/tmp/builder-screen.txt", shown);
+            string shown = Open("!click Clear filters");
+            Assert.NotNull(GameObject.Find("MidgardPlusLodgeBuilderHall"));
+            // The wheel: the hunter's own affinity at the hub, a neighbour at 80%, Odr shut.
+            Assert.Contains("Yours: Styrkr (strength)", shown);
+            Assert.Contains("54 shown, 24 open, of 54", shown);
+            // Odr's node shows only its cards, each locked and saying why.
+            shown = _world.Run("!click Odr", "!screen");
+            Assert.Contains("2 shown, 0 open, of 54", shown);
+            Assert.Contains("Odr only", shown);
+            Type("_vSearch", "quake");
+            Assert.Equal(0, CardsShown());
+            shown = _world.Run("!click Clear filters", "!click State: all", "!screen");
+            Assert.Contains("24 shown, 24 open, of 54", shown);
+            Type("_vSearch", "strike");
+            Assert.Equal(1, CardsShown());
+
+            shown = _world.Run("!click Strike", "!click Swear", "!wait 0.3", "!screen");
+            Assert.Contains("Sworn: the power is yours.", Status());
+            Assert.Equal("strike", LodgeNet.Find(Lodge.Powers(Player.m_localPlayer), 0).shape);
+        }
+
+        [Fact]
+        public void Hall_builder_only_looks_at_a_locked_card()
+        {
+            Fresh();
+            World.Set(BuilderLook.Section, BuilderLook.Key, BuilderLook.Hall);
+            Open("!click Clear filters");
+            string shown = _world.Run("!click Pillar", "!screen");
+            Assert.Equal("pillar", Field<string>("_focus"));
+            Assert.StartsWith("Cannot swear: Slay ", Status());
+            Assert.False(SwearButton().interactable);
+            // The draft is left as it was, and an open card becomes it.
+            shown = _world.Run("!click Strike", "!screen");
+            Assert.Contains("Ready to swear.", Status());
+            Assert.True(SwearButton().interactable);
+        }
+
+        [Fact]
+        public void Preview_panes_show_the_chosen_shape()
+        {
+            Fresh();
+            string shown = Open("!click Bolt");
+            Assert.Contains("range 35   damage", shown);
+            shown = _world.Run("!click Quake", "!wait 1", "!screen");
+            // Both panes give Quake's figures, at the hunter's Megin and at full Megin.
+            Assert.Contains("radius 5   damage 20.2", shown);
+            Assert.Contains("radius 6.5   damage 25.2", shown);
+            Assert.DoesNotContain("range 35", shown);
+            // Each stage plays the shape's look between its figures.
+            Transform[] stages = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == "MPL_PreviewStage").ToArray();
+            Assert.Equal(2, stages.Length);
+            foreach (Transform stage in stages)
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.parent == null && t.name.StartsWith("MPL_")
+                    && t != stage && Vector3.Distance(t.position, stage.position) < 10f);
         }
 
         // A hunter of rank 2 at Megin 10 with the omen's affinity, no coins, no powers, the classic look.
@@ -89,9 +192,35 @@ namespace MidgardPlus.Lodge.Tests
         // Types into one of the panel's fields, as the player does.
         private void Type(string field, string text)
         {
-            InputField input = (InputField)typeof(BuilderPanel).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            input.text = text;
+            Field<InputField>(field).text = text;
             _world.Run("!wait 0.1");
+        }
+
+        private static void Give(int coins)
+        {
+            Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), coins);
+        }
+
+        // The builder's status line, in either look.
+        private static string Status()
+        {
+            return Field<Text>("_note").text;
+        }
+
+        private static int CardsShown()
+        {
+            return UnityEngine.Object.FindObjectsOfType<Button>().Count(b => b.gameObject.activeInHierarchy && b.name.StartsWith("Card_"));
+        }
+
+        private static T Field<T>(string name)
+        {
+            return (T)typeof(BuilderPanel).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        }
+
+        private static Button SwearButton()
+        {
+            return UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.gameObject.activeInHierarchy
+                && (b.GetComponentInChildren<Text>()?.text ?? "").StartsWith("Swear"));
         }
 
         // Clicks the button with that text on the row that names the label (a mod's stepper, an oath's toggle).

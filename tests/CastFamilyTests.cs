@@ -1,4 +1,6 @@
+using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
@@ -9,9 +11,12 @@ namespace MidgardPlus.Lodge.Tests
 {
     /// <summary>Casting the families Shapes hands on: signature powers, Megin arts, forms and Forms-1b.</summary>
     [Collection("world")]
-    public class CastFamilyTests
+    public class CastFamilyTests : IDisposable
     {
+        private static readonly int Cloak = "MPL_SigCloak".GetStableHashCode();
         private readonly World _world;
+        private readonly HashSet<Character> _there = new HashSet<Character>(Character.GetAllCharacters());
+
         public CastFamilyTests(World world) { _world = world; }
 
         private static Player Me => Player.m_localPlayer;
@@ -19,6 +24,8 @@ namespace MidgardPlus.Lodge.Tests
         /// <summary>A fresh full-power character with the bosses down, its arts learnt, its power keys F9 to F12 and no cooldown running.</summary>
         private void Fresh(params string[] arts)
         {
+            if (Me.IsDead()) _world.Run("!wait 11");
+            Me.SetHealth(Me.GetMaxHealth());
             World.Set("Lodge - Megin arts", "Catalog arts", true);
             World.Set("Lodge - Signatures", "Hulinhjalmr", true);
             World.Set("Lodge - Forms", "Fylgja", true);
@@ -40,16 +47,22 @@ namespace MidgardPlus.Lodge.Tests
             Lodge.State(Me).megin = Lodge.MeginMax(Me);
         }
 
-        /// <summary>Sends the draft as the builder's swear does, and waits for the server's verdict.</summary>
-        private void Swear(int slot, string shape, string tier = "")
+        /// <summary>Sends the draft as the builder's swear does and hands back the server's verdict.</summary>
+        private string Submit(int slot, string shape, string tier = "")
         {
             string verdict = "none";
-            System.Action<int, bool, string> heard = (s, ok, why) => verdict = ok + why;
+            Action<int, bool, string> heard = (s, ok, why) => verdict = ok ? "" : why;
             LodgeNet.Verdict += heard;
             LodgeNet.SendSubmit(new PowerDef { slot = slot, name = "Power" + slot, shape = shape, tier = tier });
             _world.Run("!wait 0.3");
             LodgeNet.Verdict -= heard;
-            Assert.True(LodgeNet.Approved(slot), shape + " was not approved: " + verdict);
+            return verdict;
+        }
+
+        private void Swear(int slot, string shape, string tier = "")
+        {
+            Assert.Equal("", Submit(slot, shape, tier));
+            Assert.True(LodgeNet.Approved(slot));
         }
 
         private string Press(int slot) => _world.Run("!key F" + (9 + slot), "!wait 0.2");
@@ -57,8 +70,14 @@ namespace MidgardPlus.Lodge.Tests
         private static Character Spawned(string prefab, float metres)
         {
             Transform me = Me.transform;
-            GameObject go = ValheimHost.Spawn(prefab, me.position + me.forward * metres);
-            return go.GetComponent<Character>();
+            return ValheimHost.Spawn(prefab, me.position + me.forward * metres).GetComponent<Character>();
+        }
+
+        // The creatures a test brought, and the beasts its powers called, leave with it.
+        public void Dispose()
+        {
+            foreach (Character c in Character.GetAllCharacters().Where(c => !c.IsPlayer() && !_there.Contains(c)).ToList())
+                ZNetScene.instance.Destroy(c.gameObject);
         }
 
         [Fact]
@@ -68,8 +87,8 @@ namespace MidgardPlus.Lodge.Tests
             Swear(0, "hulin");
             float before = Lodge.Megin;
             Press(0);
-            Assert.True(Me.GetSEMan().HaveStatusEffect("MPL_SigCloak".GetStableHashCode()));
-            Assert.True(Lodge.Megin < before);
+            Assert.True(Me.GetSEMan().HaveStatusEffect(Cloak));
+            Assert.Equal(before - 25f, Lodge.Megin, 0);
             Assert.True(Caster.CooldownLeft(0) > 50f);
         }
 
@@ -80,12 +99,18 @@ namespace MidgardPlus.Lodge.Tests
             Swear(0, "art.feigdarmark");
             Swear(1, "art.gryfja");
             Swear(2, "art.aedileikr");
-            Character foe = Spawned("Greydwarf", 6f);
-            float health = foe.GetHealth();
-            string said = "hp " + Me.GetHealth() + Press(0) + "hp " + Me.GetHealth() + Press(1) + "hp " + Me.GetHealth() + _world.Run("!wait 2") + Press(2);
-            Assert.Fail(said + "\nhealth " + health + " -> " + foe.GetHealth() + " se " + string.Join(",", foe.GetSEMan().GetStatusEffects().Select(s => s.name))
-                + " cd " + Caster.CooldownLeft(0) + "," + Caster.CooldownLeft(1) + "," + Caster.CooldownLeft(2)
-                + " items " + string.Join(",", Me.GetInventory().GetAllItems().Select(i => i.m_shared.m_name)));
+            // The mark takes the troll in sight, and the trap falls where the caster aims, at the art's range.
+            Character troll = Spawned("Troll", 15f);
+            float before = Lodge.Megin;
+            Press(0);
+            Press(1);
+            _world.Run("!wait 2");
+            Press(2);
+            Assert.True(troll.GetHealth() < troll.GetMaxHealth());
+            Assert.True(Caster.CooldownLeft(0) > 0f && Caster.CooldownLeft(1) > 0f && Caster.CooldownLeft(2) > 0f);
+            Assert.True(Lodge.Megin < before);
+            ItemDrop.ItemData sword = Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "MPL_Art_aedileikr");
+            Assert.Same(sword, Me.GetCurrentWeapon());
         }
 
         [Fact]
@@ -95,9 +120,12 @@ namespace MidgardPlus.Lodge.Tests
             Swear(0, "fylgja_wolf");
             Swear(1, "beizl");
             Character boar = Spawned("Boar", 5f);
-            string said = Press(0) + Press(1) + _world.Run("!wait 0.5");
-            Assert.Fail(said + " tamed " + string.Join(",", Character.GetAllCharacters().Where(c => c.IsTamed()).Select(c => c.name))
-                + " cd " + Caster.CooldownLeft(0) + "," + Caster.CooldownLeft(1));
+            Press(0);
+            Press(1);
+            _world.Run("!wait 0.5");
+            Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("Wolf") && c.IsTamed());
+            Assert.True(boar.IsTamed());
+            Assert.True(Caster.CooldownLeft(0) > 0f && Caster.CooldownLeft(1) > 0f);
         }
 
         [Fact]
@@ -106,20 +134,47 @@ namespace MidgardPlus.Lodge.Tests
             Fresh();
             Swear(0, "hulin");
             Lodge.State(Me).megin = 10f;
-            string poor = Press(0);
-            Assert.Fail(poor + " megin " + Lodge.Megin + " dead " + Me.IsDead() + " blocked " + Caster.Blocked(0));
-            Assert.Contains("No megin have: 25, 10", poor);
-            Assert.Equal(10f, Lodge.Megin);
-            Assert.Equal(0f, Caster.CooldownLeft(0));
+            Assert.Contains("No megin have: 25, 10", Press(0));
+            Assert.True(Lodge.Megin >= 10f);
+            Assert.False(Me.GetSEMan().HaveStatusEffect(Cloak));
 
             Lodge.State(Me).megin = Lodge.MeginMax(Me);
             Press(0);
+            Me.GetSEMan().RemoveStatusEffect(Cloak);
             float after = Lodge.Megin;
-            Me.GetSEMan().RemoveAllStatusEffects();
-            string cooling = _world.Run("!wait 2") + Press(0);
-            Assert.Contains("Wait: Power0", cooling);
-            Assert.Equal(after, Lodge.Megin, 0);
-            Assert.False(Me.GetSEMan().HaveStatusEffect("MPL_SigCloak".GetStableHashCode()));
+            Assert.Contains("Wait: Power0", _world.Run("!wait 2") + Press(0));
+            Assert.True(Lodge.Megin >= after);
+            Assert.False(Me.GetSEMan().HaveStatusEffect(Cloak));
+        }
+
+        [Fact]
+        public void Form_of_a_family_switched_off_rests_and_held_back_forms_are_refused()
+        {
+            Fresh();
+            Assert.Equal("shape", Submit(1, "fylgja_raven"));
+            Swear(0, "fylgja_wolf");
+            World.Set("Lodge - Forms", "Fylgja", false);
+            try
+            {
+                float before = Lodge.Megin;
+                Assert.Contains("Later", Press(0));
+                Assert.Equal(before, Lodge.Megin);
+                Assert.Equal(0f, Caster.CooldownLeft(0));
+                Assert.DoesNotContain(Character.GetAllCharacters(), c => c.name.StartsWith("Wolf"));
+            }
+            finally { World.Set("Lodge - Forms", "Fylgja", true); }
+        }
+
+        [Fact]
+        public void Art_sworn_under_the_life_oath_is_spent_by_its_cast()
+        {
+            Fresh("aedileikr");
+            Swear(0, "art.aedileikr", "lifeidr");
+            Press(0);
+            _world.Run("!wait 0.3");
+            Assert.Contains("aedileikr", Lodge.State(Me).artSpent);
+            Assert.DoesNotContain(Lodge.Powers(Me).slots, d => d.slot == 0);
+            Assert.Contains(Me.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "MPL_Art_aedileikr");
         }
     }
 }

@@ -42,24 +42,6 @@ namespace MidgardPlus.Lodge.Tests
             finally { entry.BoxedValue = was; }
         }
 
-        [Fact]
-        public void Scratch()
-        {
-            string s = FreshAtHall("mpl_lodge rank 2");
-            foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name.StartsWith("MPL_Mimis")))
-                s += "\nWELL " + t.name + " " + t.position + " active " + t.gameObject.activeInHierarchy + " inter " + (t.GetComponentInParent<Interactable>() != null);
-            s += "\nME " + Me.transform.position + " dead " + Me.IsDead() + " attack " + Me.InAttack();
-            GameObject w = UnityEngine.Object.FindObjectsOfType<MimirWell>()[0].gameObject;
-            Me.transform.position = w.transform.position + Vector3.back;
-            s += "\nDEAD " + Me.IsDead() + " ATT " + Me.InAttack() + " RANK " + Lodge.RankOf(Me);
-            s += "\nTWIG " + LodgeItems.HasTwig(Me) + " AFF " + Lodge.AffinityOf(Me) + " ready " + LodgeItems.Ready + " inv " + string.Join(",", Me.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + "x" + i.m_stack));
-            bool r1 = false, r2 = false;
-            string c1 = StartTests.Capture(() => r1 = Me.Interact(w, false, false));
-            string c2 = StartTests.Capture(() => r2 = Me.Interact(w, false, false));
-            s += "\nCAP1 " + r1 + " " + c1 + "\nCAP2 " + r2 + " " + c2;
-            throw new Exception(s);
-        }
-
         // ---------------------------------------------------------------- world and folk
 
         [Fact]
@@ -97,10 +79,10 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Contains(TextApi.T("lodgew_clear_preview", 26), shown);
             Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "MPL_Hringr" && Utils.DistanceXZ(t.position, from) < 26f);
 
-            // A player who is not an admin is refused by the server, and nothing moves.
-            _world.Run("!join Embla");
-            shown = "";
-            ValheimHost.As("Embla", () => shown = _world.Run("mpl_lodge move confirm"));
+            // A player who is not an admin is refused by the client, and by the server when the client is bypassed.
+            shown = AsEmbla(() => global::Console.instance.TryRunCommand("mpl_lodge move confirm"));
+            Assert.Contains(TextApi.T("lodgew_raise_admin"), shown);
+            shown = AsEmbla(() => ZRoutedRpc.instance.InvokeRoutedRPC(Ydalir.MoveRpc, Player.m_localPlayer.transform.position));
             Assert.Contains("asked to move Ydalir without being an admin", shown);
             Assert.Equal(moved, Ydalir.Where);
 
@@ -158,6 +140,8 @@ namespace MidgardPlus.Lodge.Tests
         public void Omen_at_the_well_draws_the_affinity_with_the_rare_chance()
         {
             FreshAtHall("mpl_lodge rank 2");
+            // Mímir's questions were offered on an earlier visit; the well now asks for the twig.
+            MimirQuiz.SetOffered(Me, true);
             Assert.Contains(TextApi.T("lodgew_well_need_twig"), _world.Run("!use MPL_Mimisbrunnr"));
             Give("FineWood", 1);
             Give("Resin", 1);
@@ -190,17 +174,18 @@ namespace MidgardPlus.Lodge.Tests
         [Fact]
         public void Hamskipti_at_the_well_costs_coin_and_megin_clears_powers_and_then_waits()
         {
-            FreshAtHall("mpl_admin max");
+            // Health lost when an earlier test's bonuses were reset counts as a fight for 30 seconds.
+            FreshAtHall("mpl_admin max", "!wait 31");
             Assert.Equal(Affinity.Styrkr, Lodge.AffinityOf(Me));
-            Assert.NotEmpty(Lodge.Powers(Me).slots);
-            Give("Coins", 600);
+            Lodge.SavePowers(Me, new PowerSet { slots = { new PowerDef { slot = 0, name = "Sworn" } } });
+            int coins = Me.GetInventory().CountItems("$item_coins");
             Give("FineWood", 1);
             Give("Resin", 1);
             string hamr = Progression.AffinityName(Affinity.Hamr);
-            string shown = _world.Run("!use MPL_Hringvordr", "!click " + TextApi.T("lodgew_menu_twig"), "!click " + TextApi.T("lodgew_menu_back"),
+            string shown = _world.Run("!use MPL_Hringvordr", "!click " + TextApi.T("lodgew_menu_twig"), "!use MPL_Hringvordr",
                 "!click " + TextApi.T("lodgew_menu_ham"), "!click " + hamr, "!click " + TextApi.T("lodgew_menu_yes"), "!key Escape", "!use MPL_Mimisbrunnr");
             Assert.Equal(Affinity.Hamr, Lodge.AffinityOf(Me));
-            Assert.Equal(100, Me.GetInventory().CountItems("$item_coins"));
+            Assert.Equal(coins - 500, Me.GetInventory().CountItems("$item_coins"));
             Assert.Equal(50, Lodge.MeginLevel(Me));
             Assert.Empty(Lodge.Powers(Me).slots.Where(p => p != null));
             Assert.Contains(TextApi.T("lodgew_ham_done", hamr, 50, 500), shown);
@@ -216,7 +201,7 @@ namespace MidgardPlus.Lodge.Tests
         [Fact]
         public void Admin_commands_change_and_show_the_record()
         {
-            string shown = _world.Run("mpl_lodge reset confirm", "mpl_lodge megin 7", "mpl_lodge megin add 3", "mpl_lodge rank 3", "mpl_lodge state", "mpl_lodge reset");
+            string shown = _world.Run("mpl_lodge reset confirm", "mpl_lodge rank 3", "mpl_lodge megin 7", "mpl_lodge megin add 3", "mpl_lodge state", "mpl_lodge reset");
             Assert.Equal(10, Lodge.MeginLevel(Me));
             Assert.Equal(Rank.Drengr, Lodge.RankOf(Me));
             Assert.Contains(TextApi.T("lodgew_admin_state", "Ask", Progression.RankName(Rank.Drengr), Progression.AffinityName(Affinity.None), 10, 1).Split(',')[0], shown);
@@ -233,14 +218,25 @@ namespace MidgardPlus.Lodge.Tests
         }
 
         [Fact]
-        public void Non_admin_is_refused_by_the_server()
+        public void Non_admin_is_refused_by_the_client_and_by_the_server()
         {
-            _world.Run("mpl_lodge reset confirm", "!join Embla");
-            string shown = "";
-            ValheimHost.As("Embla", () => shown = _world.Run("mpl_admin max", "mpl_lodge rank 4"));
+            _world.Run("mpl_lodge reset confirm");
+            string shown = AsEmbla(() => global::Console.instance.TryRunCommand("mpl_admin max"));
+            shown += AsEmbla(() => global::Console.instance.TryRunCommand("mpl_lodge rank 4 Ask"));
+            Assert.Equal(2, shown.Split(TextApi.T("lodgew_admin_only")).Length - 1);
+            // A client that skips its own check is refused by the server.
+            shown = AsEmbla(() => LodgeNet.SendAdmin("max"));
+            shown += AsEmbla(() => LodgeNet.SendAdmin("rank:4 Ask"));
             Assert.Contains("asked for mpl_admin max without being an admin", shown);
             Assert.Contains("asked for mpl_admin rank without being an admin", shown);
             Assert.Equal(Rank.Gestr, Lodge.RankOf(Me));
+        }
+
+        // What the joined player Embla's client does and shows (the server's log included).
+        private string AsEmbla(Action act)
+        {
+            if (!ZNet.instance.GetPeers().Exists(p => p.m_playerName == "Embla")) _world.Run("!join Embla");
+            return StartTests.Capture(() => ValheimHost.As("Embla", act));
         }
     }
 }

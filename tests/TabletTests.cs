@@ -30,6 +30,22 @@ namespace MidgardPlus.Lodge.Tests
 
         private string NextStage(string stage) => Until(() => HuntNet.View.phase == "stage" && HuntNet.View.stage == stage, "mpl_thing skip");
 
+        // Another blow the hunter lands: the nearest creature falls on its owner's machine.
+        private static Character Near() => Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.IsDead()
+            && !c.name.StartsWith("MPL_Hringvordr") && Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position) < 40f)
+            .OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
+
+        private void FellNearest(bool spare = false)
+        {
+            Until(() => Near() != null);
+            Character body = Near();
+            HitData hit = new HitData();
+            // A named rival is won when he yields below 30% health, a beast when it falls.
+            hit.m_damage.m_damage = spare ? body.GetHealth() - body.GetMaxHealth() * 0.2f : 100000f;
+            body.Damage(hit);
+            System.Console.WriteLine("DBG felled " + body.name + " " + body.IsDead() + " " + body.GetHealth());
+        }
+
         [Fact]
         public void Explore()
         {
@@ -40,17 +56,22 @@ namespace MidgardPlus.Lodge.Tests
             s += NextStage("skeid");
             foreach (HuntSpot p in HuntNet.View.route) { Go(At(p)); s += Beat(); }
             s += Until(() => HuntNet.View.phase == "rest");
-            s += Until(() => HuntNet.View.phase == "rest", "mpl_thing skip");
             s += NextStage("spor");
-            System.Console.WriteLine("DBG phase " + HuntNet.Phase + " view " + HuntNet.View.stage + " beast " + At(HuntNet.View.beast) + " prey " + HuntNet.View.prey);
-            Go(At(HuntNet.View.beast) + new Vector3(0, 0, 3));
-            s += Beat(); s += Beat();
             System.Threading.Thread.Sleep(3000);
-            s += Beat("!hit me " + HuntNet.View.prey, "!hit me " + HuntNet.View.prey, "!hit me " + HuntNet.View.prey, "!hit me " + HuntNet.View.prey);
+            Go(At(HuntNet.View.beast) + new Vector3(0, 0, 3));
             s += Beat();
+            FellNearest();
             Go(Ydalir.Where + new Vector3(0, 0, 5));
-            s += Beat(); s += Beat("mpl_thing status");
-            System.Console.WriteLine("DBG phase " + HuntNet.Phase + " view " + HuntNet.View.stage + " felled " + HuntNet.View.felled);
+            s += Until(() => HuntNet.View.phase == "rest");
+            s += NextStage("vaka");
+            Go(At(HuntNet.View.ring));
+            s += Beat();
+            s += NextStage("holm");
+            System.Threading.Thread.Sleep(3000);
+            Go(At(HuntNet.View.duel) + new Vector3(0, 1, -6));
+            FellNearest(true);
+            s += Until(() => HuntNet.View.phase == "");
+            System.Console.WriteLine("DBG licensed " + HuntNet.Licensed + " tablet " + me.GetInventory().GetAllItems().Any(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MPL_Ullarspjald"));
             System.Console.WriteLine("DBGEND");
             Assert.True(false);
         }

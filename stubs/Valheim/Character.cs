@@ -1,7 +1,8 @@
 // Stand-in for Valheim's Character (the game's assembly, not available here), written for this project:
 // a living body with health kept in its network object, a faction, status effects, a level and taming;
 // Damage runs RPC_Damage, which applies modifiers and ApplyDamage, and a body whose health reaches zero
-// runs OnDeath. Those steps are separate, non-inlined methods, so the plug-in's Harmony patches on them run.
+// runs OnDeath (the killer's profile counts the kill, a boss sets its world key). Those steps are separate,
+// non-inlined methods, so the plug-in's Harmony patches on them run.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -34,6 +35,7 @@ public class Character : MonoBehaviour, Hoverable
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
+    public string m_defeatSetGlobalKey = "";
     public bool m_dontHideBossHud;
     public string m_bossEvent = "";
     public float m_health = 10f;
@@ -449,6 +451,12 @@ public class Character : MonoBehaviour, Hoverable
         {
             drop.OnDeath();
         }
+        // A beaten boss is known to the whole world from now on.
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null)
+        {
+            ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
+        }
+        CreditKiller(PlayerStatType.EnemyKills);
         System.Console.WriteLine("[world] " + GetHoverName() + " died");
         if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid())
         {
@@ -457,6 +465,17 @@ public class Character : MonoBehaviour, Hoverable
         else
         {
             Destroy(gameObject);
+        }
+    }
+
+    /// <summary>The profile of the player whose blow was the last one counts the kill.</summary>
+    protected void CreditKiller(PlayerStatType stat)
+    {
+        Player killer = m_lastHit != null ? m_lastHit.GetAttacker() as Player : null;
+        PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
+        if (killer != null && killer != this && profile != null && killer.GetPlayerID() == profile.GetPlayerID())
+        {
+            profile.IncrementStat(stat);
         }
     }
 

@@ -530,6 +530,7 @@ public class Player : Humanoid
         m_skills.OnDeath();
         m_seman.RemoveAllStatusEffects(true);
         m_foods.Clear();
+        CreditKiller(PlayerStatType.PlayerKills);
         CreateTombStone();
         System.Console.WriteLine("[world] " + m_playerName + " died");
         Message(MessageHud.MessageType.Center, "$msg_youdied");

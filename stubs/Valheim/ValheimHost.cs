@@ -4,6 +4,8 @@
 // spawns the local player; other players join beside the local one as peers of this process.
 using System.Collections.Generic;
 using UnityEngine;
+using Kind = ItemDrop.ItemData.ItemType;
+using Skill = Skills.SkillType;
 
 /// <summary>Opens and closes a hosted world, lets players join and creatures appear.</summary>
 public static class ValheimHost
@@ -68,14 +70,137 @@ public static class ValheimHost
         ("Rock_7", "$prop_rock", "rock")
     };
 
-    // The game's own items: prefab name, shown name, kind, stack size, weight.
-    private static readonly (string name, string shown, ItemDrop.ItemData.ItemType type, int stack, float weight)[] Items =
+    // The game's own items that the plug-in looks up: prefab name, kind, stack size, weight, skill and, for
+    // weapons and ammunition, the damage of a blow. Each shows as "$item_" and its name in lower case.
+    private static readonly (string name, Kind type, int stack, float weight, Skill skill, HitData.DamageTypes damage)[] Items =
     {
-        ("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0.01f),
-        ("SilverNecklace", "$item_silvernecklace", ItemDrop.ItemData.ItemType.Misc, 50, 0.05f),
-        ("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Material, 50, 0.3f),
-        ("FineWood", "$item_finewood", ItemDrop.ItemData.ItemType.Material, 50, 1f),
-        ("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 1.5f)
+        ("Coins", Kind.Material, 999, 0.01f, Skill.None, default),
+        ("SilverNecklace", Kind.Misc, 50, 0.05f, Skill.None, default),
+        ("Resin", Kind.Material, 50, 0.3f, Skill.None, default),
+        ("FineWood", Kind.Material, 50, 1f, Skill.None, default),
+        ("Wood", Kind.Material, 50, 2f, Skill.None, default),
+        ("Stone", Kind.Material, 50, 2f, Skill.None, default),
+        ("Flint", Kind.Material, 50, 1f, Skill.None, default),
+        ("LeatherScraps", Kind.Material, 50, 0.5f, Skill.None, default),
+        ("Feathers", Kind.Material, 50, 0.1f, Skill.None, default),
+        ("Bloodbag", Kind.Material, 50, 0.5f, Skill.None, default),
+        ("Root", Kind.Material, 50, 0.5f, Skill.None, default),
+        ("Crystal", Kind.Material, 50, 1f, Skill.None, default),
+        ("Chain", Kind.Material, 50, 3f, Skill.None, default),
+        ("Iron", Kind.Material, 30, 1f, Skill.None, default),
+        ("Flametal", Kind.Material, 30, 1f, Skill.None, default),
+        ("SurtlingCore", Kind.Material, 50, 1f, Skill.None, default),
+        ("Thunderstone", Kind.Material, 50, 1f, Skill.None, default),
+        ("Wisp", Kind.Material, 50, 0.1f, Skill.None, default),
+        ("CopperOre", Kind.Material, 30, 10f, Skill.None, default),
+        ("TinOre", Kind.Material, 30, 10f, Skill.None, default),
+        ("IronScrap", Kind.Material, 30, 10f, Skill.None, default),
+        ("WitheredBone", Kind.Material, 50, 1f, Skill.None, default),
+        ("AmberPearl", Kind.Misc, 50, 0.1f, Skill.None, default),
+        ("Ruby", Kind.Misc, 50, 0.1f, Skill.None, default),
+        ("MeadHealthMinor", Kind.Consumable, 10, 1f, Skill.None, default),
+        ("MeadHealthMedium", Kind.Consumable, 10, 1f, Skill.None, default),
+        ("MeadPoisonResist", Kind.Consumable, 10, 1f, Skill.None, default),
+        ("MeadFrostResist", Kind.Consumable, 10, 1f, Skill.None, default),
+        ("TrophyEikthyr", Kind.Trophy, 20, 5f, Skill.None, default),
+        ("TrophyTheElder", Kind.Trophy, 20, 5f, Skill.None, default),
+        ("TrophyBonemass", Kind.Trophy, 20, 5f, Skill.None, default),
+        ("TrophyDragonQueen", Kind.Trophy, 20, 5f, Skill.None, default),
+        ("TrophyGoblinKing", Kind.Trophy, 20, 5f, Skill.None, default),
+        ("TrophySeekerQueen", Kind.Trophy, 20, 5f, Skill.None, default),
+        ("TrophyFader", Kind.Trophy, 20, 5f, Skill.None, default),
+        ("TrophyDeer", Kind.Trophy, 20, 2f, Skill.None, default),
+        ("TrophyDraugr", Kind.Trophy, 20, 2f, Skill.None, default),
+        ("Club", Kind.OneHandedWeapon, 1, 2f, Skill.Clubs, Blunt(12)),
+        ("MaceBronze", Kind.OneHandedWeapon, 1, 2.5f, Skill.Clubs, Blunt(35)),
+        ("MaceIron", Kind.OneHandedWeapon, 1, 2.5f, Skill.Clubs, Blunt(55)),
+        ("MaceSilver", Kind.OneHandedWeapon, 1, 2.5f, Skill.Clubs, Blunt(75)),
+        ("MaceNeedle", Kind.OneHandedWeapon, 1, 2.5f, Skill.Clubs, Blunt(95)),
+        ("SledgeIron", Kind.TwoHandedWeapon, 1, 8f, Skill.Clubs, Blunt(95)),
+        ("SwordBronze", Kind.OneHandedWeapon, 1, 0.8f, Skill.Swords, Slash(35)),
+        ("SwordIron", Kind.OneHandedWeapon, 1, 1.5f, Skill.Swords, Slash(55)),
+        ("SwordSilver", Kind.OneHandedWeapon, 1, 1.5f, Skill.Swords, Slash(75)),
+        ("SwordBlackmetal", Kind.OneHandedWeapon, 1, 1.5f, Skill.Swords, Slash(95)),
+        ("SwordMistwalker", Kind.OneHandedWeapon, 1, 1.5f, Skill.Swords, Slash(105)),
+        ("SwordNiedhogg", Kind.OneHandedWeapon, 1, 1.5f, Skill.Swords, Slash(120)),
+        ("KnifeSilver", Kind.OneHandedWeapon, 1, 0.5f, Skill.Knives, Slash(40)),
+        ("AxeBronze", Kind.OneHandedWeapon, 1, 2f, Skill.Axes, Slash(32)),
+        ("AxeIron", Kind.OneHandedWeapon, 1, 2f, Skill.Axes, Slash(45)),
+        ("Battleaxe", Kind.TwoHandedWeapon, 1, 3.5f, Skill.Axes, Slash(70)),
+        ("BattleaxeCrystal", Kind.TwoHandedWeapon, 1, 3.5f, Skill.Axes, Slash(90)),
+        ("BattleaxeSkullSplittur", Kind.TwoHandedWeapon, 1, 3.5f, Skill.Axes, Slash(120)),
+        ("SpearBronze", Kind.OneHandedWeapon, 1, 1.5f, Skill.Spears, Pierce(35)),
+        ("SpearElderbark", Kind.OneHandedWeapon, 1, 1.5f, Skill.Spears, Pierce(55)),
+        ("SpearWolfFang", Kind.OneHandedWeapon, 1, 1.5f, Skill.Spears, Pierce(70)),
+        ("SpearCarapace", Kind.OneHandedWeapon, 1, 1.5f, Skill.Spears, Pierce(95)),
+        ("AtgeirIron", Kind.TwoHandedWeapon, 1, 3.5f, Skill.Polearms, Pierce(55)),
+        ("BowFineWood", Kind.Bow, 1, 1f, Skill.Bows, Pierce(32)),
+        ("BowHuntsman", Kind.Bow, 1, 1f, Skill.Bows, Pierce(42)),
+        ("BowDraugrFang", Kind.Bow, 1, 1f, Skill.Bows, Pierce(52)),
+        ("BowSpineSnap", Kind.Bow, 1, 1f, Skill.Bows, Pierce(62)),
+        ("BowAshlands", Kind.Bow, 1, 1f, Skill.Bows, Pierce(72)),
+        ("CrossbowArbalest", Kind.Bow, 1, 3f, Skill.Crossbows, Pierce(100)),
+        ("StaffIceShards", Kind.TwoHandedWeapon, 1, 2f, Skill.ElementalMagic, Frost(12)),
+        ("StaffFireball", Kind.TwoHandedWeapon, 1, 2f, Skill.ElementalMagic, Fire(90)),
+        ("ShieldWood", Kind.Shield, 1, 4f, Skill.Blocking, default),
+        ("ShieldBanded", Kind.Shield, 1, 4f, Skill.Blocking, default),
+        ("ShieldSerpentscale", Kind.Shield, 1, 4f, Skill.Blocking, default),
+        ("ShieldBlackmetal", Kind.Shield, 1, 4f, Skill.Blocking, default),
+        ("ArrowFlint", Kind.Ammo, 100, 0.1f, Skill.Bows, Pierce(26)),
+        ("ArrowIron", Kind.Ammo, 100, 0.1f, Skill.Bows, Pierce(42)),
+        ("ArrowSilver", Kind.Ammo, 100, 0.1f, Skill.Bows, Pierce(52)),
+        ("ArrowNeedle", Kind.Ammo, 100, 0.1f, Skill.Bows, Pierce(62)),
+        ("ArrowCarapace", Kind.Ammo, 100, 0.1f, Skill.Bows, Pierce(72)),
+        ("ArrowCharred", Kind.Ammo, 100, 0.1f, Skill.Bows, Pierce(82)),
+        ("BoltBone", Kind.Ammo, 100, 0.1f, Skill.Crossbows, Pierce(32)),
+        ("BoltIron", Kind.Ammo, 100, 0.1f, Skill.Crossbows, Pierce(62)),
+        ("ArmorRagsChest", Kind.Chest, 1, 5f, Skill.None, default),
+        ("ArmorLeatherChest", Kind.Chest, 1, 5f, Skill.None, default),
+        ("ArmorTrollLeatherChest", Kind.Chest, 1, 5f, Skill.None, default),
+        ("ArmorBronzeChest", Kind.Chest, 1, 5f, Skill.None, default),
+        ("ArmorIronChest", Kind.Chest, 1, 5f, Skill.None, default),
+        ("ArmorWolfChest", Kind.Chest, 1, 5f, Skill.None, default),
+        ("ArmorPaddedCuirass", Kind.Chest, 1, 5f, Skill.None, default),
+        ("ArmorCarapaceChest", Kind.Chest, 1, 5f, Skill.None, default),
+        ("ArmorFenringChest", Kind.Chest, 1, 5f, Skill.None, default),
+        ("ArmorDress1", Kind.Chest, 1, 5f, Skill.None, default),
+        ("ArmorDress10", Kind.Chest, 1, 5f, Skill.None, default),
+        ("ArmorTunic10", Kind.Chest, 1, 5f, Skill.None, default),
+        ("ArmorRagsLegs", Kind.Legs, 1, 5f, Skill.None, default),
+        ("ArmorLeatherLegs", Kind.Legs, 1, 5f, Skill.None, default),
+        ("ArmorTrollLeatherLegs", Kind.Legs, 1, 5f, Skill.None, default),
+        ("ArmorBronzeLegs", Kind.Legs, 1, 5f, Skill.None, default),
+        ("ArmorIronLegs", Kind.Legs, 1, 5f, Skill.None, default),
+        ("ArmorWolfLegs", Kind.Legs, 1, 5f, Skill.None, default),
+        ("ArmorPaddedGreaves", Kind.Legs, 1, 5f, Skill.None, default),
+        ("ArmorCarapaceLegs", Kind.Legs, 1, 5f, Skill.None, default),
+        ("ArmorFenringLegs", Kind.Legs, 1, 5f, Skill.None, default),
+        ("HelmetLeather", Kind.Helmet, 1, 1f, Skill.None, default),
+        ("HelmetTrollLeather", Kind.Helmet, 1, 1f, Skill.None, default),
+        ("HelmetBronze", Kind.Helmet, 1, 1f, Skill.None, default),
+        ("HelmetIron", Kind.Helmet, 1, 1f, Skill.None, default),
+        ("HelmetDrake", Kind.Helmet, 1, 1f, Skill.None, default),
+        ("HelmetPadded", Kind.Helmet, 1, 1f, Skill.None, default),
+        ("HelmetCarapace", Kind.Helmet, 1, 1f, Skill.None, default),
+        ("CapeDeerHide", Kind.Shoulder, 1, 1f, Skill.None, default),
+        ("CapeTrollHide", Kind.Shoulder, 1, 1f, Skill.None, default),
+        ("CapeWolf", Kind.Shoulder, 1, 1f, Skill.None, default),
+        ("CapeLox", Kind.Shoulder, 1, 1f, Skill.None, default),
+        ("CapeLinen", Kind.Shoulder, 1, 1f, Skill.None, default),
+        ("CapeFeather", Kind.Shoulder, 1, 1f, Skill.None, default),
+        ("BeltStrength", Kind.Utility, 1, 1f, Skill.None, default),
+        ("HairNone", Kind.Customization, 1, 0f, Skill.None, default),
+        ("Hair2", Kind.Customization, 1, 0f, Skill.None, default),
+        ("Hair6", Kind.Customization, 1, 0f, Skill.None, default),
+        ("Hair20", Kind.Customization, 1, 0f, Skill.None, default),
+        ("Hair28", Kind.Customization, 1, 0f, Skill.None, default),
+        ("Hair34", Kind.Customization, 1, 0f, Skill.None, default),
+        ("BeardNone", Kind.Customization, 1, 0f, Skill.None, default),
+        ("Beard1", Kind.Customization, 1, 0f, Skill.None, default),
+        ("Beard3", Kind.Customization, 1, 0f, Skill.None, default),
+        ("Beard11", Kind.Customization, 1, 0f, Skill.None, default),
+        ("Beard15", Kind.Customization, 1, 0f, Skill.None, default),
+        ("Beard18", Kind.Customization, 1, 0f, Skill.None, default)
     };
 
     private static GameObject s_vanilla;
@@ -159,7 +284,10 @@ public static class ValheimHost
         return player;
     }
 
-    /// <summary>Runs the action as the joined player's session, so the calls it routes carry that peer's id as sender.</summary>
+    /// <summary>
+    /// Runs the action as the joined player's session: that player's client, whose local player is
+    /// theirs, which is not the server, and whose routed calls carry that peer's id as sender.
+    /// </summary>
     public static void As(string name, System.Action action)
     {
         ZNetPeer peer = ZNet.instance.GetPeers().Find(p => p.m_playerName == name);
@@ -168,7 +296,10 @@ public static class ValheimHost
             throw new System.ArgumentException("No player named " + name + " has joined.");
         }
         long saved = ZDOMan.s_acting;
+        Player local = Player.m_localPlayer;
         ZDOMan.s_acting = peer.m_uid;
+        ZNet.s_client = peer;
+        Player.m_localPlayer = Player.GetAllPlayers().Find(p => p.GetZDOID() == peer.m_characterID);
         try
         {
             action();
@@ -176,6 +307,8 @@ public static class ValheimHost
         finally
         {
             ZDOMan.s_acting = saved;
+            ZNet.s_client = null;
+            Player.m_localPlayer = local;
         }
     }
 
@@ -237,6 +370,8 @@ public static class ValheimHost
             body.m_health = c.health;
             body.m_faction = c.faction;
             body.m_boss = c.boss;
+            // A boss's death sets its world key, named after it without underscores (gd_king: defeated_gdking).
+            body.m_defeatSetGlobalKey = c.boss ? "defeated_" + c.name.ToLowerInvariant().Replace("_", "") : "";
             go.AddComponent<MonsterAI>();
         }
 
@@ -244,7 +379,11 @@ public static class ValheimHost
         {
             GameObject go = Prefab(i.name);
             ItemDrop drop = go.AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = i.shown, m_itemType = i.type, m_maxStackSize = i.stack, m_weight = i.weight };
+            drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData
+            {
+                m_name = "$item_" + i.name.ToLowerInvariant(), m_itemType = i.type, m_maxStackSize = i.stack, m_weight = i.weight,
+                m_skillType = i.skill, m_damages = i.damage, m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero) }
+            };
             drop.m_itemData.m_dropPrefab = go;
         }
 
@@ -292,6 +431,16 @@ public static class ValheimHost
         capsule.center = new Vector3(0f, 1f, 0f);
         return go;
     }
+
+    private static HitData.DamageTypes Blunt(float d) => new HitData.DamageTypes { m_blunt = d };
+
+    private static HitData.DamageTypes Slash(float d) => new HitData.DamageTypes { m_slash = d };
+
+    private static HitData.DamageTypes Pierce(float d) => new HitData.DamageTypes { m_pierce = d };
+
+    private static HitData.DamageTypes Frost(float d) => new HitData.DamageTypes { m_frost = d };
+
+    private static HitData.DamageTypes Fire(float d) => new HitData.DamageTypes { m_fire = d };
 
     private static GameObject Prefab(string name)
     {

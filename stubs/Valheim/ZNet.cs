@@ -1,6 +1,7 @@
 // Stand-in for Valheim's ZNet and ZNetPeer (the game's assembly, not available here), written for this
 // project: the network of a hosted game in one process. The local session is the server; players who
-// join are peers of the same process, and what is sent to them is kept in their inbox.
+// join are peers of the same process, and what is sent to them is kept in their inbox. While a joined
+// player's session acts, this process is that player's client.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -27,6 +28,9 @@ public class ZNet : MonoBehaviour
     // The world and session set by the host before the component is added.
     internal static string s_worldName = "Midgard";
     private static long s_uid;
+
+    // While a joined player's session acts (ValheimHost.As), this process is that player's client.
+    internal static ZNetPeer s_client;
 
     // A new world's clock starts on the first morning.
     private const double StartTime = 2340.0;
@@ -72,11 +76,14 @@ public class ZNet : MonoBehaviour
     }
 
     /// <summary>This session's id.</summary>
-    public static long GetUID() => s_uid;
+    public static long GetUID() => s_client != null ? s_client.m_uid : s_uid;
+
+    /// <summary>The hosting session's id, whichever session acts.</summary>
+    internal static long ServerUID => s_uid;
 
     internal static long NewUID() => (long)(UnityEngine.Random.value * int.MaxValue) * 7919L + Environment.TickCount % 7919 + 1L;
 
-    public bool IsServer() => true;
+    public bool IsServer() => s_client == null;
 
     public bool IsDedicated() => false;
 
@@ -92,8 +99,8 @@ public class ZNet : MonoBehaviour
 
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
 
-    /// <summary>The server's peer; none here, as this session is the server.</summary>
-    public ZNetPeer GetServerPeer() => null;
+    /// <summary>The server's peer: none while the host acts, the host while a joined player's client acts.</summary>
+    public ZNetPeer GetServerPeer() => s_client != null ? new ZNetPeer { m_uid = s_uid, m_playerName = Game.s_playerName } : null;
 
     internal void AddPeer(ZNetPeer peer) => m_peers.Add(peer);
 }

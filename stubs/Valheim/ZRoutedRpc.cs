@@ -1,6 +1,6 @@
 // Stand-in for Valheim's ZRoutedRpc (the game's assembly, not available here), written for this project:
-// calls routed by name between the sessions of a game. Handlers are registered by name; a call to this
-// session or to everybody runs the local handler at once with the sender's id, and a call to a peer is
+// calls routed by name between the sessions of a game. Handlers are registered by name; a call to the
+// host or to everybody runs the host's handler at once with the sender's id, and a call to a peer is
 // kept in that peer's inbox.
 using System;
 using System.Collections.Generic;
@@ -28,17 +28,30 @@ public class ZRoutedRpc
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
 
-    /// <summary>A call to the server, which is this session.</summary>
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(ZNet.GetUID(), methodName, parameters);
+    /// <summary>A call to the server, the hosting session.</summary>
+    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(ZNet.ServerUID, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         long sender = ZDOMan.GetSessionID();
         parameters = parameters ?? new object[0];
         List<ZNetPeer> peers = ZNet.instance != null ? ZNet.instance.GetPeers() : new List<ZNetPeer>();
-        if (targetPeerID == Everybody || targetPeerID == ZNet.GetUID())
+        if (targetPeerID == Everybody || targetPeerID == ZNet.ServerUID)
         {
-            Invoke(m_functions, methodName, sender, parameters);
+            // The host's handler runs in the host's session, whichever session sent the call.
+            ZNetPeer client = ZNet.s_client;
+            long acting = ZDOMan.s_acting;
+            ZNet.s_client = null;
+            ZDOMan.s_acting = 0L;
+            try
+            {
+                Invoke(m_functions, methodName, sender, parameters);
+            }
+            finally
+            {
+                ZNet.s_client = client;
+                ZDOMan.s_acting = acting;
+            }
         }
         foreach (ZNetPeer peer in peers)
         {
