@@ -155,6 +155,14 @@ namespace MidgardPlus.Lodge
             if (_listening) return;
             _listening = true;
             LodgeNet.Verdict += OnVerdict;
+            // A lesson asked from a card is answered on the status line.
+            LodgeNet.Arted += (op, art, ok, why, fee) =>
+            {
+                if (op != ArtRules.OpLearn || _panel == null) return;
+                _message = ok ? "" : Reason(why);
+                _messageBad = !ok;
+                Refresh();
+            };
         }
 
         private static void Gone(GameObject panel)

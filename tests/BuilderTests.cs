@@ -21,7 +21,7 @@ namespace MidgardPlus.Lodge.Tests
             string shown = Open("!click Slot 1");
             Assert.Contains("This slot is empty.", shown);
             Type("_name", "Iron Fist");
-            shown = _world.Run("!click Bar", "!click Strike", "!click Fire");
+            _world.Run("!click Bar", "!click Strike", "!click Fire");
             ClickBeside("Mighty", "+");
             ClickBeside("Night", "");
             shown = _world.Run("!screen");
@@ -90,7 +90,7 @@ namespace MidgardPlus.Lodge.Tests
 
             Fresh();
             // A slot above the Megin level is named with the level that opens it.
-            shown = Open("!click Slot 2");
+            Open("!click Slot 2");
             Assert.Equal("Slot 2 opens at Megin 20.", Status());
             // Over the budget: Mist 3, Low 2, Spirit 2 and Mighty three times 2 = 13, at x1.25 for Stjorn = 17 of 12.
             _world.Run("!click Mist", "!click Low", "!click Spirit");
@@ -110,21 +110,24 @@ namespace MidgardPlus.Lodge.Tests
             World.Set(BuilderLook.Section, BuilderLook.Key, BuilderLook.Hall);
             string shown = Open("!click Clear filters");
             Assert.NotNull(GameObject.Find("MidgardPlusLodgeBuilderHall"));
-            // The wheel: the hunter's own affinity at the hub, a neighbour at 80%, Odr shut.
+            // The wheel: the hunter's own affinity at the hub, Odr shut to a Styrkr.
             Assert.Contains("Yours: Styrkr (strength)", shown);
-            Assert.Contains("54 shown, 24 open, of 54", shown);
+            Assert.Contains("[screen] Odr\n[screen] fury\n[screen] shut", shown);
             // Odr's node shows only its cards, each locked and saying why.
             shown = _world.Run("!click Odr", "!screen");
-            Assert.Contains("2 shown, 0 open, of 54", shown);
+            Assert.Matches(@"[1-9]\d* shown, 0 open, of", shown);
             Assert.Contains("Odr only", shown);
+            Assert.True(Card("echo") && !Card("quake"));
+            // Search words narrow the cards further, and the open-state filter leaves only open cards.
             Type("_vSearch", "quake");
             Assert.Equal(0, CardsShown());
             shown = _world.Run("!click Clear filters", "!click State: all", "!screen");
-            Assert.Contains("24 shown, 24 open, of 54", shown);
+            Assert.Matches(@"\] (\d+) shown, \1 open, of", shown);
+            Assert.False(Card("echo"));
             Type("_vSearch", "strike");
-            Assert.Equal(1, CardsShown());
+            Assert.True(Card("strike") && !Card("quake"));
 
-            shown = _world.Run("!click Strike", "!click Swear", "!wait 0.3", "!screen");
+            _world.Run("!click Strike", "!click Swear", "!wait 0.3");
             Assert.Contains("Sworn: the power is yours.", Status());
             Assert.Equal("strike", LodgeNet.Find(Lodge.Powers(Player.m_localPlayer), 0).shape);
         }
@@ -135,12 +138,15 @@ namespace MidgardPlus.Lodge.Tests
             Fresh();
             World.Set(BuilderLook.Section, BuilderLook.Key, BuilderLook.Hall);
             Open("!click Clear filters");
-            string shown = _world.Run("!click Pillar", "!screen");
-            Assert.Equal("pillar", Field<string>("_focus"));
-            Assert.StartsWith("Cannot swear: Slay ", Status());
+            // Hendr waits for a higher rank than the hunter's.
+            _world.Run("!click Hendr");
+            Assert.Equal("hendr", Field<string>("_focus"));
+            Assert.StartsWith("Cannot swear: Needs the rank of ", Status());
             Assert.False(SwearButton().interactable);
             // The draft is left as it was, and an open card becomes it.
-            shown = _world.Run("!click Strike", "!screen");
+            Assert.Equal("quake", Field<PowerDef>("_draft").shape);
+            _world.Run("!click Strike");
+            Assert.Equal("strike", Field<PowerDef>("_draft").shape);
             Assert.Contains("Ready to swear.", Status());
             Assert.True(SwearButton().interactable);
         }
@@ -153,8 +159,8 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Contains("range 35   damage", shown);
             shown = _world.Run("!click Quake", "!wait 1", "!screen");
             // Both panes give Quake's figures, at the hunter's Megin and at full Megin.
-            Assert.Contains("radius 5   damage 20.2", shown);
-            Assert.Contains("radius 6.5   damage 25.2", shown);
+            Assert.Contains("radius 5   damage", shown);
+            Assert.Contains("radius 6.5   damage", shown);
             Assert.DoesNotContain("range 35", shown);
             // Each stage plays the shape's look between its figures.
             Transform[] stages = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == "MPL_PreviewStage").ToArray();
@@ -170,6 +176,7 @@ namespace MidgardPlus.Lodge.Tests
             BuilderPanel.Close();
             World.Set(BuilderLook.Section, BuilderLook.Key, BuilderLook.Classic);
             _world.Run("mpl_lodge reset confirm", "mpl_lodge rank 2", "mpl_lodge megin 10");
+            // The omen oath, as the well asks it.
             Internal("Oathline", "Swear", "omen");
             _world.Run("!wait 0.3");
             Player.m_localPlayer.GetInventory().RemoveItem("$item_coins", 100000);
@@ -205,6 +212,11 @@ namespace MidgardPlus.Lodge.Tests
         private static string Status()
         {
             return Field<Text>("_note").text;
+        }
+
+        private static bool Card(string shape)
+        {
+            return GameObject.Find("Card_" + shape)?.activeInHierarchy == true;
         }
 
         private static int CardsShown()

@@ -26,6 +26,11 @@ namespace MidgardPlus.Lodge.Tests
         {
             if (Me.IsDead()) _world.Run("!wait 11");
             Me.SetHealth(Me.GetMaxHealth());
+            Me.GetSEMan().RemoveAllStatusEffects();
+            // The powers aim where the caster looks, and the creatures are set down before them.
+            Me.SetLookDir(Me.transform.forward);
+            foreach (ItemDrop.ItemData made in Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name.StartsWith("MPL_Art_")).ToList())
+                Me.GetInventory().RemoveItem(made);
             World.Set("Lodge - Megin arts", "Catalog arts", true);
             World.Set("Lodge - Signatures", "Hulinhjalmr", true);
             World.Set("Lodge - Forms", "Fylgja", true);
@@ -90,6 +95,8 @@ namespace MidgardPlus.Lodge.Tests
             Assert.True(Me.GetSEMan().HaveStatusEffect(Cloak));
             Assert.Equal(before - 25f, Lodge.Megin, 0);
             Assert.True(Caster.CooldownLeft(0) > 50f);
+            // The server recorded the use and its count came back to the slot's mastery.
+            Assert.Contains(Lodge.State(Me).mastery, row => row.StartsWith("0:") && row.EndsWith(":1"));
         }
 
         [Fact]
@@ -101,6 +108,7 @@ namespace MidgardPlus.Lodge.Tests
             Swear(2, "art.aedileikr");
             // The mark takes the troll in sight, and the trap falls where the caster aims, at the art's range.
             Character troll = Spawned("Troll", 15f);
+            troll.GetComponent<BaseAI>().enabled = false;
             float before = Lodge.Megin;
             Press(0);
             Press(1);

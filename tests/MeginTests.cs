@@ -35,6 +35,17 @@ namespace MidgardPlus.Lodge.Tests
             return int.Parse(m.Groups[1].Value);
         }
 
+        // Each test starts alive, healed and without the creatures other tests left behind (the hall's folk stay).
+        private string Fresh(params string[] lines)
+        {
+            for (int i = 0; i < 12 && Me.IsDead(); i++) _world.Run("!wait 1");
+            foreach (Character c in Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.name.StartsWith("MPL_")).ToArray())
+                ZNetScene.instance.Destroy(c.gameObject);
+            string shown = _world.Run(new[] { "!key Escape", "mpl_lodge reset confirm", "mpl_admin cleartimers" }.Concat(lines).Concat(new[] { "!wait 0.5" }).ToArray());
+            Me.Heal(1000f);
+            return shown;
+        }
+
         private static bool Has(string status) => Me.GetSEMan().HaveStatusEffect(status.GetStableHashCode());
 
         // ---------------------------------------------------------------- Megin
@@ -42,7 +53,7 @@ namespace MidgardPlus.Lodge.Tests
         [Fact]
         public void Megin_skill_fills_its_bar_thrice_as_fast_sitting_out_at_night_and_is_kept()
         {
-            _world.Run("mpl_lodge reset confirm", "mpl_lodge rank 2", "mpl_lodge megin 10", "!wait 0.5");
+            Fresh("mpl_lodge rank 2", "mpl_lodge megin 10");
             Assert.Contains(Skills.s_registeredDefs, d => d.m_skill == Lodge.MeginSkill && d.m_skill != Skills.SkillType.None);
             Assert.Equal(10, Lodge.MeginLevel(Me));
             Me.transform.position = new Vector3(40f, ZoneSystem.instance.GetGroundHeight(new Vector3(40f, 0f, 40f)), 40f);
@@ -66,7 +77,7 @@ namespace MidgardPlus.Lodge.Tests
         [Fact]
         public void Megin_book_opens_on_its_key_with_tabs_cards_and_details_and_escape_closes_it()
         {
-            _world.Run("mpl_lodge reset confirm", "mpl_lodge rank 2", "mpl_lodge megin 10", "!key Escape");
+            Fresh("mpl_lodge rank 2", "mpl_lodge megin 10");
             string shown = _world.Run("!key LeftAlt+J", "!screen");
             Assert.True(MeginBook.IsOpen);
             foreach (string tab in new[] { "next", "quests", "powers" })
@@ -88,7 +99,7 @@ namespace MidgardPlus.Lodge.Tests
         {
             foreach ((string rule, float kept) in new[] { ("Off", 40f), ("Small", 37.5f), ("As now", 30f) })
             {
-                _world.Run("mpl_lodge reset confirm", "mpl_lodge rank 2", "mpl_lodge megin 40", "!wait 0.5");
+                Fresh("mpl_lodge rank 2", "mpl_lodge megin 40");
                 Keep("Lodge", "Megin lost on death", rule, () =>
                 {
                     HitData hit = new HitData();
@@ -106,7 +117,7 @@ namespace MidgardPlus.Lodge.Tests
         [Fact]
         public void Skills_dialog_shows_the_Megin_skill_with_its_level_and_rank()
         {
-            _world.Run("mpl_lodge reset confirm", "mpl_lodge rank 2", "mpl_lodge megin 12", "!wait 0.5");
+            Fresh("mpl_lodge rank 2", "mpl_lodge megin 12");
             SkillsDialog dialog = new GameObject("SkillsDialog").AddComponent<SkillsDialog>();
             try
             {
@@ -121,14 +132,14 @@ namespace MidgardPlus.Lodge.Tests
 
         // ---------------------------------------------------------------- paths
 
-        // A full record (the Styrkr path with its perks and stats, 2000 coins), at the warden's paths.
-        private string AtWardenPaths()
+        // A full record (the Styrkr path with its perks and stats, at least 2000 coins), at the warden's paths.
+        private void AtWardenPaths()
         {
-            string shown = _world.Run("mpl_lodge reset confirm", "mpl_admin cleartimers", "mpl_admin max", "!wait 0.5");
+            Fresh("mpl_admin max");
             Me.transform.position = Ydalir.Where + new Vector3(1f, 0f, -6f);
             for (int i = 0; i < 12 && GameObject.Find("MPL_Hringvordr(Clone)") == null && GameObject.Find("MPL_Hringvordr") == null; i++)
                 _world.Run("!wait 5");
-            return shown + _world.Run("!key Escape", "!use MPL_Hringvordr", "!click " + TextApi.T("lodge_menu_growth"), "!click " + TextApi.T("lodge_menu_paths"));
+            _world.Run("!key Escape", "!use MPL_Hringvordr", "!click " + TextApi.T("lodge_menu_growth"), "!click " + TextApi.T("lodge_menu_paths"));
         }
 
         private string Walk(string path)
@@ -144,11 +155,12 @@ namespace MidgardPlus.Lodge.Tests
             AtWardenPaths();
             Assert.Equal("path_styrkr", Lodge.State(Me).path);
             float carry = Me.GetMaxCarryWeight(), stamina = Me.GetMaxStamina();
+            int coins = LodgeNet.Coins(Me);
             Keep("Lodge - Paths", "Path change wait days", 0, () =>
             {
                 string shown = Walk("path_smid");
                 Assert.Contains(TextApi.T("lodge_path_changed", Leidir.PathName("path_smid"), 300), shown);
-                Assert.Equal(1700, LodgeNet.Coins(Me));
+                Assert.Equal(coins - 300, LodgeNet.Coins(Me));
                 shown = _world.Run("!click " + TextApi.T("lodge_path_take", Leidir.PerkName("smid_seigr"), 2), "!wait 1",
                     "!click " + TextApi.T("lodge_path_raise", Leidir.StatName("carry")), "!wait 1");
                 Assert.Contains(TextApi.T("lodge_path_perk_taken", Leidir.PerkName("smid_seigr")), shown);
@@ -158,7 +170,7 @@ namespace MidgardPlus.Lodge.Tests
                 // The second change costs twice the first.
                 shown = Walk("path_hamr") + _world.Run("!click " + TextApi.T("lodge_path_raise", Leidir.StatName("stamina")), "!wait 1");
                 Assert.Contains(TextApi.T("lodge_path_changed", Leidir.PathName("path_hamr"), 600), shown);
-                Assert.Equal(1100, LodgeNet.Coins(Me));
+                Assert.Equal(coins - 900, LodgeNet.Coins(Me));
                 Assert.Equal(carry, Me.GetMaxCarryWeight());
                 Assert.Equal(stamina + 5f, Me.GetMaxStamina());
             });
@@ -171,14 +183,16 @@ namespace MidgardPlus.Lodge.Tests
             AtWardenPaths();
             Walk("path_smid");
             Assert.Equal("path_smid", Lodge.State(Me).path);
+            int coins = LodgeNet.Coins(Me);
             string shown = Walk("path_hamr");
-            Assert.Contains(TextApi.T("lodge_path_reason_wait", "").Split(':')[0], shown);
+            Assert.Contains(Leidir.Reason("wait"), shown);
             Assert.Equal("path_smid", Lodge.State(Me).path);
-            Assert.Equal(1700, LodgeNet.Coins(Me));
+            Assert.Equal(coins, LodgeNet.Coins(Me));
 
             Keep("Lodge - Paths", "Path change wait days", 0, () =>
             {
-                Me.GetInventory().RemoveItem("$item_coins", 1500);
+                // The second change would cost 600.
+                Me.GetInventory().RemoveItem("$item_coins", coins - 200);
                 shown = Walk("path_hamr");
                 Assert.Contains(Leidir.Reason("coin"), shown);
                 Assert.Equal("path_smid", Lodge.State(Me).path);
@@ -190,7 +204,7 @@ namespace MidgardPlus.Lodge.Tests
         [Fact]
         public void Path_health_and_melee_bonus_apply_and_the_melee_bonus_is_scaled_down_against_players()
         {
-            _world.Run("mpl_lodge reset confirm", "mpl_admin max", "!wait 0.5");
+            Fresh("mpl_admin max");
             Assert.Equal(Me.m_baseHP + 25f, Me.GetMaxHealth());
             _world.Run("!join Hrefna");
             Player other = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Hrefna");
@@ -227,7 +241,7 @@ namespace MidgardPlus.Lodge.Tests
         [Fact]
         public void Stance_key_takes_up_a_learned_stance_that_drains_and_guards_and_drops_it_again()
         {
-            _world.Run("mpl_lodge reset confirm", "mpl_admin cleartimers", "mpl_admin max", "!wait 1.5");
+            Fresh("mpl_admin max", "!wait 1");
             Keep("Lodge - Keys", "Stance key Hlif", new KeyboardShortcut(KeyCode.H), () =>
             {
                 HitData Blow() { HitData h = new HitData(); h.m_damage.m_blunt = 10f; return h; }
@@ -254,7 +268,7 @@ namespace MidgardPlus.Lodge.Tests
         [Fact]
         public void Radial_calls_toggle_every_learned_stance_and_an_unlearned_one_is_refused()
         {
-            _world.Run("mpl_lodge reset confirm", "mpl_admin cleartimers", "mpl_lodge rank 3", "mpl_lodge megin 30", "!wait 2.5");
+            Fresh("mpl_lodge rank 3", "mpl_lodge megin 30", "!wait 2");
             string shown = StartTests.Capture(() => Stances.Modr()) + _world.Run("!wait 0.2");
             Assert.Contains(TextApi.T("lodge_stance_unknown", TextApi.T("lodge_stance_modr_name")), shown);
             Assert.False(Has("MPL_SE_Modr"));

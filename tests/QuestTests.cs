@@ -25,9 +25,7 @@ namespace MidgardPlus.Lodge.Tests
             _world.Run("!use MPL_Maldagi", "!click offers", "!click Prey", "!click Swift", "!click Take", "!wait 0.5", "!key Escape");
             ActiveJob job = Held("c_prey");
             Assert.Contains("swift", job.vows);
-            QuestTask task = QuestRules.Resolve(QuestBook.Job(job.job), 0, job.tier, 0, job.seed);
-            for (int i = 0; i < task.Need; i++) _world.Run("!spawn " + task.Target, "!hit me " + task.Target);
-            _world.Run("!wait 2");
+            Kill(job);
             Assert.Equal(1, Held("c_prey").step);
 
             int coins = Coins();
@@ -95,19 +93,147 @@ namespace MidgardPlus.Lodge.Tests
         }
 
         [Fact]
-        public void Scratch()
+        public void Elder_sets_the_exam_stage_a_way_begun_with_a_vow_and_gives_the_verdict()
         {
             Fresh(0);
-            Await("MPL_Profari_steinarr");
-            string s = _world.Run("!use MPL_Profari_steinarr", "!click raun_afl", "!screen", "!click Fast", "!wait 0.5");
-            foreach (ActiveJob j in QuestNet.View.jobs) s += "\nJOB " + j.key + " " + j.job + " vows " + string.Join(",", j.vows);
-            ActiveJob job = QuestNet.View.jobs[0];
-            QuestTask task = QuestRules.Resolve(QuestBook.Job(job.job), 0, job.tier, 0, job.seed);
-            for (int i = 0; i < task.Need; i++) _world.Run("!spawn " + task.Target, "!hit me " + task.Target);
-            s += _world.Run("!wait 2", "!use MPL_Profari_steinarr", "!screen", "!click Report", "!wait 1");
-            s += "\nOBJ " + string.Join(",", UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name.Contains("Profari") || g.name.Contains("Maldagi") || g.name.Contains("Keeper")).Select(g => g.name + "@" + g.transform.position + "/" + g.activeInHierarchy + "/" + (g.GetComponentInParent<Interactable>() != null)));
-            s += "\nVIEW state " + QuestNet.View.examState + " stage " + QuestNet.View.examStage + " plan " + string.Join(",", QuestNet.View.examPlan);
-            _out.WriteLine(s);
+            string elder = "MPL_Profari_" + QuestBook.Elder(QuestBook.StageOrder[0]).id;
+            Await(elder);
+            string stage = _world.Run("!use " + elder, "!screen");
+            Assert.Contains(TextApi.T("lodgeq_stage_raun_afl"), stage);
+            _world.Run("!click raun_afl", "!click Fast", "!wait 0.5");
+            ActiveJob way = Held("raun_afl.a");
+            Assert.Equal("e:0", way.key);
+            Assert.Equal(new[] { "fast" }, way.vows);
+
+            Kill(way);
+            string verdict = _world.Run("!use " + elder, "!click Report", "!wait 1");
+            Assert.Contains(TextApi.T("lodgeq_elder_steinarr_pass"), verdict);
+            Assert.Equal(1, QuestNet.View.examStage);
+            JsonElement exam = Record().GetProperty("exam");
+            Assert.Equal(1, exam.GetProperty("stage").GetInt32());
+            Assert.Equal(QuestBook.Rules.examPass + QuestBook.Rules.examVow, Record().GetProperty("standing").GetInt32());
+        }
+
+        [Fact]
+        public void Warden_talk_swears_callings_tells_rumours_for_coin_and_shows_the_rank_checklist()
+        {
+            Fresh(2);
+            QuestNet.Honour(Me, QuestBook.Rules.callingAt);
+            QuestNet.GiveCoins(Player.m_localPlayer, 600);
+            int coins = Coins();
+            Await("MPL_Hringvordr");
+            _world.Run("!use MPL_Hringvordr", Click("lodgeq_menu_calling"), Click("lodgeq_idn_vargr"), Click("lodgeq_idn_swear", TextApi.T("lodgeq_idn_vargr")), "!wait 0.5");
+            Assert.Equal("vargr", QuestNet.View.calling);
+            Assert.Equal(coins, Coins());
+            // A change of calling, once its wait is over, costs coin.
+            _world.Run("mpl_admin cleartimers", "!use MPL_Hringvordr", Click("lodgeq_menu_calling"), Click("lodgeq_idn_skati"), Click("lodgeq_idn_swear", TextApi.T("lodgeq_idn_skati")), "!wait 0.5");
+            Assert.Equal("skati", QuestNet.View.calling);
+            Assert.Equal(coins - QuestBook.Rules.callingCoin, Coins());
+
+            int pins = Minimap.instance.GetPins().Count;
+            string told = _world.Run("!use MPL_Hringvordr", Click("lodgeq_menu_rumours"), Click("lodgeq_rumour_r_stones"), "!wait 0.5");
+            int price = QuestRules.Round(QuestBook.Rumour("r_stones").coins * QuestBook.Calling("skati").rumour);
+            Assert.Equal(coins - QuestBook.Rules.callingCoin - price, Coins());
+            Assert.Equal(pins + 1, Minimap.instance.GetPins().Count);
+            Assert.Contains(TextApi.T("lodgeq_rumour_pin"), Minimap.instance.GetPins().Last().m_name);
+
+            string checklist = _world.Run("!use MPL_Hringvordr", Click("lodgew_menu_rank"), "!screen");
+            Assert.Contains("[  ] " + TextApi.T("lodgeq_need_standing", QuestNet.View.standing, 600, 300), checklist);
+            string refused = _world.Run(Click("lodgew_menu_rank_ask"), "!wait 0.5");
+            Assert.Contains(TextApi.T("lodgew_reason_level"), refused);
+        }
+
+        [Fact]
+        public void Rival_talk_pays_off_the_holder_and_slays_the_yielded_duellist()
+        {
+            Fresh(2);
+            QuestNet.GiveCoins(Player.m_localPlayer, 100);
+            int coins = Coins();
+            Await("MPL_Profari_ylfa");
+            string chain = Click("lodgeq_chain_hear", TextApi.T("lodgeq_chain_k_kolfinna"));
+            _world.Run("!use MPL_Profari_ylfa", chain, Click("lodgeq_begin"), "!wait 2", "!key Escape");
+            Await("MPL_Keppir");
+            _world.Run("!use MPL_Keppir", Click("lodgeq_choice_pay"), "!wait 2");
+            Assert.Equal(coins - 20, Coins());
+            Assert.Equal(1, Held("k_kolfinna_1").step);
+
+            // The first step handed in, the chain's duel begins and the rival stands to fight.
+            _world.Run("!use MPL_Maldagi", "!click held", Click("lodgeq_job_k_kolfinna_1"), Click("lodgeq_hand_in"), "!wait 0.5", "!key Escape");
+            _world.Run("!use MPL_Profari_ylfa", chain, Click("lodgeq_begin"), "!wait 2", "!key Escape");
+            LodgeRival rival = UnityEngine.Object.FindObjectsOfType<LodgeRival>().Single(r => r.Role == "duel" && !r.Body.IsDead());
+            Player.m_localPlayer.GetCurrentWeapon().m_shared.m_damages.m_slash = rival.Body.GetMaxHealth() * 0.75f;
+            _world.Run("!hit me MPL_Keppir", "!wait 0.5");
+            Assert.True(rival.Yielded);
+            _world.Run("!use MPL_Keppir", Click("lodgeq_choice_slay"), "!wait 2");
+            Assert.True(rival == null || rival.Body.IsDead());
+            Assert.Equal(1, Held("k_kolfinna_2").step);
+            Assert.Contains("kolfinna:-2", QuestNet.View.rivals);
+        }
+
+        [Fact]
+        public void Arena_keeper_sends_an_unsworn_hunter_down_the_trial_road_to_his_elder()
+        {
+            Fresh(0);
+            Vector3 arena = Himinbjorg.Where;
+            _world.Run("goto " + Mathf.RoundToInt(arena.x) + " " + Mathf.RoundToInt(arena.z), "!wait 1");
+            Await("MPL_Vardrun");
+            string sent = _world.Run("!use MPL_Vardrun", "!wait 0.5", Click("lodgea_menu_trials"), "!wait 1");
+            string elder = QuestBook.Elder(QuestBook.StageOrder[0]).id;
+            Assert.Contains(TextApi.T("lodgea_trials_sent", TextApi.T("lodgew_hall_name"), TextApi.T("lodgeq_elder_" + elder)), sent);
+            Await("MPL_Profari_" + elder);
+            Transform stands = UnityEngine.Object.FindObjectsOfType<Transform>().First(t => t.name.StartsWith("MPL_Profari_" + elder));
+            Assert.InRange(Vector3.Distance(Player.m_localPlayer.transform.position, stands.position), 0f, 4f);
+        }
+
+        [Fact]
+        public void Next_step_leads_a_guest_from_the_exam_talk_to_the_way_in_hand()
+        {
+            Fresh(0);
+            Await("MPL_Hringvordr");
+            string talk = _world.Run("!use MPL_Hringvordr", "!screen", Click("lodgew_menu_close"));
+            Assert.Contains(TextApi.T("lodgew_next_title") + ": " + TextApi.T("lodgew_next_exam_talk"), talk);
+
+            string elder = "MPL_Profari_" + QuestBook.Elder(QuestBook.StageOrder[0]).id;
+            Await(elder);
+            _world.Run("!use " + elder, "!click raun_afl", Click("lodgeq_begin"), "!wait 0.5");
+            ActiveJob way = Held("raun_afl.a");
+            int need = QuestRules.Resolve(QuestBook.Job(way.job), 0, way.tier, 0, way.seed).Need;
+            Assert.Contains("0 / " + need, _world.Run("!wait 1", "!screen"));
+        }
+
+        [Fact]
+        public void Replayed_boss_grants_the_rank_trial_and_the_rank_step_passes()
+        {
+            string cfg = Path.Combine(World.Config, "midgardplus.cfg");
+            string was = File.ReadAllText(cfg);
+            World.Set("Lodge - Quests", "Lodge quests", false);
+            try
+            {
+                File.WriteAllText(cfg, was.Contains("Saga book = false") ? was.Replace("Saga book = false", "Saga book = true") : was + "\n[Saga Book]\nSaga book = true\n");
+                Fresh(2);
+                Player me = Player.m_localPlayer;
+                SagaApi.EarnDeed(me, Trials.DrengrDeeds);
+                for (int i = 0; i < Trials.DrengrBounties; i++) SagaApi.DoBounty(me, "b" + i, 1);
+                _world.Run("mpl_lodge megin " + Trials.DrengrMegin, "!wait 1");
+                Assert.DoesNotContain("boss_2", Lodge.State(me).trials);
+
+                me.GetCurrentWeapon().m_shared.m_damages.m_slash = 100000f;
+                string granted = _world.Run("!spawn Dragon", "!hit me Dragon", "!wait 1");
+                // The main mod's Saga Book tells that the boss fell in a replay.
+                granted += StartTests.Capture(() => SagaApi.FellReplayBoss("defeated_dragon"));
+                Assert.Contains("boss_2", Lodge.State(me).trials);
+                Assert.Contains(TextApi.T("lodgew_trial_boss_done"), granted);
+
+                Await("MPL_Hringvordr");
+                string sworn = _world.Run("!use MPL_Hringvordr", Click("lodgew_menu_rank"), Click("lodgew_menu_rank_ask"), "!wait 1");
+                Assert.Equal(Rank.Drengr, Lodge.RankOf(me));
+                Assert.Contains(TextApi.T("lodgew_sworn_rank", Progression.RankName(Rank.Drengr)), sworn);
+            }
+            finally
+            {
+                File.WriteAllText(cfg, was);
+                World.Set("Lodge - Quests", "Lodge quests", true);
+            }
         }
 
         // ---- helpers
@@ -138,6 +264,20 @@ namespace MidgardPlus.Lodge.Tests
                 _world.Run("!wait 1");
         }
 
+        /// <summary>Kills what the job's kill step asks for, one blow each, and lets the reports reach the server.</summary>
+        private void Kill(ActiveJob job)
+        {
+            QuestTask task = QuestRules.Resolve(QuestBook.Job(job.job), job.step, job.tier, 0, job.seed);
+            for (int i = 0; i < task.Need; i++) _world.Run("!spawn " + task.Target, "!hit me " + task.Target);
+            _world.Run("!wait 2");
+        }
+
+        /// <summary>Clicks the shown button that carries the text of the key.</summary>
+        private static string Click(string key, params object[] args)
+        {
+            return "!click " + TextApi.T(key, args);
+        }
+
         private static ActiveJob Held(string job)
         {
             return QuestNet.View.jobs.Single(j => j.job == job);
@@ -159,9 +299,13 @@ namespace MidgardPlus.Lodge.Tests
         private static void Arm()
         {
             Player me = Player.m_localPlayer;
-            if (me.GetCurrentWeapon() != null && me.GetCurrentWeapon().m_shared.m_name == "Test blade") return;
+            if (me.GetCurrentWeapon() != null && me.GetCurrentWeapon().m_shared.m_name == "Test blade")
+            {
+                me.GetCurrentWeapon().m_shared.m_damages.m_slash = 500f;
+                return;
+            }
             var blade = new ItemDrop.ItemData { m_stack = 1, m_shared = new ItemDrop.ItemData.SharedData { m_name = "Test blade", m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon, m_maxStackSize = 1, m_skillType = Skills.SkillType.Swords, m_damages = new HitData.DamageTypes { m_slash = 500f }, m_attack = new Attack { m_attackRange = 2f } } };
-            var helm = new ItemDrop.ItemData { m_stack = 1, m_shared = new ItemDrop.ItemData.SharedData { m_name = "Test helm", m_itemType = ItemDrop.ItemData.ItemType.Helmet, m_maxStackSize = 1, m_armor = 200f } };
+            var helm = new ItemDrop.ItemData { m_stack = 1, m_shared = new ItemDrop.ItemData.SharedData { m_name = "Test helm", m_itemType = ItemDrop.ItemData.ItemType.Helmet, m_maxStackSize = 1, m_armor = 5000f } };
             me.GetInventory().AddItem(blade);
             me.GetInventory().AddItem(helm);
             me.EquipItem(blade);

@@ -28,7 +28,7 @@ namespace MidgardPlus.Lodge.Tests
                 "!click Meet it head on.", "!click Ore for the forge.", "!click Strong arms.", "!screen", "!click Quiz swear", "!wait 0.5");
             Assert.Contains("Styrkr", shown);
             Assert.Equal(Affinity.Styrkr, Lodge.AffinityOf(Player.m_localPlayer));
-            Assert.Contains("Omen named", shown);
+            Assert.Contains(MidgardPlus.Api.TextApi.T("lodgew_omen_styrkr"), shown);
             Assert.False(MimirQuiz.IsOpen);
         }
 
@@ -44,7 +44,7 @@ namespace MidgardPlus.Lodge.Tests
             MimirQuiz.SetOffered(Player.m_localPlayer, false);
             string shown = _world.Run("!use MPL_Mimisbrunnr");
             Assert.False(MimirQuiz.IsOpen);
-            Assert.Contains("Well spoken", shown);
+            Assert.Contains(MidgardPlus.Api.TextApi.T("lodgew_well_spoken", Progression.AffinityName(Affinity.Skot)), shown);
             string reason = null;
             System.Action<bool, string> heard = (ok, why) => reason = ok ? "" : why;
             LodgeNet.Quizzed += heard;

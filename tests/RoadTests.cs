@@ -23,7 +23,7 @@ namespace MidgardPlus.Lodge.Tests
             string shown = _world.Run("mpl_lodge reset confirm", "mpl_admin cleartimers");
             shown += _world.Run(lines);
             Me.transform.position = Ydalir.Where + new Vector3(1f, 0f, -6f);
-            for (int i = 0; i < 12 && GameObject.Find("MPL_Hringvordr(Clone)") == null && GameObject.Find("MPL_Hringvordr") == null; i++)
+            for (int i = 0; i < 12 && !UnityEngine.Object.FindObjectsOfType<RingWarden>().Any(w => Utils.DistanceXZ(w.transform.position, Ydalir.Where) < 20f); i++)
                 _world.Run("!wait 5");
             return shown + _world.Run("!key Escape");
         }
@@ -51,33 +51,31 @@ namespace MidgardPlus.Lodge.Tests
             Assert.True(Ydalir.Known);
             Vector3 at = Ydalir.Where;
             string shown = _world.Run("mpl_lodge where", "mpl_lodge raise", "!wait 2");
-            string spot = Mathf.RoundToInt(at.x) + ", " + Mathf.RoundToInt(at.z);
             Assert.Contains(TextApi.T("lodgew_where", Mathf.RoundToInt(at.x), Mathf.RoundToInt(at.z)), shown);
             // A world holds one hall: raising another is refused with where the first stands.
             Assert.Contains(TextApi.T("lodgew_raise_exists", Mathf.RoundToInt(at.x), Mathf.RoundToInt(at.z)), shown);
             Assert.Contains(Minimap.instance.GetPins(), p => p.m_name == TextApi.T("lodgew_hall_name") && Utils.DistanceXZ(p.m_pos, at) < 1f);
-            Assert.Contains(spot, shown);
         }
 
         [Fact]
-        public void Admin_moves_and_clears_the_hall_and_a_non_admin_is_refused()
+        public void Admin_moves_clears_and_raises_the_hall_and_a_non_admin_is_refused()
         {
             FreshAtHall();
             Vector3 from = Ydalir.Where;
-            Vector3 to = from + new Vector3(96f, 0f, 0f);
-            Me.transform.position = to;
+            Me.transform.position = from + new Vector3(96f, 0f, 0f);
             string shown = _world.Run("mpl_lodge move", "mpl_lodge move confirm", "!wait 6");
             Assert.Contains(TextApi.T("lodgew_move_preview", Mathf.RoundToInt(from.x), Mathf.RoundToInt(from.z)), shown);
-            Assert.True(Utils.DistanceXZ(Ydalir.Where, from) > 50f, shown);
             Vector3 moved = Ydalir.Where;
+            Assert.Contains(TextApi.T("lodgew_move_done", Mathf.RoundToInt(moved.x), Mathf.RoundToInt(moved.z)), shown);
+            Assert.True(Utils.DistanceXZ(moved, from) > 50f, shown);
 
-            // The live hall is never cleared; the old camp's leftovers are.
+            // The live hall is never cleared; what the old camp left is.
             Me.transform.position = moved;
             Assert.Contains(TextApi.T("lodgew_clear_live", Mathf.RoundToInt(moved.x), Mathf.RoundToInt(moved.z)), _world.Run("mpl_lodge clear confirm"));
             Me.transform.position = from;
             shown = _world.Run("mpl_lodge clear", "mpl_lodge clear confirm", "!wait 1");
             Assert.Contains(TextApi.T("lodgew_clear_preview", 26), shown);
-            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "MPL_Hringr" && Utils.DistanceXZ(t.position, from) < 26f);
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<OathStone>(), t => Utils.DistanceXZ(t.transform.position, from) < 26f);
 
             // A player who is not an admin is refused by the client, and by the server when the client is bypassed.
             shown = AsEmbla(() => global::Console.instance.TryRunCommand("mpl_lodge move confirm"));
@@ -85,6 +83,14 @@ namespace MidgardPlus.Lodge.Tests
             shown = AsEmbla(() => ZRoutedRpc.instance.InvokeRoutedRPC(Ydalir.MoveRpc, Player.m_localPlayer.transform.position));
             Assert.Contains("asked to move Ydalir without being an admin", shown);
             Assert.Equal(moved, Ydalir.Where);
+
+            // A world whose hall lost its place: the admin clears the camp and raises the hall anew.
+            ZoneSystem.instance.m_locationInstances.Remove(ZoneSystem.GetZone(moved));
+            Me.transform.position = moved;
+            shown = _world.Run("mpl_lodge where", "mpl_lodge clear confirm", "mpl_lodge raise", "!wait 6");
+            Assert.Contains(TextApi.T("lodgew_where_none"), shown);
+            Assert.True(Utils.DistanceXZ(Ydalir.Where, moved) < 20f, shown);
+            Assert.Contains(TextApi.T("lodgew_raise_done", Mathf.RoundToInt(Ydalir.Where.x), Mathf.RoundToInt(Ydalir.Where.z)), shown);
 
             // Back where it stood, for the other tests.
             Me.transform.position = from;
@@ -101,8 +107,6 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Contains(TextApi.T("lodgew_menu_trials"), shown);
             shown = _world.Run("!key Escape", "!use MPL_Mimisbrunnr");
             Assert.Contains(TextApi.T("lodgew_well_still"), shown);
-            shown = _world.Run("!use MPL_Hringr");
-            Assert.Equal(Rank.Veidimadr, Lodge.RankOf(Me));
             shown = _world.Run("!use MPL_Maldagi", "!screen");
             Assert.Contains(TextApi.T("lodgeq_board_name"), shown);
             shown = _world.Run("!key Escape", "!use MPL_Profari_bersi", "!screen");
@@ -192,7 +196,7 @@ namespace MidgardPlus.Lodge.Tests
 
             // Within the wait the warden names the wait instead of the choices.
             shown = _world.Run("!use MPL_Hringvordr", "!click " + TextApi.T("lodgew_menu_ham"), "!screen", "!key Escape");
-            Assert.Contains(TextApi.T("lodgew_ham_wait", "").Split(':')[0], shown);
+            Assert.Contains(TextApi.T("lodgew_ham_wait", Hamskipti.WaitText(Hamskipti.WaitSeconds())), shown);
             Assert.DoesNotContain("[screen] " + Progression.AffinityName(Affinity.Skot), shown);
         }
 
@@ -204,8 +208,12 @@ namespace MidgardPlus.Lodge.Tests
             string shown = _world.Run("mpl_lodge reset confirm", "mpl_lodge rank 3", "mpl_lodge megin 7", "mpl_lodge megin add 3", "mpl_lodge state", "mpl_lodge reset");
             Assert.Equal(10, Lodge.MeginLevel(Me));
             Assert.Equal(Rank.Drengr, Lodge.RankOf(Me));
-            Assert.Contains(TextApi.T("lodgew_admin_state", "Ask", Progression.RankName(Rank.Drengr), Progression.AffinityName(Affinity.None), 10, 1).Split(',')[0], shown);
-            Assert.Contains("mpl_lodge reset confirm", shown);
+            string none = Progression.AffinityName(Affinity.None);
+            Assert.Contains(TextApi.T("lodgew_admin_state", "Ask", Progression.RankName(Rank.Drengr), none, 10, 0), shown);
+            // Reset without confirm only names the command to type.
+            Assert.Contains(TextApi.T("lodgew_admin_reset_ask", "mpl_lodge reset confirm"), shown);
+            Embla();
+            Assert.Contains(TextApi.T("lodgew_admin_state", "Embla", Progression.RankName(Rank.Gestr), none, 0, 0), _world.Run("mpl_lodge state Embla"));
 
             shown = _world.Run("mpl_admin max");
             Assert.Equal(Rank.Meistari, Lodge.RankOf(Me));
@@ -232,10 +240,16 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Equal(Rank.Gestr, Lodge.RankOf(Me));
         }
 
-        // What the joined player Embla's client does and shows (the server's log included).
-        private string AsEmbla(Action act)
+        // Embla, a joined player who is not an admin.
+        private void Embla()
         {
             if (!ZNet.instance.GetPeers().Exists(p => p.m_playerName == "Embla")) _world.Run("!join Embla");
+        }
+
+        // What Embla's client does and shows (the server's log included).
+        private string AsEmbla(Action act)
+        {
+            Embla();
             return StartTests.Capture(() => ValheimHost.As("Embla", act));
         }
     }

@@ -58,6 +58,8 @@ namespace MidgardPlus.Lodge.Tests
                 MidgardApi.Version = Plugin.ApiVersion;
                 registered.SetValue(null, true);
                 instance.SetValue(null, was);
+                // A second plug-in left alive would run every frame step twice.
+                UnityEngine.Object.DestroyImmediate(GameObject.Find("refused"));
             }
         }
 

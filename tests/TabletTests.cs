@@ -1,15 +1,132 @@
 using System.Linq;
+using MidgardPlus.Api;
 using MidgardPlus.Lodge.Example;
 using UnityEngine;
 using Xunit;
 
 namespace MidgardPlus.Lodge.Tests
 {
+    /// <summary>The Veiðiþing and Ullr's tablet: the thing and its trials, the tablet's card, and the arts it opens.</summary>
     [Collection("world")]
     public class TabletTests
     {
         private readonly World _world;
         public TabletTests(World world) { _world = world; }
+
+        private static Player Me => Player.m_localPlayer;
+
+        [Fact]
+        public void Thing_signs_up_runs_the_trials_and_grants_the_tablet_and_the_admin_words_work()
+        {
+            _world.Run("mpl_lodge reset confirm", "mpl_lodge rank 2", "mpl_thing stop", "mpl_thing revoke");
+            string shown = EarnTablet();
+            Assert.Contains("Ask passed skeid.", shown);
+            Assert.Contains("Ask passed holm.", shown);
+            Assert.True(HuntNet.Licensed);
+            Assert.Contains(Me.GetInventory().GetAllItems(), i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MPL_Ullarspjald");
+
+            shown = _world.Run("mpl_thing status", "mpl_thing revoke");
+            Assert.Contains(TextApi.T("lodgeh_admin_revoked"), shown);
+            Assert.False(HuntNet.Licensed);
+            shown = Beat("mpl_thing start 5");
+            Assert.Equal(HuntRules.PhaseMuster, HuntNet.Phase);
+            shown += _world.Run("mpl_thing stop");
+            Assert.Contains(TextApi.T("lodgeh_say_stopped"), shown);
+            Assert.Equal("", HuntNet.Phase);
+        }
+
+        [Fact]
+        public void Thing_is_refused_to_a_player_who_is_not_an_admin()
+        {
+            _world.Run("mpl_thing stop");
+            if (!ZNet.instance.GetPeers().Any(p => p.m_playerName == "Bo")) _world.Run("!join Bo");
+            ValheimHost.As("Bo", () => Host.Line("mpl_thing start"));
+            string shown = Beat();
+            Assert.Equal("", HuntNet.Phase);
+            Assert.DoesNotContain("Say muster", shown);
+        }
+
+        [Fact]
+        public void Tablet_key_opens_the_card_with_the_tablets_facts()
+        {
+            if (!HuntNet.Licensed) { _world.Run("mpl_lodge reset confirm", "mpl_lodge rank 2"); EarnTablet(); }
+            _world.Run("!key Escape");
+            Assert.Null(GameObject.Find("MidgardPlusUllarspjald"));
+            string shown = _world.Run("!key LeftAlt+L", "!wait 0.3", "!screen");
+            Assert.NotNull(GameObject.Find("MidgardPlusUllarspjald"));
+            Assert.Contains(TextApi.T("lodgeh_card_number", HuntRules.Number(HuntNet.Mine.number)), shown);
+            _world.Run("!key Escape");
+        }
+
+        [Fact]
+        public void Licensed_art_is_refused_without_the_tablet_and_learned_with_it()
+        {
+            World.Set("Lodge - Megin arts", "Catalog arts", true);
+            World.Set(BuilderLook.Section, BuilderLook.Key, BuilderLook.Hall);
+            BuilderPanel.Close();
+            _world.Run("mpl_lodge reset confirm", "mpl_lodge rank 2", "mpl_lodge megin 10", "mpl_thing revoke");
+            // The quiz names the hunter's affinity; the lesson's coin and standing are in hand.
+            MimirQuiz.SetOffered(Me, false);
+            Go(Ydalir.Where + new Vector3(0f, 0f, 5f));
+            _world.Run("!spawn MPL_Mimisbrunnr", "!use MPL_Mimisbrunnr", "!click Begin", "!click Shoot it from the ridge.",
+                "!click A new trophy.", "!click A sharp eye.", "!click Quiz swear", "!wait 0.5");
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 200);
+            QuestNet.Honour(Me.GetPlayerID(), 20);
+
+            string shown = Learn();
+            Assert.Contains(TextApi.T("lodge_reason_art_license"), shown);
+            Assert.DoesNotContain("ullarskot", Lodge.State(Me).arts);
+
+            BuilderPanel.Close();
+            EarnTablet();
+            Go(Ydalir.Where + new Vector3(0f, 0f, 5f));
+            shown = Learn();
+            Assert.Contains("ullarskot", Lodge.State(Me).arts);
+            Assert.DoesNotContain(TextApi.T("lodge_reason_art_license"), shown);
+            BuilderPanel.Close();
+        }
+
+        // Opens the Hall builder at the warden and clicks the tablet's art twice: a look, then the lesson.
+        private string Learn()
+        {
+            _world.Run("!spawn MPL_Hringvordr", "!use MPL_Hringvordr", "!click Forge a power", "!click Clear filters");
+            Assert.True(BuilderPanel.IsOpen);
+            return _world.Run("!click Ullarskot", "!click Ullarskot", "!wait 0.5", "!screen");
+        }
+
+        // A whole fast Veiðiþing: the sign-up at the warden's talk menu, then the run, the track, the watch and the duel.
+        private string EarnTablet()
+        {
+            Go(Ydalir.Where + new Vector3(0f, 0f, 5f));
+            string s = _world.Run("mpl_thing fast");
+            s += Beat("!spawn MPL_Hringvordr", "!use MPL_Hringvordr", "!click Menu thing", "!click Menu sign");
+            s += NextStage(HuntRules.Run);
+            foreach (HuntSpot p in HuntNet.View.route) { Go(At(p)); s += Beat(); }
+            s += Until(() => HuntNet.View.phase == HuntRules.PhaseRest);
+            s += NextStage(HuntRules.Track);
+            // The marked beast counts only after the tracking time, and the hunter brings word home.
+            System.Threading.Thread.Sleep(3000);
+            Go(At(HuntNet.View.beast) + new Vector3(0f, 0f, 3f));
+            s += Strike(false);
+            Go(Ydalir.Where + new Vector3(0f, 0f, 5f));
+            s += Until(() => HuntNet.View.phase == HuntRules.PhaseRest);
+            s += NextStage(HuntRules.Watch);
+            Go(At(HuntNet.View.ring));
+            s += Beat();
+            s += NextStage(HuntRules.Duel);
+            System.Threading.Thread.Sleep(3000);
+            // A hunter fed for the duel.
+            float was = Me.m_baseHP;
+            Me.m_baseHP = 400f;
+            _world.Run("!wait 0.1");
+            Me.SetHealth(Me.GetMaxHealth());
+            Go(At(HuntNet.View.duel) + new Vector3(0f, 1f, -6f));
+            s += Strike(true);
+            s += Until(() => HuntNet.View.phase == "" && HuntNet.Licensed);
+            Me.m_baseHP = was;
+            _world.Run("!wait 0.1");
+            return s;
+        }
 
         // The thing keeps the wall clock and steps at most every quarter second.
         private string Beat(params string[] lines)
@@ -18,9 +135,6 @@ namespace MidgardPlus.Lodge.Tests
             return _world.Run(lines.Concat(new[] { "!wait 0.1" }).ToArray());
         }
 
-        private static void Go(Vector3 at) { Player.m_localPlayer.transform.position = at; }
-        private static Vector3 At(HuntSpot s) => new Vector3(s.x, s.y, s.z);
-
         private string Until(System.Func<bool> done, params string[] lines)
         {
             string s = Beat(lines);
@@ -28,52 +142,26 @@ namespace MidgardPlus.Lodge.Tests
             return s;
         }
 
-        private string NextStage(string stage) => Until(() => HuntNet.View.phase == "stage" && HuntNet.View.stage == stage, "mpl_thing skip");
+        private string NextStage(string stage) => Until(() => HuntNet.View.phase == HuntRules.PhaseStage && HuntNet.View.stage == stage, "mpl_thing skip");
 
-        // Another blow the hunter lands: the nearest creature falls on its owner's machine.
-        private static Character Near() => Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.IsDead()
-            && !c.name.StartsWith("MPL_Hringvordr") && Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position) < 40f)
-            .OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
+        private static void Go(Vector3 at) { Me.transform.position = at; }
 
-        private void FellNearest(bool spare = false)
+        private static Vector3 At(HuntSpot s) => new Vector3(s.x, s.y, s.z);
+
+        private static Character Near() => Character.GetAllCharacters()
+            .Where(c => !c.IsPlayer() && !c.IsDead() && !c.name.StartsWith("MPL_Hringvordr")
+                && Vector3.Distance(c.transform.position, Me.transform.position) < 40f)
+            .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).FirstOrDefault();
+
+        // The hunter's blow on the foe the field raised: a beast falls, a named champion yields below 30% health.
+        private string Strike(bool spare)
         {
-            Until(() => Near() != null);
-            Character body = Near();
+            string s = Until(() => Near() != null);
+            Character foe = Near();
             HitData hit = new HitData();
-            // A named rival is won when he yields below 30% health, a beast when it falls.
-            hit.m_damage.m_damage = spare ? body.GetHealth() - body.GetMaxHealth() * 0.2f : 100000f;
-            body.Damage(hit);
-            System.Console.WriteLine("DBG felled " + body.name + " " + body.IsDead() + " " + body.GetHealth());
-        }
-
-        [Fact]
-        public void Explore()
-        {
-            Player me = Player.m_localPlayer;
-            Go(Ydalir.Where + new Vector3(0, 0, 5));
-            string s = _world.Run("mpl_lodge reset confirm", "mpl_lodge rank 2", "mpl_thing fast");
-            s += Beat("!spawn MPL_Hringvordr", "!use MPL_Hringvordr", "!click Menu thing", "!click Menu sign");
-            s += NextStage("skeid");
-            foreach (HuntSpot p in HuntNet.View.route) { Go(At(p)); s += Beat(); }
-            s += Until(() => HuntNet.View.phase == "rest");
-            s += NextStage("spor");
-            System.Threading.Thread.Sleep(3000);
-            Go(At(HuntNet.View.beast) + new Vector3(0, 0, 3));
-            s += Beat();
-            FellNearest();
-            Go(Ydalir.Where + new Vector3(0, 0, 5));
-            s += Until(() => HuntNet.View.phase == "rest");
-            s += NextStage("vaka");
-            Go(At(HuntNet.View.ring));
-            s += Beat();
-            s += NextStage("holm");
-            System.Threading.Thread.Sleep(3000);
-            Go(At(HuntNet.View.duel) + new Vector3(0, 1, -6));
-            FellNearest(true);
-            s += Until(() => HuntNet.View.phase == "");
-            System.Console.WriteLine("DBG licensed " + HuntNet.Licensed + " tablet " + me.GetInventory().GetAllItems().Any(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MPL_Ullarspjald"));
-            System.Console.WriteLine("DBGEND");
-            Assert.True(false);
+            hit.m_damage.m_damage = spare ? foe.GetHealth() - foe.GetMaxHealth() * 0.2f : 100000f;
+            foe.Damage(hit);
+            return s;
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in only (no counterpart in Valheim), written for this project: what the game does when a hosted
 // game starts and ends, for the example and the tests. It opens a world (network as server, scene, zones,
-// weather, the game's managers and HUD), raises Jotunn's vanilla events, lists the custom locations and
+// weather, the game's managers and HUD), raises Jotunn's vanilla events, lists the game's and the custom locations and
 // spawns the local player; other players join beside the local one as peers of this process.
 using System.Collections.Generic;
 using UnityEngine;
@@ -203,6 +203,15 @@ public static class ValheimHost
         ("Beard18", Kind.Customization, 1, 0f, Skill.None, default)
     };
 
+    // The game's own locations that the plug-in looks for: prefab name, biome, how many a world holds.
+    private static readonly (string name, Heightmap.Biome biome, int quantity)[] Locations =
+    {
+        ("Runestone_Meadows", Heightmap.Biome.Meadows, 4),
+        ("Runestone_Boars", Heightmap.Biome.Meadows, 4),
+        ("Crypt2", Heightmap.Biome.BlackForest, 4),
+        ("Crypt3", Heightmap.Biome.BlackForest, 4)
+    };
+
     private static GameObject s_vanilla;
     private static GameObject s_root;
 
@@ -249,6 +258,10 @@ public static class ValheimHost
         s_root.AddComponent<Hud>();
 
         Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
+        foreach (var l in Locations)
+        {
+            zones.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = l.name, m_hash = l.name.GetStableHashCode(), m_biome = l.biome, m_quantity = l.quantity });
+        }
         Jotunn.Managers.ZoneManager.RaiseVanillaLocationsAvailable();
         zones.GenerateLocations(world.GetStableHashCode());
 
