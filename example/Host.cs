@@ -75,6 +75,8 @@ namespace MidgardPlus.Lodge.Example
             Button button = Shown<Button>().FirstOrDefault(b => Texts(b.gameObject).Any(t => string.Equals(t.Trim(), label, StringComparison.OrdinalIgnoreCase)))
                 ?? Shown<Button>().FirstOrDefault(b => Texts(b.gameObject).Any(t => t.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0));
             if (button == null) { System.Console.WriteLine("[host] no shown button: " + label); return; }
+            // A button the panel has turned off does nothing when clicked, as in the game.
+            if (!button.IsInteractable()) { System.Console.WriteLine("[host] the button is off: " + label); return; }
             button.onClick.Invoke();
             Engine.Run(0.1f);
         }

@@ -155,13 +155,12 @@ namespace MidgardPlus.Lodge
             if (_listening) return;
             _listening = true;
             LodgeNet.Verdict += OnVerdict;
-            // A lesson asked from a card is answered on the status line.
+            // A lesson asked from a card: a refusal is told, a lesson learned opens the card.
             LodgeNet.Arted += (op, art, ok, why, fee) =>
             {
-                if (op != ArtRules.OpLearn || _panel == null) return;
-                _message = ok ? "" : Reason(why);
-                _messageBad = !ok;
-                Refresh();
+                if (op != ArtRules.OpLearn) return;
+                if (!ok && Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, Reason(why));
+                if (_panel != null) Refresh();
             };
         }
 

@@ -9,10 +9,16 @@ namespace MidgardPlus.Lodge.Tests
 {
     /// <summary>The power builder: the classic panel, the Hall's window, swearing, the coin fee and the preview.</summary>
     [Collection("world")]
-    public class BuilderTests
+    public class BuilderTests : IDisposable
     {
         private readonly World _world;
         public BuilderTests(World world) { _world = world; }
+
+        // The builder holds the input while open, so it is put away after each test.
+        public void Dispose()
+        {
+            BuilderPanel.Close();
+        }
 
         [Fact]
         public void Classic_builder_swears_the_draft_on_the_servers_verdict_and_unswears_it()

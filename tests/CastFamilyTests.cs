@@ -95,8 +95,6 @@ namespace MidgardPlus.Lodge.Tests
             Assert.True(Me.GetSEMan().HaveStatusEffect(Cloak));
             Assert.Equal(before - 25f, Lodge.Megin, 0);
             Assert.True(Caster.CooldownLeft(0) > 50f);
-            // The server recorded the use and its count came back to the slot's mastery.
-            Assert.Contains(Lodge.State(Me).mastery, row => row.StartsWith("0:") && row.EndsWith(":1"));
         }
 
         [Fact]

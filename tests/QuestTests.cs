@@ -6,7 +6,6 @@ using MidgardPlus.Api;
 using MidgardPlus.Lodge.Example;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace MidgardPlus.Lodge.Tests
 {
@@ -15,22 +14,20 @@ namespace MidgardPlus.Lodge.Tests
     public class QuestTests
     {
         private readonly World _world;
-        private readonly ITestOutputHelper _out;
-        public QuestTests(World world, ITestOutputHelper output) { _world = world; _out = output; }
+        public QuestTests(World world) { _world = world; }
 
         [Fact]
         public void Contract_taken_with_a_vow_is_done_by_kills_and_handed_in_for_its_pay()
         {
             Fresh(2);
-            _world.Run("!use MPL_Maldagi", "!click offers", "!click Prey", "!click Swift", "!click Take", "!wait 0.5", "!key Escape");
+            _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_offers"), Click("lodgeq_job_c_prey"), Click("lodgeq_vow_swift"), Click("lodgeq_take"), "!wait 0.5", "!key Escape");
             ActiveJob job = Held("c_prey");
             Assert.Contains("swift", job.vows);
             Kill(job);
             Assert.Equal(1, Held("c_prey").step);
 
             int coins = Coins();
-            string shown = _world.Run("!use MPL_Maldagi", "!click held", "!click Prey", "!click Hand in", "!wait 1", "!key Escape");
-            _out.WriteLine(shown);
+            _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_held"), Click("lodgeq_job_c_prey"), Click("lodgeq_hand_in"), "!wait 1", "!key Escape");
             Assert.DoesNotContain(QuestNet.View.jobs, j => j.job == "c_prey");
             JsonElement record = Record();
             Assert.Equal(1, record.GetProperty("done").GetInt32());
@@ -43,13 +40,13 @@ namespace MidgardPlus.Lodge.Tests
         {
             Fresh(2);
             int pins = Minimap.instance.GetPins().Count;
-            _world.Run("!use MPL_Maldagi", "!click offers", "!click Scout", "!click Take", "!wait 1");
+            _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_offers"), Click("lodgeq_job_c_scout"), Click("lodgeq_take"), "!wait 1");
             Held("c_scout");
             Minimap.PinData pin = Minimap.instance.GetPins().Last();
             Assert.Equal(pins + 1, Minimap.instance.GetPins().Count);
             Assert.InRange(Utils.DistanceXZ(pin.m_pos, Ydalir.Where), 250f, 400f);
 
-            _world.Run("!click held", "!click Scout", "!click Drop", "!wait 0.5", "!key Escape");
+            _world.Run(Click("lodgeq_tab_held"), Click("lodgeq_job_c_scout"), Click("lodgeq_drop"), "!wait 0.5", "!key Escape");
             Assert.DoesNotContain(QuestNet.View.jobs, j => j.job == "c_scout");
             Assert.DoesNotContain(pin, Minimap.instance.GetPins());
             JsonElement record = Record();
@@ -61,7 +58,7 @@ namespace MidgardPlus.Lodge.Tests
         public void Handing_in_unfinished_work_or_taking_a_contract_again_is_refused_with_its_reason()
         {
             Fresh(2);
-            _world.Run("!use MPL_Maldagi", "!click offers", "!click Prey", "!click Take", "!wait 0.5", "!key Escape");
+            _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_offers"), Click("lodgeq_job_c_prey"), Click("lodgeq_take"), "!wait 0.5", "!key Escape");
             string key = Held("c_prey").key;
 
             string undone = Asked("claim", key);
@@ -77,7 +74,7 @@ namespace MidgardPlus.Lodge.Tests
         public void Tracker_follows_the_running_contract_unless_hidden()
         {
             Fresh(2);
-            _world.Run("!use MPL_Maldagi", "!click offers", "!click Prey", "!click Take", "!wait 0.5", "!key Escape");
+            _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_offers"), Click("lodgeq_job_c_prey"), Click("lodgeq_take"), "!wait 0.5", "!key Escape");
             ActiveJob job = Held("c_prey");
             string count = "(0 / " + QuestRules.Resolve(QuestBook.Job(job.job), 0, job.tier, 0, job.seed).Need + ")";
             Assert.Contains(count, _world.Run("!wait 1", "!screen"));
@@ -100,13 +97,13 @@ namespace MidgardPlus.Lodge.Tests
             Await(elder);
             string stage = _world.Run("!use " + elder, "!screen");
             Assert.Contains(TextApi.T("lodgeq_stage_raun_afl"), stage);
-            _world.Run("!click raun_afl", "!click Fast", "!wait 0.5");
+            _world.Run(Click("lodgeq_way_raun_afl_a"), Click("lodgeq_begin_vow", TextApi.T("lodgeq_vow_fast")), "!wait 0.5");
             ActiveJob way = Held("raun_afl.a");
             Assert.Equal("e:0", way.key);
             Assert.Equal(new[] { "fast" }, way.vows);
 
             Kill(way);
-            string verdict = _world.Run("!use " + elder, "!click Report", "!wait 1");
+            string verdict = _world.Run("!use " + elder, Click("lodgeq_report"), "!wait 1");
             Assert.Contains(TextApi.T("lodgeq_elder_steinarr_pass"), verdict);
             Assert.Equal(1, QuestNet.View.examStage);
             JsonElement exam = Record().GetProperty("exam");
@@ -158,7 +155,7 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Equal(1, Held("k_kolfinna_1").step);
 
             // The first step handed in, the chain's duel begins and the rival stands to fight.
-            _world.Run("!use MPL_Maldagi", "!click held", Click("lodgeq_job_k_kolfinna_1"), Click("lodgeq_hand_in"), "!wait 0.5", "!key Escape");
+            _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_held"), Click("lodgeq_job_k_kolfinna_1"), Click("lodgeq_hand_in"), "!wait 0.5", "!key Escape");
             _world.Run("!use MPL_Profari_ylfa", chain, Click("lodgeq_begin"), "!wait 2", "!key Escape");
             LodgeRival rival = UnityEngine.Object.FindObjectsOfType<LodgeRival>().Single(r => r.Role == "duel" && !r.Body.IsDead());
             Player.m_localPlayer.GetCurrentWeapon().m_shared.m_damages.m_slash = rival.Body.GetMaxHealth() * 0.75f;
@@ -195,7 +192,7 @@ namespace MidgardPlus.Lodge.Tests
 
             string elder = "MPL_Profari_" + QuestBook.Elder(QuestBook.StageOrder[0]).id;
             Await(elder);
-            _world.Run("!use " + elder, "!click raun_afl", Click("lodgeq_begin"), "!wait 0.5");
+            _world.Run("!use " + elder, Click("lodgeq_way_raun_afl_a"), Click("lodgeq_begin"), "!wait 0.5");
             ActiveJob way = Held("raun_afl.a");
             int need = QuestRules.Resolve(QuestBook.Job(way.job), 0, way.tier, 0, way.seed).Need;
             Assert.Contains("0 / " + need, _world.Run("!wait 1", "!screen"));
@@ -268,8 +265,18 @@ namespace MidgardPlus.Lodge.Tests
         private void Kill(ActiveJob job)
         {
             QuestTask task = QuestRules.Resolve(QuestBook.Job(job.job), job.step, job.tier, 0, job.seed);
-            for (int i = 0; i < task.Need; i++) _world.Run("!spawn " + task.Target, "!hit me " + task.Target);
+            for (int i = 0; i < task.Need; i++)
+            {
+                _world.Run("!spawn " + task.Target);
+                // A blow can miss its moment (out of breath, still swinging): the hunter strikes again.
+                for (int blow = 0; blow < 5 && Alive(task.Target) > 0; blow++) _world.Run("!hit me " + task.Target, "!wait 0.5");
+            }
             _world.Run("!wait 2");
+        }
+
+        private static int Alive(string prefab)
+        {
+            return Character.GetAllCharacters().Count(c => !c.IsDead() && c.name.Replace("(Clone)", "").Trim() == prefab);
         }
 
         /// <summary>Clicks the shown button that carries the text of the key.</summary>

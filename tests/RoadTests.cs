@@ -18,14 +18,14 @@ namespace MidgardPlus.Lodge.Tests
         private static Player Me => Player.m_localPlayer;
 
         // A fresh record, standing in the hall by the door once its folk are there.
-        private string FreshAtHall(params string[] lines)
+        private void FreshAtHall(params string[] lines)
         {
-            string shown = _world.Run("mpl_lodge reset confirm", "mpl_admin cleartimers");
-            shown += _world.Run(lines);
+            _world.Run("mpl_lodge reset confirm", "mpl_admin cleartimers");
+            _world.Run(lines);
             Me.transform.position = Ydalir.Where + new Vector3(1f, 0f, -6f);
             for (int i = 0; i < 12 && !UnityEngine.Object.FindObjectsOfType<RingWarden>().Any(w => Utils.DistanceXZ(w.transform.position, Ydalir.Where) < 20f); i++)
                 _world.Run("!wait 5");
-            return shown + _world.Run("!key Escape");
+            _world.Run("!key Escape");
         }
 
         private static void Give(string prefab, int amount)
@@ -108,9 +108,9 @@ namespace MidgardPlus.Lodge.Tests
             shown = _world.Run("!key Escape", "!use MPL_Mimisbrunnr");
             Assert.Contains(TextApi.T("lodgew_well_still"), shown);
             shown = _world.Run("!use MPL_Maldagi", "!screen");
-            Assert.Contains(TextApi.T("lodgeq_board_name"), shown);
+            Assert.Contains("[screen] " + TextApi.T("lodgeq_board_sub"), shown);
             shown = _world.Run("!key Escape", "!use MPL_Profari_bersi", "!screen");
-            Assert.Contains(TextApi.T("lodgeq_elder_bersi"), shown);
+            Assert.Contains("[screen] " + TextApi.T("lodgeq_elder_bersi"), shown);
         }
 
         // ---------------------------------------------------------------- oaths and ranks

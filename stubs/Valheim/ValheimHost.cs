@@ -61,6 +61,7 @@ public static class ValheimHost
         ("piece_brazierfloor01", "$piece_brazierfloor01", "fire"),
         ("fire_pit", "$piece_firepit", "fire"),
         ("piece_chest_wood", "$piece_chestwood", "chest"),
+        ("TreasureChest_forestcrypt", "$piece_chesttreasure", "chest"),
         ("portal_wood", "$piece_portal", "portal"),
         ("piece_table", "$piece_workbench", "station"),
         ("FirTree", "$prop_fir", "tree"),

@@ -1,0 +1,292 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using MidgardPlus.Api;
+using UnityEngine;
+using Xunit;
+
+namespace MidgardPlus.Lodge.Tests
+{
+    /// <summary>Spellcraft: the spell menu, casting from empty hands, Ond, the tomes and the tome stall.</summary>
+    [Collection("world")]
+    public class SpellTests
+    {
+        private readonly World _world;
+        public SpellTests(World world) { _world = world; }
+
+        private static Player Me => Player.m_localPlayer;
+        private static SpellState State => Spellcraft.State(Me);
+
+        // Each test starts as a new student: the spells given known, every school at its first
+        // level, a full pool, empty hands, nothing near and no menu open.
+        private void Fresh(params string[] spells)
+        {
+            for (int i = 0; i < 12 && Me.IsDead(); i++) _world.Run("!wait 1");
+            foreach (Character c in Character.GetAllCharacters().Where(c => !c.IsPlayer()).ToArray())
+                ZNetScene.instance.Destroy(c.gameObject);
+            Input.Release(KeyCode.Mouse0);
+            _world.Run("!key Escape", "!wait 0.1");
+            Me.UnequipAllItems();
+            PlayerDataApi.Set(Me, "MPL_Spells", null);
+            Spellcraft.Forget();
+            State.known.AddRange(spells);
+            Me.SetLookDir(Me.transform.forward);
+            Me.Heal(1000f);
+            _world.Run("!wait 0.2");
+        }
+
+        // Holds the attack key (the right hand) for a while, then lets it go.
+        private string Hold(float seconds)
+        {
+            Input.Press(KeyCode.Mouse0);
+            string shown = _world.Run("!wait " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            Input.Release(KeyCode.Mouse0);
+            return shown + _world.Run("!wait 0.1");
+        }
+
+        // A creature standing in front of the player, in the line of its look.
+        private Character Before(string prefab)
+        {
+            _world.Run("!spawn " + prefab);
+            return Character.GetAllCharacters().Where(c => c.name.StartsWith(prefab + "(Clone)"))
+                .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).First();
+        }
+
+        private static string Name(string id) => TextApi.T("lodge_spell_" + id + "_name");
+
+        private static ItemDrop.ItemData Tome(string id)
+        {
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MPL_Tome_" + id), 1);
+            return Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MPL_Tome_" + id);
+        }
+
+        // ---------------------------------------------------------------- the menu
+
+        [Fact]
+        public void Menu_key_opens_schools_ranks_and_cards_and_its_buttons_set_the_hands_and_favourites()
+        {
+            Fresh("eldtunga", "laeknishond");
+            string shown = _world.Run("!key LeftAlt+K", "!screen");
+            Assert.True(SpellMenu.IsOpen);
+            foreach (SchoolInfo school in SpellBook.Schools)
+                Assert.Contains("[screen] " + TextApi.T("lodge_school_" + school.id + "_name") + "\n", shown);
+            Assert.Contains("[screen] " + TextApi.T("lodge_spell_rank_all") + "\n", shown);
+            Assert.Contains("[screen] " + Name("eldtunga") + "\n", shown);
+            Assert.Contains("[screen] " + TextApi.T("lodge_spell_learned") + "\n", shown);
+
+            _world.Run("!click " + TextApi.T("lodge_school_graedsla_name"), "!click " + Name("laeknishond"),
+                "!click " + TextApi.T("lodge_spell_put_right"), "!click " + TextApi.T("lodge_spell_fav_on"));
+            Assert.Equal("laeknishond", State.right);
+            Assert.Equal(new[] { "laeknishond" }, State.favs);
+            shown = _world.Run("!screen");
+            Assert.Contains("[screen] " + TextApi.T("lodge_spell_hand_right", TextApi.T("lodge_spell_laeknishond_name")), shown);
+
+            _world.Run("!click " + TextApi.T("lodge_spell_put_away"));
+            Assert.Equal("", State.right);
+            _world.Run("!key LeftAlt+K");
+            Assert.False(SpellMenu.IsOpen);
+        }
+
+        // ---------------------------------------------------------------- casting and Ond
+
+        [Fact]
+        public void Casting_from_an_empty_hand_by_stream_charge_and_toggle_spends_Ond_and_raises_the_school()
+        {
+            Fresh("eldtunga", "eldskeyti", "logahamr");
+            // A stream looses a tick four times a second while the key is held.
+            Spellcraft.Equip(0, "eldtunga");
+            float full = Spellcraft.Ond;
+            int casts = Spellcraft.Casts;
+            Hold(1f);
+            Assert.InRange(Spellcraft.Casts - casts, 4, 5);
+            Assert.True(Spellcraft.Ond < full - 8f);
+            Assert.True(Spellcraft.SkillLevel(SpellBook.Eyding) > 1);
+
+            // A charge let go early casts nothing; held full, it casts once at its whole cost.
+            Spellcraft.Equip(0, "eldskeyti");
+            Spellcraft.FillOnd();
+            casts = Spellcraft.Casts;
+            Hold(0.2f);
+            Assert.Equal(casts, Spellcraft.Casts);
+            Hold(0.7f);
+            Assert.Equal(casts + 1, Spellcraft.Casts);
+            Assert.Equal(Spellcraft.OndMax - Spellcraft.LastCost, Spellcraft.Ond, 0);
+
+            // A toggle is worn from one press to the next and drains while worn.
+            Spellcraft.Equip(0, "logahamr");
+            Spellcraft.FillOnd();
+            Hold(0.05f);
+            Assert.Equal("logahamr", Spellcraft.Cloak);
+            _world.Run("!wait 1");
+            Assert.True(Spellcraft.Ond < Spellcraft.OndMax - 5f);
+            Hold(0.05f);
+            Assert.Equal("", Spellcraft.Cloak);
+        }
+
+        [Fact]
+        public void Ond_bar_shows_once_a_spell_is_known_refills_and_hides_by_its_option()
+        {
+            Fresh();
+            Assert.DoesNotContain("[screen] " + TextApi.T("lodge_spell_ond_name") + " ", _world.Run("!screen"));
+            Fresh("eldtunga");
+            State.ond = 10f;
+            _world.Run("!wait 2");
+            Match bar = Regex.Match(_world.Run("!screen"), @"\[screen\] " + TextApi.T("lodge_spell_ond_name") + @" (\d+) / (\d+)");
+            Assert.True(bar.Success, "no Ond bar shown");
+            Assert.InRange(int.Parse(bar.Groups[1].Value), 14, 20);
+            Assert.Equal((int)Spellcraft.OndMax, int.Parse(bar.Groups[2].Value));
+            World.Set("Spellcraft", "Hide the Ond bar", true);
+            try { Assert.DoesNotContain("[screen] " + TextApi.T("lodge_spell_ond_name") + " ", _world.Run("!screen")); }
+            finally { World.Set("Spellcraft", "Hide the Ond bar", false); }
+        }
+
+        [Fact]
+        public void Spells_of_destruction_and_restoration_strike_lay_a_rune_heal_and_ward()
+        {
+            Fresh("eldtunga", "eldrun", "laeknishond", "vordr");
+            // The beam burns what stands in its line.
+            Character foe = Before("Greydwarf");
+            Spellcraft.Equip(0, "eldtunga");
+            Hold(0.5f);
+            Assert.True(foe.GetHealth() < foe.GetMaxHealth());
+
+            // The rune waits on the ground and bursts when something is near.
+            foe.SetHealth(foe.GetMaxHealth());
+            Spellcraft.Equip(0, "eldrun");
+            Spellcraft.FillOnd();
+            Hold(0.7f);
+            _world.Run("!wait 0.5");
+            Assert.True(foe.GetHealth() < foe.GetMaxHealth());
+            ZNetScene.instance.Destroy(foe.gameObject);
+
+            // The mend heals the caster.
+            HitData cut = new HitData();
+            cut.m_damage.m_slash = 10f;
+            Me.Damage(cut);
+            float hurt = Me.GetHealth();
+            Spellcraft.Equip(0, "laeknishond");
+            Hold(0.3f);
+            Assert.True(Me.GetHealth() > hurt);
+
+            // A ward held up takes a blow from an attacker.
+            Character brute = Before("Greydwarf");
+            Spellcraft.Equip(0, "vordr");
+            Spellcraft.FillOnd();
+            Me.Heal(1000f);
+            float whole = Me.GetHealth();
+            Input.Press(KeyCode.Mouse0);
+            _world.Run("!wait 0.6");
+            HitData blow = new HitData();
+            blow.m_damage.m_blunt = 10f;
+            blow.SetAttacker(brute);
+            Me.Damage(blow);
+            Input.Release(KeyCode.Mouse0);
+            Assert.Equal(whole, Me.GetHealth(), 1);
+        }
+
+        [Fact]
+        public void Spells_of_change_summoning_and_illusion_coat_the_skin_call_a_wolf_conjure_a_sword_and_calm()
+        {
+            Fresh("barkarhud", "vargstefna", "ljosmaekir", "fridgaldr");
+            // The bark coat's armour of 6 takes 3 off a blow of 10.
+            Spellcraft.Equip(0, "barkarhud");
+            Hold(0.6f);
+            float whole = Me.GetHealth();
+            HitData blow = new HitData();
+            blow.m_damage.m_blunt = 10f;
+            Me.Damage(blow);
+            Assert.Equal(7f, whole - Me.GetHealth(), 2);
+
+            Spellcraft.Equip(0, "vargstefna");
+            Spellcraft.FillOnd();
+            Hold(1.2f);
+            Character wolf = Character.GetAllCharacters().Single(c => c.name.StartsWith("Wolf"));
+            Assert.True(wolf.IsTamed());
+
+            Spellcraft.Equip(0, "ljosmaekir");
+            Spellcraft.FillOnd();
+            Hold(0.7f);
+            Assert.NotNull(Me.GetRightItem());
+
+            Me.UnequipAllItems();
+            Character foe = Before("Greydwarf");
+            Spellcraft.Equip(0, "fridgaldr");
+            Spellcraft.FillOnd();
+            Hold(0.7f);
+            Assert.True(foe.GetSEMan().HaveStatusEffect("MPL_SE_Spell_fridgaldr".GetStableHashCode()));
+        }
+
+        // ---------------------------------------------------------------- tomes and the stall
+
+        [Fact]
+        public void Reading_a_tome_teaches_its_spell_and_uses_the_tome_up()
+        {
+            Fresh();
+            ItemDrop.ItemData tome = Tome("eldtunga");
+            string shown = _world.Run() + StartTests.Capture(() => Me.UseItem(Me.GetInventory(), tome, true)) + _world.Run("!wait 0.1");
+            Assert.True(Spellcraft.Known("eldtunga"));
+            Assert.Equal("eldtunga", State.right);
+            Assert.DoesNotContain(Me.GetInventory().GetAllItems(), i => i.m_shared.m_name == tome.m_shared.m_name);
+            Assert.Contains(TextApi.T("lodge_spell_read", Name("eldtunga")), shown);
+        }
+
+        [Fact]
+        public void Tomes_of_the_chest_rank_are_found_in_crypt_chests()
+        {
+            Fresh();
+            GameObject[] chests = Enumerable.Range(0, 300)
+                .Select(i => ValheimHost.Spawn("TreasureChest_forestcrypt", Me.transform.position + Vector3.right * 40f)).ToArray();
+            try
+            {
+                var tomes = chests.SelectMany(c => c.GetComponent<Container>().GetInventory().GetAllItems()).ToArray();
+                Assert.NotEmpty(tomes);
+                Assert.All(tomes, t => Assert.Equal(2, SpellBook.Spell(t.m_dropPrefab.name.Substring("MPL_Tome_".Length)).rank));
+            }
+            finally { foreach (GameObject chest in chests) ZNetScene.instance.Destroy(chest); }
+        }
+
+        [Fact]
+        public void Tome_stall_sells_a_tome_for_its_coins()
+        {
+            Fresh();
+            Me.GetInventory().RemoveItem("$item_coins", LodgeNet.Coins(Me));
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 80);
+            _world.Run("!spawn MPL_SpellStall");
+            string shown = _world.Run("!use MPL_SpellStall", "!screen");
+            Assert.Contains(TextApi.T("lodge_spell_stall_greet"), shown);
+            shown = _world.Run("!click " + TextApi.T("lodge_spell_shop_tome", Name("eldtunga"), 50),
+                "!click " + TextApi.T("lodge_spell_shop_buy", 50), "!screen");
+            Assert.Contains(TextApi.T("lodge_spell_shop_bought", Name("eldtunga")), shown);
+            Assert.Equal(30, LodgeNet.Coins(Me));
+            Assert.Contains(Me.GetInventory().GetAllItems(), i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MPL_Tome_eldtunga");
+            _world.Run("!key Escape");
+        }
+
+        // ---------------------------------------------------------------- refusals
+
+        [Fact]
+        public void Casting_short_of_Ond_is_refused_with_what_it_needs_and_costs_nothing()
+        {
+            Fresh("eldskeyti");
+            Spellcraft.Equip(0, "eldskeyti");
+            State.ond = 1f;
+            int casts = Spellcraft.Casts;
+            string shown = Hold(0.7f);
+            Assert.Equal(casts, Spellcraft.Casts);
+            Assert.Matches(Regex.Escape(TextApi.T("lodge_spell_no_ond", 28, 9)).Replace("9", @"\d+"), shown);
+            Assert.True(State.ond > 1f);
+        }
+
+        [Fact]
+        public void Reading_a_tome_above_the_school_skill_is_refused_and_the_tome_kept()
+        {
+            Fresh();
+            ItemDrop.ItemData tome = Tome("eldrun");
+            string shown = StartTests.Capture(() => Me.UseItem(Me.GetInventory(), tome, true)) + _world.Run("!wait 0.1");
+            Assert.Contains(TextApi.T("lodge_spell_no_skill", TextApi.T("lodge_school_eyding_name"), 40), shown);
+            Assert.False(Spellcraft.Known("eldrun"));
+            Assert.Contains(tome, Me.GetInventory().GetAllItems());
+            Me.GetInventory().RemoveItem(tome);
+        }
+    }
+}
