@@ -124,7 +124,8 @@ namespace MidgardPlus.Lodge.Tests
             s += Strike(true);
             s += Until(() => HuntNet.View.phase == "" && HuntNet.Licensed);
             Me.m_baseHP = was;
-            _world.Run("!wait 0.1");
+            // The new tablet's card shows itself; the hunter puts it away.
+            _world.Run("!key Escape", "!wait 0.1");
             return s;
         }
 
