@@ -22,11 +22,6 @@ namespace MidgardPlus.Lodge
             Warn = (id, ex) => Plugin.Log.LogWarning("The death hook " + id + " stumbled: " + ex.Message)
         };
 
-        /// <summary>
-        /// Nothing registers here yet: no art or oath in the book spares a death (the death-oath
-        /// tier daudaeidr burns its art when the oath breaks, and there is no revive art), and
-        /// the Draugr oath hears its caster fall through its own patch, DraugrWatch.
-        /// </summary>
         internal static bool Register(string id, int order, Func<Player, bool> spare,
             Action<Player> fell = null)
         {
