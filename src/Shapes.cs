@@ -132,6 +132,11 @@ namespace MidgardPlus.Lodge
                         return "lodge_cast_no_echo";
                     }
                     break;
+                case "shot":
+                case "burst":
+                case "next":
+                    // These need nothing more, and must not fall to the families' default below.
+                    break;
                 case "ultimate":
                     return Ultimate.Ready(player, live);
                 case Signatures.Kind: return Signatures.Ready(player, live);

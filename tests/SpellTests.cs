@@ -26,13 +26,25 @@ namespace MidgardPlus.Lodge.Tests
                 ZNetScene.instance.Destroy(c.gameObject);
             Input.Release(KeyCode.Mouse0);
             _world.Run("!key Escape", "!wait 0.1");
+            Steady();
             Me.UnequipAllItems();
+            foreach (ItemDrop.ItemData tome in Me.GetInventory().GetAllItems().Where(i => i.m_shared.m_name.StartsWith("$lodge_tome_")).ToArray())
+                Me.GetInventory().RemoveItem(tome);
             PlayerDataApi.Set(Me, "MPL_Spells", null);
             Spellcraft.Forget();
             State.known.AddRange(spells);
-            Me.SetLookDir(Me.transform.forward);
+            // A clear spot of its own, looking north, away from what other tests left standing.
+            Me.transform.position = new Vector3(-60f, ZoneSystem.instance.GetGroundHeight(new Vector3(-60f, 0f, -60f)), -60f);
+            Me.transform.rotation = Quaternion.identity;
+            Me.SetLookDir(Vector3.forward);
             Me.Heal(1000f);
             _world.Run("!wait 0.2");
+        }
+
+        // A staggered body casts nothing, so a blow taken waits out its stagger.
+        private void Steady()
+        {
+            for (int i = 0; i < 12 && Me.IsStaggering(); i++) _world.Run("!wait 0.5");
         }
 
         // Holds the attack key (the right hand) for a while, then lets it go.
@@ -44,12 +56,14 @@ namespace MidgardPlus.Lodge.Tests
             return shown + _world.Run("!wait 0.1");
         }
 
-        // A creature standing in front of the player, in the line of its look.
+        // A creature standing still in front of the player, in the line of its look: its brain is
+        // off, so it neither strikes (a staggered body casts nothing) nor walks away.
         private Character Before(string prefab)
         {
-            _world.Run("!spawn " + prefab);
-            return Character.GetAllCharacters().Where(c => c.name.StartsWith(prefab + "(Clone)"))
-                .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).First();
+            GameObject made = ValheimHost.Spawn(prefab, Me.transform.position + Me.transform.forward * 3f);
+            made.GetComponent<MonsterAI>().enabled = false;
+            _world.Run("!wait 0.1");
+            return made.GetComponent<Character>();
         }
 
         private static string Name(string id) => TextApi.T("lodge_spell_" + id + "_name");
@@ -105,12 +119,13 @@ namespace MidgardPlus.Lodge.Tests
             // A charge let go early casts nothing; held full, it casts once at its whole cost.
             Spellcraft.Equip(0, "eldskeyti");
             Spellcraft.FillOnd();
+            full = Spellcraft.Ond;
             casts = Spellcraft.Casts;
             Hold(0.2f);
             Assert.Equal(casts, Spellcraft.Casts);
             Hold(0.7f);
             Assert.Equal(casts + 1, Spellcraft.Casts);
-            Assert.Equal(Spellcraft.OndMax - Spellcraft.LastCost, Spellcraft.Ond, 0);
+            Assert.Equal(full - Spellcraft.LastCost, Spellcraft.Ond, 1);
 
             // A toggle is worn from one press to the next and drains while worn.
             Spellcraft.Equip(0, "logahamr");
@@ -136,7 +151,7 @@ namespace MidgardPlus.Lodge.Tests
             Assert.InRange(int.Parse(bar.Groups[1].Value), 14, 20);
             Assert.Equal((int)Spellcraft.OndMax, int.Parse(bar.Groups[2].Value));
             World.Set("Spellcraft", "Hide the Ond bar", true);
-            try { Assert.DoesNotContain("[screen] " + TextApi.T("lodge_spell_ond_name") + " ", _world.Run("!screen")); }
+            try { Assert.DoesNotContain("[screen] " + TextApi.T("lodge_spell_ond_name") + " ", _world.Run("!wait 0.1", "!screen")); }
             finally { World.Set("Spellcraft", "Hide the Ond bar", false); }
         }
 
@@ -160,28 +175,34 @@ namespace MidgardPlus.Lodge.Tests
             ZNetScene.instance.Destroy(foe.gameObject);
 
             // The mend heals the caster.
-            HitData cut = new HitData();
-            cut.m_damage.m_slash = 10f;
-            Me.Damage(cut);
+            Me.SetHealth(Me.GetMaxHealth() - 10f);
             float hurt = Me.GetHealth();
             Spellcraft.Equip(0, "laeknishond");
             Hold(0.3f);
             Assert.True(Me.GetHealth() > hurt);
 
-            // A ward held up takes a blow from an attacker.
+            // A ward held up takes a blow from an attacker, and lapses soon after it is let go.
             Character brute = Before("Greydwarf");
             Spellcraft.Equip(0, "vordr");
             Spellcraft.FillOnd();
-            Me.Heal(1000f);
-            float whole = Me.GetHealth();
+            float Blow()
+            {
+                Me.Heal(1000f);
+                HitData h = new HitData();
+                h.m_damage.m_blunt = 4f;
+                h.m_staggerMultiplier = 0f;
+                h.SetAttacker(brute);
+                Me.Damage(h);
+                return Me.GetMaxHealth() - Me.GetHealth();
+            }
+            float bare = Blow();
+            Assert.True(bare > 0f);
             Input.Press(KeyCode.Mouse0);
             _world.Run("!wait 0.6");
-            HitData blow = new HitData();
-            blow.m_damage.m_blunt = 10f;
-            blow.SetAttacker(brute);
-            Me.Damage(blow);
+            Assert.Equal(0f, Blow(), 2);
             Input.Release(KeyCode.Mouse0);
-            Assert.Equal(whole, Me.GetHealth(), 1);
+            _world.Run("!wait 0.6");
+            Assert.Equal(bare, Blow(), 2);
         }
 
         [Fact]
@@ -194,26 +215,30 @@ namespace MidgardPlus.Lodge.Tests
             float whole = Me.GetHealth();
             HitData blow = new HitData();
             blow.m_damage.m_blunt = 10f;
+            blow.m_staggerMultiplier = 0f;
             Me.Damage(blow);
             Assert.Equal(7f, whole - Me.GetHealth(), 2);
 
+            // The calm holds the creature it is aimed at.
+            Character foe = Before("Greydwarf");
+            Spellcraft.Equip(0, "fridgaldr");
+            Spellcraft.FillOnd();
+            Hold(0.7f);
+            Assert.True(foe.GetSEMan().HaveStatusEffect("MPL_SE_Spell_fridgaldr".GetStableHashCode()));
+            ZNetScene.instance.Destroy(foe.gameObject);
+
+            // The wolf comes tamed to the caster's side.
             Spellcraft.Equip(0, "vargstefna");
             Spellcraft.FillOnd();
             Hold(1.2f);
             Character wolf = Character.GetAllCharacters().Single(c => c.name.StartsWith("Wolf"));
             Assert.True(wolf.IsTamed());
 
+            // The sword of light comes into the empty hand.
             Spellcraft.Equip(0, "ljosmaekir");
             Spellcraft.FillOnd();
             Hold(0.7f);
-            Assert.NotNull(Me.GetRightItem());
-
-            Me.UnequipAllItems();
-            Character foe = Before("Greydwarf");
-            Spellcraft.Equip(0, "fridgaldr");
-            Spellcraft.FillOnd();
-            Hold(0.7f);
-            Assert.True(foe.GetSEMan().HaveStatusEffect("MPL_SE_Spell_fridgaldr".GetStableHashCode()));
+            Assert.Equal("MPL_SpellConj_sword", Me.GetRightItem()?.m_dropPrefab?.name);
         }
 
         // ---------------------------------------------------------------- tomes and the stall
@@ -223,7 +248,7 @@ namespace MidgardPlus.Lodge.Tests
         {
             Fresh();
             ItemDrop.ItemData tome = Tome("eldtunga");
-            string shown = _world.Run() + StartTests.Capture(() => Me.UseItem(Me.GetInventory(), tome, true)) + _world.Run("!wait 0.1");
+            string shown = StartTests.Capture(() => Me.UseItem(Me.GetInventory(), tome, true)) + _world.Run("!wait 0.1");
             Assert.True(Spellcraft.Known("eldtunga"));
             Assert.Equal("eldtunga", State.right);
             Assert.DoesNotContain(Me.GetInventory().GetAllItems(), i => i.m_shared.m_name == tome.m_shared.m_name);
@@ -251,7 +276,7 @@ namespace MidgardPlus.Lodge.Tests
             Fresh();
             Me.GetInventory().RemoveItem("$item_coins", LodgeNet.Coins(Me));
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 80);
-            _world.Run("!spawn MPL_SpellStall");
+            GameObject stall = ValheimHost.Spawn("MPL_SpellStall", Me.transform.position + Vector3.forward * 3f);
             string shown = _world.Run("!use MPL_SpellStall", "!screen");
             Assert.Contains(TextApi.T("lodge_spell_stall_greet"), shown);
             shown = _world.Run("!click " + TextApi.T("lodge_spell_shop_tome", Name("eldtunga"), 50),
@@ -260,6 +285,7 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Equal(30, LodgeNet.Coins(Me));
             Assert.Contains(Me.GetInventory().GetAllItems(), i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MPL_Tome_eldtunga");
             _world.Run("!key Escape");
+            ZNetScene.instance.Destroy(stall);
         }
 
         // ---------------------------------------------------------------- refusals
@@ -273,7 +299,7 @@ namespace MidgardPlus.Lodge.Tests
             int casts = Spellcraft.Casts;
             string shown = Hold(0.7f);
             Assert.Equal(casts, Spellcraft.Casts);
-            Assert.Matches(Regex.Escape(TextApi.T("lodge_spell_no_ond", 28, 9)).Replace("9", @"\d+"), shown);
+            Assert.Matches(Regex.Escape(TextApi.T("lodge_spell_no_ond", 28, "#")).Replace(@"\#", @"\d+"), shown);
             Assert.True(State.ond > 1f);
         }
 
