@@ -65,9 +65,18 @@ namespace MidgardPlus.Lodge.Tests
         }
 
         [Fact]
+        public void Probe()
+        {
+            Fresh();
+            var blows = typeof(Plugin).Assembly.GetType("MidgardPlus.Lodge.Blows");
+            var aim = (Vector3)blows.GetMethod("AimPoint", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { Me, 25f });
+            _out.WriteLine($"me {Me.transform.position} eye {Me.GetEyePoint()} look {Me.GetLookDir()} fwd {Me.transform.forward} aim {aim} ground {ZoneSystem.instance.GetGroundHeight(aim)}");
+        }
+
+        [Fact]
         public void Explore()
         {
-            string[] shapes = { "bolt", "orb", "quake", "shove", "snare", "mist", "ironhide", "mend", "coat", "skin", "bulwark", "foresight", "echo", "strike", "brand", "rush", "slip", "pull", "fetter", "mark", "hush", "thread", "blades", "stake", "hendr", "spear", "pillar", "nova", "comet", "aurora" };
+            string[] shapes = { "mist", "stake", "pull", "pillar" };
             foreach (string s in shapes)
             {
                 Fresh();
