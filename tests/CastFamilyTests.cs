@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
+using MidgardPlus.Api;
 using UnityEngine;
 using Xunit;
 
@@ -140,7 +141,7 @@ namespace MidgardPlus.Lodge.Tests
             Fresh();
             Swear(0, "hulin");
             Lodge.State(Me).megin = 10f;
-            Assert.Contains("No megin have: 25, 10", Press(0));
+            Assert.Contains(TextApi.T("lodge_cast_no_megin_have", 25, 10), Press(0));
             Assert.True(Lodge.Megin >= 10f);
             Assert.False(Me.GetSEMan().HaveStatusEffect(Cloak));
 

@@ -64,12 +64,24 @@ namespace MidgardPlus.Lodge.Tests
                 ZNetScene.instance.Destroy(c.gameObject);
         }
 
+        static string Log = "";
+        static void Pre(MidgardPlus.Api.CastSpec spec, Vector3 point) { Log += $"cast {spec.Kind} {spec.Aim} dmg {spec.Damage} r {spec.Radius} at {point} hp {spec.HitPlayers}\n"; }
         [Fact]
         public void Probe()
         {
             Fresh();
             var blows = typeof(Plugin).Assembly.GetType("MidgardPlus.Lodge.Blows");
+            Me.SetLookDir((Me.transform.forward * 6f - Me.GetEyePoint() + Me.transform.position).normalized);
             var aim = (Vector3)blows.GetMethod("AimPoint", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { Me, 25f });
+            _out.WriteLine($"aim {aim} eye {Me.GetEyePoint()}");
+            Character troll = Spawned("Troll", 25f);
+            var r = MidgardPlus.Api.PowerApi.Cast(Me, new MidgardPlus.Api.CastSpec { Kind = MidgardPlus.Api.CastKind.Burst, Aim = MidgardPlus.Api.CastAim.Point, Damage = 10, Radius = 5 }, null, aim);
+            _out.WriteLine($"fired {r.Fired} {r.Problem} troll {troll.GetHealth()} {troll.transform.position}");
+            new HarmonyLib.Harmony("probe").Patch(typeof(MidgardPlus.Api.PowerApi).GetMethod("Cast"), prefix: new HarmonyLib.HarmonyMethod(typeof(PowersTests).GetMethod("Pre", BindingFlags.Static | BindingFlags.NonPublic)));
+            Submit(new PowerDef { slot = 0, name = "P", shape = "mist" });
+            Press(0); _world.Run("!wait 1");
+            _out.WriteLine(Log + $" troll {troll.GetHealth()}");
+            var live = System.Activator.CreateInstance(typeof(Plugin).Assembly.GetType("MidgardPlus.Lodge.Live"), true);
             _out.WriteLine($"me {Me.transform.position} eye {Me.GetEyePoint()} look {Me.GetLookDir()} fwd {Me.transform.forward} aim {aim} ground {ZoneSystem.instance.GetGroundHeight(aim)}");
         }
 

@@ -99,7 +99,7 @@ namespace MidgardPlus.Lodge.Tests
         {
             Go(Ydalir.Where + new Vector3(0f, 0f, 5f));
             string s = _world.Run("mpl_thing fast");
-            s += Beat("!spawn MPL_Hringvordr", "!use MPL_Hringvordr", "!click Menu thing", "!click Menu sign");
+            s += Beat("!spawn MPL_Hringvordr", "!use MPL_Hringvordr", "!click " + TextApi.T("lodgeh_menu_thing"), "!click " + TextApi.T("lodgeh_menu_sign"));
             s += NextStage(HuntRules.Run);
             foreach (HuntSpot p in HuntNet.View.route) { Go(At(p)); s += Beat(); }
             s += Until(() => HuntNet.View.phase == HuntRules.PhaseRest);
