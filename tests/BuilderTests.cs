@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using MidgardPlus.Api;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -117,7 +118,7 @@ namespace MidgardPlus.Lodge.Tests
             string shown = Open("!click Clear filters");
             Assert.NotNull(GameObject.Find("MidgardPlusLodgeBuilderHall"));
             // The wheel: the hunter's own affinity at the hub, Odr shut to a Styrkr.
-            Assert.Contains("Yours: Styrkr (strength)", shown);
+            Assert.Contains(TextApi.T("lodge_b2_wheel_yours", "Styrkr (strength)"), shown);
             Assert.Contains("[screen] Odr\n[screen] fury\n[screen] shut", shown);
             // Odr's node shows only its cards, each locked and saying why.
             shown = _world.Run("!click Odr", "!screen");

@@ -149,7 +149,7 @@ namespace MidgardPlus.Lodge.Tests
             Press(0);
             Me.GetSEMan().RemoveStatusEffect(Cloak);
             float after = Lodge.Megin;
-            Assert.Contains("Wait: Power0", _world.Run("!wait 2") + Press(0));
+            Assert.Contains(TextApi.T("lodge_cast_wait", "Power0", "|").Split('|')[0], _world.Run("!wait 2") + Press(0));
             Assert.True(Lodge.Megin >= after);
             Assert.False(Me.GetSEMan().HaveStatusEffect(Cloak));
         }
@@ -164,7 +164,7 @@ namespace MidgardPlus.Lodge.Tests
             try
             {
                 float before = Lodge.Megin;
-                Assert.Contains("Later", Press(0));
+                Assert.Contains(TextApi.T("lodge_cast_later"), Press(0));
                 Assert.Equal(before, Lodge.Megin);
                 Assert.Equal(0f, Caster.CooldownLeft(0));
                 Assert.DoesNotContain(Character.GetAllCharacters(), c => c.name.StartsWith("Wolf"));

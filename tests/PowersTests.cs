@@ -6,39 +6,56 @@ using System.Reflection;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace MidgardPlus.Lodge.Tests
 {
+    /// <summary>Powers in play: Shapes' own kinds by their keys, triggers, chant, combos, looks, oaths, packs and the PvP guards.</summary>
     [Collection("world")]
     public class PowersTests : IDisposable
     {
         private readonly World _world;
-        private readonly ITestOutputHelper _out;
         private readonly HashSet<Character> _there = new HashSet<Character>(Character.GetAllCharacters());
+        private readonly List<string> _used = new List<string>();
 
-        public PowersTests(World world, ITestOutputHelper output) { _world = world; _out = output; }
+        public PowersTests(World world)
+        {
+            _world = world;
+            LodgeNet.Used += Heard;
+        }
 
         private static Player Me => Player.m_localPlayer;
 
+        private void Heard(int slot, int uses, string combo) => _used.Add(slot + ":" + combo);
+
+        /// <summary>A full-power character with the bosses down, its power keys F9 to F12, no cooldown running, at the world's centre looking north.</summary>
         private void Fresh()
         {
             if (Me.IsDead()) _world.Run("!wait 11");
             Me.SetHealth(Me.GetMaxHealth());
             Me.GetSEMan().RemoveAllStatusEffects();
-            Me.SetLookDir(Me.transform.forward);
             for (int slot = 0; slot < 4; slot++)
                 World.Set("Lodge - Keys", "Power key " + (slot + 1), new KeyboardShortcut(KeyCode.F9 + slot));
             _world.Run("mpl_admin reset", "mpl_admin max", "!wait 2");
             foreach (string boss in new[] { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen" })
                 ZoneSystem.instance.SetGlobalKey(boss);
             Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Coins"), 6000 - LodgeNet.Coins(Me));
+            Ready();
+        }
+
+        /// <summary>Back at the centre, looking north, with full Megin and every cooldown forgotten (they are the client's own clock).</summary>
+        private void Ready()
+        {
+            Me.transform.position = Vector3.zero;
+            Me.transform.rotation = Quaternion.identity;
+            Me.SetLookDir(Vector3.forward);
             ((IDictionary)typeof(Plugin).Assembly.GetType("MidgardPlus.Lodge.Cooldowns")
                 .GetField("ReadyAt", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             _world.Run("!wait 0.3");
             Lodge.State(Me).megin = Lodge.MeginMax(Me);
+            _used.Clear();
         }
 
+        /// <summary>Sends the draft as the builder's swear does and hands back the server's verdict.</summary>
         private string Submit(PowerDef def)
         {
             string verdict = "none";
@@ -50,59 +67,74 @@ namespace MidgardPlus.Lodge.Tests
             return verdict;
         }
 
+        private void Swear(int slot, string shape, string trigger = "key", string element = "megin", params string[] oaths)
+        {
+            Assert.Equal("", Submit(new PowerDef { slot = slot, name = "Power" + slot, shape = shape, trigger = trigger, element = element, oaths = oaths.ToList() }));
+            Assert.True(LodgeNet.Approved(slot));
+        }
+
         private string Press(int slot) => _world.Run("!key F" + (9 + slot), "!wait 0.2");
 
         private static Character Spawned(string prefab, float metres)
         {
-            Transform me = Me.transform;
-            return ValheimHost.Spawn(prefab, me.position + me.forward * metres).GetComponent<Character>();
+            Character made = ValheimHost.Spawn(prefab, Vector3.forward * metres).GetComponent<Character>();
+            made.GetComponent<BaseAI>().enabled = false;
+            return made;
         }
+
+        private static bool Has(Character who, string status) => who.GetSEMan().HaveStatusEffect(status.GetStableHashCode());
 
         public void Dispose()
         {
+            LodgeNet.Used -= Heard;
             foreach (Character c in Character.GetAllCharacters().Where(c => !c.IsPlayer() && !_there.Contains(c)).ToList())
                 ZNetScene.instance.Destroy(c.gameObject);
         }
 
-        static string Log = "";
-        static void Pre(MidgardPlus.Api.CastSpec spec, Vector3 point) { Log += $"cast {spec.Kind} {spec.Aim} dmg {spec.Damage} r {spec.Radius} at {point} hp {spec.HitPlayers}\n"; }
         [Fact]
-        public void Probe()
+        public void Each_kind_of_shape_spends_megin_starts_its_cooldown_is_recorded_and_lands()
         {
             Fresh();
-            var blows = typeof(Plugin).Assembly.GetType("MidgardPlus.Lodge.Blows");
-            Me.SetLookDir((Me.transform.forward * 6f - Me.GetEyePoint() + Me.transform.position).normalized);
-            var aim = (Vector3)blows.GetMethod("AimPoint", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { Me, 25f });
-            _out.WriteLine($"aim {aim} eye {Me.GetEyePoint()}");
-            Character troll = Spawned("Troll", 25f);
-            var r = MidgardPlus.Api.PowerApi.Cast(Me, new MidgardPlus.Api.CastSpec { Kind = MidgardPlus.Api.CastKind.Burst, Aim = MidgardPlus.Api.CastAim.Point, Damage = 10, Radius = 5 }, null, aim);
-            _out.WriteLine($"fired {r.Fired} {r.Problem} troll {troll.GetHealth()} {troll.transform.position}");
-            new HarmonyLib.Harmony("probe").Patch(typeof(MidgardPlus.Api.PowerApi).GetMethod("Cast"), prefix: new HarmonyLib.HarmonyMethod(typeof(PowersTests).GetMethod("Pre", BindingFlags.Static | BindingFlags.NonPublic)));
-            Submit(new PowerDef { slot = 0, name = "P", shape = "mist" });
-            Press(0); _world.Run("!wait 1");
-            _out.WriteLine(Log + $" troll {troll.GetHealth()}");
-            var live = System.Activator.CreateInstance(typeof(Plugin).Assembly.GetType("MidgardPlus.Lodge.Live"), true);
-            _out.WriteLine($"me {Me.transform.position} eye {Me.GetEyePoint()} look {Me.GetLookDir()} fwd {Me.transform.forward} aim {aim} ground {ZoneSystem.instance.GetGroundHeight(aim)}");
-        }
-
-        [Fact]
-        public void Explore()
-        {
-            string[] shapes = { "mist", "stake", "pull", "pillar" };
-            foreach (string s in shapes)
+            // A wall five metres ahead stops the aim, so the placed and falling powers come down by the troll before it.
+            GameObject wall = ValheimHost.Spawn("stone_wall_2x1", Vector3.forward * 5f);
+            try
             {
-                Fresh();
-                string v = Submit(new PowerDef { slot = 0, name = "P", shape = s });
-                if (s == "echo" || s == "thread") { Lodge.State(Me).aff = (int)Affinity.Odr; Lodge.SaveState(Me); LodgeNet.SendHello(); _world.Run("!wait 0.3"); }
-                float far = s == "mist" || s == "snare" ? 25f : s == "pillar" ? 30f : s == "comet" ? 35f : s == "stake" ? 20f : 6f;
-                Character troll = Spawned("Troll", far);
-                troll.GetComponent<BaseAI>().enabled = false;
-                if (s == "echo") { Submit(new PowerDef { slot = 1, name = "B", shape = "bolt" }); Press(1); }
-                Vector3 tat = troll.transform.position;
-                float m = Lodge.Megin; Vector3 at = Me.transform.position; float th = troll.GetHealth();
-                string said = Press(0) + _world.Run("!wait 1");
-                _out.WriteLine($"{s}: verdict='{v}' megin {m}->{Lodge.Megin} cd={Caster.CooldownLeft(0)} troll {th}->{troll.GetHealth()} moved={(Me.transform.position-at).magnitude} tmoved={(troll.transform.position-tat).magnitude} se=[{string.Join(",", Me.GetSEMan().GetStatusEffects().Select(e => e.name))}] tse=[{string.Join(",", troll.GetSEMan().GetStatusEffects().Select(e => e.name))}] said={said.Replace("\n"," | ")}");
-                ZNetScene.instance.Destroy(troll.gameObject);
+                // The server counts a use only once the slot's own cooldown has run since its last one,
+                // so the ultimate waits out the longest, and the others take turns on three slots.
+                _world.Run("!wait 100");
+                int turn = 0;
+                foreach (string shape in new[] { "hendr", "bolt", "pillar", "nova", "mist", "ironhide", "strike", "rush", "fetter", "stake" })
+                {
+                    int slot = shape == "hendr" ? 3 : turn++ % 3;
+                    Ready();
+                    Character troll = Spawned("Troll", 4f);
+                    Swear(slot, shape);
+                    float before = Lodge.Megin;
+                    // The sky's bolt falls at a scattered spot; a still generator lets it fall on the aim.
+                    UnityEngine.Random.State was = UnityEngine.Random.state;
+                    UnityEngine.Random.state = default;
+                    try { Press(slot); }
+                    finally { UnityEngine.Random.state = was; }
+                    Assert.True(Lodge.Megin < before, shape + " spent no Megin");
+                    Assert.True(Caster.CooldownLeft(slot) > 0f, shape + " started no cooldown");
+                    _world.Run("!wait 1");
+                    Assert.True(_used.Contains(slot + ":"), shape + " was not recorded by the server");
+                    switch (shape)
+                    {
+                        case "ironhide": Assert.True(Has(Me, "MPL_SE_Ironhide")); break;
+                        case "strike": Assert.True(Has(Me, "MPL_SE_Armed")); break;
+                        case "rush": Assert.True(Me.transform.position.z > 2f); break;
+                        case "fetter": Assert.True(Has(troll, "MPL_SE_Fettered")); break;
+                        default: Assert.True(troll.GetHealth() < troll.GetMaxHealth(), shape + " did not hurt the troll"); break;
+                    }
+                    _world.Run("!wait 4.5");
+                    Me.GetSEMan().RemoveAllStatusEffects();
+                    ZNetScene.instance.Destroy(troll.gameObject);
+                }
+            }
+            finally
+            {
+                ZNetScene.instance.Destroy(wall);
             }
         }
     }

@@ -1,3 +1,4 @@
+using MidgardPlus.Api;
 using MidgardPlus.Lodge.Example;
 using Xunit;
 
@@ -25,7 +26,7 @@ namespace MidgardPlus.Lodge.Tests
             Newcomer();
             Assert.Equal(Affinity.None, Lodge.AffinityOf(Player.m_localPlayer));
             string shown = _world.Run("!use MPL_Mimisbrunnr", "!click Begin",
-                "!click Meet it head on.", "!click Ore for the forge.", "!click Strong arms.", "!screen", "!click Quiz swear", "!wait 0.5");
+                "!click Meet it head on.", "!click Ore for the forge.", "!click Strong arms.", "!screen", "!click " + TextApi.T("lodge_quiz_swear"), "!wait 0.5");
             Assert.Contains("Styrkr", shown);
             Assert.Equal(Affinity.Styrkr, Lodge.AffinityOf(Player.m_localPlayer));
             Assert.Contains(MidgardPlus.Api.TextApi.T("lodgew_omen_styrkr"), shown);
@@ -37,7 +38,7 @@ namespace MidgardPlus.Lodge.Tests
         {
             Newcomer();
             _world.Run("!use MPL_Mimisbrunnr", "!click Begin", "!click Shoot it from the ridge.", "!click A new trophy.",
-                "!click A sharp eye.", "!click Quiz swear", "!wait 0.5");
+                "!click A sharp eye.", "!click " + TextApi.T("lodge_quiz_swear"), "!wait 0.5");
             Assert.Equal(Affinity.Skot, Lodge.AffinityOf(Player.m_localPlayer));
 
             // The well only names the affinity now, and the server refuses to swear the questions again.

@@ -69,7 +69,7 @@ namespace MidgardPlus.Lodge.Tests
             MimirQuiz.SetOffered(Me, false);
             Go(Ydalir.Where + new Vector3(0f, 0f, 5f));
             _world.Run("!spawn MPL_Mimisbrunnr", "!use MPL_Mimisbrunnr", "!click Begin", "!click Shoot it from the ridge.",
-                "!click A new trophy.", "!click A sharp eye.", "!click Quiz swear", "!wait 0.5");
+                "!click A new trophy.", "!click A sharp eye.", "!click " + TextApi.T("lodge_quiz_swear"), "!wait 0.5");
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 200);
             QuestNet.Honour(Me.GetPlayerID(), 20);
 
