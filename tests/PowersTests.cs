@@ -137,5 +137,42 @@ namespace MidgardPlus.Lodge.Tests
                 ZNetScene.instance.Destroy(wall);
             }
         }
+
+        [Fact]
+        public void Triggered_powers_cast_on_parry_low_health_every_fourth_swing_a_kill_and_a_full_bar()
+        {
+            Fresh();
+            Swear(0, "bolt", "parry");
+            Swear(1, "ironhide", "low");
+            Swear(2, "mend", "nth");
+            Swear(3, "skin", "kill");
+            Character troll = Spawned("Troll", 4f);
+
+            // A power set to a trigger keeps its key shut.
+            Assert.Contains("Power1", Press(0));
+            MidgardPlus.Api.PowerApi.Trigger(Me, null, "parry", troll, troll.transform.position);
+            _world.Run("!wait 0.5");
+            Assert.True(troll.GetHealth() < troll.GetMaxHealth());
+
+            Me.SetHealth(Me.GetMaxHealth() * 0.2f);
+            _world.Run("!wait 0.2");
+            Assert.True(Has(Me, "MPL_SE_Ironhide"));
+
+            for (int swing = 0; swing < 3; swing++) _world.Run("!hit me Troll", "!wait 1");
+            Assert.False(Has(Me, "MPL_SE_Mend"));
+            _world.Run("!hit me Troll");
+            Assert.True(Has(Me, "MPL_SE_Mend"));
+
+            Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("SwordIron"), 1);
+            Me.EquipItem(Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "SwordIron"));
+            Spawned("Boar", 2f);
+            _world.Run("!wait 1", "!hit me Boar");
+            Assert.True(Has(Me, "MPL_SE_Skin"));
+
+            Swear(3, "foresight", "bar");
+            MidgardPlus.Api.PowerApi.LooseFinisher("gram", true);
+            _world.Run("!wait 0.2");
+            Assert.True(Has(Me, "MPL_SE_Foresight"));
+        }
     }
 }
