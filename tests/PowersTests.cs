@@ -9,7 +9,7 @@ using Xunit;
 
 namespace MidgardPlus.Lodge.Tests
 {
-    /// <summary>Powers in play: Shapes' own kinds by their keys, triggers, chant, combos, looks, oaths, packs and the PvP guards.</summary>
+    /// <summary>Powers in play: Shapes' own kinds by their keys, triggers, chant, combos, refusals, oaths, packs, PvP and the guards.</summary>
     [Collection("world")]
     public class PowersTests : IDisposable
     {
@@ -31,6 +31,7 @@ namespace MidgardPlus.Lodge.Tests
         private void Fresh()
         {
             if (Me.IsDead()) _world.Run("!wait 11");
+            Me.SetPVP(false);
             Me.SetHealth(Me.GetMaxHealth());
             Me.GetSEMan().RemoveAllStatusEffects();
             for (int slot = 0; slot < 4; slot++)
@@ -149,7 +150,7 @@ namespace MidgardPlus.Lodge.Tests
             Character troll = Spawned("Troll", 4f);
 
             // A power set to a trigger keeps its key shut.
-            Assert.Contains("Power1", Press(0));
+            Assert.Contains("Power0 goes off by its own trigger", Press(0));
             MidgardPlus.Api.PowerApi.Trigger(Me, null, "parry", troll, troll.transform.position);
             _world.Run("!wait 0.5");
             Assert.True(troll.GetHealth() < troll.GetMaxHealth());
@@ -164,15 +165,230 @@ namespace MidgardPlus.Lodge.Tests
             Assert.True(Has(Me, "MPL_SE_Mend"));
 
             Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("SwordIron"), 1);
-            Me.EquipItem(Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "SwordIron"));
+            Me.EquipItem(Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "SwordIron"));
             Spawned("Boar", 2f);
             _world.Run("!wait 1", "!hit me Boar");
             Assert.True(Has(Me, "MPL_SE_Skin"));
 
+            // The slot's cooldown from the kill stays with the slot, so it is let run out first.
             Swear(3, "foresight", "bar");
+            Ready();
             MidgardPlus.Api.PowerApi.LooseFinisher("gram", true);
-            _world.Run("!wait 0.2");
             Assert.True(Has(Me, "MPL_SE_Foresight"));
+        }
+
+        [Fact]
+        public void Spoken_chant_looses_at_its_end_and_a_blow_on_the_caster_breaks_it()
+        {
+            Fresh();
+            Swear(0, "bolt", "key", "megin", "spoken");
+            Character troll = Spawned("Troll", 4f);
+            float full = Lodge.Megin;
+            Assert.Contains("chant", Press(0).ToLowerInvariant());
+            Assert.Equal(full, Lodge.Megin);
+            Assert.Equal(troll.GetMaxHealth(), troll.GetHealth());
+            _world.Run("!wait 2.5");
+            Assert.True(troll.GetHealth() < troll.GetMaxHealth());
+            Assert.True(Lodge.Megin < full);
+
+            // A blow taken while chanting breaks it: part of the Megin is lost and the slot rests two seconds.
+            Ready();
+            float health = troll.GetHealth();
+            Press(0);
+            Assert.Contains("broken", _world.Run("!hit Troll me").ToLowerInvariant());
+            Assert.True(Lodge.Megin < Lodge.MeginMax(Me));
+            Assert.InRange(Caster.CooldownLeft(0), 0.1f, 2f);
+            _world.Run("!wait 2.5");
+            Assert.Equal(health, troll.GetHealth());
+        }
+
+        [Fact]
+        public void Fire_then_frost_makes_the_server_answer_a_burst_combo_and_the_book_shows_the_cooldown()
+        {
+            Fresh();
+            Swear(0, "bolt", "key", "fire");
+            Swear(1, "bolt", "key", "frost");
+            Character troll = Spawned("Troll", 4f);
+            _world.Run("!wait 12");
+            Press(0);
+            string said = Press(1) + _world.Run("!wait 0.5");
+            Assert.Contains("1:gufa", _used);
+            Assert.Contains("Combo Gufa", said);
+
+            string book = _world.Run("!key LeftAlt+J", "!click Powers", "!screen", "!key LeftAlt+J");
+            Assert.Contains("Ready in", book);
+        }
+
+        [Fact]
+        public void Key_of_an_empty_or_unapproved_slot_is_refused_with_its_reason()
+        {
+            Fresh();
+            Assert.Contains("No power is sworn in that slot", Press(2));
+            // A power written into the character by hand, never approved by the server, is not cast.
+            Lodge.Powers(Me).slots.Add(new PowerDef { slot = 2, name = "Forged", shape = "bolt" });
+            Character troll = Spawned("Troll", 4f);
+            string said = Press(2);
+            Assert.False(LodgeNet.Approved(2));
+            Assert.Contains("not approved", said);
+            Assert.Equal(Lodge.MeginMax(Me), Lodge.Megin);
+            Assert.Equal(troll.GetMaxHealth(), troll.GetHealth());
+            Lodge.Powers(Me).slots.RemoveAll(d => d.name == "Forged");
+        }
+
+        [Fact]
+        public void Another_players_power_is_scaled_and_capped_with_pvp_on_and_harmless_with_it_off()
+        {
+            Fresh();
+            // A player of this test's own, whom no other test fells.
+            if (!Player.GetAllPlayers().Any(p => p.GetPlayerName() == "Sigrun")) _world.Run("!join Sigrun");
+            Player sigrun = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Sigrun");
+            // Out in the wilds, far from any ward another test raised.
+            Me.transform.position = new Vector3(900f, 0f, 900f);
+            sigrun.transform.position = Me.transform.position + Vector3.right * 2f;
+            var blow = new MidgardPlus.Api.CastSpec
+            {
+                Kind = MidgardPlus.Api.CastKind.Bolt, Aim = MidgardPlus.Api.CastAim.Target, Damage = 400f, Speed = 1000f,
+                Skill = Lodge.MeginSkill, HitPlayers = true
+            };
+            World.Set("Lodge - PvP", "Megin powers hit players", true);
+            try
+            {
+                Me.SetPVP(true);
+                sigrun.SetPVP(true);
+                float full = Me.GetHealth();
+                MidgardPlus.Api.PowerApi.Cast(sigrun, blow, Me);
+                // A quarter of full health at most, though the power deals more than all of it.
+                float taken = full - Me.GetHealth();
+                Assert.InRange(taken, 1f, Me.GetMaxHealth() * 0.25f + 0.01f);
+
+                // With the setting off no power of a player harms another.
+                Me.SetHealth(Me.GetMaxHealth());
+                World.Set("Lodge - PvP", "Megin powers hit players", false);
+                MidgardPlus.Api.PowerApi.Cast(sigrun, blow, Me);
+                Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
+            }
+            finally
+            {
+                World.Set("Lodge - PvP", "Megin powers hit players", false);
+                Me.SetPVP(false);
+                sigrun.SetPVP(false);
+            }
+        }
+
+        [Fact]
+        public void Power_hits_spare_buildings_carts_and_tamed_creatures()
+        {
+            Fresh();
+            WearNTear wall = ValheimHost.Spawn("stone_wall_2x1", Vector3.forward * 8f).GetComponent<WearNTear>();
+            GameObject cart = new GameObject("Cart");
+            cart.AddComponent<Vagon>();
+            Destructible bed = new GameObject("Bed").AddComponent<Destructible>();
+            bed.transform.SetParent(cart.transform);
+            try
+            {
+                HitData Blow(Skills.SkillType skill)
+                {
+                    HitData hit = new HitData { m_skill = skill };
+                    hit.m_damage.m_blunt = 30f;
+                    hit.SetAttacker(Me);
+                    return hit;
+                }
+                wall.Damage(Blow(Lodge.MeginSkill));
+                bed.Damage(Blow(Lodge.MeginSkill));
+                Assert.Equal(wall.m_health, wall.GetHealth());
+                Assert.Equal(bed.m_health, bed.GetHealth());
+                wall.Damage(Blow(Skills.SkillType.Clubs));
+                Assert.True(wall.GetHealth() < wall.m_health);
+
+                // Even a power let loose on players passes over the hunter's own tamed beasts.
+                World.Set("Lodge - PvP", "Megin powers hit players", true);
+                Me.SetPVP(true);
+                Character tame = Spawned("Boar", 3f);
+                tame.SetTamed(true);
+                Character troll = Spawned("Troll", 3.5f);
+                Swear(0, "nova");
+                Press(0);
+                Assert.True(troll.GetHealth() < troll.GetMaxHealth());
+                Assert.Equal(tame.GetMaxHealth(), tame.GetHealth());
+            }
+            finally
+            {
+                World.Set("Lodge - PvP", "Megin powers hit players", false);
+                Me.SetPVP(false);
+                ZNetScene.instance.Destroy(wall.gameObject);
+                UnityEngine.Object.Destroy(cart);
+            }
+        }
+
+        [Fact]
+        public void Styrkr_synergy_scales_a_jarl_weapons_bar_and_a_two_handed_blow_while_megin_holds()
+        {
+            Fresh();
+            Assert.Equal(Affinity.Styrkr, Lodge.AffinityOf(Me));
+            Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("SledgeIron"), 1);
+            ItemDrop.ItemData sledge = Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "SledgeIron");
+            sledge.m_customData[MidgardPlus.Api.PowerApi.JarlKey] = "1";
+            Me.EquipItem(sledge);
+            Character troll = Spawned("Troll", 2f);
+
+            Assert.True(MidgardPlus.Api.PowerApi.PartScale(Me, sledge, "bar") > 1f);
+            _world.Run("!hit me Troll", "!wait 1");
+            float full = troll.GetMaxHealth() - troll.GetHealth();
+
+            Lodge.State(Me).megin = 0f;
+            Assert.Equal(1f, MidgardPlus.Api.PowerApi.PartScale(Me, sledge, "bar"));
+            float before = troll.GetHealth();
+            _world.Run("!hit me Troll");
+            Assert.True(full > before - troll.GetHealth());
+            Me.GetInventory().RemoveItem(sledge);
+        }
+
+        [Fact]
+        public void Pack_toggles_open_and_close_their_shapes_and_oaths_and_held_ids_stay_refused()
+        {
+            Fresh();
+            try
+            {
+                World.Set("Lodge", "New Megin shapes", false);
+                World.Set("Lodge", "New Megin oaths", false);
+                Assert.Equal("shape", Submit(new PowerDef { slot = 0, name = "Spear", shape = "spear" }));
+                Assert.NotEqual("", Submit(new PowerDef { slot = 1, name = "Storm", shape = "bolt", oaths = new List<string> { "storm" } }));
+                Assert.False(LodgeNet.Approved(0) || LodgeNet.Approved(1));
+
+                World.Set("Lodge", "New Megin shapes", true);
+                World.Set("Lodge", "New Megin oaths", true);
+                Swear(0, "spear");
+                Swear(1, "bolt", "key", "megin", "storm");
+                Assert.Equal("shape", Submit(new PowerDef { slot = 2, name = "Taumr", shape = "taumr" }));
+            }
+            finally
+            {
+                World.Set("Lodge", "New Megin shapes", true);
+                World.Set("Lodge", "New Megin oaths", true);
+            }
+        }
+
+        [Fact]
+        public void Oath_is_checked_before_the_cast_and_a_doom_oath_takes_a_level_at_death()
+        {
+            Fresh();
+            bool day = EnvMan.IsDay();
+            Swear(0, "bolt", "key", "megin", day ? "night" : "day");
+            Assert.Contains(day ? "works only at night" : "works only by day", Press(0));
+            Assert.Equal(Lodge.MeginMax(Me), Lodge.Megin);
+            Assert.Equal(0f, Caster.CooldownLeft(0));
+
+            Swear(1, "bolt", "key", "megin", "doom");
+            Spawned("Troll", 4f);
+            Press(1);
+            int level = Lodge.MeginLevel(Me);
+            HitData fall = new HitData();
+            fall.m_damage.m_damage = 100000f;
+            Me.Damage(fall);
+            Assert.Contains("Doom: you lose a Megin level", _world.Run("!wait 0.3"));
+            // The death rule takes its own share as well.
+            Assert.True(Lodge.MeginLevel(Me) < level);
+            _world.Run("!wait 11");
         }
     }
 }
