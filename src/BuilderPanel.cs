@@ -102,7 +102,7 @@ namespace MidgardPlus.Lodge
             // on a headless instance.
             if (player == null || !Lodge.On || GUIManager.CustomGUIFront == null || GUIManager.IsHeadless())
                 return;
-            // Below Smith rank, without an affinity, or below Megin level 1, the smith is told why
+            // Below Veidimadr rank, without an affinity, or below Megin level 1, the smith is told why
             // and the panel stays shut.
             if (Lodge.RankOf(player) < Rank.Veidimadr || Lodge.AffinityOf(player) == Affinity.None ||
                 Lodge.MeginLevel(player) < 1)

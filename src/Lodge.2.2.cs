@@ -28,7 +28,7 @@ namespace MidgardPlus.Lodge
                 return "";
             }
             string line;
-            // Below Open rank the well only offers a look.
+            // Below Veidimadr rank the well only offers a look.
             if (Lodge.RankOf(player) < Rank.Veidimadr)
             {
                 line = "lodgew_well_look";
