@@ -213,6 +213,21 @@ public static class ValheimHost
         ("Crypt3", Heightmap.Biome.BlackForest, 4)
     };
 
+    // The game's own effects that the plug-in's looks ask for: plain objects without a network view, each
+    // a particle system, or a sound where the name is "sfx_".
+    private static readonly string[] Effects =
+    {
+        "vfx_sledge_hit", "vfx_perfectblock", "vfx_blocked", "vfx_offering", "vfx_HealthUpgrade", "vfx_StaffShield",
+        "vfx_Potion_eitr_minor", "vfx_Potion_health_medium", "vfx_Potion_stamina_medium", "vfx_Wishbone_glow",
+        "vfx_ghost_death", "vfx_ghost_hit", "vfx_ghost_spawn", "vfx_troll_groundslam", "vfx_BombBlob_explode_poison",
+        "vfx_blob_hit", "vfx_FireAddFuel", "vfx_HearthAddFuel", "vfx_Frost", "vfx_Smoked", "fx_guardstone_activate",
+        "fx_guardstone_permitted_add", "fx_perfectdodge", "fx_GP_Activation", "fx_eikthyr_stomp", "fx_fenring_icenova",
+        "fx_fireball_staff_explosion", "fx_chainlightning_spread", "fx_summon_spirit_spawn", "fx_WaterImpact_Big",
+        "fx_DvergerMage_Support_start", "fx_DvergerMage_Nova_ring", "staff_fireball_projectile",
+        "sfx_gui_craftitem_workbench", "sfx_StaffShield_Start", "sfx_lightning_hit", "sfx_blocked",
+        "sfx_fireball_staff_explode", "sfx_ice_destroyed", "sfx_blob_attack", "sfx_ghost_death"
+    };
+
     private static GameObject s_vanilla;
     private static GameObject s_root;
 
@@ -399,6 +414,21 @@ public static class ValheimHost
                 m_skillType = i.skill, m_damages = i.damage, m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero) }
             };
             drop.m_itemData.m_dropPrefab = go;
+        }
+
+        foreach (string e in Effects)
+        {
+            var go = new GameObject(e);
+            go.transform.SetParent(s_vanilla.transform, false);
+            if (e.StartsWith("sfx_"))
+            {
+                go.AddComponent<AudioSource>();
+            }
+            else
+            {
+                go.AddComponent<ParticleSystem>();
+            }
+            ZNetScene.s_vanillaPrefabs.Add(go);
         }
 
         foreach (var t in Things)
