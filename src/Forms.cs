@@ -38,9 +38,9 @@ namespace MidgardPlus.Lodge
             // A family that is switched off gets the same answer as an unknown shape.
             if (!FormSettings.On(family)) return "lodge_cast_later";
 
-            // This scales live.Cost in place, so each call to Ready multiplies it by the wheel
-            // again. The family checks below see the scaled cost.
-            live.Cost = FormRules.MeginCost(live.Cost, live.Own, family);
+            // This scales live.Cost in place by the wheel of the shape's own family, as the builder
+            // reads it; a cast readies its fresh live once. The family checks below see the scaled cost.
+            live.Cost = FormRules.MeginCost(live.Cost, live.Own, shape.family);
             switch (family)
             {
                 case FormRules.Fylgja: return Fylgja.Ready(player, live);

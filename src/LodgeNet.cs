@@ -1564,7 +1564,7 @@ namespace MidgardPlus.Lodge
                 return;
             }
 
-            int[] numbers = new int[AdminRules.Numbers(op)];
+            int[] numbers = new int[ok ? AdminRules.Numbers(op) : 0];
             try
             {
                 for (int i = 0; i < numbers.Length; i++) numbers[i] = package.ReadInt();
@@ -1603,6 +1603,12 @@ namespace MidgardPlus.Lodge
                 Lodge.Wipe(player);
                 Lodge.ClearMeginLevel(player);
             }
+            if (ok && op == "cleartimers")
+            {
+                // the copy beside the powers, cleared before the hello below, which would hand the old clock back
+                AdminRules.ClearTimers(Lodge.State(player));
+                Lodge.SaveState(player);
+            }
             // A check moves the Megin level, which changes what the bar shows and what arena power is allowed
             if (ok && !AdminRules.InfoOnly(op))
             {
@@ -1613,13 +1619,6 @@ namespace MidgardPlus.Lodge
                 QuestNet.SendHello(true);
                 // the catch changes with the level, and this answers with whatever greets now
                 ArenaNet.Ask("view", "");
-            }
-
-            if (ok && op == "cleartimers")
-            {
-                // the copy beside the powers, so nothing restores the clock before the next log-in
-                AdminRules.ClearTimers(Lodge.State(player));
-                Lodge.SaveState(player);
             }
 
             string message;

@@ -127,7 +127,10 @@ namespace MidgardPlus.Lodge.Tests
             Swear(0, "fylgja_wolf");
             Swear(1, "beizl");
             Character boar = Spawned("Boar", 5f);
+            // With Mímir's wheel on, the wolf costs what the builder shows.
+            float before = Lodge.Megin;
             Press(0);
+            Assert.Equal(before - 25f, Lodge.Megin, 0);
             Press(1);
             _world.Run("!wait 0.5");
             Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("Wolf") && c.IsTamed());

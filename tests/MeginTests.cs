@@ -70,8 +70,13 @@ namespace MidgardPlus.Lodge.Tests
             _world.Run("!key X");
             Assert.InRange(sitting, standing * 3 - 2, standing * 3 + 3);
 
-            // The server's ledger keeps the level.
+            // The server's ledger keeps the level; its refusals reach the player as well.
             Assert.Contains(TextApi.T("lodgew_admin_state", "Ask", Progression.RankName(Rank.Veidimadr), Progression.AffinityName(Affinity.None), 10, 0), _world.Run("mpl_lodge state"));
+            Assert.Contains(TextApi.T("lodgew_admin_no_player"), _world.Run("mpl_lodge state Nobody"));
+            string admins = SettingsApi.AdminIds.Value;
+            SettingsApi.AdminIds.Value = "";
+            try { Assert.Contains(TextApi.T("lodgew_admin_only"), _world.Run("mpl_lodge megin 50")); }
+            finally { SettingsApi.AdminIds.Value = admins; }
         }
 
         [Fact]
@@ -188,14 +193,17 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Contains(Leidir.Reason("wait"), shown);
             Assert.Equal("path_smid", Lodge.State(Me).path);
             Assert.Equal(coins, LodgeNet.Coins(Me));
+            // An admin's cleared timers let the change through at once.
+            _world.Run("mpl_admin cleartimers");
+            Assert.Contains(TextApi.T("lodge_path_changed", Leidir.PathName("path_hamr"), 600), Walk("path_hamr"));
 
             Keep("Lodge - Paths", "Path change wait days", 0, () =>
             {
-                // The second change would cost 600.
-                Me.GetInventory().RemoveItem("$item_coins", coins - 200);
-                shown = Walk("path_hamr");
+                // The third change would cost 1200.
+                Me.GetInventory().RemoveItem("$item_coins", coins - 800);
+                shown = Walk("path_smid");
                 Assert.Contains(Leidir.Reason("coin"), shown);
-                Assert.Equal("path_smid", Lodge.State(Me).path);
+                Assert.Equal("path_hamr", Lodge.State(Me).path);
                 Assert.Equal(200, LodgeNet.Coins(Me));
             });
             _world.Run("!key Escape");
