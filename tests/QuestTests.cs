@@ -71,6 +71,22 @@ namespace MidgardPlus.Lodge.Tests
         }
 
         [Fact]
+        public void Stance_is_learned_through_its_training_job_and_refused_before_it()
+        {
+            Fresh(2);
+            _world.Run("!wait 0.3");
+            LodgeNet.SendSwear("stance:hlif");
+            _world.Run("!wait 0.5");
+            Assert.False(StanceRules.Knows(Lodge.State(Player.m_localPlayer), "hlif"));
+
+            _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_train"), Click("lodgeq_job_train_hlif"), Click("lodgeq_begin"), "!wait 0.5", "!key Escape");
+            Kill(Held("train_hlif"));
+            string learned = _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_held"), Click("lodgeq_job_train_hlif"), Click("lodgeq_hand_in"), "!wait 1", "!key Escape");
+            Assert.Contains(TextApi.T("lodge_stance_learned", TextApi.T("lodge_stance_hlif_name")), learned);
+            Assert.True(StanceRules.Knows(Lodge.State(Player.m_localPlayer), "hlif"));
+        }
+
+        [Fact]
         public void Tracker_follows_the_running_contract_unless_hidden()
         {
             Fresh(2);
