@@ -80,10 +80,11 @@ namespace MidgardPlus.Lodge.Tests
             float before = Lodge.Megin;
             Press(1);
             _world.Run("!wait 0.5");
-            // The echo spends its own Megin, starts its own cooldown and looses the bolt again.
+            // The echo spends its own Megin, starts its own cooldown and looses the bolt again,
+            // scaled by the echo's own coefficient (0.75, with the caster's bonuses), not a tenth.
             Assert.True(Lodge.Megin < before);
             Assert.True(Caster.CooldownLeft(1) > 0f);
-            Assert.True(troll.GetHealth() < once);
+            Assert.InRange((once - troll.GetHealth()) / (troll.GetMaxHealth() - once), 0.75f, 1f);
         }
     }
 }
