@@ -20,7 +20,9 @@ namespace MidgardPlus.Lodge.Tests
         public void Contract_taken_with_a_vow_is_done_by_kills_and_handed_in_for_its_pay()
         {
             Fresh(2);
-            _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_offers"), Click("lodgeq_job_c_prey"), Click("lodgeq_vow_swift"), Click("lodgeq_take"), "!wait 0.5", "!key Escape");
+            // The board shows the contract's Megin as a share of a level.
+            Assert.Contains(TextApi.T("lodgeq_pay_megin", 12), _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_offers"), Click("lodgeq_job_c_prey"), "!screen"));
+            _world.Run(Click("lodgeq_vow_swift"), Click("lodgeq_take"), "!wait 0.5", "!key Escape");
             ActiveJob job = Held("c_prey");
             Assert.Contains("swift", job.vows);
             Kill(job);
