@@ -155,10 +155,10 @@ namespace MidgardPlus.Lodge
             if (_listening) return;
             _listening = true;
             LodgeNet.Verdict += OnVerdict;
-            // A lesson asked from a card: a refusal is told, a lesson learned opens the card.
+            // A lesson or a reswear asked from a card: a refusal is told, a step taken opens the card.
             LodgeNet.Arted += (op, art, ok, why, fee) =>
             {
-                if (op != ArtRules.OpLearn) return;
+                if (op != ArtRules.OpLearn && op != ArtRules.OpReswear) return;
                 if (!ok && Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, Reason(why));
                 if (_panel != null) Refresh();
             };

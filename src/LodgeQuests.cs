@@ -48,6 +48,7 @@ namespace MidgardPlus.Lodge
         private static bool _registered;
         private static float _nextEnsure;
 
+        private const float TeacherReach = 10f;
         private static readonly Vector3 Hearth = new Vector3(0f, 0f, -4f);
         private static readonly Vector3 BoardAt = new Vector3(-4.6f, 0.05f, -4.4f);
 
@@ -78,6 +79,7 @@ namespace MidgardPlus.Lodge
             // ready on the first call, nothing is built, and later calls do nothing either.
             if (_registered) return;
             _registered = true;
+            LodgeNet.ArtTeacherNear = MasterNear;
             if (!LodgeArt.Ready || !QuestBook.Ready) return;
             try
             {
@@ -271,6 +273,18 @@ namespace MidgardPlus.Lodge
             // This guards LookRotation against a near-zero direction. A spot sitting on the hearth
             // faces the default way instead.
             return toward.sqrMagnitude < 0.01f ? Quaternion.identity : Quaternion.LookRotation(toward.normalized, Vector3.up);
+        }
+
+        // Whether the named master's body stands within TeacherReach of the player: the builder
+        // opens at the warden, a few steps from each elder on the hall's floor.
+        private static bool MasterNear(long player, string master, Vector3 at)
+        {
+            int id = (ElderPrefix + master).GetStableHashCode();
+            List<ZDO> near = new List<ZDO>();
+            ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(at), new SimulationDistance(1, 0, true), near, null);
+            foreach (ZDO zdo in near)
+                if (zdo != null && zdo.GetPrefab() == id && Utils.DistanceXZ(zdo.GetPosition(), at) <= TeacherReach) return true;
+            return false;
         }
 
         private static bool Put(GameObject parent, string prefabName, Vector3 at, Quaternion turn)

@@ -159,6 +159,46 @@ namespace MidgardPlus.Lodge.Tests
         }
 
         [Fact]
+        public void Hall_builder_learns_a_masters_art_only_beside_him_and_reswears_it_burned_at_the_ring()
+        {
+            Fresh();
+            World.Set(BuilderLook.Section, BuilderLook.Key, BuilderLook.Hall);
+            World.Set("Lodge - Megin arts", "Catalog arts", true);
+            Player me = Player.m_localPlayer;
+            // Steinarr's trial passed, with the standing and the coin his lesson asks; the hello
+            // that carries it waits out the last one.
+            _world.Run("!wait 2");
+            Lodge.State(me).artTrials.Add("steinarr");
+            Lodge.SaveState(me);
+            LodgeNet.SendHello();
+            QuestNet.Honour(me.GetPlayerID(), 100);
+            Give(2000);
+            string[] twice = { "!click Clear filters", "!click Aedileikr", "!click Aedileikr", "!wait 0.5" };
+            // Away from the hall, at a warden of its own, Steinarr is not there to teach; beside him he is.
+            me.transform.position = Ydalir.Where + new Vector3(200f, 0f, 200f);
+            Assert.Contains(TextApi.T("lodge_reason_art_teacher"), Open(twice));
+            Assert.DoesNotContain("aedileikr", Lodge.State(me).arts);
+
+            BuilderPanel.Close();
+            me.transform.position = Ydalir.Where;
+            for (int i = 0; i < 12 && GameObject.Find("MPL_Profari_steinarr(Clone)") == null; i++) _world.Run("!wait 5");
+            _world.Run("!use MPL_Profari_steinarr", "!key Escape");
+            Open(twice);
+            Assert.Contains("aedileikr", Lodge.State(me).arts);
+
+            // Burned by a broken death oath, the card reswears at the ring for its fee.
+            BuilderPanel.Close();
+            _world.Run("!wait 2");
+            Lodge.State(me).artBurned.Add("aedileikr");
+            Lodge.SaveState(me);
+            LodgeNet.SendHello();
+            int coins = LodgeNet.Coins(me);
+            Open(twice);
+            Assert.DoesNotContain("aedileikr", Lodge.State(me).artBurned);
+            Assert.Equal(coins - ArtRules.ReswearFee(ArtBook.Art("aedileikr")), LodgeNet.Coins(me));
+        }
+
+        [Fact]
         public void Preview_panes_show_the_chosen_shape()
         {
             Fresh();
