@@ -76,7 +76,7 @@ namespace MidgardPlus.Lodge.Tests
         public void Stance_is_learned_through_its_training_job_and_refused_before_it()
         {
             Fresh(2);
-            _world.Run("!wait 0.3");
+            // Before its training the stance oath is refused; the board's job teaches it.
             LodgeNet.SendSwear("stance:hlif");
             _world.Run("!wait 0.5");
             Assert.False(StanceRules.Knows(Lodge.State(Player.m_localPlayer), "hlif"));
