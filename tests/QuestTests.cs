@@ -20,7 +20,9 @@ namespace MidgardPlus.Lodge.Tests
         public void Contract_taken_with_a_vow_is_done_by_kills_and_handed_in_for_its_pay()
         {
             Fresh(2);
-            _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_offers"), Click("lodgeq_job_c_prey"), Click("lodgeq_vow_swift"), Click("lodgeq_take"), "!wait 0.5", "!key Escape");
+            // The board shows the contract's Megin as a share of a level.
+            Assert.Contains(TextApi.T("lodgeq_pay_megin", 12), _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_offers"), Click("lodgeq_job_c_prey"), "!screen"));
+            _world.Run(Click("lodgeq_vow_swift"), Click("lodgeq_take"), "!wait 0.5", "!key Escape");
             ActiveJob job = Held("c_prey");
             Assert.Contains("swift", job.vows);
             Kill(job);
@@ -68,6 +70,22 @@ namespace MidgardPlus.Lodge.Tests
             string taken = Asked("accept", key);
             Assert.Contains(TextApi.T("lodgeq_reason_taken"), taken);
             Assert.Single(QuestNet.View.jobs, j => j.job == "c_prey");
+        }
+
+        [Fact]
+        public void Stance_is_learned_through_its_training_job_and_refused_before_it()
+        {
+            Fresh(2);
+            // Before its training the stance oath is refused; the board's job teaches it.
+            LodgeNet.SendSwear("stance:hlif");
+            _world.Run("!wait 0.5");
+            Assert.False(StanceRules.Knows(Lodge.State(Player.m_localPlayer), "hlif"));
+
+            _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_train"), Click("lodgeq_job_train_hlif"), Click("lodgeq_begin"), "!wait 0.5", "!key Escape");
+            Kill(Held("train_hlif"));
+            string learned = _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_held"), Click("lodgeq_job_train_hlif"), Click("lodgeq_hand_in"), "!wait 1", "!key Escape");
+            Assert.Contains(TextApi.T("lodge_stance_learned", TextApi.T("lodge_stance_hlif_name")), learned);
+            Assert.True(StanceRules.Knows(Lodge.State(Player.m_localPlayer), "hlif"));
         }
 
         [Fact]
