@@ -892,7 +892,7 @@ namespace MidgardPlus.Lodge
                 case OpAdmin:
                 {
                     string reason = Admin(sender, player, a);
-                    Plugin.Log.LogInfo("Veiðiþing admin " + a + ": " + reason);
+                    Plugin.Log.LogInfo("Veiðiþing admin " + a + ": " + Unpack(reason));
                     Tell(sender, OpAdmin, true, "", reason);
                     return;
                 }
