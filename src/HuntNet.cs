@@ -171,7 +171,7 @@ namespace MidgardPlus.Lodge
             RpcTally.Count(RpcSay);
             // Target 0 sends the announcement to every peer.
             ZRoutedRpc.instance.InvokeRoutedRPC(0, RpcSay, pkg);
-            Plugin.Log.LogInfo("Veiðiþing: " + key + " " + string.Join(", ", args));
+            Plugin.Log.LogInfo("Veiðiþing: " + TextApi.T(key, args));
         }
 
         // ----------------------------------------------------------- BOOK FILE
