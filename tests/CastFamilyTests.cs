@@ -28,7 +28,9 @@ namespace MidgardPlus.Lodge.Tests
             if (Me.IsDead()) _world.Run("!wait 11");
             Me.SetHealth(Me.GetMaxHealth());
             Me.GetSEMan().RemoveAllStatusEffects();
-            // The powers aim where the caster looks, and the creatures are set down before them.
+            // The powers aim where the caster looks, and the creatures are set down before them,
+            // on a clear spot of its own away from what other tests left standing.
+            Me.transform.position = new Vector3(60f, ZoneSystem.instance.GetGroundHeight(new Vector3(60f, 0f, 60f)), 60f);
             Me.SetLookDir(Me.transform.forward);
             foreach (ItemDrop.ItemData made in Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name.StartsWith("MPL_Art_")).ToList())
                 Me.GetInventory().RemoveItem(made);

@@ -96,7 +96,7 @@ namespace MidgardPlus.Lodge.Tests
         public void Each_kind_of_shape_spends_megin_starts_its_cooldown_is_recorded_and_lands()
         {
             Fresh();
-            // A wall five metres ahead stops the aim, so the placed and falling powers come down by the troll before it.
+            // A low wall five metres ahead, looked at, stops the aim, so the placed and falling powers come down by the troll before it.
             GameObject wall = ValheimHost.Spawn("stone_wall_2x1", Vector3.forward * 5f);
             try
             {
@@ -108,6 +108,7 @@ namespace MidgardPlus.Lodge.Tests
                 {
                     int slot = shape == "hendr" ? 3 : turn++ % 3;
                     Ready();
+                    Me.SetLookDir(wall.transform.position - Me.GetEyePoint());
                     Character troll = Spawned("Troll", 4f);
                     Swear(slot, shape);
                     float before = Lodge.Megin;

@@ -137,7 +137,8 @@ public class Attack
             {
                 continue;
             }
-            bool foe = BaseAI.IsEnemy(m_character, c) || (m_character.IsPlayer() && c.IsPlayer());
+            // A player's blow lands on whatever it reaches (RPC_Damage keeps the PvP rule); a creature's on its enemies.
+            bool foe = m_character.IsPlayer() || BaseAI.IsEnemy(m_character, c);
             if (foe)
             {
                 best = c;

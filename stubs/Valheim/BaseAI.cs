@@ -58,7 +58,8 @@ public class BaseAI : MonoBehaviour
 
     public virtual Character GetTargetCreature() => null;
 
-    /// <summary>Whether the two would fight: other factions, tamed creatures on the players' side, PvP players.</summary>
+    /// <summary>Whether the two would fight: other factions, tamed creatures on the players' side, PvP players;
+    /// passive animals, the Dverger and the players' side fight players only once aggravated.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
@@ -78,7 +79,14 @@ public class BaseAI : MonoBehaviour
         }
         bool passive = fa == Character.Faction.AnimalsVeg || fb == Character.Faction.AnimalsVeg
             || fa == Character.Faction.Dverger || fb == Character.Faction.Dverger;
-        return !passive || a.IsPlayer() || b.IsPlayer();
+        if (fa != Character.Faction.Players && fb != Character.Faction.Players)
+        {
+            return !passive;
+        }
+        // Passive animals, the Dverger and the players' own side leave the players be until provoked.
+        Character other = fa == Character.Faction.Players ? b : a;
+        return (!passive && other.GetFaction() != Character.Faction.PlayerSpawned)
+            || (other.GetBaseAI() != null && other.GetBaseAI().IsAggravated());
     }
 
     public bool IsEnemy(Character other) => IsEnemy(m_character, other);
@@ -169,10 +177,14 @@ public class BaseAI : MonoBehaviour
         }
     }
 
-    /// <summary>A hit makes the creature alert.</summary>
+    /// <summary>A hit makes the creature alert; a player's blow turns an aggravatable one (a Dverger) on the players.</summary>
     public virtual void OnDamaged(float damage, Character attacker)
     {
         SetAlerted(true);
+        if (m_aggravatable && attacker != null && attacker.IsPlayer())
+        {
+            SetAggravated(true, AggravatedReason.Damage);
+        }
     }
 
     /// <summary>Walks the creature along the direction for this frame.</summary>

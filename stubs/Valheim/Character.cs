@@ -78,7 +78,10 @@ public class Character : MonoBehaviour, Hoverable
         m_seman = new SEMan(this, m_nview);
         if (m_eye == null)
         {
-            m_eye = transform;
+            // The eyes sit at head height, as the game's bodies carry them.
+            m_eye = new GameObject("EyePos").transform;
+            m_eye.SetParent(transform, false);
+            m_eye.localPosition = Vector3.up * (GetHeight() * 0.9f);
         }
     }
 
@@ -87,6 +90,8 @@ public class Character : MonoBehaviour, Hoverable
         if (!m_dead)
         {
             m_seman.Update(Time.deltaTime);
+            // Stagger damage drains back over five seconds, so only blows close together stagger.
+            m_staggerDamage = Mathf.Max(0f, m_staggerDamage - GetMaxHealth() * Mathf.Max(0.2f, m_staggerDamageFactor) / 5f * Time.deltaTime);
         }
     }
 

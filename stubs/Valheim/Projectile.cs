@@ -110,7 +110,7 @@ public class Projectile : MonoBehaviour
         }
         foreach (Character c in targets)
         {
-            if (c == m_owner || c.IsDead() || (m_owner != null && !BaseAI.IsEnemy(m_owner, c) && !(m_owner.IsPlayer() && c.IsPlayer())))
+            if (c == m_owner || c.IsDead() || (m_owner != null && !m_owner.IsPlayer() && !BaseAI.IsEnemy(m_owner, c)))
             {
                 continue;
             }
@@ -178,7 +178,7 @@ public class Aoe : MonoBehaviour
         Character.GetCharactersInRange(transform.position, m_radius, inside);
         foreach (Character c in inside)
         {
-            if (c != m_owner && (m_owner == null || BaseAI.IsEnemy(m_owner, c)))
+            if (c != m_owner && (m_owner == null || m_owner.IsPlayer() || BaseAI.IsEnemy(m_owner, c)))
             {
                 var hit = new HitData { m_damage = m_damage, m_point = c.GetCenterPoint() };
                 if (m_owner != null)
