@@ -379,6 +379,20 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Equal(Lodge.MeginMax(Me), Lodge.Megin);
             Assert.Equal(0f, Caster.CooldownLeft(0));
 
+            // A Great Rune of the oath, carried, lowers the cost of a power bound by that oath.
+            string now = day ? "day" : "night";
+            Swear(2, "bolt", "key", "megin", now);
+            float bare = Lodge.Megin;
+            Press(2);
+            bare -= Lodge.Megin;
+            Ready();
+            Assert.True(Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(OathRules.RunePrefix + now), 1));
+            float lifted = Lodge.Megin;
+            Press(2);
+            lifted -= Lodge.Megin;
+            Me.GetInventory().RemoveItem(Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab?.name == OathRules.RunePrefix + now));
+            Assert.Equal(bare * OathRules.RuneCost(1), lifted, 1);
+
             Swear(1, "bolt", "key", "megin", "doom");
             Spawned("Troll", 4f);
             Press(1);

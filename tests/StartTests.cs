@@ -79,6 +79,27 @@ namespace MidgardPlus.Lodge.Tests
             hamskipti.Value = 2;
         }
 
+        [Fact]
+        public void Second_start_goes_on_with_the_same_character_in_the_same_world()
+        {
+            Player me = Player.m_localPlayer;
+            _world.Run("mpl_admin max", "!wait 2");
+            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Coins"), 600);
+            LodgeNet.SendSubmit(new PowerDef { slot = 0, name = "Kept", shape = "bolt", trigger = "key", element = "megin" });
+            _world.Run("!wait 0.5");
+            Assert.True(LodgeNet.Approved(0));
+            int coins = LodgeNet.Coins(me);
+            // The player leaves (the game saves the character) and starts again on the same config folder.
+            ValheimHost.CloseWorld();
+            ValheimHost.OpenWorld();
+            _world.Run("!wait 1");
+            me = Player.m_localPlayer;
+            Assert.Equal((Rank.Meistari, 100, coins), (Lodge.RankOf(me), Lodge.MeginLevel(me), LodgeNet.Coins(me)));
+            Assert.Contains(Lodge.Powers(me).slots, d => d.slot == 0 && d.name == "Kept");
+            Assert.True(ZoneSystem.instance.GetGlobalKey("defeated_eikthyr"));
+        }
+
         internal static string Capture(Action act)
         {
             TextWriter was = System.Console.Out;

@@ -57,6 +57,7 @@ namespace MidgardPlus.Api
             }
             AddOns[guid] = title;
             MidgardHooks.Apply();
+            MidgardItems.Apply();
             EnsureRunner();
             Log.LogInfo("Add-on " + title + " (" + guid + ") registered on API " + major + "." + version + ".");
             return true;

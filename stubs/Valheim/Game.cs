@@ -1,9 +1,11 @@
 // Stand-in for Valheim's Game, PlayerProfile and PlayerStatType (the game's assembly, not available
 // here), written for this project: the running game with the local player's profile, which it saves
-// every twenty minutes and at logout (where the logout point is kept), and the respawn after a death:
-// the fallen body's data goes into the profile and a new body takes it up at the world's spawn.
+// to the character's file (in the config folder, beside the worlds) every twenty minutes and at logout
+// (where the logout point is kept) and loads at the next start, and the respawn after a death: the
+// fallen body's data goes into the profile and a new body takes it up at the world's spawn.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -37,8 +39,29 @@ public class PlayerProfile
     public PlayerProfile(string name)
     {
         m_playerName = name;
-        // The same character name is the same profile on every run, as its saved file would be.
+        // The same character name is the same profile on every run, with the same file.
         m_playerID = Math.Abs((long)("profile:" + name).GetStableHashCode()) + 1L;
+    }
+
+    private string FilePath() => Path.Combine(BepInEx.Paths.ConfigPath, "characters", m_playerName + ".fch");
+
+    /// <summary>Writes the character's file with what was last saved of the character.</summary>
+    public void Save()
+    {
+        if (m_playerData != null)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath()));
+            File.WriteAllBytes(FilePath(), m_playerData);
+        }
+    }
+
+    /// <summary>Reads the character's file, if the character was saved before.</summary>
+    public void Load()
+    {
+        if (File.Exists(FilePath()))
+        {
+            m_playerData = File.ReadAllBytes(FilePath());
+        }
     }
 
     public long GetPlayerID() => m_playerID;
@@ -58,7 +81,7 @@ public class PlayerProfile
 
     public Vector3 GetLogoutPoint() => m_logoutPoint ?? Vector3.zero;
 
-    /// <summary>Keeps what the character carries in itself: its skills and custom data.</summary>
+    /// <summary>Keeps what the character carries in itself: its skills, custom data and inventory.</summary>
     public void SavePlayerData(Player player)
     {
         var pkg = new ZPackage();
@@ -94,6 +117,7 @@ public class Game : MonoBehaviour
     {
         instance = this;
         m_playerProfile = new PlayerProfile(s_playerName);
+        m_playerProfile.Load();
     }
 
     private void Update()
@@ -138,6 +162,7 @@ public class Game : MonoBehaviour
         {
             m_playerProfile.SetLogoutPoint(Player.m_localPlayer.transform.position);
         }
+        m_playerProfile.Save();
     }
 
     /// <summary>Brings the local player back after the delay, as after a death.</summary>

@@ -373,7 +373,7 @@ public class Player : Humanoid
 
     public override bool IsSitting() => m_emote == "sit";
 
-    /// <summary>Writes what the character file keeps of the body: custom data and skills.</summary>
+    /// <summary>Writes what the character file keeps of the body: custom data, skills and inventory.</summary>
     public void Save(ZPackage pkg)
     {
         pkg.Write(m_customData.Count);
@@ -383,6 +383,7 @@ public class Player : Humanoid
             pkg.Write(pair.Value);
         }
         m_skills.Save(pkg);
+        m_inventory.Save(pkg);
     }
 
     public void Load(ZPackage pkg)
@@ -394,6 +395,16 @@ public class Player : Humanoid
             m_customData[pkg.ReadString()] = pkg.ReadString();
         }
         m_skills.Load(pkg);
+        m_inventory.Load(pkg);
+        // What was worn and held when saved is put on again.
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
+        {
+            if (item.m_equipped)
+            {
+                item.m_equipped = false;
+                EquipItem(item, false);
+            }
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,7 +1,7 @@
 // Stand-in only (no counterpart in Valheim), written for this project: what the game does when a hosted
 // game starts and ends, for the example and the tests. It opens a world (network as server, scene, zones,
 // weather, the game's managers and HUD), raises Jotunn's vanilla events, lists the game's and the custom locations and
-// spawns the local player; other players join beside the local one as peers of this process.
+// spawns the local player with its saved character; other players join beside the local one as peers of this process.
 using System.Collections.Generic;
 using UnityEngine;
 using Kind = ItemDrop.ItemData.ItemType;
@@ -283,6 +283,7 @@ public static class ValheimHost
 
         Vector3 spawn = new Vector3(0f, zones.GetGroundHeight(Vector3.zero), 0f);
         Player player = MakePlayer(playerName, game.GetPlayerProfile().GetPlayerID(), spawn);
+        game.GetPlayerProfile().LoadPlayerData(player);
         Player.m_localPlayer = player;
         Engine.Frame();
         return player;

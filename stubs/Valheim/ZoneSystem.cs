@@ -1,9 +1,10 @@
 // Stand-in for Valheim's ZoneSystem with ZoneLocation, LocationInstance, SpawnMode and GlobalKeys (the
 // game's assembly, not available here), written for this project: the world's 64 m zones, which load
 // around the players and are generated the first time they load; the locations of the world, listed by
-// zone and built when their zone is generated; location icons; the world's global keys; ground heights
-// from WorldGenerator.
+// zone and built when their zone is generated; location icons; the world's global keys, kept in a file
+// of the world's beside the characters in the config folder; ground heights from WorldGenerator.
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -88,6 +89,10 @@ public class ZoneSystem : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        if (File.Exists(KeysFile()))
+        {
+            m_globalKeys.UnionWith(File.ReadAllLines(KeysFile()));
+        }
     }
 
     private void Start()
@@ -381,5 +386,15 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
 
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
+    /// <summary>Sets the key; the world's keys are written at once, so the next start of the world has them.</summary>
+    public void SetGlobalKey(string name)
+    {
+        if (m_globalKeys.Add(name.ToLowerInvariant()))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(KeysFile()));
+            File.WriteAllLines(KeysFile(), m_globalKeys);
+        }
+    }
+
+    private static string KeysFile() => Path.Combine(BepInEx.Paths.ConfigPath, "worlds", ZNet.s_worldName + ".keys");
 }
