@@ -212,25 +212,19 @@ namespace MidgardPlus.Lodge.Tests
             ValheimHost.As("Hrefna", () => other.SetPVP(true));
             float Blow(string whom, Character body)
             {
-                for (int i = 0; i < 10 && Me.IsStaggering(); i++) _world.Run("!wait 0.5");
                 body.SetHealth(body.GetMaxHealth());
                 float before = body.GetHealth();
                 _world.Run("!hit me " + whom);
                 return before - body.GetHealth();
             }
-            // A thrall of the players' side, struck once and taken away before it strikes back.
-            float Beast()
-            {
-                _world.Run("!spawn Skeleton_Friendly");
-                Character thrall = Character.GetAllCharacters().Where(c => c.name.StartsWith("Skeleton_Friendly"))
-                    .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).First();
-                float taken = Blow("Skeleton_Friendly", thrall);
-                ZNetScene.instance.Destroy(thrall.gameObject);
-                return taken;
-            }
-            float man1 = Blow("Hrefna", other), beast1 = Beast();
+            // A thrall of the players' side, which does not strike back.
+            _world.Run("!spawn Skeleton_Friendly");
+            Character thrall = Character.GetAllCharacters().Where(c => c.name.StartsWith("Skeleton_Friendly"))
+                .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).First();
+            float man1 = Blow("Hrefna", other), beast1 = Blow("Skeleton_Friendly", thrall);
             float beast0 = 0f, man0 = 0f;
-            Keep("Lodge - Paths", "Megin paths", false, () => { man0 = Blow("Hrefna", other); beast0 = Beast(); });
+            Keep("Lodge - Paths", "Megin paths", false, () => { man0 = Blow("Hrefna", other); beast0 = Blow("Skeleton_Friendly", thrall); });
+            ZNetScene.instance.Destroy(thrall.gameObject);
             Me.SetPVP(false);
             Assert.Equal(1.15f, beast1 / beast0, 2);
             Assert.Equal(1.075f, man1 / man0, 2);

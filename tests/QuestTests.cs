@@ -215,7 +215,9 @@ namespace MidgardPlus.Lodge.Tests
                 Assert.DoesNotContain("boss_2", Lodge.State(me).trials);
 
                 me.GetCurrentWeapon().m_shared.m_damages.m_slash = 100000f;
-                string granted = _world.Run("!spawn Dragon", "!hit me Dragon", "!wait 1");
+                // Its brain off, the boss takes the felling blow before it strikes.
+                ValheimHost.Spawn("Dragon", me.transform.position + me.transform.forward * 3f).GetComponent<BaseAI>().enabled = false;
+                string granted = _world.Run("!hit me Dragon", "!wait 1");
                 // The main mod's Saga Book tells that the boss fell in a replay.
                 granted += StartTests.Capture(() => SagaApi.FellReplayBoss("defeated_dragon"));
                 Assert.Contains("boss_2", Lodge.State(me).trials);
@@ -302,7 +304,7 @@ namespace MidgardPlus.Lodge.Tests
             return JsonDocument.Parse(File.ReadAllText(path)).RootElement;
         }
 
-        /// <summary>A heavy blade in hand and a helm on the head, as a hunter comes to the hunt.</summary>
+        /// <summary>A heavy blade in hand, as a hunter comes to the hunt.</summary>
         private static void Arm()
         {
             Player me = Player.m_localPlayer;
@@ -312,11 +314,8 @@ namespace MidgardPlus.Lodge.Tests
                 return;
             }
             var blade = new ItemDrop.ItemData { m_stack = 1, m_shared = new ItemDrop.ItemData.SharedData { m_name = "Test blade", m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon, m_maxStackSize = 1, m_skillType = Skills.SkillType.Swords, m_damages = new HitData.DamageTypes { m_slash = 500f }, m_attack = new Attack { m_attackRange = 2f } } };
-            var helm = new ItemDrop.ItemData { m_stack = 1, m_shared = new ItemDrop.ItemData.SharedData { m_name = "Test helm", m_itemType = ItemDrop.ItemData.ItemType.Helmet, m_maxStackSize = 1, m_armor = 5000f } };
             me.GetInventory().AddItem(blade);
-            me.GetInventory().AddItem(helm);
             me.EquipItem(blade);
-            me.EquipItem(helm);
         }
     }
 }
