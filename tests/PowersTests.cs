@@ -96,7 +96,7 @@ namespace MidgardPlus.Lodge.Tests
         public void Each_kind_of_shape_spends_megin_starts_its_cooldown_is_recorded_and_lands()
         {
             Fresh();
-            // A wall five metres ahead stops the aim, so the placed and falling powers come down by the troll before it.
+            // A low wall five metres ahead, looked at, stops the aim, so the placed and falling powers come down by the troll before it.
             GameObject wall = ValheimHost.Spawn("stone_wall_2x1", Vector3.forward * 5f);
             try
             {
@@ -108,6 +108,7 @@ namespace MidgardPlus.Lodge.Tests
                 {
                     int slot = shape == "hendr" ? 3 : turn++ % 3;
                     Ready();
+                    Me.SetLookDir(wall.transform.position - Me.GetEyePoint());
                     Character troll = Spawned("Troll", 4f);
                     Swear(slot, shape);
                     float before = Lodge.Megin;
@@ -377,6 +378,20 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Contains(day ? "works only at night" : "works only by day", Press(0));
             Assert.Equal(Lodge.MeginMax(Me), Lodge.Megin);
             Assert.Equal(0f, Caster.CooldownLeft(0));
+
+            // A Great Rune of the oath, carried, lowers the cost of a power bound by that oath.
+            string now = day ? "day" : "night";
+            Swear(2, "bolt", "key", "megin", now);
+            float bare = Lodge.Megin;
+            Press(2);
+            bare -= Lodge.Megin;
+            Ready();
+            Assert.True(Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(OathRules.RunePrefix + now), 1));
+            float lifted = Lodge.Megin;
+            Press(2);
+            lifted -= Lodge.Megin;
+            Me.GetInventory().RemoveItem(Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab?.name == OathRules.RunePrefix + now));
+            Assert.Equal(bare * OathRules.RuneCost(1), lifted, 1);
 
             Swear(1, "bolt", "key", "megin", "doom");
             Spawned("Troll", 4f);
