@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using MidgardPlus.Lodge;
 using UnityEngine;
@@ -50,6 +51,12 @@ namespace MidgardPlus.Lodge.Example
                 case "click": Click(rest); break;
                 case "use": Use(rest); break;
                 case "spawn": Spawn(rest); break;
+                case "item": Item(rest); break;
+                case "map": Map(); break;
+                case "call": Call(rest); break;
+                case "pvp": Pvp(rest); break;
+                case "skills": (UnityEngine.Object.FindObjectOfType<SkillsDialog>() ?? new GameObject("SkillsDialog").AddComponent<SkillsDialog>()).Setup(Player.m_localPlayer); break;
+                case "hover": Hover(rest); break;
                 case "join": ValheimHost.Join(rest); Engine.Run(0.2f); break;
                 case "hit": Hit(rest); break;
                 case "wait": Engine.Run(float.Parse(rest, CultureInfo.InvariantCulture)); break;
@@ -69,16 +76,31 @@ namespace MidgardPlus.Lodge.Example
             Engine.Run(0.1f);
         }
 
-        // Clicks the shown button whose text is the label.
+        // Clicks the shown button whose text is the label; "+ beside Mighty" (or "beside Night" for a button
+        // without text) clicks the button with that text on the row that shows the other text.
         private static void Click(string label)
         {
-            Button button = Shown<Button>().FirstOrDefault(b => Texts(b.gameObject).Any(t => string.Equals(t.Trim(), label, StringComparison.OrdinalIgnoreCase)))
+            string[] beside = (" " + label).Split(new[] { " beside " }, 2, StringSplitOptions.None);
+            Button button = beside.Length == 2 ? Beside(beside[0].Trim(), beside[1].Trim())
+                : Shown<Button>().FirstOrDefault(b => Texts(b.gameObject).Any(t => string.Equals(t.Trim(), label, StringComparison.OrdinalIgnoreCase)))
                 ?? Shown<Button>().FirstOrDefault(b => Texts(b.gameObject).Any(t => t.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0));
             if (button == null) { System.Console.WriteLine("[host] no shown button: " + label); return; }
             // A button the panel has turned off does nothing when clicked, as in the game.
             if (!button.IsInteractable()) { System.Console.WriteLine("[host] the button is off: " + label); return; }
             button.onClick.Invoke();
             Engine.Run(0.1f);
+        }
+
+        private static Button Beside(string label, string row)
+        {
+            Text name = Shown<Text>().FirstOrDefault(t => string.Equals((t.text ?? "").Trim(), row, StringComparison.OrdinalIgnoreCase))
+                ?? Shown<Text>().FirstOrDefault(t => (t.text ?? "").StartsWith(row, StringComparison.OrdinalIgnoreCase));
+            for (Transform up = name != null ? name.transform.parent : null; up != null; up = up.parent)
+            {
+                Button found = up.GetComponentsInChildren<Button>().FirstOrDefault(b => string.Concat(Texts(b.gameObject)).Trim() == label);
+                if (found != null) return found;
+            }
+            return null;
         }
 
         // Interacts with the nearest object of that name, as the player's use key does.
@@ -92,10 +114,56 @@ namespace MidgardPlus.Lodge.Example
             Engine.Run(0.2f);
         }
 
-        private static void Spawn(string prefab)
+        // A creature appears a few steps ahead; an item ("Coins 50") lands by the player, whose auto-pickup takes it up.
+        private static void Spawn(string rest)
         {
             Transform me = Player.m_localPlayer.transform;
-            if (ValheimHost.Spawn(prefab, me.position + me.forward * 3f) == null) System.Console.WriteLine("[host] no prefab: " + prefab);
+            string[] words = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            bool item = ObjectDB.instance.GetItemPrefab(words[0]) != null;
+            GameObject made = ValheimHost.Spawn(words[0], me.position + me.forward * (item ? 1f : 3f));
+            if (made == null) System.Console.WriteLine("[host] no prefab: " + words[0]);
+            else if (item && words.Length > 1) made.GetComponent<ItemDrop>().m_itemData.m_stack = int.Parse(words[1]);
+            Engine.Run(0.1f);
+        }
+
+        // Uses an item of the inventory (by prefab or shown name) as a click in the game's inventory does.
+        private static void Item(string name)
+        {
+            Player me = Player.m_localPlayer;
+            ItemDrop.ItemData item = me.GetInventory().GetAllItems().FirstOrDefault(i => string.Equals(i.m_dropPrefab?.name, name, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(Localization.instance.Localize(i.m_shared.m_name), name, StringComparison.OrdinalIgnoreCase));
+            if (item == null) { System.Console.WriteLine("[host] no such item: " + name); return; }
+            me.UseItem(me.GetInventory(), item, true);
+            Engine.Run(0.2f);
+        }
+
+        // Puts up an inventory item's tooltip, as the game does while the pointer rests on it.
+        private static void Hover(string name)
+        {
+            ItemDrop.ItemData item = Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => string.Equals(i.m_dropPrefab?.name, name, StringComparison.OrdinalIgnoreCase));
+            if (item == null) { System.Console.WriteLine("[host] no such item: " + name); return; }
+            GameObject tip = GameObject.Find("InventoryTooltip") ?? new GameObject("InventoryTooltip", typeof(UITooltip));
+            tip.GetComponent<UITooltip>().Set(item.m_shared.m_name, item.GetTooltip());
+        }
+
+        // "MidgardPlus.Lodge.Caster.Power1": calls a public static method by its full name, as the main mod's
+        // radial menu and custom keys do.
+        private static void Call(string name)
+        {
+            int dot = name.LastIndexOf('.');
+            MethodInfo method = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name.Substring(0, Math.Max(dot, 0))))
+                .FirstOrDefault(t => t != null)?.GetMethod(name.Substring(dot + 1), BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null);
+            if (method == null) { System.Console.WriteLine("[host] no such method: " + name); return; }
+            method.Invoke(null, null);
+            Engine.Run(0.2f);
+        }
+
+        // "Embla on": sets the named player's PvP switch, as the toggle in the game's inventory does.
+        private static void Pvp(string rest)
+        {
+            string[] words = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (!(Who(words[0]) is Player player)) { System.Console.WriteLine("[host] no such player: " + words[0]); return; }
+            player.SetPVP(words.Length > 1 && words[1] == "on");
             Engine.Run(0.1f);
         }
 
@@ -126,6 +194,15 @@ namespace MidgardPlus.Lodge.Example
         {
             foreach (string text in Shown<Text>().Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)))
                 System.Console.WriteLine("[screen] " + text.Replace("\n", " | "));
+            foreach (UITooltip tip in Shown<UITooltip>().Where(t => !string.IsNullOrEmpty(t.m_text)))
+                System.Console.WriteLine("[tooltip] " + Localization.instance.Localize(tip.m_topic + ": " + tip.m_text).Replace("\n", " | "));
+        }
+
+        // Prints the map's pins, name and place, as the game's map shows them.
+        private static void Map()
+        {
+            foreach (Minimap.PinData pin in Minimap.instance.GetPins())
+                System.Console.WriteLine("[map] " + pin.m_name + " at " + pin.m_pos.x.ToString("0", CultureInfo.InvariantCulture) + " " + pin.m_pos.z.ToString("0", CultureInfo.InvariantCulture));
         }
 
         private static IEnumerable<T> Shown<T>() where T : Component

@@ -9,7 +9,7 @@ using UnityEngine;
 /// <summary>An item in the world, or an item prefab in the ObjectDB.</summary>
 public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
-    private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
+    internal static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
     public ItemData m_itemData = new ItemData();
     public bool m_autoPickup = true;

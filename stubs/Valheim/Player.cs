@@ -1,8 +1,8 @@
 // Stand-in for Valheim's Player (the game's assembly, not available here), written for this project:
 // the player's body: id and name, foods that set the health cap through GetTotalFoodValue, skills,
 // carry weight, stealth, PvP, known texts and trophies, custom data, controls read from the keys each
-// frame (SetControls starts attacks) and the sit key, interaction, and a death that leaves a tombstone
-// with the inventory and asks the game for a respawn. Messages go through MessageHud.
+// frame (SetControls starts attacks), the sit key and the auto-pickup of items lying near, interaction,
+// and a death that leaves a tombstone with the inventory and asks the game for a respawn. Messages go through MessageHud.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -28,6 +28,7 @@ public class Player : Humanoid
     public float m_baseStamina = 50f;
     public float m_maxCarryWeight = 300f;
     public float m_interactDistance = 5f;
+    public float m_autoPickupRange = 2f;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
     protected Skills m_skills;
@@ -84,6 +85,7 @@ public class Player : Humanoid
             // The keys the host presses stand for the player's hands, as the game's controller reads them.
             SetControls(Vector3.zero, Input.GetMouseButtonDown(0), Input.GetMouseButton(0), Input.GetMouseButtonDown(2),
                 Input.GetMouseButton(2), Input.GetMouseButtonDown(1), Input.GetMouseButton(1), false, false, false, false, false);
+            AutoPickup();
             // The sit key sits down, and stands up again when already sitting.
             if (ZInput.GetButtonDown("Sit"))
             {
@@ -95,6 +97,18 @@ public class Player : Humanoid
                 {
                     StartEmote("sit", false);
                 }
+            }
+        }
+    }
+
+    /// <summary>The game's auto-pickup: items lying within reach go into the inventory.</summary>
+    private void AutoPickup()
+    {
+        foreach (ItemDrop drop in ItemDrop.s_instances.ToArray())
+        {
+            if (drop.m_autoPickup && drop.gameObject.activeInHierarchy && Vector3.Distance(drop.transform.position, transform.position) < m_autoPickupRange)
+            {
+                drop.Interact(this, false, false);
             }
         }
     }

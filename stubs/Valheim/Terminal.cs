@@ -1,8 +1,8 @@
 // Stand-in for Valheim's Terminal (the game's assembly, not available here), written for this project:
 // the base of the console and the chat, and the game's register of console commands. A typed line is
 // split into words and runs the command named by the first word; the game's own "help" lists every
-// command with its description. Mods register commands by making a Terminal.ConsoleCommand (Jotunn's
-// CommandManager does so for each of its commands).
+// command with its description; devcommands turns on the cheats goto and setkey. Mods register commands
+// by making a Terminal.ConsoleCommand (Jotunn's CommandManager does so for each of its commands).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -127,6 +127,14 @@ public class Terminal : MonoBehaviour
             }
             Vector3 at = new Vector3(x, ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)) : 0f, z);
             player.TeleportTo(at, player.transform.rotation, true);
+        }, isCheat: true);
+        new ConsoleCommand("setkey", "[name] Sets a world key, as a felled boss does", args =>
+        {
+            if (args.Length > 1 && ZoneSystem.instance != null)
+            {
+                ZoneSystem.instance.SetGlobalKey(args[1]);
+                args.Context.AddString("Setting global key " + args[1]);
+            }
         }, isCheat: true);
     }
 
