@@ -185,8 +185,10 @@ namespace MidgardPlus.Lodge.Example
             if (name == "me") return Player.m_localPlayer;
             Player player = Player.GetAllPlayers().FirstOrDefault(p => string.Equals(p.GetPlayerName(), name, StringComparison.OrdinalIgnoreCase));
             if (player != null) return player;
+            // A creature by its prefab name, else anyone by the name shown over its head (a named rival).
             GameObject go = Nearest(name, Player.m_localPlayer.transform.position, g => g.GetComponent<Character>() != null);
-            return go != null ? go.GetComponent<Character>() : null;
+            return go != null ? go.GetComponent<Character>()
+                : Character.GetAllCharacters().FirstOrDefault(c => string.Equals(c.GetHoverName(), name, StringComparison.OrdinalIgnoreCase));
         }
 
         // Prints the texts of every shown panel.

@@ -1,5 +1,5 @@
 // Stand-in for Valheim's Player (the game's assembly, not available here), written for this project:
-// the player's body: id and name, foods that set the health cap through GetTotalFoodValue, skills,
+// the player's body: id and name, foods that set the health cap through GetTotalFoodValue and heal, skills,
 // carry weight, stealth, PvP, known texts and trophies, custom data, controls read from the keys each
 // frame (SetControls starts attacks), the sit key and the auto-pickup of items lying near, interaction,
 // and a death that leaves a tombstone with the inventory and asks the game for a respawn. Messages go through MessageHud.
@@ -47,6 +47,7 @@ public class Player : Humanoid
     protected string m_emote = "";
     protected GameObject m_hovering;
     protected float m_lastDamageTime = -100f;
+    protected float m_foodRegenTimer;
     protected readonly List<Food> m_foods = new List<Food>();
     protected readonly List<string> m_trophies = new List<string>();
     protected readonly Dictionary<string, string> m_knownTexts = new Dictionary<string, string>();
@@ -268,6 +269,18 @@ public class Player : Humanoid
         m_seman.ModifyStaminaRegen(ref regen);
         AddStamina(regen * dt);
         m_eitr = Mathf.Min(m_eitr + dt, m_maxEitr);
+        // Every ten seconds the foods eaten heal by their regeneration.
+        m_foodRegenTimer += dt;
+        if (m_foodRegenTimer >= 10f)
+        {
+            m_foodRegenTimer = 0f;
+            float heal = 0f;
+            foreach (Food food in m_foods)
+            {
+                heal += food.m_item.m_shared.m_foodRegen;
+            }
+            Heal(heal);
+        }
     }
 
     /// <summary>Eats food or uses a consumable from the inventory.</summary>

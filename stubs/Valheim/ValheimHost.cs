@@ -204,6 +204,14 @@ public static class ValheimHost
         ("Beard18", Kind.Customization, 1, 0f, Skill.None, default)
     };
 
+    // The game's own foods: prefab name, and the health, stamina and health regeneration they give.
+    private static readonly (string name, float health, float stamina, float regen)[] Foods =
+    {
+        ("CookedMeat", 30f, 10f, 2f),
+        ("CookedDeerMeat", 35f, 12f, 2f),
+        ("Sausages", 55f, 18f, 3f)
+    };
+
     // The game's own locations that the plug-in looks for: prefab name, biome, how many a world holds.
     private static readonly (string name, Heightmap.Biome biome, int quantity)[] Locations =
     {
@@ -412,6 +420,18 @@ public static class ValheimHost
             {
                 m_name = "$item_" + i.name.ToLowerInvariant(), m_itemType = i.type, m_maxStackSize = i.stack, m_weight = i.weight,
                 m_skillType = i.skill, m_damages = i.damage, m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero) }
+            };
+            drop.m_itemData.m_dropPrefab = go;
+        }
+
+        foreach (var f in Foods)
+        {
+            GameObject go = Prefab(f.name);
+            ItemDrop drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData
+            {
+                m_name = "$item_" + f.name.ToLowerInvariant(), m_itemType = Kind.Consumable, m_maxStackSize = 20, m_weight = 1f,
+                m_food = f.health, m_foodStamina = f.stamina, m_foodRegen = f.regen, m_foodBurnTime = 1800f
             };
             drop.m_itemData.m_dropPrefab = go;
         }
