@@ -197,7 +197,7 @@ namespace MidgardPlus.Lodge.Example
             foreach (string text in Shown<Text>().Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)))
                 System.Console.WriteLine("[screen] " + text.Replace("\n", " | "));
             foreach (UITooltip tip in Shown<UITooltip>().Where(t => !string.IsNullOrEmpty(t.m_text)))
-                System.Console.WriteLine("[tooltip] " + Localization.instance.Localize(tip.m_topic + ": " + tip.m_text).Replace("\n", " | "));
+                System.Console.WriteLine("[tooltip] " + Localization.instance.Localize(tip.m_text).Replace("\n", " | "));
         }
 
         // Prints the map's pins, name and place, as the game's map shows them.
