@@ -132,8 +132,8 @@ namespace MidgardPlus.Lodge.Tests
         {
             AtTower(2, () =>
             {
-                Assert.NotNull(Me.GetInventory().AddItem("SwordIron", 1, 1, 0, 0L, ""));
-                Me.EquipItem(Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "SwordIron"));
+                _world.Run("!spawn SwordIron", "!item SwordIron");
+                Assert.Equal("SwordIron", Me.GetCurrentWeapon().m_dropPrefab?.name);
                 string shown = JoinAndClimb();
                 DateTime start = DateTime.UtcNow;
                 Assert.Contains(TextApi.T("lodgea_fight_begin", 1, 1), shown);
@@ -164,6 +164,9 @@ namespace MidgardPlus.Lodge.Tests
                 Assert.Equal((1, 1, 0), (record.floor, record.wins, record.losses));
                 Assert.True(record.nextAt > DateTime.UtcNow.Ticks);
                 Assert.True(Coins() > 0, shown);
+                // The standing now lists the climber.
+                shown = _world.Run("!use MPL_Vardrun", "!wait 1") + Click("lodgea_menu_top") + _world.Run("!screen");
+                Assert.Contains("1. " + Me.GetPlayerName() + ": floor 1", shown);
             });
         }
 

@@ -28,10 +28,7 @@ namespace MidgardPlus.Lodge.Tests
             string shown = Open("!click Slot 1");
             Assert.Contains("This slot is empty.", shown);
             Type("_name", "Iron Fist");
-            _world.Run("!click Bar", "!click Strike", "!click Fire");
-            ClickBeside("Mighty", "+");
-            ClickBeside("Night", "");
-            shown = _world.Run("!screen");
+            shown = _world.Run("!click Bar", "!click Strike", "!click Fire", "!click + beside Mighty", "!click beside Night", "!screen");
             // The points: strike 2, fire 1, bar 1, mighty 2 = 6, at x0.75 for Styrkr's own family 5, less 2 for the oath.
             Assert.Contains("= 5", shown);
             Assert.Contains("3 / 12", shown);
@@ -100,11 +97,8 @@ namespace MidgardPlus.Lodge.Tests
             Open("!click Slot 2");
             Assert.Equal("Slot 2 opens at Megin 20.", Status());
             // Over the budget: Mist 3, Low 2, Spirit 2 and Mighty three times 2 = 13, at x1.25 for Stjorn = 17 of 12.
-            _world.Run("!click Mist", "!click Low", "!click Spirit");
-            ClickBeside("Mighty", "+");
-            ClickBeside("Mighty", "+");
-            ClickBeside("Mighty", "+");
-            shown = _world.Run("!screen");
+            shown = _world.Run("!click Mist", "!click Low", "!click Spirit", "!click + beside Mighty", "!click + beside Mighty",
+                "!click + beside Mighty", "!screen");
             Assert.Contains("17 / 12", shown);
             Assert.Equal("it costs more points than you have", Status());
             Assert.False(SwearButton().interactable);
@@ -240,21 +234,6 @@ namespace MidgardPlus.Lodge.Tests
         {
             return UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.gameObject.activeInHierarchy
                 && (b.GetComponentInChildren<Text>()?.text ?? "").StartsWith("Swear"));
-        }
-
-        // Clicks the button with that text on the row that names the label (a mod's stepper, an oath's toggle).
-        private void ClickBeside(string label, string button)
-        {
-            Text name = UnityEngine.Object.FindObjectsOfType<Text>().First(t => t.gameObject.activeInHierarchy && t.text == label);
-            for (Transform row = name.transform.parent; row != null; row = row.parent)
-            {
-                Button found = row.GetComponentsInChildren<Button>().FirstOrDefault(b => (b.GetComponentInChildren<Text>()?.text ?? "") == button);
-                if (found == null) continue;
-                found.onClick.Invoke();
-                _world.Run("!wait 0.1");
-                return;
-            }
-            throw new InvalidOperationException("no button " + button + " beside " + label);
         }
     }
 }

@@ -118,16 +118,14 @@ namespace MidgardPlus.Lodge.Tests
         public void Skills_dialog_shows_the_Megin_skill_with_its_level_and_rank()
         {
             Fresh("mpl_lodge rank 2", "mpl_lodge megin 12");
-            SkillsDialog dialog = new GameObject("SkillsDialog").AddComponent<SkillsDialog>();
             try
             {
-                dialog.Setup(Me);
-                string[] tips = dialog.GetElements().Select(e => e.GetComponent<UITooltip>().m_text).ToArray();
-                string tip = tips.Single(t => t.Contains(TextApi.T("lodgew_megin_level_line", 12)));
+                string tip = _world.Run("!skills", "!screen").Split('\n')
+                    .Single(t => t.StartsWith("[tooltip] ") && t.Contains(TextApi.T("lodgew_megin_level_line", 12)));
                 Assert.Contains(TextApi.T("lodgew_ring_rank", Progression.RankName(Rank.Veidimadr)), tip);
-                Assert.StartsWith(Skills.s_registeredDefs.First(d => d.m_skill == Lodge.MeginSkill).m_description, tip);
+                Assert.StartsWith("[tooltip] " + Localization.instance.Localize(Skills.s_registeredDefs.First(d => d.m_skill == Lodge.MeginSkill).m_description), tip);
             }
-            finally { UnityEngine.Object.Destroy(dialog.gameObject); }
+            finally { UnityEngine.Object.Destroy(GameObject.Find("SkillsDialog")); }
         }
 
         // ---------------------------------------------------------------- paths
@@ -208,8 +206,7 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Equal(Me.m_baseHP + 25f, Me.GetMaxHealth());
             _world.Run("!join Hrefna");
             Player other = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Hrefna");
-            Me.SetPVP(true);
-            ValheimHost.As("Hrefna", () => other.SetPVP(true));
+            _world.Run("!pvp me on", "!pvp Hrefna on");
             float Blow(string whom, Character body)
             {
                 for (int i = 0; i < 10 && Me.IsStaggering(); i++) _world.Run("!wait 0.5");
@@ -231,7 +228,7 @@ namespace MidgardPlus.Lodge.Tests
             float man1 = Blow("Hrefna", other), beast1 = Beast();
             float beast0 = 0f, man0 = 0f;
             Keep("Lodge - Paths", "Megin paths", false, () => { man0 = Blow("Hrefna", other); beast0 = Beast(); });
-            Me.SetPVP(false);
+            _world.Run("!pvp me off");
             Assert.Equal(1.15f, beast1 / beast0, 2);
             Assert.Equal(1.075f, man1 / man0, 2);
         }
@@ -269,28 +266,21 @@ namespace MidgardPlus.Lodge.Tests
         public void Radial_calls_toggle_every_learned_stance_and_an_unlearned_one_is_refused()
         {
             Fresh("mpl_lodge rank 3", "mpl_lodge megin 30", "!wait 2");
-            string shown = StartTests.Capture(() => Stances.Modr()) + _world.Run("!wait 0.2");
+            string shown = _world.Run("!call MidgardPlus.Lodge.Stances.Modr");
             Assert.Contains(TextApi.T("lodge_stance_unknown", TextApi.T("lodge_stance_modr_name")), shown);
             Assert.False(Has("MPL_SE_Modr"));
 
             _world.Run("mpl_admin max", "!wait 1.5");
-            var calls = new (Action call, string id)[]
+            foreach (string id in new[] { "Hlif", "Modr", "Hljod", "Skjaldborg", "Ofrefli" })
             {
-                (Stances.Hlif, "Hlif"), (Stances.Modr, "Modr"), (Stances.Hljod, "Hljod"),
-                (Stances.Skjaldborg, "Skjaldborg"), (Stances.Ofrefli, "Ofrefli")
-            };
-            foreach ((Action call, string id) in calls)
-            {
-                call();
-                _world.Run("!wait 1.2");
+                _world.Run("!call MidgardPlus.Lodge.Stances." + id, "!wait 1");
                 Assert.True(Has("MPL_SE_" + id), id);
             }
-            Stances.Ofrefli();
-            _world.Run("!wait 1.2");
+            _world.Run("!call MidgardPlus.Lodge.Stances.Ofrefli", "!wait 1");
             Assert.False(Has("MPL_SE_Ofrefli"));
             // Sjon is a pulse: paid once, it reads what is near and holds nothing.
             float megin = Lodge.Megin;
-            shown = StartTests.Capture(() => Stances.Sjon());
+            shown = _world.Run("!call MidgardPlus.Lodge.Stances.Sjon");
             Assert.Contains(TextApi.T("lodge_stance_sense_read", 0).Split(':')[0], shown);
             Assert.True(Lodge.Megin < megin);
         }

@@ -37,8 +37,8 @@ namespace MidgardPlus.Lodge.Tests
             for (int slot = 0; slot < 4; slot++)
                 World.Set("Lodge - Keys", "Power key " + (slot + 1), new KeyboardShortcut(KeyCode.F9 + slot));
             _world.Run("mpl_admin reset", "mpl_admin max", "!wait 2");
-            foreach (string boss in new[] { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen" })
-                ZoneSystem.instance.SetGlobalKey(boss);
+            if (!global::Console.instance.m_cheat) _world.Run("devcommands");
+            _world.Run(new[] { "eikthyr", "gdking", "bonemass", "dragon", "goblinking", "queen" }.Select(boss => "setkey defeated_" + boss).ToArray());
             Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Coins"), 6000 - LodgeNet.Coins(Me));
             Ready();
         }
@@ -184,7 +184,7 @@ namespace MidgardPlus.Lodge.Tests
             Swear(0, "bolt", "key", "megin", "spoken");
             Character troll = Spawned("Troll", 4f);
             float full = Lodge.Megin;
-            Assert.Contains("chant", Press(0).ToLowerInvariant());
+            Assert.Contains("chant", _world.Run("!call MidgardPlus.Lodge.Caster.Power1").ToLowerInvariant());
             Assert.Equal(full, Lodge.Megin);
             Assert.Equal(troll.GetMaxHealth(), troll.GetHealth());
             _world.Run("!wait 2.5");
@@ -253,16 +253,21 @@ namespace MidgardPlus.Lodge.Tests
             World.Set("Lodge - PvP", "Megin powers hit players", true);
             try
             {
-                Me.SetPVP(true);
-                sigrun.SetPVP(true);
+                _world.Run("!pvp me on", "!pvp Sigrun on");
                 float full = Me.GetHealth();
                 MidgardPlus.Api.PowerApi.Cast(sigrun, blow, Me);
                 // A quarter of full health at most, though the power deals more than all of it.
                 float taken = full - Me.GetHealth();
                 Assert.InRange(taken, 1f, Me.GetMaxHealth() * 0.25f + 0.01f);
 
-                // With the setting off no power of a player harms another.
+                // With her PvP switch off she is spared.
                 Me.SetHealth(Me.GetMaxHealth());
+                _world.Run("!pvp me off");
+                MidgardPlus.Api.PowerApi.Cast(sigrun, blow, Me);
+                Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
+
+                // With the setting off no power of a player harms another.
+                _world.Run("!pvp me on");
                 World.Set("Lodge - PvP", "Megin powers hit players", false);
                 MidgardPlus.Api.PowerApi.Cast(sigrun, blow, Me);
                 Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
@@ -270,8 +275,7 @@ namespace MidgardPlus.Lodge.Tests
             finally
             {
                 World.Set("Lodge - PvP", "Megin powers hit players", false);
-                Me.SetPVP(false);
-                sigrun.SetPVP(false);
+                _world.Run("!pvp me off", "!pvp Sigrun off");
             }
         }
 
@@ -302,7 +306,7 @@ namespace MidgardPlus.Lodge.Tests
 
                 // Even a power let loose on players passes over the hunter's own tamed beasts.
                 World.Set("Lodge - PvP", "Megin powers hit players", true);
-                Me.SetPVP(true);
+                _world.Run("!pvp me on");
                 Character tame = Spawned("Boar", 3f);
                 tame.SetTamed(true);
                 Character troll = Spawned("Troll", 3.5f);
@@ -314,7 +318,7 @@ namespace MidgardPlus.Lodge.Tests
             finally
             {
                 World.Set("Lodge - PvP", "Megin powers hit players", false);
-                Me.SetPVP(false);
+                _world.Run("!pvp me off");
                 ZNetScene.instance.Destroy(wall.gameObject);
                 UnityEngine.Object.Destroy(cart);
             }

@@ -54,7 +54,7 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Contains(TextApi.T("lodgew_where", Mathf.RoundToInt(at.x), Mathf.RoundToInt(at.z)), shown);
             // A world holds one hall: raising another is refused with where the first stands.
             Assert.Contains(TextApi.T("lodgew_raise_exists", Mathf.RoundToInt(at.x), Mathf.RoundToInt(at.z)), shown);
-            Assert.Contains(Minimap.instance.GetPins(), p => p.m_name == TextApi.T("lodgew_hall_name") && Utils.DistanceXZ(p.m_pos, at) < 1f);
+            Assert.Contains("[map] " + TextApi.T("lodgew_hall_name") + " at " + Mathf.RoundToInt(at.x) + " " + Mathf.RoundToInt(at.z) + "\n", _world.Run("!map"));
         }
 
         [Fact]

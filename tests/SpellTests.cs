@@ -68,12 +68,6 @@ namespace MidgardPlus.Lodge.Tests
 
         private static string Name(string id) => TextApi.T("lodge_spell_" + id + "_name");
 
-        private static ItemDrop.ItemData Tome(string id)
-        {
-            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MPL_Tome_" + id), 1);
-            return Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MPL_Tome_" + id);
-        }
-
         // ---------------------------------------------------------------- the menu
 
         [Fact]
@@ -244,18 +238,6 @@ namespace MidgardPlus.Lodge.Tests
         // ---------------------------------------------------------------- tomes and the stall
 
         [Fact]
-        public void Reading_a_tome_teaches_its_spell_and_uses_the_tome_up()
-        {
-            Fresh();
-            ItemDrop.ItemData tome = Tome("eldtunga");
-            string shown = StartTests.Capture(() => Me.UseItem(Me.GetInventory(), tome, true)) + _world.Run("!wait 0.1");
-            Assert.True(Spellcraft.Known("eldtunga"));
-            Assert.Equal("eldtunga", State.right);
-            Assert.DoesNotContain(Me.GetInventory().GetAllItems(), i => i.m_shared.m_name == tome.m_shared.m_name);
-            Assert.Contains(TextApi.T("lodge_spell_read", Name("eldtunga")), shown);
-        }
-
-        [Fact]
         public void Tomes_of_the_chest_rank_are_found_in_crypt_chests()
         {
             Fresh();
@@ -271,11 +253,11 @@ namespace MidgardPlus.Lodge.Tests
         }
 
         [Fact]
-        public void Tome_stall_sells_a_tome_for_its_coins()
+        public void Tome_bought_at_the_stall_is_read_and_its_spell_cast_spends_Ond_that_refills()
         {
             Fresh();
             Me.GetInventory().RemoveItem("$item_coins", LodgeNet.Coins(Me));
-            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 80);
+            _world.Run("!spawn Coins 80");
             GameObject stall = ValheimHost.Spawn("MPL_SpellStall", Me.transform.position + Vector3.forward * 3f);
             string shown = _world.Run("!use MPL_SpellStall", "!screen");
             Assert.Contains(TextApi.T("lodge_spell_stall_greet"), shown);
@@ -286,6 +268,17 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Contains(Me.GetInventory().GetAllItems(), i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MPL_Tome_eldtunga");
             _world.Run("!key Escape");
             ZNetScene.instance.Destroy(stall);
+
+            // Reading the tome teaches its spell into the right hand and uses the tome up.
+            shown = _world.Run("!item MPL_Tome_eldtunga");
+            Assert.Contains(TextApi.T("lodge_spell_read", Name("eldtunga")), shown);
+            Assert.Equal("eldtunga", State.right);
+            Assert.DoesNotContain(Me.GetInventory().GetAllItems(), i => i.m_shared.m_name.StartsWith("$lodge_tome_"));
+            // Cast from that hand: the Ond spent comes back.
+            Hold(0.3f);
+            Assert.True(Spellcraft.Ond < Spellcraft.OndMax);
+            _world.Run("!wait 5");
+            Assert.Equal(Spellcraft.OndMax, Spellcraft.Ond, 1);
         }
 
         // ---------------------------------------------------------------- refusals
@@ -307,12 +300,10 @@ namespace MidgardPlus.Lodge.Tests
         public void Reading_a_tome_above_the_school_skill_is_refused_and_the_tome_kept()
         {
             Fresh();
-            ItemDrop.ItemData tome = Tome("eldrun");
-            string shown = StartTests.Capture(() => Me.UseItem(Me.GetInventory(), tome, true)) + _world.Run("!wait 0.1");
+            string shown = _world.Run("!spawn MPL_Tome_eldrun", "!item MPL_Tome_eldrun");
             Assert.Contains(TextApi.T("lodge_spell_no_skill", TextApi.T("lodge_school_eyding_name"), 40), shown);
             Assert.False(Spellcraft.Known("eldrun"));
-            Assert.Contains(tome, Me.GetInventory().GetAllItems());
-            Me.GetInventory().RemoveItem(tome);
+            Assert.Contains(Me.GetInventory().GetAllItems(), i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MPL_Tome_eldrun");
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using MidgardPlus.Api;
 using MidgardPlus.Lodge.Example;
 using UnityEngine;
@@ -98,10 +99,13 @@ namespace MidgardPlus.Lodge.Tests
         private string EarnTablet()
         {
             Go(Ydalir.Where + new Vector3(0f, 0f, 5f));
+            if (!global::Console.instance.m_cheat) _world.Run("devcommands");
             string s = _world.Run("mpl_thing fast");
             s += Beat("!spawn MPL_Hringvordr", "!use MPL_Hringvordr", "!click " + TextApi.T("lodgeh_menu_thing"), "!click " + TextApi.T("lodgeh_menu_sign"));
             s += NextStage(HuntRules.Run);
-            foreach (HuntSpot p in HuntNet.View.route) { Go(At(p)); s += Beat(); }
+            // The cairns and home are read off the map, as the player walks them.
+            for (int i = 1; i < HuntNet.View.route.Count; i++) { s += Walk(TextApi.T("lodgeh_pin_cairn", i)); s += Beat(); }
+            s += Walk(TextApi.T("lodgeh_pin_home")) + Beat();
             s += Until(() => HuntNet.View.phase == HuntRules.PhaseRest);
             s += NextStage(HuntRules.Track);
             // The marked beast counts only after the tracking time, and the hunter brings word home.
@@ -111,8 +115,7 @@ namespace MidgardPlus.Lodge.Tests
             Go(Ydalir.Where + new Vector3(0f, 0f, 5f));
             s += Until(() => HuntNet.View.phase == HuntRules.PhaseRest);
             s += NextStage(HuntRules.Watch);
-            Go(At(HuntNet.View.ring));
-            s += Beat();
+            s += Walk(TextApi.T("lodgeh_pin_ring")) + Beat();
             s += NextStage(HuntRules.Duel);
             System.Threading.Thread.Sleep(3000);
             // A hunter fed for the duel.
@@ -147,10 +150,18 @@ namespace MidgardPlus.Lodge.Tests
 
         private static void Go(Vector3 at) { Me.transform.position = at; }
 
+        // Goes to the map's pin of that name with the game's goto.
+        private string Walk(string pin)
+        {
+            Match at = Regex.Match(_world.Run("!map"), @"\[map\] " + Regex.Escape(pin) + @" at (-?\d+) (-?\d+)");
+            Assert.True(at.Success, pin);
+            return _world.Run("goto " + at.Groups[1].Value + " " + at.Groups[2].Value);
+        }
+
         private static Vector3 At(HuntSpot s) => new Vector3(s.x, s.y, s.z);
 
         private static Character Near() => Character.GetAllCharacters()
-            .Where(c => !c.IsPlayer() && !c.IsDead() && !c.name.StartsWith("MPL_Hringvordr")
+            .Where(c => !c.IsPlayer() && !c.IsDead() && !c.name.StartsWith("MPL_Hringvordr") && c.GetComponent<KeeperBody>() == null
                 && Vector3.Distance(c.transform.position, Me.transform.position) < 40f)
             .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).FirstOrDefault();
 

@@ -284,7 +284,8 @@ public class Humanoid : Character
         ItemDrop.ItemData dropped = item.Clone();
         dropped.m_stack = amount;
         inventory.RemoveItem(item, amount);
-        ItemDrop.DropItem(dropped, amount, transform.position + transform.forward + Vector3.up, transform.rotation);
+        // What a player drops is not taken up again by the auto-pickup, as in the game.
+        ItemDrop.DropItem(dropped, amount, transform.position + transform.forward + Vector3.up, transform.rotation).m_autoPickup = false;
         return true;
     }
 
