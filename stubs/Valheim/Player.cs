@@ -1,8 +1,8 @@
 // Stand-in for Valheim's Player (the game's assembly, not available here), written for this project:
-// the player's body: id and name, foods that set the health cap through GetTotalFoodValue, skills,
+// the player's body: id and name, foods that set the health cap through GetTotalFoodValue and heal, skills,
 // carry weight, stealth, PvP, known texts and trophies, custom data, controls read from the keys each
-// frame (SetControls starts attacks) and the sit key, interaction, and a death that leaves a tombstone
-// with the inventory and asks the game for a respawn. Messages go through MessageHud.
+// frame (SetControls starts attacks), the sit key and the auto-pickup of items lying near, interaction,
+// and a death that leaves a tombstone with the inventory and asks the game for a respawn. Messages go through MessageHud.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -28,6 +28,7 @@ public class Player : Humanoid
     public float m_baseStamina = 50f;
     public float m_maxCarryWeight = 300f;
     public float m_interactDistance = 5f;
+    public float m_autoPickupRange = 2f;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
     protected Skills m_skills;
@@ -46,6 +47,7 @@ public class Player : Humanoid
     protected string m_emote = "";
     protected GameObject m_hovering;
     protected float m_lastDamageTime = -100f;
+    protected float m_foodRegenTimer;
     protected readonly List<Food> m_foods = new List<Food>();
     protected readonly List<string> m_trophies = new List<string>();
     protected readonly Dictionary<string, string> m_knownTexts = new Dictionary<string, string>();
@@ -84,6 +86,7 @@ public class Player : Humanoid
             // The keys the host presses stand for the player's hands, as the game's controller reads them.
             SetControls(Vector3.zero, Input.GetMouseButtonDown(0), Input.GetMouseButton(0), Input.GetMouseButtonDown(2),
                 Input.GetMouseButton(2), Input.GetMouseButtonDown(1), Input.GetMouseButton(1), false, false, false, false, false);
+            AutoPickup();
             // The sit key sits down, and stands up again when already sitting.
             if (ZInput.GetButtonDown("Sit"))
             {
@@ -95,6 +98,18 @@ public class Player : Humanoid
                 {
                     StartEmote("sit", false);
                 }
+            }
+        }
+    }
+
+    /// <summary>The game's auto-pickup: items lying within reach go into the inventory.</summary>
+    private void AutoPickup()
+    {
+        foreach (ItemDrop drop in ItemDrop.s_instances.ToArray())
+        {
+            if (drop.m_autoPickup && drop.gameObject.activeInHierarchy && Vector3.Distance(drop.transform.position, transform.position) < m_autoPickupRange)
+            {
+                drop.Interact(this, false, false);
             }
         }
     }
@@ -254,6 +269,18 @@ public class Player : Humanoid
         m_seman.ModifyStaminaRegen(ref regen);
         AddStamina(regen * dt);
         m_eitr = Mathf.Min(m_eitr + dt, m_maxEitr);
+        // Every ten seconds the foods eaten heal by their regeneration.
+        m_foodRegenTimer += dt;
+        if (m_foodRegenTimer >= 10f)
+        {
+            m_foodRegenTimer = 0f;
+            float heal = 0f;
+            foreach (Food food in m_foods)
+            {
+                heal += food.m_item.m_shared.m_foodRegen;
+            }
+            Heal(heal);
+        }
     }
 
     /// <summary>Eats food or uses a consumable from the inventory.</summary>
