@@ -19,8 +19,6 @@ public class Attack
         TriggerProjectile
     }
 
-    public AttackType m_attackType;
-    public string m_attackAnimation = "";
     public float m_attackStamina = 10f;
     public float m_attackEitr;
     public float m_attackHealth;
@@ -33,7 +31,6 @@ public class Attack
     public float m_attackDuration = 0.6f;
     public float m_speedFactor = 0.2f;
     public float m_reloadTime = 2f;
-    public bool m_requiresReload;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
     public int m_projectiles = 1;
@@ -43,8 +40,6 @@ public class Attack
     private ItemDrop.ItemData m_weapon;
 
     public Attack Clone() => (Attack)MemberwiseClone();
-
-    public ItemDrop.ItemData GetWeapon() => m_weapon;
 
     /// <summary>Begins the attack; refused when the attacker lacks the stamina, eitr or health it costs.</summary>
     public bool Start(Humanoid character, Character target, ItemDrop.ItemData weapon)

@@ -23,7 +23,6 @@ public class BaseAI : MonoBehaviour
     public bool m_passiveAggresive;
     public EffectList m_alertedEffects = new EffectList();
     public EffectList m_idleSound = new EffectList();
-    public float m_idleSoundInterval = 5f;
     public float m_idleSoundChance = 0.5f;
     public float m_randomMoveInterval = 5f;
     public float m_randomMoveRange = 4f;
@@ -158,8 +157,6 @@ public class BaseAI : MonoBehaviour
 
     public bool IsAggravated() => m_aggravated;
 
-    public bool IsAggravatable() => m_aggravatable;
-
     public void SetAggravated(bool aggro, AggravatedReason reason)
     {
         m_aggravated = aggro;
@@ -207,20 +204,9 @@ public class BaseAI : MonoBehaviour
         return false;
     }
 
-    public void StopMoving()
-    {
-    }
-
     public void SetPatrolPoint()
     {
         m_patrolPoint = transform.position;
         m_patrol = true;
     }
-
-    public void ResetPatrolPoint()
-    {
-        m_patrol = false;
-    }
-
-    public Vector3 GetPatrolPoint() => m_patrolPoint;
 }

@@ -36,22 +36,12 @@ public class Character : MonoBehaviour, Hoverable
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
     public string m_defeatSetGlobalKey = "";
-    public bool m_dontHideBossHud;
-    public string m_bossEvent = "";
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
     public float m_staggerDamageFactor;
     public bool m_tolerateFire;
-    public bool m_tolerateWater = true;
-    public bool m_tolerateSmoke = true;
-    public bool m_tolerateTar;
     public float m_walkSpeed = 5f;
     public float m_runSpeed = 10f;
-    public float m_speed = 10f;
-    public float m_turnSpeed = 300f;
-    public float m_crouchSpeed = 2f;
-    public float m_swimSpeed = 2f;
-    public float m_jumpForce = 10f;
     public Transform m_eye;
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
@@ -128,31 +118,21 @@ public class Character : MonoBehaviour, Hoverable
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 
-    public ZNetView GetNView() => m_nview;
-
     public SEMan GetSEMan() => m_seman;
 
     public BaseAI GetBaseAI() => m_baseAI;
-
-    public MonsterAI GetMonsterAI() => m_baseAI as MonsterAI;
 
     public virtual bool IsPlayer() => false;
 
     public Faction GetFaction() => m_faction;
 
-    public string GetGroup() => m_group;
-
     public bool IsBoss() => m_boss;
 
     public virtual bool IsDead() => m_dead;
 
-    public bool IsOwner() => m_nview == null || m_nview.IsOwner();
-
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * (GetHeight() * 0.5f);
 
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
-
-    public Vector3 GetTopPoint() => transform.position + Vector3.up * GetHeight();
 
     public virtual float GetRadius() => 0.5f;
 
@@ -169,8 +149,6 @@ public class Character : MonoBehaviour, Hoverable
             m_lookDir = dir.normalized;
         }
     }
-
-    public Vector3 GetVelocity() => Vector3.zero;
 
     public virtual string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
 

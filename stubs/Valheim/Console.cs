@@ -27,12 +27,6 @@ public class Console : Terminal
 
     public static bool IsVisible() => s_visible;
 
-    /// <summary>Opens or closes the window.</summary>
-    public static void SetVisible(bool visible)
-    {
-        s_visible = visible;
-    }
-
     public bool IsCheatsEnabled() => m_cheat;
 
     public void Print(string text)

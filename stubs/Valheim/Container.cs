@@ -62,8 +62,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     /// <summary>Puts the default items in the chest.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddDefaultItems()
@@ -136,8 +134,6 @@ public class TombStone : MonoBehaviour
     }
 
     public string GetOwnerName() => m_ownerName;
-
-    public long GetOwner() => m_ownerID;
 }
 
 /// <summary>A list of items that may drop, with their chances.</summary>
@@ -149,7 +145,6 @@ public class DropTable
         public GameObject m_item;
         public int m_stackMin = 1;
         public int m_stackMax = 1;
-        public float m_weight = 1f;
     }
 
     public System.Collections.Generic.List<DropData> m_drops = new System.Collections.Generic.List<DropData>();

@@ -13,7 +13,6 @@ public class CharacterDrop : MonoBehaviour
         public int m_amountMin = 1;
         public int m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
     }
 
@@ -65,29 +64,20 @@ public class CharacterDrop : MonoBehaviour
 /// <summary>What makes a creature tameable, and whether a tame one takes orders.</summary>
 public class Tameable : MonoBehaviour
 {
-    public float m_tamingTime = 1800f;
     public bool m_commandable;
-    public List<ItemDrop> m_foodItems = new List<ItemDrop>();
 }
 
 /// <summary>How tame creatures breed.</summary>
 public class Procreation : MonoBehaviour
 {
-    public float m_updateInterval = 10f;
-    public int m_maxCreatures = 4;
-    public GameObject m_offspring;
 }
 
 /// <summary>A young creature that grows into its adult prefab.</summary>
 public class Growup : MonoBehaviour
 {
-    public float m_growTime = 60f;
-    public GameObject m_grownPrefab;
 }
 
 /// <summary>The lines a creature or villager says when a player comes near.</summary>
 public class NpcTalk : MonoBehaviour
 {
-    public string m_name = "";
-    public List<string> m_randomTalk = new List<string>();
 }

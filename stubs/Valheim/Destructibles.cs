@@ -19,8 +19,6 @@ public enum DestructibleType
 /// <summary>Something a hit can break.</summary>
 public interface IDestructible
 {
-    DestructibleType GetDestructibleType();
-
     void Damage(HitData hit);
 }
 
@@ -89,8 +87,6 @@ public class WearNTear : Breakable, IDestructible
     public bool m_supports = true;
     public HitData.DamageModifiers m_damages;
 
-    public DestructibleType GetDestructibleType() => DestructibleType.Default;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
@@ -104,20 +100,11 @@ public class WearNTear : Breakable, IDestructible
         TakeDamage(hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe);
     }
 
-    /// <summary>Takes the piece down (the hammer's remove).</summary>
-    public bool Remove()
-    {
-        RPC_Remove(0L);
-        return true;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Remove(long sender)
     {
         Break();
     }
-
-    public float GetHealthPercentage() => m_health > 0f ? Mathf.Clamp01(GetHealth() / m_health) : 0f;
 }
 
 /// <summary>A rock, stump, pot or other simple breakable thing.</summary>
@@ -126,8 +113,6 @@ public class Destructible : Breakable, IDestructible
     public DestructibleType m_destructibleType = DestructibleType.Default;
     public int m_minToolTier;
     public HitData.DamageModifiers m_damages;
-
-    public DestructibleType GetDestructibleType() => m_destructibleType;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
@@ -150,10 +135,7 @@ public class Destructible : Breakable, IDestructible
 /// <summary>A single ore rock.</summary>
 public class MineRock : Breakable, IDestructible
 {
-    public string m_name = "";
     public int m_minToolTier;
-
-    public DestructibleType GetDestructibleType() => DestructibleType.Default;
 
     public void Damage(HitData hit)
     {
@@ -167,10 +149,7 @@ public class MineRock : Breakable, IDestructible
 /// <summary>A large ore deposit.</summary>
 public class MineRock5 : Breakable, IDestructible
 {
-    public string m_name = "";
     public int m_minToolTier;
-
-    public DestructibleType GetDestructibleType() => DestructibleType.Default;
 
     public void Damage(HitData hit)
     {
@@ -184,8 +163,6 @@ public class MineRock5 : Breakable, IDestructible
 /// <summary>A standing tree.</summary>
 public class TreeBase : Breakable, IDestructible
 {
-    public DestructibleType GetDestructibleType() => DestructibleType.Tree;
-
     public void Damage(HitData hit)
     {
         TakeDamage(hit.m_damage.m_chop);
@@ -195,8 +172,6 @@ public class TreeBase : Breakable, IDestructible
 /// <summary>A felled log.</summary>
 public class TreeLog : Breakable, IDestructible
 {
-    public DestructibleType GetDestructibleType() => DestructibleType.Tree;
-
     public void Damage(HitData hit)
     {
         TakeDamage(hit.m_damage.m_chop);

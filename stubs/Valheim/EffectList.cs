@@ -18,18 +18,6 @@ public class EffectList
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public bool HasEffects()
-    {
-        foreach (EffectData effect in m_effectPrefabs)
-        {
-            if (effect.m_enabled && effect.m_prefab != null)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
     /// <summary>Spawns every enabled effect (of the variant, when given) at the spot.</summary>
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {

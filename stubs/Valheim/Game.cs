@@ -54,10 +54,6 @@ public class PlayerProfile
 
     public void SetLogoutPoint(Vector3 point) => m_logoutPoint = point;
 
-    public bool HaveLogoutPoint() => m_logoutPoint.HasValue;
-
-    public Vector3 GetLogoutPoint() => m_logoutPoint ?? Vector3.zero;
-
     /// <summary>Keeps what the character carries in itself: its skills and custom data.</summary>
     public void SavePlayerData(Player player)
     {
@@ -123,8 +119,6 @@ public class Game : MonoBehaviour
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
-
-    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) => m_playerProfile.IncrementStat(stat, amount);
 
     /// <summary>Saves the profile; at logout it also keeps where the player stands.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

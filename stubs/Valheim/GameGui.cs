@@ -48,8 +48,6 @@ public class InventoryGui : MonoBehaviour
     }
 
     public bool IsContainerOpen() => m_currentContainer != null;
-
-    public Container GetOpenContainer() => m_currentContainer;
 }
 
 /// <summary>A grid of inventory slots, made from its element prefab.</summary>
@@ -134,8 +132,6 @@ public class EnemyHud : MonoBehaviour
     {
         m_huds.Add(c);
     }
-
-    public bool ShowsHud(Character c) => m_huds.Contains(c);
 }
 
 /// <summary>A hover text on a UI element.</summary>
@@ -199,19 +195,6 @@ public class TextInput : MonoBehaviour
         m_topic = topic ?? "";
         m_charLimit = charactersLimit;
         System.Console.WriteLine("[input] " + m_topic);
-    }
-
-    public string GetTopic() => m_topic;
-
-    /// <summary>The player types the text and confirms it.</summary>
-    public void Submit(string text)
-    {
-        TextReceiver sign = m_queuedSign;
-        m_queuedSign = null;
-        if (sign != null)
-        {
-            sign.SetText(m_charLimit > 0 && text.Length > m_charLimit ? text.Substring(0, m_charLimit) : text);
-        }
     }
 
     public void Hide()

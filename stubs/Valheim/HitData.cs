@@ -119,10 +119,6 @@ public class HitData
 
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
 
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
-
-        public bool HaveDamage() => GetTotalDamage() > 0f || m_chop > 0f || m_pickaxe > 0f;
-
         /// <summary>Scales each type by the target's modifier for it.</summary>
         public void ApplyResistance(DamageModifiers mods)
         {
@@ -176,24 +172,6 @@ public class HitData
         public DamageModifier m_spirit;
 
         public DamageModifiers Clone() => this;
-
-        public DamageModifier GetModifier(DamageType type)
-        {
-            switch (type)
-            {
-                case DamageType.Blunt: return m_blunt;
-                case DamageType.Slash: return m_slash;
-                case DamageType.Pierce: return m_pierce;
-                case DamageType.Chop: return m_chop;
-                case DamageType.Pickaxe: return m_pickaxe;
-                case DamageType.Fire: return m_fire;
-                case DamageType.Frost: return m_frost;
-                case DamageType.Lightning: return m_lightning;
-                case DamageType.Poison: return m_poison;
-                case DamageType.Spirit: return m_spirit;
-                default: return DamageModifier.Normal;
-            }
-        }
     }
 
     public DamageTypes m_damage;
@@ -207,13 +185,9 @@ public class HitData
     public float m_staggerMultiplier = 1f;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
-    public int m_statusEffectHash;
     public ZDOID m_attacker = ZDOID.None;
     public Skills.SkillType m_skill;
-    public float m_skillLevel;
     public float m_skillRaiseAmount = 1f;
-    public float m_healthReturn;
-    public int m_itemLevel;
     public HitType m_hitType;
     public Collider m_hitCollider;
     private Character attackerRef;

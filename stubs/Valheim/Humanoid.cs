@@ -10,8 +10,6 @@ public class Humanoid : Character
 {
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
-    public GameObject[] m_randomArmor = new GameObject[0];
-    public GameObject[] m_randomShield = new GameObject[0];
     public ItemDrop m_unarmedWeapon;
 
     protected Inventory m_inventory;
@@ -113,8 +111,6 @@ public class Humanoid : Character
     private static ItemDrop.ItemData s_bareHands;
 
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 
@@ -335,8 +331,6 @@ public class Humanoid : Character
     {
         return m_currentAttack != null ? m_currentAttack.m_speedFactor : 1f;
     }
-
-    public Attack GetCurrentAttack() => m_currentAttack;
 
     // ---- death ----
 

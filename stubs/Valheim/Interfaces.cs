@@ -13,14 +13,9 @@ public interface Hoverable
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 /// <summary>What receives the text typed into TextInput.</summary>
 public interface TextReceiver
 {
-    string GetText();
-
-    void SetText(string text);
 }

@@ -25,12 +25,6 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName() => m_name;
-
-    public int GetWidth() => m_width;
-
-    public int GetHeight() => m_height;
-
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
     public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(i => i.m_equipped);
@@ -269,12 +263,6 @@ public class Inventory
                 }
             }
         }
-        Changed();
-    }
-
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
         Changed();
     }
 

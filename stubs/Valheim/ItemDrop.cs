@@ -12,7 +12,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
 
     protected virtual void Awake()
     {
@@ -84,8 +83,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemData item) => false;
-
     /// <summary>One stack of items.</summary>
     public class ItemData
     {
@@ -123,7 +120,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             public string m_name = "";
             public string m_description = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
@@ -133,8 +129,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public bool m_teleportable = true;
             public bool m_questItem;
             public bool m_useDurability;
-            public float m_maxDurability = 100f;
-            public float m_durabilityPerLevel = 50f;
             public bool m_canBeReparied = true;
             public bool m_destroyBroken = true;
             public float m_armor;
@@ -143,7 +137,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_foodStamina;
             public float m_foodEitr;
             public float m_foodBurnTime;
-            public float m_foodRegen;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public float m_attackForce = 30f;
@@ -151,16 +144,12 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_toolTier;
             public bool m_blockable = true;
             public bool m_dodgeable = true;
-            public float m_blockPower = 10f;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public string m_ammoType = "";
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public StatusEffect m_equipStatusEffect;
             public StatusEffect m_consumeStatusEffect;
-            public string m_setName = "";
-            public int m_setSize;
-            public StatusEffect m_setStatusEffect;
 
             public SharedData Clone()
             {
@@ -192,10 +181,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             copy.m_customData = new Dictionary<string, string>(m_customData);
             return copy;
         }
-
-        public GameObject ItemPrefab => m_dropPrefab;
-
-        public ItemDrop ItemDrop => m_dropPrefab != null ? m_dropPrefab.GetComponent<ItemDrop>() : null;
 
         public bool IsWeapon()
         {
@@ -241,10 +226,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public float GetWeight() => m_shared.m_weight * m_stack;
 
         public float GetArmor() => m_shared.m_armor + Mathf.Max(0, m_quality - 1) * m_shared.m_armorPerLevel;
-
-        public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
-
-        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
 
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride, false);
 

@@ -16,18 +16,11 @@ public class Localization
 
     public string GetSelectedLanguage() => m_language;
 
-    public void SetLanguage(string language)
-    {
-        m_language = language;
-    }
-
     /// <summary>Adds or replaces the word for the token (given without its "$").</summary>
     public void AddWord(string key, string text)
     {
         m_translations[key.TrimStart('$')] = text;
     }
-
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated);
 
     /// <summary>The text with every known "$token" replaced by its word.</summary>
     public string Localize(string text)
@@ -59,15 +52,5 @@ public class Localization
             i++;
         }
         return result.ToString();
-    }
-
-    public string Localize(string text, params string[] words)
-    {
-        string shown = Localize(text);
-        for (int i = 0; i < words.Length; i++)
-        {
-            shown = shown.Replace("$" + (i + 1), Localize(words[i]));
-        }
-        return shown;
     }
 }

@@ -33,9 +33,4 @@ public class MessageHud : MonoBehaviour
         string shown = Localization.instance != null ? Localization.instance.Localize(text) : text;
         System.Console.WriteLine("[message] " + shown + (amount > 1 ? " x" + amount : ""));
     }
-
-    public void ShowBiomeFoundMsg(string text, bool playStinger)
-    {
-        ShowMessage(MessageType.Center, text);
-    }
 }

@@ -40,8 +40,6 @@ public class Minimap : MonoBehaviour
         public long m_ownerID;
         public PlatformUserID m_author;
         public bool m_checked;
-        public bool m_doubleSize;
-        public bool m_animate;
         public float m_worldSize;
     }
 
@@ -67,11 +65,6 @@ public class Minimap : MonoBehaviour
 
     public static bool IsOpen() => s_open;
 
-    public static void SetOpen(bool open)
-    {
-        s_open = open;
-    }
-
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, PlatformUserID author = default)
     {
         var pin = new PinData
@@ -91,17 +84,6 @@ public class Minimap : MonoBehaviour
     public void RemovePin(PinData pin)
     {
         m_pins.Remove(pin);
-    }
-
-    /// <summary>Removes the pins within the radius of the point; false when there was none.</summary>
-    public bool RemovePin(Vector3 pos, float radius)
-    {
-        return m_pins.RemoveAll(p => Vector3.Distance(p.m_pos, pos) <= radius) > 0;
-    }
-
-    public bool HaveSimilarPin(Vector3 pos, PinType type, string name, bool save)
-    {
-        return m_pins.Exists(p => p.m_name == name && p.m_type == type && p.m_save == save && Vector3.Distance(p.m_pos, pos) < 1f);
     }
 
     public List<PinData> GetPins() => m_pins;

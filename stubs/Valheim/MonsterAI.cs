@@ -44,8 +44,6 @@ public class MonsterAI : BaseAI
         m_follow = go;
     }
 
-    public bool IsSleeping() => m_sleeping;
-
     public void Wakeup()
     {
         m_sleeping = false;

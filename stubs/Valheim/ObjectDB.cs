@@ -50,19 +50,6 @@ public class ObjectDB : MonoBehaviour
         return null;
     }
 
-    /// <summary>The item prefab whose name has the stable hash, or null.</summary>
-    public GameObject GetItemPrefab(int hash)
-    {
-        foreach (GameObject item in m_items)
-        {
-            if (item != null && item.name.GetStableHashCode() == hash)
-            {
-                return item;
-            }
-        }
-        return null;
-    }
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (StatusEffect se in m_StatusEffects)

@@ -14,7 +14,6 @@ public class Piece : MonoBehaviour
     public string m_description = "";
     public bool m_enabled = true;
     public bool m_canBeRemoved = true;
-    public Sprite m_icon;
 
     private ZNetView m_nview;
     private long m_creator;
@@ -52,7 +51,6 @@ public class CraftingStation : MonoBehaviour
     private static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
 
     public string m_name = "";
-    public float m_rangeBuild = 10f;
 
     protected virtual void Awake()
     {
@@ -130,10 +128,7 @@ public class PrivateArea : MonoBehaviour
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
 }
 
 /// <summary>A fire that burns fuel.</summary>
@@ -162,11 +157,6 @@ public class Fireplace : MonoBehaviour
     public float GetFuel() => m_fuel < 0f ? m_startFuel : m_fuel;
 
     public bool IsBurning() => m_infiniteFuel || GetFuel() > 0f;
-
-    public void AddFuel(float fuel)
-    {
-        m_fuel = Mathf.Min(m_maxFuel, GetFuel() + fuel);
-    }
 }
 
 /// <summary>A ship.</summary>

@@ -27,7 +27,6 @@ public class Player : Humanoid
     public float m_baseHP = 25f;
     public float m_baseStamina = 50f;
     public float m_maxCarryWeight = 300f;
-    public float m_interactDistance = 5f;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
     protected Skills m_skills;
@@ -105,38 +104,6 @@ public class Player : Humanoid
 
     public static Player GetPlayer(long playerID) => s_players.Find(p => p.GetPlayerID() == playerID);
 
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
-    {
-        foreach (Player p in s_players)
-        {
-            if (Vector3.Distance(p.transform.position, point) < range)
-            {
-                players.Add(p);
-            }
-        }
-    }
-
-    public static bool IsPlayerInRange(Vector3 point, float range)
-    {
-        return s_players.Exists(p => Vector3.Distance(p.transform.position, point) < range);
-    }
-
-    public static Player GetClosestPlayer(Vector3 point, float maxRange)
-    {
-        Player best = null;
-        float bestDistance = maxRange;
-        foreach (Player p in s_players)
-        {
-            float d = Vector3.Distance(p.transform.position, point);
-            if (d < bestDistance)
-            {
-                best = p;
-                bestDistance = d;
-            }
-        }
-        return best;
-    }
-
     /// <summary>Gives the body its player's id and name, and writes them to its network object.</summary>
     public void SetPlayerID(long playerID, string name)
     {
@@ -195,8 +162,6 @@ public class Player : Humanoid
 
     // ---- stamina, food, carry weight ----
 
-    public float GetStamina() => m_stamina;
-
     public float GetMaxStamina() => m_maxStamina;
 
     public override void AddStamina(float v)
@@ -210,10 +175,6 @@ public class Player : Humanoid
     }
 
     public override bool HaveStamina(float amount = 0f) => m_stamina >= amount || m_maxStamina <= 0f;
-
-    public float GetEitr() => m_eitr;
-
-    public float GetMaxEitr() => m_maxEitr;
 
     public List<Food> GetFoods() => m_foods;
 
@@ -301,14 +262,7 @@ public class Player : Humanoid
         m_stealthFactor = Mathf.MoveTowards(m_stealthFactor, m_stealthFactorTarget, dt / 4f);
     }
 
-    public float GetStealthFactor() => m_stealthFactor;
-
     public override bool IsCrouching() => m_crouching;
-
-    public void SetCrouch(bool crouch)
-    {
-        m_crouching = crouch;
-    }
 
     public override bool IsBlocking() => m_blocking;
 
@@ -424,14 +378,6 @@ public class Player : Humanoid
 
     public List<KeyValuePair<string, string>> GetKnownTexts() => new List<KeyValuePair<string, string>>(m_knownTexts);
 
-    public void AddTrophy(ItemDrop.ItemData item)
-    {
-        if (item.m_dropPrefab != null && !m_trophies.Contains(item.m_dropPrefab.name))
-        {
-            m_trophies.Add(item.m_dropPrefab.name);
-        }
-    }
-
     public List<string> GetTrophies() => new List<string>(m_trophies);
 
     // ---- controls and interaction ----
@@ -453,11 +399,6 @@ public class Player : Humanoid
     }
 
     public GameObject GetHoverObject() => m_hovering;
-
-    public void SetHoverObject(GameObject hover)
-    {
-        m_hovering = hover;
-    }
 
     /// <summary>Uses the object: its Interactable (on it or a parent) is asked to interact.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

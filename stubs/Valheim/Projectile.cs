@@ -41,8 +41,6 @@ public class Projectile : MonoBehaviour
         }
     }
 
-    public Vector3 GetVelocity() => m_vel;
-
     protected virtual void Update()
     {
         if (m_didHit)
@@ -151,15 +149,6 @@ public class Aoe : MonoBehaviour
 
     private Character m_owner;
     private float m_nextHit;
-
-    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
-    {
-        m_owner = owner;
-        if (hitData != null)
-        {
-            m_damage = hitData.m_damage;
-        }
-    }
 
     protected virtual void Update()
     {

@@ -11,9 +11,6 @@ public class SEMan
     public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
     public static readonly int s_statusEffectFrost = "Frost".GetStableHashCode();
     public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
-    public static readonly int s_statusEffectLightning = "Lightning".GetStableHashCode();
-    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
-    public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
 
     private readonly Character m_character;
     private readonly ZNetView m_nview;
@@ -30,8 +27,6 @@ public class SEMan
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(se => se.NameHash() == nameHash);
 
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-
-    public bool HaveStatusEffectCategory(string cat) => m_statusEffects.Exists(se => se.m_category.Length > 0 && se.m_category == cat);
 
     /// <summary>Adds the ObjectDB's effect with the name hash; null when unknown or refused.</summary>
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int worldLevel = -1)
@@ -146,22 +141,6 @@ public class SEMan
         foreach (StatusEffect se in m_statusEffects)
         {
             se.ModifySpeed(baseSpeed, ref speed, character, dir);
-        }
-    }
-
-    public void ModifyJump(Vector3 baseJump, ref Vector3 jump)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifyJump(baseJump, ref jump);
-        }
-    }
-
-    public void ModifyNoise(float baseNoise, ref float noise)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifyNoise(baseNoise, ref noise);
         }
     }
 

@@ -42,7 +42,6 @@ public class Skills : MonoBehaviour
     public class SkillDef
     {
         public SkillType m_skill = SkillType.Swords;
-        public Sprite m_icon;
         public string m_description = "";
         public float m_increseStep = 1f;
     }
@@ -79,8 +78,6 @@ public class Skills : MonoBehaviour
 
         /// <summary>What the accumulator must reach for the next level; higher levels need more.</summary>
         public float GetNextLevelRequirement() => Mathf.Pow(m_level + 1f, 1.5f) * 0.5f + 0.5f;
-
-        public float GetLevelPercentage() => m_level >= 100f ? 0f : Mathf.Clamp01(m_accumulator / GetNextLevelRequirement());
     }
 
     /// <summary>Skills that mods register, known to every player.</summary>
@@ -163,17 +160,6 @@ public class Skills : MonoBehaviour
     public void ResetSkill(SkillType type)
     {
         m_skillData.Remove(type);
-    }
-
-    public void CheatRaiseSkill(string name, float value)
-    {
-        foreach (Skill skill in m_skillData.Values)
-        {
-            if (skill.m_info.m_skill.ToString().ToLowerInvariant() == name.ToLowerInvariant())
-            {
-                skill.m_level = Mathf.Clamp(skill.m_level + value, 0f, 100f);
-            }
-        }
     }
 
     public void Save(ZPackage pkg)

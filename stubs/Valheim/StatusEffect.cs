@@ -8,14 +8,12 @@ using UnityEngine;
 public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public string m_category = "";
     public Sprite m_icon;
     public string m_tooltip = "";
     public string m_startMessage = "";
     public string m_stopMessage = "";
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public float m_ttl;
-    public EffectList m_startEffects = new EffectList();
 
     public float m_time;
     public Character m_character;
@@ -53,8 +51,6 @@ public class StatusEffect : ScriptableObject
 
     public float GetRemaningTime() => m_ttl - m_time;
 
-    public float GetDuration() => m_time;
-
     public virtual void Stop()
     {
         if (!string.IsNullOrEmpty(m_stopMessage) && m_character != null)
@@ -66,10 +62,6 @@ public class StatusEffect : ScriptableObject
     public virtual void OnDestroy()
     {
     }
-
-    public virtual string GetTooltipString() => m_tooltip;
-
-    public virtual string GetIconText() => m_ttl > 0f ? Mathf.CeilToInt(GetRemaningTime()).ToString() : "";
 
     // ---- what an effect may change; each does nothing unless overridden ----
 
@@ -116,7 +108,6 @@ public class SE_Stats : StatusEffect
     public float m_addMaxCarryWeight;
     public float m_speedModifier;
     public float m_staminaRegenMultiplier = 1f;
-    public HitData.DamageModifiers m_mods;
 
     public override void ModifyMaxCarryWeight(float baseLimit, ref float limit)
     {

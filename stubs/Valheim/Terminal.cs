@@ -29,12 +29,6 @@ public class Terminal : MonoBehaviour
 
         public string this[int i] => Args[i];
 
-        public bool TryParameterInt(int parameterIndex, out int value, int defaultValue = 0)
-        {
-            value = defaultValue;
-            return Args.Length > parameterIndex && int.TryParse(Args[parameterIndex], out value);
-        }
-
         public bool TryParameterFloat(int parameterIndex, out float value, float defaultValue = 0f)
         {
             value = defaultValue;
@@ -69,8 +63,6 @@ public class Terminal : MonoBehaviour
             this.optionsFetcher = optionsFetcher;
             commands[Command] = this;
         }
-
-        public List<string> GetTabOptions() => optionsFetcher != null ? optionsFetcher() : new List<string>();
 
         /// <summary>Runs the command; a cheat needs cheats on.</summary>
         public void RunAction(ConsoleEventArgs args)

@@ -5,8 +5,6 @@ using System;
 /// <summary>A whole-number grid position, such as an inventory slot.</summary>
 public struct Vector2i : IEquatable<Vector2i>
 {
-    public static readonly Vector2i zero = new Vector2i(0, 0);
-
     public int x;
     public int y;
 
@@ -32,8 +30,6 @@ public struct Vector2i : IEquatable<Vector2i>
 /// <summary>A zone (64 m square) of the world, by its column and row.</summary>
 public struct Vector2s : IEquatable<Vector2s>
 {
-    public static readonly Vector2s zero = new Vector2s(0, 0);
-
     public short x;
     public short y;
 

@@ -11,8 +11,6 @@ public class VisEquipment : MonoBehaviour
     public Transform m_leftHand;
     public Transform m_rightHand;
     public Transform m_helmet;
-    public Transform m_backShield;
-    public Transform m_backMelee;
     public int m_modelIndex;
     public Vector3 m_skinColor = Vector3.one;
     public Vector3 m_hairColor = Vector3.one;
@@ -37,8 +35,6 @@ public class VisEquipment : MonoBehaviour
         }
     }
 
-    public int GetItem(string slot) => m_items.TryGetValue(slot, out int hash) ? hash : 0;
-
     public void SetModel(int index)
     {
         m_modelIndex = index;
@@ -55,35 +51,17 @@ public class VisEquipment : MonoBehaviour
         m_hairColor = color;
     }
 
-    public void SetHairItem(string name) => SetHairItem(name.GetStableHashCode());
-
     public void SetHairItem(int hash) => Keep(ZDOVars.s_hairItem, "hair", hash);
-
-    public void SetBeardItem(string name) => SetBeardItem(name.GetStableHashCode());
 
     public void SetBeardItem(int hash) => Keep(ZDOVars.s_beardItem, "beard", hash);
 
-    public void SetChestItem(string name) => SetChestItem(name.GetStableHashCode());
-
     public void SetChestItem(int hash) => Keep(ZDOVars.s_chestItem, "chest", hash);
-
-    public void SetLegItem(string name) => SetLegItem(name.GetStableHashCode());
 
     public void SetLegItem(int hash) => Keep(ZDOVars.s_legItem, "legs", hash);
 
-    public void SetHelmetItem(string name) => SetHelmetItem(name.GetStableHashCode());
-
     public void SetHelmetItem(int hash) => Keep(ZDOVars.s_helmetItem, "helmet", hash);
 
-    public void SetShoulderItem(string name, int variant) => SetShoulderItem(name.GetStableHashCode(), variant, 0);
-
     public void SetShoulderItem(int hash, int variant, int itemLevel) => Keep(ZDOVars.s_shoulderItem, "shoulder", hash);
-
-    public void SetUtilityItem(string name) => Keep(ZDOVars.s_utilityItem, "utility", name.GetStableHashCode());
-
-    public void SetRightItem(string name) => Keep(ZDOVars.s_rightItem, "right", name.GetStableHashCode());
-
-    public void SetLeftItem(string name, int variant) => Keep(ZDOVars.s_leftItem, "left", name.GetStableHashCode());
 }
 
 /// <summary>The body a death leaves behind.</summary>
@@ -122,38 +100,20 @@ public class ZSyncAnimation : MonoBehaviour
     {
         m_values[name] = value;
     }
-
-    public void SetSpeed(float speed)
-    {
-        m_values["speed"] = speed;
-    }
-
-    public bool GetBool(string name) => m_values.TryGetValue(name, out object v) && v is bool b && b;
-
-    public float GetFloat(string name) => m_values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-
-    public int GetInt(string name) => m_values.TryGetValue(name, out object v) && v is int i ? i : 0;
-
-    /// <summary>The triggers fired so far, oldest first.</summary>
-    public List<string> GetTriggers() => m_triggers;
 }
 
 /// <summary>Animation events of a body; here only where its head looks.</summary>
 public class CharacterAnimEvent : MonoBehaviour
 {
     public Transform m_lookAt;
-    public bool m_headRotation = true;
 }
 
 /// <summary>A sound an effect plays; nothing is heard.</summary>
 public class ZSFX : MonoBehaviour
 {
-    public bool m_playOnAwake = true;
 }
 
 /// <summary>Shakes the camera near an effect; nothing moves.</summary>
 public class CamShaker : MonoBehaviour
 {
-    public float m_strength = 1f;
-    public float m_range = 50f;
 }

@@ -57,7 +57,6 @@ public class EffectArea : MonoBehaviour
     private static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
 
     public Type m_type;
-    public float m_radius = 10f;
 
     protected virtual void Awake()
     {
@@ -67,12 +66,6 @@ public class EffectArea : MonoBehaviour
     protected virtual void OnDestroy()
     {
         s_allAreas.Remove(this);
-    }
-
-    /// <summary>The first area of the kind whose radius (grown by the given one) holds the point.</summary>
-    public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
-    {
-        return s_allAreas.Find(a => (a.m_type & type) != 0 && Vector3.Distance(a.transform.position, p) <= a.m_radius + radius);
     }
 }
 

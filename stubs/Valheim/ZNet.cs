@@ -87,8 +87,6 @@ public class ZNet : MonoBehaviour
 
     public bool IsDedicated() => false;
 
-    public string GetWorldName() => m_worldName;
-
     public long GetWorldUID() => m_worldUID;
 
     public double GetTimeSeconds() => m_netTime;

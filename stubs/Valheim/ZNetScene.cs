@@ -14,7 +14,6 @@ public class ZNetScene : MonoBehaviour
     internal static readonly List<GameObject> s_vanillaPrefabs = new List<GameObject>();
 
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
 
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();

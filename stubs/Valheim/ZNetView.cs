@@ -19,7 +19,6 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
 
     private ZDO m_zdo;
     private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
@@ -93,11 +92,7 @@ public class ZNetView : MonoBehaviour
         }
     }
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
 
     /// <summary>A call to the object's owner.</summary>
     public void InvokeRPC(string method, params object[] parameters)

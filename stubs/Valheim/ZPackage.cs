@@ -38,37 +38,16 @@ public class ZPackage
     }
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(double data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
-    public void Write(byte data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
-
-    public void Write(byte[] array)
-    {
-        array = array ?? new byte[0];
-        m_writer.Write(array.Length);
-        m_writer.Write(array);
-    }
-
-    /// <summary>Writes another package as a length and its bytes.</summary>
-    public void Write(ZPackage pkg) => Write(pkg != null ? pkg.GetArray() : new byte[0]);
 
     public void Write(Vector3 v)
     {
         m_writer.Write(v.x);
         m_writer.Write(v.y);
         m_writer.Write(v.z);
-    }
-
-    public void Write(Quaternion q)
-    {
-        m_writer.Write(q.x);
-        m_writer.Write(q.y);
-        m_writer.Write(q.z);
-        m_writer.Write(q.w);
     }
 
     public void Write(ZDOID id)
@@ -81,18 +60,10 @@ public class ZPackage
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
-    public byte ReadByte() => m_reader.ReadByte();
     public string ReadString() => m_reader.ReadString();
 
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
-
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-
-    public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
 
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
 
@@ -102,6 +73,4 @@ public class ZPackage
     public int Size() => (int)m_stream.Length;
 
     public int GetPos() => (int)m_stream.Position;
-
-    public void SetPos(int pos) => m_stream.Position = pos;
 }
