@@ -38,10 +38,6 @@ namespace UnityEngine
             return bundle;
         }
 
-        public string[] GetAllAssetNames() => names.ToArray();
-
-        public bool Contains(string name) => Find(name) != null;
-
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
 
         /// <summary>The blank object of the type for a listed name (the same one on each load), or null.</summary>
@@ -64,20 +60,6 @@ namespace UnityEngine
             Object made = Blank(type, Path.GetFileNameWithoutExtension(listed));
             loaded[(listed, type)] = made;
             return made;
-        }
-
-        /// <summary>Destroys the loaded objects when asked; the bundle itself is gone either way.</summary>
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-            {
-                foreach (Object o in loaded.Values)
-                {
-                    DestroyImmediate(o);
-                }
-            }
-            loaded.Clear();
-            DestroyImmediate(this);
         }
 
         private string Find(string name) => names.FirstOrDefault(n => Key(n) == Key(name));

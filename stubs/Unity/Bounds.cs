@@ -28,14 +28,6 @@ namespace UnityEngine
 
         public Vector3 max => center + extents;
 
-        public bool Contains(Vector3 point)
-        {
-            Vector3 lo = min, hi = max;
-            return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
-        }
-
-        public Vector3 ClosestPoint(Vector3 point) => Vector3.Max(min, Vector3.Min(max, point));
-
         public void Encapsulate(Vector3 point)
         {
             Vector3 lo = Vector3.Min(min, point), hi = Vector3.Max(max, point);

@@ -7,17 +7,7 @@ namespace UnityEngine
     /// <summary>Writes log lines to standard output.</summary>
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine(message);
-
-        public static void Log(object message, Object context) => Log(message);
-
-        public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
-
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-
         public static void LogError(object message) => System.Console.WriteLine("Error: " + message);
-
-        public static void LogError(object message, Object context) => LogError(message);
 
         public static void LogException(Exception exception) => System.Console.WriteLine("Exception: " + exception);
     }

@@ -42,13 +42,9 @@ namespace UnityEngine
 
         public Transform transform => (Transform)components[0];
 
-        public GameObject gameObject => this;
-
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
-
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
         public bool activeSelf => active;
 
@@ -109,18 +105,7 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => Own(typeof(T)).Cast<T>().ToArray();
 
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(Own(typeof(T)).Cast<T>());
-        }
-
-        public Component[] GetComponents(Type type) => Own(type).ToArray();
-
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-            => Below(type, includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Below(typeof(T), includeInactive).Cast<T>().ToArray();
 
@@ -130,13 +115,7 @@ namespace UnityEngine
             results.AddRange(Below(typeof(T), includeInactive).Cast<T>());
         }
 
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Below(type, includeInactive).ToArray();
-
         public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => Above(type, includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => Above(typeof(T), includeInactive).Cast<T>().ToArray();
 

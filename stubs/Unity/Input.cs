@@ -19,15 +19,9 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
 
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
 
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-
-        public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
 
         /// <summary>Host: holds a key down; GetKeyDown answers true during the next frame only.</summary>
         public static void Press(KeyCode key)
@@ -56,9 +50,6 @@ namespace UnityEngine
                 tapped.Add(key);
             }
         }
-
-        /// <summary>Host: sets an axis such as "Mouse ScrollWheel" until set again.</summary>
-        public static void SetAxis(string axisName, float value) => axes[axisName] = value;
 
         internal static void EndFrame()
         {

@@ -100,21 +100,9 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
 
-        public void SetFloat(int nameID, float value) => values[nameID] = value;
-
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-
-        public float GetFloat(int nameID) => values.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-
         public void SetInt(string name, int value) => SetFloat(name, value);
 
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-
-        public int GetInt(string name) => (int)GetFloat(name);
-
         public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
-
-        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
 
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
 

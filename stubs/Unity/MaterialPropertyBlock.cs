@@ -12,9 +12,5 @@ namespace UnityEngine
         public void Clear() => values.Clear();
 
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-
-        public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out object v) && v is Color c ? c : default;
     }
 }

@@ -61,14 +61,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)Cloner.Clone(original, null, false, (position, rotation));
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)Cloner.Clone(original, parent, false, (position, rotation));
-
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, true, null);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-            => Cloner.Clone(original, null, false, (position, rotation));
-
         /// <summary>Destroys the object at the end of the current frame (or after t seconds).</summary>
         public static void Destroy(Object obj, float t = 0f)
         {
@@ -90,22 +82,12 @@ namespace UnityEngine
         {
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-            => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
-
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
             => Engine.Live<T>(includeInactive).ToArray();
 
-        public static Object[] FindObjectsOfType(Type type) => Engine.Live(type, false).ToArray();
-
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
-
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-            => FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
 
     }
 

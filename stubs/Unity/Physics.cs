@@ -19,9 +19,6 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Candidates(layerMask, queryTriggerInteraction).Where(c => c.DistanceTo(position) <= radius).ToArray();
 
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
-
         /// <summary>True when a collider comes within radius of the segment from start to end.</summary>
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -147,10 +144,6 @@ namespace UnityEngine
         public float distance { get; set; }
 
         public Collider collider { get; }
-
-        public Transform transform => collider ? collider.transform : null;
-
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     /// <summary>A ray: an origin and a direction.</summary>

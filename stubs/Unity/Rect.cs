@@ -28,13 +28,7 @@ namespace UnityEngine
 
         public float height { get; set; }
 
-        public Vector2 position => new Vector2(x, y);
-
         public Vector2 size => new Vector2(width, height);
-
-        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
-
-        public Vector2 min => new Vector2(xMin, yMin);
 
         public Vector2 max => new Vector2(xMax, yMax);
 
@@ -45,10 +39,6 @@ namespace UnityEngine
         public float xMax => x + width;
 
         public float yMax => y + height;
-
-        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-
-        public bool Contains(Vector3 point) => Contains((Vector2)point);
 
         public override string ToString() => "(x:" + x + ", y:" + y + ", width:" + width + ", height:" + height + ")";
     }

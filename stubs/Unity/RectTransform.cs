@@ -49,14 +49,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 parentSize = parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
-            Vector2 d = sizeDelta;
-            d[(int)axis] = size - parentSize[(int)axis] * (anchorMax[(int)axis] - anchorMin[(int)axis]);
-            sizeDelta = d;
-        }
-
         /// <summary>Fills corners with the rect's corners in world space (bottom-left first, clockwise).</summary>
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {

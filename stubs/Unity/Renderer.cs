@@ -79,27 +79,6 @@ namespace UnityEngine
                 PropertyBlock.values[pair.Key] = pair.Value;
             }
         }
-
-        /// <summary>World box of the mesh (a point at the object when it has none).</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                Mesh mesh = this is SkinnedMeshRenderer skinned ? skinned.sharedMesh : GetComponent<MeshFilter>()?.sharedMesh;
-                if (mesh == null)
-                {
-                    return new Bounds(transform.position, Vector3.zero);
-                }
-                Bounds local = mesh.bounds;
-                var b = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                {
-                    var corner = new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f);
-                    b.Encapsulate(transform.TransformPoint(local.center + Vector3.Scale(corner, local.extents)));
-                }
-                return b;
-            }
-        }
     }
 
     /// <summary>Draws the mesh of its MeshFilter.</summary>
@@ -169,8 +148,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     /// <summary>A trail behind a moving object.</summary>

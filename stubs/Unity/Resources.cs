@@ -16,9 +16,5 @@ namespace UnityEngine
     {
         /// <summary>Raised when the application quits (the host calls Quit).</summary>
         public static event Action quitting;
-
-        public static bool isPlaying => true;
-
-        public static void Quit() => quitting?.Invoke();
     }
 }

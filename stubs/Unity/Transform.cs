@@ -123,8 +123,6 @@ namespace UnityEngine
             return current;
         }
 
-        public Transform FindChild(string n) => Find(n);
-
         public bool IsChildOf(Transform p)
         {
             for (Transform t = this; t != null; t = t.parentTransform)
@@ -190,8 +188,6 @@ namespace UnityEngine
                 rotation = Quaternion.LookRotation(d);
             }
         }
-
-        public void LookAt(Transform target) => LookAt(target.position);
 
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
         {

@@ -25,17 +25,6 @@ namespace UnityEngine
         public static Vector2 left => new Vector2(-1f, 0f);
         public static Vector2 right => new Vector2(1f, 0f);
 
-        public float this[int i]
-        {
-            get => i == 0 ? x : i == 1 ? y : throw new IndexOutOfRangeException();
-            set
-            {
-                if (i == 0) x = value;
-                else if (i == 1) y = value;
-                else throw new IndexOutOfRangeException();
-            }
-        }
-
         public float sqrMagnitude => x * x + y * y;
 
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
@@ -48,8 +37,6 @@ namespace UnityEngine
                 return m > 1e-5f ? this / m : zero;
             }
         }
-
-        public void Normalize() => this = normalized;
 
         public void Set(float newX, float newY)
         {

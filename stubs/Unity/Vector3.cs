@@ -67,12 +67,6 @@ namespace UnityEngine
             z = newZ;
         }
 
-        public static Vector3 Normalize(Vector3 v) => v.normalized;
-
-        public static float Magnitude(Vector3 v) => v.magnitude;
-
-        public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
-
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
@@ -89,13 +83,6 @@ namespace UnityEngine
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
 
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
-
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 d = target - current;
-            float m = d.magnitude;
-            return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
-        }
 
         /// <summary>The unsigned angle in degrees between two directions.</summary>
         public static float Angle(Vector3 from, Vector3 to)

@@ -22,8 +22,6 @@ namespace UnityEngine
 
         public float sqrMagnitude => x * x + y * y + z * z + w * w;
 
-        public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-
         public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
 
         public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);

@@ -25,8 +25,6 @@ namespace UnityEngine.EventSystems
 
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 
-        public bool IsPointerOverGameObject() => false;
-
         private void OnEnable() => last = this;
     }
 
@@ -57,6 +55,5 @@ namespace UnityEngine.EventSystems
     /// <summary>Receives clicks.</summary>
     public interface IPointerClickHandler : IEventSystemHandler
     {
-        void OnPointerClick(PointerEventData eventData);
     }
 }

@@ -12,8 +12,6 @@ namespace UnityEngine.UI
 
         public bool raycastTarget { get; set; } = true;
 
-        public virtual Material material { get; set; }
-
         public RectTransform rectTransform => transform as RectTransform;
     }
 
@@ -81,35 +79,5 @@ namespace UnityEngine.UI
         public int resizeTextMaxSize { get; set; } = 40;
 
         public float lineSpacing { get; set; } = 1f;
-
-        /// <summary>An estimate of the width the text needs: half the font size per character of its longest line.</summary>
-        public float preferredWidth
-        {
-            get
-            {
-                int longest = 0;
-                foreach (string line in value.Split('\n'))
-                {
-                    longest = Mathf.Max(longest, line.Length);
-                }
-                return longest * fontSize * 0.5f;
-            }
-        }
-
-        /// <summary>An estimate of the height the text needs: its lines (wrapped to the rect's width when it wraps).</summary>
-        public float preferredHeight
-        {
-            get
-            {
-                float width = rectTransform != null ? rectTransform.rect.width : 0f;
-                int lines = 0;
-                foreach (string line in value.Split('\n'))
-                {
-                    float w = line.Length * fontSize * 0.5f;
-                    lines += horizontalOverflow == HorizontalWrapMode.Wrap && width > 0f ? Mathf.Max(1, Mathf.CeilToInt(w / width)) : 1;
-                }
-                return lines * fontSize * lineSpacing * 1.15f;
-            }
-        }
     }
 }

@@ -22,8 +22,6 @@ namespace UnityEngine.UI
 
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-
         public Text textComponent { get; set; }
 
         public Graphic placeholder { get; set; }
@@ -51,18 +49,6 @@ namespace UnityEngine.UI
         }
 
         public void SetTextWithoutNotify(string input) => Set(input, false);
-
-        public void ActivateInputField() => Select();
-
-        /// <summary>Ends editing: the field loses focus and onEndEdit runs with the text.</summary>
-        public void DeactivateInputField()
-        {
-            if (isFocused)
-            {
-                EventSystem.current.SetSelectedGameObject(null);
-                onEndEdit.Invoke(value);
-            }
-        }
 
         private void Set(string input, bool notify)
         {

@@ -48,8 +48,6 @@ namespace UnityEngine.UI
 
         /// <summary>Whether a click reaches the control: it is shown, on and interactable.</summary>
         public bool IsInteractable() => interactable && isActiveAndEnabled;
-
-        public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
     }
 
     /// <summary>A push button.</summary>
@@ -61,14 +59,6 @@ namespace UnityEngine.UI
         }
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (IsInteractable())
-            {
-                onClick.Invoke();
-            }
-        }
     }
 
     /// <summary>An on/off switch, optionally one of a group.</summary>
@@ -105,16 +95,6 @@ namespace UnityEngine.UI
             set => Set(value, true);
         }
 
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
-
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (IsInteractable() && !(on && toggleGroup != null && !toggleGroup.allowSwitchOff))
-            {
-                isOn = !on;
-            }
-        }
-
         private void Set(bool value, bool notify)
         {
             if (on == value)
@@ -137,8 +117,6 @@ namespace UnityEngine.UI
     public class ToggleGroup : UIBehaviour
     {
         internal readonly List<Toggle> toggles = new List<Toggle>();
-
-        public bool allowSwitchOff { get; set; }
 
         internal void TurnedOn(Toggle toggle)
         {
