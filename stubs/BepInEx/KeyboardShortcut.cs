@@ -32,29 +32,6 @@ namespace BepInEx.Configuration
                 : modifiers.Where(k => k != KeyCode.None && k != mainKey).Distinct().OrderBy(k => k).ToArray();
         }
 
-        /// <summary>True on the frame the main key goes down while every modifier is held.</summary>
-        public bool IsDown()
-        {
-            return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-        }
-
-        /// <summary>True while the main key and every modifier are held.</summary>
-        public bool IsPressed()
-        {
-            return MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        }
-
-        /// <summary>True on the frame the main key comes up while every modifier is held.</summary>
-        public bool IsUp()
-        {
-            return MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-        }
-
-        private bool ModifiersHeld()
-        {
-            return Modifiers.All(Input.GetKey);
-        }
-
         /// <summary>The text of the .cfg file: the modifiers, then the main key, joined by " + ".</summary>
         public string Serialize()
         {
