@@ -23,9 +23,6 @@ namespace Jotunn.Managers
         /// <summary>The canvas drawn over the game's own GUI.</summary>
         public static GameObject CustomGUIFront { get { return _front ? _front : _front = Layer("CustomGUIFront"); } }
 
-        /// <summary>Whether some panel holds the player's input; the game's controls read it.</summary>
-        public static bool InputBlocked { get { return _blocks > 0; } }
-
         public Color ValheimOrange { get { return new Color(1f, 0.631f, 0.235f, 1f); } }
 
         public Font AveriaSerif { get { return _averiaSerif ? _averiaSerif : _averiaSerif = FontNamed("AveriaSerifLibre-Regular"); } }
