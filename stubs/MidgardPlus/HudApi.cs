@@ -23,20 +23,5 @@ namespace MidgardPlus.Api
         {
             return Offsets.ContainsKey(id);
         }
-
-        /// <summary>The player moves the element by the offset, as in the layout editor.</summary>
-        public static void Move(string id, Vector2 by)
-        {
-            if (!Elements.TryGetValue(id, out Func<RectTransform> find))
-            {
-                return;
-            }
-            Offsets[id] = (Offsets.TryGetValue(id, out Vector2 had) ? had : Vector2.zero) + by;
-            RectTransform rect = find();
-            if (rect != null)
-            {
-                rect.anchoredPosition += by;
-            }
-        }
     }
 }
