@@ -1,16 +1,10 @@
-// Stand-in for UnityEngine's SerializeField and RequireComponent attributes (Unity engine, not available here),
-// written for this project: SerializeField marks fields Instantiate copies; RequireComponent is honoured by AddComponent.
+// Stand-in for UnityEngine's RequireComponent attribute (Unity engine, not available here),
+// written for this project: RequireComponent is honoured by AddComponent.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    /// <summary>Marks a private field as part of the object's saved state.</summary>
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute
-    {
-    }
-
     /// <summary>Components that AddComponent adds first when this one is added.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute

@@ -91,13 +91,6 @@ namespace UnityEngine
 
     }
 
-    /// <summary>Whether a find includes inactive objects.</summary>
-    public enum FindObjectsInactive
-    {
-        Exclude,
-        Include
-    }
-
     /// <summary>Sort order of FindObjectsByType (the stand-in keeps creation order).</summary>
     public enum FindObjectsSortMode
     {

@@ -58,12 +58,5 @@ namespace UnityEngine
             fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
             fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
         }
-
-        /// <summary>The two axes of a rect.</summary>
-        public enum Axis
-        {
-            Horizontal,
-            Vertical
-        }
     }
 }

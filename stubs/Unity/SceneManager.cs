@@ -1,16 +1,9 @@
-// Stand-in for UnityEngine.SceneManagement's Scene and SceneManager (Unity engine, not available here), written for
-// this project: one scene, the running world.
+// Stand-in for UnityEngine.SceneManagement's SceneManager (Unity engine, not available here), written for
+// this project: src imports the namespace but uses none of it, so it holds only this empty class.
 namespace UnityEngine.SceneManagement
 {
-    /// <summary>A loaded scene; the stand-in has only the main one.</summary>
-    public struct Scene
-    {
-        public string name => "main";
-    }
-
-    /// <summary>Answers which scene is active.</summary>
+    /// <summary>Marks the namespace; the scene manager is not stood in for.</summary>
     public static class SceneManager
     {
-        public static Scene GetActiveScene() => new Scene();
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.EventSystems' EventSystem, UIBehaviour and event data (Unity engine, not available here),
-// written for this project: keeps the selected object; pointer events are raised by the host's clicks.
+// Stand-in for UnityEngine.EventSystems' EventSystem and UIBehaviour (Unity engine, not available here),
+// written for this project: keeps the selected object.
 using UnityEngine;
 
 namespace UnityEngine.EventSystems
@@ -26,34 +26,5 @@ namespace UnityEngine.EventSystems
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 
         private void OnEnable() => last = this;
-    }
-
-    /// <summary>Data of an event sent to UI handlers.</summary>
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem)
-        {
-            currentInputModule = eventSystem;
-        }
-
-        private EventSystem currentInputModule { get; }
-    }
-
-    /// <summary>Data of a pointer event.</summary>
-    public class PointerEventData : BaseEventData
-    {
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem)
-        {
-        }
-    }
-
-    /// <summary>Any UI event handler.</summary>
-    public interface IEventSystemHandler
-    {
-    }
-
-    /// <summary>Receives clicks.</summary>
-    public interface IPointerClickHandler : IEventSystemHandler
-    {
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI's Shadow, Outline and RectMask2D and Mask (Unity engine, not available here), written
+// Stand-in for UnityEngine.UI's Shadow, Outline and RectMask2D (Unity engine, not available here), written
 // for this project: they hold their settings; nothing is drawn.
 using UnityEngine.EventSystems;
 
@@ -21,8 +21,4 @@ namespace UnityEngine.UI
     public class RectMask2D : UIBehaviour
     {
     }
-
-    /// <summary>Clips children to the graphic's shape.</summary>
-    public class Mask : UIBehaviour
-    {    }
 }

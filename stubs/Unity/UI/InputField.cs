@@ -15,11 +15,6 @@ namespace UnityEngine.UI
         {
         }
 
-        /// <summary>The event run with the text when editing ends.</summary>
-        public class SubmitEvent : UnityEvent<string>
-        {
-        }
-
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 
         public Text textComponent { get; set; }

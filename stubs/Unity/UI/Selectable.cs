@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.UI's Selectable, ColorBlock, Button and Toggle (Unity engine, not available here), written
-// for this project: a click (OnPointerClick, as the host's click sends) runs the control's events.
+// for this project: the controls hold their state and run their events (the host's click invokes a button's onClick).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -51,7 +51,7 @@ namespace UnityEngine.UI
     }
 
     /// <summary>A push button.</summary>
-    public class Button : Selectable, IPointerClickHandler
+    public class Button : Selectable
     {
         /// <summary>The event run by a click.</summary>
         public class ButtonClickedEvent : UnityEvent
@@ -62,7 +62,7 @@ namespace UnityEngine.UI
     }
 
     /// <summary>An on/off switch, optionally one of a group.</summary>
-    public class Toggle : Selectable, IPointerClickHandler
+    public class Toggle : Selectable
     {
         private bool on = true;
         private ToggleGroup toggleGroup;
