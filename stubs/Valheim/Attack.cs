@@ -8,17 +8,6 @@ using UnityEngine;
 /// <summary>One attack of a weapon.</summary>
 public class Attack
 {
-    /// <summary>How the attack reaches its target.</summary>
-    public enum AttackType
-    {
-        Horizontal,
-        Vertical,
-        Projectile,
-        None,
-        Area,
-        TriggerProjectile
-    }
-
     public float m_attackStamina = 10f;
     public float m_attackEitr;
     public float m_attackHealth;
