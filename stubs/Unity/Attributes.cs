@@ -13,8 +13,6 @@ namespace UnityEngine
 
         public RequireComponent(Type requiredComponent) => types = new[] { requiredComponent };
 
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) => types = new[] { requiredComponent, requiredComponent2 };
-
         internal static IEnumerable<Type> Of(Type componentType)
         {
             foreach (RequireComponent attribute in componentType.GetCustomAttributes(typeof(RequireComponent), true))

@@ -14,10 +14,6 @@ namespace UnityEngine
 
         public int value { get; set; }
 
-        public static implicit operator int(LayerMask mask) => mask.value;
-
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
-
         /// <summary>The layer's number; a name never asked before gets the next free one (-1 when none is left).</summary>
         public static int NameToLayer(string layerName)
         {

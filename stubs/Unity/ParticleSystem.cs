@@ -275,8 +275,6 @@ namespace UnityEngine
             public Gradient gradientMax { get; set; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
         /// <summary>A number of particles emitted at once at a time of the cycle.</summary>

@@ -10,8 +10,6 @@ namespace UnityEngine
         public Font()
         {
         }
-
-        public Font(string name) => this.name = name;
     }
 
     /// <summary>Bold and italic.</summary>

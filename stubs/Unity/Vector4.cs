@@ -24,11 +24,7 @@ namespace UnityEngine
 
         public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
 
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-
         public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-
-        public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
 
         public override string ToString() => "(" + x + ", " + y + ", " + z + ", " + w + ")";
     }
