@@ -196,11 +196,6 @@ public class HitData
     {
     }
 
-    public HitData(float damage)
-    {
-        m_damage.m_damage = damage;
-    }
-
     public HitData Clone() => (HitData)MemberwiseClone();
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();

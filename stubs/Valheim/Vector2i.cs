@@ -21,10 +21,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public override int GetHashCode() => x * 73856093 ^ y * 19349663;
 
     public override string ToString() => "(" + x + ", " + y + ")";
-
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
 }
 
 /// <summary>A zone (64 m square) of the world, by its column and row.</summary>
@@ -46,8 +42,4 @@ public struct Vector2s : IEquatable<Vector2s>
     public override int GetHashCode() => x * 73856093 ^ y * 19349663;
 
     public override string ToString() => "(" + x + ", " + y + ")";
-
-    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
-
-    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
 }

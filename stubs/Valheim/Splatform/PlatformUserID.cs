@@ -8,12 +8,6 @@ namespace Splatform
         public string m_platform;
         public string m_userID;
 
-        public PlatformUserID(string platform, string userID)
-        {
-            m_platform = platform;
-            m_userID = userID;
-        }
-
         public bool IsValid => !string.IsNullOrEmpty(m_userID);
 
         public override string ToString() => IsValid ? m_platform + "_" + m_userID : "";
