@@ -12,8 +12,6 @@ namespace UnityEngine
             "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", ""
         };
 
-        public int value { get; set; }
-
         /// <summary>The layer's number; a name never asked before gets the next free one (-1 when none is left).</summary>
         public static int NameToLayer(string layerName)
         {

@@ -26,8 +26,6 @@ namespace UnityEngine
 
         public Vector2 size => new Vector2(width, height);
 
-        public Vector2 max => new Vector2(xMax, yMax);
-
         public float xMin => x;
 
         public float yMin => y;

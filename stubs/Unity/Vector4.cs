@@ -22,8 +22,6 @@ namespace UnityEngine
 
         public float sqrMagnitude => x * x + y * y + z * z + w * w;
 
-        public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
-
         public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
 
         public override string ToString() => "(" + x + ", " + y + ", " + z + ", " + w + ")";

@@ -67,8 +67,6 @@ namespace UnityEngine.UI
 
         public Direction direction { get; set; }
 
-        public float size { get; set; } = 0.2f;
-
         public RectTransform handleRect { get; set; }
 
         public float value

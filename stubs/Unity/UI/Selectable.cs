@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI's Selectable, ColorBlock, Button and Toggle (Unity engine, not available here), written
+// Stand-in for UnityEngine.UI's Selectable, ColorBlock and Button (Unity engine, not available here), written
 // for this project: the controls hold their state and run their events (the host's click invokes a button's onClick).
 using System;
 using System.Collections.Generic;
@@ -59,74 +59,5 @@ namespace UnityEngine.UI
         }
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-    }
-
-    /// <summary>An on/off switch, optionally one of a group.</summary>
-    public class Toggle : Selectable
-    {
-        private bool on = true;
-        private ToggleGroup toggleGroup;
-
-        /// <summary>The event run when the value changes.</summary>
-        public class ToggleEvent : UnityEvent<bool>
-        {
-        }
-
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-
-        public ToggleGroup group
-        {
-            get => toggleGroup;
-            set
-            {
-                toggleGroup?.toggles.Remove(this);
-                toggleGroup = value;
-                value?.toggles.Add(this);
-                if (value != null && on)
-                {
-                    value.TurnedOn(this);
-                }
-            }
-        }
-
-        public bool isOn
-        {
-            get => on;
-            set => Set(value, true);
-        }
-
-        private void Set(bool value, bool notify)
-        {
-            if (on == value)
-            {
-                return;
-            }
-            on = value;
-            if (value)
-            {
-                toggleGroup?.TurnedOn(this);
-            }
-            if (notify)
-            {
-                onValueChanged.Invoke(value);
-            }
-        }
-    }
-
-    /// <summary>Keeps at most one of its toggles on.</summary>
-    public class ToggleGroup : UIBehaviour
-    {
-        internal readonly List<Toggle> toggles = new List<Toggle>();
-
-        internal void TurnedOn(Toggle toggle)
-        {
-            foreach (Toggle other in toggles.ToArray())
-            {
-                if (other != toggle)
-                {
-                    other.isOn = false;
-                }
-            }
-        }
     }
 }
