@@ -196,11 +196,6 @@ public class TextInput : MonoBehaviour
         m_charLimit = charactersLimit;
         System.Console.WriteLine("[input] " + m_topic);
     }
-
-    public void Hide()
-    {
-        m_queuedSign = null;
-    }
 }
 
 /// <summary>The game's pause menu.</summary>
@@ -216,16 +211,6 @@ public class Menu : MonoBehaviour
     }
 
     public static bool IsVisible() => s_visible;
-
-    public void Show()
-    {
-        s_visible = true;
-    }
-
-    public void Hide()
-    {
-        s_visible = false;
-    }
 }
 
 /// <summary>The trader's shop panel.</summary>

@@ -170,8 +170,6 @@ public class HitData
         public DamageModifier m_lightning;
         public DamageModifier m_poison;
         public DamageModifier m_spirit;
-
-        public DamageModifiers Clone() => this;
     }
 
     public DamageTypes m_damage;

@@ -231,9 +231,6 @@ public static class ValheimHost
     private static GameObject s_vanilla;
     private static GameObject s_root;
 
-    /// <summary>The object that holds the world's managers while a world is open.</summary>
-    public static GameObject Root => s_root;
-
     /// <summary>
     /// Starts a hosted game: the network as server with its ZDOs and routed calls, the scene, the
     /// game's databases, zones, weather, map, messages, chat, console and HUD; raises Jotunn's vanilla
