@@ -1,5 +1,5 @@
 // Stand-in for Valheim's Chat (the game's assembly, not available here), written for this project:
-// the chat window. Lines sent or received are written to standard output as "[chat] name: text".
+// the chat window. Lines added to it are written to standard output as "[chat] text".
 using UnityEngine;
 
 /// <summary>The game's chat.</summary>

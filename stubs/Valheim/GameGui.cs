@@ -1,7 +1,7 @@
 // Stand-in for Valheim's panels (the game's assembly, not available here), written for this project:
 // InventoryGui (with the container open in it), Hud (its root objects), EnemyHud (which asks ShowHud
 // for each creature near the player), SkillsDialog (a row per skill with its tooltip), TextInput
-// (a text asked of the player; the host answers it with Submit), Menu, StoreGui, InventoryGrid and UITooltip.
+// (a text asked of the player), Menu, StoreGui, InventoryGrid and UITooltip.
 // They keep their state; nothing is drawn.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -9,7 +9,7 @@ public interface Hoverable
     string GetHoverName();
 }
 
-/// <summary>Something the player can use with the use key or an item.</summary>
+/// <summary>Something the player can use with the use key.</summary>
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
