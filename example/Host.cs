@@ -55,7 +55,7 @@ namespace MidgardPlus.Lodge.Example
                 case "map": Map(); break;
                 case "call": Call(rest); break;
                 case "pvp": Pvp(rest); break;
-                case "skills": (UnityEngine.Object.FindObjectOfType<SkillsDialog>() ?? new GameObject("SkillsDialog").AddComponent<SkillsDialog>()).Setup(Player.m_localPlayer); break;
+                case "skills": (UnityEngine.Object.FindObjectsOfType<SkillsDialog>().FirstOrDefault() ?? new GameObject("SkillsDialog").AddComponent<SkillsDialog>()).Setup(Player.m_localPlayer); break;
                 case "hover": Hover(rest); break;
                 case "join": ValheimHost.Join(rest); Engine.Run(0.2f); break;
                 case "hit": Hit(rest); break;

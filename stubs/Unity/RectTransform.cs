@@ -49,14 +49,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 parentSize = parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
-            Vector2 d = sizeDelta;
-            d[(int)axis] = size - parentSize[(int)axis] * (anchorMax[(int)axis] - anchorMin[(int)axis]);
-            sizeDelta = d;
-        }
-
         /// <summary>Fills corners with the rect's corners in world space (bottom-left first, clockwise).</summary>
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {
@@ -65,13 +57,6 @@ namespace UnityEngine
             fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
             fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
             fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
-        }
-
-        /// <summary>The two axes of a rect.</summary>
-        public enum Axis
-        {
-            Horizontal,
-            Vertical
         }
     }
 }

@@ -10,8 +10,6 @@ namespace UnityEngine
         public Font()
         {
         }
-
-        public Font(string name) => this.name = name;
     }
 
     /// <summary>Bold and italic.</summary>
@@ -74,9 +72,5 @@ namespace UnityEngine
         public int top { get; set; }
 
         public int bottom { get; set; }
-
-        public int horizontal => left + right;
-
-        public int vertical => top + bottom;
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for Valheim's panels (the game's assembly, not available here), written for this project:
 // InventoryGui (with the container open in it), Hud (its root objects), EnemyHud (which asks ShowHud
 // for each creature near the player), SkillsDialog (a row per skill with its tooltip), TextInput
-// (a text asked of the player; the host answers it with Submit), Menu, StoreGui, InventoryGrid and UITooltip.
+// (a text asked of the player), Menu, StoreGui, InventoryGrid and UITooltip.
 // They keep their state; nothing is drawn.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -48,8 +48,6 @@ public class InventoryGui : MonoBehaviour
     }
 
     public bool IsContainerOpen() => m_currentContainer != null;
-
-    public Container GetOpenContainer() => m_currentContainer;
 }
 
 /// <summary>A grid of inventory slots, made from its element prefab.</summary>
@@ -134,8 +132,6 @@ public class EnemyHud : MonoBehaviour
     {
         m_huds.Add(c);
     }
-
-    public bool ShowsHud(Character c) => m_huds.Contains(c);
 }
 
 /// <summary>A hover text on a UI element.</summary>
@@ -173,8 +169,6 @@ public class SkillsDialog : MonoBehaviour
             m_elements.Add(row);
         }
     }
-
-    public List<GameObject> GetElements() => m_elements;
 }
 
 /// <summary>A box that asks the player for a line of text.</summary>
@@ -200,24 +194,6 @@ public class TextInput : MonoBehaviour
         m_charLimit = charactersLimit;
         System.Console.WriteLine("[input] " + m_topic);
     }
-
-    public string GetTopic() => m_topic;
-
-    /// <summary>The player types the text and confirms it.</summary>
-    public void Submit(string text)
-    {
-        TextReceiver sign = m_queuedSign;
-        m_queuedSign = null;
-        if (sign != null)
-        {
-            sign.SetText(m_charLimit > 0 && text.Length > m_charLimit ? text.Substring(0, m_charLimit) : text);
-        }
-    }
-
-    public void Hide()
-    {
-        m_queuedSign = null;
-    }
 }
 
 /// <summary>The game's pause menu.</summary>
@@ -233,16 +209,6 @@ public class Menu : MonoBehaviour
     }
 
     public static bool IsVisible() => s_visible;
-
-    public void Show()
-    {
-        s_visible = true;
-    }
-
-    public void Hide()
-    {
-        s_visible = false;
-    }
 }
 
 /// <summary>The trader's shop panel.</summary>

@@ -9,18 +9,13 @@ public interface Hoverable
     string GetHoverName();
 }
 
-/// <summary>Something the player can use with the use key or an item.</summary>
+/// <summary>Something the player can use with the use key.</summary>
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 /// <summary>What receives the text typed into TextInput.</summary>
 public interface TextReceiver
 {
-    string GetText();
-
-    void SetText(string text);
 }

@@ -5,8 +5,6 @@ using System;
 /// <summary>A whole-number grid position, such as an inventory slot.</summary>
 public struct Vector2i : IEquatable<Vector2i>
 {
-    public static readonly Vector2i zero = new Vector2i(0, 0);
-
     public int x;
     public int y;
 
@@ -23,17 +21,11 @@ public struct Vector2i : IEquatable<Vector2i>
     public override int GetHashCode() => x * 73856093 ^ y * 19349663;
 
     public override string ToString() => "(" + x + ", " + y + ")";
-
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
 }
 
 /// <summary>A zone (64 m square) of the world, by its column and row.</summary>
 public struct Vector2s : IEquatable<Vector2s>
 {
-    public static readonly Vector2s zero = new Vector2s(0, 0);
-
     public short x;
     public short y;
 
@@ -50,8 +42,4 @@ public struct Vector2s : IEquatable<Vector2s>
     public override int GetHashCode() => x * 73856093 ^ y * 19349663;
 
     public override string ToString() => "(" + x + ", " + y + ")";
-
-    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
-
-    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
 }

@@ -15,14 +15,7 @@ namespace UnityEngine.UI
         {
         }
 
-        /// <summary>The event run with the text when editing ends.</summary>
-        public class SubmitEvent : UnityEvent<string>
-        {
-        }
-
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 
         public Text textComponent { get; set; }
 
@@ -51,18 +44,6 @@ namespace UnityEngine.UI
         }
 
         public void SetTextWithoutNotify(string input) => Set(input, false);
-
-        public void ActivateInputField() => Select();
-
-        /// <summary>Ends editing: the field loses focus and onEndEdit runs with the text.</summary>
-        public void DeactivateInputField()
-        {
-            if (isFocused)
-            {
-                EventSystem.current.SetSelectedGameObject(null);
-                onEndEdit.Invoke(value);
-            }
-        }
 
         private void Set(string input, bool notify)
         {

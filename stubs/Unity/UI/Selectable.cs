@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.UI's Selectable, ColorBlock, Button and Toggle (Unity engine, not available here), written
-// for this project: a click (OnPointerClick, as the host's click sends) runs the control's events.
+// Stand-in for UnityEngine.UI's Selectable, ColorBlock and Button (Unity engine, not available here), written
+// for this project: the controls hold their state and run their events (the host's click invokes a button's onClick).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -48,12 +48,10 @@ namespace UnityEngine.UI
 
         /// <summary>Whether a click reaches the control: it is shown, on and interactable.</summary>
         public bool IsInteractable() => interactable && isActiveAndEnabled;
-
-        public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
     }
 
     /// <summary>A push button.</summary>
-    public class Button : Selectable, IPointerClickHandler
+    public class Button : Selectable
     {
         /// <summary>The event run by a click.</summary>
         public class ButtonClickedEvent : UnityEvent
@@ -61,94 +59,5 @@ namespace UnityEngine.UI
         }
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (IsInteractable())
-            {
-                onClick.Invoke();
-            }
-        }
-    }
-
-    /// <summary>An on/off switch, optionally one of a group.</summary>
-    public class Toggle : Selectable, IPointerClickHandler
-    {
-        private bool on = true;
-        private ToggleGroup toggleGroup;
-
-        /// <summary>The event run when the value changes.</summary>
-        public class ToggleEvent : UnityEvent<bool>
-        {
-        }
-
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-
-        public ToggleGroup group
-        {
-            get => toggleGroup;
-            set
-            {
-                toggleGroup?.toggles.Remove(this);
-                toggleGroup = value;
-                value?.toggles.Add(this);
-                if (value != null && on)
-                {
-                    value.TurnedOn(this);
-                }
-            }
-        }
-
-        public bool isOn
-        {
-            get => on;
-            set => Set(value, true);
-        }
-
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
-
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (IsInteractable() && !(on && toggleGroup != null && !toggleGroup.allowSwitchOff))
-            {
-                isOn = !on;
-            }
-        }
-
-        private void Set(bool value, bool notify)
-        {
-            if (on == value)
-            {
-                return;
-            }
-            on = value;
-            if (value)
-            {
-                toggleGroup?.TurnedOn(this);
-            }
-            if (notify)
-            {
-                onValueChanged.Invoke(value);
-            }
-        }
-    }
-
-    /// <summary>Keeps at most one of its toggles on.</summary>
-    public class ToggleGroup : UIBehaviour
-    {
-        internal readonly List<Toggle> toggles = new List<Toggle>();
-
-        public bool allowSwitchOff { get; set; }
-
-        internal void TurnedOn(Toggle toggle)
-        {
-            foreach (Toggle other in toggles.ToArray())
-            {
-                if (other != toggle)
-                {
-                    other.isOn = false;
-                }
-            }
-        }
     }
 }
