@@ -456,7 +456,7 @@ namespace MidgardPlus.Lodge
             Plugin.Log.LogInfo("Himinbjörg: the ring is clear on floor " + _plan.floor +
                                " and no result came yet, so the " + Reported.Count +
                                " fallen are told to the keeper again.");
-            foreach (var fell in Reported)
+            foreach (var fell in Reported.ToArray())
                 ArenaNet.SendFell(_plan.ticket, fell.Key, fell.Value);
         }
 
