@@ -10,34 +10,34 @@ using Skill = Skills.SkillType;
 /// <summary>Opens and closes a hosted world, lets players join and creatures appear.</summary>
 public static class ValheimHost
 {
-    // The game's own creatures: prefab name, shown name, health, faction, boss.
-    private static readonly (string name, string shown, float health, Character.Faction faction, bool boss)[] Creatures =
+    // The game's own creatures: prefab name, shown name, its English word, health, faction, boss.
+    private static readonly (string name, string shown, string english, float health, Character.Faction faction, bool boss)[] Creatures =
     {
-        ("Boar", "$enemy_boar", 10f, Character.Faction.AnimalsVeg, false),
-        ("Deer", "$enemy_deer", 10f, Character.Faction.AnimalsVeg, false),
-        ("Neck", "$enemy_neck", 5f, Character.Faction.AnimalsVeg, false),
-        ("Crow", "$animal_crow", 1f, Character.Faction.AnimalsVeg, false),
-        ("Greyling", "$enemy_greyling", 20f, Character.Faction.ForestMonsters, false),
-        ("Greydwarf", "$enemy_greydwarf", 40f, Character.Faction.ForestMonsters, false),
-        ("Greydwarf_Elite", "$enemy_greydwarfbrute", 150f, Character.Faction.ForestMonsters, false),
-        ("Greydwarf_Shaman", "$enemy_greydwarfshaman", 60f, Character.Faction.ForestMonsters, false),
-        ("Troll", "$enemy_troll", 600f, Character.Faction.ForestMonsters, false),
-        ("Skeleton", "$enemy_skeleton", 40f, Character.Faction.Undead, false),
-        ("Skeleton_Friendly", "$enemy_skeleton", 40f, Character.Faction.PlayerSpawned, false),
-        ("Draugr", "$enemy_draugr", 100f, Character.Faction.Undead, false),
-        ("Draugr_Elite", "$enemy_draugrelite", 210f, Character.Faction.Undead, false),
-        ("Blob", "$enemy_blob", 50f, Character.Faction.Undead, false),
-        ("Leech", "$enemy_leech", 60f, Character.Faction.Undead, false),
-        ("Wraith", "$enemy_wraith", 100f, Character.Faction.Undead, false),
-        ("Surtling", "$enemy_surtling", 20f, Character.Faction.Demon, false),
-        ("Wolf", "$enemy_wolf", 80f, Character.Faction.MountainMonsters, false),
-        ("Hatchling", "$enemy_thehive", 100f, Character.Faction.MountainMonsters, false),
-        ("StoneGolem", "$enemy_stonegolem", 1000f, Character.Faction.MountainMonsters, false),
-        ("Bjorn", "$enemy_bjorn", 300f, Character.Faction.ForestMonsters, false),
-        ("Eikthyr", "$enemy_eikthyr", 500f, Character.Faction.Boss, true),
-        ("gd_king", "$enemy_gdking", 2500f, Character.Faction.Boss, true),
-        ("Bonemass", "$enemy_bonemass", 5000f, Character.Faction.Boss, true),
-        ("Dragon", "$enemy_dragon", 7500f, Character.Faction.Boss, true)
+        ("Boar", "$enemy_boar", "Boar", 10f, Character.Faction.AnimalsVeg, false),
+        ("Deer", "$enemy_deer", "Deer", 10f, Character.Faction.AnimalsVeg, false),
+        ("Neck", "$enemy_neck", "Neck", 5f, Character.Faction.AnimalsVeg, false),
+        ("Crow", "$animal_crow", "Crow", 1f, Character.Faction.AnimalsVeg, false),
+        ("Greyling", "$enemy_greyling", "Greyling", 20f, Character.Faction.ForestMonsters, false),
+        ("Greydwarf", "$enemy_greydwarf", "Greydwarf", 40f, Character.Faction.ForestMonsters, false),
+        ("Greydwarf_Elite", "$enemy_greydwarfbrute", "Greydwarf brute", 150f, Character.Faction.ForestMonsters, false),
+        ("Greydwarf_Shaman", "$enemy_greydwarfshaman", "Greydwarf shaman", 60f, Character.Faction.ForestMonsters, false),
+        ("Troll", "$enemy_troll", "Troll", 600f, Character.Faction.ForestMonsters, false),
+        ("Skeleton", "$enemy_skeleton", "Skeleton", 40f, Character.Faction.Undead, false),
+        ("Skeleton_Friendly", "$enemy_skeleton", "Skeleton", 40f, Character.Faction.PlayerSpawned, false),
+        ("Draugr", "$enemy_draugr", "Draugr", 100f, Character.Faction.Undead, false),
+        ("Draugr_Elite", "$enemy_draugrelite", "Draugr elite", 210f, Character.Faction.Undead, false),
+        ("Blob", "$enemy_blob", "Blob", 50f, Character.Faction.Undead, false),
+        ("Leech", "$enemy_leech", "Leech", 60f, Character.Faction.Undead, false),
+        ("Wraith", "$enemy_wraith", "Wraith", 100f, Character.Faction.Undead, false),
+        ("Surtling", "$enemy_surtling", "Surtling", 20f, Character.Faction.Demon, false),
+        ("Wolf", "$enemy_wolf", "Wolf", 80f, Character.Faction.MountainMonsters, false),
+        ("Hatchling", "$enemy_thehive", "Drake", 100f, Character.Faction.MountainMonsters, false),
+        ("StoneGolem", "$enemy_stonegolem", "Stone golem", 1000f, Character.Faction.MountainMonsters, false),
+        ("Bjorn", "$enemy_bjorn", "Bear", 300f, Character.Faction.ForestMonsters, false),
+        ("Eikthyr", "$enemy_eikthyr", "Eikthyr", 500f, Character.Faction.Boss, true),
+        ("gd_king", "$enemy_gdking", "The Elder", 2500f, Character.Faction.Boss, true),
+        ("Bonemass", "$enemy_bonemass", "Bonemass", 5000f, Character.Faction.Boss, true),
+        ("Dragon", "$enemy_dragon", "Moder", 7500f, Character.Faction.Boss, true)
     };
 
     // The game's own building pieces and world objects: prefab name, shown name, kind.
@@ -383,6 +383,13 @@ public static class ValheimHost
         return player;
     }
 
+    // A prefab's or skill's English word from its name: "FineWood" reads "Fine wood".
+    private static string Word(string name)
+    {
+        string word = System.Text.RegularExpressions.Regex.Replace(name, "(?<=[a-z])(?=[A-Z0-9])", " ");
+        return word.Substring(0, 1) + word.Substring(1).ToLowerInvariant();
+    }
+
     // The game's own networked prefabs, made once and kept under an inactive holder as assets are.
     private static void MakeVanillaPrefabs()
     {
@@ -402,6 +409,7 @@ public static class ValheimHost
             GameObject go = Body(c.name);
             Humanoid body = go.AddComponent<Humanoid>();
             body.m_name = c.shown;
+            Localization.instance.AddWord(c.shown, c.english);
             body.m_health = c.health;
             body.m_faction = c.faction;
             body.m_boss = c.boss;
@@ -420,6 +428,7 @@ public static class ValheimHost
                 m_skillType = i.skill, m_damages = i.damage, m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero) }
             };
             drop.m_itemData.m_dropPrefab = go;
+            Localization.instance.AddWord(drop.m_itemData.m_shared.m_name, Word(go.name));
         }
 
         foreach (var f in Foods)
@@ -432,7 +441,18 @@ public static class ValheimHost
                 m_food = f.health, m_foodStamina = f.stamina, m_foodRegen = f.regen, m_foodBurnTime = 1800f
             };
             drop.m_itemData.m_dropPrefab = go;
+            Localization.instance.AddWord(drop.m_itemData.m_shared.m_name, Word(go.name));
         }
+
+        // The game's words for its skills, for the bosses that have no body here, and for its own messages.
+        foreach (Skill skill in System.Enum.GetValues(typeof(Skill)))
+        {
+            Localization.instance.AddWord("skill_" + skill.ToString().ToLowerInvariant(), Word(skill.ToString()));
+        }
+        Localization.instance.AddWord("enemy_goblinking", "Yagluth");
+        Localization.instance.AddWord("enemy_seekerqueen", "The Queen");
+        Localization.instance.AddWord("enemy_fader", "Fader");
+        Localization.instance.AddWord("msg_youdied", "You died");
 
         foreach (string e in Effects)
         {
