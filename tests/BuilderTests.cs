@@ -33,7 +33,7 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Contains("= 5", shown);
             Assert.Contains("3 / 12", shown);
             // The description names the shape, the element and the oath it is bound by.
-            Assert.Contains("A next power of the Styrkr family.  Fire: Deals fire harm.", shown);
+            Assert.Contains("Your next melee blow carries the power.  Fire: Deals fire harm.", shown);
             Assert.Contains("Bound by Night.", shown);
 
             shown = _world.Run("!click Swear", "!wait 0.3", "!screen");
