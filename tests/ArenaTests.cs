@@ -132,8 +132,10 @@ namespace MidgardPlus.Lodge.Tests
         {
             AtTower(2, () =>
             {
-                _world.Run("!spawn SwordIron", "!item SwordIron");
+                if (Me.GetCurrentWeapon().m_dropPrefab?.name != "SwordIron") _world.Run("!spawn SwordIron", "!item SwordIron");
                 Assert.Equal("SwordIron", Me.GetCurrentWeapon().m_dropPrefab?.name);
+                // Well fed, so the foes' blows do not keep the player staggered.
+                _world.Run("!spawn Sausages", "!item Sausages", "!spawn CookedDeerMeat", "!item CookedDeerMeat", "!wait 200");
                 string shown = JoinAndClimb();
                 DateTime start = DateTime.UtcNow;
                 Assert.Contains(TextApi.T("lodgea_fight_begin", 1, 1), shown);
@@ -143,16 +145,7 @@ namespace MidgardPlus.Lodge.Tests
                 Thread.Sleep(2000);
                 _world.Run("!wait 5");
                 Assert.Equal(2, Foes().Length);
-                // Well fed, so the foes' blows do not keep the player staggered.
-                float hp = Me.m_baseHP;
-                Me.m_baseHP = 400f;
-                _world.Run("!wait 0.1");
-                Me.SetHealth(Me.GetMaxHealth());
-                try
-                {
-                    for (int i = 0; i < 20 && Foes().Length > 0; i++) _world.Run("!hit me " + Utils.GetPrefabName(Foes()[0].gameObject));
-                }
-                finally { Me.m_baseHP = hp; }
+                for (int i = 0; i < 20 && Foes().Length > 0; i++) _world.Run("!hit me " + Utils.GetPrefabName(Foes()[0].gameObject));
                 Assert.Empty(Foes());
 
                 // A floor is won no sooner than six real seconds after the start.

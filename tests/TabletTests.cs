@@ -101,6 +101,9 @@ namespace MidgardPlus.Lodge.Tests
         private string EarnTablet()
         {
             Go(Ydalir.Where + new Vector3(0f, 0f, 5f));
+            // A hunter fed and armed for the track and the duel.
+            if (Me.GetCurrentWeapon().m_dropPrefab?.name != "SwordIron") _world.Run("!spawn SwordIron", "!item SwordIron");
+            _world.Run("!spawn Sausages", "!item Sausages", "!spawn CookedDeerMeat", "!item CookedDeerMeat", "!wait 200");
             if (!global::Console.instance.m_cheat) _world.Run("devcommands");
             string s = _world.Run("mpl_thing fast");
             s += Beat("!spawn MPL_Hringvordr", "!use MPL_Hringvordr", "!click " + TextApi.T("lodgeh_menu_thing"), "!click " + TextApi.T("lodgeh_menu_sign"));
@@ -113,22 +116,16 @@ namespace MidgardPlus.Lodge.Tests
             // The marked beast counts only after the tracking time, and the hunter brings word home.
             System.Threading.Thread.Sleep(3000);
             Go(At(HuntNet.View.beast) + new Vector3(0f, 0f, 3f));
-            s += Strike(false);
+            s += Strike(HuntNet.View.prey, () => HuntNet.View.felled);
             Go(Ydalir.Where + new Vector3(0f, 0f, 5f));
             s += Until(() => HuntNet.View.phase == HuntRules.PhaseRest);
             s += NextStage(HuntRules.Watch);
             s += Walk(TextApi.T("lodgeh_pin_ring")) + Beat();
             s += NextStage(HuntRules.Duel);
             System.Threading.Thread.Sleep(3000);
-            // A hunter fed for the duel.
-            float was = Me.m_baseHP;
-            Me.m_baseHP = 400f;
-            _world.Run("!wait 0.1");
-            Me.SetHealth(Me.GetMaxHealth());
             Go(At(HuntNet.View.duel) + new Vector3(0f, 1f, -6f));
-            s += Strike(true);
+            s += Strike(TextApi.T("lodgeq_rival_" + HuntNet.View.champion), () => HuntNet.View.passed);
             s += Until(() => HuntNet.View.phase == "" && HuntNet.Licensed);
-            Me.m_baseHP = was;
             // The new tablet's card shows itself; the hunter puts it away.
             _world.Run("!key Escape", "!wait 0.1");
             return s;
@@ -162,19 +159,13 @@ namespace MidgardPlus.Lodge.Tests
 
         private static Vector3 At(HuntSpot s) => new Vector3(s.x, s.y, s.z);
 
-        private static Character Near() => Character.GetAllCharacters()
-            .Where(c => !c.IsPlayer() && !c.IsDead() && !c.name.StartsWith("MPL_Hringvordr") && c.GetComponent<KeeperBody>() == null
-                && Vector3.Distance(c.transform.position, Me.transform.position) < 40f)
-            .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).FirstOrDefault();
-
-        // The hunter's blow on the foe the field raised: a beast falls, a named champion yields below 30% health.
-        private string Strike(bool spare)
+        // The hunter's sword on the foe the field raised, by its name: a beast falls, a named champion yields below 30% health.
+        private string Strike(string foe, System.Func<bool> won)
         {
-            string s = Until(() => Near() != null);
-            Character foe = Near();
-            HitData hit = new HitData();
-            hit.m_damage.m_damage = spare ? foe.GetHealth() - foe.GetMaxHealth() * 0.2f : 100000f;
-            foe.Damage(hit);
+            string s = Beat();
+            // The win is told a beat after the blow, so the hunter looks before striking again.
+            for (int i = 0; i < 30 && !won(); i++) s += Beat("!hit me " + foe) + Beat();
+            Assert.True(won(), s);
             return s;
         }
     }
