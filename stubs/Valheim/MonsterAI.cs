@@ -14,7 +14,9 @@ public class MonsterAI : BaseAI
     public float m_fleeIfLowHealth;
     public bool m_fleeIfNotAlerted;
     public bool m_sleeping;
-    public float m_attackInterval = 1f;
+    // Two seconds between strikes, the game's usual interval for a weapon's AI, so a body staggered for a second by one
+    // blow can answer before the next.
+    public float m_attackInterval = 2f;
 
     protected Character m_targetCreature;
     protected GameObject m_follow;
