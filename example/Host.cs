@@ -130,9 +130,8 @@ namespace MidgardPlus.Lodge.Example
         private static void Item(string name)
         {
             Player me = Player.m_localPlayer;
-            ItemDrop.ItemData item = me.GetInventory().GetAllItems().FirstOrDefault(i => string.Equals(i.m_dropPrefab?.name, name, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(Localization.instance.Localize(i.m_shared.m_name), name, StringComparison.OrdinalIgnoreCase));
-            if (item == null) { System.Console.WriteLine("[host] no such item: " + name); return; }
+            ItemDrop.ItemData item = Carried(name);
+            if (item == null) return;
             me.UseItem(me.GetInventory(), item, true);
             Engine.Run(0.2f);
         }
@@ -140,10 +139,19 @@ namespace MidgardPlus.Lodge.Example
         // Puts up an inventory item's tooltip, as the game does while the pointer rests on it.
         private static void Hover(string name)
         {
-            ItemDrop.ItemData item = Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => string.Equals(i.m_dropPrefab?.name, name, StringComparison.OrdinalIgnoreCase));
-            if (item == null) { System.Console.WriteLine("[host] no such item: " + name); return; }
+            ItemDrop.ItemData item = Carried(name);
+            if (item == null) return;
             GameObject tip = GameObject.Find("InventoryTooltip") ?? new GameObject("InventoryTooltip", typeof(UITooltip));
             tip.GetComponent<UITooltip>().Set(item.m_shared.m_name, item.GetTooltip());
+        }
+
+        // The inventory's item of that prefab or shown name, or null when the player carries none.
+        private static ItemDrop.ItemData Carried(string name)
+        {
+            ItemDrop.ItemData item = Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => string.Equals(i.m_dropPrefab?.name, name, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(Localization.instance.Localize(i.m_shared.m_name), name, StringComparison.OrdinalIgnoreCase));
+            if (item == null) System.Console.WriteLine("[host] no such item: " + name);
+            return item;
         }
 
         // "MidgardPlus.Lodge.Caster.Power1": calls a public static method by its full name, as the main mod's

@@ -132,10 +132,8 @@ namespace MidgardPlus.Lodge.Tests
         {
             AtTower(2, () =>
             {
-                if (Me.GetCurrentWeapon().m_dropPrefab?.name != "SwordIron") _world.Run("!spawn SwordIron", "!item SwordIron");
+                _world.FedAndArmed();
                 Assert.Equal("SwordIron", Me.GetCurrentWeapon().m_dropPrefab?.name);
-                // Well fed, so the foes' blows do not keep the player staggered.
-                _world.Run("!spawn Sausages", "!item Sausages", "!spawn CookedDeerMeat", "!item CookedDeerMeat", "!wait 200");
                 string shown = JoinAndClimb();
                 DateTime start = DateTime.UtcNow;
                 Assert.Contains(TextApi.T("lodgea_fight_begin", 1, 1), shown);

@@ -102,8 +102,7 @@ namespace MidgardPlus.Lodge.Tests
         {
             Go(Ydalir.Where + new Vector3(0f, 0f, 5f));
             // A hunter fed and armed for the track and the duel.
-            if (Me.GetCurrentWeapon().m_dropPrefab?.name != "SwordIron") _world.Run("!spawn SwordIron", "!item SwordIron");
-            _world.Run("!spawn Sausages", "!item Sausages", "!spawn CookedDeerMeat", "!item CookedDeerMeat", "!wait 200");
+            _world.FedAndArmed();
             if (!global::Console.instance.m_cheat) _world.Run("devcommands");
             string s = _world.Run("mpl_thing fast");
             s += Beat("!spawn MPL_Hringvordr", "!use MPL_Hringvordr", "!click " + TextApi.T("lodgeh_menu_thing"), "!click " + TextApi.T("lodgeh_menu_sign"));

@@ -49,6 +49,13 @@ namespace MidgardPlus.Lodge.Tests
             Host.Plugin.Config[new BepInEx.Configuration.ConfigDefinition(section, key)].BoxedValue = value;
         }
 
+        /// <summary>Takes up a sword unless one is in hand and eats, so the foes' blows do not keep the player staggered.</summary>
+        public void FedAndArmed()
+        {
+            if (Player.m_localPlayer.GetCurrentWeapon().m_dropPrefab?.name != "SwordIron") Run("!spawn SwordIron", "!item SwordIron");
+            Run("!spawn Sausages", "!item Sausages", "!spawn CookedDeerMeat", "!item CookedDeerMeat", "!wait 200");
+        }
+
         /// <summary>Runs typed lines and hands back what they printed.</summary>
         public string Run(params string[] lines)
         {
