@@ -48,6 +48,7 @@ namespace MidgardPlus.Lodge.Example
             switch (words[0].ToLowerInvariant())
             {
                 case "key": Key(rest); break;
+                case "hold": Hold(rest); break;
                 case "click": Click(rest); break;
                 case "use": Use(rest); break;
                 case "spawn": Spawn(rest); break;
@@ -73,6 +74,17 @@ namespace MidgardPlus.Lodge.Example
             KeyCode[] codes = keys.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true)).ToArray();
             UnityEngine.Input.Tap(codes);
             Engine.Frame();
+            Engine.Run(0.1f);
+        }
+
+        // "Mouse0 0.7": the key is held down while frames run for that many seconds, then let go.
+        private static void Hold(string rest)
+        {
+            string[] words = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            KeyCode code = (KeyCode)Enum.Parse(typeof(KeyCode), words[0], true);
+            UnityEngine.Input.Press(code);
+            Engine.Run(float.Parse(words[1], CultureInfo.InvariantCulture));
+            UnityEngine.Input.Release(code);
             Engine.Run(0.1f);
         }
 

@@ -48,13 +48,7 @@ namespace MidgardPlus.Lodge.Tests
         }
 
         // Holds the attack key (the right hand) for a while, then lets it go.
-        private string Hold(float seconds)
-        {
-            Input.Press(KeyCode.Mouse0);
-            string shown = _world.Run("!wait " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            Input.Release(KeyCode.Mouse0);
-            return shown + _world.Run("!wait 0.1");
-        }
+        private string Hold(float seconds) => _world.Run("!hold Mouse0 " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
         // A creature standing still in front of the player, in the line of its look: its brain is
         // off, so it neither strikes (a staggered body casts nothing) nor walks away.
