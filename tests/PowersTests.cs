@@ -243,35 +243,32 @@ namespace MidgardPlus.Lodge.Tests
             // A player of this test's own, whom no other test fells.
             if (!Player.GetAllPlayers().Any(p => p.GetPlayerName() == "Sigrun")) _world.Run("!join Sigrun");
             Player sigrun = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Sigrun");
-            // Out in the wilds, far from any ward another test raised.
-            Me.transform.position = new Vector3(900f, 0f, 900f);
-            sigrun.transform.position = Me.transform.position + Vector3.right * 2f;
-            var blow = new MidgardPlus.Api.CastSpec
+            Swear(0, "quake");
+            // Out in the wilds, far from any ward another test raised, she stands in the quake's reach.
+            float Quake()
             {
-                Kind = MidgardPlus.Api.CastKind.Bolt, Aim = MidgardPlus.Api.CastAim.Target, Damage = 400f, Speed = 1000f,
-                Skill = Lodge.MeginSkill, HitPlayers = true
-            };
+                Ready();
+                Me.transform.position = new Vector3(900f, 0f, 900f);
+                sigrun.transform.position = Me.transform.position + Vector3.right * 2f;
+                sigrun.SetHealth(sigrun.GetMaxHealth());
+                Press(0);
+                return sigrun.GetMaxHealth() - sigrun.GetHealth();
+            }
             World.Set("Lodge - PvP", "Megin powers hit players", true);
             try
             {
+                // Her own game takes the hit: a quarter of full health at most, though the power deals more than all of it.
                 _world.Run("!pvp me on", "!pvp Sigrun on");
-                float full = Me.GetHealth();
-                MidgardPlus.Api.PowerApi.Cast(sigrun, blow, Me);
-                // A quarter of full health at most, though the power deals more than all of it.
-                float taken = full - Me.GetHealth();
-                Assert.InRange(taken, 1f, Me.GetMaxHealth() * 0.25f + 0.01f);
+                Assert.InRange(Quake(), 1f, sigrun.GetMaxHealth() * 0.25f + 0.01f);
 
                 // With her PvP switch off she is spared.
-                Me.SetHealth(Me.GetMaxHealth());
-                _world.Run("!pvp me off");
-                MidgardPlus.Api.PowerApi.Cast(sigrun, blow, Me);
-                Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
+                _world.Run("!pvp Sigrun off");
+                Assert.Equal(0f, Quake());
 
                 // With the setting off no power of a player harms another.
-                _world.Run("!pvp me on");
+                _world.Run("!pvp Sigrun on");
                 World.Set("Lodge - PvP", "Megin powers hit players", false);
-                MidgardPlus.Api.PowerApi.Cast(sigrun, blow, Me);
-                Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
+                Assert.Equal(0f, Quake());
             }
             finally
             {

@@ -346,6 +346,14 @@ public class Character : MonoBehaviour, Hoverable
         {
             return;
         }
+        // A body another joined player owns takes the hit in that player's own game.
+        ZNetPeer owner = m_nview != null && m_nview.IsValid() && !m_nview.IsOwner() && ZNet.instance != null
+            ? ZNet.instance.GetPeer(m_nview.GetZDO().GetOwner()) : null;
+        if (owner != null)
+        {
+            ValheimHost.As(owner.m_playerName, () => RPC_Damage(0L, hit));
+            return;
+        }
         RPC_Damage(0L, hit);
     }
 

@@ -513,7 +513,8 @@ public class Player : Humanoid
         CreateTombStone();
         System.Console.WriteLine("[world] " + m_playerName + " died");
         Message(MessageHud.MessageType.Center, "$msg_youdied");
-        if (this == m_localPlayer && Game.instance != null)
+        // The game here is the host's: a joined player's own game, which would raise them again, is not run.
+        if (this == m_localPlayer && Game.instance != null && Game.instance.GetPlayerProfile().GetPlayerID() == m_playerID)
         {
             Game.instance.RequestRespawn(10f, true);
         }

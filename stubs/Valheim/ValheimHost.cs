@@ -331,6 +331,7 @@ public static class ValheimHost
             throw new System.ArgumentException("No player named " + name + " has joined.");
         }
         long saved = ZDOMan.s_acting;
+        ZNetPeer client = ZNet.s_client;
         Player local = Player.m_localPlayer;
         ZDOMan.s_acting = peer.m_uid;
         ZNet.s_client = peer;
@@ -342,7 +343,7 @@ public static class ValheimHost
         finally
         {
             ZDOMan.s_acting = saved;
-            ZNet.s_client = null;
+            ZNet.s_client = client;
             Player.m_localPlayer = local;
         }
     }
