@@ -159,7 +159,7 @@ namespace MidgardPlus.Lodge
             LodgeNet.Arted += (op, art, ok, why, fee) =>
             {
                 if (op != ArtRules.OpLearn && op != ArtRules.OpReswear) return;
-                if (!ok && Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, Reason(why));
+                if (!ok && Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, TextApi.T("lodge_build_refused", Reason(why)));
                 if (_panel != null) Refresh();
             };
         }

@@ -263,7 +263,7 @@ namespace MidgardPlus.Lodge.Tests
             Assert.Contains(TextApi.T("lodge_spell_stall_greet"), shown);
             shown = _world.Run("!click " + TextApi.T("lodge_spell_shop_tome", Name("eldtunga"), 50),
                 "!click " + TextApi.T("lodge_spell_shop_buy", 50), "!screen");
-            Assert.Contains(TextApi.T("lodge_spell_shop_bought", Name("eldtunga")), shown);
+            Assert.Contains(TextApi.T("lodge_spell_shop_bought", Glossary.Named("lodge_spell_eldtunga_name")), shown);
             Assert.Equal(30, LodgeNet.Coins(Me));
             Assert.Contains(Me.GetInventory().GetAllItems(), i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MPL_Tome_eldtunga");
             _world.Run("!key Escape");
@@ -271,7 +271,7 @@ namespace MidgardPlus.Lodge.Tests
 
             // Reading the tome teaches its spell into the right hand and uses the tome up.
             shown = _world.Run("!item MPL_Tome_eldtunga");
-            Assert.Contains(TextApi.T("lodge_spell_read", Name("eldtunga")), shown);
+            Assert.Contains(TextApi.T("lodge_spell_read", Glossary.Named("lodge_spell_eldtunga_name")), shown);
             Assert.Equal("eldtunga", State.right);
             Assert.DoesNotContain(Me.GetInventory().GetAllItems(), i => i.m_shared.m_name.StartsWith("$lodge_tome_"));
             // Cast from that hand: the Ond spent comes back.

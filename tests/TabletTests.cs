@@ -75,7 +75,7 @@ namespace MidgardPlus.Lodge.Tests
             QuestNet.Honour(Me.GetPlayerID(), 20);
 
             string shown = Learn();
-            Assert.Contains(TextApi.T("lodge_reason_art_license"), shown);
+            Assert.Contains(TextApi.T("lodge_build_refused", TextApi.T("lodge_reason_art_license")), shown);
             Assert.DoesNotContain("ullarskot", Lodge.State(Me).arts);
             // Every refusal the art rules give reads as a text of its own, never as its key.
             Assert.All(ArtRules.Reasons, code => Assert.NotEqual("lodge_reason_" + code, TextApi.T("lodge_reason_" + code)));

@@ -444,7 +444,7 @@ public static class ValheimHost
             Localization.instance.AddWord(drop.m_itemData.m_shared.m_name, Word(go.name));
         }
 
-        // The game's words for its skills, for the bosses that have no body here, and for its own messages.
+        // The game's words for its skills, for the bosses that have no body here, and for its own messages and tooltips.
         foreach (Skill skill in System.Enum.GetValues(typeof(Skill)))
         {
             Localization.instance.AddWord("skill_" + skill.ToString().ToLowerInvariant(), Word(skill.ToString()));
@@ -453,6 +453,7 @@ public static class ValheimHost
         Localization.instance.AddWord("enemy_seekerqueen", "The Queen");
         Localization.instance.AddWord("enemy_fader", "Fader");
         Localization.instance.AddWord("msg_youdied", "You died");
+        Localization.instance.AddWord("item_weight", "Weight");
 
         foreach (string e in Effects)
         {
