@@ -455,6 +455,9 @@ public static class ValheimHost
         Localization.instance.AddWord("enemy_fader", "Fader");
         Localization.instance.AddWord("msg_youdied", "You died");
         Localization.instance.AddWord("item_weight", "Weight");
+        Localization.instance.AddWord("item_quality", "Quality");
+        Localization.instance.AddWord("item_crafter", "Crafter");
+        Localization.instance.AddWord("inventory_damage", "Damage");
 
         foreach (string e in Effects)
         {
