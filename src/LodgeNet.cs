@@ -619,6 +619,25 @@ namespace MidgardPlus.Lodge
             return null;
         }
 
+        /// <summary>A master's trial passed: kept on the session and the ledger, and sent for the player to adopt.</summary>
+        internal static void PassTrial(long player, string master)
+        {
+            foreach (KeyValuePair<long, Session> pair in Sessions)
+            {
+                if (pair.Value.Player != player || pair.Value.Record == null) continue;
+                Validation.PassTrial(pair.Value.Record, pair.Value.State, master);
+                Ledger.Save(pair.Value.Record);
+                global::ZPackage reply = new global::ZPackage();
+                reply.Write("trial");
+                reply.Write(master ?? "");
+                reply.Write(true);
+                reply.Write(Wire.ToJson(pair.Value.State));
+                reply.Write("");
+                reply.Write(0);
+                ToPeer(pair.Key, "MPL_Arted", reply);
+            }
+        }
+
         private static void Note(Session session, string text)
         {
             Plugin.Log.LogWarning("Lodge ledger, " + session.Name + " ("

@@ -571,6 +571,10 @@ namespace MidgardPlus.Lodge
                     {
                         Payout pay;
                         reason = QuestRules.Claim(record, a, context, out pay);
+                        // A passed stage of the exam is its elder's trial, which the arts he teaches ask for.
+                        if (reason.Length == 0 && QuestRules.ListOf(a) == QuestRules.Exam)
+                            LodgeNet.PassTrial(player,
+                                QuestBook.Elder(QuestRules.ExamPlan(player, context.Salt)[record.exam.stage - 1].Kind)?.id);
                         if (reason.Length == 0 && pay != null)
                             Plugin.Log.LogInfo("Lodge ledger, " + name + " ("
                                 + player.ToString(CultureInfo.InvariantCulture) + "): " + a + " "

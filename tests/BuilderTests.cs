@@ -159,15 +159,27 @@ namespace MidgardPlus.Lodge.Tests
             World.Set(BuilderLook.Section, BuilderLook.Key, BuilderLook.Hall);
             World.Set("Lodge - Megin arts", "Catalog arts", true);
             Player me = Player.m_localPlayer;
-            // Steinarr's trial passed, with the standing and the coin his lesson asks; the hello
-            // that carries it waits out the last one.
-            _world.Run("!wait 2");
-            Lodge.State(me).artTrials.Add("steinarr");
-            Lodge.SaveState(me);
-            LodgeNet.SendHello();
-            QuestNet.Honour(me.GetPlayerID(), 100);
-            Give(2000);
             string[] twice = { "!click Clear filters", "!click Aedileikr", "!click Aedileikr", "!wait 0.5" };
+            // Beside Steinarr, before his trial, he does not teach it.
+            me.transform.position = Ydalir.Where;
+            for (int i = 0; i < 12 && GameObject.Find("MPL_Profari_steinarr(Clone)") == null; i++) _world.Run("!wait 5");
+            _world.Run("!use MPL_Profari_steinarr", "!key Escape");
+            Assert.Contains(TextApi.T("lodge_reason_art_trial"), Open(twice));
+
+            // As a guest again the hunter passes the Trial of Afl with him, sworn to live through it
+            // for the standing his lesson asks.
+            BuilderPanel.Close();
+            _world.FedAndArmed();
+            _world.Run("mpl_lodge reset confirm", "!wait 1", "!use MPL_Profari_steinarr", "!click " + TextApi.T("lodgeq_way_raun_afl_a"),
+                "!click " + TextApi.T("lodgeq_begin_vow", TextApi.T("lodgeq_vow_deathless")), "!wait 0.5");
+            ActiveJob way = QuestNet.View.jobs.Find(j => j.key == "e:0");
+            string prey = QuestRules.Resolve(QuestBook.Job(way.job), 0, way.tier, 0, way.seed).Targets[0];
+            for (int i = 0; i < 5; i++) _world.Run("!spawn " + prey, "!hit me " + prey, "!wait 0.5", "!hit me " + prey, "!wait 0.5", "!hit me " + prey, "!wait 0.5");
+            Assert.Contains(TextApi.T("lodgeq_elder_steinarr_pass"), _world.Run("!wait 2", "!use MPL_Profari_steinarr", "!click " + TextApi.T("lodgeq_report"), "!wait 1"));
+            Assert.Contains("steinarr", Ledger.Load(me.GetPlayerID()).artTrials);
+            _world.Run("!key Escape", "mpl_lodge rank 2", "mpl_lodge megin 10");
+            Internal("Oathline", "Swear", "omen");
+            Give(2000);
             // Away from the hall, at a warden of its own, Steinarr is not there to teach; beside him he is.
             me.transform.position = Ydalir.Where + new Vector3(200f, 0f, 200f);
             Assert.Contains(TextApi.T("lodge_reason_art_teacher"), Open(twice));
@@ -175,7 +187,6 @@ namespace MidgardPlus.Lodge.Tests
 
             BuilderPanel.Close();
             me.transform.position = Ydalir.Where;
-            for (int i = 0; i < 12 && GameObject.Find("MPL_Profari_steinarr(Clone)") == null; i++) _world.Run("!wait 5");
             _world.Run("!use MPL_Profari_steinarr", "!key Escape");
             Open(twice);
             Assert.Contains("aedileikr", Lodge.State(me).arts);
