@@ -27,6 +27,8 @@ namespace Jotunn.Managers
                 m_description = skillConfig.Description ?? "",
                 m_increseStep = skillConfig.IncreaseStep
             });
+            // The skill's name is the game's word for "$skill_<type>", as for the game's own skills.
+            Localization.instance.AddWord("skill_" + type.ToString().ToLowerInvariant(), Localization.instance.Localize(skillConfig.Name ?? ""));
             return type;
         }
     }

@@ -73,6 +73,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return false;
         }
         user.GetInventory().AddItem(m_itemData);
+        // A trophy taken up is kept in the player's trophy list, as the game's pickup does.
+        if (user is Player player && m_itemData.m_shared.m_itemType == ItemData.ItemType.Trophy && m_itemData.m_dropPrefab != null)
+        {
+            player.AddTrophy(m_itemData.m_dropPrefab.name);
+        }
         if (ZNetScene.instance != null && GetComponent<ZNetView>() != null)
         {
             ZNetScene.instance.Destroy(gameObject);

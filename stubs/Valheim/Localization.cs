@@ -36,7 +36,7 @@ public class Localization
             if (text[i] == '$')
             {
                 int end = i + 1;
-                while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_'))
+                while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_' || text[end] == '-'))
                 {
                     end++;
                 }

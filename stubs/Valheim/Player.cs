@@ -418,6 +418,14 @@ public class Player : Humanoid
 
     public List<string> GetTrophies() => new List<string>(m_trophies);
 
+    public void AddTrophy(string name)
+    {
+        if (!m_trophies.Contains(name))
+        {
+            m_trophies.Add(name);
+        }
+    }
+
     // ---- controls and interaction ----
 
     /// <summary>What the player's hands are told this frame: attack and block keys start attacks and blocks.</summary>

@@ -153,7 +153,7 @@ public class Skills : MonoBehaviour
         if (skill != null && skill.Raise(factor) && m_player != null)
         {
             m_player.OnSkillLevelup(type, skill.m_level);
-            m_player.Message(MessageHud.MessageType.TopLeft, "Skill improved " + skill.m_info.m_description + " (" + (int)skill.m_level + ")");
+            m_player.Message(MessageHud.MessageType.TopLeft, "Skill improved $skill_" + type.ToString().ToLowerInvariant() + " (" + (int)skill.m_level + ")");
         }
     }
 
