@@ -688,7 +688,7 @@ namespace MidgardPlus.Lodge
         private static void Rules()
         {
             _home = false;
-            Say(TextApi.T("lodgea_lore_rules", 200, 10),
+            Say(TextApi.T("lodgea_lore_rules", 200, ArenaSettings.Wait),
                 TalkMenu.Choice("lodgew_menu_back", Home));
         }
     }

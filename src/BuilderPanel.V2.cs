@@ -1047,12 +1047,7 @@ namespace MidgardPlus.Lodge
             _focus = shapeId;
             if (entry.Locked)
             {
-                // A second click on the card being looked at asks to learn it, or to reswear a burned
-                // one; the server judges the teacher, the tablet, the rank, the coin and the standing.
-                if (_peek != null && _peek.shape == shapeId && (entry.lockCode == BuilderV2Rules.LockLearn
-                    || entry.lockCode == BuilderV2Rules.LockMaster)) LodgeNet.SendArt(ArtRules.OpLearn, entry.artId);
-                else if (_peek != null && _peek.shape == shapeId && entry.lockCode == BuilderV2Rules.LockBurned)
-                    LodgeNet.SendArt(ArtRules.OpReswear, entry.artId);
+                bool again = _peek != null && _peek.shape == shapeId;
                 // Settle works on _draft. So the draft is swapped for a copy, the copy is settled
                 // as the locked shape and kept as the peek, and the real draft is put back
                 // untouched.
@@ -1065,6 +1060,13 @@ namespace MidgardPlus.Lodge
                 _message = "";
                 _messageBad = false;
                 Refresh();
+                // A second click on the card being looked at asks to learn it, or to reswear a burned
+                // one; the server judges the teacher, the tablet, the rank, the coin and the standing.
+                // It is asked once the card is peeked, so a step taken can open it.
+                if (again && (entry.lockCode == BuilderV2Rules.LockLearn
+                    || entry.lockCode == BuilderV2Rules.LockMaster)) LodgeNet.SendArt(ArtRules.OpLearn, entry.artId);
+                else if (again && entry.lockCode == BuilderV2Rules.LockBurned)
+                    LodgeNet.SendArt(ArtRules.OpReswear, entry.artId);
                 return;
             }
             // An open card ends any peek and becomes the draft's shape through Pick, which then

@@ -160,7 +160,10 @@ namespace MidgardPlus.Lodge
             {
                 if (op != ArtRules.OpLearn && op != ArtRules.OpReswear) return;
                 if (!ok && Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, TextApi.T("lodge_build_refused", Reason(why)));
-                if (_panel != null) Refresh();
+                if (_panel == null) return;
+                Refresh();
+                var opened = ok && _peek != null ? EntryOf(_peek.shape) : null;
+                if (opened != null && opened.artId == art && !opened.Locked) Choose(opened.shapeId);
             };
         }
 

@@ -115,7 +115,7 @@ namespace MidgardPlus.Lodge.Tests
                 Assert.Contains(ArenaNet.View.joined ? TextApi.T("lodgea_greet_floor", 0, 200)
                     : TextApi.T("lodgea_greet_new", TextApi.T("lodgea_hall_name"), 200), shown);
                 shown = Click("lodgea_menu_lore") + Click("lodgea_menu_lore_more") + _world.Run("!screen");
-                Assert.Contains(TextApi.T("lodgea_lore_rules", 200, 10), shown);
+                Assert.Contains(TextApi.T("lodgea_lore_rules", 200, ArenaSettings.Wait), shown);
                 Click("lodgew_menu_back");
                 if (!ArenaNet.View.joined) Click("lodgea_menu_join");
                 shown = Click("lodgea_menu_me") + _world.Run("!screen");

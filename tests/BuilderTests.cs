@@ -190,6 +190,8 @@ namespace MidgardPlus.Lodge.Tests
             _world.Run("!use MPL_Profari_steinarr", "!key Escape");
             Open(twice);
             Assert.Contains("aedileikr", Lodge.State(me).arts);
+            // The card learned opens as the draft, ready to swear.
+            Assert.True(SwearButton().interactable);
 
             // Burned by a broken death oath, the card reswears at the ring for its fee.
             BuilderPanel.Close();
