@@ -125,7 +125,8 @@ namespace MidgardPlus.Lodge
                 // A colon at index 0 is not treated as a separator, so the whole entry is kept.
                 return colon > 0 ? entry.Substring(0, colon) : entry;
             }
-            return firstKind ?? "";
+            // A passed exam has no trial left: the oath is next.
+            return examState == 2 ? "" : firstKind ?? "";
         }
 
         /// <summary>
