@@ -26,7 +26,9 @@ namespace MidgardPlus.Lodge.Tests
             Newcomer();
             Assert.Equal(Affinity.None, Lodge.AffinityOf(Player.m_localPlayer));
             string shown = _world.Run("!use MPL_Mimisbrunnr", "!click Begin",
-                "!click Meet it head on.", "!click Ore for the forge.", "!click Strong arms.", "!screen", "!click " + TextApi.T("lodge_quiz_swear"), "!wait 0.5");
+                "!click Meet it head on.", "!click Ore for the forge.", "!click Strong arms.", "!click Pull at the oars until it passes.",
+                "!click Run it down on foot.", "!click At the gate with my axe.", "!click Wrestling with friends.", "!click An axe or a mace.",
+                "!click Give him food and a seat.", "!click The strongest.", "!click Climb a rock and shoot.", "!click That I never fell back.", "!screen", "!click " + TextApi.T("lodge_quiz_swear"), "!wait 0.5");
             Assert.Contains("Styrkr", shown);
             Assert.Equal(Affinity.Styrkr, Lodge.AffinityOf(Player.m_localPlayer));
             Assert.Contains(MidgardPlus.Api.TextApi.T("lodgew_omen_styrkr"), shown);
@@ -38,7 +40,9 @@ namespace MidgardPlus.Lodge.Tests
         {
             Newcomer();
             _world.Run("!use MPL_Mimisbrunnr", "!click Begin", "!click Shoot it from the ridge.", "!click A new trophy.",
-                "!click A sharp eye.", "!click " + TextApi.T("lodge_quiz_swear"), "!wait 0.5");
+                "!click A sharp eye.", "!click Leap to the sail and turn the ship.", "!click Wait downwind with my bow.", "!click On the roof with my bow.",
+                "!click Fletching arrows for the morning.", "!click A bow.", "!click Watch him from the dark first.", "!click No one. I go my own way.",
+                "!click Climb a rock and shoot.", "!click That my arrows never missed.", "!click " + TextApi.T("lodge_quiz_swear"), "!wait 0.5");
             Assert.Equal(Affinity.Skot, Lodge.AffinityOf(Player.m_localPlayer));
 
             // The well only names the affinity now, and the server refuses to swear the questions again.
@@ -51,7 +55,7 @@ namespace MidgardPlus.Lodge.Tests
             LodgeNet.Quizzed += heard;
             try
             {
-                LodgeNet.SendQuiz(new[] { "a", "a", "a" });
+                LodgeNet.SendQuiz(new[] { "a", "a", "a", "a", "a", "a", "a", "a", "a", "a", "a", "a" });
                 _world.Run("!wait 0.5");
             }
             finally { LodgeNet.Quizzed -= heard; }
