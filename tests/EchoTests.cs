@@ -50,7 +50,9 @@ namespace MidgardPlus.Lodge.Tests
             MimirQuiz.Close();
             MimirQuiz.SetOffered(Me, false);
             _world.Run("!spawn MPL_Mimisbrunnr", "!use MPL_Mimisbrunnr", "!click Begin", "!click Ask the troll what it wants.",
-                "!click A dream I cannot explain.", "!click Quick feet.", "!click " + TextApi.T("lodge_quiz_swear"), "!wait 0.5");
+                "!click A dream I cannot explain.", "!click Quick feet.", "!click Leap to the sail and turn the ship.", "!click Run it down on foot.",
+                "!click Already behind them in the dark.", "!click Wrestling with friends.", "!click A knife.", "!click Watch him from the dark first.",
+                "!click No one. I go my own way.", "!click Slip away down the slope.", "!click That I never fell back.", "!click " + TextApi.T("lodge_quiz_swear"), "!wait 0.5");
             Assert.Equal(Affinity.Odr, Lodge.AffinityOf(Me));
 
             // Full power keeps the sworn affinity; power keys F9 and F10, the bosses down, coins for the swears.

@@ -70,7 +70,9 @@ namespace MidgardPlus.Lodge.Tests
             MimirQuiz.SetOffered(Me, false);
             Go(Ydalir.Where + new Vector3(0f, 0f, 5f));
             _world.Run("!spawn MPL_Mimisbrunnr", "!use MPL_Mimisbrunnr", "!click Begin", "!click Shoot it from the ridge.",
-                "!click A new trophy.", "!click A sharp eye.", "!click " + TextApi.T("lodge_quiz_swear"), "!wait 0.5");
+                "!click A new trophy.", "!click A sharp eye.", "!click Leap to the sail and turn the ship.", "!click Wait downwind with my bow.",
+                "!click On the roof with my bow.", "!click Fletching arrows for the morning.", "!click A bow.", "!click Watch him from the dark first.",
+                "!click No one. I go my own way.", "!click Climb a rock and shoot.", "!click That my arrows never missed.", "!click " + TextApi.T("lodge_quiz_swear"), "!wait 0.5");
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 200);
             QuestNet.Honour(Me.GetPlayerID(), 20);
 
