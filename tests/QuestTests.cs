@@ -140,6 +140,12 @@ namespace MidgardPlus.Lodge.Tests
             _world.Run("!use MPL_Hringvordr", Click("lodgeq_menu_calling"), Click("lodgeq_idn_vargr"), Click("lodgeq_idn_swear", TextApi.T("lodgeq_idn_vargr")), "!wait 0.5");
             Assert.Equal("vargr", QuestNet.View.calling);
             Assert.Equal(coins, Coins());
+            // The board's first slot holds the calling's own contract; handed in, it earns the calling's first star.
+            _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_offers"), Click("lodgeq_job_c_vargr"), Click("lodgeq_take"), "!wait 0.5", "!key Escape");
+            Kill(Held("c_vargr"));
+            _world.Run("!use MPL_Maldagi", Click("lodgeq_tab_held"), Click("lodgeq_job_c_vargr"), Click("lodgeq_hand_in"), "!wait 1", "!key Escape");
+            Assert.Equal(1, QuestNet.View.stars);
+            coins = Coins();
             // A change of calling, once its wait is over, costs coin.
             _world.Run("mpl_admin cleartimers", "!use MPL_Hringvordr", Click("lodgeq_menu_calling"), Click("lodgeq_idn_skati"), Click("lodgeq_idn_swear", TextApi.T("lodgeq_idn_skati")), "!wait 0.5");
             Assert.Equal("skati", QuestNet.View.calling);
