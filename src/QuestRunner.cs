@@ -481,13 +481,15 @@ namespace MidgardPlus.Lodge
         {
             // Report flags: bit 0 means a vow was broken, bit 1 means the contract failed.
             var flags = (run.Broken ? 1 : 0) | (run.Failed ? 2 : 0);
-            QuestNet.Ask("report", run.Key, run.Note, run.Step, run.Progress, flags);
+            var note = run.Note;
+            // Set before asking: on the host the reply comes during Ask, and a refused report's Sync lowers Sent.
             run.Sent = run.Progress;
             run.Note = "";
             run.Dirty = false;
             // Timed tasks gain a point every second, so they report every 5 s instead of every 1 s
             // to limit traffic.
             run.SendAt = Time.time + (run.Task != null && run.Task.Timed ? 5f : 1f);
+            QuestNet.Ask("report", run.Key, note, run.Step, run.Progress, flags);
         }
 
         private static bool Breaks(string vow, Player player)

@@ -95,7 +95,8 @@ public class BaseAI : MonoBehaviour
         return CanSeeTarget(transform, m_character.GetEyePoint(), m_viewRange, m_viewAngle, m_alerted, m_passiveAggresive, target);
     }
 
-    /// <summary>Whether the target is within the view range and (unless alerted) the view cone.</summary>
+    /// <summary>Whether the target is within the view range, shortened by a player's stealth (a crouching player's
+    /// is lower), and (unless alerted) the view cone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CanSeeTarget(Transform me, Vector3 eyePoint, float viewRange, float viewAngle, bool isAlerted, bool passiveAggresive, Character target)
     {
@@ -104,7 +105,7 @@ public class BaseAI : MonoBehaviour
             return false;
         }
         Vector3 to = target.GetCenterPoint() - eyePoint;
-        if (to.magnitude > viewRange)
+        if (to.magnitude > viewRange * (target is Player player ? player.GetStealthFactor() : 1f))
         {
             return false;
         }

@@ -1,7 +1,8 @@
 // Stand-in for Valheim's MonsterAI (the game's assembly, not available here), written for this project:
 // the brain of hostile and tamed creatures. Each step it picks the nearest enemy it sees or hears as its
-// target, runs to it and attacks when in reach (through Humanoid.StartAttack), or follows its follow
-// target, or returns to its patrol point. A sleeping creature wakes when an enemy comes near.
+// target, runs to where it last sensed it and attacks when in reach (through Humanoid.StartAttack), gives
+// up a target it has not sensed for a while and calms down, or follows its follow target, or returns to
+// its patrol point. A sleeping creature wakes when an enemy comes near.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -21,6 +22,8 @@ public class MonsterAI : BaseAI
     protected Character m_targetCreature;
     protected GameObject m_follow;
     protected float m_nextAttack;
+    protected Vector3 m_lastKnownTargetPos;
+    protected float m_timeSinceSensedTargetCreature;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void Awake()
@@ -35,6 +38,8 @@ public class MonsterAI : BaseAI
         m_targetCreature = target;
         if (target != null)
         {
+            m_lastKnownTargetPos = target.transform.position;
+            m_timeSinceSensedTargetCreature = 0f;
             SetAlerted(true);
         }
     }
@@ -58,7 +63,7 @@ public class MonsterAI : BaseAI
         if (attacker != null && (m_targetCreature == null || m_targetCreature.IsDead()) && attacker != m_character
             && (IsEnemy(attacker) || m_aggravated || !attacker.IsPlayer()))
         {
-            m_targetCreature = attacker;
+            SetTarget(attacker);
         }
     }
 
@@ -89,8 +94,20 @@ public class MonsterAI : BaseAI
         }
         if (m_targetCreature != null)
         {
+            // A target out of sight and earshot is sought where it was last sensed, and given up after ten seconds.
+            if (CanSeeTarget(m_targetCreature) || CanHearTarget(m_targetCreature))
+            {
+                m_lastKnownTargetPos = m_targetCreature.transform.position;
+                m_timeSinceSensedTargetCreature = 0f;
+            }
+            else if ((m_timeSinceSensedTargetCreature += dt) > 10f)
+            {
+                m_targetCreature = null;
+                SetAlerted(false);
+                return true;
+            }
             float reach = m_character.GetRadius() + m_targetCreature.GetRadius() + AttackRange();
-            if (MoveTo(dt, m_targetCreature.transform.position, reach, true))
+            if (MoveTo(dt, m_lastKnownTargetPos, reach, true) && m_timeSinceSensedTargetCreature == 0f)
             {
                 Vector3 to = m_targetCreature.transform.position - transform.position;
                 to.y = 0f;

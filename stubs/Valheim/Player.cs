@@ -1,7 +1,7 @@
 // Stand-in for Valheim's Player (the game's assembly, not available here), written for this project:
 // the player's body: id and name, foods that set the health cap through GetTotalFoodValue and heal, skills,
 // carry weight, stealth, PvP, known texts and trophies, custom data, controls read from the keys each
-// frame (SetControls starts attacks), the sit key and the auto-pickup of items lying near, interaction,
+// frame (SetControls starts attacks and crouches), the sit key and the auto-pickup of items lying near, interaction,
 // and a death that leaves a tombstone with the inventory and asks the game for a respawn. Messages go through MessageHud.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -84,7 +84,7 @@ public class Player : Humanoid
         {
             // The keys the host presses stand for the player's hands, as the game's controller reads them.
             SetControls(Vector3.zero, Input.GetMouseButtonDown(0), Input.GetMouseButton(0), Input.GetMouseButtonDown(2),
-                Input.GetMouseButton(2), Input.GetMouseButtonDown(1), Input.GetMouseButton(1), false, false, false, false, false);
+                Input.GetMouseButton(2), Input.GetMouseButtonDown(1), Input.GetMouseButton(1), false, ZInput.GetButtonDown("Crouch"), false, false, false);
             AutoPickup();
             // The sit key sits down, and stands up again when already sitting.
             if (ZInput.GetButtonDown("Sit"))
@@ -291,6 +291,8 @@ public class Player : Humanoid
 
     public override bool IsCrouching() => m_crouching;
 
+    public float GetStealthFactor() => m_stealthFactor;
+
     public override bool IsBlocking() => m_blocking;
 
     public override bool IsTeleporting() => m_teleporting;
@@ -428,12 +430,17 @@ public class Player : Humanoid
 
     // ---- controls and interaction ----
 
-    /// <summary>What the player's hands are told this frame: attack and block keys start attacks and blocks.</summary>
+    /// <summary>What the player's hands are told this frame: attack and block keys start attacks and blocks, and
+    /// the crouch key crouches or stands up again, as the game's crouch toggles.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
         bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
         m_blocking = blockHold;
+        if (crouch)
+        {
+            m_crouching = !m_crouching;
+        }
         if (attack)
         {
             StartAttack(null, false);
