@@ -181,14 +181,20 @@ namespace MidgardPlus.Lodge
                 }
             }
 
+            SendArted(sender, op, art, reason.Length == 0, adopted != null ? Wire.ToJson(adopted) : "", reason, spent);
+        }
+
+        // The answer to an art step: what was asked, whether it was taken, the state to adopt, why not and the coin spent.
+        private static void SendArted(long peer, string op, string art, bool ok, string state, string reason, int spent)
+        {
             global::ZPackage reply = new global::ZPackage();
             reply.Write(op);
             reply.Write(art);
-            reply.Write(reason.Length == 0);
-            reply.Write(adopted != null ? Wire.ToJson(adopted) : "");
+            reply.Write(ok);
+            reply.Write(state);
             reply.Write(reason);
             reply.Write(spent);
-            ToPeer(sender, "MPL_Arted", reply);
+            ToPeer(peer, "MPL_Arted", reply);
         }
 
         private static int Bosses()
@@ -627,14 +633,7 @@ namespace MidgardPlus.Lodge
                 if (pair.Value.Player != player || pair.Value.Record == null) continue;
                 Validation.PassTrial(pair.Value.Record, pair.Value.State, master);
                 Ledger.Save(pair.Value.Record);
-                global::ZPackage reply = new global::ZPackage();
-                reply.Write("trial");
-                reply.Write(master ?? "");
-                reply.Write(true);
-                reply.Write(Wire.ToJson(pair.Value.State));
-                reply.Write("");
-                reply.Write(0);
-                ToPeer(pair.Key, "MPL_Arted", reply);
+                SendArted(pair.Key, "trial", master ?? "", true, Wire.ToJson(pair.Value.State), "", 0);
             }
         }
 

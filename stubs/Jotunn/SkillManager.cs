@@ -28,7 +28,7 @@ namespace Jotunn.Managers
                 m_increseStep = skillConfig.IncreaseStep
             });
             // The skill's name is the game's word for "$skill_<type>", as for the game's own skills.
-            Localization.instance.AddWord("skill_" + type.ToString().ToLowerInvariant(), Localization.instance.Localize(skillConfig.Name ?? ""));
+            Localization.instance.AddWord(Skills.NameToken(type), Localization.instance.Localize(skillConfig.Name ?? ""));
             return type;
         }
     }

@@ -94,13 +94,16 @@ public class Skills : MonoBehaviour
         m_player = GetComponent<Player>();
     }
 
+    /// <summary>The game's word for the skill's name, "skill_<type>" (without its "$").</summary>
+    internal static string NameToken(SkillType type) => "skill_" + type.ToString().ToLowerInvariant();
+
     /// <summary>The skill's definition: the player's own, a mod's, or a plain one for the game's skills.</summary>
     public SkillDef GetSkillDef(SkillType type)
     {
         SkillDef def = m_skills.Find(d => d.m_skill == type) ?? s_registeredDefs.Find(d => d.m_skill == type);
         if (def == null && type != SkillType.None && type != SkillType.All && System.Enum.IsDefined(typeof(SkillType), type))
         {
-            def = new SkillDef { m_skill = type, m_description = "$skill_" + type.ToString().ToLowerInvariant() };
+            def = new SkillDef { m_skill = type, m_description = "$" + NameToken(type) };
             m_skills.Add(def);
         }
         return def;
@@ -153,7 +156,7 @@ public class Skills : MonoBehaviour
         if (skill != null && skill.Raise(factor) && m_player != null)
         {
             m_player.OnSkillLevelup(type, skill.m_level);
-            m_player.Message(MessageHud.MessageType.TopLeft, "Skill improved $skill_" + type.ToString().ToLowerInvariant() + " (" + (int)skill.m_level + ")");
+            m_player.Message(MessageHud.MessageType.TopLeft, "Skill improved $" + NameToken(type) + " (" + (int)skill.m_level + ")");
         }
     }
 

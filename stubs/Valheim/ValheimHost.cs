@@ -448,7 +448,7 @@ public static class ValheimHost
         // The game's words for its skills, for the bosses that have no body here, and for its own messages and tooltips.
         foreach (Skill skill in System.Enum.GetValues(typeof(Skill)))
         {
-            Localization.instance.AddWord("skill_" + skill.ToString().ToLowerInvariant(), Word(skill.ToString()));
+            Localization.instance.AddWord(Skills.NameToken(skill), Word(skill.ToString()));
         }
         Localization.instance.AddWord("enemy_goblinking", "Yagluth");
         Localization.instance.AddWord("enemy_seekerqueen", "The Queen");
