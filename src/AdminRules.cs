@@ -174,6 +174,7 @@ namespace MidgardPlus.Lodge
             state.path = record.path ?? "";
             state.perks = new List<string>(record.perks ?? new List<string>());
             state.stats = new List<string>(record.stats ?? new List<string>());
+            state.mastery = new List<string>(record.mastery ?? new List<string>());
             return state;
         }
 
