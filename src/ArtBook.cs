@@ -42,7 +42,9 @@ namespace MidgardPlus.Lodge
         /// Set even when loading fails, so a missing or broken book is not read again on every
         /// access.
         /// </summary>
-        static bool _loaded;
+        static volatile bool _loaded;
+        // Set while Load fills the tables, so a nested Ensure on the loading thread returns at once.
+        static bool _filling;
         static string _hash = "";
         static int _version;
 
@@ -223,11 +225,13 @@ namespace MidgardPlus.Lodge
                 // table empty. It does not keep the previous book.
                 Clear();
                 // This is set before the readers run. CoefScale, called from MakeShape, goes
-                // through Ensure. With the flag set, that call returns at once instead of loading
+                // through Ensure. With _filling set, that call returns at once instead of loading
                 // the bundled book inside this load.
-                _loaded = true;
+                _filling = true;
                 if (root == null)
                 {
+                    _filling = false;
+                    _loaded = true;
                     return false;
                 }
 
@@ -254,6 +258,8 @@ namespace MidgardPlus.Lodge
                     Add(Read(MiniJson.Map(item), true));
                 }
 
+                _filling = false;
+                _loaded = true;
                 return ArtList.Count > 0;
             }
         }
@@ -581,7 +587,7 @@ namespace MidgardPlus.Lodge
 
             lock (Gate)
             {
-                if (_loaded)
+                if (_loaded || _filling)
                 {
                     return;
                 }
