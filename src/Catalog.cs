@@ -202,6 +202,12 @@ namespace MidgardPlus.Lodge
         private static bool _loaded;
 
         /// <summary>
+        /// Set only once the first load, extras included, has finished, so a reader that skips the
+        /// lock never sees a half-filled catalogue.
+        /// </summary>
+        private static volatile bool _ensured;
+
+        /// <summary>
         /// Taken from "v" on a fresh Load only. Extra files never change it.
         /// </summary>
         private static int _version;
@@ -639,7 +645,7 @@ namespace MidgardPlus.Lodge
         /// </summary>
         private static void Ensure()
         {
-            if (_loaded)
+            if (_ensured)
             {
                 return;
             }
@@ -648,6 +654,8 @@ namespace MidgardPlus.Lodge
             {
                 if (_loaded)
                 {
+                    _ensured = true;
+
                     return;
                 }
 
@@ -682,6 +690,8 @@ namespace MidgardPlus.Lodge
 
                     MergeExtras();
                 }
+
+                _ensured = true;
             }
         }
 
