@@ -172,10 +172,10 @@ namespace MidgardPlus.Lodge
 
                 if (!done)
                 {
-                    if (travelled >= f.Range || Time.time - started >= f.MaxTime)
+                    if (travelled >= f.Range || Time.time - started >= f.MaxTime + (f.Back ? 4f : 0f))
                     {
                         // Without an owner there is no home, so the flight ends instead.
-                        if (f.Returns && !f.Back && f.Owner != null) { f.Back = true; struck.Clear(); }
+                        if (f.Returns && !f.Back && f.Owner != null) { f.Back = true; struck.Clear(); travelled = 0f; }
                         else done = true;
                     }
                 }
