@@ -122,7 +122,9 @@ namespace MidgardPlus.Lodge
 
             ShapeInfo shape = Catalog.Shape(id);
             ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(body) : null;
-            float gap = zdo != null ? Vector3.Distance(zdo.GetPosition(), at) : 0f;
+            if (zdo == null || zdo.GetOwner() != sender || zdo.GetLong("playerID") != playerId) return;
+            name = zdo.GetString("playerName", name);
+            float gap = Vector3.Distance(zdo.GetPosition(), at);
             float last;
             // A sender with no accepted summon counts as 999 s since the last one, so the cooldown
             // passes.
