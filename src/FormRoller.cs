@@ -11,6 +11,7 @@ internal sealed class FormRoller : MonoBehaviour {
   internal float Across = 1.4f;
 
   float _born;
+  Vector3 _pending;
 
   void Start() {
     _born = Time.time;
@@ -30,7 +31,10 @@ internal sealed class FormRoller : MonoBehaviour {
     // Only ground travel turns the roller. Rising or falling with the floor does not.
     move.y = 0f;
     transform.position = at;
-    if (move.sqrMagnitude > 1e-4f) {
+    _pending += move;
+    if (_pending.sqrMagnitude > 1e-4f) {
+      move = _pending;
+      _pending = Vector3.zero;
       var axis = Vector3.Cross(Vector3.up, move.normalized);
       // The turn angle is distance over radius. With Across 1.4 the radius is 0.7, so a 0.7 m step
       // turns 1 rad, about 57.3°. The radius never drops below 0.2.
