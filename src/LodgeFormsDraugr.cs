@@ -38,7 +38,7 @@ internal static class DraugrOath
         };
         FormEffects.Give(player, 6, 0, seconds);
         live.Struck++;
-        Looks.Play(live.Shape.id, live.Def.element, player.transform.position,
+        Looks.Play(live.Shape.id, _sworn.Element, player.transform.position,
             player.transform.forward, true, live.Size);
         FormsB.Say(player, "lodge_formb_armed", Mathf.RoundToInt(seconds));
         return true;
