@@ -325,7 +325,7 @@ namespace MidgardPlus.Lodge
         }
 
         // The identity and whereabouts of the sender as the host sees them. A peer the host
-        // does not know gives 0.
+        // does not know, or whose character it cannot read, gives 0.
         private static long TruePlayer(long sender, long claimed, out string name, out Vector3 at)
         {
             name = "";
@@ -364,10 +364,9 @@ namespace MidgardPlus.Lodge
                 at = zdo.GetPosition();
             }
 
-            long id = zdo != null ? zdo.GetLong(ZDOVars.s_playerID, 0L) : 0L;
-            // The player id stored on the ZDO wins over the claimed one. The claim is used only
-            // when the ZDO has none.
-            return id != 0L ? id : claimed;
+            // Only the player id stored on the ZDO counts. Without it the result is 0, and OnAsk
+            // drops the ask.
+            return zdo != null ? zdo.GetLong(ZDOVars.s_playerID, 0L) : 0L;
         }
 
         // What the keeper can see about a hunter when it judges an ask. The held quest ledger

@@ -223,8 +223,8 @@ namespace MidgardPlus.Lodge
 
         /// <summary>
         /// Who is really asking, given who the sender claims to be: their character's
-        /// player id from the world where it can be found, else the claimed one. A
-        /// sender with no peer is not handled.
+        /// player id from the world where it can be found, else 0. A sender with no
+        /// peer is not handled.
         /// </summary>
         private static long TruePlayer(long sender, long claimed, out string name, out Vector3 at)
         {
@@ -245,10 +245,9 @@ namespace MidgardPlus.Lodge
             var zdo = ZDOMan.instance != null && !peer.m_characterID.IsNone()
                 ? ZDOMan.instance.GetZDO(peer.m_characterID) : null;
             if (zdo != null) at = zdo.GetPosition();
-            // The id stored on the character object takes precedence over the claimed one. The
-            // claim is used only when no character can be read.
-            long id = zdo != null ? zdo.GetLong(ZDOVars.s_playerID, 0L) : 0L;
-            return id != 0 ? id : claimed;
+            // Only the id stored on the character object counts. Without it the result is 0, and
+            // the request is dropped.
+            return zdo != null ? zdo.GetLong(ZDOVars.s_playerID, 0L) : 0L;
         }
 
         /// <summary>Where a candidate is: (position, dead, gone).</summary>
