@@ -439,6 +439,8 @@ namespace MidgardPlus.Lodge
         private static void End(ArtMark mark)
         {
             mark.Done = true;
+            if (mark.Art != null && mark.Foe != null && mark.Art.B("sharedTrack", false))
+                Tag(mark.Foe, BrandKey, "");
             if (mark.Pin != null && Minimap.instance != null)
             {
                 Minimap.instance.RemovePin(mark.Pin);
