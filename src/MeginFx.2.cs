@@ -59,6 +59,7 @@ namespace MidgardPlus.Lodge
         private static readonly List<ParticleSystem> Systems = new List<ParticleSystem>(12);
         private static readonly List<Light> Lamps = new List<Light>(4);
         private static readonly List<Renderer> Shown = new List<Renderer>(12);
+        private static readonly List<KeyValuePair<Renderer, Material>> Thinned = new List<KeyValuePair<Renderer, Material>>();
 
         // What counts as a key word to look for in a light or a particle's name. The rest of
         // Valheim is not one naming scheme, so it is a handful of words rather than a match.
@@ -569,11 +570,12 @@ namespace MidgardPlus.Lodge
             burst.transform.SetParent(on.transform, false);
             var sparks = burst.AddComponent<ParticleSystem>();
             // A newly added system starts playing, and its duration cannot be set while it plays.
-            // It is stopped and cleared first, and play on awake then starts it with the new
-            // settings.
+            // It is stopped and cleared first, and played again once the new settings are in
+            // place.
             sparks.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             ParticleSystem.MainModule main = sparks.main;
             main.loop = false; main.playOnAwake = true; main.duration = 0.3f;
+            main.stopAction = ParticleSystemStopAction.Destroy;
             main.startLifetime = new ParticleSystem.MinMaxCurve(0.25f, 0.5f);
             main.startSpeed    = new ParticleSystem.MinMaxCurve(2f, 5f);
             main.startSize     = new ParticleSystem.MinMaxCurve(size * 0.5f, size);
@@ -605,6 +607,7 @@ namespace MidgardPlus.Lodge
             rend.renderMode = ParticleSystemRenderMode.Billboard;
             rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             rend.receiveShadows = false;
+            sparks.Play(true);
         }
 
         private static Texture2D _sparkDot;
@@ -644,6 +647,7 @@ namespace MidgardPlus.Lodge
         internal static void Thin(GameObject made, Color tone, float alpha)
         {
             if (made == null) { return; }
+            Thinned.RemoveAll(pair => { if (pair.Key != null) { return false; } if (pair.Value != null) { UnityEngine.Object.Destroy(pair.Value); } return true; });
             made.GetComponentsInChildren(true, Shown);
             foreach (Renderer shown in Shown)
             {
@@ -653,12 +657,17 @@ namespace MidgardPlus.Lodge
                 for (int i = 0; i < solid.Length; i++)
                 {
                     Material from = solid[i];
-                    // Unlike Solid, this works on materials at or above the solid queue only. Each
-                    // call makes new copies, with no cache and no cap.
+                    // Unlike Solid, this works on materials at or above the solid queue only. A copy
+                    // made here is reused when thinned again, and destroyed once its renderer is gone.
                     if (from == null || from.renderQueue < OpaqueQueue) { continue; }
-                    var thin = new Material(from);
-                    thin.name = from.name + "_Thin";
-                    thin.hideFlags = HideFlags.HideAndDontSave;
+                    bool again = Thinned.Exists(pair => pair.Value == from);
+                    var thin = again ? from : new Material(from);
+                    if (!again)
+                    {
+                        thin.name = from.name + "_Thin";
+                        thin.hideFlags = HideFlags.HideAndDontSave;
+                        Thinned.Add(new KeyValuePair<Renderer, Material>(shown, thin));
+                    }
                     for (int p = 0; p < Tints.Length; p++)
                     {
                         if (!thin.HasProperty(Tints[p])) { continue; }
