@@ -314,7 +314,7 @@ public static class MimirQuiz
             ? Api.TextApi.T("lodge_quiz_bad_answers")
             : Progression.Reason(reason);
         // A reply after the screen closed only records the reason.
-        if (IsOpen) Show(StageResult);
+        if (IsOpen && Stage == StageResult) Show(StageResult);
     }
 
     static void Hold(bool want)
@@ -595,7 +595,7 @@ public static class MimirQuiz
         {
             _waiting = false;
             _note = Api.TextApi.T("lodge_quiz_no_answer");
-            Show(StageResult);
+            if (Stage == StageResult) Show(StageResult);
             return;
         }
 
