@@ -112,13 +112,16 @@ namespace MidgardPlus.Lodge
                     // The damage is scaled by the distance flown (OffenceMaths.Falloff).
                     float baseDamage = shot.Damage;
                     Vector3 from = shot.From;
-                    shot.Damage = 0f;
                     shot.OnHit = (flight, who) =>
                         Off.Strike(player, live, who, baseDamage * OffenceMaths.Falloff(Vector3.Distance(from, who.transform.position), range), flight.Push, who.transform.position - from);
                 }
                 // Riders wraps whatever OnHit is already set, so it must run after the falloff
                 // handler is attached or that handler would be lost.
                 Riders(player, live, art, shot, hue);
+                if (falloff)
+                {
+                    shot.Damage = 0f;
+                }
                 Flights.Launch(shot);
                 // Only every third round (0, 3, 6, …) is sent to Play.
                 if (i % 3 == 0)
