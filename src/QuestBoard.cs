@@ -482,6 +482,7 @@ namespace MidgardPlus.Lodge
                 return;
             }
             JobInfo step = QuestBook.Job(chain.steps[at]);
+            if (step == null) { _detail.text = ""; return; }
             string closed = QuestRules.ChainProblem(view.chains, chain, rank, view.worldTier);
             int tier = QuestRules.TierOf(step, 0, view.worldTier);
             sb.Append(TextApi.T("lodgeq_chain_step", at + 1, chain.steps.Count)).Append(": ").Append(TextApi.T("lodgeq_job_" + step.id)).Append('\n');
