@@ -280,7 +280,10 @@ internal static class QuestTracker
     {
         RectTransform rect = _root != null ? _root.transform as RectTransform : null;
         if (rect == null) return;
-        float y = Moved() ? Top : Clear(rect);
+        // A panel the layout moved keeps the layout's place; NaN places it again once it is no longer
+        // moved.
+        if (Moved()) { _placedY = float.NaN; return; }
+        float y = Clear(rect);
         // A change under half a unit is ignored, so layout jitter does not move the panel every
         // tick.
         if (!float.IsNaN(_placedY) && Mathf.Abs(y - _placedY) < 0.5f) return;
