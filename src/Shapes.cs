@@ -410,9 +410,9 @@ namespace MidgardPlus.Lodge
 
         internal static void InCone(Player player, Vector3 from, Vector3 way, float range, float angle, bool hitPlayers, List<Character> into)
         {
-            // The gather sphere is centred halfway along the wedge and padded by two metres, so it
-            // covers the whole wedge before the angle filter.
-            Blows.InRange(player, from + way * (range * 0.5f), range * 0.5f + 2f, hitPlayers, into);
+            // The gather sphere is centred on the caster with the wedge's reach and padded by two
+            // metres, so it covers the whole wedge at any spread before the angle filter.
+            Blows.InRange(player, from, range + 2f, hitPlayers, into);
             // The angle is clamped to between 10 and 360 degrees and halved, so a spread of 90
             // keeps targets within 45 degrees of the look.
             float half = Mathf.Clamp(angle, 10f, 360f) * 0.5f;
