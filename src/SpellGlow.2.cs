@@ -414,7 +414,7 @@ namespace MidgardPlus.Lodge
             // When spells are off or there is no local player, all shown effects are removed.
             if (me == null || !Spellcraft.On)
             {
-                if (All.Count > 0) Forget();
+                if (All.Count > 0 || Streams.Count > 0 || MantleWorn.Count > 0 || Veils.Count > 0 || Shimmers.Count > 0 || Marks.Count > 0) Forget();
                 return;
             }
 
