@@ -103,19 +103,25 @@ namespace MidgardPlus.Lodge.Tests
         [Fact]
         public void Megin_arts_mark_a_foe_lay_a_trap_and_conjure_a_sword()
         {
-            Fresh("feigdarmark", "gryfja", "aedileikr");
+            Fresh("feigdarmark", "gryfja", "aedileikr", "hvellr");
             Swear(0, "art.feigdarmark");
             Swear(1, "art.gryfja");
             Swear(2, "art.aedileikr");
+            Swear(3, "art.hvellr");
             // The mark takes the troll in sight, and the trap falls where the caster aims, at the art's range.
             Character troll = Spawned("Troll", 15f);
             troll.GetComponent<BaseAI>().enabled = false;
+            // The burst strikes all round the caster, so a troll standing behind is struck too.
+            Character behind = Spawned("Troll", -3f);
+            behind.GetComponent<BaseAI>().enabled = false;
             float before = Lodge.Megin;
             Press(0);
             Press(1);
+            Press(3);
             _world.Run("!wait 2");
             Press(2);
             Assert.True(troll.GetHealth() < troll.GetMaxHealth());
+            Assert.True(behind.GetHealth() < behind.GetMaxHealth());
             Assert.True(Caster.CooldownLeft(0) > 0f && Caster.CooldownLeft(1) > 0f && Caster.CooldownLeft(2) > 0f);
             Assert.True(Lodge.Megin < before);
             ItemDrop.ItemData sword = Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "MPL_Art_aedileikr");
