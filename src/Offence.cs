@@ -419,7 +419,7 @@ namespace MidgardPlus.Lodge
             }
 
             // A step through walls needs an exit on the far side: refuse rather than spend the cast.
-            if (art.B("throughWalls", false) && Exit(player, Range(live, art), out _, out _) == 0)
+            if (art.B("throughWalls", false) && Exit(player, Range(live, art), out _, out _) == ExitNone)
             {
                 return "lodge_arts_b_no_wall";
             }
@@ -501,7 +501,7 @@ namespace MidgardPlus.Lodge
 
                 Off.Move(player, exit + (Vector3.up * 0.1f));
                 // Step 1 is the seam, carrying openTime. Show clamps it to 0.5..10 s.
-                Off.Play(player, art, 1, entry, exit - entry, art.F("openTime", 4f), true);
+                Off.Play(player, art, StepSeam, entry, exit - entry, art.F("openTime", 4f), true);
                 return true;
             }
 
@@ -529,7 +529,7 @@ namespace MidgardPlus.Lodge
                     PilotFace(player, target.transform.position);
 
                     Off.Strike(player, live, target, live.Built.Damage > 0f ? live.Built.Damage : Off.Hit(live, art, 0.4f), 2f, target.transform.position - spot);
-                    Off.Play(player, art, 0, from + Vector3.up, spot - from, 1f, true);
+                    Off.Play(player, art, StepFlash, from + Vector3.up, spot - from, 1f, true);
                     return true;
                 }
 
@@ -548,13 +548,13 @@ namespace MidgardPlus.Lodge
                 Off.Say(player, "lodge_arts_b_haste", Mathf.RoundToInt(seconds));
                 // The seconds ride in the direction's length. Show clamps them to 1..30, so sparks
                 // can stop before a longer haste ends.
-                Off.Play(player, art, 3, from, Vector3.up * seconds, 0f, true);
+                Off.Play(player, art, StepRun, from, Vector3.up * seconds, 0f, true);
                 return true;
             }
 
             // The plain step forward is a dash.
             Vector3 to = Blows.Dash(player, Range(live, art));
-            Off.Play(player, art, 0, from + Vector3.up, to - from, 0.5f, true);
+            Off.Play(player, art, StepFlash, from + Vector3.up, to - from, 0.5f, true);
             return true;
         }
 
@@ -601,7 +601,7 @@ namespace MidgardPlus.Lodge
                 push.y = Mathf.Max(push.y, 0.35f);
                 push = push.normalized;
 
-                Off.Play(player, art, 2, player.transform.position, -aim, 0f, true);
+                Off.Play(player, art, StepBurst, player.transform.position, -aim, 0f, true);
                 float t = 0f;
                 const float life = 0.3f;
                 while (t < life)

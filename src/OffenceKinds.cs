@@ -98,11 +98,11 @@ namespace MidgardPlus.Lodge
                     Damage = built.Damage > 0f ? built.Damage : Off.Hit(live, art, 0.15f),
                     Push = built.Push,
                     Type = live.Element,
-                    Ball = count <= 8 ? Off.Visual(art, 0) : "",
+                    Ball = count <= ManyBalls ? Off.Visual(art, 0) : "",
                     BallScale = 0.4f,
                     Hue = hue,
                     Tint = tint,
-                    Trail = count <= 8 ? 0.14f : 0.08f,
+                    Trail = count <= ManyBalls ? 0.14f : 0.08f,
                     Homing = art.B("seek"),
                     Seek = seek,
                     MaxTime = 3f

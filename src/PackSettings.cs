@@ -99,7 +99,7 @@ namespace MidgardPlus.Lodge
             Packs.Gate = Open;
             // Reads the setting at each call, so a change applies without rebinding.
             WheelRules.On = () => Wheel != null && Wheel.Value;
-            WheelRules.Unbound = () => SigStatus.Has(Player.m_localPlayer, 5);
+            WheelRules.Unbound = () => SigStatus.Has(Player.m_localPlayer, SigStatus.Ragnarok);
             // Reads the second affinity from the local player's state, whatever affinity is passed
             // in. With no local player it gives None.
             WheelRules.Second = own =>

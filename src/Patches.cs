@@ -75,7 +75,7 @@ namespace MidgardPlus.Lodge
         {
             // Returning false skips the original StartAttack and reports no attack started.
             // Players are never held this way.
-            if (__instance != null && !__instance.IsPlayer() && SigStatus.Has(__instance, 3)) { __result = false; return false; }
+            if (__instance != null && !__instance.IsPlayer() && SigStatus.Has(__instance, SigStatus.Sealed)) { __result = false; return false; }
             return true;
         }
     }

@@ -144,7 +144,7 @@ namespace MidgardPlus.Lodge
             // The mastery bonus is judged at the player's level for the first pane and at level
             // 100 for the full one.
             bool startMaster = Validation.Bonus(state, slot, level) > 0;
-            bool fullMaster = Validation.Bonus(state, slot, 100) > 0;
+            bool fullMaster = Validation.Bonus(state, slot, PreviewRules.FullLevel) > 0;
 
             // The slot is appended because the mastery bonus is looked up per slot.
             string signature = PreviewRules.Signature(draft, own, level, fullMaster, effects) + "|" + slot;

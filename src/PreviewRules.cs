@@ -169,7 +169,7 @@ namespace MidgardPlus.Lodge
             {
                 drawn++;
             }
-            if (mastery >= 3 && drawn < allowance)
+            if (mastery >= MasteredFrom && drawn < allowance)
             {
                 drawn++;
             }

@@ -649,7 +649,7 @@ namespace MidgardPlus.Lodge
             {
                 // The figure lives for all its swings plus 1.2 s. With 4 swings at 0.8 s that is
                 // 4.4 s, so it is gone before the next 6 s cycle.
-                var giant = Figure.Raise(feet, way, _tone, 3f, false, count * tick + 1.2f);
+                var giant = Figure.Raise(feet, way, _tone, FigureTall, false, count * tick + 1.2f);
                 if (giant == null) return;
                 Adopt(giant.gameObject);
                 // The figure swings at the same tempo as the live one.

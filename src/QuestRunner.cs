@@ -259,7 +259,7 @@ namespace MidgardPlus.Lodge
             var near = distance * (0.9f + 0.3f * dice.Unit());
             // For a timed contract the search may not go past 1.25 times the distance, which keeps
             // the walk inside the time limit. Untimed contracts can drift outward without limit.
-            var far = timed ? distance * 1.25f : float.MaxValue;
+            var far = timed ? distance * TimedReach : float.MaxValue;
             var water = ZoneSystem.instance.m_waterLevel;
             var flat = Vector3.zero;
             // The search walks a golden-angle spiral. The first 30 tries step 10 m apart and later
@@ -389,7 +389,7 @@ namespace MidgardPlus.Lodge
 
         private static void Glow(Run run, QuestTask task, Vector3 site, float far)
         {
-            var shown = task.Kind == "find" ? 70f : 400f;
+            var shown = task.Kind == "find" ? QuestBeacon.FindReveal : QuestBeacon.ShowRange;
             // Hysteresis: the beacon appears inside the shown range but is only removed beyond
             // 1.15 times that range. For a find task this is 70 m and 80.5 m, so it does not
             // flicker at the edge.
@@ -464,7 +464,7 @@ namespace MidgardPlus.Lodge
                     var limit = QuestRules.LimitSeconds(run.Job, run.Info);
                     // Once the limit plus about 47 s has passed, the run is marked dirty every
                     // TalkBreak seconds so the server is prompted to settle the overdue contract.
-                    if (limit > 0.0 && QuestRules.Seconds(QuestNet.Now - run.Job.acceptedAt) > limit + 45.0 + 2.0 && Time.time >= run.LateAt)
+                    if (limit > 0.0 && QuestRules.Seconds(QuestNet.Now - run.Job.acceptedAt) > limit + QuestRules.GraceSeconds + 2.0 && Time.time >= run.LateAt)
                     {
                         run.LateAt = Time.time + TalkBreak;
                         run.Dirty = true;
@@ -480,7 +480,7 @@ namespace MidgardPlus.Lodge
         private static void Send(Run run)
         {
             // Report flags: bit 0 means a vow was broken, bit 1 means the contract failed.
-            var flags = (run.Broken ? 1 : 0) | (run.Failed ? 2 : 0);
+            var flags = (run.Broken ? QuestRules.FlagBroken : 0) | (run.Failed ? QuestRules.FlagFailed : 0);
             var note = run.Note;
             // Set before asking: on the host the reply comes during Ask, and a refused report's Sync lowers Sent.
             run.Sent = run.Progress;
