@@ -75,7 +75,7 @@ namespace MidgardPlus.Lodge {
         public List<string> steps = new List<string>();
     }
 
-    /// <summary>The flat timing facts one leaf kind's runtime needs (spec §19.2).</summary>
+    /// <summary>The flat timing facts one leaf kind's runtime needs.</summary>
     public sealed class TaskKindInfo {
         public string id = "";
         public float minSeconds;
@@ -83,14 +83,14 @@ namespace MidgardPlus.Lodge {
         public bool timed;
     }
 
-    /// <summary>One vow of the published book (spec §8.2).</summary>
+    /// <summary>One vow of the published book.</summary>
     public sealed class VowInfo {
         public string id = "";
         public List<string> excludes = new List<string>();
         public float bonus;
     }
 
-    /// <summary>The per-kind balance multipliers (spec §8.3).</summary>
+    /// <summary>The per-kind balance multipliers.</summary>
     public sealed class KindInfo {
         public string id = "";
         public float coin = 1f;
@@ -100,7 +100,7 @@ namespace MidgardPlus.Lodge {
 
     /// <summary>One hunting land: the biome it reads, the beast quest work
     /// takes there, the task tiers, the named stories, and what the slain
-    /// often yield (spec §8.4).</summary>
+    /// often yield.</summary>
     public sealed class LandInfo {
         public int tier;
         public string biome = "";
@@ -113,14 +113,14 @@ namespace MidgardPlus.Lodge {
         public List<string> relic = new List<string>();
     }
 
-    /// <summary>One recognised external Elder-class census entry (spec §9.2).
+    /// <summary>One recognised external Elder-class census entry.
     /// The adapters themselves stay in the shell.</summary>
     public sealed class ElderInfo {
         public string id = "";
         public string kind = "";
     }
 
-    /// <summary>One spine stage of the big quest (spec §9.1): every step may
+    /// <summary>One spine stage of the big quest: every step may
     /// be done one of the ways named, including calling the named elder.</summary>
     public sealed class StageInfo {
         public string id = "";
@@ -129,7 +129,7 @@ namespace MidgardPlus.Lodge {
     }
 
     /// <summary>One group member whose existence and gear die with him, so the
-    /// shell can ask a cast the civil way (spec §8.5).</summary>
+    /// shell can ask a cast the civil way.</summary>
     public sealed class RivalInfo {
         public string id = "";
         public bool candidate;
@@ -141,7 +141,7 @@ namespace MidgardPlus.Lodge {
     }
 
     /// <summary>One reasoning puzzle: how many answers, and which of the
-    /// questioner's sounds mark the true one (spec §8.6).</summary>
+    /// questioner's sounds mark the true one.</summary>
     public sealed class CaseInfo {
         public string id = "";
         public int answers = 3;
@@ -149,7 +149,7 @@ namespace MidgardPlus.Lodge {
     }
 
     /// <summary>One daily calling's multipliers, damage, work pools, and
-    /// rumour weight (spec §9.3). Its custom step is content; its action is
+    /// rumour weight. Its custom step is content; its action is
     /// the shell's to wear.</summary>
     public sealed class CallingInfo {
         public string id = "";
@@ -162,7 +162,7 @@ namespace MidgardPlus.Lodge {
         public List<string> prey = new List<string>();
     }
 
-    /// <summary>A star threshold's tier and ordeal size (spec §10.5).</summary>
+    /// <summary>A star threshold's tier and ordeal size.</summary>
     public sealed class FeatInfo {
         public int star;
         public int tier;
@@ -170,7 +170,7 @@ namespace MidgardPlus.Lodge {
         public int ordeal;
     }
 
-    /// <summary>One rumour line (spec §9.7).</summary>
+    /// <summary>One rumour line.</summary>
     public sealed class RumourInfo {
         public string id = "";
         public int minRank = 1;
@@ -179,8 +179,7 @@ namespace MidgardPlus.Lodge {
         public List<string> places = new List<string>();
     }
 
-    /// <summary>One line an Elder, the pall, or a true reckon-up may recite
-    /// (spec §10.2, §10.3, §11.2).</summary>
+    /// <summary>One line an Elder, the pall, or a true reckon-up may recite.</summary>
     public sealed class LineInfo {
         public string key = "";
         public int rankMin;
@@ -191,7 +190,7 @@ namespace MidgardPlus.Lodge {
     }
 
     /// <summary>The content of one rank up: megin, standing, coin, and the
-    /// every-promotion gates (spec §10.4).</summary>
+    /// every-promotion gates.</summary>
     public sealed class RankNeed {
         public int megin;
         public int standing;
@@ -202,7 +201,7 @@ namespace MidgardPlus.Lodge {
         public bool calling;
     }
 
-    /// <summary>Content of the subsystem as data (spec §19.2): every setting
+    /// <summary>Content of the subsystem as data: every setting
     /// number other than the engine's own arithmetic.</summary>
     public sealed class QuestRulesInfo {
         public float creditRange = 60f;
@@ -243,14 +242,14 @@ namespace MidgardPlus.Lodge {
     }
 
     /// <summary>
-    /// Quest content as data (Human-Spec §8-11, §19.2): contract kinds and
+    /// Quest content as data: contract kinds and
     /// groups, story stages and ways, ordeal sets, calling chains, dailies,
     /// rivals, band cases, callings, star thresholds, rumour lines, the
     /// external-exam Elders, the land catalogue, and every setting number.
     /// Pure rules only: the shell owns locale keys, icons, the world of monster
     /// and piece prefab names, stances, the band voices, and the JSON file.
     /// One book serves every lodge: a quest names its kind, never a city, so a
-    /// package replaces the book's data and keeps the engine (spec §4).
+    /// package replaces the book's data and keeps the engine.
     /// </summary>
     public static class QuestBook {
         public const string Resource = "MidgardPlusLodge.Data.quests.json";
@@ -268,9 +267,9 @@ namespace MidgardPlus.Lodge {
         public static List<JobInfo> Story { get; } = new List<JobInfo>();
         public static List<JobInfo> Ordeal { get; } = new List<JobInfo>();
         public static List<JobInfo> Training { get; } = new List<JobInfo>();
-        /// <summary>The alternative ways to meet one stage (spec §9.1).</summary>
+        /// <summary>The alternative ways to meet one stage.</summary>
         public static List<JobInfo> Ways { get; } = new List<JobInfo>();
-        /// <summary>Calling-chains, each naming its steps by id (spec §9.2, §19.2).</summary>
+        /// <summary>Calling-chains, each naming its steps by id.</summary>
         public static List<ChainInfo> Chains { get; } = new List<ChainInfo>();
         public static List<JobInfo> ChainSteps { get; } = new List<JobInfo>();
         public static List<JobInfo> Daily { get; } = new List<JobInfo>();
@@ -289,13 +288,13 @@ namespace MidgardPlus.Lodge {
         public static List<RumourInfo> Rumours { get; } = new List<RumourInfo>();
         public static List<LineInfo> Lines { get; } = new List<LineInfo>();
 
-        /// <summary>Zero until parsed (§19.2, §15.6).</summary>
+        /// <summary>Zero until parsed.</summary>
         public static int Version { get; private set; }
         /// <summary>The spine and at least one contract are present.</summary>
         public static bool Ready { get { Ensure(); return Contracts.Count > 0 && Stages.Count > 0; } }
 
         /// <summary>One authored job by id, from any list, so the shell resolves
-        /// records by id and never names a group (spec §19.3, §23.6).</summary>
+        /// records by id and never names a group.</summary>
         public static JobInfo Job(string id) {
             Ensure();
             JobInfo info;
@@ -312,7 +311,7 @@ namespace MidgardPlus.Lodge {
         private static readonly Dictionary<string, JobInfo> JobMap =
             new Dictionary<string, JobInfo>(StringComparer.Ordinal);
 
-        /// <summary>One kind's balance multipliers, or null when unlisted (spec §8.3).</summary>
+        /// <summary>One kind's balance multipliers, or null when unlisted.</summary>
         public static KindInfo Kind(string id) {
             Ensure();
             // Linear scan that returns the first match; a duplicated kind id shadows later rows.
@@ -320,20 +319,20 @@ namespace MidgardPlus.Lodge {
         }
 
         /// <summary>One kind's runtime facts, or null when the book says
-        /// nothing for it (spec §19.2).</summary>
+        /// nothing for it.</summary>
         public static TaskKindInfo TaskKind(string id) {
             Ensure();
             return TaskKinds.Find(delegate (TaskKindInfo k) { return k.id == id; });
         }
 
-        /// <summary>One vow of the book, by id (spec §8.2).</summary>
+        /// <summary>One vow of the book, by id.</summary>
         public static VowInfo Vow(string id) {
             Ensure();
             return Vows.Find(delegate (VowInfo k) { return k.id == id; });
         }
 
         /// <summary>The highest land the level reaches, falling back to the
-        /// first listed: an empty book still answers with the meadow (§19.2).</summary>
+        /// first listed: an empty book still answers with the meadow.</summary>
         public static LandInfo Land(int tier) {
             Ensure();
             LandInfo chosen = null;
@@ -345,13 +344,13 @@ namespace MidgardPlus.Lodge {
             return chosen ?? (Lands.Count > 0 ? Lands[0] : new LandInfo { tier = 1, biome = "Meadows" });
         }
 
-        /// <summary>One calling by id (spec §9.3).</summary>
+        /// <summary>One calling by id.</summary>
         public static CallingInfo Calling(string id) {
             Ensure();
             return string.IsNullOrEmpty(id) ? null : Callings.Find(delegate (CallingInfo k) { return k.id == id; });
         }
 
-        /// <summary>One calling-chain by id (spec §9.2).</summary>
+        /// <summary>One calling-chain by id.</summary>
         public static ChainInfo Chain(string id) {
             Ensure();
             return string.IsNullOrEmpty(id) ? null : Chains.Find(delegate (ChainInfo k) { return k.id == id; });
@@ -364,33 +363,33 @@ namespace MidgardPlus.Lodge {
             return string.IsNullOrEmpty(job) ? null : Chains.Find(delegate (ChainInfo k) { return k.steps.Contains(job); });
         }
 
-        /// <summary>One rival by id (spec §8.5).</summary>
+        /// <summary>One rival by id.</summary>
         public static RivalInfo Rival(string id) {
             Ensure();
             return Rivals.Find(delegate (RivalInfo k) { return k.id == id; });
         }
 
-        /// <summary>The census entry of one Elder kind, or null (spec §9.2).</summary>
+        /// <summary>The census entry of one Elder kind, or null.</summary>
         public static ElderInfo Elder(string kind) {
             Ensure();
             // Matched on kind, not id; the first entry of that kind is returned.
             return Elders.Find(delegate (ElderInfo k) { return k.kind == kind; });
         }
 
-        /// <summary>One case by id (spec §8.6).</summary>
+        /// <summary>One case by id.</summary>
         public static CaseInfo Case(string id) {
             Ensure();
             return Cases.Find(delegate (CaseInfo k) { return k.id == id; });
         }
 
-        /// <summary>One rumour line by id (spec §9.7).</summary>
+        /// <summary>One rumour line by id.</summary>
         public static RumourInfo Rumour(string id) {
             Ensure();
             return Rumours.Find(delegate (RumourInfo k) { return k.id == id; });
         }
 
         /// <summary>The stages of one kind, from which the shell
-        /// derives its mutual exclusions (spec §9.1).</summary>
+        /// derives its mutual exclusions.</summary>
         public static List<StageInfo> Variants(string kind) {
             Ensure();
             // Returns a new list each call, in the order the stages were read.
@@ -404,7 +403,7 @@ namespace MidgardPlus.Lodge {
         }
 
         /// <summary>Parse a complete document. An unreadable document leaves
-        /// the current tables untouched (spec §19.1, §21).</summary>
+        /// the current tables untouched.</summary>
         public static bool Load(string json) {
             Dictionary<string, object> root = MiniJson.Map(MiniJson.Parse(json));
             if (root == null) {
