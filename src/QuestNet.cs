@@ -448,9 +448,8 @@ namespace MidgardPlus.Lodge
             at = peer.m_refPos;
             ZDO zdo = ZDOMan.instance != null && !peer.m_characterID.IsNone()
                 ? ZDOMan.instance.GetZDO(peer.m_characterID) : null;
-            long id = zdo != null
+            return zdo != null
                 ? zdo.GetLong(ZDOVars.s_playerID, 0L) : 0L;
-            return id;
         }
 
         private static QuestContext Context(long player, Vector3 at, int coins)
@@ -726,8 +725,7 @@ namespace MidgardPlus.Lodge
                     view.calling = view.calling ?? "";
                     foreach (ActiveJob jobItem in view.jobs)
                     {
-                        ActiveJob current = jobItem;
-                        current.vows = current.vows ?? new List<string>();
+                        jobItem.vows = jobItem.vows ?? new List<string>();
                         jobItem.note = jobItem.note ?? "";
                     }
                     _view = view;

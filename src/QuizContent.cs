@@ -376,8 +376,7 @@ namespace MidgardPlus.Lodge
 		public static QuizOutcome Score(IList<string> answers)
 		{
 			QuizOutcome quizOutcome = new QuizOutcome();
-			string[] wheel = Wheel;
-			foreach (string key in wheel)
+			foreach (string key in Wheel)
 			{
 				quizOutcome.Totals[key] = 0;
 			}
@@ -406,8 +405,7 @@ namespace MidgardPlus.Lodge
 			// totals 5, 5, 3 both are 5, so the gap is 0.
 			int num = int.MinValue;
 			int num2 = int.MinValue;
-			string[] wheel2 = Wheel;
-			foreach (string text in wheel2)
+			foreach (string text in Wheel)
 			{
 				if (!(text == "odr"))
 				{
@@ -520,10 +518,9 @@ namespace MidgardPlus.Lodge
 		private static string Fnv(string text)
 		{
 			uint num = 2166136261u;
-			string text2 = text;
-			for (int i = 0; i < text2.Length; i++)
+			for (int i = 0; i < text.Length; i++)
 			{
-				char c = text2[i];
+				char c = text[i];
 				num ^= c;
 				// Relies on uint multiplication wrapping modulo 2^32.
 				num *= 16777619;
