@@ -157,17 +157,17 @@ internal static partial class PanelKit
 
     internal static Text Label(Transform parent, string text, int size, Color color, TextAnchor align = TextAnchor.UpperLeft, bool heading = false)
     {
-        var text2 = NewRect("Text", parent).gameObject.AddComponent<Text>();
-        text2.font = heading ? HeadFont : BodyFont;
-        text2.fontSize = Fixed(size);
-        text2.color = color;
-        text2.alignment = align;
-        text2.horizontalOverflow = HorizontalWrapMode.Wrap;
-        text2.verticalOverflow = VerticalWrapMode.Overflow;
-        text2.supportRichText = false;
-        text2.raycastTarget = false;
-        text2.text = text ?? "";
-        return text2;
+        var label = NewRect("Text", parent).gameObject.AddComponent<Text>();
+        label.font = heading ? HeadFont : BodyFont;
+        label.fontSize = Fixed(size);
+        label.color = color;
+        label.alignment = align;
+        label.horizontalOverflow = HorizontalWrapMode.Wrap;
+        label.verticalOverflow = VerticalWrapMode.Overflow;
+        label.supportRichText = false;
+        label.raycastTarget = false;
+        label.text = text ?? "";
+        return label;
     }
 
     internal static T Sized<T>(T component, float width = -1f, float height = -1f, float flexible = 0f) where T : Component

@@ -171,12 +171,12 @@ namespace MidgardPlus.Lodge
             List<Player> near = new List<Player>();
             FormsB.Allies(player, player.transform.position, 15f, near);
             // the caster is taken out of the count if Allies returned them, so only others pool.
-            int le = Mathf.Max(0, near.Count - (near.Contains(player) ? 1 : 0));
-            f.Damage = Off.Hit(live, art, OffenceMaths.Pooled(art.F("coefPerAlly", 0.8f), le, 4));
+            int allies = Mathf.Max(0, near.Count - (near.Contains(player) ? 1 : 0));
+            f.Damage = Off.Hit(live, art, OffenceMaths.Pooled(art.F("coefPerAlly", 0.8f), allies, 4));
             f.Pierce = true;
             f.Speed = Mathf.Max(f.Speed, 60f);
             f.Range = Mathf.Max(f.Range, 60f);
-            Off.Say(player, "lodge_arts_b_pooled", le);
+            Off.Say(player, "lodge_arts_b_pooled", allies);
             // it stakes a power if it never found one to strike
             f.OnEnd = (flight, at) => { if (flight.Hits == 0) Stake(player, live); };
         }

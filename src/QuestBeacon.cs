@@ -41,12 +41,12 @@ namespace MidgardPlus.Lodge
                 beam.transform.localPosition = new Vector3(0f, Tall * 0.5f, 0f);
                 beam.transform.localScale = new Vector3(0.8f, Tall * 0.5f, 0.8f);
 
-                var col2 = beam.GetComponent<Renderer>();
-                if (col2 != null)
+                var renderer = beam.GetComponent<Renderer>();
+                if (renderer != null)
                 {
-                    col2.sharedMaterial = look;
-                    col2.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                    col2.receiveShadows = false;
+                    renderer.sharedMaterial = look;
+                    renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                    renderer.receiveShadows = false;
                 }
             }
 

@@ -534,7 +534,7 @@ namespace MidgardPlus.Lodge
                 int perilRoll = rolls.Below(100);
                 if (pick == null) continue;
                 used.Add(pick.id);
-                kinds.TryGetValue(pick.kind, out int count2); kinds[pick.kind] = count2 + 1;
+                kinds.TryGetValue(pick.kind, out int ofKind); kinds[pick.kind] = ofKind + 1;
                 string key = "c:" + Whole(epoch) + ":" + i;
                 offers.Add(new Offer { key = key, job = pick.id,
                     tier = Math.Max(pick.tierMin, Math.Min(Math.Min(pick.tierMax, cap), cap - spread)),

@@ -180,21 +180,21 @@ namespace MidgardPlus.Lodge
                 foreach (string row in view.rivalNews)
                 {
                     string rival;
-                    string event1;
-                    if (Split(row, out rival, out event1))
+                    string news;
+                    if (Split(row, out rival, out news))
                     {
-                        head.Append(TextApi.T("lodgeq_news_" + event1, QuestText.Rival(rival))).Append("  ");
+                        head.Append(TextApi.T("lodgeq_news_" + news, QuestText.Rival(rival))).Append("  ");
                     }
                 }
             }
             var buttons = new List<KeyValuePair<string, Action>>();
-            string kind1;
+            string currentKind;
             StageInfo stage;
             // The buttons to go to the elder and to hear of the rivals appear only while a current
             // stage resolves; otherwise only the way back is left.
-            if (Current(out kind1, out stage))
+            if (Current(out currentKind, out stage))
             {
-                buttons.Add(Pick(TextApi.T("lodgeq_exam_go", ElderName(kind1)),
+                buttons.Add(Pick(TextApi.T("lodgeq_exam_go", ElderName(currentKind)),
                     () => StageView(speaker, true)));
                 buttons.Add(Pick(TextApi.T("lodgeq_exam_rivals"), RivalsView));
             }

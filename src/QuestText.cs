@@ -221,21 +221,21 @@ namespace MidgardPlus.Lodge
         // ===== Side Words =====
         internal static string Vows(List<string> vows)
         {
-            List<string> out_ = new List<string>();
-            foreach (string v in vows) out_.Add(TextApi.T("lodgeq_vow_" + v));
-            return string.Join(", ", out_.ToArray());
+            List<string> parts = new List<string>();
+            foreach (string v in vows) parts.Add(TextApi.T("lodgeq_vow_" + v));
+            return string.Join(", ", parts.ToArray());
         }
 
         internal static string Pay(Payout pay)
         {
-            List<string> out_ = new List<string>();
-            if (pay.coins > 0) out_.Add(TextApi.T("lodgeq_pay_coins", pay.coins));
-            if (pay.standing > 0) out_.Add(TextApi.T("lodgeq_pay_standing", pay.standing));
+            List<string> parts = new List<string>();
+            if (pay.coins > 0) parts.Add(TextApi.T("lodgeq_pay_coins", pay.coins));
+            if (pay.standing > 0) parts.Add(TextApi.T("lodgeq_pay_standing", pay.standing));
             // Megin is shown as a percent. For example, 0.25 shows as 25.
-            if (pay.megin > 0f) out_.Add(TextApi.T("lodgeq_pay_megin", Mathf.RoundToInt(pay.megin * 100f)));
+            if (pay.megin > 0f) parts.Add(TextApi.T("lodgeq_pay_megin", Mathf.RoundToInt(pay.megin * 100f)));
             // An item is listed only when both the name and a positive count are set.
-            if (!string.IsNullOrEmpty(pay.item) && pay.count > 0) out_.Add(TextApi.T("lodgeq_pay_item", pay.count, Item(pay.item)));
-            return string.Join(", ", out_.ToArray());
+            if (!string.IsNullOrEmpty(pay.item) && pay.count > 0) parts.Add(TextApi.T("lodgeq_pay_item", pay.count, Item(pay.item)));
+            return string.Join(", ", parts.ToArray());
         }
 
         internal static string Chain(string id)
