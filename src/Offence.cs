@@ -563,8 +563,8 @@ namespace MidgardPlus.Lodge
         /// </summary>
         private static void PilotFace(Player player, Vector3 at)
         {
-            Vector3 back = Off.Flat(at - player.transform.position);
-            player.transform.rotation = Quaternion.LookRotation(back);
+            Vector3 facing = Off.Flat(at - player.transform.position);
+            player.transform.rotation = Quaternion.LookRotation(facing);
         }
 
         /// <summary>

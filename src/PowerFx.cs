@@ -590,12 +590,12 @@ internal static class PowerFx
         }
         var hand = onHand ? Hand(who, false) : null;
         var anchor = hand != null ? hand : who.transform;
-        var height = hand != null ? hand.position : who.GetCenterPoint();
+        var at = hand != null ? hand.position : who.GetCenterPoint();
         // The extra second is a backstop; Wearing normally destroys the look first.
-        var made = MeginFx.Show(look, height, Quaternion.identity, onHand ? 0.4f : 0.65f, seconds + 1f, 1,
+        var made = MeginFx.Show(look, at, Quaternion.identity, onHand ? 0.4f : 0.65f, seconds + 1f, 1,
             new FxStyle { Tone = tone, Loop = true, Particles = onHand ? 10 : 14, Speed = 0.7f, Dense = 0.6f, Follow = anchor });
         if (made == null) return;
-        Layers.Motes(height, tone, onHand ? 0.12f : 0.45f, onHand ? 6 : 10, onHand ? 0.5f : 0.9f, seconds, made.transform);
+        Layers.Motes(at, tone, onHand ? 0.12f : 0.45f, onHand ? 6 : 10, onHand ? 0.5f : 0.9f, seconds, made.transform);
         if (!onHand)
         {
             var about = who.transform.position;

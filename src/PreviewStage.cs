@@ -544,12 +544,12 @@ namespace MidgardPlus.Lodge
                 var way = Quaternion.AngleAxis(turn, Vector3.up) * Ahead;
                 // Only one bolt lands with a strike: index count/2. For 4 bolts that is index 2,
                 // the one just right of centre.
-                bool last = i == count / 2;
+                bool middle = i == count / 2;
                 var go = Bare(name, muzzle, Quaternion.LookRotation(way), _pane.Size);
                 // The muzzle is already 0.6 ahead of the caster, so each bolt travels reach minus
                 // 0.6 and ends at the target's distance.
                 Fly(go != null ? go.transform : null, muzzle, muzzle + way * (reach - 0.6f), flight, false,
-                    last ? (Action)Struck : null);
+                    middle ? (Action)Struck : null);
             }
         }
 

@@ -63,8 +63,8 @@ namespace MidgardPlus.Lodge
             if (maxHealth <= 0f) return float.MaxValue;
             // Worked: health 200, cap 25, factor 2 allows 100 in a burst; after 60 taken, 40 is
             // left. Negative taken counts as zero.
-            var say = maxHealth * Share(capPercent, 5f, 100f) * Clamp(factor, 1f, 10f) - (taken > 0f ? taken : 0f);
-            return say > 0f ? say : 0f;
+            var left = maxHealth * Share(capPercent, 5f, 100f) * Clamp(factor, 1f, 10f) - (taken > 0f ? taken : 0f);
+            return left > 0f ? left : 0f;
         }
 
         /// <summary>What those blows would take once scaled, for checking a result.</summary>

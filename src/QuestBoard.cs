@@ -414,15 +414,15 @@ namespace MidgardPlus.Lodge
                 case "daily":
                     foreach (JobInfo info in QuestBook.Daily)
                     {
-                        double word = QuestRules.DailyLeft(view.daily, info, QuestNet.Now);
+                        double wait = QuestRules.DailyLeft(view.daily, info, QuestNet.Now);
                         // A daily is open only when the rank is reached and no time is left on its
                         // wait.
-                        bool free = rank >= info.minRank && word <= 0;
-                        string hand = (free ? "[>] " : "[  ] ") + TextApi.T("lodgeq_job_" + info.id)
+                        bool free = rank >= info.minRank && wait <= 0;
+                        string label = (free ? "[>] " : "[  ] ") + TextApi.T("lodgeq_job_" + info.id)
                                     + "  " + (rank < info.minRank ? TextApi.T("lodgeq_flag_locked")
-                                    : word > 0 ? TextApi.T("lodgeq_daily_back", QuestText.Clock(word))
+                                    : wait > 0 ? TextApi.T("lodgeq_daily_back", QuestText.Clock(wait))
                                     : TextApi.T("lodgeq_daily_ready"));
-                        rows.Add(new Row { Id = "d:" + info.id, Label = hand, Dim = !free, Icon = "MPL_Icon_Verk_" + info.kind });
+                        rows.Add(new Row { Id = "d:" + info.id, Label = label, Dim = !free, Icon = "MPL_Icon_Verk_" + info.kind });
                     }
                     break;
 
@@ -530,15 +530,15 @@ namespace MidgardPlus.Lodge
             sb.Append(Rewards(info, new ActiveJob { key = _picked, job = info.id, tier = tier, vows = QuestRules.CleanVows(null, info, rank) }, player)).Append('\n');
             // info.hours is converted to seconds for the clock, for example 20 hours gives 72000.
             sb.Append(TextApi.T("lodgeq_daily_note", QuestText.Clock(info.hours * 3600d))).Append('\n');
-            double word = QuestRules.DailyLeft(view.daily, info, QuestNet.Now);
-            bool open = rank >= info.minRank && word <= 0;
+            double wait = QuestRules.DailyLeft(view.daily, info, QuestNet.Now);
+            bool open = rank >= info.minRank && wait <= 0;
             if (rank < info.minRank)
             {
                 sb.Append('\n').Append(TextApi.T("lodgeq_need_rank", Progression.RankName((Rank)Mathf.Clamp(info.minRank, 0, 4))));
             }
-            else if (word > 0)
+            else if (wait > 0)
             {
-                sb.Append('\n').Append(TextApi.T("lodgeq_daily_back", QuestText.Clock(word)));
+                sb.Append('\n').Append(TextApi.T("lodgeq_daily_back", QuestText.Clock(wait)));
             }
             string begin = _picked;
             PanelKit.Usable(PanelKit.MakeButton(_buttons, TextApi.T("lodgeq_begin"), true, () => { QuestNet.Ask("begin", begin); }), open);

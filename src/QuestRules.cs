@@ -921,10 +921,10 @@ namespace MidgardPlus.Lodge
             if (job.progress >= task.Need)
             {
                 // A choice that ends the job skips its remaining steps.
-                ChoiceSpec she = task.Spec.choices.Find(c => c.id == NoteOf(job, "choice:" + job.step + ":"));
+                ChoiceSpec choice = task.Spec.choices.Find(c => c.id == NoteOf(job, "choice:" + job.step + ":"));
                 // The choice is read from the note, so it must be reported before the final
                 // progress.
-                job.step = she != null && she.ends ? info.steps.Count : job.step + 1;
+                job.step = choice != null && choice.ends ? info.steps.Count : job.step + 1;
                 job.progress = 0; job.progressAt = ctx.Now;
             }
             return refused;
@@ -940,9 +940,9 @@ namespace MidgardPlus.Lodge
                 // Only the first choice for a step counts; later ones are ignored and give no
                 // bond.
                 if (job.note.Contains(prefix)) return;
-                ChoiceSpec she = info.steps[at].choices.Find(c => c.id == bits[2]);
-                if (she == null) return;
-                AddBond(record, info.steps[at].rival, she.bond);
+                ChoiceSpec choice = info.steps[at].choices.Find(c => c.id == bits[2]);
+                if (choice == null) return;
+                AddBond(record, info.steps[at].rival, choice.bond);
             }
             job.note = job.note.Length == 0 ? note : job.note + ";" + note;
         }
@@ -973,9 +973,9 @@ namespace MidgardPlus.Lodge
                 if (spec.choices.Count > 0)
                 {
                     string chosen = NoteOf(job, "choice:" + i + ":");
-                    ChoiceSpec she = spec.choices.Find(c => c.id == chosen);
-                    if (she == null || !she.sound) return false;
-                    if (she.ends) break;
+                    ChoiceSpec choice = spec.choices.Find(c => c.id == chosen);
+                    if (choice == null || !choice.sound) return false;
+                    if (choice.ends) break;
                 }
             }
             return true;

@@ -1286,10 +1286,10 @@ namespace MidgardPlus.Lodge
             var line = title + ": " + QuestText.TaskLine(task);
             // Timed tasks show the time left, counting Need as seconds. Others show a count.
             if (task.Need > 1) line = line + " (" + (task.Timed ? QuestText.Clock(Math.Max(0, task.Need - run.Progress)) : run.Progress + " / " + task.Need) + ")";
-            var place = Player.m_localPlayer;
-            if (place != null && Sited(task))
+            var player = Player.m_localPlayer;
+            if (player != null && Sited(task))
             {
-                var far = Utils.DistanceXZ(place.transform.position, SiteNow(run));
+                var far = Utils.DistanceXZ(player.transform.position, SiteNow(run));
                 if (task.Kind == "find")
                 {
                     var word = far < 40f ? "hot" : far < 120f ? "warm" : far < task.Spec.radius * 1.2f ? "cool" : "cold";

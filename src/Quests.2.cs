@@ -726,13 +726,13 @@ namespace MidgardPlus.Lodge
             if (player == null || pay == null)
                 return;
             JobInfo job = QuestBook.Job(pay.job);
-            string megin = TextApi.T("lodgeq_paid", QuestText.Pay(pay));
+            string message = TextApi.T("lodgeq_paid", QuestText.Pay(pay));
             if (pay.star > 0)
             {
                 /* A title earned is a title told. */
-                megin = megin + "\n" + TextApi.T("lodgeq_star_earned", QuestText.Title(QuestNet.View.calling, pay.star));
+                message = message + "\n" + TextApi.T("lodgeq_star_earned", QuestText.Title(QuestNet.View.calling, pay.star));
             }
-            player.Message(MessageHud.MessageType.Center, megin);
+            player.Message(MessageHud.MessageType.Center, message);
             if (job != null && job.list == "story")
             {
                 /* The storyline's own chapter card after it. */

@@ -110,11 +110,11 @@ namespace MidgardPlus.Lodge
                 Character c = p != null ? p.GetComponent<Character>() : null;
                 // The creature is named from its prefab's Character, or by the prefab name if that
                 // cannot be found.
-                string made = c != null && Localization.instance != null
+                string creature = c != null && Localization.instance != null
                     ? Localization.instance.Localize(c.m_name) : kill.Prefab;
                 string fighter = Localization.instance != null
                     ? Localization.instance.Localize(kill.Killer) : kill.Killer;
-                return TextApi.T("lodge_cast_sig_seidr_killed", made, fighter);
+                return TextApi.T("lodge_cast_sig_seidr_killed", creature, fighter);
             }
             return TextApi.T("lodge_cast_sig_seidr_nothing");
         }
