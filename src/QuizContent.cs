@@ -163,59 +163,59 @@ namespace MidgardPlus.Lodge
 			Questions.Clear();
 			Results.Clear();
 			Ui.Clear();
-			Dictionary<string, object> dictionary = MiniJson.Map(MiniJson.Parse(json ?? ""));
-			if (dictionary == null)
+			Dictionary<string, object> root = MiniJson.Map(MiniJson.Parse(json ?? ""));
+			if (root == null)
 			{
 				Problem = "quiz.json does not parse";
 				return false;
 			}
-			Wheel = MiniJson.Texts(dictionary, "wheel").ToArray();
-			object value;
-			Dictionary<string, object> dictionary2 = MiniJson.Map((!dictionary.TryGetValue("scoring", out value)) ? null : value) ?? new Dictionary<string, object>();
-			OddMin = MiniJson.Whole(dictionary2, "oddMin", 99);
+			Wheel = MiniJson.Texts(root, "wheel").ToArray();
+			object scoringValue;
+			Dictionary<string, object> scoring = MiniJson.Map((!root.TryGetValue("scoring", out scoringValue)) ? null : scoringValue) ?? new Dictionary<string, object>();
+			OddMin = MiniJson.Whole(scoring, "oddMin", 99);
 			// Without oddMixMin the threshold comes from oddTieMin with a gap of 0, so the mixed
 			// rule then needs an exact tie of the two best totals.
-			if (dictionary2.ContainsKey("oddMixMin"))
+			if (scoring.ContainsKey("oddMixMin"))
 			{
-				OddMixMin = MiniJson.Whole(dictionary2, "oddMixMin", 99);
-				OddMixGap = MiniJson.Whole(dictionary2, "oddMixGap", 0);
+				OddMixMin = MiniJson.Whole(scoring, "oddMixMin", 99);
+				OddMixGap = MiniJson.Whole(scoring, "oddMixGap", 0);
 			}
 			else
 			{
-				OddMixMin = MiniJson.Whole(dictionary2, "oddTieMin", 99);
+				OddMixMin = MiniJson.Whole(scoring, "oddTieMin", 99);
 				OddMixGap = 0;
 			}
-			object val;
-			foreach (object questionRow in MiniJson.Rows(dictionary, "questions"))
+			object weightsValue;
+			foreach (object questionRow in MiniJson.Rows(root, "questions"))
 			{
-				Dictionary<string, object> dictionary3 = MiniJson.Map(questionRow);
-				if (dictionary3 != null)
+				Dictionary<string, object> questionMap = MiniJson.Map(questionRow);
+				if (questionMap != null)
 				{
 					QuizQuestion quizQuestion = new QuizQuestion
 					{
-						id = MiniJson.Text(dictionary3, "id", ""),
-						text = Words(dictionary3, "text")
+						id = MiniJson.Text(questionMap, "id", ""),
+						text = Words(questionMap, "text")
 					};
-					foreach (object answerRow in MiniJson.Rows(dictionary3, "answers"))
+					foreach (object answerRow in MiniJson.Rows(questionMap, "answers"))
 					{
-						Dictionary<string, object> dictionary4 = MiniJson.Map(answerRow);
-						if (dictionary4 != null)
+						Dictionary<string, object> answerMap = MiniJson.Map(answerRow);
+						if (answerMap != null)
 						{
 							QuizAnswer quizAnswer = new QuizAnswer
 							{
-								id = MiniJson.Text(dictionary4, "id", ""),
-								text = Words(dictionary4, "text"),
-								odd = MiniJson.Whole(dictionary4, "odd", 0)
+								id = MiniJson.Text(answerMap, "id", ""),
+								text = Words(answerMap, "text"),
+								odd = MiniJson.Whole(answerMap, "odd", 0)
 							};
-							Dictionary<string, object> dictionary5 = MiniJson.Map((!dictionary4.TryGetValue("weights", out val)) ? null : val);
-							if (dictionary5 != null)
+							Dictionary<string, object> weights = MiniJson.Map((!answerMap.TryGetValue("weights", out weightsValue)) ? null : weightsValue);
+							if (weights != null)
 							{
-								using (Dictionary<string, object>.Enumerator enumerator3 = dictionary5.GetEnumerator())
+								using (Dictionary<string, object>.Enumerator entries = weights.GetEnumerator())
 								{
-									while (enumerator3.MoveNext())
+									while (entries.MoveNext())
 									{
-										KeyValuePair<string, object> current = enumerator3.Current;
-										quizAnswer.weights[current.Key] = MiniJson.Whole(dictionary5, current.Key, 0);
+										KeyValuePair<string, object> weight = entries.Current;
+										quizAnswer.weights[weight.Key] = MiniJson.Whole(weights, weight.Key, 0);
 									}
 								}
 							}
@@ -225,33 +225,33 @@ namespace MidgardPlus.Lodge
 					Questions.Add(quizQuestion);
 				}
 			}
-			object value2;
-			Dictionary<string, object> dictionary6 = MiniJson.Map((!dictionary.TryGetValue("results", out value2)) ? null : value2);
-			if (dictionary6 != null)
+			object resultsValue;
+			Dictionary<string, object> results = MiniJson.Map((!root.TryGetValue("results", out resultsValue)) ? null : resultsValue);
+			if (results != null)
 			{
-				using (Dictionary<string, object>.Enumerator enumerator4 = dictionary6.GetEnumerator())
+				using (Dictionary<string, object>.Enumerator entries = results.GetEnumerator())
 				{
-					while (enumerator4.MoveNext())
+					while (entries.MoveNext())
 					{
-						KeyValuePair<string, object> current2 = enumerator4.Current;
-						Dictionary<string, object> dictionary7 = MiniJson.Map(current2.Value);
-						if (dictionary7 != null)
+						KeyValuePair<string, object> pair = entries.Current;
+						Dictionary<string, object> fields = MiniJson.Map(pair.Value);
+						if (fields != null)
 						{
-							Results[current2.Key] = dictionary7;
+							Results[pair.Key] = fields;
 						}
 					}
 				}
 			}
-			object value3;
-			Dictionary<string, object> dictionary8 = MiniJson.Map((!dictionary.TryGetValue("ui", out value3)) ? null : value3);
-			if (dictionary8 != null)
+			object uiValue;
+			Dictionary<string, object> ui = MiniJson.Map((!root.TryGetValue("ui", out uiValue)) ? null : uiValue);
+			if (ui != null)
 			{
-				using (Dictionary<string, object>.KeyCollection.Enumerator enumerator5 = dictionary8.Keys.GetEnumerator())
+				using (Dictionary<string, object>.KeyCollection.Enumerator keys = ui.Keys.GetEnumerator())
 				{
-					while (enumerator5.MoveNext())
+					while (keys.MoveNext())
 					{
-						string current3 = enumerator5.Current;
-						Ui[current3] = Words(dictionary8, current3);
+						string key = keys.Current;
+						Ui[key] = Words(ui, key);
 					}
 				}
 			}
@@ -270,28 +270,28 @@ namespace MidgardPlus.Lodge
 		/// </summary>
 		private static Dictionary<string, string> Words(Dictionary<string, object> map, string key)
 		{
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
-			object value;
-			Dictionary<string, object> dictionary2 = MiniJson.Map((!map.TryGetValue(key, out value)) ? null : value);
-			if (dictionary2 == null)
+			Dictionary<string, string> words = new Dictionary<string, string>();
+			object found;
+			Dictionary<string, object> byCode = MiniJson.Map((!map.TryGetValue(key, out found)) ? null : found);
+			if (byCode == null)
 			{
-				return dictionary;
+				return words;
 			}
-			using (Dictionary<string, object>.KeyCollection.Enumerator enumerator = dictionary2.Keys.GetEnumerator())
+			using (Dictionary<string, object>.KeyCollection.Enumerator enumerator = byCode.Keys.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
-					string current = enumerator.Current;
-					dictionary[current] = MiniJson.Text(dictionary2, current, "");
+					string code = enumerator.Current;
+					words[code] = MiniJson.Text(byCode, code, "");
 				}
-				return dictionary;
+				return words;
 			}
 		}
 
 		public static string Code(string language)
 		{
-			int num = Array.IndexOf(Languages, language ?? "");
-			return (num >= 0) ? Codes[num] : "en";
+			int index = Array.IndexOf(Languages, language ?? "");
+			return (index >= 0) ? Codes[index] : "en";
 		}
 
 		/// <summary>
@@ -326,17 +326,17 @@ namespace MidgardPlus.Lodge
 
 		public static string ResultText(string id, string key, string code)
 		{
-			if (!Results.TryGetValue(id ?? "", out var value))
+			if (!Results.TryGetValue(id ?? "", out var fields))
 			{
 				return "";
 			}
 			// A result field holding a plain string serves every language; otherwise it is read as
 			// a per-language object.
-			if (value.TryGetValue(key, out var value2) && value2 is string result)
+			if (fields.TryGetValue(key, out var field) && field is string result)
 			{
 				return result;
 			}
-			return Pick(Words(value, key), code);
+			return Pick(Words(fields, key), code);
 		}
 
 		public static QuizAnswer Find(QuizQuestion question, string answerId)
@@ -393,40 +393,40 @@ namespace MidgardPlus.Lodge
 					using Dictionary<string, int>.Enumerator enumerator = quizAnswer.weights.GetEnumerator();
 					while (enumerator.MoveNext())
 					{
-						KeyValuePair<string, int> current = enumerator.Current;
-						if (current.Key != "odr" && quizOutcome.Totals.ContainsKey(current.Key))
+						KeyValuePair<string, int> weight = enumerator.Current;
+						if (weight.Key != "odr" && quizOutcome.Totals.ContainsKey(weight.Key))
 						{
-							quizOutcome.Totals[current.Key] += current.Value;
+							quizOutcome.Totals[weight.Key] += weight.Value;
 						}
 					}
 				}
 			}
 			// Tracks the highest and second-highest path totals, and a tie leaves both equal: for
 			// totals 5, 5, 3 both are 5, so the gap is 0.
-			int num = int.MinValue;
-			int num2 = int.MinValue;
-			foreach (string text in Wheel)
+			int top = int.MinValue;
+			int second = int.MinValue;
+			foreach (string path in Wheel)
 			{
-				if (!(text == "odr"))
+				if (!(path == "odr"))
 				{
-					int num3 = quizOutcome.Totals[text];
-					if (num3 > num)
+					int total = quizOutcome.Totals[path];
+					if (total > top)
 					{
-						num2 = num;
-						num = num3;
+						second = top;
+						top = total;
 					}
-					else if (num3 > num2)
+					else if (total > second)
 					{
-						num2 = num3;
+						second = total;
 					}
 				}
 			}
-			quizOutcome.Common = Best(quizOutcome.Totals, num);
+			quizOutcome.Common = Best(quizOutcome.Totals, top);
 			// Odr wins outright when odd reaches OddMin, or when odd reaches OddMixMin and the two
 			// best paths lie within OddMixGap. With OddMin 6, OddMixMin 3 and gap 1, odd 4 with
 			// best totals 7 and 6 gives odr; odd 4 with 7 and 5 gives the top path.
-			bool flag = quizOutcome.Odd >= OddMin || (quizOutcome.Odd >= OddMixMin && num2 != int.MinValue && num - num2 <= OddMixGap);
-			quizOutcome.Id = (flag ? "odr" : quizOutcome.Common);
+			bool odr = quizOutcome.Odd >= OddMin || (quizOutcome.Odd >= OddMixMin && second != int.MinValue && top - second <= OddMixGap);
+			quizOutcome.Id = (odr ? "odr" : quizOutcome.Common);
 			return quizOutcome;
 		}
 
@@ -437,17 +437,17 @@ namespace MidgardPlus.Lodge
 		private static string Best(Dictionary<string, int> totals, int top)
 		{
 			string result = "";
-			int num = int.MinValue;
+			int best = int.MinValue;
 			for (int i = 0; i < Wheel.Length; i++)
 			{
-				string text = Wheel[i];
-				if (!(text == "odr") && totals[text] == top)
+				string path = Wheel[i];
+				if (!(path == "odr") && totals[path] == top)
 				{
-					int num2 = Near(totals, i);
-					if (num2 > num)
+					int sum = Near(totals, i);
+					if (sum > best)
 					{
-						num = num2;
-						result = text;
+						best = sum;
+						result = path;
 					}
 				}
 			}
@@ -458,9 +458,9 @@ namespace MidgardPlus.Lodge
 		{
 			// Neighbours wrap, so index 0 pairs with the last and the second entry. An odr
 			// neighbour counts 0.
-			string text = Wheel[(at + Wheel.Length - 1) % Wheel.Length];
-			string text2 = Wheel[(at + 1) % Wheel.Length];
-			return ((text == "odr") ? 0 : totals[text]) + (((text2 == "odr") ? 0 : totals[text2]));
+			string before = Wheel[(at + Wheel.Length - 1) % Wheel.Length];
+			string after = Wheel[(at + 1) % Wheel.Length];
+			return ((before == "odr") ? 0 : totals[before]) + (((after == "odr") ? 0 : totals[after]));
 		}
 
 		public static Affinity Of(string id)
@@ -517,15 +517,15 @@ namespace MidgardPlus.Lodge
 
 		private static string Fnv(string text)
 		{
-			uint num = 2166136261u;
+			uint hash = 2166136261u;
 			for (int i = 0; i < text.Length; i++)
 			{
 				char c = text[i];
-				num ^= c;
+				hash ^= c;
 				// Relies on uint multiplication wrapping modulo 2^32.
-				num *= 16777619;
+				hash *= 16777619;
 			}
-			return num.ToString("x8");
+			return hash.ToString("x8");
 		}
 	}
 	/// <summary>
