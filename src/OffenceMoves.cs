@@ -253,7 +253,7 @@ namespace MidgardPlus.Lodge
             List<Character> within = new List<Character>(Near);
             within.RemoveAll(delegate(Character who)
             {
-                return Vector3.Distance(Flat2(who.transform.position), Flat2(at)) > radius + who.GetRadius();
+                return Vector3.Distance(Planar(who.transform.position), Planar(at)) > radius + who.GetRadius();
             });
             Near.Clear();
             int hit = 0;
@@ -274,7 +274,7 @@ namespace MidgardPlus.Lodge
             return hit;
         }
 
-        private static Vector3 Flat2(Vector3 at)
+        private static Vector3 Planar(Vector3 at)
         {
             at.y = 0f;
             return at;
