@@ -513,8 +513,8 @@ namespace MidgardPlus.Lodge
             }
             // A standing hall uses the entry in memory. Otherwise the saved one is used, and
             // without one they are left where they are.
-            Vector3 out_ = _room != null ? _entry : Vector3.zero;
-            if (_room == null && !Remembered(player, out out_))
+            Vector3 home = _room != null ? _entry : Vector3.zero;
+            if (_room == null && !Remembered(player, out home))
             {
                 return;
             }
@@ -522,7 +522,7 @@ namespace MidgardPlus.Lodge
             // They are moved directly because the profile is written as soon as this prefix
             // returns. The room is left to the next Step, which finds them below the band and
             // closes it.
-            player.transform.position = out_ + Vector3.up * 0.3f;
+            player.transform.position = home + Vector3.up * 0.3f;
             Rigidbody body = player.GetComponent<Rigidbody>();
             if (body != null)
             {

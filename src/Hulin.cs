@@ -74,9 +74,9 @@ namespace MidgardPlus.Lodge
                 return;
             }
             // or a haze about the caster while it holds
-            ShapeInfo hused = Catalog.Shape(Id);
+            ShapeInfo shape = Catalog.Shape(Id);
             // The haze lasts the catalog time of the shape, or 15 s if the catalog has none.
-            MidgardApi.Run(Shimmer(who, shimmer, hused != null ? hused.time : 15f));
+            MidgardApi.Run(Shimmer(who, shimmer, shape != null ? shape.time : 15f));
         }
 
         /// <summary>

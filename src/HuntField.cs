@@ -589,8 +589,8 @@ namespace MidgardPlus.Lodge
             {
                 _teleported = true;
                 // The hunter lands 6 m on the -z side and 1 m up, facing the duel place.
-                Vector3 to1 = place + new Vector3(0f, 1f, -6f);
-                player.TeleportTo(to1, Quaternion.LookRotation(place - to1), true);
+                Vector3 landing = place + new Vector3(0f, 1f, -6f);
+                player.TeleportTo(landing, Quaternion.LookRotation(place - landing), true);
                 player.Message(MessageHud.MessageType.Center, TextApi.T("lodgeh_duel_sent"));
                 return;
             }

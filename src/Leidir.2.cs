@@ -290,10 +290,10 @@ namespace MidgardPlus.Lodge
             float step = line.per * Math.Max(0, ranks);
             // These four stats are shares, so they are shown as percent: a per of 0.05 over 3
             // ranks reads 15. The others are whole points.
-            string traits = line.id == "regen" || line.id == "melee" || line.id == "ranged" || line.id == "elemental"
+            string amount = line.id == "regen" || line.id == "melee" || line.id == "ranged" || line.id == "elemental"
                 ? Mathf.RoundToInt(step * 100f).ToString(CultureInfo.InvariantCulture)
                 : Mathf.RoundToInt(step).ToString(CultureInfo.InvariantCulture);
-            return TextApi.T("lodge_pstat_" + line.id + "_step", traits);
+            return TextApi.T("lodge_pstat_" + line.id + "_step", amount);
         }
     }
 

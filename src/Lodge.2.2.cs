@@ -307,8 +307,8 @@ namespace MidgardPlus.Lodge
          */
         internal static bool BuildsNear(Vector3 spot, float radius)
         {
-            ZDOMan dnas = ZDOMan.instance;
-            if (dnas == null)
+            ZDOMan zdoMan = ZDOMan.instance;
+            if (zdoMan == null)
             {
                 return false;
             }
@@ -325,17 +325,17 @@ namespace MidgardPlus.Lodge
                     // Sector is reused for every call, so it is emptied before each lookup and
                     // again after the loop.
                     Sector.Clear();
-                    dnas.FindSectorObjects(new Vector2s(zone.x + dx, zone.y + dz), all, Sector, null);
+                    zdoMan.FindSectorObjects(new Vector2s(zone.x + dx, zone.y + dz), all, Sector, null);
                     Found.AddRange(Sector);
                 }
             }
             Sector.Clear();
             bool near = false;
-            foreach (ZDO dna in Found)
+            foreach (ZDO zdo in Found)
             {
-                if (dna != null && dna.IsValid() && dna.GetPrefab() != PlayerHash)
+                if (zdo != null && zdo.IsValid() && zdo.GetPrefab() != PlayerHash)
                 {
-                    Vector3 placed = dna.GetPosition();
+                    Vector3 placed = zdo.GetPosition();
                     // Objects with a height above 3000 are skipped rather than counted as near.
                     if (placed.y > 3000f)
                     {
@@ -344,7 +344,7 @@ namespace MidgardPlus.Lodge
                     // Only pieces with a nonzero creator count as player buildings; the player
                     // object itself is excluded by its prefab hash.
                     if (SiteMath.Within(Utils.DistanceXZ(placed, spot), radius, 40f) &&
-                        dna.GetLong(ZDOVars.s_creator, 0) != 0L)
+                        zdo.GetLong(ZDOVars.s_creator, 0) != 0L)
                     {
                         near = true;
                         break;

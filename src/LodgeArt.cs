@@ -124,10 +124,10 @@ namespace MidgardPlus.Lodge
             if (hall.transform.Find(DoorPiece) != null) return 0;
             int worn = 0;
             // Door and banners are turned half round to face out of the hall.
-            var faround = Quaternion.Euler(0, 180, 0);
+            var outward = Quaternion.Euler(0, 180, 0);
             // Door and banners are parented to the hall prefab itself, so every copy of the
             // location carries them.
-            var door = SetPiece(hall, DoorModel, DoorPiece, new Vector3(1f, 0f, -2.2f), faround);
+            var door = SetPiece(hall, DoorModel, DoorPiece, new Vector3(1f, 0f, -2.2f), outward);
             if (door != null)
             {
                 worn++;
@@ -141,7 +141,7 @@ namespace MidgardPlus.Lodge
             // further out along z than the door.
             foreach (float x in new[] { -1.7f, 3.7f })
             {
-                var banner = SetPiece(hall, BannerModel, BannerPiece, new Vector3(x, 0f, -2.8f), faround);
+                var banner = SetPiece(hall, BannerModel, BannerPiece, new Vector3(x, 0f, -2.8f), outward);
                 if (banner != null)
                 {
                     worn++;

@@ -147,10 +147,10 @@ namespace MidgardPlus.Lodge
             // it was.
             if (solid >= 0) made.layer = solid;
             // Where the model marks no solid parts of its own, a box of the given size stands in for them.
-            int saws = Solids(made, solid);
+            int boxes = Solids(made, solid);
             // The box needs all three sizes above zero. Its center sits at half the height, so it
             // rests on the ground.
-            if (saws == 0 && prop.wide > 0f && prop.tall > 0f && prop.deep > 0f)
+            if (boxes == 0 && prop.wide > 0f && prop.tall > 0f && prop.deep > 0f)
             {
                 BoxCollider box = made.AddComponent<BoxCollider>();
                 box.center = new Vector3(0f, prop.tall * 0.5f, 0f);
@@ -338,13 +338,13 @@ namespace MidgardPlus.Lodge
             if (sample == null) return false;
             // The new ZDO takes the prefab's ZNetView settings, so the object that loads from it
             // behaves like one spawned from the prefab itself.
-            ZDO zdo2 = ZDOMan.instance.CreateNewZDO(at, id);
-            zdo2.Persistent = sample.m_persistent;
-            zdo2.Type = sample.m_type;
-            zdo2.Distant = sample.m_distant;
+            ZDO created = ZDOMan.instance.CreateNewZDO(at, id);
+            created.Persistent = sample.m_persistent;
+            created.Type = sample.m_type;
+            created.Distant = sample.m_distant;
             // The prefab id is set again after creation, beside the id passed to CreateNewZDO.
-            zdo2.SetPrefab(id);
-            zdo2.SetRotation(turn);
+            created.SetPrefab(id);
+            created.SetRotation(turn);
             return true;
         }
 

@@ -1884,9 +1884,9 @@ namespace MidgardPlus.Lodge
                 int count = Math.Max(0, Math.Min(32, package.ReadInt()));
                 for (int i = 0; i < count; i++)
                 {
-                    string an = package.ReadString() ?? "";
+                    string answer = package.ReadString() ?? "";
                     // an overlong answer counts as none
-                    answers.Add(an.Length <= 32 ? an : "");
+                    answers.Add(answer.Length <= 32 ? answer : "");
                 }
             }
             catch (Exception) { return; }

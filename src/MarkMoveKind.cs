@@ -66,8 +66,8 @@ namespace MidgardPlus.Lodge
                 {
                     // With a mark laid, this cast is the swap, so no new target is needed. The
                     // reach defaults to 40 m when the build gives no range.
-                    float reach2 = live.Built.Range > 0 ? live.Built.Range : 40f;
-                    if (Vector3.Distance(held.transform.position, player.transform.position) > reach2 ||
+                    float reach = live.Built.Range > 0 ? live.Built.Range : 40f;
+                    if (Vector3.Distance(held.transform.position, player.transform.position) > reach ||
                         !Seen(player, held)) return "lodge_arts_b_out_of_sight";
                     if (!Forms.Teleportable(player)) return "lodge_fa_no_teleport";
                     return "";

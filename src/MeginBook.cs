@@ -483,31 +483,31 @@ namespace MidgardPlus.Lodge
 
             Head(TextApi.T("lodgew_book_done"));
             List<string> reads = QuestJournal.Titles(player);
-            RectTransform done2 = Box(PanelKit.PanelColor);
+            RectTransform finished = Box(PanelKit.PanelColor);
             if (QuestSettings.On && QuestNet.Ready)
             {
                 // The exam counts as passed by exam state 2 or by rank Initiate or above.
                 if (view.examState == 2 || Lodge.RankOf(player) >= Rank.Sveinn)
-                    In(done2, "[x] " + TextApi.T("lodgeq_exam_title"), 17, PanelKit.TextColor);
+                    In(finished, "[x] " + TextApi.T("lodgeq_exam_title"), 17, PanelKit.TextColor);
                 if (QuestBook.Story.Count > 0 && view.story > 0)
-                    In(done2, "[x] " + TextApi.T("lodgew_book_saga", Mathf.Min(view.story, QuestBook.Story.Count), QuestBook.Story.Count), 17, PanelKit.TextColor);
+                    In(finished, "[x] " + TextApi.T("lodgew_book_saga", Mathf.Min(view.story, QuestBook.Story.Count), QuestBook.Story.Count), 17, PanelKit.TextColor);
                 foreach (ChainInfo chain in QuestBook.Chains)
                 {
                     // A chain counts as done once its position reaches its step count.
                     if (QuestRules.ChainAt(view.chains, chain.id) >= chain.steps.Count)
-                        In(done2, "[x] " + QuestText.Chain(chain.id) + "  " + QuestText.Elder(chain.elder), 17, PanelKit.TextColor);
+                        In(finished, "[x] " + QuestText.Chain(chain.id) + "  " + QuestText.Elder(chain.elder), 17, PanelKit.TextColor);
                 }
             }
             else if (Lodge.RankOf(player) >= Rank.Sveinn)
             {
                 // No quest answer yet: the rank alone shows the trials are passed.
-                In(done2, "[x] " + TextApi.T("lodgew_onboard_trials"), 17, PanelKit.TextColor);
+                In(finished, "[x] " + TextApi.T("lodgew_onboard_trials"), 17, PanelKit.TextColor);
             }
             foreach (string read in reads)
-                In(done2, "[x] " + read, 17, PanelKit.TextColor);
+                In(finished, "[x] " + read, 17, PanelKit.TextColor);
             // This placeholder appears only when nothing above added a line.
-            if (done2.childCount == 0)
-                In(done2, TextApi.T("lodgew_book_none_done"), 17, PanelKit.Muted);
+            if (finished.childCount == 0)
+                In(finished, TextApi.T("lodgew_book_none_done"), 17, PanelKit.Muted);
         }
 
         // --------------------------------------------------------- the powers
@@ -553,10 +553,10 @@ namespace MidgardPlus.Lodge
                 string id = "c:" + other.id;
                 // If no slot holds a catch, the first shown catalog card becomes the pick instead.
                 if (_picked.Length == 0) _picked = id;
-                string lock_ = Lock(player, other, own);
+                string locked = Lock(player, other, own);
                 string numbers = TextApi.T("lodgew_card_numbers", Whole(other.megin), Whole(other.cooldown));
                 Card(others, id, other, Glossary.Shape(other.id), Category(other), TextApi.T(Glossary.ShapeKey(other.id, "desc")),
-                    numbers, lock_.Length > 0 ? lock_ : TextApi.T("lodgew_card_open"), Tags(other, own, null), lock_.Length > 0);
+                    numbers, locked.Length > 0 ? locked : TextApi.T("lodgew_card_open"), Tags(other, own, null), locked.Length > 0);
             }
             _detail.text = Detail(player);
         }
@@ -643,13 +643,13 @@ namespace MidgardPlus.Lodge
             }
 
             // The word-lines share the rest of the card.
-            Text @in = PanelKit.Label(col, about, PanelKit.Px(15), locked ? PanelKit.Muted : PanelKit.TextColor,
+            Text aboutText = PanelKit.Label(col, about, PanelKit.Px(15), locked ? PanelKit.Muted : PanelKit.TextColor,
                 TextAnchor.UpperLeft, false);
-            @in.verticalOverflow = VerticalWrapMode.Truncate;
-            @in.resizeTextForBestFit = true;
-            @in.resizeTextMinSize = 14;
-            @in.resizeTextMaxSize = PanelKit.Px(15);
-            PanelKit.Sized(@in, -1f, 80f * PanelKit.TextScale, 1f);
+            aboutText.verticalOverflow = VerticalWrapMode.Truncate;
+            aboutText.resizeTextForBestFit = true;
+            aboutText.resizeTextMinSize = 14;
+            aboutText.resizeTextMaxSize = PanelKit.Px(15);
+            PanelKit.Sized(aboutText, -1f, 80f * PanelKit.TextScale, 1f);
 
             if (numbers.Length > 0)
                 PanelKit.Sized(PanelKit.Label(col, numbers, PanelKit.Px(15), PanelKit.GoldLit, TextAnchor.UpperLeft, false), -1f, 20f * PanelKit.TextScale, 1f);
