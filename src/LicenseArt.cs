@@ -203,12 +203,12 @@ namespace MidgardPlus.Lodge
                 dEye = Mathf.Min(dEye, Segment(p, new Vector2(100f, 98f), new Vector2(100f, 112f)) - 13f);
                 float dLine = Mathf.Clamp01(0.5f - dEye);
                 // The mark, painted after the eye so it wins the pixels it covers.
-                float pupil = Mathf.Min(Mathf.Min(Segment(p, new Vector2(84f, 22f), new Vector2(84f, 66f)),
+                float mark = Mathf.Min(Mathf.Min(Segment(p, new Vector2(84f, 22f), new Vector2(84f, 66f)),
                                                    Segment(p, new Vector2(84f, 66f), new Vector2(116f, 56f))),
                                               Segment(p, new Vector2(116f, 56f), new Vector2(116f, 22f))) - 2.5f;
-                float dPupil = Mathf.Clamp01(0.5f - pupil);
+                float dMark = Mathf.Clamp01(0.5f - mark);
                 var lidCol = Color.Lerp(bg, paper, dLine * 0.85f);
-                px[y * 200 + x] = Color.Lerp(lidCol, Bone, dPupil * 0.8f);
+                px[y * 200 + x] = Color.Lerp(lidCol, Bone, dMark * 0.8f);
             }
             t.SetPixels(px);
             t.Apply(false, false);

@@ -55,7 +55,7 @@ namespace MidgardPlus.Lodge
             }
 
             float strength = Forms.Strength(live);
-            Color head = Forms.Tone(live);
+            Color tone = Forms.Tone(live);
             // The curse lasts at least 2 s. For example, Time 4 at strength 1.5 gives 6 s, while
             // Time 1 at strength 1 is raised to 2 s.
             float lives = Mathf.Max(2f, live.Built.Time * strength);
@@ -67,16 +67,16 @@ namespace MidgardPlus.Lodge
                 Until = Time.time + lives,
                 Burn = FormRules.BurnEach(live.Built.Damage),
                 Stun = FormRules.StunSeconds(live.Built.Amount),
-                Tone = head,
+                Tone = tone,
                 Live = live,
             };
-            GameObject mark = FormLooks.Mark(target, head, lives);
+            GameObject mark = FormLooks.Mark(target, tone, lives);
             // The mark may be null; every place that uses it checks first.
             made.Mark = mark != null ? mark.GetComponent<RuneMark>() : null;
             Curses.Add(made);
 
             live.Struck++;
-            FormLooks.Play("rune", target.GetCenterPoint(), Vector3.up, live.Size, head);
+            FormLooks.Play("rune", target.GetCenterPoint(), Vector3.up, live.Size, tone);
             FormNet.SendLook("rune", target.GetCenterPoint(), Vector3.up, live.Size, (int)live.Own);
             Forms.Tell(player, "lodge_fa_" + live.Shape.id);
             return true;
@@ -104,8 +104,8 @@ namespace MidgardPlus.Lodge
 
                 if (FormRules.Watches(mark.Shape, "flee"))
                 {
-                    float now = Vector3.Distance(player.transform.position, mark.Target.transform.position);
-                    if (FormRules.Fled(mark.StartGap, now))
+                    float gap = Vector3.Distance(player.transform.position, mark.Target.transform.position);
+                    if (FormRules.Fled(mark.StartGap, gap))
                     {
                         // Removed before Broken so the curse cannot break twice or be ended by a
                         // later step. The burn keeps its own reference.

@@ -171,16 +171,16 @@ namespace MidgardPlus.Lodge
 
         private static void Solid(GameObject piece, Vector3 centre, Vector3 size)
         {
-            var scene = new GameObject("solid");
+            var solid = new GameObject("solid");
             // SetParent with false keeps local values, so the centre below is measured from the
             // piece, turned with it.
-            scene.transform.SetParent(piece.transform, false);
-            scene.transform.localPosition = centre;
+            solid.transform.SetParent(piece.transform, false);
+            solid.transform.localPosition = centre;
             var layer = LayerMask.NameToLayer("static_solid");
             // If the layer is not defined, the collider stays on the default layer and still
             // blocks, only without that layer's rules.
-            if (layer >= 0) scene.layer = layer;
-            var box = scene.AddComponent<BoxCollider>();
+            if (layer >= 0) solid.layer = layer;
+            var box = solid.AddComponent<BoxCollider>();
             box.size = size;
         }
 

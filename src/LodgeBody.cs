@@ -29,7 +29,7 @@ namespace MidgardPlus.Lodge
         private float _spoken = -100f;
         private bool _turned;
         private Quaternion _facing = Quaternion.identity;
-        private string _named;
+        private string _nameLanguage;
         private string _name;
 
         private ZDO Zdo()
@@ -88,10 +88,10 @@ namespace MidgardPlus.Lodge
             string language = MidgardPlus.Api.TextApi.Current();
             // Nothing is looked up again while the language is unchanged and the character's name
             // is still the one set here; if something else renamed it, it is set back.
-            if (_named != null && string.Equals(language, _named, System.StringComparison.Ordinal) && _character.m_name == _name)
+            if (_nameLanguage != null && string.Equals(language, _nameLanguage, System.StringComparison.Ordinal) && _character.m_name == _name)
                 return;
 
-            _named = language;
+            _nameLanguage = language;
             _name = MidgardPlus.Api.TextApi.T(LodgeFolk.NameKey(Id));
             _character.m_name = _name;
         }

@@ -142,9 +142,9 @@ namespace MidgardPlus.Lodge
 			block.SetColor(GlowId, tone);
 
 			made.GetComponentsInChildren<Renderer>(true, Shown);
-			foreach (Renderer line in Shown)
+			foreach (Renderer renderer in Shown)
 			{
-				line.SetPropertyBlock(block);
+				renderer.SetPropertyBlock(block);
 			}
 			Shown.Clear();
 		}

@@ -24,18 +24,18 @@ namespace MidgardPlus.Lodge
 
         internal static string Lines(Player player)
         {
-            string level = LevelLine(player);
+            string lines = LevelLine(player);
             string rank = TextApi.T("lodgew_ring_rank", Progression.RankName(Lodge.RankOf(player)));
             // The rank line is always present, so the tooltip never ends on a bare blank line.
-            level = level.Length > 0 ? level + "\n" + rank : rank;
+            lines = lines.Length > 0 ? lines + "\n" + rank : rank;
 
             Affinity a = Lodge.AffinityOf(player);
             if (a != Affinity.None)
             {
-                level += "\n" + TextApi.T("lodgew_ring_aff", Progression.AffinityName(a));
+                lines += "\n" + TextApi.T("lodgew_ring_aff", Progression.AffinityName(a));
             }
 
-            return level;
+            return lines;
         }
 
         internal static void Patch(Harmony harmony)
