@@ -25,8 +25,8 @@ namespace MidgardPlus.Lodge
         /// Level 1 is neither Least nor Full. It keeps every layer but uses the smaller Full-only
         /// strengths and caps.
         /// </summary>
-        private static bool Least => MeginFx.Level == 0;
-        private static bool Full => MeginFx.Level == 2;
+        private static bool Least => MeginFx.Level == MeginFx.LevelLight;
+        private static bool Full => MeginFx.Level == MeginFx.LevelFull;
 
         internal static Material Beam => _beam != null ? _beam : _beam = Make(BeamTexture(), "MPL_Beam");
 

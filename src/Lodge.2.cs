@@ -366,7 +366,7 @@ namespace MidgardPlus.Lodge
             }
             if (skill == null) return false;
             // Level 0 is allowed here, unlike the 1..100 clamp of SetMeginLevel.
-            skill.m_level = Mathf.Clamp(level, 0f, 100f);
+            skill.m_level = Mathf.Clamp(level, 0f, MaxLevel);
             skill.m_accumulator = 0f;
             Raise(player);
             return true;

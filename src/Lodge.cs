@@ -150,7 +150,7 @@ namespace MidgardPlus.Lodge
 
             if (condition == "hand")
             {
-                Statuses.Hold(target, 9, 1.0f, mark.Stun);
+                Statuses.Hold(target, Statuses.Fettered, 1.0f, mark.Stun);
                 Vector3 away = target.transform.position - player.transform.position;
                 // The shove goes away from the caster. When the two stand within 0.1 m of each
                 // other, the caster's facing is used instead.
@@ -1078,7 +1078,7 @@ namespace MidgardPlus.Lodge
             }
             if (OathRules.Has(oaths, "rooted"))
             {
-                Statuses.Grant(player, 2, 1.0f, 1.5f);
+                Statuses.Grant(player, Statuses.Rooted, 1.0f, 1.5f);
             }
             if (OathRules.Has(oaths, "once"))
             {

@@ -36,7 +36,7 @@ internal static class DraugrOath
             Until = Time.time + seconds,
             Size = live.Size,
         };
-        FormEffects.Give(player, 6, 0, seconds);
+        FormEffects.Give(player, FormEffects.Armed, 0, seconds);
         live.Struck++;
         Looks.Play(live.Shape.id, _sworn.Element, player.transform.position,
             player.transform.forward, true, live.Size);
@@ -52,7 +52,7 @@ internal static class DraugrOath
         if (Time.time > _sworn.Until || !FormsBSettings.Open("forms_draugr"))
         {
             _sworn = null;
-            FormEffects.Drop(player, 6);
+            FormEffects.Drop(player, FormEffects.Armed);
         }
     }
 
@@ -146,7 +146,7 @@ internal static class DraugrOath
             {
                 // Lasts one tick plus 0.6 s, so the ward holds between beats and fades shortly
                 // after the loop ends.
-                FormEffects.Give(player, 3, level, sworn.Tick + 0.6f);
+                FormEffects.Give(player, FormEffects.Ward, level, sworn.Tick + 0.6f);
             }
             yield return beat;
         }
@@ -223,7 +223,7 @@ internal sealed class FormEffect : StatusEffect
         // Negative levels are floored to 0.
         Value = Mathf.Max(0, itemLevel);
         // Only effect 1 has a damage pool, filled with the level.
-        Pool = What == 1 ? Value : 0f;
+        Pool = What == FormEffects.Shield ? Value : 0f;
         // The skill level is used as the duration, clamped to 0.1 to 300 s.
         _seconds = Mathf.Clamp(skillLevel, 0.1f, 300f);
         m_ttl = _seconds;
@@ -244,11 +244,11 @@ internal sealed class FormEffect : StatusEffect
         _beat = 0f;
         switch (What)
         {
-            case 0:
+            case FormEffects.Mend:
                 float heal = FormsBRules.HealPerBeat(m_character.GetMaxHealth(), Share, _seconds, passed);
                 if (heal > 0f) m_character.Heal(heal, showText: true);
                 break;
-            case 5:
+            case FormEffects.Cleansed:
                 // A debuff landing on the player while the ward stands is lifted on the next beat.
                 Player me = m_character as Player;
                 if (me != null) CleansingFire.Purge(me);
@@ -263,7 +263,7 @@ internal sealed class FormEffect : StatusEffect
         if (total <= 0f) return;
         switch (What)
         {
-            case 1:
+            case FormEffects.Shield:
             {
                 float taken = FormsBRules.Soak(ref Pool, total);
                 // Scales the hit to its unsoaked part: 40 damage with 30 soaked gives a factor of
@@ -277,14 +277,14 @@ internal sealed class FormEffect : StatusEffect
                 }
                 break;
             }
-            case 3:
+            case FormEffects.Ward:
             {
                 // Each hit is cut by the ward share.
                 float turned = 1f - FormsBRules.WardShare(Share);
                 hit.ApplyModifier(turned);
                 break;
             }
-            case 4:
+            case FormEffects.Store:
             {
                 float barred = VengeanceStore.Bank(total);
                 // The banked part is taken off the hit the same way.
@@ -296,11 +296,11 @@ internal sealed class FormEffect : StatusEffect
 
     public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir)
     {
-        if (What == 2) speed *= 1f + FormsBRules.WindSpeed(Share);
+        if (What == FormEffects.Wind) speed *= 1f + FormsBRules.WindSpeed(Share);
     }
 
     public override void ModifyStaminaRegen(ref float staminaRegen)
     {
-        if (What == 2) staminaRegen *= 1f + FormsBRules.WindStamina(Share);
+        if (What == FormEffects.Wind) staminaRegen *= 1f + FormsBRules.WindStamina(Share);
     }
 }

@@ -64,7 +64,7 @@ namespace MidgardPlus.Lodge
 					// The fallback is placed at the blade's world point and follows the spinning
 					// ring.
 					MeginFx.Show("blade", ring.transform.TransformPoint(offset), Quaternion.identity,
-						1f, time, 0, new FxStyle { Tone = tone, Loop = true, Particles = 12, Follow = ring.transform });
+						1f, time, MeginFx.Push, new FxStyle { Tone = tone, Loop = true, Particles = 12, Follow = ring.transform });
 				}
 			}
 
@@ -74,7 +74,7 @@ namespace MidgardPlus.Lodge
 		/// <summary>A glowing stake placed at a point</summary>
 		internal static GameObject Stake(Vector3 at, Color tone, float time)
 		{
-			time = Mathf.Clamp(time, 1f, 40f);
+			time = Mathf.Clamp(time, LookRules.StakeShortest, LookRules.StakeLongest);
 
 			GameObject stake = LodgeArt.Asset<GameObject>(StakeModel);
 			if (stake != null)
@@ -90,7 +90,7 @@ namespace MidgardPlus.Lodge
 
 			// Without the stake model, a looping particle effect stands in for the same time.
 			return MeginFx.Show(StakeLook, at, Quaternion.identity,
-				1f, time, 1, new FxStyle { Tone = tone, Loop = true, Particles = 24 });
+				1f, time, MeginFx.Ground, new FxStyle { Tone = tone, Loop = true, Particles = 24 });
 		}
 
 		/// <summary>Fading wake behind a blade</summary>
@@ -98,7 +98,7 @@ namespace MidgardPlus.Lodge
 		{
 			Material wake = Layers.Beam;
 			// No trail without a wake material or when the effect level is zero.
-			if (wake == null || MeginFx.Level == 0)
+			if (wake == null || MeginFx.Level == MeginFx.LevelLight)
 			{
 				return;
 			}

@@ -348,13 +348,13 @@ namespace MidgardPlus.Lodge
             Character foe = mark.Foe;
             if (foe == null || foe.IsDead()) return;
             if (art.B("sharedTrack", false))
-                Statuses.Hold(foe, 10, Mathf.Clamp(art.F("allyBonus", 0.1f), 0f, 0.5f),
+                Statuses.Hold(foe, Statuses.Marked, Mathf.Clamp(art.F("allyBonus", 0.1f), 0f, 0.5f),
                     Mathf.Min(120f, mark.Until - Now));
             if (art.Has("familiars"))
             {
                 // At least half a second, so a hold renewed on the last beat is never zero.
                 float left = Mathf.Max(0.5f, mark.Until - Now);
-                if (!foe.IsBoss()) SigStatus.Hold(foe, 3, left);
+                if (!foe.IsBoss()) SigStatus.Hold(foe, SigStatus.Sealed, left);
                 Off.Forgets(foe);
             }
             // Curse once, when the mark is laid; Kin spreads it afterwards.
@@ -664,7 +664,7 @@ namespace MidgardPlus.Lodge
                 // The hold is renewed every 10 seconds for up to 12, so consecutive holds overlap
                 // instead of leaving gaps.
                 mark.Next = now + 10f;
-                SigStatus.Hold(foe, 3, Mathf.Min(12f, mark.Paused - now));
+                SigStatus.Hold(foe, SigStatus.Sealed, Mathf.Min(12f, mark.Paused - now));
             }
         }
 

@@ -80,7 +80,7 @@ namespace MidgardPlus.Lodge
 
             // Skill 9999 or more marks a held work. With ttl set to 0 the work has no time limit,
             // and healing stops because the heal step needs a ttl above 0.
-            if (skillLevel >= 9999f)
+            if (skillLevel >= Statuses.Endless)
             {
                 m_ttl = 0f;
                 _beat = 0f;
@@ -92,7 +92,7 @@ namespace MidgardPlus.Lodge
             if (Held && OnPlayer)
             {
                 held = Mathf.Max(0.1f, PvpMaths.ControlSeconds(held, PvpSettings.Control,
-                    What == 9 ? 1.2f : 0f));
+                    What == Statuses.Fettered ? 1.2f : 0f));
                 VictimGuard.Held(held);
             }
 
@@ -100,7 +100,7 @@ namespace MidgardPlus.Lodge
             _beat = 0f;
 
             // a rider which shoves counts once, however long the effect then stands
-            if (What == 11 && fresh && m_character != null)
+            if (What == Statuses.Hushed && fresh && m_character != null)
             {
                 m_character.Stagger(-m_character.transform.forward);
             }
@@ -111,7 +111,7 @@ namespace MidgardPlus.Lodge
         {
             base.UpdateStatusEffect(dt);
 
-            if (What != 1 || m_character == null || m_ttl <= 0f) return;
+            if (What != Statuses.Mend || m_character == null || m_ttl <= 0f) return;
 
             _beat += dt;
             if (_beat < 0.5f) return;
@@ -129,14 +129,14 @@ namespace MidgardPlus.Lodge
 
             switch (What)
             {
-                case 0:
+                case Statuses.Ironhide:
                     // a part of what is taken is kept off
                     if (Share <= 0f) break;
                     // At most three quarters of a hit is kept off, whatever the share.
                     hit.ApplyModifier(1f - Mathf.Clamp(Share, 0f, 0.75f));
                     break;
 
-                case 7:
+                case Statuses.Bulwark:
                     // harm first takes what the rope is still holding back; only the rest is dealt.
                     // Close once it is spent
                     float taken = hit.GetTotalDamage();
@@ -151,7 +151,7 @@ namespace MidgardPlus.Lodge
                     if (Pool <= 0.01f) End();
                     break;
 
-                case 8:
+                case Statuses.Foresight:
                     // the one blow kept off passes once, and only that one
                     if (hit.GetTotalDamage() <= 0f) return;
                     hit.ApplyModifier(0f);
@@ -160,7 +160,7 @@ namespace MidgardPlus.Lodge
                     End();
                     break;
 
-                case 10:
+                case Statuses.Marked:
                     // the blow lands harder by the share; on a player, blows tagged as the mod's own are
                     // left alone and the share is weighed by the PvP setting
                     if (Share > 0f && (!OnPlayer || !Blows.Tagged(hit)))
@@ -179,7 +179,7 @@ namespace MidgardPlus.Lodge
         public override void ModifyDamageMods(ref HitData.DamageModifiers modifiers)
         {
             // report this character as resistant to the element, keeping any stronger standing
-            if (What != 6) return;
+            if (What != Statuses.Skin) return;
 
             switch (Element)
             {
@@ -210,11 +210,11 @@ namespace MidgardPlus.Lodge
         {
             switch (What)
             {
-                case 2:
-                case 9:
+                case Statuses.Rooted:
+                case Statuses.Fettered:
                     speed = 0f;
                     break;
-                case 3:
+                case Statuses.Snared:
                     // A slow is capped at 90%, so the character can always move a little.
                     speed = speed * (1f - Mathf.Clamp(Share, 0f, 0.9f));
                     break;
@@ -223,7 +223,7 @@ namespace MidgardPlus.Lodge
 
         public override void ModifyJump(Vector3 baseJump, ref Vector3 jump)
         {
-            if (What == 2 || What == 9)
+            if (What == Statuses.Rooted || What == Statuses.Fettered)
             {
                 jump = Vector3.zero;
             }
@@ -232,14 +232,14 @@ namespace MidgardPlus.Lodge
         // the guise scales noise and stealth by its share
         public override void ModifyNoise(float baseNoise, ref float noise)
         {
-            if (What != 15) return;
+            if (What != Statuses.StanceHljod) return;
             // The share is kept to at least a tenth, so noise never drops to nothing.
             noise = noise * Mathf.Clamp(Share, 0.1f, 1f);
         }
 
         public override void ModifyStealth(float baseStealth, ref float stealth)
         {
-            if (What != 15) return;
+            if (What != Statuses.StanceHljod) return;
             stealth = stealth * Mathf.Clamp(Share, 0.1f, 1f);
         }
 

@@ -253,7 +253,7 @@ namespace MidgardPlus.Lodge
             if (prefab.Length == 0 || !prefab.StartsWith("sfx_", StringComparison.Ordinal)) { return; }
             bool init = ZNetView.m_forceDisableInit;
             ZNetView.m_forceDisableInit = true;
-            try { FxApi.Show(prefab, at, Quaternion.identity, 1f, 4f, 1); }
+            try { FxApi.Show(prefab, at, Quaternion.identity, 1f, 4f, Ground); }
             catch (Exception ex) { Warn(ex); }
             finally { ZNetView.m_forceDisableInit = init; }
         }

@@ -316,7 +316,7 @@ namespace MidgardPlus.Lodge
                 tall = UnityEngine.Mathf.Clamp(tall, 3f, 14f);
                 int level = MeginFx.Level;
                 // Effect level 0 gives 4 arms, level 1 gives 6, any other level 8.
-                int arms = level == 1 ? 6 : level == 0 ? 4 : 8;
+                int arms = level == MeginFx.LevelTame ? 6 : level == MeginFx.LevelLight ? 4 : 8;
                 UnityEngine.GameObject asset = LodgeArt.Asset<UnityEngine.GameObject>(Model);
                 UnityEngine.GameObject root;
                 UnityEngine.Material own = null;
