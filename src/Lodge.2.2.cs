@@ -60,7 +60,7 @@ namespace MidgardPlus.Lodge
             Player player = Player.m_localPlayer;
             // Only the local player's own tap is handled; holds and other users return false so
             // nothing is consumed.
-            if (hold || !Lodge.On || player == null || user != (Humanoid)player)
+            if (hold || !Lodge.On || player == null || user != player)
             {
                 return false;
             }
