@@ -570,8 +570,7 @@ namespace MidgardPlus.Lodge
 
             global::ZDO characterZDO = global::ZDOMan.instance != null && !peer.m_characterID.IsNone()
                 ? global::ZDOMan.instance.GetZDO(peer.m_characterID) : null;
-            long truePlayer = characterZDO != null ? characterZDO.GetLong(global::ZDOVars.s_playerID, 0L) : 0L;
-            return truePlayer;
+            return characterZDO != null ? characterZDO.GetLong(global::ZDOVars.s_playerID, 0L) : 0L;
         }
 
         /// <summary>Drops sessions of peers that have left, writing their record on the way out.</summary>

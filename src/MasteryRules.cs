@@ -186,8 +186,7 @@ namespace MidgardPlus.Lodge
             // clips to zero.
             int asked = Math.Max(0, Math.Min(claimed, most));
             // A fresh claim skips the time check and is bounded only by the ladder's full asking.
-            int claim = fresh ? asked : Math.Min(asked, Allowed(ledgerUses, seconds, cooldown));
-            return claim;
+            return fresh ? asked : Math.Min(asked, Allowed(ledgerUses, seconds, cooldown));
         }
     }
 }
