@@ -115,7 +115,7 @@ namespace MidgardPlus.Lodge
                 problem = T("lodgew_twig_need");
                 return false;
             }
-            // The twig is given first; if the bag is full, the check on line 464 has taken nothing
+            // The twig is given first; if the bag is full, the check in Give has taken nothing
             // yet.
             if (!Give(player, "MPL_Hlautteinn")) { problem = T("lodgew_bag_full"); return false; }
 
