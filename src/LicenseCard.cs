@@ -269,7 +269,7 @@ namespace MidgardPlus.Lodge
         internal static string Facts(LicenseRec rec, bool mine, Player me)
         {
             // The hunter's own card uses live rank, affinity and path. Another hunter's values
-            // come from the record: rank is clamped to 0..4, and an affinity outside Magic..Mystic
+            // come from the record: rank is clamped to 0..4, and an affinity outside Styrkr..Odr
             // becomes None.
             Rank rank = (Rank)(mine
                 ? (int)Lodge.RankOf(me)
