@@ -120,11 +120,11 @@ namespace MidgardPlus.Lodge
             float held = Mathf.Max(art.F("stun", 0f), Mathf.Max(art.F("paralyse", 0f), art.F("clamp", 0f)));
             if (held > 0f && !who.IsBoss())
             {
-                Statuses.Hold(who, 9, 1f, held);
+                Statuses.Hold(who, Statuses.Fettered, 1f, held);
                 who.Stagger(way);
                 Off.Run(OffenceFx.Bound(who, Off.Hue(art, Off.Tone(live)), held));
             }
-            if (art.F("armorBreak", 0f) > 0f) Statuses.Hold(who, 10, art.F("armorBreak", 0.2f), 8f);
+            if (art.F("armorBreak", 0f) > 0f) Statuses.Hold(who, Statuses.Marked, art.F("armorBreak", 0.2f), 8f);
             if (art.B("readTarget", false))
                 Off.Say(player, "lodge_arts_b_read", Mathf.Max(1, who.GetLevel()), Mathf.RoundToInt(100f * who.GetHealth() / Mathf.Max(1f, who.GetMaxHealth())));
             if (drops != null) Off.Run(Hide(who, drops, where, art.F("extraHide", .5f)));
@@ -238,7 +238,7 @@ namespace MidgardPlus.Lodge
             {
                 // Armour loss is capped at half. At the default 0.05, 12 turns would be 0.6 and
                 // become 0.5.
-                Statuses.Hold(player, 10, Mathf.Min(0.5f, lost), 6f);
+                Statuses.Hold(player, Statuses.Marked, Mathf.Min(0.5f, lost), 6f);
             }
 
             float coef = 0.6f + OffenceMaths.Wind(art.F("perTurn", 0.25f), turns);

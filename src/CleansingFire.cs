@@ -15,7 +15,7 @@ internal static class CleansingFire
     /// Status ids dropped through Statuses besides the named debuffs and curses; each one present
     /// adds to the count.
     /// </summary>
-    private static readonly int[] Holds = [3, 9, 10, 11];
+    private static readonly int[] Holds = [Statuses.Snared, Statuses.Fettered, Statuses.Marked, Statuses.Hushed];
 
     private static readonly List<Player> Friends = [];
     private static readonly List<Character> Foes = [];
@@ -30,7 +30,7 @@ internal static class CleansingFire
 
         int strip = Purge(player);
         // A ward time of 0 gives no ward; while the ward stands, each beat purges again.
-        if (ward > 0f) FormEffects.Give(player, 5, 0, ward);
+        if (ward > 0f) FormEffects.Give(player, FormEffects.Cleansed, 0, ward);
 
         int kin = 0;
         if (FormsBRules.CleansesAllies(id))
@@ -130,7 +130,7 @@ internal static class CleansingFire
         if (me == null || me.IsDead() || me.GetZDOID() != who || !FormsBSettings.Open("forms_cleanse")) return;
         int strip = Purge(me);
         // The ward an ally receives is capped at 10 s.
-        if (ward > 0f) FormEffects.Give(me, 5, 0, Mathf.Min(ward, 10f));
+        if (ward > 0f) FormEffects.Give(me, FormEffects.Cleansed, 0, Mathf.Min(ward, 10f));
         if (strip > 0) FormsB.Say(me, "lodge_formb_cleansed_by", strip);
     }
 }

@@ -13,7 +13,7 @@ namespace MidgardPlus.Lodge
         public override bool Run(Player player, Live live)
         {
             // The amount is held to 0.1–0.5 and the status lasts for the power's time.
-            SigStatus.Grant(player, 0, Mathf.Clamp(live.Built.Amount, 0.1f, 0.5f), live.Built.Time);
+            SigStatus.Grant(player, SigStatus.Surge, Mathf.Clamp(live.Built.Amount, 0.1f, 0.5f), live.Built.Time);
             Signatures.Play(player, live, player.transform.position, player.transform.forward, live.Built.Time);
             return true;
         }

@@ -188,7 +188,7 @@ namespace MidgardPlus.Lodge
             if (art.Has("block"))
             {
                 // This lasts the build time held to 5–120 s, not the weapon's clamped time.
-                Statuses.Grant(player, 7, 1f, Mathf.Clamp(live.Built.Time, 5f, 120f), Off.Hit(live, art, 0f) + art.F("block", 40f), HitData.DamageType.Damage);
+                Statuses.Grant(player, Statuses.Bulwark, 1f, Mathf.Clamp(live.Built.Time, 5f, 120f), Off.Hit(live, art, 0f) + art.F("block", 40f), HitData.DamageType.Damage);
             }
         }
 

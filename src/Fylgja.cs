@@ -99,7 +99,7 @@ namespace MidgardPlus.Lodge
             {
                 if (c == null || c.IsPlayer() || c.IsTamed() || c.IsDead()) continue;
                 if (!BaseAI.IsEnemy(player, c)) continue;
-                Statuses.Hold(c, 10, share, 10f);
+                Statuses.Hold(c, Statuses.Marked, share, 10f);
                 FormLooks.Mark(c, tone, 10f);
                 marked++;
             }

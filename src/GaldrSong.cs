@@ -23,17 +23,17 @@ namespace MidgardPlus.Lodge
             switch (live.Shape.id)
             {
                 case FormsBRules.Graedi:
-                    kind = 0;
+                    kind = FormEffects.Mend;
                     // The value is per mille of the strength held to 0..1, so 0.35 gives 350.
                     value = Mathf.RoundToInt(Mathf.Clamp01(built.Amount * power) * 1000f);
                     break;
                 case FormsBRules.Vardlokkur:
-                    kind = 1;
+                    kind = FormEffects.Shield;
                     // This value is a shield in points, not per mille.
                     value = Mathf.RoundToInt(FormsBRules.ShieldPool(built.Might, built.Amount * power));
                     break;
                 case FormsBRules.Byrr:
-                    kind = 2;
+                    kind = FormEffects.Wind;
                     value = Mathf.RoundToInt(FormsBRules.WindSpeed(built.Amount * power) * 1000f);
                     break;
                 default:
