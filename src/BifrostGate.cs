@@ -50,10 +50,10 @@ namespace MidgardPlus.Lodge
                 else
                 {
                     // Setting the mark costs a quarter and can be done again soon.
-                    live.Cost *= 0.25f;
+                    live.Cost *= FormRules.MarkCostShare;
                     // Only setting a mark gets the cut cost and the short cooldown. Crossing keeps
                     // the full figures.
-                    live.Built.Cooldown = 3f;
+                    live.Built.Cooldown = FormRules.MarkCooldown;
                 }
                 return "";
             }
@@ -166,7 +166,7 @@ namespace MidgardPlus.Lodge
             {
                 if (candidate == null || candidate == player || candidate.IsDead()) continue;
                 float far = Vector3.Distance(candidate.transform.position, player.transform.position);
-                if (far < 15f || far > reach) continue;
+                if (far < FormRules.CallNear || far > reach) continue;
                 if (best == null || far < gap) { best = candidate; gap = far; }
             }
             return best;
@@ -228,7 +228,7 @@ namespace MidgardPlus.Lodge
             _callerName = name ?? "";
             _callAt = at;
             _askedAt = Time.time;
-            Forms.Say(player, "lodge_fa_call_ask", _callerName, Mathf.RoundToInt(12f));
+            Forms.Say(player, "lodge_fa_call_ask", _callerName, Mathf.RoundToInt(FormRules.CallConsent));
         }
 
         private static bool _asked;
@@ -240,7 +240,7 @@ namespace MidgardPlus.Lodge
 
             // The answer window is 12 seconds, matching the figure told to the player. A clock
             // reading earlier than the ask also drops the call.
-            if (Time.time - _askedAt > 12f
+            if (Time.time - _askedAt > FormRules.CallConsent
                 || Time.time < _askedAt) { _asked = false; return; }
 
             // Not yet agreed, so the call keeps waiting.

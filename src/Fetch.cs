@@ -19,7 +19,7 @@ namespace MidgardPlus.Lodge
             look = look.sqrMagnitude > 0.001f ? look.normalized : player.transform.forward;
             Vector3 from = player.transform.position;
 
-            float reach = 3f;
+            float reach = FormRules.FetchAhead;
             // The sphere has a 0.4 metre radius and starts 1 metre up. The point stops 0.4 metres
             // short of anything solid but never under 0.5 metres. For example, a hit at 2.0 gives
             // 1.6.

@@ -255,7 +255,7 @@ namespace MidgardPlus.Lodge
 
             // A follower left far behind is brought to just behind its owner.
             if (caster != null && FormRules.Follows(being.Form)
-                && Vector3.Distance(caster.transform.position, who.transform.position) > 60f)
+                && Vector3.Distance(caster.transform.position, who.transform.position) > FormRules.BeastLeash)
             {
                 Vector3 behind = caster.transform.position - caster.transform.forward * 2f;
                 who.transform.position = behind;
@@ -295,7 +295,7 @@ namespace MidgardPlus.Lodge
             // themselves.
             Vector3 from = FormRules.Guards(being.Form)
                 ? caster.transform.position : being.Who.transform.position;
-            float ask = FormRules.Guards(being.Form) ? MissingGrace : 15f;
+            float ask = FormRules.Guards(being.Form) ? FormRules.GuardRadius : FormRules.FetchTaunt;
             Near.Clear();
             Character.GetCharactersInRange(from, ask, Near);
             foreach (Character found in Near)

@@ -113,7 +113,7 @@ namespace MidgardPlus.Lodge
             _stash = stash;
             _tone = tone;
             // Set for a hall chest too, but only read while _stash is set.
-            _stashUntil = Time.time + 60f;
+            _stashUntil = Time.time + FormRules.StashSeconds;
             _shownAt = Time.time;
 
             string raw = PlayerDataApi.Get(player, BagKey);
@@ -142,7 +142,7 @@ namespace MidgardPlus.Lodge
             if (!Lodge.Headless)
             {
                 // 60 seconds matches the stash's time; a hall chest glows for 1200.
-                FormLooks.Glow(made.transform, tone, stash ? 60f : 1200f);
+                FormLooks.Glow(made.transform, tone, stash ? FormRules.StashSeconds : 1200f);
             }
 
             if (stash)
@@ -249,7 +249,7 @@ namespace MidgardPlus.Lodge
             // && binds tighter than ||, so the window test applies only after the grace. The other
             // two tests apply at any time.
             if (Time.time - _shownAt > ShowGrace && !watched ||
-                Time.time > _stashUntil || Vector3.Distance(player.transform.position, _chest.transform.position) > 5f)
+                Time.time > _stashUntil || Vector3.Distance(player.transform.position, _chest.transform.position) > FormRules.StashLeash)
             {
                 Remove();
             }

@@ -140,7 +140,7 @@ namespace MidgardPlus.Lodge
             // Only accepted summons are timed, so a refused request does not restart the cooldown.
             SummonedAt[sender] = Time.time;
             // Life is not clamped here because SummonProblem has already bounded it.
-            FormBeings.Spawn(id, playerId, name, at, yaw, life, Mathf.Clamp(share, 0f, 1f), Mathf.Clamp(strength, 0.5f, 2f), affinity);
+            FormBeings.Spawn(id, playerId, name, at, yaw, life, Mathf.Clamp(share, 0f, 1f), Mathf.Clamp(strength, FormRules.StrengthFloor, FormRules.StrengthCeiling), affinity);
         }
 
         // Shows a form's look to everyone else, no more than four times a second.

@@ -334,8 +334,7 @@ namespace MidgardPlus.Lodge
         // The stun's seconds, held between 0.5 and 4.
         public static float StunSeconds(float builtAmount)
         {
-            // StunCeiling holds the same 4 as the upper bound here.
-            return System.Math.Max(0.5f, System.Math.Min(4f, builtAmount));
+            return System.Math.Max(0.5f, System.Math.Min(StunCeiling, builtAmount));
         }
 
         // The burn's damage per tick: four ticks, so what was built for is

@@ -99,8 +99,8 @@ namespace MidgardPlus.Lodge
             {
                 if (c == null || c.IsPlayer() || c.IsTamed() || c.IsDead()) continue;
                 if (!BaseAI.IsEnemy(player, c)) continue;
-                Statuses.Hold(c, Statuses.Marked, share, 10f);
-                FormLooks.Mark(c, tone, 10f);
+                Statuses.Hold(c, Statuses.Marked, share, FormRules.RavenMarkSeconds);
+                FormLooks.Mark(c, tone, FormRules.RavenMarkSeconds);
                 marked++;
             }
             Forms.Tell(player, marked > 0 ? "lodge_fa_raven_saw" : "lodge_fa_raven_none", marked);
