@@ -453,7 +453,7 @@ namespace MidgardPlus.Lodge
             if (!view.joined)
             {
                 words.Append(TextApi.T("lodgea_greet_new", TextApi.T("lodgea_hall_name"),
-                    200));
+                    ArenaRules.TopFloor));
                 // Players below the first rank hear why they may not join and get no join choice.
                 if ((int)Lodge.RankOf(player) < 1)
                     words.Append("\n\n").Append(TextApi.T("lodgea_reason_rank"));
@@ -462,7 +462,7 @@ namespace MidgardPlus.Lodge
             }
             else
             {
-                words.Append(TextApi.T("lodgea_greet_floor", view.floor, 200));
+                words.Append(TextApi.T("lodgea_greet_floor", view.floor, ArenaRules.TopFloor));
                 string title = TitleOf(view.floor, view.seat);
                 if (title.Length > 0) words.Append(' ').Append(TextApi.T("lodgea_greet_title", title));
                 words.Append("\n\n");
@@ -486,7 +486,7 @@ namespace MidgardPlus.Lodge
                     words.Append(TextApi.T("lodgea_reason_wait",
                         Hamskipti.WaitText(Math.Max(60d, wait))));
                 }
-                else if (view.floor >= 200)
+                else if (view.floor >= ArenaRules.TopFloor)
                 {
                     words.Append(TextApi.T(view.seat ? "lodgea_greet_seat" : "lodgea_greet_top"));
                 }
@@ -501,7 +501,7 @@ namespace MidgardPlus.Lodge
                 {
                     // Below floor 200 the next floor is offered; at 200 only the seat, and nothing
                     // once it is held.
-                    if (view.floor < 200)
+                    if (view.floor < ArenaRules.TopFloor)
                     {
                         int next = view.floor + 1;
                         choices.Add(TalkMenu.Choice("lodgea_menu_climb", () => Confirm("climb"), next, view.fee));
@@ -547,7 +547,7 @@ namespace MidgardPlus.Lodge
             _home = false;
             ArenaView view = ArenaNet.View;
             // The seat is fought at floor 200; a climb aims one floor above the current one.
-            int target = op == "seat" ? 200 : view.floor + 1;
+            int target = op == "seat" ? ArenaRules.SeatFloor : view.floor + 1;
             string kind = op == "seat" ? "seat" : ArenaRules.KindOf(target);
             int tier = ArenaRules.LandTier(target, view.tier);
             ArenaPlan plan = ArenaRules.Plan(target, kind, view.tier, 0L,
@@ -582,7 +582,7 @@ namespace MidgardPlus.Lodge
             _home = false;
             ArenaView view = ArenaNet.View;
             StringBuilder words = new StringBuilder();
-            words.Append(TextApi.T("lodgea_me", view.floor, 200,
+            words.Append(TextApi.T("lodgea_me", view.floor, ArenaRules.TopFloor,
                 view.wins, view.losses)).Append('\n');
 
             string title = TitleOf(view.floor, view.seat);
@@ -688,7 +688,7 @@ namespace MidgardPlus.Lodge
         private static void Rules()
         {
             _home = false;
-            Say(TextApi.T("lodgea_lore_rules", 200, ArenaSettings.Wait),
+            Say(TextApi.T("lodgea_lore_rules", ArenaRules.TopFloor, ArenaSettings.Wait),
                 TalkMenu.Choice("lodgew_menu_back", Home));
         }
     }

@@ -561,7 +561,7 @@ namespace MidgardPlus.Lodge
             }
 
             // "seat" always fights floor 200. "climb" fights the record's next floor.
-            int floor = op == "seat" ? 200 : ArenaRules.Next(record);
+            int floor = op == "seat" ? ArenaRules.SeatFloor : ArenaRules.Next(record);
             string kind = op == "seat" ? "seat" : ArenaRules.KindOf(floor);
             long ticket = NewTicket();
             LandInfo land = QuestBook.Land(ArenaRules.LandTier(floor, ctx.WorldTier));

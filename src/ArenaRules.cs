@@ -475,7 +475,7 @@ namespace MidgardPlus.Lodge
         {
             // Fights get the same 15-second grace after the deadline that Count allows for late
             // kills.
-            return plan != null && now > plan.deadline + Ticks(15);
+            return plan != null && now > plan.deadline + Ticks(GraceSeconds);
         }
 
         /// <summary>
@@ -490,7 +490,7 @@ namespace MidgardPlus.Lodge
             if (bout.Counted.Contains(id)) return false;
             // Kills in the first two seconds after the start do not count.
             if (now < bout.Plan.startedAt + Ticks(2)) return false;
-            if (now > bout.Plan.deadline + Ticks(15)) return false;
+            if (now > bout.Plan.deadline + Ticks(GraceSeconds)) return false;
             if (bout.Plan.kind != Gauntlet && !head) return false;
             bout.Counted.Add(id);
             bout.Kills++;
