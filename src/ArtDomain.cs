@@ -16,8 +16,7 @@ namespace MidgardPlus.Lodge
         /// </summary>
         private static readonly string[] Modes = { "fist", "blast", "blade" };
         /// <summary>
-        /// Shared between the Play calls and Show. Far passes 3 and 0 as literals, which are
-        /// StepPoint and StepSwing.
+        /// Shared between the Play calls and Show.
         /// </summary>
         private const int StepSwing = 0, StepLand = 1, StepSpin = 2, StepPoint = 3, StepJaws = 4, StepWind = 5;
 
@@ -260,8 +259,8 @@ namespace MidgardPlus.Lodge
             Off.Area(player, live, at, 2.2f, damage, live.Built.Push + 6f, null);
             // f of 1.4 is above 1, so the point show adds its ground burst and ring. Land's 0.6
             // never does.
-            Off.Play(player, art, 3, at + Vector3.up, at - player.transform.position, 1.4f);
-            Off.Play(player, art, 0, player.GetCenterPoint(), Off.Flat(at - player.transform.position) * 1.5f, 1.5f);
+            Off.Play(player, art, StepPoint, at + Vector3.up, at - player.transform.position, 1.4f);
+            Off.Play(player, art, StepSwing, player.GetCenterPoint(), Off.Flat(at - player.transform.position) * 1.5f, 1.5f);
         }
 
         /// <summary>The whirl - spin for a while, striking all around at every tick.</summary>

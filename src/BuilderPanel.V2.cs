@@ -995,7 +995,7 @@ namespace MidgardPlus.Lodge
             var all = TextApi.T("lodge_b2_all");
             HallKit.Say(_vTierFilter, TextApi.T("lodge_b2_f_tier", Filter.tier > 0 ? BuilderV2Rules.Roman(Filter.tier) : all));
             HallKit.Lit(_vTierFilter, Filter.tier > 0);
-            var state = Filter.state == 1 ? TextApi.T("lodge_b2_open") : Filter.state == 2 ? TextApi.T("lodge_b2_locked") : all;
+            var state = Filter.state == BuilderV2Rules.StateOpen ? TextApi.T("lodge_b2_open") : Filter.state == BuilderV2Rules.StateLocked ? TextApi.T("lodge_b2_locked") : all;
             HallKit.Say(_vStateFilter, TextApi.T("lodge_b2_f_state", state));
             HallKit.Lit(_vStateFilter, Filter.state > 0);
             HallKit.Say(_vTeacherFilter, TextApi.T("lodge_b2_f_teacher", Filter.teacher.Length > 0 ? TeacherName(Filter.teacher, false) : all));

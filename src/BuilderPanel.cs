@@ -1025,7 +1025,7 @@ namespace MidgardPlus.Lodge
             // there. Otherwise the fee is the point cost times 100, so 12 points ask 1200 coins.
             if (!paid || held != null && LodgeNet.Approved(_slot) && Validation.Hash(held) == Validation.Hash(_draft))
                 return 0;
-            return Budget.Cost(_draft, own) * 100;
+            return Budget.Cost(_draft, own) * Budget.CoinPerPoint;
         }
 
         private static void FillButtons(Player player, Affinity own)

@@ -60,7 +60,7 @@ namespace MidgardPlus.Lodge
             }
 
             bool strong = live.Cost >= Growth.Aura.chargeFrom;
-            int marks = Marks(live.Tier, live.Built.Mastery, live.Master, 0, strong);
+            int marks = Marks(live.Tier, live.Built.Mastery, live.Master, StageCast, strong);
             Vector3 feet = player.transform.position;
             Vector3 forward = player.transform.forward;
             Play(player, (int)live.Own, live.Sworn.family, feet, forward, marks);
@@ -103,7 +103,7 @@ namespace MidgardPlus.Lodge
             });
             MeginFx.Sound("sound_combo", at);
             LodgeNet.SendLook("fx.combo", "megin", at,
-                player.transform.forward, Marks(Tiers.Of(LodgeNet.Level(player)), 0, false, 0));
+                player.transform.forward, Marks(Tiers.Of(LodgeNet.Level(player)), 0, false, StageCast));
         }
 
         // The look of a received mark, drawn for the caster it names.
@@ -180,13 +180,13 @@ namespace MidgardPlus.Lodge
             // three stages under one look id: the cast mark, the impact burst and
             // the landed shape.
             int stage = (marks >> 7) & 7;
-            if (stage == 1) // impact: an affinity burst in the element tone
+            if (stage == StageImpact) // impact: an affinity burst in the element tone
             {
                 Burst(affinity, at, marks);
                 PowerFx.Hit(element, at, tone, 1f);
                 return;
             }
-            if (stage == 2) // the shape lands where it was thrown
+            if (stage == StageShape) // the shape lands where it was thrown
             {
                 Looks.Show(info.id, element, at, dir, 1f);
                 PowerFx.Shape(player, info.id, element, at, dir, tone, 1f);
@@ -256,7 +256,7 @@ namespace MidgardPlus.Lodge
             // The cap is 2, 4 or 7 effects at display levels 0, 1 and higher. The order of the
             // checks below sets which effects win: the flourish is placed before the column, so it
             // takes the slot first when the cap is reached.
-            int cap = tone == 0 ? 2 : tone == 1 ? 4 : 7;
+            int cap = tone == MeginFx.LevelLight ? 2 : tone == MeginFx.LevelTame ? 4 : 7;
             int lights = Tiers.Lights(tier, tone);
             // Mastery counts as deep only once it reaches the last mastery step. A zero mastery is
             // never deep, even when the step list is empty.
@@ -347,7 +347,7 @@ namespace MidgardPlus.Lodge
             }
             // The second sound plays only above the lowest display level, so the sound also drops
             // at the low setting.
-            if (info.sounds >= 2 && tone > 0)
+            if (info.sounds >= 2 && tone > MeginFx.LevelLight)
             {
                 MeginFx.Sound("sound_2", feet);
             }

@@ -27,12 +27,12 @@ namespace MidgardPlus.Lodge
         /// </summary>
         private static bool Light
         {
-            get { return MeginFx.Level == 0; }
+            get { return MeginFx.Level == MeginFx.LevelLight; }
         }
 
         private static bool Full
         {
-            get { return MeginFx.Level == 2; }
+            get { return MeginFx.Level == MeginFx.LevelFull; }
         }
 
         private static Material _line;

@@ -21,8 +21,8 @@ namespace MidgardPlus.Lodge
         /// Level 0 is the lightest look and level 2 the fullest; any other level gets neither the
         /// light cuts nor the full extras.
         /// </summary>
-        private static bool Light { get { return MeginFx.Level == 0; } }
-        private static bool Full { get { return MeginFx.Level == 2; } }
+        private static bool Light { get { return MeginFx.Level == MeginFx.LevelLight; } }
+        private static bool Full { get { return MeginFx.Level == MeginFx.LevelFull; } }
 
         /// <summary>
         /// Only shape ids on the Ladder have a tier above zero. This takes a shape id, unlike
