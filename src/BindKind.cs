@@ -112,7 +112,7 @@ namespace MidgardPlus.Lodge
 
             // The branches below are tried in this order and the first flag set wins. An art
             // carrying several flags uses only the first.
-            var other = (Character)foe;
+            var other = foe;
             // A contract pulls the foe toward the caster instead of holding him.
             if (art.B("contract"))
             {

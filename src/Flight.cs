@@ -200,7 +200,7 @@ namespace MidgardPlus.Lodge
             Near.Clear();
             foreach (var c in buffer)
             {
-                if (c == null || c == (Character)f.Owner || c.IsDead()) continue;
+                if (c == null || c == f.Owner || c.IsDead()) continue;
                 // Reach is Wide plus the larger of 0.4 and the body radius, plus a quarter of the
                 // height. Wide 0.6, radius 0.5 and height 2 give 1.6 m.
                 if (Vector3.Distance(c.GetCenterPoint(), f.Pos) > f.Wide + Mathf.Max(0.4f, c.GetRadius()) + c.GetHeight() * 0.25f) continue;
@@ -250,7 +250,7 @@ namespace MidgardPlus.Lodge
             var bestDist = float.MaxValue;
             foreach (var c in Near)
             {
-                if (c == null || c.IsDead() || c == (Character)f.Owner) continue;
+                if (c == null || c.IsDead() || c == f.Owner) continue;
                 // Without a Live, false is passed for hitting players.
                 if (!MidgardPlus.Api.PowerApi.CanHit(f.Owner, c, f.Live != null && f.Live.HitPlayers)) continue;
                 var d = (c.GetCenterPoint() - at).sqrMagnitude;

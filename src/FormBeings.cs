@@ -241,8 +241,8 @@ namespace MidgardPlus.Lodge
                 {
                     // Compared first, so the follow target is set only when it differs.
                     if (caster != null && ai.GetFollowTarget() !=
-                        ((Component)caster).gameObject)
-                        ai.SetFollowTarget(((Component)caster).gameObject);
+                        caster.gameObject)
+                        ai.SetFollowTarget(caster.gameObject);
                 }
                 else
                 {
