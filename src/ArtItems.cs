@@ -188,8 +188,7 @@ namespace MidgardPlus.Lodge
         {
             if (item == null) return;
             // Never below one point: an amount of 0.4 becomes 1.
-            HitData.DamageTypes at = Blows.Bite(type, Mathf.Max(1f, amount));
-            item.m_shared.m_damages = at;
+            item.m_shared.m_damages = Blows.Bite(type, Mathf.Max(1f, amount));
             item.m_shared.m_damagesPerLevel = new HitData.DamageTypes();
         }
 

@@ -27,9 +27,7 @@ namespace MidgardPlus.Lodge
             new System.Collections.Generic.Dictionary<Player, Worn>();
         private static readonly System.Comparison<Player> Nearer = (a, b) =>
         {
-            Vector3 av = a.transform.position - _here;
-            float d = av.sqrMagnitude;
-            return d.CompareTo((b.transform.position - _here).sqrMagnitude);
+            return (a.transform.position - _here).sqrMagnitude.CompareTo((b.transform.position - _here).sqrMagnitude);
         };
         private static readonly System.Collections.Generic.List<Player> Gone =
             new System.Collections.Generic.List<Player>();

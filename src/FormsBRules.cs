@@ -118,8 +118,7 @@ namespace MidgardPlus.Lodge
         {
             // From an amount, the strength is held to 0.1..1, so 0.05 becomes 0.1 and 1.7 becomes
             // 1. Otherwise it is 1. Either way it is then multiplied by the affinity factor.
-            float kind = (fromAmount ? Math.Max(MightyAlt, Math.Min(1f, strength)) : 1f) * Factor(own, family);
-            return kind;
+            return (fromAmount ? Math.Max(MightyAlt, Math.Min(1f, strength)) : 1f) * Factor(own, family);
         }
 
         // Bind time is the word's own, between three seconds and thirty.
