@@ -269,17 +269,17 @@ namespace MidgardPlus.Lodge
                 // one over the limit.
                 while (book.hunters.Count >= BookLimit)
                 {
-                    ArenaRecord out_ = null;
+                    ArenaRecord lowest = null;
                     foreach (ArenaRecord r in book.hunters)
                     {
                         if (HoldsSeat(book.seat, r.player)) continue;
                         // The lowest floor goes first; between equal floors the earliest joinedAt
                         // goes first.
-                        if (out_ == null || r.floor < out_.floor
-                            || (r.floor == out_.floor && r.joinedAt < out_.joinedAt)) out_ = r;
+                        if (lowest == null || r.floor < lowest.floor
+                            || (r.floor == lowest.floor && r.joinedAt < lowest.joinedAt)) lowest = r;
                     }
-                    if (out_ == null) break;
-                    book.hunters.Remove(out_);
+                    if (lowest == null) break;
+                    book.hunters.Remove(lowest);
                 }
             }
             else return null;

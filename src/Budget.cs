@@ -479,7 +479,7 @@ namespace MidgardPlus.Lodge
                 return "";
             }
 
-            var out_ = new StringBuilder();
+            var kept = new StringBuilder();
             bool inTag = false;
             foreach (char c in name)
             {
@@ -502,10 +502,10 @@ namespace MidgardPlus.Lodge
                 {
                     continue;
                 }
-                out_.Append(c);
+                kept.Append(c);
             }
 
-            string text = out_.ToString().Trim();
+            string text = kept.ToString().Trim();
             // Repeated until no double space remains, so any run of spaces ends up as one.
             while (text.Contains("  "))
             {

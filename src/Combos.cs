@@ -54,8 +54,8 @@ namespace MidgardPlus.Lodge
                 }
                 Ranks[slot] = rank;
             }
-            ComboInfo combo_ = string.IsNullOrEmpty(combo) ? null : Growth.Combo(combo);
-            if (combo_ != null) Run(player, slot, combo_);
+            ComboInfo found = string.IsNullOrEmpty(combo) ? null : Growth.Combo(combo);
+            if (found != null) Run(player, slot, found);
         }
 
         // A combo's effect.

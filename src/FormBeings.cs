@@ -160,9 +160,9 @@ namespace MidgardPlus.Lodge
                 Strip(who);
 
                 Color tone = MeginFx.Tone(z.GetInt(AffHash, 0));
-                string who1 = z.GetString(NameHash, "");
+                string ownerName = z.GetString(NameHash, "");
                 who.m_name = TextApi.T(being.Form.StartsWith("fetch", StringComparison.Ordinal)
-                    ? "lodge_fa_fetch_of" : "lodge_fa_fylgja_of", who1);
+                    ? "lodge_fa_fetch_of" : "lodge_fa_fylgja_of", ownerName);
                 if (!Lodge.Headless)
                 {
                     // The looks are only made where something is drawn.

@@ -98,9 +98,9 @@ namespace MidgardPlus.Lodge
                 Vector3 p = centre + new Vector3(Mathf.Cos(a) * radius, 0.1f, Mathf.Sin(a) * radius);
                 // This is the tangent to the circle at the rune, 0.18 long, so each rune's second
                 // stroke bends sideways.
-                Vector3 out3 = new Vector3(-Mathf.Sin(a), 0f, Mathf.Cos(a)) * 0.18f;
+                Vector3 tangent = new Vector3(-Mathf.Sin(a), 0f, Mathf.Cos(a)) * 0.18f;
                 PowerFx.Streak(p, p + Vector3.up * tall, hue, 0.08f, life);
-                PowerFx.Streak(p + Vector3.up * (tall * .55f), p + Vector3.up * (tall * .85f) + out3, hue, 0.06f, life);
+                PowerFx.Streak(p + Vector3.up * (tall * .55f), p + Vector3.up * (tall * .85f) + tangent, hue, 0.06f, life);
             }
         }
 

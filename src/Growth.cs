@@ -304,7 +304,7 @@ namespace MidgardPlus.Lodge
                 foreach (var raw in MiniJson.Rows(combo, "pairs"))
                 {
                     var row = MiniJson.Map(raw);
-                    var combo2 = new ComboInfo
+                    var pair = new ComboInfo
                     {
                         id = MiniJson.Text(row, "id", ""),
                         by = MiniJson.Text(row, "by", ""),
@@ -317,7 +317,7 @@ namespace MidgardPlus.Lodge
                         pack = MiniJson.Text(row, "pack", ""),
                         share = MiniJson.Number(row, "share", 0f)
                     };
-                    if (combo2.id.Length != 0) ComboList.Add(combo2);
+                    if (pair.id.Length != 0) ComboList.Add(pair);
                 }
                 var pvp = Section(root, "pvp");
                 BurstWindow = MiniJson.Number(pvp, "burstWindow", 3f);
