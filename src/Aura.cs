@@ -281,10 +281,10 @@ namespace MidgardPlus.Lodge
             StanceInfo stance, bool faint)
         {
             int tier = Tiers.PackedTier(packed);
-            int tone = MeginFx.Level;
-            // tone rides along so a preference change retints what is already
+            int level = MeginFx.Level;
+            // level rides along so a preference change retints what is already
             // worn instead of leaving the old signature alone on screen
-            int signature = affinity | (tier << 4) | ((stance != null ? stance.order : 0) << 8) | (tone << 12) | ((faint ? 1 : 0) << 14);
+            int signature = affinity | (tier << 4) | ((stance != null ? stance.order : 0) << 8) | (level << 12) | ((faint ? 1 : 0) << 14);
             if (signature != worn.Signature)
             {
                 Strip(worn);
@@ -300,7 +300,7 @@ namespace MidgardPlus.Lodge
 
             AuraInfo a = Growth.Aura;
             // worn at the band's own hue
-            Color rise = new Color(look.r, look.g, look.b, 1f);
+            Color tone = new Color(look.r, look.g, look.b, 1f);
             // A faint weave uses Every (0.25) as its strength, so it is drawn smaller and sparser
             // than any tier look. Its particle count still never falls below 6.
             float aura = faint ? Every : t.aura;
@@ -321,8 +321,8 @@ namespace MidgardPlus.Lodge
                 size *= 1.3f;
             }
 
-            int layers = faint ? 1 : Tiers.AuraLayers(tier, tone);
-            int lights = faint ? 0 : Tiers.Lights(tier, tone);
+            int layers = faint ? 1 : Tiers.AuraLayers(tier, level);
+            int lights = faint ? 0 : Tiers.Lights(tier, level);
             Vector3 at = who.transform.position + Vector3.up * 0.05f;
 
             int count = Mathf.Max(6, Mathf.RoundToInt(a.particles * aura));
@@ -331,7 +331,7 @@ namespace MidgardPlus.Lodge
             {
                 Layer(who, worn, 0, look.look, at, size, new FxStyle
                 {
-                    Tone = rise, Loop = true, Speed = speed, Dense = t.dense * aura,
+                    Tone = tone, Loop = true, Speed = speed, Dense = t.dense * aura,
                     Particles = count, Follow = who.transform
                 });
             }
@@ -340,7 +340,7 @@ namespace MidgardPlus.Lodge
             {
                 Layer(who, worn, 1, "aura_ring", at, 0.8f + 0.25f * aura, new FxStyle
                 {
-                    Tone = rise, Loop = true, Speed = speed * 0.8f, Dense = t.dense * 0.6f,
+                    Tone = tone, Loop = true, Speed = speed * 0.8f, Dense = t.dense * 0.6f,
                     Particles = count / 2, Follow = who.transform
                 });
             }
@@ -349,7 +349,7 @@ namespace MidgardPlus.Lodge
             {
                 Layer(who, worn, 2, "aura_crown", who.GetCenterPoint() + Vector3.up * 0.4f, 0.7f * look.size, new FxStyle
                 {
-                    Tone = rise, Loop = true, Speed = speed * 0.7f, Dense = t.dense * 0.5f,
+                    Tone = tone, Loop = true, Speed = speed * 0.7f, Dense = t.dense * 0.5f,
                     Particles = count / 2, Lights = lights, LightRange = a.lightRange,
                     LightPower = a.lightPower, Follow = who.transform
                 });
@@ -371,8 +371,8 @@ namespace MidgardPlus.Lodge
                 Layer(who, worn, StanceSlot, stance.look, handAt, stance.front > 0f ? 0.8f : 1f,
                     new FxStyle
                     {
-                        Tone = rise, Loop = true, Speed = held ? 0.6f : 1.4f, Dense = 1f,
-                        Particles = a.particles, Lights = Mathf.Min(1, Tiers.Lights(Mathf.Max(tier, 3), tone)),
+                        Tone = tone, Loop = true, Speed = held ? 0.6f : 1.4f, Dense = 1f,
+                        Particles = a.particles, Lights = Mathf.Min(1, Tiers.Lights(Mathf.Max(tier, 3), level)),
                         LightRange = a.lightRange, LightPower = a.lightPower,
                         Follow = who.transform
                     });
@@ -393,7 +393,7 @@ namespace MidgardPlus.Lodge
                     MeginFx.Show("flare", at, who.transform.rotation, size * 1.2f,
                         a.flare, 1, new FxStyle
                         {
-                            Tone = rise, Speed = 1.2f, Particles = a.particles,
+                            Tone = tone, Speed = 1.2f, Particles = a.particles,
                             Lights = lights, LightRange = a.lightRange, LightPower = a.lightPower,
                             Follow = who.transform
                         });

@@ -245,25 +245,25 @@ namespace MidgardPlus.Lodge
             int mastery = (marks >> 3) & 7;
             bool master = ((marks >> 6) & 1) != 0;
             bool strong = ((marks >> 10) & 1) != 0;
-            int tone = MeginFx.Level;
+            int level = MeginFx.Level;
             TierInfo info = Tiers.Info(tier);
             if (info == null || !Growth.Ready)
             {
                 return;
             }
 
-            int layers = Tiers.CastLayers(tier, tone);
+            int layers = Tiers.CastLayers(tier, level);
             // The cap is 2, 4 or 7 effects at display levels 0, 1 and higher. The order of the
             // checks below sets which effects win: the flourish is placed before the column, so it
             // takes the slot first when the cap is reached.
-            int cap = tone == MeginFx.LevelLight ? 2 : tone == MeginFx.LevelTame ? 4 : 7;
-            int lights = Tiers.Lights(tier, tone);
+            int cap = level == MeginFx.LevelLight ? 2 : level == MeginFx.LevelTame ? 4 : 7;
+            int lights = Tiers.Lights(tier, level);
             // Mastery counts as deep only once it reaches the last mastery step. A zero mastery is
             // never deep, even when the step list is empty.
             bool deep = mastery > 0 && mastery >= Growth.MasterySteps.Count;
             float speed = info.calm * (deep ? 0.85f : 1f);
             float dense = info.dense * (deep ? 1.2f : 1f);
-            Color rise = MeginFx.Tone(affinity);
+            Color tone = MeginFx.Tone(affinity);
 
             Vector3 center = caster != null ? caster.GetCenterPoint() : feet + Vector3.up;
             Vector3 forward = new Vector3(way.x, 0f, way.z);
@@ -275,14 +275,14 @@ namespace MidgardPlus.Lodge
 
             if (caster != null)
             {
-                PowerFx.Gather(caster, rise, 0.7f);
+                PowerFx.Gather(caster, tone, 0.7f);
             }
 
             int shown = 0;
             if (layers >= 2 && shown < cap)
             {
                 MeginFx.Show("ring", feet, rotation, 0.7f + 0.12f * tier, 2.5f, 1,
-                    new FxStyle { Tone = rise, Speed = speed, Dense = dense, Particles = 40 });
+                    new FxStyle { Tone = tone, Speed = speed, Dense = dense, Particles = 40 });
                 shown++;
             }
 
@@ -291,7 +291,7 @@ namespace MidgardPlus.Lodge
                 MeginFx.Show("glow", center + forward * 0.5f, rotation, info.size, 1.2f, 2,
                     new FxStyle
                     {
-                        Tone = rise, Speed = speed, Dense = dense, Particles = 30,
+                        Tone = tone, Speed = speed, Dense = dense, Particles = 30,
                         Lights = Mathf.Min(1, lights), Follow = follow
                     });
                 shown++;
@@ -301,7 +301,7 @@ namespace MidgardPlus.Lodge
             {
                 MeginFx.Show("flourish_" + family, feet + forward * 2.5f, rotation,
                     info.size, 3f, 0,
-                    new FxStyle { Tone = rise, Speed = speed, Dense = dense, Particles = 48, Lights = lights > 1 ? 1 : 0 });
+                    new FxStyle { Tone = tone, Speed = speed, Dense = dense, Particles = 48, Lights = lights > 1 ? 1 : 0 });
                 shown++;
             }
 
@@ -309,7 +309,7 @@ namespace MidgardPlus.Lodge
             {
                 MeginFx.Show("column", feet, rotation, info.size, 2.5f, 1, new FxStyle
                 {
-                    Tone = rise, Speed = speed, Dense = dense, Particles = 36, Follow = follow
+                    Tone = tone, Speed = speed, Dense = dense, Particles = 36, Follow = follow
                 });
                 shown++;
             }
@@ -328,7 +328,7 @@ namespace MidgardPlus.Lodge
             {
                 MeginFx.Show("charge_" + tier, center, rotation, 1f, 1.2f, 2, new FxStyle
                 {
-                    Tone = rise, Particles = 30, Follow = follow
+                    Tone = tone, Particles = 30, Follow = follow
                 });
                 shown++;
             }
@@ -347,7 +347,7 @@ namespace MidgardPlus.Lodge
             }
             // The second sound plays only above the lowest display level, so the sound also drops
             // at the low setting.
-            if (info.sounds >= 2 && tone > MeginFx.LevelLight)
+            if (info.sounds >= 2 && level > MeginFx.LevelLight)
             {
                 MeginFx.Sound("sound_2", feet);
             }
