@@ -488,9 +488,9 @@ namespace MidgardPlus.Lodge
             art.element = Catalog.Element(element) != null ? element : "megin";
 
             // This needs covered to be read already, since StanceOf looks there first.
-            if (art is TechInfo advance)
+            if (art is TechInfo tech)
             {
-                advance.stance = StanceOf(art);
+                tech.stance = StanceOf(art);
             }
 
             // Built last, because the shape reads tier, cost, kind, element, unlock and parameters

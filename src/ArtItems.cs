@@ -174,11 +174,11 @@ namespace MidgardPlus.Lodge
         {
             Inventory inventory = player != null ? player.GetInventory() : null;
             if (inventory == null) return null;
-            foreach (ItemDrop.ItemData stone in inventory.GetAllItems())
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems())
             {
                 string own;
                 // The first match is returned.
-                if (Conjured(stone) && stone.m_customData.TryGetValue(ArtKey, out own) && own == art) return stone;
+                if (Conjured(item) && item.m_customData.TryGetValue(ArtKey, out own) && own == art) return item;
             }
             return null;
         }
@@ -201,21 +201,21 @@ namespace MidgardPlus.Lodge
             // Collected first and removed afterwards, so the inventory's item list is not changed
             // while it is being walked.
             List<ItemDrop.ItemData> gone = new List<ItemDrop.ItemData>();
-            foreach (ItemDrop.ItemData loose in inventory.GetAllItems())
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems())
             {
-                if (!Conjured(loose)) continue;
+                if (!Conjured(item)) continue;
                 float until;
                 // Kept only if the expiry parses, is still ahead, and is at most 900 s away. At
                 // Time.time 100, an expiry of 1100 (1000 s left) is removed. This also drops
                 // values that lie implausibly far ahead of the current Time.time.
-                if (!all && float.TryParse(loose.m_customData[Marker], NumberStyles.Float, CultureInfo.InvariantCulture, out until) && Time.time < until && until - Time.time <= 15 * 60) continue;
-                gone.Add(loose);
+                if (!all && float.TryParse(item.m_customData[Marker], NumberStyles.Float, CultureInfo.InvariantCulture, out until) && Time.time < until && until - Time.time <= 15 * 60) continue;
+                gone.Add(item);
             }
-            foreach (ItemDrop.ItemData loose in gone)
+            foreach (ItemDrop.ItemData item in gone)
             {
                 // Unequipped before removal.
-                if (loose.m_equipped) player.UnequipItem(loose, false);
-                inventory.RemoveItem(loose);
+                if (item.m_equipped) player.UnequipItem(item, false);
+                inventory.RemoveItem(item);
             }
             return gone.Count;
         }

@@ -151,11 +151,11 @@ namespace MidgardPlus.Lodge
             if (art.B("bite"))
             {
                 // The bite shows first, and the blow lands a moment after.
-                var bold = art.F("hold", 3f);
+                var hold = art.F("hold", 3f);
                 // The hold length travels as the effect value, and Head clamps it to 0.5..6
                 // seconds.
-                Off.Play(player, art, StepBite, SignatureFx.HandOf(player), foe.GetCenterPoint() - SignatureFx.HandOf(player), bold, true);
-                Off.Run(Bite(player, live, art, other, bold));
+                Off.Play(player, art, StepBite, SignatureFx.HandOf(player), foe.GetCenterPoint() - SignatureFx.HandOf(player), hold, true);
+                Off.Run(Bite(player, live, art, other, hold));
                 return true;
             }
 

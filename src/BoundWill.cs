@@ -230,15 +230,15 @@ internal static class BoundWill
 
         GameObject instance = ZNetScene.instance.FindInstance(targetId);
         Character target = instance != null ? instance.GetComponent<Character>() : null;
-        ZNetView naView = target != null ? target.GetComponent<ZNetView>() : null;
+        ZNetView view = target != null ? target.GetComponent<ZNetView>() : null;
         // Only the creature's current owner may flip its brain ~ a bond racing a handoff
         // simply does nothing, which is the right answer.
-        if (naView == null || !naView.IsValid() || !naView.IsOwner() || target.IsDead() ||
+        if (view == null || !view.IsValid() || !view.IsOwner() || target.IsDead() ||
             target.IsBoss() || target.IsTamed() || target.IsPlayer()) return;
 
         // The lapse instant is written before taming so the owner's watch can later release the
         // creature.
-        naView.GetZDO().Set(UntilHash, until);
+        view.GetZDO().Set(UntilHash, until);
         target.SetTamed(true);
 
         MonsterAI ai = target.GetComponent<MonsterAI>();

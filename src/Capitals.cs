@@ -169,9 +169,9 @@ namespace MidgardPlus.Lodge
             // A rectangle x 58..70, y 30..40 under a half disc of radius 6 centred at (64, 40). It
             // is cut out of the base and the shaft. Texture y grows upward, so y 25..31 is the
             // base at the bottom.
-            bool beacon = x >= 58f && x <= 70f && y >= 30f && y <= 46f
+            bool doorway = x >= 58f && x <= 70f && y >= 30f && y <= 46f
                 && (y <= 40f || (x - 64f) * (x - 64f) + (y - 40f) * (y - 40f) <= 36f);
-            if (beacon) return false;
+            if (doorway) return false;
 
             if (x >= 38f && x <= 90f && y >= 25f && y <= 31f) return true;
             // The window, x 61..67 and y 58..70, is left out of the shaft.

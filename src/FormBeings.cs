@@ -295,9 +295,9 @@ namespace MidgardPlus.Lodge
             // themselves.
             Vector3 from = FormRules.Guards(being.Form)
                 ? caster.transform.position : being.Who.transform.position;
-            float ask = FormRules.Guards(being.Form) ? FormRules.GuardRadius : FormRules.FetchTaunt;
+            float radius = FormRules.Guards(being.Form) ? FormRules.GuardRadius : FormRules.FetchTaunt;
             Near.Clear();
-            Character.GetCharactersInRange(from, ask, Near);
+            Character.GetCharactersInRange(from, radius, Near);
             foreach (Character found in Near)
             {
                 if (found == null || found.IsPlayer() || found.IsTamed() || found.IsBoss() ||

@@ -80,10 +80,10 @@ namespace MidgardPlus.Lodge
             {
                 link.m_persistent = held;
             }
-            Container  onIt = made != null ? made.GetComponent<Container>() : null;
+            Container  container = made != null ? made.GetComponent<Container>() : null;
             ZNetView   view = made != null ? made.GetComponent<ZNetView>() : null;
             // A chest missing any of these parts is destroyed rather than kept half-made.
-            if (onIt == null || view == null || !view.IsValid() || onIt.GetInventory() == null)
+            if (container == null || view == null || !view.IsValid() || container.GetInventory() == null)
             {
                 if (made != null)
                 {
@@ -105,11 +105,11 @@ namespace MidgardPlus.Lodge
             }
             // Removal and wear are turned off here; damage and remove calls are refused by
             // FormChestPatch.
-            onIt.m_name = TextApi.T("lodge_fa_chest_name");
+            container.m_name = TextApi.T("lodge_fa_chest_name");
 
-            _chest = onIt;
+            _chest = container;
             _view = view;
-            _bag = onIt.GetInventory();
+            _bag = container.GetInventory();
             _stash = stash;
             _tone = tone;
             // Set for a hall chest too, but only read while _stash is set.
@@ -147,7 +147,7 @@ namespace MidgardPlus.Lodge
 
             if (stash)
             {
-                onIt.Interact(player, false, false);   // watched open straight away, because it was asked for
+                container.Interact(player, false, false);   // watched open straight away, because it was asked for
             }
             return true;
         }

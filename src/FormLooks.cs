@@ -556,11 +556,11 @@ namespace MidgardPlus.Lodge
                     // Only the first animator gets the flying flag.
                     wings = wings != null ? wings : anim;
                 }
-                foreach (SkinnedMeshRenderer recast in body.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                foreach (SkinnedMeshRenderer skinned in body.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                 {
                     // Bounds follow the animated pose, so the bird is not culled mid-flight.
-                    recast.updateWhenOffscreen = true;
-                    recast.enabled = true;
+                    skinned.updateWhenOffscreen = true;
+                    skinned.enabled = true;
                 }
                 // The raven takes the shared spectral look.
                 FormLooks.Spectral(body, tone);

@@ -245,8 +245,8 @@ namespace MidgardPlus.Lodge
         {
             // Math.Round rounds halves to even, so a radius of 2.5 gives 2 (size 4) and 3.5 gives
             // 4 (size 8).
-            int br = (int)System.Math.Round(System.Math.Max(2f, System.Math.Min(6f, radius)));
-            return shapeId == Stash ? 0 : br * 2;
+            int half = (int)System.Math.Round(System.Math.Max(2f, System.Math.Min(6f, radius)));
+            return shapeId == Stash ? 0 : half * 2;
         }
 
         // How long the place keeps you: the built time, kept in [30, 1200];
