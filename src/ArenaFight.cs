@@ -324,10 +324,10 @@ namespace MidgardPlus.Lodge
                 if (body != null)
                 {
                     // The health the rival was raised with is kept when its level is set.
-                    float now = body.GetMaxHealth();
+                    float health = body.GetMaxHealth();
                     body.SetLevel(Mathf.Clamp(_plan.level, 1, 3));
-                    body.SetMaxHealth(now);
-                    body.SetHealth(now);
+                    body.SetMaxHealth(health);
+                    body.SetHealth(health);
                     Mark(body, true);
                 }
             }

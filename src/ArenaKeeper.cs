@@ -555,16 +555,16 @@ namespace MidgardPlus.Lodge
 
             // The view's wait is in minutes; it is turned into seconds and shown as at least one
             // minute.
-            string cost = Hamskipti.WaitText(Math.Max(60d, view.wait * 60d));
+            string wait = Hamskipti.WaitText(Math.Max(60d, view.wait * 60d));
             string words;
             if (kind == "gauntlet")
                 words = TextApi.T("lodgea_confirm_gauntlet", target, plan.waves.Count,
-                    ArenaRules.PerWave(target), QuestText.Land(tier), view.fee, cost);
+                    ArenaRules.PerWave(target), QuestText.Land(tier), view.fee, wait);
             else if (kind == "champion")
                 words = TextApi.T("lodgea_confirm_champion", target, ArenaFight.ChampionName(plan),
-                    plan.escorts.Count, view.fee, cost);
+                    plan.escorts.Count, view.fee, wait);
             else
-                words = TextApi.T("lodgea_confirm_seat", view.fee, cost);
+                words = TextApi.T("lodgea_confirm_seat", view.fee, wait);
             words += "\n\n" + TextApi.T("lodgea_confirm_rules");
 
             Say(words,

@@ -277,14 +277,14 @@ namespace MidgardPlus.Lodge
             ArenaBook book = null;
             try
             {
-                string why;
+                string text;
                 book = SafeFile.Read(BookPath(), Wire.FromJson<ArenaBook>,
-                    delegate(string line) { Plugin.Log.LogWarning("Himinbjörg ledger: " + line); }, out why);
+                    delegate(string line) { Plugin.Log.LogWarning("Himinbjörg ledger: " + line); }, out text);
                 // The read text is kept only when the read succeeded, so Save writes even an
                 // unchanged empty book.
                 if (book != null)
                 {
-                    _written = why;
+                    _written = text;
                 }
             }
             catch (Exception e)

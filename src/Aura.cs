@@ -72,16 +72,16 @@ namespace MidgardPlus.Lodge
             }
             // Validate from the SAME store that published the values below.
             ZNetView view = player.GetComponent<ZNetView>();
-            ZDO fashion = view != null && view.IsValid() ? view.GetZDO() : null;
-            if (fashion == null)
+            ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
+            if (zdo == null)
             {
                 return false;
             }
-            affinity = fashion.GetInt("MPL_Aff", 0);
-            packed = fashion.GetInt("MPL_Aura", 0);
+            affinity = zdo.GetInt("MPL_Aff", 0);
+            packed = zdo.GetInt("MPL_Aura", 0);
             // band, tier and rank-2 initiation, all from the one caster ZDO
             return affinity >= 1 && affinity <= 6 && Tiers.PackedTier(packed) >= 1 &&
-                fashion.GetInt("MPL_Rank", 0) >= 2;
+                zdo.GetInt("MPL_Rank", 0) >= 2;
         }
 
         internal static void Step(float dt)
@@ -168,8 +168,8 @@ namespace MidgardPlus.Lodge
                 {
                     continue;
                 }
-                StanceInfo padded = Growth.StanceAt(Tiers.PackedStance(packed));
-                bool hidden = padded != null && padded.hidden; // a hidden stance: no body-worn mark
+                StanceInfo stance = Growth.StanceAt(Tiers.PackedStance(packed));
+                bool hidden = stance != null && stance.hidden; // a hidden stance: no body-worn mark
                 bool visible = Tiers.PackedShown(packed) && !hidden;
                 // A hidden stance shows to a sensing viewer, close by only, as the
                 // faint weave without the stance look.
@@ -203,7 +203,7 @@ namespace MidgardPlus.Lodge
                     }
 
                     worn.Seen = true;
-                    Wear(player, worn, affinity, packed, listening ? null : padded, listening);
+                    Wear(player, worn, affinity, packed, listening ? null : stance, listening);
                 }
             }
 

@@ -80,7 +80,7 @@ namespace MidgardPlus.Lodge
         internal static bool Run(Player player, Live live)
         {
             Color tone = Forms.Tone(live);
-            int style = (int)live.Own;
+            int own = (int)live.Own;
             Vector3 from = player.transform.position;
 
             string id = live.Shape.id;
@@ -98,7 +98,7 @@ namespace MidgardPlus.Lodge
                 // Both ends play locally, but only the landing is sent to other players.
                 FormLooks.Play("blink", from, to - from, live.Size, tone);
                 FormLooks.Play("blink", to, to - from, live.Size, tone);
-                FormNet.SendLook("blink", to, to - from, live.Size, style);
+                FormNet.SendLook("blink", to, to - from, live.Size, own);
                 return true;
             }
 
@@ -120,7 +120,7 @@ namespace MidgardPlus.Lodge
                 // it.
                 Clear(player);
                 FormLooks.Play("cross", from, Vector3.up, live.Size, tone);
-                FormNet.SendLook("cross", from, Vector3.up, live.Size, style);
+                FormNet.SendLook("cross", from, Vector3.up, live.Size, own);
                 Forms.Tell(player, "lodge_fa_gate_gone");
                 return true;
             }
@@ -129,7 +129,7 @@ namespace MidgardPlus.Lodge
             {
                 Save(player, from);
                 FormLooks.Play("gate", from, Vector3.up, live.Size, tone);
-                FormNet.SendLook("gate", from, Vector3.up, live.Size, style);
+                FormNet.SendLook("gate", from, Vector3.up, live.Size, own);
                 Forms.Tell(player, _step == "far" ? "lodge_fa_gate_reset" : "lodge_fa_gate_set");
                 return true;
             }
@@ -142,7 +142,7 @@ namespace MidgardPlus.Lodge
                     return false;
                 }
                 FormLooks.Play("cross", from, Vector3.up, live.Size, tone);
-                FormNet.SendLook("cross", from, Vector3.up, live.Size, style);
+                FormNet.SendLook("cross", from, Vector3.up, live.Size, own);
                 Forms.Tell(player, "lodge_fa_call_sent", _target.GetPlayerName());
                 // Cleared once used, so a later Run cannot reuse a stale target.
                 _target = null;

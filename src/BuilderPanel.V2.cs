@@ -394,9 +394,9 @@ namespace MidgardPlus.Lodge
         {
             if (affinity == "all") return TextApi.T("lodge_build_family_all");
             var name = Progression.AffinityName(WheelRules.Of(affinity));
-            var number = name.IndexOf(" (", StringComparison.Ordinal);
+            var bracket = name.IndexOf(" (", StringComparison.Ordinal);
             // "A (B)" gives "A".
-            return number > 0 ? name.Substring(0, number) : name;
+            return bracket > 0 ? name.Substring(0, bracket) : name;
         }
 
         // The family tabs above a five-column grid of cards.
@@ -630,10 +630,10 @@ namespace MidgardPlus.Lodge
             int number;
             // A 1-based number becomes an index clamped to the table, and anything unparsable is
             // the first boss.
-            var slot = int.TryParse(arg, NumberStyles.Integer, CultureInfo.InvariantCulture, out number)
+            var index = int.TryParse(arg, NumberStyles.Integer, CultureInfo.InvariantCulture, out number)
                 ? number - 1 : 0;
-            slot = Mathf.Clamp(slot, 0, BuilderV2Rules.BossTokens.Length - 1);
-            var token = BuilderV2Rules.BossTokens[slot];
+            index = Mathf.Clamp(index, 0, BuilderV2Rules.BossTokens.Length - 1);
+            var token = BuilderV2Rules.BossTokens[index];
             return Localization.instance == null ? token : Localization.instance.Localize(token);
         }
 

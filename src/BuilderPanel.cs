@@ -62,10 +62,10 @@ namespace MidgardPlus.Lodge
                 var caster = typeof(BuilderPanel).Assembly.GetType("MidgardPlus.Lodge.Caster");
                 if (caster != null)
                 {
-                    var pinned = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static;
-                    _cooldownLeft = caster.GetMethod("CooldownLeft", pinned, null,
+                    var flags = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static;
+                    _cooldownLeft = caster.GetMethod("CooldownLeft", flags, null,
                         new[] { typeof(int) }, null);
-                    _blocked = caster.GetMethod("Blocked", pinned, null, new[] { typeof(int) }, null);
+                    _blocked = caster.GetMethod("Blocked", flags, null, new[] { typeof(int) }, null);
                 }
             }
             // Any throw from either call drops both lookups, so later notes skip them and return
@@ -577,15 +577,15 @@ namespace MidgardPlus.Lodge
                 var line = PanelKit.Row(_shapes, ShapeGrid.Height(rows[0].Select(shape => ShapeGrid.Label(shape.id))));
                 // A factor of 150 percent reads "x1.5" and 100 reads "x1"; a family at 0 percent
                 // is named closed instead.
-                var closed = percent > 0 ? "x" + (percent / 100f).ToString("0.##", CultureInfo.InvariantCulture) : TextApi.T("lodge_build_closed");
+                var factor = percent > 0 ? "x" + (percent / 100f).ToString("0.##", CultureInfo.InvariantCulture) : TextApi.T("lodge_build_closed");
                 var familyName = family == "all" ? TextApi.T("lodge_build_family_all") : Progression.AffinityName(AffinityOf(family));
-                var nameText = familyName + "  " + closed;
+                var nameText = familyName + "  " + factor;
                 // A name of the form "A (B)" is split over two lines at a smaller size, "A  x1.5"
                 // then "(B)", so the bracket does not run into the buttons.
-                var nameNumber = familyName.IndexOf(" (", StringComparison.Ordinal);
-                var twoPart = nameNumber > 0 && familyName.EndsWith(")", StringComparison.Ordinal);
+                var bracket = familyName.IndexOf(" (", StringComparison.Ordinal);
+                var twoPart = bracket > 0 && familyName.EndsWith(")", StringComparison.Ordinal);
                 if (twoPart)
-                    nameText = familyName.Substring(0, nameNumber) + "  " + closed + "\n" + familyName.Substring(nameNumber + 1);
+                    nameText = familyName.Substring(0, bracket) + "  " + factor + "\n" + familyName.Substring(bracket + 1);
                 var title = PanelKit.Label(line, nameText, twoPart ? 14 : 15,
                     family == Budget.FamilyOf(own) ? PanelKit.Gold : PanelKit.Muted, TextAnchor.MiddleLeft, false);
                 title.horizontalOverflow = HorizontalWrapMode.Overflow;
@@ -944,13 +944,13 @@ namespace MidgardPlus.Lodge
             var state = Lodge.State(Player.m_localPlayer);
             var header = PanelKit.Header(_shapes, TextApi.T("lodge_build_arts"));
             var carded = PanelKit.MakeScroll(_shapes, out var shapeScroll);
-            var slot = shapeScroll.gameObject.AddComponent<LayoutElement>();
+            var layout = shapeScroll.gameObject.AddComponent<LayoutElement>();
             // Rounds up, so 7 arts need 3 rows. The scroll asks for at most two rows, so 7 arts
             // ask for 2 * 48 + 12 = 108.
             var rows = (learned.Count + 3 - 1) / 3;
-            slot.minHeight = 56;
-            slot.preferredHeight = Mathf.Min(rows, 2) * 48f + 12f;
-            slot.flexibleHeight = 0;
+            layout.minHeight = 56;
+            layout.preferredHeight = Mathf.Min(rows, 2) * 48f + 12f;
+            layout.flexibleHeight = 0;
             RectTransform line = null;
             for (var i = 0; i < learned.Count; i++)
             {
