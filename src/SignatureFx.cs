@@ -127,7 +127,7 @@ internal static class SignatureFx
         Vector3 vector = from;
         for (int i = 1; i <= 5; i++)
         {
-            Vector3 vector2 = Vector3.Lerp(from, to, (float)i / 5f);
+            Vector3 vector2 = Vector3.Lerp(from, to, i / 5f);
             if (i < 5)
             {
                 vector2 += UnityEngine.Random.insideUnitSphere * wander;
@@ -152,7 +152,7 @@ internal static class SignatureFx
         int num = (!SignatureFx.Light) ? 9 : 5;
         for (int i = 1; i <= num; i++)
         {
-            float num2 = (float)i / (float)num;
+            float num2 = (float)i / num;
             // Sin over 3π gives one and a half waves. The (1 - t) factor shrinks the sway to zero,
             // so the last point lands on to.
             Vector3 vector4 = from + vector * num2 + vector2 * Mathf.Sin(num2 * 3.1415927f * 3f) * sway * (1f - num2);
@@ -175,7 +175,7 @@ internal static class SignatureFx
         Vector3 vector = centre + Quaternion.Euler(0f, 0f - num, 0f) * way * radius;
         for (int i = 1; i <= num2; i++)
         {
-            Vector3 vector2 = centre + Quaternion.Euler(0f, 0f - num + angle * (float)i / (float)num2, 0f) * way * radius;
+            Vector3 vector2 = centre + Quaternion.Euler(0f, 0f - num + angle * i / num2, 0f) * way * radius;
             SignatureFx.Line(vector, vector2, tone, width, life);
             vector = vector2;
         }
@@ -186,14 +186,14 @@ internal static class SignatureFx
         float until = Time.time + seconds;
         float turn = 0f;
         // Ends early when the followed transform is destroyed.
-        while (Time.time < until && (UnityEngine.Object)around != (UnityEngine.Object)null)
+        while (Time.time < until && around != null)
         {
             Vector3 vector = around.position + around.rotation * offset;
             for (int i = 0; i < 8; i++)
             {
                 // Eight spokes 45° apart in the transform's local XY plane, with even spokes in
                 // rune colour. Each 0.1 s tick advances them by 0.5 rad.
-                float num = turn + (float)i * 3.1415927f / 4f;
+                float num = turn + i * 3.1415927f / 4f;
                 Vector3 vector2 = vector + new Vector3(Mathf.Cos(num), Mathf.Sin(num), 0f).normalized * radius;
                 vector2 = vector + around.rotation * (vector2 - vector);
                 SignatureFx.Line(vector, vector2, (i % 2 == 0) ? SignatureFx.Rune : tone, 0.06f, 0.14f);
@@ -214,7 +214,7 @@ internal static class SignatureFx
         foreach (Character item in SignatureFx.Near)
         {
             // Skips the excluded character and dead ones. Returns null when none remain in reach.
-            if (!((UnityEngine.Object)item == (UnityEngine.Object)null) && !((UnityEngine.Object)item == (UnityEngine.Object)not) && !item.IsDead())
+            if (!(item == null) && !(item == not) && !item.IsDead())
             {
                 float sqrMagnitude = (item.GetCenterPoint() - at).sqrMagnitude;
                 if (sqrMagnitude < num)
@@ -231,7 +231,7 @@ internal static class SignatureFx
     internal static Vector3 HandOf(Character who)
     {
         Transform transform = PowerFx.Hand(who, false);
-        if (!((UnityEngine.Object)transform != (UnityEngine.Object)null))
+        if (!(transform != null))
         {
             return who.GetCenterPoint();
         }
@@ -270,7 +270,7 @@ internal static class SignatureFx
         way = ((way.sqrMagnitude > 0.001f) ? way.normalized : Vector3.forward);
         // From equals to, so this ring does not grow. The hold of count × tick keeps it up for the
         // whole volley.
-        SignatureFx.Ring(SignatureFx.Ground(feet), tall * 0.4f, tall * 0.4f, tone, 0.8f, 0.3f, (float)count * tick);
+        SignatureFx.Ring(SignatureFx.Ground(feet), tall * 0.4f, tall * 0.4f, tone, 0.8f, 0.3f, count * tick);
         for (int i = 0; i < count; i++)
         {
             float num = UnityEngine.Random.Range(-spread * 0.5f, spread * 0.5f);

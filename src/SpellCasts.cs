@@ -136,7 +136,7 @@ namespace MidgardPlus.Lodge
                                 float push, float stagger, Vector3 dir, bool hitPlayers)
         {
             // The caster, dead bodies and missing bodies are never struck.
-            if (me == null || target == null || target == (Character)me || target.IsDead()) return false;
+            if (me == null || target == null || target == me || target.IsDead()) return false;
             if (!PowerApi.CanHit(me, target, hitPlayers)) return false;
 
             HitData data = new HitData();
@@ -693,7 +693,7 @@ namespace MidgardPlus.Lodge
         private static bool Friend(Player me, Character who)
         {
             if (who == null || who.IsDead()) return false;
-            if (who == (Character)me) return true;
+            if (who == me) return true;
             // Players count as friends only if the caster could not strike them even with player
             // hits allowed.
             if (who is Player) return !PowerApi.CanHit(me, who, true);

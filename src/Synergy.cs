@@ -66,14 +66,14 @@ namespace MidgardPlus.Lodge
             var player = Player.m_localPlayer;
             // Only hits sent by the local player on someone else, and not a power's tagged hits.
             if (player == null || __instance == player || hit.m_attacker.IsNone()
-                || hit.m_attacker != ((Character)player).GetZDOID()
+                || hit.m_attacker != player.GetZDOID()
                 || Blows.Tagged(hit)
                 || !Awake(player))
             {
                 return;
             }
 
-            var wielded = ((Humanoid)player).GetCurrentWeapon();
+            var wielded = player.GetCurrentWeapon();
             var twoHanded = wielded != null && wielded.m_shared != null
                 && wielded.m_shared.m_skillType == hit.m_skill && TwoHanded(wielded);
             var damage = hit.m_damage;

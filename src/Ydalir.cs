@@ -280,7 +280,7 @@ namespace MidgardPlus.Lodge
             if (!SettingsApi.LocalIsAdmin) return "lodgew_raise_admin".T();
 
             RpcTally.Count(RaiseRpc);
-            ZRoutedRpc.instance.InvokeRoutedRPC(RaiseRpc, (Vector3)local.transform.position);
+            ZRoutedRpc.instance.InvokeRoutedRPC(RaiseRpc, local.transform.position);
             return "lodgew_raise_asked".T();
         }
 
@@ -328,7 +328,7 @@ namespace MidgardPlus.Lodge
             if (ZNet.instance.IsServer()) return MoveAt(local.transform.position).Text;
 
             RpcTally.Count(MoveRpc);
-            ZRoutedRpc.instance.InvokeRoutedRPC(MoveRpc, (Vector3)local.transform.position);
+            ZRoutedRpc.instance.InvokeRoutedRPC(MoveRpc, local.transform.position);
             return "lodgew_move_asked".T();
         }
 
@@ -346,7 +346,7 @@ namespace MidgardPlus.Lodge
             if (ZNet.instance.IsServer()) return ClearAt(local.transform.position).Text;
 
             RpcTally.Count(ClearRpc);
-            ZRoutedRpc.instance.InvokeRoutedRPC(ClearRpc, (Vector3)local.transform.position);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ClearRpc, local.transform.position);
             return "lodgew_clear_asked".T();
         }
 

@@ -493,7 +493,7 @@ internal sealed class Huginn : SigBase
         // The two rainbow paths ride the staff for the span of the
         // flight, so the raven visibly leaves your hand. Anywhere in
         // the world: the draw is a stand-in rather than a path found.
-        Vector3 flight = Flat(((Character)player).GetLookDir());
+        Vector3 flight = Flat(player.GetLookDir());
         // The far point is never nearer than 20 m.
         Vector3 far = player.transform.position + flight * Mathf.Max(20f, live.Built.Range);
         Signatures.Play(player, live, far, flight, 0f);
