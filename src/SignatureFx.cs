@@ -155,7 +155,7 @@ internal static class SignatureFx
             float num2 = (float)i / num;
             // Sin over 3π gives one and a half waves. The (1 - t) factor shrinks the sway to zero,
             // so the last point lands on to.
-            Vector3 vector4 = from + vector * num2 + vector2 * Mathf.Sin(num2 * 3.1415927f * 3f) * sway * (1f - num2);
+            Vector3 vector4 = from + vector * num2 + vector2 * Mathf.Sin(num2 * Mathf.PI * 3f) * sway * (1f - num2);
             // Width tapers from 1.2x at the start to 0.6x at the end.
             SignatureFx.Line(vector3, vector4, tone, width * (1.2f - num2 * 0.6f), life);
             vector3 = vector4;
@@ -193,7 +193,7 @@ internal static class SignatureFx
             {
                 // Eight spokes 45° apart in the transform's local XY plane, with even spokes in
                 // rune colour. Each 0.1 s tick advances them by 0.5 rad.
-                float num = turn + i * 3.1415927f / 4f;
+                float num = turn + i * Mathf.PI / 4f;
                 Vector3 vector2 = vector + new Vector3(Mathf.Cos(num), Mathf.Sin(num), 0f).normalized * radius;
                 vector2 = vector + around.rotation * (vector2 - vector);
                 SignatureFx.Line(vector, vector2, (i % 2 == 0) ? SignatureFx.Rune : tone, 0.06f, 0.14f);

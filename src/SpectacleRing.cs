@@ -68,7 +68,7 @@ internal sealed class SpectacleRing : MonoBehaviour
         float a = Mathf.Max(From, To);
         for (int j = 0; j <= 48; j++)
         {
-            float num2 = j * 3.1415927f * 2f / 48f;
+            float num2 = j * Mathf.PI * 2f / 48f;
             Vector3 at = Centre + new Vector3(Mathf.Cos(num2) * a, 0f, Mathf.Sin(num2) * a);
             // Ground is sampled only at even points and at 48, the closing point, which halves the
             // height queries. Odd points are averaged from their neighbours below.
@@ -121,7 +121,7 @@ internal sealed class SpectacleRing : MonoBehaviour
             }
             for (int i = 0; i <= 48; i++)
             {
-                float num3 = i * 3.1415927f * 2f / 48f;
+                float num3 = i * Mathf.PI * 2f / 48f;
                 // Height blends from the ground under the centre to the rim samples as the radius
                 // nears its largest value.
                 float num4 = Mathf.Lerp(_floor, (_rim != null) ? _rim[i] : Centre.y, num2);
