@@ -73,7 +73,7 @@ namespace MidgardPlus.Lodge
         }
 
         /// <summary>How far the heights inside the front may spread before the spot is too steep.</summary>
-        internal static float Limit(float radius) => Math.Max(8f, 0.6f * Math.Max(0f, radius));
+        internal static float Limit(float radius) => Math.Max(LeastSpread, 0.6f * Math.Max(0f, radius));
 
         /// <summary>
         /// Reads the heights on all the rings of <see cref="Rings"/> into the buffer, growing it as needed,

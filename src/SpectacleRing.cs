@@ -54,11 +54,11 @@ internal sealed class SpectacleRing : MonoBehaviour
         float num = ((ZoneSystem.instance != null) ? ZoneSystem.instance.GetGroundHeight(Centre) : Centre.y);
         // Centres more than 0.25 above the ground, or worlds without a zone system, get a flat
         // ring.
-        if (ZoneSystem.instance == null || Centre.y - num > 0.25f)
+        if (ZoneSystem.instance == null || Centre.y - num > OnGround)
         {
             // Lift is added back in Draw, so a flat ring ends up 0.15 above the centre.
-            _floor = Centre.y + 0.15f - 0.22f;
-            for (int i = 0; i <= 48; i++)
+            _floor = Centre.y + 0.15f - Lift;
+            for (int i = 0; i <= Steps; i++)
             {
                 _rim[i] = _floor;
             }
@@ -66,21 +66,21 @@ internal sealed class SpectacleRing : MonoBehaviour
         }
         _floor = Layers.Ground(Centre, 3f);
         float a = Mathf.Max(From, To);
-        for (int j = 0; j <= 48; j++)
+        for (int j = 0; j <= Steps; j++)
         {
-            float num2 = j * Mathf.PI * 2f / 48f;
+            float num2 = j * Mathf.PI * 2f / Steps;
             Vector3 at = Centre + new Vector3(Mathf.Cos(num2) * a, 0f, Mathf.Sin(num2) * a);
             // Ground is sampled only at even points and at 48, the closing point, which halves the
             // height queries. Odd points are averaged from their neighbours below.
-            _rim[j] = ((j % 2 != 0 && j != 48) ? float.NaN : Layers.Ground(at, 3f));
+            _rim[j] = ((j % 2 != 0 && j != Steps) ? float.NaN : Layers.Ground(at, 3f));
         }
-        for (int k = 1; k < 48; k += 2)
+        for (int k = 1; k < Steps; k += 2)
         {
             float a2 = _rim[k - 1];
             float b = _rim[k + 1];
             _rim[k] = (float.IsNaN(a2) || float.IsNaN(b)) ? Centre.y : ((a2 + b) * 0.5f);
         }
-        for (int l = 0; l <= 48; l++)
+        for (int l = 0; l <= Steps; l++)
         {
             if (float.IsNaN(_rim[l]))
             {
@@ -119,13 +119,13 @@ internal sealed class SpectacleRing : MonoBehaviour
             {
                 Core.positionCount = 49;
             }
-            for (int i = 0; i <= 48; i++)
+            for (int i = 0; i <= Steps; i++)
             {
-                float num3 = i * Mathf.PI * 2f / 48f;
+                float num3 = i * Mathf.PI * 2f / Steps;
                 // Height blends from the ground under the centre to the rim samples as the radius
                 // nears its largest value.
                 float num4 = Mathf.Lerp(_floor, (_rim != null) ? _rim[i] : Centre.y, num2);
-                Vector3 vector = new Vector3(Centre.x + Mathf.Cos(num3) * radius, num4 + 0.22f + Rise, Centre.z + Mathf.Sin(num3) * radius);
+                Vector3 vector = new Vector3(Centre.x + Mathf.Cos(num3) * radius, num4 + Lift + Rise, Centre.z + Mathf.Sin(num3) * radius);
                 Line.SetPosition(i, vector);
                 if (Core != null)
                 {

@@ -827,7 +827,7 @@ namespace MidgardPlus.Lodge
             // succeeds.
             bool undead = aimed != null && Dead(aimed);
             if (undead) hits = 1;
-            SpellGlow.Fly(from, to, 30f, ToneOf(spell), delegate
+            SpellGlow.Fly(from, to, BeamSpeed, ToneOf(spell), delegate
             {
                 if (undead && player != null && aimed != null && !aimed.IsDead())
                 {
@@ -881,7 +881,7 @@ namespace MidgardPlus.Lodge
 
         private static IEnumerator Lingering(List<Character> held, float each, float time)
         {
-            WaitForSeconds beat = new WaitForSeconds(1f);
+            WaitForSeconds beat = new WaitForSeconds(LifeStep);
             float gone = 0f;
             while (gone < time)
             {
@@ -891,9 +891,9 @@ namespace MidgardPlus.Lodge
                 if (!Spellcraft.On) yield break;
                 foreach (Character body in held)
                 {
-                    if (body != null && !body.IsDead() && Hurt(body)) body.Heal(each * 1f, false);
+                    if (body != null && !body.IsDead() && Hurt(body)) body.Heal(each * LifeStep, false);
                 }
-                gone += 1f;
+                gone += LifeStep;
             }
         }
 
@@ -908,7 +908,7 @@ namespace MidgardPlus.Lodge
 
         private static IEnumerator Growing(Player player, SpellInfo spell, float power, float reach, Vector3 at)
         {
-            WaitForSeconds beat = new WaitForSeconds(1f);
+            WaitForSeconds beat = new WaitForSeconds(LifeStep);
             List<Character> inside = new List<Character>();
             float gone = 0f;
             while (gone < spell.time)
@@ -920,10 +920,10 @@ namespace MidgardPlus.Lodge
                 KinNear(player, at, reach, inside);
                 foreach (Character body in inside)
                 {
-                    if (Hurt(body)) body.Heal(power * 1f, false);
+                    if (Hurt(body)) body.Heal(power * LifeStep, false);
                 }
                 inside.Clear();
-                gone += 1f;
+                gone += LifeStep;
             }
         }
 

@@ -705,20 +705,20 @@ namespace MidgardPlus.Lodge
 
             GameObject on = new GameObject("MPL_SpellRune");
             on.transform.position = at;
-            Circle(Line(on, tone, 0.7f, 0.07f, true), at, radius, true, 0.45f);
+            Circle(Line(on, tone, 0.7f, 0.07f, true), at, radius, true, OverGrass);
 
             GameObject glyph = new GameObject("Mark");
             glyph.transform.SetParent(on.transform, false);
             LineRenderer mark = Line(glyph, tone, 0.75f, 0.08f, false);
             float small = radius * 0.45f;
             mark.positionCount = 3;
-            mark.SetPosition(0, Blows.Floor(at + new Vector3(small * 0.6f, 0f, small)) + Vector3.up * 0.45f);
-            mark.SetPosition(1, Blows.Floor(at + new Vector3(-small * 0.6f, 0f, 0f)) + Vector3.up * 0.45f);
-            mark.SetPosition(2, Blows.Floor(at + new Vector3(small * 0.6f, 0f, -small)) + Vector3.up * 0.45f);
+            mark.SetPosition(0, Blows.Floor(at + new Vector3(small * 0.6f, 0f, small)) + Vector3.up * OverGrass);
+            mark.SetPosition(1, Blows.Floor(at + new Vector3(-small * 0.6f, 0f, 0f)) + Vector3.up * OverGrass);
+            mark.SetPosition(2, Blows.Floor(at + new Vector3(small * 0.6f, 0f, -small)) + Vector3.up * OverGrass);
 
             GameObject ash = new GameObject("Embers");
             ash.transform.SetParent(on.transform, false);
-            ash.transform.position = at + Vector3.up * 0.45f;
+            ash.transform.position = at + Vector3.up * OverGrass;
             ParticleSystem embers = Emitter(ash, tone, 0.9f, 1.4f, 0.16f, 0.26f, 0f, 0.35f, 0.85f, 60, 0.3f, 0.45f);
             if (embers != null)
             {
@@ -782,7 +782,7 @@ namespace MidgardPlus.Lodge
             pull.Centre = centre;
             pull.To = Mathf.Max(1f, radius);
             // The first circle is drawn at the component's From radius. To is never below 1 m.
-            Circle(pull.Line, centre, pull.From, false, 0.45f);
+            Circle(pull.Line, centre, pull.From, false, OverGrass);
 
             GameObject motes = new GameObject("MPL_SpellMotes");
             motes.transform.position = centre + Vector3.up * 0.3f;
@@ -901,7 +901,7 @@ namespace MidgardPlus.Lodge
                 GameObject ring = new GameObject("Edge");
                 // The ring points are world-space, so the child keeps its world position.
                 ring.transform.SetParent(storm.transform, true);
-                Circle(Line(ring, tone, 0.45f, 0.06f, true), at, radius, true, 0.45f);
+                Circle(Line(ring, tone, 0.45f, 0.06f, true), at, radius, true, OverGrass);
             }
 
             storm.AddComponent<SpellFade>().Keep = life;
@@ -928,7 +928,7 @@ namespace MidgardPlus.Lodge
             {
                 GameObject ring = new GameObject("Edge");
                 ring.transform.SetParent(on.transform, true);
-                Circle(Line(ring, tone, 0.45f, 0.06f, true), at, radius, true, 0.45f);
+                Circle(Line(ring, tone, 0.45f, 0.06f, true), at, radius, true, OverGrass);
             }
 
             if (MeginFx.Level != 0)
@@ -1055,9 +1055,8 @@ namespace MidgardPlus.Lodge
                     mark.Line = ring;
                     Marks[key] = mark;
                 }
-                // A mark stays 0.6 s after the last Reveal that found it, the same value as
-                // SeenHold.
-                mark.Until = Time.time + 0.6f;
+                // A mark stays SeenHold (0.6 s) after the last Reveal that found it.
+                mark.Until = Time.time + SeenHold;
             }
             return count;
         }

@@ -40,7 +40,7 @@ namespace MidgardPlus.Lodge
             {
                 // With a Power of 0.2 the target is 0.2 at f = 1 and 0.32 at f = 3, but the cap
                 // holds it at 0.29. The lerp eases toward the target rather than jumping.
-                Lamp.intensity = Mathf.Min(0.29f, Mathf.Lerp(Lamp.intensity, Power * (0.7f + 0.3f * f), 10f * Time.deltaTime));
+                Lamp.intensity = Mathf.Min(SpellGlow.MostLight, Mathf.Lerp(Lamp.intensity, Power * (0.7f + 0.3f * f), 10f * Time.deltaTime));
             }
         }
     }
@@ -67,7 +67,7 @@ namespace MidgardPlus.Lodge
                 return;
             }
             // swells at first and then slows
-            SpellGlow.Circle(Line, Centre, Mathf.Lerp(From, To, Mathf.Sqrt(t)), false, 0.45f);
+            SpellGlow.Circle(Line, Centre, Mathf.Lerp(From, To, Mathf.Sqrt(t)), false, SpellGlow.OverGrass);
             // Alpha falls from 0.5 to nothing as t reaches 1.
             Color fade = new Color(Tone.r, Tone.g, Tone.b, 0.5f * (1f - t));
             Line.startColor = fade;

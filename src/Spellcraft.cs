@@ -251,13 +251,13 @@ namespace MidgardPlus.Lodge
         /// What this hand is doing: rest (0), wind-up (1) or work (2).
         internal static int Phase(int hand)
         {
-            if (hand < 0 || hand > 1 || !On) { return 0; }
-            if (Flow.Charging(hand)) { return 1; }
+            if (hand < 0 || hand > 1 || !On) { return SpellRules.PhaseNone; }
+            if (Flow.Charging(hand)) { return SpellRules.PhaseCharging; }
             // Same window as Busy: a PoseUntil more than 5 seconds ahead is treated as stale.
-            if (Flow.Streaming(hand) || Busy(hand) || (Time.time < PoseUntil[hand] && Time.time > PoseUntil[hand] - 5f)) { return 2; }
-            return 0;
+            if (Flow.Streaming(hand) || Busy(hand) || (Time.time < PoseUntil[hand] && Time.time > PoseUntil[hand] - 5f)) { return SpellRules.PhaseActive; }
+            return SpellRules.PhaseNone;
         }
-        internal static bool Posing(int hand) { return Phase(hand) != 0; }
+        internal static bool Posing(int hand) { return Phase(hand) != SpellRules.PhaseNone; }
         public static bool Casting { get { return Posing(0) || Posing(1); } }
 
         /// Writes the state into the character's data when it has changed.
@@ -524,7 +524,7 @@ namespace MidgardPlus.Lodge
             {
                 // A stream refusal shows the tick cost divided by 0.25, not the tick cost. A tick
                 // cost of 2 shows a need of 8.
-                float need = stream ? cost / 0.25f : cost;
+                float need = stream ? cost / SpellRules.Tick : cost;
                 Caster.Refuse(player, loud && !stream,
                     TextApi.T("lodge_spell_no_ond", Mathf.CeilToInt(need), Mathf.FloorToInt(ond)), true, "lodge_spell_no_ond");
                 return false;

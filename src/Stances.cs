@@ -223,15 +223,15 @@ namespace MidgardPlus.Lodge
 
             // the stance shows on the player for as long as it is held
             Statuses.Grant(player, Statuses.OfStance(stance.order),
-                stance.hidden ? stance.stealth : 1f, 9999f);
+                stance.hidden ? stance.stealth : 1f, Statuses.Endless);
 
             if (stance.open > 0f)
             {
                 // the carrier stays open while the stance is held
                 _openShare = stance.open;
-                // Status 12 is the open mark. The 9999 length matches the stance mark, so it lasts
+                // Status 12 is the open mark. The Endless length matches the stance mark, so it lasts
                 // as long as the stance is held.
-                Statuses.Grant(player, 12, stance.open, 9999f);
+                Statuses.Grant(player, 12, stance.open, Statuses.Endless);
             }
 
             Caster.Say(player, TextApi.T("lodge_stance_entered", NameOf(stance)));

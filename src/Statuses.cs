@@ -65,13 +65,13 @@ namespace MidgardPlus.Lodge
         };
 
         /// <summary>
-        /// Made and Hashes are sized by hand to nineteen; Register walks Made.Length while Grant
-        /// checks against Count, so all three have to agree.
+        /// Made and Hashes are sized by Count; Register walks Made.Length while Grant checks against
+        /// Count, so all three have to agree.
         /// </summary>
-        private static readonly MeginEffect[] Made = new MeginEffect[19];
+        private static readonly MeginEffect[] Made = new MeginEffect[Count];
 
         /// <summary>Each effect's name hash.</summary>
-        private static readonly int[] Hashes = new int[19];
+        private static readonly int[] Hashes = new int[Count];
 
         /// <summary>
         /// These numbers index the tables above, in the same order as Keys.

@@ -66,8 +66,8 @@ namespace MidgardPlus.Lodge
         /// <summary>
         /// Start times far in the past, so a slot's first use is never inside its cooldown.
         /// </summary>
-        public readonly double[] At = new double[4] { -100000, -100000, -100000, -100000 };
-        public readonly bool[] Counted = new bool[4];
+        public readonly double[] At = new double[Validation.SlotCount] { -100000, -100000, -100000, -100000 };
+        public readonly bool[] Counted = new bool[Validation.SlotCount];
         public int Last = -1;
         public double LastAt = -100000;
         public double ComboAt = -100000;

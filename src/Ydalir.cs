@@ -941,7 +941,7 @@ namespace MidgardPlus.Lodge
             {
                 // Records of the same hall can come from the list, a proxy and a warden, and their
                 // spots differ slightly. Records within 60 metres count as one hall.
-                if (Utils.DistanceXZ(kept.At, hall.At) < 60f)
+                if (Utils.DistanceXZ(kept.At, hall.At) < SiteMath.HallSame)
                 {
                     kept.Listed |= hall.Listed;
                     // A spot worked back from a warden is only approximate. It gives way to a
@@ -1023,7 +1023,7 @@ namespace MidgardPlus.Lodge
                     halls.ConvertAll(h => h.Exact).ToArray(),
                     halls.ConvertAll(h => h.Folk).ToArray(),
                     halls.ConvertAll(h => h.Builds).ToArray());
-                if (chosen == -1) return;
+                if (chosen == SiteMath.NoHall) return;
 
                 Hall kept = halls[chosen];
                 // If the kept hall is already listed and no other hall is listed or has folk, the
@@ -1083,7 +1083,7 @@ namespace MidgardPlus.Lodge
             catch (Exception ex) { Plugin.Log.LogWarning("Could not check this world for a second Ydalir: " + ex.Message); }
         }
 
-        // One spot on the search, moved into its zone and measured: 4 where
+        // One spot on the search, moved into its zone and measured: Unfit where
         // it is too close in, already taken, not meadow or black forest, on
         // unusable ground or too near another location; otherwise the kind
         // of ground it stands on.
@@ -1092,18 +1092,18 @@ namespace MidgardPlus.Lodge
             spread = 0f;
             spot = SiteCheck.IntoZone(spot, SiteRadius);
             Vector2s zone = ZoneSystem.GetZone(spot);
-            // Any refusal returns 4, which SiteMath.Usable does not accept as ground. The distance
+            // Any refusal returns Unfit, which SiteMath.Usable does not accept as ground. The distance
             // band grows with `search`, so later rounds of the search allow a different distance.
-            if (Utils.LengthXZ(spot) < SiteMath.Band(MinDistance, search, false) || zones.ZoneHasLocation(spot)) return 4;
+            if (Utils.LengthXZ(spot) < SiteMath.Band(MinDistance, search, false) || zones.ZoneHasLocation(spot)) return SiteMath.Unfit;
             bool generated = SiteCheck.Generated(zones, zone);
             bool probed = SiteMath.Explored(search);
             // A zone that is already generated is only taken once the search counts as explored.
             // Even then, MayUse below refuses it when player builds are near.
-            if (generated && !probed) return 4;
-            if ((gen.GetBiome(spot) & (Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest)) == 0) return 4;
+            if (generated && !probed) return SiteMath.Unfit;
+            if ((gen.GetBiome(spot) & (Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest)) == 0) return SiteMath.Unfit;
             float height = gen.GetHeight(spot.x, spot.z);
             int ground = SiteCheck.Ground(gen, spot, SiteRadius, out spread);
-            if (!SiteMath.Usable(ground)) return 4;
+            if (!SiteMath.Usable(ground)) return SiteMath.Unfit;
             for (int dx = -1; dx <= 1; dx++)
                 for (int dz = -1; dz <= 1; dz++)
                 {
@@ -1114,9 +1114,9 @@ namespace MidgardPlus.Lodge
                     // refused the same as a taken zone.
                     if (zones.m_locationInstances.TryGetValue(ZoneSystem.GetZone(spot + new Vector3(dx * 64f, 0f, dz * 64f)), out near) &&
                         Utils.DistanceXZ(near.m_position, spot) < 60f)
-                        return 4;
+                        return SiteMath.Unfit;
                 }
-            if (!SiteMath.MayUse(generated, probed, generated && SiteCheck.BuildsNear(spot, SiteRadius))) return 4;
+            if (!SiteMath.MayUse(generated, probed, generated && SiteCheck.BuildsNear(spot, SiteRadius))) return SiteMath.Unfit;
             // The height comes from the world generator and is taken before any terrain changes.
             // Settle passes it on as the spawn spot.
             spot.y = height;
