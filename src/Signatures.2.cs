@@ -141,7 +141,7 @@ namespace MidgardPlus.Lodge
         public override bool Run(Player player, Live live)
         {
             Character struck = live.Target;
-            SigStatus.Hold(struck, 3, live.Built.Time);
+            SigStatus.Hold(struck, SigStatus.Sealed, live.Built.Time);
             live.Struck++;
             // The length of this direction carries the hold time for Show. The 1.05 floor matches
             // Show's lower clamp.
@@ -720,8 +720,8 @@ namespace MidgardPlus.Lodge
                 _hooked = true;
                 Signatures.Ticks.Add(Tick);
             }
-            // Status id 4 must match the one Tick checks with Has.
-            SigStatus.Grant(player, 4, 1f, live.Built.Time);
+            // Dance must match the status Tick checks with Has.
+            SigStatus.Grant(player, SigStatus.Dance, 1f, live.Built.Time);
             Riders.Add(live, live.Built.Time, false, true, -1);
             Signatures.Play(player, live, player.transform.position, player.transform.forward * Mathf.Max(1.05f, live.Built.Time), 0f);
             return true;
@@ -733,7 +733,7 @@ namespace MidgardPlus.Lodge
             bool dodging = player != null && player.InDodge();
             // Stamina is refunded on the frame the dodge starts, while the status is held, at 12
             // per evade.
-            if (dodging && !_dodging && SigStatus.Has(player, 4))
+            if (dodging && !_dodging && SigStatus.Has(player, SigStatus.Dance))
             {
                 // The evade is refunded once per leap, not per frame.
                 player.AddStamina(Refund);

@@ -229,9 +229,9 @@ namespace MidgardPlus.Lodge
             {
                 // the carrier stays open while the stance is held
                 _openShare = stance.open;
-                // Status 12 is the open mark. The Endless length matches the stance mark, so it lasts
-                // as long as the stance is held.
-                Statuses.Grant(player, 12, stance.open, Statuses.Endless);
+                // The Endless length matches the stance mark, so the open mark lasts as long as
+                // the stance is held.
+                Statuses.Grant(player, Statuses.Open, stance.open, Statuses.Endless);
             }
 
             Caster.Say(player, TextApi.T("lodge_stance_entered", NameOf(stance)));
@@ -252,12 +252,12 @@ namespace MidgardPlus.Lodge
             _until = 0f;
             Lodge.RegenScale = 1f;
             Statuses.Drop(player, Statuses.OfStance(held.order));
-            // Status 12 is kept while a spent charge's timed opening still runs, so that opening
+            // Open is kept while a spent charge's timed opening still runs, so that opening
             // keeps showing.
             if (held.open > 0f && Time.time >= _openUntil)
             {
                 // the opening left after a spent charge shows on its own and outlives this
-                Statuses.Drop(player, 12);
+                Statuses.Drop(player, Statuses.Open);
             }
             // The cooldown starts when the stance ends, not when it was entered.
             Start(player, held.id, cooldown);
@@ -456,9 +456,9 @@ namespace MidgardPlus.Lodge
             {
                 _openShare = stance.open;
                 _openUntil = Time.time + stance.openTime;
-                Statuses.Grant(player, 12, stance.open, stance.openTime);
+                Statuses.Grant(player, Statuses.Open, stance.open, stance.openTime);
             }
-            // This Leave sees _openUntil already in the future, so status 12 is not dropped.
+            // This Leave sees _openUntil already in the future, so Open is not dropped.
             Leave(player, stance.cooldown);
         }
 
@@ -587,7 +587,7 @@ namespace MidgardPlus.Lodge
             if (_active != null && player != null)
             {
                 Statuses.Drop(player, Statuses.OfStance(_active.order));
-                Statuses.Drop(player, 12);
+                Statuses.Drop(player, Statuses.Open);
             }
 
             _active = null;

@@ -95,7 +95,7 @@ namespace MidgardPlus.Lodge
             _until = Time.time + life;
 
             // The share is also carried by the buff for the length of the play.
-            FormEffects.Give(player, 4, Mathf.RoundToInt(_share * 1000f), life);
+            FormEffects.Give(player, FormEffects.Store, Mathf.RoundToInt(_share * 1000f), life);
             live.Struck++;
             Looks.Play(live.Shape.id, live.Def.element, player.transform.position,
                 player.transform.forward, true, live.Size, life);
@@ -132,7 +132,7 @@ namespace MidgardPlus.Lodge
             float stored = _stored;
             _live = null;
             _shownUntil = Time.time + 2f; // held a moment longer, so the result can be read
-            FormEffects.Drop(player, 4);
+            FormEffects.Drop(player, FormEffects.Store);
 
             // Less than one whole point counts as empty. _stored is left as it was, so the
             // lingering bar shows what was held.
@@ -170,8 +170,8 @@ namespace MidgardPlus.Lodge
 
                 // The spear gets its own Built copy, so setting its damage leaves the finished
                 // play's figures untouched.
-                Riders.Add(pick, 8f, true, true, 5);
-                Statuses.Grant(player, 5, 0f, 8f);
+                Riders.Add(pick, 8f, true, true, Statuses.Armed);
+                Statuses.Grant(player, Statuses.Armed, 0f, 8f);
 
                 Looks.Play(live.Shape.id, live.Def.element, player.GetCenterPoint(),
                     Vector3.up * 0.5f, true, live.Size);

@@ -253,7 +253,7 @@ namespace MidgardPlus.Lodge
                             // loop goes on over the rest of the list.
                             if (!foe.IsBoss() && caught.Count == 0 && caught.Add(foe))
                             {
-                                Statuses.Hold(foe, 9, 1f, 4f);
+                                Statuses.Hold(foe, Statuses.Fettered, 1f, 4f);
                                 Off.Strike(player, live, foe, Off.Hit(live, art, 0.3f), 0f, Vector3.down);
                                 Off.Play(player, art, StepSink, foe.transform.position, Vector3.down, foe.GetHeight(), true);
                                 zone.Done = true;
@@ -321,7 +321,7 @@ namespace MidgardPlus.Lodge
             switch (word)
             {
                 case "stop":
-                    Statuses.Hold(who, 9, 1f, 4f);
+                    Statuses.Hold(who, Statuses.Fettered, 1f, 4f);
                     break;
                 case "flee":
                     Off.Run(Flee(who, centre, 6f));
@@ -329,7 +329,7 @@ namespace MidgardPlus.Lodge
                 default:
                     // `sleep`: the foe forgets its target and falls asleep.
                     Off.Forgets(who);
-                    Statuses.Hold(who, 9, 1f, 8f);
+                    Statuses.Hold(who, Statuses.Fettered, 1f, 8f);
                     Sleep(who);
                     break;
             }
@@ -355,7 +355,7 @@ namespace MidgardPlus.Lodge
         private static IEnumerator Flee(Character who, Vector3 centre, float seconds)
         {
             float until = Time.time + seconds;
-            Statuses.Hold(who, 11, 1f, 0.5f);
+            Statuses.Hold(who, Statuses.Hushed, 1f, 0.5f);
             while (Time.time < until && who != null && !who.IsDead())
             {
                 Off.Forgets(who);
@@ -403,7 +403,7 @@ namespace MidgardPlus.Lodge
             ring.Cards[foe] = count + 1;
             if (count == 0)
             {
-                Statuses.Hold(foe, 9, 1f, 3f);
+                Statuses.Hold(foe, Statuses.Fettered, 1f, 3f);
                 Off.Say(player, "lodge_arts_b_card_yellow");
                 Off.Play(player, ring.Art, StepCard, foe.GetCenterPoint() + Vector3.up, Vector3.up, 5f, true);
             }

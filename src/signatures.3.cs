@@ -217,13 +217,13 @@ internal sealed class Odrerir : SigBase
     {
         Character foe = live.Target;
         HitData.DamageType stolen = Stolen(foe);
-        Statuses.Hold(foe, 10, Mathf.Clamp(live.Built.Amount, 0.05f, 0.3f), live.Built.Time);
+        Statuses.Hold(foe, Statuses.Marked, Mathf.Clamp(live.Built.Amount, 0.05f, 0.3f), live.Built.Time);
         live.Element = stolen;
-        Riders.Add(live, live.Built.Time, false, false, 4);
+        Riders.Add(live, live.Built.Time, false, false, Statuses.Coat);
         // Speaking the drinker's own word back is as danger as they
         // carried: a rider rides your staff for the same span as the
         // strike itself.
-        Statuses.Grant(player, 4, 0f, live.Built.Time);
+        Statuses.Grant(player, Statuses.Coat, 0f, live.Built.Time);
         live.Struck++;
         // The name key is built from Word, so a key must exist for each of the five words.
         Say(player, "lodge_cast_sig_odrerir_took", Api.TextApi.T("lodge_element_" + Word(stolen) + "_name"));
@@ -272,7 +272,7 @@ internal sealed class Ragnarok : SigBase
     /// <summary>Everything burns now.</summary>
     public override bool Run(Player player, Live live)
     {
-        SigStatus.Grant(player, 5, 1f, live.Built.Time);
+        SigStatus.Grant(player, SigStatus.Ragnarok, 1f, live.Built.Time);
         Signatures.Play(player, live, player.transform.position, player.transform.forward * Mathf.Max(1.05f, live.Built.Time), 0f);
         return true;
     }
@@ -379,13 +379,13 @@ internal sealed class Muspell : SigBase
             // nothing either, which is how the cap below stays honest.
             Signatures.Hurts.Add((HitData hit) =>
             {
-                // Heat counts only while the local player carries status 1, which the grant below
+                // Heat counts only while the local player carries Ember, which the grant below
                 // supplies. The handler reads the local player, not the caster passed to Run.
-                if (!SigStatus.Has(Player.m_localPlayer, 1)) return;
+                if (!SigStatus.Has(Player.m_localPlayer, SigStatus.Ember)) return;
                 _stored += hit.GetTotalDamage();
             });
         }
-        SigStatus.Grant(player, 1, 0f, live.Built.Time);
+        SigStatus.Grant(player, SigStatus.Ember, 0f, live.Built.Time);
         Signatures.Play(player, live, player.transform.position, player.transform.forward * Mathf.Max(1.05f, live.Built.Time), 0f);
         MidgardApi.Run(Blast(player, live));
         return true;
