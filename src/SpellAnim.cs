@@ -113,7 +113,7 @@ internal static class SpellAnim
   }
 
   /// <summary>The hash of the stop trigger, cleared before a start.</summary>
-  private static readonly int StopHash = Animator.StringToHash("attack_abort");
+  private static readonly int StopHash = Animator.StringToHash(ThrustStop);
 
   /// <summary>What the body is being kept in, <c>""</c> if nothing.</summary>
   private static string _playing = "";

@@ -13,7 +13,7 @@ namespace MidgardPlus.Lodge
         /// <summary>
         /// Set on the player's ZDO, so other peers read the veil from there.
         /// </summary>
-        internal static readonly int HideHash = "MPL_SpellHide".GetStableHashCode();
+        internal static readonly int HideHash = HideKey.GetStableHashCode();
 
         /// <summary>
         /// Patches exit early until some player has been marked hidden.
