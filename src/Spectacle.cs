@@ -201,7 +201,7 @@ namespace MidgardPlus.Lodge
                     Volley(who.GetCenterPoint(), forward, tone);
                     break;
                 default:
-                    Ring(feet, 0.4f, radius, tone, 0.6f, GrassRise);
+                    Ring(feet, 0.4f, radius, tone, 0.6f, 0.3f);
                     break;
             }
         }
@@ -307,13 +307,13 @@ namespace MidgardPlus.Lodge
             // Launch: a gather and a flash, so the throw reads as a thrown thing.
             MeginFx.Show("gather", from, Quaternion.identity, 0.8f, 1f, 2,
                 new FxStyle { Tone = tone, Particles = Light ? 10 : 22 });
-            Layers.Flash(from, hue, 1f, GrassRise);
+            Layers.Flash(from, hue, 1f, 0.3f);
             // Where it will fall is already marked on the ground.
             Layers.Glyph(ground, hue, radius * 0.8f, travel + 0.8f, 0.5f);
             // The landing mark closes in over the flight time, so it tightens as the comet nears.
             Ring(ground, radius + 1.2f, 0.6f, hue, travel, 0.16f, 0f, GrassRise);
             Layers.Motes(ground + Vector3.up * 0.2f, hue, radius * 0.7f, 20, 1.2f, travel);
-            if (!Light) Layers.Disc(ground, hue, radius * 0.6f, travel + GrassRise, 0.16f);
+            if (!Light) Layers.Disc(ground, hue, radius * 0.6f, travel + 0.3f, 0.16f);
             // No star object on a headless host. Every later use checks for null.
             var star = Lodge.Headless ? null : new GameObject("MPL_Comet");
             if (star != null)
@@ -360,7 +360,7 @@ namespace MidgardPlus.Lodge
                 Layers.Disc(ground, hue, radius * 1.1f, 1.8f, 0.2f);
                 Layers.Motes(ground + Vector3.up * 0.1f, hue, radius * 0.5f, 18, 2f);
                 yield return new WaitForSeconds(0.15f);
-                Ring(ground, GrassRise, radius * 0.6f, Color.Lerp(hue, Color.white, 0.35f), 0.7f, 0.25f, 0f, GrassRise);
+                Ring(ground, 0.3f, radius * 0.6f, Color.Lerp(hue, Color.white, 0.35f), 0.7f, 0.25f, 0f, GrassRise);
             }
         }
 
@@ -385,7 +385,7 @@ namespace MidgardPlus.Lodge
                 new FxStyle { Tone = hue, Tint = kind == "megin", Particles = Light ? 12 : 26 });
             Layers.Glyph(ground, Color.Lerp(hue, Northern, 0.5f), radius, seconds, 0.45f);
             // One low disc so the curtains don't read as detached from the ground.
-            Layers.Disc(ground, Color.Lerp(hue, Northern, GrassRise), radius, Mathf.Min(seconds, 2.5f), 0.22f);
+            Layers.Disc(ground, Color.Lerp(hue, Northern, 0.3f), radius, Mathf.Min(seconds, 2.5f), 0.22f);
             Layers.Motes(ground, Color.Lerp(hue, Northern, 0.4f), radius * 0.85f, 22, 1.6f, seconds);
             // The curtains stop after at most 20 seconds (and run at least 1), but the ring, glyph
             // and motes above use the raw seconds. With 30 seconds the ring outlasts the curtains
@@ -438,7 +438,7 @@ namespace MidgardPlus.Lodge
                     point = next;
                 }
                 // The strike ring is capped at 3 m, however wide the combo radius.
-                Ring(ground, GrassRise, Mathf.Min(3f, radius), Lightning, 0.5f, 0.25f);
+                Ring(ground, 0.3f, Mathf.Min(3f, radius), Lightning, 0.5f, 0.25f);
                 MeginFx.Show("hit_lightning", ground + Vector3.up * 0.5f, Quaternion.identity, 1f, 1.5f, 0,
                     new FxStyle { Tone = Lightning, Tint = false, Particles = Light ? 10 : 22,
                         Lights = Full ? 1 : 0, LightPower = 0.5f, LightRange = 4f });
@@ -466,7 +466,7 @@ namespace MidgardPlus.Lodge
                 // appearing at once.
                 if (i % 3 == 0) yield return new WaitForSeconds(0.04f);
             }
-            Ring(feet, 0.4f, radius, a, 0.6f, GrassRise);
+            Ring(feet, 0.4f, radius, a, 0.6f, 0.3f);
             Layers.Impact(feet, Color.Lerp(a, b, 0.5f), radius, 1f, true);
         }
 

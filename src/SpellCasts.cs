@@ -254,7 +254,7 @@ namespace MidgardPlus.Lodge
                 Count = 1,
                 Speed = spell.element == "lightning" ? 48f : BoltSpeed,
                 Range = spell.range,
-                Scale = dual ? 1.15f : StreamWide,
+                Scale = dual ? 1.15f : 0.9f,
                 Push = spell.push,
                 Stagger = stagger,
                 Skill = Skills.SkillType.None,

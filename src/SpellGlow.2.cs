@@ -808,7 +808,7 @@ namespace MidgardPlus.Lodge
             GameObject on = new GameObject("MPL_SpellGlobe");
             on.transform.position = from;
 
-            ParticleSystem trail = Emitter(on, tone, Every, 0.4f, 0.18f, 0.3f, 0f, 0.1f, 0.85f, 80, 0.4f, 0.2f);
+            ParticleSystem trail = Emitter(on, tone, 0.25f, 0.4f, 0.18f, 0.3f, 0f, 0.1f, 0.85f, 80, 0.4f, 0.2f);
             if (trail != null)
             {
                 var shape = trail.shape;
@@ -820,8 +820,8 @@ namespace MidgardPlus.Lodge
                 trail.Play(true);
             }
 
-            // The light uses Every (0.25) as its power.
-            if (MeginFx.Level != 0) Lamp(on, tone, Every, 3f);
+            // The light's power is 0.25.
+            if (MeginFx.Level != 0) Lamp(on, tone, 0.25f, 3f);
 
             SpellFlight flying = on.AddComponent<SpellFlight>();
             flying.To = to;
@@ -869,7 +869,7 @@ namespace MidgardPlus.Lodge
             return on;
         }
         /// <summary>
-        /// Stops emission and destroys the object 1.5 s later (MostRange), longer than the 1.2 s
+        /// Stops emission and destroys the object 1.5 s later, longer than the 1.2 s
         /// maximum mote life of a cloud.
         /// </summary>
         internal static void Quiet(GameObject made)
@@ -877,7 +877,7 @@ namespace MidgardPlus.Lodge
             if (made == null) return;
             ParticleSystem mist = made.GetComponent<ParticleSystem>();
             if (mist != null) { var emission = mist.emission; emission.rateOverTime = 0f; }
-            UnityEngine.Object.Destroy(made, MostRange);
+            UnityEngine.Object.Destroy(made, 1.5f);
         }
 
         internal static void Snowfall(Vector3 at, float radius, Color tone, float life)

@@ -469,7 +469,7 @@ namespace MidgardPlus.Lodge
                     }
                 case StepBlast:
                     {
-                        OffenceFx.Fx(Off.Visual(art, 1), at, Vector3.forward, Mathf.Clamp(f * Beat, 0.8f, 2f), 2.5f, hue, false, null);
+                        OffenceFx.Fx(Off.Visual(art, 1), at, Vector3.forward, Mathf.Clamp(f * 0.25f, 0.8f, 2f), 2.5f, hue, false, null);
                         OffenceFx.Burst("fire", at + Vector3.up, SignatureFx.Ember, 1.4f);
                         OffenceFx.Ring(at, 0.4f, f, SignatureFx.Ember, 0.8f, 0.4f, 0f);
                         break;
@@ -489,7 +489,7 @@ namespace MidgardPlus.Lodge
                             break;
                         }
                         var raised = at + Vector3.up * 0.6f;
-                        OffenceFx.Line(raised + Vector3.left * Beat, raised + Vector3.right * Beat,
+                        OffenceFx.Line(raised + Vector3.left * 0.25f, raised + Vector3.right * 0.25f,
                                        edge, 0.45f, 1.4f);
                         OffenceFx.Fx(Off.Visual(art, 0), at, Vector3.forward, 0.5f, 1.5f, edge, true, null);
                         OffenceFx.Ring(at, 0.3f, 1.6f, edge, 0.6f, 0.12f, 0f);
