@@ -32,8 +32,7 @@ internal static class SignatureFx
     /// </summary>
     internal static string Kind(string element)
     {
-        string text = element;
-        if (text == "fire" || text == "frost" || text == "lightning" || text == "poison" || text == "spirit")
+        if (element == "fire" || element == "frost" || element == "lightning" || element == "poison" || element == "spirit")
         {
             return element;
         }
