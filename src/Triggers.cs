@@ -4,7 +4,6 @@ using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using TMProStub = TMPro;
 
 namespace MidgardPlus.Lodge
 {
@@ -148,7 +147,7 @@ namespace MidgardPlus.Lodge
                 return true;
             }
 
-            TMProStub.TMP_InputField tmp = selected.GetComponent<TMProStub.TMP_InputField>();
+            TMPro.TMP_InputField tmp = selected.GetComponent<TMPro.TMP_InputField>();
             return tmp != null && tmp.isFocused;
         }
 
