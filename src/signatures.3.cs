@@ -7,7 +7,7 @@ using UnityEngine;
 namespace MidgardPlus.Lodge;
 
 // ====================================================================
-// Thirteenth batch: the VOICE - five signatures that turn the lodge
+// The VOICE - five signatures that turn the lodge
 // into a crowd of its own. Reykherr emits a wail that bids the menace
 // nearby to the ground at your feet; Odrerir learns the foe's struck
 // power and dyes the coming call in that power; Ragnarok rolls a world
