@@ -72,21 +72,21 @@ internal static class SignatureFx
     internal static void Line(Vector3 from, Vector3 to, Color tone, float width, float life)
     {
         // Streaks last at least 0.5 s and 40% longer than asked, e.g. life 0.5 gives 0.7 s.
-        float life2 = Mathf.Max(0.5f, life * 1.4f);
-        PowerFx.Streak(from, to, Color.Lerp(tone, Color.white, 0.25f), width * 2f, life2, 0.85f);
+        float lasts = Mathf.Max(0.5f, life * 1.4f);
+        PowerFx.Streak(from, to, Color.Lerp(tone, Color.white, 0.25f), width * 2f, lasts, 0.85f);
         if (!SignatureFx.Light)
         {
             // Wider, fainter glow under the core streak; dropped at the lightest quality.
-            PowerFx.Streak(from, to, tone, width * 3.6f, life2 * 0.85f, 0.24f);
+            PowerFx.Streak(from, to, tone, width * 3.6f, lasts * 0.85f, 0.24f);
         }
     }
     internal static void Burst(string element, Vector3 at, Color tone, float scale)
     {
-        string text = SignatureFx.Kind(element);
-        MeginFx.Show("burst_" + text, at, Quaternion.identity, scale, 2.5f, 1, new FxStyle
+        string kind = SignatureFx.Kind(element);
+        MeginFx.Show("burst_" + kind, at, Quaternion.identity, scale, 2.5f, 1, new FxStyle
         {
             Tone = tone,
-            Tint = (text == "megin"),
+            Tint = (kind == "megin"),
             Particles = ((!SignatureFx.Light) ? 32 : 14),
             Lights = (SignatureFx.Full ? 1 : 0),
             LightPower = 0.45f,
@@ -98,11 +98,11 @@ internal static class SignatureFx
     }
     internal static void Hit(string element, Vector3 at, Color tone, float scale)
     {
-        string text = SignatureFx.Kind(element);
-        MeginFx.Show("hit_" + text, at, Quaternion.identity, scale, 1.6f, 0, new FxStyle
+        string kind = SignatureFx.Kind(element);
+        MeginFx.Show("hit_" + kind, at, Quaternion.identity, scale, 1.6f, 0, new FxStyle
         {
             Tone = tone,
-            Tint = (text == "megin"),
+            Tint = (kind == "megin"),
             Particles = ((!SignatureFx.Light) ? 22 : 10)
         });
         Layers.Impact(at, tone, Mathf.Clamp(1.3f * scale, 0.8f, 3f), 0.7f, true);
@@ -123,41 +123,41 @@ internal static class SignatureFx
     /// </summary>
     internal static void Jag(Vector3 from, Vector3 to, Color tone, float width, float life, float wander)
     {
-        Vector3 vector = from;
+        Vector3 last = from;
         for (int i = 1; i <= 5; i++)
         {
-            Vector3 vector2 = Vector3.Lerp(from, to, i / 5f);
+            Vector3 next = Vector3.Lerp(from, to, i / 5f);
             if (i < 5)
             {
-                vector2 += UnityEngine.Random.insideUnitSphere * wander;
+                next += UnityEngine.Random.insideUnitSphere * wander;
             }
-            SignatureFx.Line(vector, vector2, tone, width, life);
-            vector = vector2;
+            SignatureFx.Line(last, next, tone, width, life);
+            last = next;
         }
     }
 
     internal static void Wave(Vector3 from, Vector3 to, Color tone, float width, float life, float sway)
     {
-        Vector3 vector = to - from;
+        Vector3 path = to - from;
         // Horizontal side axis for the sway. A vertical or zero-length path gives a near-zero
         // cross product, so world right is used instead.
-        Vector3 vector2 = Vector3.Cross(vector.normalized, Vector3.up);
-        if (vector2.sqrMagnitude < 0.01f)
+        Vector3 side = Vector3.Cross(path.normalized, Vector3.up);
+        if (side.sqrMagnitude < 0.01f)
         {
-            vector2 = Vector3.right;
+            side = Vector3.right;
         }
-        vector2.Normalize();
-        Vector3 vector3 = from;
-        int num = (!SignatureFx.Light) ? 9 : 5;
-        for (int i = 1; i <= num; i++)
+        side.Normalize();
+        Vector3 last = from;
+        int steps = (!SignatureFx.Light) ? 9 : 5;
+        for (int i = 1; i <= steps; i++)
         {
-            float num2 = (float)i / num;
+            float t = (float)i / steps;
             // Sin over 3π gives one and a half waves. The (1 - t) factor shrinks the sway to zero,
             // so the last point lands on to.
-            Vector3 vector4 = from + vector * num2 + vector2 * Mathf.Sin(num2 * Mathf.PI * 3f) * sway * (1f - num2);
+            Vector3 next = from + path * t + side * Mathf.Sin(t * Mathf.PI * 3f) * sway * (1f - t);
             // Width tapers from 1.2x at the start to 0.6x at the end.
-            SignatureFx.Line(vector3, vector4, tone, width * (1.2f - num2 * 0.6f), life);
-            vector3 = vector4;
+            SignatureFx.Line(last, next, tone, width * (1.2f - t * 0.6f), life);
+            last = next;
         }
     }
 
@@ -167,16 +167,16 @@ internal static class SignatureFx
         // forward when it has no horizontal part.
         way.y = 0f;
         way = ((way.sqrMagnitude > 0.001f) ? way.normalized : Vector3.forward);
-        float num = angle * 0.5f;
-        int num2 = (!SignatureFx.Light) ? 12 : 6;
+        float half = angle * 0.5f;
+        int steps = (!SignatureFx.Light) ? 12 : 6;
         // The arc spans angle degrees centred on way, e.g. angle 90 runs from -45 to +45 about the
         // Y axis.
-        Vector3 vector = centre + Quaternion.Euler(0f, 0f - num, 0f) * way * radius;
-        for (int i = 1; i <= num2; i++)
+        Vector3 last = centre + Quaternion.Euler(0f, 0f - half, 0f) * way * radius;
+        for (int i = 1; i <= steps; i++)
         {
-            Vector3 vector2 = centre + Quaternion.Euler(0f, 0f - num + angle * i / num2, 0f) * way * radius;
-            SignatureFx.Line(vector, vector2, tone, width, life);
-            vector = vector2;
+            Vector3 next = centre + Quaternion.Euler(0f, 0f - half + angle * i / steps, 0f) * way * radius;
+            SignatureFx.Line(last, next, tone, width, life);
+            last = next;
         }
     }
 
@@ -187,15 +187,15 @@ internal static class SignatureFx
         // Ends early when the followed transform is destroyed.
         while (Time.time < until && around != null)
         {
-            Vector3 vector = around.position + around.rotation * offset;
+            Vector3 centre = around.position + around.rotation * offset;
             for (int i = 0; i < 8; i++)
             {
                 // Eight spokes 45° apart in the transform's local XY plane, with even spokes in
                 // rune colour. Each 0.1 s tick advances them by 0.5 rad.
-                float num = turn + i * Mathf.PI / 4f;
-                Vector3 vector2 = vector + new Vector3(Mathf.Cos(num), Mathf.Sin(num), 0f).normalized * radius;
-                vector2 = vector + around.rotation * (vector2 - vector);
-                SignatureFx.Line(vector, vector2, (i % 2 == 0) ? SignatureFx.Rune : tone, 0.06f, 0.14f);
+                float angle = turn + i * Mathf.PI / 4f;
+                Vector3 tip = centre + new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f).normalized * radius;
+                tip = centre + around.rotation * (tip - centre);
+                SignatureFx.Line(centre, tip, (i % 2 == 0) ? SignatureFx.Rune : tone, 0.06f, 0.14f);
             }
             turn += 0.5f;
             yield return new WaitForSeconds(0.1f);
@@ -209,16 +209,16 @@ internal static class SignatureFx
         SignatureFx.Near.Clear();
         Character.GetCharactersInRange(at, reach, SignatureFx.Near);
         Character result = null;
-        float num = float.MaxValue;
+        float best = float.MaxValue;
         foreach (Character item in SignatureFx.Near)
         {
             // Skips the excluded character and dead ones. Returns null when none remain in reach.
             if (!(item == null) && !(item == not) && !item.IsDead())
             {
                 float sqrMagnitude = (item.GetCenterPoint() - at).sqrMagnitude;
-                if (sqrMagnitude < num)
+                if (sqrMagnitude < best)
                 {
-                    num = sqrMagnitude;
+                    best = sqrMagnitude;
                     result = item;
                 }
             }
@@ -229,12 +229,12 @@ internal static class SignatureFx
 
     internal static Vector3 HandOf(Character who)
     {
-        Transform transform = PowerFx.Hand(who, false);
-        if (!(transform != null))
+        Transform hand = PowerFx.Hand(who, false);
+        if (!(hand != null))
         {
             return who.GetCenterPoint();
         }
-        return transform.position;
+        return hand.position;
     }
 
     internal static void Giant(Vector3 feet, Vector3 way, Vector3 point, Color tone, float tall)
@@ -247,12 +247,12 @@ internal static class SignatureFx
         way = ((way.sqrMagnitude > 0.001f) ? way.normalized : Vector3.forward);
         // Strike origin is 1.5 behind the feet, at 85% of tall height, shifted sideways at random
         // by up to ±40% of tall.
-        Vector3 vector = feet - way * 1.5f + Vector3.up * tall * 0.85f + Vector3.Cross(Vector3.up, way) * UnityEngine.Random.Range(-tall * 0.4f, tall * 0.4f);
+        Vector3 origin = feet - way * 1.5f + Vector3.up * tall * 0.85f + Vector3.Cross(Vector3.up, way) * UnityEngine.Random.Range(-tall * 0.4f, tall * 0.4f);
         Color color = new Color(tone.r, tone.g, tone.b, 0.5f);
-        SignatureFx.Line(vector, point, color, SignatureFx.Light ? 0.6f : 1.1f, 0.35f);
+        SignatureFx.Line(origin, point, color, SignatureFx.Light ? 0.6f : 1.1f, 0.35f);
         if (!SignatureFx.Light)
         {
-            SignatureFx.Line(vector, point, Color.Lerp(tone, Color.white, 0.4f), 0.3f, 0.25f);
+            SignatureFx.Line(origin, point, Color.Lerp(tone, Color.white, 0.4f), 0.3f, 0.25f);
         }
         SignatureFx.Ring(SignatureFx.Ground(point), 0.3f, 2.2f, tone, 0.45f, 0.25f, 0f);
     }
@@ -272,10 +272,10 @@ internal static class SignatureFx
         SignatureFx.Ring(SignatureFx.Ground(feet), tall * 0.4f, tall * 0.4f, tone, 0.8f, 0.3f, count * tick);
         for (int i = 0; i < count; i++)
         {
-            float num = UnityEngine.Random.Range(-spread * 0.5f, spread * 0.5f);
+            float yaw = UnityEngine.Random.Range(-spread * 0.5f, spread * 0.5f);
             // Each strike lands within ±spread/2 degrees of way, between 2 and max(3, range) units
             // out, snapped to the ground.
-            Vector3 point = SignatureFx.Ground(feet + Quaternion.Euler(0f, num, 0f) * way * UnityEngine.Random.Range(2f, Mathf.Max(3f, range)));
+            Vector3 point = SignatureFx.Ground(feet + Quaternion.Euler(0f, yaw, 0f) * way * UnityEngine.Random.Range(2f, Mathf.Max(3f, range)));
             SignatureFx.Giant(feet, way, point, tone, tall);
             yield return new WaitForSeconds(tick);
         }

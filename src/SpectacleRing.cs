@@ -51,10 +51,10 @@ internal sealed class SpectacleRing : MonoBehaviour
     private void Feel()
     {
         _rim = new float[49];
-        float num = ((ZoneSystem.instance != null) ? ZoneSystem.instance.GetGroundHeight(Centre) : Centre.y);
+        float ground = ((ZoneSystem.instance != null) ? ZoneSystem.instance.GetGroundHeight(Centre) : Centre.y);
         // Centres more than 0.25 above the ground, or worlds without a zone system, get a flat
         // ring.
-        if (ZoneSystem.instance == null || Centre.y - num > OnGround)
+        if (ZoneSystem.instance == null || Centre.y - ground > OnGround)
         {
             // Lift is added back in Draw, so a flat ring ends up 0.15 above the centre.
             _floor = Centre.y + 0.15f - Lift;
@@ -65,20 +65,20 @@ internal sealed class SpectacleRing : MonoBehaviour
             return;
         }
         _floor = Layers.Ground(Centre, 3f);
-        float a = Mathf.Max(From, To);
+        float reach = Mathf.Max(From, To);
         for (int j = 0; j <= Steps; j++)
         {
-            float num2 = j * Mathf.PI * 2f / Steps;
-            Vector3 at = Centre + new Vector3(Mathf.Cos(num2) * a, 0f, Mathf.Sin(num2) * a);
+            float angle = j * Mathf.PI * 2f / Steps;
+            Vector3 at = Centre + new Vector3(Mathf.Cos(angle) * reach, 0f, Mathf.Sin(angle) * reach);
             // Ground is sampled only at even points and at 48, the closing point, which halves the
             // height queries. Odd points are averaged from their neighbours below.
             _rim[j] = ((j % 2 != 0 && j != Steps) ? float.NaN : Layers.Ground(at, 3f));
         }
         for (int k = 1; k < Steps; k += 2)
         {
-            float a2 = _rim[k - 1];
-            float b = _rim[k + 1];
-            _rim[k] = (float.IsNaN(a2) || float.IsNaN(b)) ? Centre.y : ((a2 + b) * 0.5f);
+            float before = _rim[k - 1];
+            float after = _rim[k + 1];
+            _rim[k] = (float.IsNaN(before) || float.IsNaN(after)) ? Centre.y : ((before + after) * 0.5f);
         }
         for (int l = 0; l <= Steps; l++)
         {
@@ -91,29 +91,29 @@ internal sealed class SpectacleRing : MonoBehaviour
 
     private void Update()
     {
-        float num = Time.time - _born;
-        float num2 = Mathf.Clamp01(num / Mathf.Max(0.05f, Life));
+        float age = Time.time - _born;
+        float progress = Mathf.Clamp01(age / Mathf.Max(0.05f, Life));
         // With Hold, alpha stays full for Hold seconds and then fades over Life. Without it, alpha
         // fades across Life.
-        float num3 = ((!(Hold > 0f)) ? (1f - num2) : Mathf.Clamp01(1f - (num - Hold) / Mathf.Max(0.05f, Life)));
-        if (Hold > 0f && num > Hold + Life || Hold <= 0f && num >= Life)
+        float alpha = ((!(Hold > 0f)) ? (1f - progress) : Mathf.Clamp01(1f - (age - Hold) / Mathf.Max(0.05f, Life)));
+        if (Hold > 0f && age > Hold + Life || Hold <= 0f && age >= Life)
         {
             Object.Destroy(base.gameObject);
             return;
         }
         // Ease-out: the radius grows fast at first, e.g. 50% of the time gives 75% of the way.
-        float t = 1f - (1f - num2) * (1f - num2);
+        float t = 1f - (1f - progress) * (1f - progress);
         // Only rings that really expand, by more than 0.3, thin from 1.3x to 0.75x.
         float thick = ((To > From + 0.3f) ? Mathf.Lerp(1.3f, 0.75f, t) : 1f);
-        Draw(Mathf.Lerp(From, To, t), Tone.a * Mathf.Clamp01(num3), thick);
+        Draw(Mathf.Lerp(From, To, t), Tone.a * Mathf.Clamp01(alpha), thick);
     }
 
     private void Draw(float radius, float alpha, float thick)
     {
         if (!(Line == null))
         {
-            float num = Mathf.Max(0.01f, Mathf.Max(From, To));
-            float num2 = Mathf.Clamp01(radius / num);
+            float widest = Mathf.Max(0.01f, Mathf.Max(From, To));
+            float outward = Mathf.Clamp01(radius / widest);
             Line.positionCount = 49;
             if (Core != null)
             {
@@ -121,15 +121,15 @@ internal sealed class SpectacleRing : MonoBehaviour
             }
             for (int i = 0; i <= Steps; i++)
             {
-                float num3 = i * Mathf.PI * 2f / Steps;
+                float angle = i * Mathf.PI * 2f / Steps;
                 // Height blends from the ground under the centre to the rim samples as the radius
                 // nears its largest value.
-                float num4 = Mathf.Lerp(_floor, (_rim != null) ? _rim[i] : Centre.y, num2);
-                Vector3 vector = new Vector3(Centre.x + Mathf.Cos(num3) * radius, num4 + Lift + Rise, Centre.z + Mathf.Sin(num3) * radius);
-                Line.SetPosition(i, vector);
+                float height = Mathf.Lerp(_floor, (_rim != null) ? _rim[i] : Centre.y, outward);
+                Vector3 point = new Vector3(Centre.x + Mathf.Cos(angle) * radius, height + Lift + Rise, Centre.z + Mathf.Sin(angle) * radius);
+                Line.SetPosition(i, point);
                 if (Core != null)
                 {
-                    Core.SetPosition(i, vector + Vector3.up * 0.02f);
+                    Core.SetPosition(i, point + Vector3.up * 0.02f);
                 }
             }
             Color color = new Color(Tone.r, Tone.g, Tone.b, alpha);
@@ -138,9 +138,9 @@ internal sealed class SpectacleRing : MonoBehaviour
             Line.widthMultiplier = thick;
             if (Core != null)
             {
-                Color color2 = new Color(CoreTone.r, CoreTone.g, CoreTone.b, Mathf.Clamp01(alpha * 1.2f));
-                Core.startColor = color2;
-                Core.endColor = color2;
+                Color core = new Color(CoreTone.r, CoreTone.g, CoreTone.b, Mathf.Clamp01(alpha * 1.2f));
+                Core.startColor = core;
+                Core.endColor = core;
                 Core.widthMultiplier = thick;
             }
         }
