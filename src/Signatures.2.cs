@@ -368,10 +368,10 @@ namespace MidgardPlus.Lodge
         public override void Show(Character who, string element, Vector3 at, Vector3 dir, Color tone, float size)
         {
             // The length is rounded to 1 for sun, 2 for moon and 3 for the meeting burst.
-            int wards = Mathf.Clamp(Mathf.RoundToInt(dir.magnitude), 1, 3);
+            int mark = Mathf.Clamp(Mathf.RoundToInt(dir.magnitude), 1, 3);
             Vector3 feet = SignatureFx.Ground(at);
             Color hue = Hue(element, tone);
-            if (wards == 3)
+            if (mark == 3)
             {
                 SignatureFx.Ring(feet, 0.4f, 3f, SignatureFx.Rune, 0.6f, 0.35f, 0f);
                 SignatureFx.Ring(feet, 0.3f, 2.2f, SignatureFx.Moon, 0.5f, 0.2f, 0f);
@@ -385,13 +385,13 @@ namespace MidgardPlus.Lodge
                 }
                 return;
             }
-            Color chosen = wards == 1 ? SignatureFx.Rune : SignatureFx.Moon;
+            Color chosen = mark == 1 ? SignatureFx.Rune : SignatureFx.Moon;
             SignatureFx.Ring(feet, 2f, 0.9f, chosen, 0.5f, 0.15f, 0f);
             for (int i = 0; i < 6; i++)
             {
                 float yaw = i * Mathf.PI / 3f;
                 Vector3 direction = new Vector3(Mathf.Cos(yaw), 0f, Mathf.Sin(yaw));
-                SignatureFx.Line(feet + Vector3.up * 2.4f + direction * 0.3f, feet + Vector3.up * 2.4f + direction * (wards == 1 ? 0.8f : 0.5f), chosen, 0.08f, 0.8f);
+                SignatureFx.Line(feet + Vector3.up * 2.4f + direction * 0.3f, feet + Vector3.up * 2.4f + direction * (mark == 1 ? 0.8f : 0.5f), chosen, 0.08f, 0.8f);
             }
         }
     }

@@ -179,8 +179,8 @@ namespace MidgardPlus.Lodge
             float bound = reach;
             foreach (Fallen one in Recent)
             {
-                float km = Vector3.Distance(one.At, near);
-                if (km <= bound) { bound = km; found = one; }
+                float distance = Vector3.Distance(one.At, near);
+                if (distance <= bound) { bound = distance; found = one; }
             }
             return found;
         }

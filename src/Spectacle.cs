@@ -402,10 +402,10 @@ namespace MidgardPlus.Lodge
                     // Stagger the sheets: even rounds sit on the spokes, odd rounds hang between them.
                     var angle = (i + round % 2 * 0.5f) * Mathf.PI * 2f / sheets;
                     var dist = radius * UnityEngine.Random.Range(0.55f, 1f);
-                    var at2 = ground + new Vector3(Mathf.Cos(angle) * dist, 0.2f, Mathf.Sin(angle) * dist);
+                    var foot = ground + new Vector3(Mathf.Cos(angle) * dist, 0.2f, Mathf.Sin(angle) * dist);
                     var tone = Color.Lerp(hue, Northern, i % 3 * 0.35f);
                     tone.a = 0.28f;   // sheets, not beams
-                    PowerFx.Streak(at2, at2 + Vector3.up * UnityEngine.Random.Range(4.5f, 7.5f), tone,
+                    PowerFx.Streak(foot, foot + Vector3.up * UnityEngine.Random.Range(4.5f, 7.5f), tone,
                         UnityEngine.Random.Range(0.45f, 0.8f), Light ? 1.2f : 1.1f, 0.28f);
                 }
                 round++;

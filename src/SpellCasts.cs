@@ -196,7 +196,7 @@ namespace MidgardPlus.Lodge
                 range = Mathf.Max(1f, hit.distance);
             }
 
-            bool killPlayer = HitPlayers(player);
+            bool hitPlayers = HitPlayers(player);
             HitData.DamageType element = ElementOf(spell);
 
             Found.Clear();
@@ -221,7 +221,7 @@ namespace MidgardPlus.Lodge
                 // The sideways distance from the beam's line must be within StreamWide plus the
                 // body's radius.
                 if ((there - look * along).magnitude > StreamWide + into.GetRadius()) continue;
-                if (Hit(player, into, power, element, 0f, 1f, look, killPlayer))
+                if (Hit(player, into, power, element, 0f, 1f, look, hitPlayers))
                 {
                     hits++;
                     // The drawn beam ends just past the nearest body struck and is never shorter
@@ -271,9 +271,9 @@ namespace MidgardPlus.Lodge
                                  float stagger, Vector3 at, bool wide = false)
         {
             float reach = SpellRules.Reach(spell, dual);
-            bool killPlayer = HitPlayers(player);
+            bool hitPlayers = HitPlayers(player);
             HitData.DamageType element = ElementOf(spell);
-            Blows.InRange(player, at, reach, killPlayer, Found);
+            Blows.InRange(player, at, reach, hitPlayers, Found);
             Struck.Clear();
             Struck.AddRange(Found);
             Found.Clear();
@@ -285,7 +285,7 @@ namespace MidgardPlus.Lodge
                 Vector3 dir = into.transform.position - at;
                 // The push runs along the ground, outward from the burst's centre.
                 dir.y = 0f;
-                if (Hit(player, into, power, element, spell.push, stagger, dir, killPlayer)) hits++;
+                if (Hit(player, into, power, element, spell.push, stagger, dir, hitPlayers)) hits++;
             }
             Struck.Clear();
             // A wide burst, as the nova uses, is drawn with the last flag off.
@@ -342,7 +342,7 @@ namespace MidgardPlus.Lodge
             float until = UnityEngine.Time.time + Mathf.Max(5f, spell.time);
             WaitForSeconds wait = new WaitForSeconds(RuneBeat);
             // Whether players may be struck is fixed when the rune is laid, not when it bursts.
-            bool killPlayer = HitPlayers(player);
+            bool hitPlayers = HitPlayers(player);
             while (mine == _rune && UnityEngine.Time.time < until)
             {
                 // The wait comes before the first check, so a body already standing on the spot
@@ -353,7 +353,7 @@ namespace MidgardPlus.Lodge
                 // the rune ends it without a burst.
                 if (player == null || player != Player.m_localPlayer || player.IsDead() ||
                     !Spellcraft.On || Vector3.Distance(player.transform.position, at) > RuneFar) break;
-                Blows.InRange(player, at, trip, killPlayer, Found);
+                Blows.InRange(player, at, trip, hitPlayers, Found);
                 bool treader = Found.Count > 0;
                 Found.Clear();
                 if (treader)
@@ -522,13 +522,13 @@ namespace MidgardPlus.Lodge
         private static bool Chain(Player player, SpellInfo spell, float power, int hand, out int hits)
         {
             hits = 0;
-            bool killPlayer = HitPlayers(player);
+            bool hitPlayers = HitPlayers(player);
             HitData.DamageType element = ElementOf(spell);
 
             Points.Clear();
             Chained.Clear();
             Points.Add(HandAt(player, hand));
-            Character first = Blows.Aimed(player, spell.range, killPlayer);
+            Character first = Blows.Aimed(player, spell.range, hitPlayers);
             // With no body aimed at, the arc is drawn to where the look ends and nothing is
             // struck, yet the cast still counts.
             if (first == null) Points.Add(AimHit(player, spell.range));
@@ -542,13 +542,13 @@ namespace MidgardPlus.Lodge
                 Chained.Add(into);
                 // The stroke's direction runs from the previous point, which is the hand for the
                 // first body.
-                if (Hit(player, into, charge, element, 0f, 1f, center - Points[Points.Count - 2], killPlayer)) hits++;
+                if (Hit(player, into, charge, element, 0f, 1f, center - Points[Points.Count - 2], hitPlayers)) hits++;
                 // Each leap keeps 70% of the charge: 100, 70, 49, 34.3.
                 charge *= 0.7f;
 
                 Character next = null;
                 float nearest = float.MaxValue;
-                Blows.InRange(player, center, spell.jump, killPlayer, Found);
+                Blows.InRange(player, center, spell.jump, hitPlayers, Found);
                 foreach (Character near in Found)
                 {
                     // A body already struck is never picked again, so the spark cannot bounce back
@@ -586,7 +586,7 @@ namespace MidgardPlus.Lodge
         {
             // The glow outlasts the strikes by 1.5 s.
             GameObject cloud = SpellGlow.Cloud(at, reach, ToneOf(spell), spell.time + 1.5f);
-            bool killPlayer = HitPlayers(player);
+            bool hitPlayers = HitPlayers(player);
             HitData.DamageType element = ElementOf(spell);
             WaitForSeconds wait = new WaitForSeconds(MarchStep);
             float gone = 0f;
@@ -597,7 +597,7 @@ namespace MidgardPlus.Lodge
                 // 4 m a second.
                 at = Blows.Floor(at + way * (spell.speed * MarchStep));
                 if (cloud != null) cloud.transform.position = at + Vector3.up * 0.3f;
-                Blows.InRange(player, at, reach, killPlayer, Found);
+                Blows.InRange(player, at, reach, hitPlayers, Found);
                 Struck.Clear();
                 Struck.AddRange(Found);
                 Found.Clear();
@@ -606,7 +606,7 @@ namespace MidgardPlus.Lodge
                     // A quarter of the power lands every quarter second, which comes to the power
                     // per second. The first strike falls on the cast frame, after one step
                     // forward.
-                    Hit(player, into, power * MarchStep, element, 0f, 1f, way, killPlayer);
+                    Hit(player, into, power * MarchStep, element, 0f, 1f, way, hitPlayers);
                 }
                 Struck.Clear();
                 yield return wait;
@@ -639,7 +639,7 @@ namespace MidgardPlus.Lodge
         private static IEnumerator Storming(Player player, SpellInfo spell, float power, float reach, Vector3 at)
         {
             SpellGlow.Snowfall(at, reach, ToneOf(spell), spell.time);
-            bool killPlayer = HitPlayers(player);
+            bool hitPlayers = HitPlayers(player);
             HitData.DamageType element = ElementOf(spell);
             WaitForSeconds wait = new WaitForSeconds(StormStep);
             // The first strike waits half a second, and each strike deals half the power, so the
@@ -650,7 +650,7 @@ namespace MidgardPlus.Lodge
                 // The storm stops at once if the caster dies or is gone. The snowfall keeps its
                 // own time.
                 if (player == null || player.IsDead() || !Spellcraft.On) yield break;
-                Blows.InRange(player, at, reach, killPlayer, Found);
+                Blows.InRange(player, at, reach, hitPlayers, Found);
                 Struck.Clear();
                 Struck.AddRange(Found);
                 Found.Clear();
@@ -658,7 +658,7 @@ namespace MidgardPlus.Lodge
                 {
                     Vector3 dir = into.transform.position - at;
                     dir.y = 0f;
-                    Hit(player, into, power * StormStep, element, 0f, 1f, dir, killPlayer);
+                    Hit(player, into, power * StormStep, element, 0f, 1f, dir, hitPlayers);
                 }
                 Struck.Clear();
             }
@@ -668,12 +668,12 @@ namespace MidgardPlus.Lodge
 
         internal static int Mantle(Player player, SpellInfo spell, float power)
         {
-            bool killPlayer = HitPlayers(player);
+            bool hitPlayers = HitPlayers(player);
             HitData.DamageType element = ElementOf(spell);
             Vector3 mid = player.transform.position;
             // This uses the spell's radius as it stands, not SpellRules.Reach, and strikes without
             // push or stagger.
-            Blows.InRange(player, mid, spell.radius, killPlayer, Found);
+            Blows.InRange(player, mid, spell.radius, hitPlayers, Found);
             Struck.Clear();
             Struck.AddRange(Found);
             Found.Clear();
@@ -682,7 +682,7 @@ namespace MidgardPlus.Lodge
             {
                 Vector3 dir = into.transform.position - mid;
                 dir.y = 0f;
-                if (Hit(player, into, power, element, 0f, 1f, dir, killPlayer)) hits++;
+                if (Hit(player, into, power, element, 0f, 1f, dir, hitPlayers)) hits++;
             }
             Struck.Clear();
             return hits;
@@ -819,8 +819,8 @@ namespace MidgardPlus.Lodge
         private static bool Sunbeam(Player player, SpellInfo spell, float power, int hand, out int hits)
         {
             hits = 0;
-            bool killPlayer = HitPlayers(player);
-            Character aimed = Blows.Aimed(player, spell.range, killPlayer);
+            bool hitPlayers = HitPlayers(player);
+            Character aimed = Blows.Aimed(player, spell.range, hitPlayers);
             Vector3 to = aimed != null ? aimed.GetCenterPoint() : AimHit(player, spell.range);
             Vector3 from = HandAt(player, hand);
             // Undead is judged at cast. Any other body gets only the glow, and the cast still
@@ -832,7 +832,7 @@ namespace MidgardPlus.Lodge
                 if (undead && player != null && aimed != null && !aimed.IsDead())
                 {
                     // The damage is always spirit, whatever the spell's element.
-                    Hit(player, aimed, power, HitData.DamageType.Spirit, 0f, 1f, to - from, killPlayer);
+                    Hit(player, aimed, power, HitData.DamageType.Spirit, 0f, 1f, to - from, hitPlayers);
                 }
             });
             return true;

@@ -185,7 +185,7 @@ namespace MidgardPlus.Lodge
 
                 // Graphics level 0 uses lower particle rates and no extra lights, here and in
                 // every other effect.
-                bool inked = MeginFx.Level == 0;
+                bool low = MeginFx.Level == 0;
                 Color tone = SpellCasts.ToneOf(spell);
                 ParticleSystem motes;
                 float rate;
@@ -197,21 +197,21 @@ namespace MidgardPlus.Lodge
                     // Start speed is reach / life, so motes cover the reach within their lifetime.
                     // Example: reach 10 with life 0.25 gives 40 m/s.
                     motes = Emitter(on, tone, life * 0.9f, life, 0.1f, 0.18f, reach / life, 0f, 0.75f, 60, 1f, 0.45f);
-                    rate = inked ? 16f : 30f;
+                    rate = low ? 16f : 30f;
                     widen = 3f;
                 }
                 else if (spell.element == "frost")
                 {
                     life = 0.55f;
                     motes = Emitter(on, tone, life * 0.9f, life, 0.2f, 0.32f, reach / life, 0f, 0.6f, 160, 2.6f, 0.45f);
-                    rate = inked ? 45f : 80f;
+                    rate = low ? 45f : 80f;
                     widen = 6f;
                 }
                 else
                 {
                     life = 0.55f;
                     motes = Emitter(on, tone, life * 0.9f, life, 0.2f, 0.32f, reach / life, 0.4f, 0.75f, 160, 2f, 0.15f);
-                    rate = inked ? 45f : 80f;
+                    rate = low ? 45f : 80f;
                     widen = 6f;
                 }
                 // Without a material there is nothing to draw, so the object is discarded instead
@@ -291,9 +291,9 @@ namespace MidgardPlus.Lodge
 
                 if (LineMaterial != null)
                 {
-                    GameObject wandering = new GameObject("Rim");
-                    wandering.transform.SetParent(on.transform, false);
-                    made.Arc = Hoop(wandering, tone, 0.65f, 0.05f);
+                    GameObject rim = new GameObject("Rim");
+                    rim.transform.SetParent(on.transform, false);
+                    made.Arc = Hoop(rim, tone, 0.65f, 0.05f);
                     GameObject inner = new GameObject("Inner");
                     inner.transform.SetParent(on.transform, false);
                     made.Core = Hoop(inner, tone, 0.4f, 0.03f);
@@ -321,25 +321,25 @@ namespace MidgardPlus.Lodge
         /// </summary>
         static LineRenderer Hoop(GameObject on, Color tone, float radius, float width)
         {
-            LineRenderer wandering = Line(on, tone, 0.6f, width, true);
-            wandering.useWorldSpace = false;
-            if (wandering.positionCount != Points) wandering.positionCount = Points;
+            LineRenderer line = Line(on, tone, 0.6f, width, true);
+            line.useWorldSpace = false;
+            if (line.positionCount != Points) line.positionCount = Points;
             for (int i = 0; i < Points; i++)
             {
-                float fun = i * Mathf.PI * 2f / Points;
-                wandering.SetPosition(i, new Vector3(Mathf.Cos(fun), Mathf.Sin(fun), 0f) * radius);
+                float angle = i * Mathf.PI * 2f / Points;
+                line.SetPosition(i, new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * radius);
             }
-            return wandering;
+            return line;
         }
         internal static void Trail(Player who, Color tone)
         {
             if (Lodge.Headless || who == null) return;
-            Vector3 whereHit = who.GetCenterPoint();
+            Vector3 centre = who.GetCenterPoint();
             foreach (Projectile shot in UnityEngine.Object.FindObjectsOfType<Projectile>())
             {
                 if (shot == null) continue;
                 // Only projectiles within 3 m of the caster's centre (9 = 3²) get a trail.
-                if ((shot.transform.position - whereHit).sqrMagnitude > 9f) continue;
+                if ((shot.transform.position - centre).sqrMagnitude > 9f) continue;
                 // A trail child already present means this projectile was handled by an earlier
                 // call, so no second trail is added.
                 if (shot.transform.Find("MPL_SpellTrail") != null) continue;
@@ -643,8 +643,8 @@ namespace MidgardPlus.Lodge
             on.transform.localPosition = Vector3.zero;
             on.transform.localRotation = Quaternion.identity;
 
-            bool inked = MeginFx.Level == 0;
-            float rate = inked ? 12f : 20f;
+            bool low = MeginFx.Level == 0;
+            float rate = low ? 12f : 20f;
             ParticleSystem motes = flame
                 ? Emitter(on, tone, 0.45f, 0.75f, 0.16f, 0.26f, 0.02f, 0.45f, 0.85f, 60, 0.3f, 0.45f)
                 : Emitter(on, tone, 0.7f, 1.1f, 0.13f, 0.21f, 0.02f, 0.22f, 0.8f, 60, 0.3f, 0.45f);
@@ -661,7 +661,7 @@ namespace MidgardPlus.Lodge
             watched.Motes = motes;
             watched.Rate = rate;
             // A point light only above graphics level 0.
-            if (!inked)
+            if (!low)
             {
                 watched.Lamp = Lamp(on, tone, 0.2f, MostRange);
                 watched.Power = 0.2f;
@@ -676,8 +676,8 @@ namespace MidgardPlus.Lodge
             if (line.positionCount != Points) line.positionCount = Points;
             for (int i = 0; i < Points; i++)
             {
-                float fun = i * Mathf.PI * 2f / Points;
-                Vector3 spot = centre + new Vector3(Mathf.Cos(fun), 0f, Mathf.Sin(fun)) * radius;
+                float angle = i * Mathf.PI * 2f / Points;
+                Vector3 spot = centre + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius;
                 // With ground set, each point goes through Blows.Floor before the lift is added.
                 if (ground) spot = Blows.Floor(spot);
                 line.SetPosition(i, spot + Vector3.up * lift);
@@ -686,18 +686,18 @@ namespace MidgardPlus.Lodge
 
         static LineRenderer Line(GameObject on, Color tone, float alpha, float width, bool loop)
         {
-            LineRenderer wandering = on.AddComponent<LineRenderer>();
-            wandering.material = LineMaterial;
-            wandering.useWorldSpace = true;
-            wandering.loop = loop;
-            wandering.startWidth = width;
-            wandering.endWidth = width;
+            LineRenderer line = on.AddComponent<LineRenderer>();
+            line.material = LineMaterial;
+            line.useWorldSpace = true;
+            line.loop = loop;
+            line.startWidth = width;
+            line.endWidth = width;
             Color started = new Color(tone.r, tone.g, tone.b, alpha);
-            wandering.startColor = started;
-            wandering.endColor = started;
-            wandering.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            wandering.receiveShadows = false;
-            return wandering;
+            line.startColor = started;
+            line.endColor = started;
+            line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            line.receiveShadows = false;
+            return line;
         }
         internal static GameObject Rune(Vector3 at, float radius, Color tone)
         {
@@ -1044,13 +1044,13 @@ namespace MidgardPlus.Lodge
                     ring.endWidth = 0.05f;
                     ring.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     ring.receiveShadows = false;
-                    Color found2d = heard.IsPlayer()
+                    Color colour = heard.IsPlayer()
                         ? new Color(0.75f, 0.9f, 1f, 0.55f)
                         : heard.IsTamed()
                             ? new Color(0.55f, 0.95f, 0.6f, 0.55f)
                             : new Color(tone.r, tone.g, tone.b, 0.55f);
-                    ring.startColor = found2d;
-                    ring.endColor = found2d;
+                    ring.startColor = colour;
+                    ring.endColor = colour;
 
                     mark.Line = ring;
                     Marks[key] = mark;
@@ -1096,17 +1096,17 @@ namespace MidgardPlus.Lodge
             {
                 GameObject made = new GameObject("Ring" + i);
                 made.transform.SetParent(on.transform, false);
-                LineRenderer wandering = Line(made, tone, 0.6f, 0.05f, true);
-                wandering.useWorldSpace = false;
-                if (wandering.positionCount != Points) wandering.positionCount = Points;
+                LineRenderer line = Line(made, tone, 0.6f, 0.05f, true);
+                line.useWorldSpace = false;
+                if (line.positionCount != Points) line.positionCount = Points;
 
                 // The lower ring sits at 0.3 m. The upper one sits at centre height, at least 0.8
                 // m.
                 float height = i == 0 ? 0.3f : Mathf.Max(0.8f, who.GetCenterPoint().y - who.transform.position.y);
                 for (int f = 0; f < Points; f++)
                 {
-                    float fun = f * Mathf.PI * 2f / Points;
-                    wandering.SetPosition(f, new Vector3(Mathf.Cos(fun) * radius, height, Mathf.Sin(fun) * radius));
+                    float angle = f * Mathf.PI * 2f / Points;
+                    line.SetPosition(f, new Vector3(Mathf.Cos(angle) * radius, height, Mathf.Sin(angle) * radius));
                 }
             }
             return on;
@@ -1118,10 +1118,10 @@ namespace MidgardPlus.Lodge
 
             // The line exists for 0.3 s only.
             GameObject on = new GameObject("MPL_SpellThread") { transform = { position = from } };
-            LineRenderer wandering = Line(on, tone, 0.5f, 0.03f, false);
-            wandering.positionCount = 2;
-            wandering.SetPosition(0, from);
-            wandering.SetPosition(1, to);
+            LineRenderer line = Line(on, tone, 0.5f, 0.03f, false);
+            line.positionCount = 2;
+            line.SetPosition(0, from);
+            line.SetPosition(1, to);
             UnityEngine.Object.Destroy(on, 0.3f);
         }
 

@@ -125,8 +125,8 @@ namespace MidgardPlus.Lodge
         internal static void Unveil(Player player)
         {
             if (player == null) return;
-            foreach (var all in SpellBook.Spells)
-                if (all.kind == "hide") SpellEffects.Drop(player, all.id);
+            foreach (var spell in SpellBook.Spells)
+                if (spell.kind == "hide") SpellEffects.Drop(player, spell.id);
             Mark(player, false);
         }
 
@@ -142,15 +142,15 @@ namespace MidgardPlus.Lodge
         private static Vector3 Nearest(Vector3 at)
         {
             // With no players, the fallback is one unit ahead, so the creature flees backward.
-            var far = at + Vector3.forward;
+            var nearest = at + Vector3.forward;
             float best = float.MaxValue;
-            foreach (var all in Player.GetAllPlayers())
+            foreach (var player in Player.GetAllPlayers())
             {
-                if (all == null) continue;
-                float d = Vector3.Distance(all.transform.position, at);
-                if (d < best) { best = d; far = all.transform.position; }
+                if (player == null) continue;
+                float d = Vector3.Distance(player.transform.position, at);
+                if (d < best) { best = d; nearest = player.transform.position; }
             }
-            return far;
+            return nearest;
         }
     }
 }

@@ -53,8 +53,8 @@ namespace MidgardPlus.Lodge
             // Pool is one shared static list, so it is emptied on entry and again before
             // returning.
             Pool.Clear();
-            foreach (var all in SpellBook.Spells)
-                if (all.rank == rank && SpellRules.Open(all) && SpellTomes.Has(all.id)) Pool.Add(all);
+            foreach (var spell in SpellBook.Spells)
+                if (spell.rank == rank && SpellRules.Open(spell) && SpellTomes.Has(spell.id)) Pool.Add(spell);
             if (Pool.Count == 0) return "";
             // Roll in 0..1 picks a slot: with 3 spells, roll 0.5 gives index 1, and roll 1.0 gives
             // 3, which is clamped to 2.

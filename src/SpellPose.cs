@@ -258,9 +258,9 @@ namespace MidgardPlus.Lodge
 
             // This is the law of cosines for the shoulder angle. With lengths 0.3 and 0.25 and
             // reach 0.4, it gives (0.09 + 0.16 - 0.0625) / 0.24 = 0.78125.
-            float cosElbow = Mathf.Clamp((upperLength * upperLength + reach * reach - lowerLength * lowerLength) / (2f * upperLength * reach), -1f, 1f);
-            float sine = Mathf.Sqrt(Mathf.Max(0f, 1f - cosElbow * cosElbow));
-            var elbow = root + direction * (upperLength * cosElbow) + aside * (upperLength * sine);
+            float cosShoulder = Mathf.Clamp((upperLength * upperLength + reach * reach - lowerLength * lowerLength) / (2f * upperLength * reach), -1f, 1f);
+            float sine = Mathf.Sqrt(Mathf.Max(0f, 1f - cosShoulder * cosShoulder));
+            var elbow = root + direction * (upperLength * cosShoulder) + aside * (upperLength * sine);
             var goal = root + direction * reach;
 
             upper.rotation = Quaternion.FromToRotation(middle - root, elbow - root) * upper.rotation;

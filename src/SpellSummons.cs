@@ -233,8 +233,8 @@ namespace MidgardPlus.Lodge
                 try { Tend(ally); }
                 catch (System.Exception e) { Plugin.Log.LogWarning("A Spellcraft summon could not be looked after: " + e.Message); }
             }
-            foreach (int hash in Gone)
-                Known.Remove(hash);
+            foreach (int id in Gone)
+                Known.Remove(id);
         }
 
         private static void Scan()

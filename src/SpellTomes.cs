@@ -114,12 +114,12 @@ namespace MidgardPlus.Lodge
         private static void Dress(GameObject prefab, Color tone)
         {
             Renderer leather = null;
-            foreach (var isolated in prefab.GetComponentsInChildren<Renderer>(true))
+            foreach (var renderer in prefab.GetComponentsInChildren<Renderer>(true))
             {
                 // Inactive children are searched too. The first mesh renderer with a material
                 // supplies the material and layer for the new look; every base renderer is hidden.
-                if (leather == null && isolated is MeshRenderer && isolated.sharedMaterial != null) leather = isolated;
-                isolated.enabled = false;
+                if (leather == null && renderer is MeshRenderer && renderer.sharedMaterial != null) leather = renderer;
+                renderer.enabled = false;
             }
             // With no such renderer no cuboids are built, and the base renderers stay hidden.
             if (leather == null) return;
@@ -154,23 +154,23 @@ namespace MidgardPlus.Lodge
         private static Material Tint(Material from, Color color)
         {
             // A copy, so the base item's shared material is left unchanged.
-            Material tone = new Material(from);
-            tone.name = "MPL_Tome";
-            if (tone.HasProperty("_Color")) tone.SetColor("_Color", color);
+            Material tinted = new Material(from);
+            tinted.name = "MPL_Tome";
+            if (tinted.HasProperty("_Color")) tinted.SetColor("_Color", color);
             // A white texture lets the tint colour alone show, wherever the shader has these
             // properties.
-            if (tone.HasProperty("_MainTex")) tone.SetTexture("_MainTex", Texture2D.whiteTexture);
-            return tone;
+            if (tinted.HasProperty("_MainTex")) tinted.SetTexture("_MainTex", Texture2D.whiteTexture);
+            return tinted;
         }
 
         private static void Slab(GameObject book, Material material, Vector3 at, Vector3 size)
         {
             GameObject slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
             slab.name = "Slab";
-            Collider bounds = slab.GetComponent<Collider>();
+            Collider collider = slab.GetComponent<Collider>();
             // DestroyImmediate removes the collider at once; Destroy would leave it until the end
             // of the frame.
-            if (bounds != null) UnityEngine.Object.DestroyImmediate(bounds);
+            if (collider != null) UnityEngine.Object.DestroyImmediate(collider);
             slab.layer = book.layer;
             slab.transform.SetParent(book.transform, false);
             slab.transform.localPosition = at;

@@ -451,10 +451,10 @@ namespace MidgardPlus.Lodge
             int fx = CloakPack;
             if (fx != _sentFx)
             {
-                ZNetView front = player.GetComponent<ZNetView>();
-                if (front != null && front.IsValid() && front.IsOwner())
+                ZNetView fxView = player.GetComponent<ZNetView>();
+                if (fxView != null && fxView.IsValid() && fxView.IsOwner())
                 {
-                    ZDO fxZdo = front.GetZDO();
+                    ZDO fxZdo = fxView.GetZDO();
                     // Written only when the stored value differs, so an unchanged veil is not set
                     // again.
                     if (fxZdo.GetInt("MPL_SpellFx", 0) != fx) { fxZdo.Set("MPL_SpellFx", fx); }

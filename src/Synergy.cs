@@ -39,8 +39,8 @@ namespace MidgardPlus.Lodge
 
             // A power's "bar" part counts as melee for any Jarl weapon whose skill is not a
             // Skotridel kind when not ranged.
-            var weapon = !SynergyRules.SkotWeapon(item.m_shared.m_skillType.ToString(), false);
-            return SynergyRules.Part((int)Lodge.AffinityOf(player), part, weapon, Lodge.Megin, Strength(false));
+            var melee = !SynergyRules.SkotWeapon(item.m_shared.m_skillType.ToString(), false);
+            return SynergyRules.Part((int)Lodge.AffinityOf(player), part, melee, Lodge.Megin, Strength(false));
         }
 
         /// <summary>

@@ -198,12 +198,12 @@ namespace MidgardPlus.Lodge
             Vector3 there = target.transform.position - feet;
             there.y = 0f;
             float distance = there.magnitude;
-            Vector3 dir2 = distance > 0.01f ? there / distance : way;
+            Vector3 away = distance > 0.01f ? there / distance : way;
 
             float damage = built.Damage;
             float push = built.Push;
             float stagger = Mathf.Max(1f, built.Stagger) * 1.5f;
-            Vector3 pushDir = dir2;
+            Vector3 pushDir = away;
 
             // Anything past 60% of the range is pulled in, unless it is a boss. The pull is capped
             // at 4 m and stops 2 m short of the caster.
@@ -212,7 +212,7 @@ namespace MidgardPlus.Lodge
                 // The far one is pulled towards the caster.
                 Rigidbody body = target.GetComponent<Rigidbody>();
                 push = PvpMaths.PullForce(Mathf.Min(GrabMetres, distance - 2f), body != null ? body.mass : 1f);
-                pushDir = -dir2;
+                pushDir = -away;
                 stagger = 1f;
             }
             else if (target.IsStaggering())

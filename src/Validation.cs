@@ -730,10 +730,10 @@ namespace MidgardPlus.Lodge
             if (record == null || state == null) return "rank";
             if (def == null || def.slot < 0 || def.slot >= SlotCount) return "slot";
             record.powers = record.powers ?? new List<string>();
-            int level2; bool cut;
+            int allowed; bool cut;
             // Accept also moves the record's level and clock to now, so every submit restarts the
             // level ceiling from the accepted level.
-            level2 = Accept(record, state, level, now, rules.Growth, out cut);
+            allowed = Accept(record, state, level, now, rules.Growth, out cut);
             record.mastery = record.mastery ?? new List<string>();
             state.mastery = state.mastery ?? new List<string>();
             if (string.IsNullOrEmpty(def.shape))
@@ -745,7 +745,7 @@ namespace MidgardPlus.Lodge
                 return "";
             }
             Affinity aff = Known(state.aff) ? (Affinity)state.aff : Affinity.None;
-            string problem = Budget.Problem(def, aff, level2, SlotsOpen(state, level2, rules.Slots), Bonus(state, def.slot, level2), state.rank);
+            string problem = Budget.Problem(def, aff, allowed, SlotsOpen(state, allowed, rules.Slots), Bonus(state, def.slot, allowed), state.rank);
             if (problem.Length == 0) problem = ArtRules.StateProblem(def, state, artsMatch);
             if (problem.Length > 0) return problem;
             cost = Budget.Cost(def, aff);

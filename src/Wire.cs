@@ -243,17 +243,17 @@ internal static class Wire
   private static void Skip(string text, ref int at, int depth)
   {
     if (depth > Deepest) throw new FormatException();
-    char at0 = Peek(text, ref at);
-    if (at0 == '"') { String(text, ref at); return; }
-    if (at0 == '{' || at0 == '[')
+    char first = Peek(text, ref at);
+    if (first == '"') { String(text, ref at); return; }
+    if (first == '{' || first == '[')
     {
-      char close = at0 == '{' ? '}' : ']';
+      char close = first == '{' ? '}' : ']';
       at++;
       // An empty object or list.
       if (Peek(text, ref at) == close) { at++; return; }
       while (true)
       {
-        if (at0 == '{') { String(text, ref at); Expect(text, ref at, ':'); }
+        if (first == '{') { String(text, ref at); Expect(text, ref at, ':'); }
         Skip(text, ref at, depth + 1);
         char c = Peek(text, ref at);
         at++;
@@ -272,7 +272,7 @@ internal static class Wire
   private static object? Read(Type type, string text, ref int at, int depth)
   {
     if (depth > Deepest) throw new FormatException();
-    char at0 = Peek(text, ref at);
+    char first = Peek(text, ref at);
     if (type == typeof(string))
     {
       // A null string reads as empty.
@@ -321,11 +321,11 @@ internal static class Wire
     if (!type.IsClass) throw new FormatException();
 
     // An object written as null reads as null.
-    if (at0 != '{') { if (Word(text, ref at, "null")) return null; throw new FormatException(); }
-    object value2 = Activator.CreateInstance(type)!;
+    if (first != '{') { if (Word(text, ref at, "null")) return null; throw new FormatException(); }
+    object made = Activator.CreateInstance(type)!;
     FieldInfo[] fields = Of(type);
     at++;
-    if (Peek(text, ref at) == '}') { at++; return value2; }
+    if (Peek(text, ref at) == '}') { at++; return made; }
     while (true)
     {
       string name = String(text, ref at);
@@ -343,11 +343,11 @@ internal static class Wire
       {
         object? got = Read(field.FieldType, text, ref at, depth + 1);
         // A null for a class field keeps what the constructor put there.
-        if (got != null) field.SetValue(value2, got);
+        if (got != null) field.SetValue(made, got);
       }
       char c = Peek(text, ref at);
       at++;
-      if (c == '}') return value2;
+      if (c == '}') return made;
       if (c != ',') throw new FormatException();
     }
   }

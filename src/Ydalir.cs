@@ -785,13 +785,13 @@ namespace MidgardPlus.Lodge
                 return false;
             }
 
-            Vector3 landed2;
-            if (!Settle(zones, site, out landed2))
+            Vector3 landed;
+            if (!Settle(zones, site, out landed))
             {
                 Plugin.Log.LogWarning("The game refused to take Ydalir into this world.");
                 return false;
             }
-            Plugin.Log.LogInfo("Ydalir was set down at " + Mathf.RoundToInt(landed2.x) + ", " + Mathf.RoundToInt(landed2.z) + SiteCheck.Where(used));
+            Plugin.Log.LogInfo("Ydalir was set down at " + Mathf.RoundToInt(landed.x) + ", " + Mathf.RoundToInt(landed.z) + SiteCheck.Where(used));
             return true;
         }
 
@@ -899,12 +899,12 @@ namespace MidgardPlus.Lodge
                 ys[i] = at.z;
                 own[i] = around[i].GetInt(ZDOVars.s_location, 0) == thisHall;
             }
-            int man = SiteMath.HallFloor(site.x, site.z, xs, ys, own);
+            int found = SiteMath.HallFloor(site.x, site.z, xs, ys, own);
             // HallFloor picks the index of one proxy in the arrays, or a negative number when none
             // fits. The arrays keep the order of `around`, so the index refers straight back into
             // it.
-            if (man < 0) return false;
-            _floorY = around[man].GetPosition().y;
+            if (found < 0) return false;
+            _floorY = around[found].GetPosition().y;
             _floorKnown = true;
             hall.y = _floorY;
             return true;

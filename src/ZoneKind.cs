@@ -50,9 +50,9 @@ namespace MidgardPlus.Lodge
             {
                 // The aim reaches twice the radius, but the foe must stand within radius plus 1 m
                 // of the centre; with radius 3 that is a 6 m aim and a 4 m limit.
-                var owner = Blows.Aimed(player, ring.Radius * 2f, live.HitPlayers);
-                if (owner == null || Vector3.Distance(owner.transform.position, ring.Centre) > ring.Radius + 1f) return "lodge_arts_b_no_card";
-                live.Target = owner;
+                var foe = Blows.Aimed(player, ring.Radius * 2f, live.HitPlayers);
+                if (foe == null || Vector3.Distance(foe.transform.position, ring.Centre) > ring.Radius + 1f) return "lodge_arts_b_no_card";
+                live.Target = foe;
                 return "";
             }
             if (ring != null && art.B("burrow", false))
@@ -301,10 +301,10 @@ namespace MidgardPlus.Lodge
             int burning = "Burning".GetStableHashCode();
             foreach (var foe in Near)
             {
-                var men = foe != null ? foe.GetSEMan() : null;
+                var man = foe != null ? foe.GetSEMan() : null;
                 // Cleared here too, since this early return would otherwise leave the shared list
                 // full.
-                if (men != null && men.HaveStatusEffect(burning)) { Near.Clear(); return true; }
+                if (man != null && man.HaveStatusEffect(burning)) { Near.Clear(); return true; }
             }
             Near.Clear();
             foreach (var hit in Physics.OverlapSphere(centre, radius, LayerMask.GetMask("piece", "Default", "static_solid"), QueryTriggerInteraction.Collide))
