@@ -825,7 +825,7 @@ namespace MidgardPlus.Lodge
             Vector3 from = HandAt(player, hand);
             // Undead is judged at cast. Any other body gets only the glow, and the cast still
             // succeeds.
-            bool undead = aimed != null && Dead(aimed);
+            bool undead = aimed != null && Undead(aimed);
             if (undead) hits = 1;
             SpellGlow.Fly(from, to, BeamSpeed, ToneOf(spell), delegate
             {
@@ -839,7 +839,7 @@ namespace MidgardPlus.Lodge
         }
 
         /// <summary>What the sunbeam is given to lay low - undead monsters, by the game's own faction.</summary>
-        internal static bool Dead(Character who)
+        internal static bool Undead(Character who)
         {
             // Players are never undead here, whatever their faction.
             return who != null && !who.IsPlayer() && who.GetFaction() == Character.Faction.Undead;
