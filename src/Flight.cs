@@ -170,6 +170,7 @@ namespace MidgardPlus.Lodge
                     }
                 }
 
+                // On the way home it has four seconds more; past them it ends where it is.
                 if (!done)
                 {
                     if (travelled >= f.Range || Time.time - started >= f.MaxTime + (f.Back ? 4f : 0f))
@@ -179,8 +180,6 @@ namespace MidgardPlus.Lodge
                         else done = true;
                     }
                 }
-                // Too long on the way home: it ends where it is.
-                if (f.Back && Time.time - started > f.MaxTime + 4f) done = true;
             }
             // End runs on every way out of the loop, including the owner dying.
             if (ball != null) UnityEngine.Object.Destroy(ball);
